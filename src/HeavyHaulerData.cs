@@ -1,0 +1,59 @@
+using System.Numerics;
+using HarmonyLib;
+using Mafi;
+using Mafi.Collections;
+using Mafi.Collections.ImmutableCollections;
+using Mafi.Core;
+using Mafi.Core.Assets;
+using Mafi.Core.Buildings.Stockpiles;
+using Mafi.Core.Buildings.StorageAccessors;
+using Mafi.Core.Buildings.PalletStacker;
+using Mafi.Core.Buildings.PalletStacker.SpaceOccupier;
+using Mafi.Core.Buildings.PalletStacker.SpaceOccupier.Stacker;
+using Mafi.Core.Buildings.Warehouses;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Entities.Static.Layout;
+using Mafi.Core.Game;
+using Mafi.Core.Ports.Storages;
+using Mafi.Core.Mods;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Research;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Core.Vehicles.FuelConsumption;
+using Mafi.Core.Roads;
+using Mafi.Core.Terrain;
+using Mafi.Localization;
+using Mafi.Unity;
+using Mafi.Unity.Entities.Prototypes;
+
+namespace GameplayPP
+{
+    // ==================== DATA INTEGRATION ====================
+    class HeavyHaulerData : IModData
+    {
+        /// <summary>
+        /// These strings are the keys the game uses to look up the two truck variants, the research
+        /// node and the group.
+        /// </summary>
+        public static readonly DynamicEntityProto.ID HeavyHaulerId = new DynamicEntityProto.ID("TruckHeavyHauler");
+        public static readonly DynamicEntityProto.ID HeavyHaulerHydrogenId = new DynamicEntityProto.ID("TruckHeavyHaulerH");
+        public static readonly ResearchNodeProto.ID HeavyHaulerResearchId = new ResearchNodeProto.ID("GameplayPP_HeavyHauler");
+        public static readonly Proto.ID HeavyHaulerGroupId = new Proto.ID("GameplayPP_HeavyHaulerGroup");
+
+        /// <summary>
+        /// Reuses the product offsets of the T2 flat-bed truck, raised by 0.55 on Y; X and Z are
+        /// unchanged.
+        /// </summary>
+        static ImmutableArray<Vector3> ScaledFlatBedOffsets()
+        {
+            var src = FlatBedAttachmentProto.Gfx.ProductOffsetsTruckT2();
+            var arr = new Vector3[src.Length];
+            for (int i = 0; i < src.Length; i++)
+                arr[i] = new Vector3(src[i].X, src[i].Y + 0.55f, src[i].Z);
+            return arr.ToImmutableArray();
+        }
+    }
+}
