@@ -76,14 +76,6 @@ namespace Mafi.Core.Entities.Static.Layout
     }
 }
 
-namespace Mafi.Core.Factory.Machines
-{
-    public partial class MachineProto : StaticEntityProto
-    {
-        public MachineProto(Proto.ID id, Str strings) : base(id, strings) { }
-    }
-}
-
 namespace Mafi.Core.Factory.Recipes
 {
     using Mafi.Core.Factory.Machines;
@@ -141,14 +133,6 @@ namespace Mafi.Core.Factory.Recipes
 
             partial void Fill(RecipeProto proto);
         }
-    }
-}
-
-namespace Mafi.Core.Factory.Machines
-{
-    public partial class MachineProto
-    {
-        public List<Factory.Recipes.RecipeProto> Recipes { get; } = new List<Factory.Recipes.RecipeProto>();
     }
 }
 
