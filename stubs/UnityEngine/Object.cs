@@ -219,7 +219,18 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal readonly System.Collections.IEnumerator Routine;
+        /// <summary>Scaled time before which the routine waits (set by a yielded WaitForSeconds).</summary>
+        internal float WaitUntil;
         internal Coroutine(System.Collections.IEnumerator routine) { Routine = routine; }
+
+        /// <summary>Runs the routine to its next yield unless it is waiting; false once it has ended.</summary>
+        internal bool Step()
+        {
+            if (Time.time < WaitUntil) return true;
+            if (!Routine.MoveNext()) return false;
+            if (Routine.Current is WaitForSeconds w) WaitUntil = Time.time + w.Seconds;
+            return true;
+        }
     }
 
     /// <summary>The host loop's frame: runs Start once, then Update and LateUpdate on each live behaviour, and steps coroutines.</summary>
@@ -238,7 +249,7 @@ namespace UnityEngine
             foreach (var b in behaviours) if (!b.m_started && !b.m_destroyed) b.RunStart();
             foreach (var b in behaviours) if (!b.m_destroyed) b.RunUpdate();
             foreach (var (owner, co) in Coroutines.ToArray())
-                if (owner.m_destroyed || !co.Routine.MoveNext()) Coroutines.Remove((owner, co));
+                if (owner.m_destroyed || !co.Step()) Coroutines.Remove((owner, co));
             foreach (var b in behaviours) if (!b.m_destroyed) b.RunLateUpdate();
             Time.frameCount++;
         }

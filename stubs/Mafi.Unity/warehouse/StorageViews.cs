@@ -1,0 +1,109 @@
+// Stand-in for the host's entity views and storage view factory (Mafi.Unity.Entities*) and its asset database (Mafi.Unity.AssetsDb): plain GameObjects and real pixels, nothing is drawn.
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static.Layout;
+using Mafi.Unity.Entities;
+using UnityEngine;
+
+namespace Mafi.Unity
+{
+    /// <summary>
+    /// The game's art, found by asset path under a root folder: an image at "root/path" is loaded
+    /// once and shared. Paths with no image give no sprite.
+    /// </summary>
+    public partial class AssetsDb
+    {
+        private readonly string m_rootPath;
+        private readonly Dictionary<string, Sprite> m_sprites = new Dictionary<string, Sprite>();
+        private readonly Dictionary<string, Texture2D> m_textures = new Dictionary<string, Texture2D>();
+
+        public AssetsDb(string rootPath) { m_rootPath = rootPath; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Sprite GetSharedSprite(string spriteAssetPath)
+        {
+            if (m_sprites.TryGetValue(spriteAssetPath, out Sprite sprite)) return sprite;
+            Texture2D tex = TryLoadTexture(spriteAssetPath);
+            if (tex == null) return null;
+            sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
+            m_sprites[spriteAssetPath] = sprite;
+            return sprite;
+        }
+
+        /// <summary>The texture of a model: the image beside its prefab (same name, .png), else a blank white one.</summary>
+        internal Texture2D GetModelTexture(string prefabPath)
+        {
+            string imagePath = Path.ChangeExtension(prefabPath ?? "", ".png");
+            Texture2D tex = TryLoadTexture(imagePath);
+            if (tex != null) return tex;
+            tex = new Texture2D(4, 4) { name = Path.GetFileNameWithoutExtension(imagePath) };
+            tex.SetPixels(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(Color.white, 16)));
+            m_textures[imagePath] = tex;
+            return tex;
+        }
+
+        private Texture2D TryLoadTexture(string assetPath)
+        {
+            if (string.IsNullOrEmpty(assetPath)) return null;
+            if (m_textures.TryGetValue(assetPath, out Texture2D tex)) return tex;
+            string file = Path.Combine(m_rootPath ?? "", assetPath);
+            if (!File.Exists(file)) return null;
+            tex = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(assetPath) };
+            if (!tex.LoadImage(File.ReadAllBytes(file))) return null;
+            m_textures[assetPath] = tex;
+            return tex;
+        }
+    }
+}
+
+namespace Mafi.Unity.Entities
+{
+    /// <summary>The view of an entity; the host calls Initialize with the entity once the view is made.</summary>
+    public partial class EntityMb : MonoBehaviour
+    {
+        public IEntity Entity { get; private set; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Initialize(IEntity entity) { Entity = entity; }
+    }
+}
+
+namespace Mafi.Unity.Entities.Static
+{
+    /// <summary>
+    /// Builds a storage's view: a GameObject named after the proto carrying an EntityMb, with
+    /// three renderers as children: the model (named after the prefab, textured from the assets),
+    /// the "sign" and the "EntityIcon".
+    /// </summary>
+    public partial class StorageMbFactory
+    {
+        private readonly AssetsDb m_assetsDb;
+        public StorageMbFactory(AssetsDb assetsDb) { m_assetsDb = assetsDb; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public EntityMb Create(Storage entity)
+        {
+            LayoutEntityProto proto = entity.Prototype;
+            var go = new GameObject(proto.Id.Value);
+            EntityMb mb = go.AddComponent<EntityMb>();
+            string prefabPath = proto.Graphics?.PrefabPath ?? "";
+            Material modelMat = new Material(Shader.Find("Standard")) { name = Path.GetFileNameWithoutExtension(prefabPath) };
+            modelMat.mainTexture = m_assetsDb.GetModelTexture(prefabPath);
+            AddRenderer(go, modelMat.name, modelMat);
+            AddRenderer(go, "sign", new Material(Shader.Find("Standard")) { name = "sign" });
+            AddRenderer(go, "EntityIcon", new Material(Shader.Find("Standard")) { name = "EntityIcon" });
+            return mb;
+        }
+
+        private static void AddRenderer(GameObject parent, string name, Material material)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            child.AddComponent<MeshFilter>();
+            child.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
+    }
+}
