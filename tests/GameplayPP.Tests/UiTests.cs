@@ -16,7 +16,7 @@ namespace GameplayPP.Tests
         [Fact]
         public void SimpleHudDrag_moves_the_element_on_a_ctrl_drag_and_remembers_the_place()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "gpp-ui-" + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gpp-ui-" + Guid.NewGuid().ToString("N"))).FullName);
             var panel = new RuntimePanel(1920, 1080);
             var el = new VisualElement();
             el.style.width = 300; el.style.height = 100;

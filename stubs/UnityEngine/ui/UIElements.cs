@@ -174,6 +174,17 @@ namespace UnityEngine.UIElements
         }
     }
 
+    public partial class TextElement : VisualElement
+    {
+        public string text { get; set; }
+    }
+
+    public partial class Label : TextElement
+    {
+        public Label() { }
+        public Label(string text) { this.text = text; }
+    }
+
     public abstract partial class EventBase
     {
         public VisualElement target { get; internal set; }
@@ -198,6 +209,7 @@ namespace UnityEngine.UIElements
     public sealed partial class PointerUpEvent : PointerEventBase { }
 
     public sealed partial class MouseEnterEvent : EventBase { }
+    public sealed partial class ClickEvent : EventBase { }
 
     public sealed partial class PointerCaptureOutEvent : EventBase
     {
