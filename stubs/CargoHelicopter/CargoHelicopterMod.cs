@@ -1,0 +1,75 @@
+// Stand-in for the cargo helicopter mod, loaded before Gameplay++: it registers the helicopter protos and tracks helicopters as they are built.
+using System.Linq;
+using CargoHelicopter.Api;
+using CargoHelicopter.Heliport;
+using Mafi;
+using Mafi.Collections;
+using Mafi.Core;
+using Mafi.Core.Entities;
+using Mafi.Core.Mods;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles.FuelConsumption;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Collections.ImmutableCollections;
+
+namespace CargoHelicopter
+{
+    public sealed class CargoHelicopterMod : IMod
+    {
+        /// <summary>The helicopter tiers, as truck protos: id, cargo capacity, fuel tank.</summary>
+        public static readonly (string Id, string Name, int Capacity, int Tank)[] Tiers =
+        {
+            ("CargoHelicopter", "Cargo helicopter", 40, 200),
+            ("CargoHelicopterT2", "Cargo helicopter II", 80, 300),
+            ("CargoHelicopterT3", "Cargo helicopter III", 120, 400),
+        };
+
+        /// <summary>Id of the fuel the helicopters burn.</summary>
+        public static readonly Proto.ID FuelProductId = new Proto.ID("Diesel");
+
+        public CargoHelicopterMod(ModManifest manifest) { Manifest = manifest; }
+
+        public string Name => "CargoHelicopter";
+        public int Version => 1;
+        public bool IsUiOnly => false;
+        public Option<IConfig> ModConfig => Option<IConfig>.None;
+        public ModManifest Manifest { get; }
+        public ModJsonConfig JsonConfig => null;
+
+        /// <summary>Adds the helicopter protos; called again on validation, it adds nothing twice.</summary>
+        public void RegisterPrototypes(ProtoRegistrator registrator)
+        {
+            ProtosDb db = registrator.PrototypesDb;
+            db.TryGetProto(FuelProductId, out ProductProto fuel);
+            foreach (var tier in Tiers)
+            {
+                var id = new Proto.ID(tier.Id);
+                if (db.TryGetProto(id, out TruckProto _)) continue;
+                Option<FuelTankProto> tank = fuel != null ? new FuelTankProto(fuel, new Quantity(tier.Tank)) : Option<FuelTankProto>.None;
+                db.Add(new TruckProto(id, Proto.CreateStr(id, tier.Name), tank, Fix32.FromInt(1),
+                    "Assets/CargoHelicopter/" + tier.Id + ".prefab", new Quantity(tier.Capacity), ImmutableArray<System.Numerics.Vector3>.Empty));
+            }
+        }
+
+        public void RegisterDependencies(DependencyResolverBuilder depBuilder, ProtosDb protosDb, bool gameWasLoaded) { }
+
+        public void EarlyInit(DependencyResolver resolver) { }
+
+        /// <summary>Starts a fresh dispatcher and follows the helicopters as they are built and removed.</summary>
+        public void Initialize(DependencyResolver resolver, bool gameWasLoaded)
+        {
+            HeliportDispatch.Reset();
+            IEntitiesManager entities = resolver.Resolve<IEntitiesManager>();
+            entities.EntityAdded.AddNonSaveable(this, e =>
+            {
+                if (e is Truck t && IsHelicopterProto(t.Prototype)) HeliApi.Track(t);
+            });
+            entities.EntityRemoved.AddNonSaveable(this, e => HeliportDispatch.Forget(e.Id.Value));
+        }
+
+        public void MigrateJsonConfig(VersionSlim savedVersion, Dict<string, object> savedValues) { }
+
+        public static bool IsHelicopterProto(TruckProto proto) => proto != null && Tiers.Any(t => t.Id == proto.Id.Value);
+    }
+}
