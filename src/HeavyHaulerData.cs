@@ -43,6 +43,16 @@ namespace GameplayPP
         public static readonly ResearchNodeProto.ID HeavyHaulerResearchId = new ResearchNodeProto.ID("GameplayPP_HeavyHauler");
         public static readonly Proto.ID HeavyHaulerGroupId = new Proto.ID("GameplayPP_HeavyHaulerGroup");
 
+        public void RegisterData(ProtoRegistrator registrator)
+        {
+            VehicleDataHelper.RegisterVariants(registrator, HeavyHaulerId, HeavyHaulerHydrogenId, HeavyHaulerGroupId, HeavyHaulerResearchId,
+                "Heavy Hauler",
+                "A heavy flat-bed truck that carries twice the load of a T2 truck. Its bed is raised to fit its larger wheels.",
+                new Vector2i(60, 10),
+                (id, strings, fuel) => new TruckProto(id, strings, new FuelTankProto(fuel, new Quantity(200)), 0.8f.ToFix32(),
+                    "Assets/Base/Vehicles/TruckT2.prefab", new Quantity(120), ScaledFlatBedOffsets()));
+        }
+
         /// <summary>
         /// Reuses the product offsets of the T2 flat-bed truck, raised by 0.55 on Y; X and Z are
         /// unchanged.

@@ -25,4 +25,14 @@ internal class TerexTruckData : IModData {
     /// One group shared by both truck versions.
     /// </summary>
     public static readonly Proto.ID TerexGroupId = new Proto.ID("GameplayPP_TerexGroup");
+
+    public void RegisterData(ProtoRegistrator registrator) {
+        VehicleDataHelper.RegisterVariants(registrator, TerexId, TerexHydrogenId, TerexGroupId, TerexResearchId,
+            "Terex Truck",
+            "A large transport truck for loose and unit products, carrying half again the load of a Heavy Hauler.",
+            new Vector2i(60, 12),
+            (id, strings, fuel) => new Mafi.Core.Vehicles.Trucks.TruckProto(id, strings,
+                new Mafi.Core.Vehicles.FuelConsumption.FuelTankProto(fuel, new Quantity(300)), 0.7f.ToFix32(),
+                "Assets/Base/Vehicles/TruckT3.prefab", new Quantity(180), Mafi.Collections.ImmutableCollections.ImmutableArray<System.Numerics.Vector3>.Empty));
+    }
 }

@@ -85,3 +85,13 @@ namespace Mafi.Core.Vehicles.Excavators
         public Quantity Capacity { get; }
     }
 }
+
+namespace Mafi.Core.Vehicles
+{
+    /// <summary>Variants of one vehicle (e.g. its diesel and hydrogen versions) shown as one entry.</summary>
+    public partial class VehicleGroupProto : Proto
+    {
+        public VehicleGroupProto(ID id, Str strings, ImmutableArray<DrivingEntityProto> vehicles) : base(id, strings) { Vehicles = vehicles; }
+        public ImmutableArray<DrivingEntityProto> Vehicles { get; }
+    }
+}
