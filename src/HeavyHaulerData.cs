@@ -4,18 +4,9 @@ using Mafi;
 using Mafi.Collections;
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core;
-using Mafi.Core.Assets;
-using Mafi.Core.Buildings.Stockpiles;
-using Mafi.Core.Buildings.StorageAccessors;
-using Mafi.Core.Buildings.PalletStacker;
-using Mafi.Core.Buildings.PalletStacker.SpaceOccupier;
-using Mafi.Core.Buildings.PalletStacker.SpaceOccupier.Stacker;
-using Mafi.Core.Buildings.Warehouses;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static.Layout;
-using Mafi.Core.Game;
-using Mafi.Core.Ports.Storages;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -24,10 +15,8 @@ using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Core.Vehicles.FuelConsumption;
 using Mafi.Core.Roads;
-using Mafi.Core.Terrain;
 using Mafi.Localization;
 using Mafi.Unity;
-using Mafi.Unity.Entities.Prototypes;
 
 namespace GameplayPP
 {

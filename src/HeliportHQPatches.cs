@@ -113,9 +113,6 @@ public static class HeliportHQPatches
                 Log.Warning("[GP++] HeliportHQ: depot port receive method not found");
             }
 
-            // Heliport Yard compatibility
-            HeliportYardCompatPatch.Apply(harmony);
-
             // Never migrate a blocked helicopter into the HQ
             Type dispatch = AccessTools.TypeByName("CargoHelicopter.Heliport.HeliportDispatch");
             if (dispatch != null)

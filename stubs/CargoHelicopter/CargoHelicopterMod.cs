@@ -5,9 +5,11 @@ using CargoHelicopter.Heliport;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core;
+using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
+using Mafi.Core.Simulation;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles.FuelConsumption;
 using Mafi.Core.Vehicles.Trucks;
@@ -25,8 +27,11 @@ namespace CargoHelicopter
             ("CargoHelicopterT3", "Cargo helicopter III", 120, 400),
         };
 
+        /// <summary>Landing stands of each heliport (any vehicle depot that builds helicopters).</summary>
+        public const int StandsPerPort = 40;
+
         /// <summary>Id of the fuel the helicopters burn.</summary>
-        public static readonly Proto.ID FuelProductId = new Proto.ID("Diesel");
+        public static readonly Proto.ID FuelProductId = Mafi.Base.Ids.Products.Diesel;
 
         public CargoHelicopterMod(ModManifest manifest) { Manifest = manifest; }
 
@@ -56,7 +61,10 @@ namespace CargoHelicopter
 
         public void EarlyInit(DependencyResolver resolver) { }
 
-        /// <summary>Starts a fresh dispatcher and follows the helicopters as they are built and removed.</summary>
+        /// <summary>
+        /// Starts a fresh dispatcher and follows the heliports and helicopters as they are built and
+        /// removed; the dispatcher runs once per simulation step.
+        /// </summary>
         public void Initialize(DependencyResolver resolver, bool gameWasLoaded)
         {
             HeliportDispatch.Reset();
@@ -64,9 +72,19 @@ namespace CargoHelicopter
             entities.EntityAdded.AddNonSaveable(this, e =>
             {
                 if (e is Truck t && IsHelicopterProto(t.Prototype)) HeliApi.Track(t);
+                else if (IsHeliport(e)) HeliportDispatch.AddPort(e.Id.Value, StandsPerPort);
             });
-            entities.EntityRemoved.AddNonSaveable(this, e => HeliportDispatch.Forget(e.Id.Value));
+            entities.EntityRemoved.AddNonSaveable(this, e =>
+            {
+                if (IsHeliport(e)) HeliportDispatch.RemovePort(e.Id.Value);
+                else HeliportDispatch.Forget(e.Id.Value);
+            });
+            Option<ISimLoopEvents> sim = resolver.TryResolve<ISimLoopEvents>();
+            if (sim.HasValue) sim.Value.Update.AddNonSaveable(this, HeliportDispatch.SimUpdate);
         }
+
+        private static bool IsHeliport(IEntity e) =>
+            e.Prototype is VehicleDepotProto depot && depot.BuildableEntities.Any(p => IsHelicopterProto(p as TruckProto));
 
         public void MigrateJsonConfig(VersionSlim savedVersion, Dict<string, object> savedValues) { }
 

@@ -14,9 +14,8 @@ namespace CargoHelicopter.Heliport
         public sealed class Port
         {
             public readonly int DepotId;
-            public readonly Tile2f Position;
             public readonly int Stands;
-            public Port(int depotId, Tile2f position, int stands) { DepotId = depotId; Position = position; Stands = stands; }
+            public Port(int depotId, int stands) { DepotId = depotId; Stands = stands; }
         }
 
         /// <summary>A helicopter the dispatcher holds: flying home, or parked at a stand of DepotId.</summary>
@@ -42,9 +41,9 @@ namespace CargoHelicopter.Heliport
             HeliApi.s_helis.Clear();
         }
 
-        public static void AddPort(int depotId, Tile2f position, int stands)
+        public static void AddPort(int depotId, int stands)
         {
-            s_ports[depotId] = new Port(depotId, position, stands);
+            s_ports[depotId] = new Port(depotId, stands);
             s_freeStandsByDepot[depotId] = stands;
         }
 
