@@ -1,0 +1,150 @@
+using System;
+using System.Linq;
+using CargoHelicopter;
+using CargoHelicopter.Heliport;
+using GameplayPP;
+using HarmonyLib;
+using Mafi;
+using Mafi.Base;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Mods;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Research;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.Entities;
+using Mafi.Unity.Vehicles;
+using UnityEngine;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    public class HeliportTests
+    {
+        private static ProtoRegistrator NewRegistrator()
+        {
+            var registrator = new ProtoRegistrator(new ProtosDb());
+            registrator.RegisterData<BaseData>();
+            return registrator;
+        }
+
+        private static void RegisterByName(ProtoRegistrator registrator, string dataClass) =>
+            ((IModData)Activator.CreateInstance(typeof(HugeExcavatorData).Assembly.GetType("GameplayPP." + dataClass, true))).RegisterData(registrator);
+
+        [Theory]
+        [InlineData("HeavyHaulerData", "TruckHeavyHauler", "GameplayPP_HeavyHaulerGroup", "GameplayPP_HeavyHauler")]
+        [InlineData("TerexTruckData", "TruckTerex", "GameplayPP_TerexGroup", "GameplayPP_Terex")]
+        [InlineData("HugeExcavatorData", "ExcavatorHuge", "GameplayPP_HugeExcavatorGroup", "GameplayPP_HugeExcavator")]
+        [InlineData("HeavyTankerData", "TruckHeavyTanker", "GameplayPP_HeavyTankerGroup", "GameplayPP_HeavyTanker")]
+        public void Vehicle_data_registers_both_variants_their_group_and_research_once(string dataClass, string id, string groupId, string researchId)
+        {
+            ProtoRegistrator registrator = NewRegistrator();
+            ProtosDb db = registrator.PrototypesDb;
+            RegisterByName(registrator, dataClass);
+            int count = db.Count;
+            RegisterByName(registrator, dataClass);
+            Assert.Equal(count, db.Count);
+
+            DrivingEntityProto diesel = db.GetOrThrow<DrivingEntityProto>(new Proto.ID(id));
+            DrivingEntityProto hydrogen = db.GetOrThrow<DrivingEntityProto>(new Proto.ID(id + "H"));
+            Assert.Equal(Ids.Products.Diesel.Value, diesel.FuelTank.Value.Product.Id.Value);
+            Assert.Equal(Ids.Products.Hydrogen.Value, hydrogen.FuelTank.Value.Product.Id.Value);
+            Assert.Equal(new[] { diesel, hydrogen }, db.GetOrThrow<VehicleGroupProto>(new Proto.ID(groupId)).Vehicles);
+            ResearchNodeProto node = db.GetOrThrow<ResearchNodeProto>(new Proto.ID(researchId));
+            Assert.Equal(new[] { diesel.Id, hydrogen.Id }, node.UnlockedProtoIds);
+            Assert.Equal(Ids.Research.VehicleAssembly2.Value, Assert.Single(node.Parents).Id.Value);
+        }
+
+        [Fact]
+        public void Heavy_hauler_carries_its_products_on_the_t2_flat_bed_raised()
+        {
+            ProtoRegistrator registrator = NewRegistrator();
+            RegisterByName(registrator, "HeavyHaulerData");
+            var hauler = registrator.PrototypesDb.GetOrThrow<TruckProto>(new Proto.ID("TruckHeavyHauler"));
+            var t2 = FlatBedAttachmentProto.Gfx.ProductOffsetsTruckT2();
+            Assert.Equal(t2.Length, hauler.ProductOffsets.Length);
+            for (int i = 0; i < t2.Length; i++)
+                Assert.Equal(new System.Numerics.Vector3(t2[i].X, t2[i].Y + 0.55f, t2[i].Z), hauler.ProductOffsets[i]);
+        }
+
+        [Fact]
+        public void Model_overrides_put_their_model_on_their_own_vehicles_views_only()
+        {
+            ProtoRegistrator registrator = NewRegistrator();
+            foreach (string d in new[] { "HeavyHaulerData", "TerexTruckData", "HeavyTankerData" }) RegisterByName(registrator, d);
+            new CargoHelicopterMod(new ModManifest("CargoHelicopter", ".")).RegisterPrototypes(registrator);
+            var harmony = new Harmony("tests.heliport.models");
+            try
+            {
+                HeavyHaulerVisualPatch.Apply(harmony);
+                TerexTruckVisualPatch.Apply(harmony);
+                HeavyTankerVisualPatch.Apply(harmony);
+                EntityMb View(string protoId, int id) => new TruckMbFactory().Create(
+                    new Truck(new EntityId(id), registrator.PrototypesDb.GetOrThrow<TruckProto>(new Proto.ID(protoId))));
+
+                foreach (var (protoId, model) in new[] { ("TruckHeavyHaulerH", "HeavyHauler.glb"), ("TruckTerex", "TerexTruck.glb"), ("TruckHeavyTanker", "HeavyTanker.glb") })
+                {
+                    EntityMb view = View(protoId, 7);
+                    Transform overrideModel = view.transform.Find(HeavyHaulerVisualPatch.ModelChildName);
+                    Assert.NotNull(overrideModel);
+                    Assert.True(overrideModel.gameObject.activeSelf);
+                    Assert.Equal(3, Assert.Single(overrideModel.GetComponentsInChildren<MeshFilter>()).sharedMesh.vertexCount);
+                    Assert.False(view.transform.Find("Body").GetComponent<MeshRenderer>().enabled);
+                }
+                Assert.Same(View("TruckTerexH", 8).gameObject, TerexTruckVisualPatch.Views[8]);
+
+                EntityMb heli = View("CargoHelicopter", 9);
+                Assert.Null(heli.transform.Find(HeavyHaulerVisualPatch.ModelChildName));
+                Assert.True(heli.transform.Find("Body").GetComponent<MeshRenderer>().enabled);
+            }
+            finally { harmony.UnpatchAll(harmony.Id); }
+        }
+
+        [Fact]
+        public void Bridges_follow_a_helicopter_through_recall_landing_and_release()
+        {
+            ProtoRegistrator registrator = NewRegistrator();
+            var mod = new CargoHelicopterMod(new ModManifest("CargoHelicopter", "."));
+            mod.RegisterPrototypes(registrator);
+            var entities = new EntitiesManager();
+            var deps = new DependencyResolverBuilder();
+            deps.RegisterInstance(entities);
+            mod.Initialize(deps.Build(), false);
+
+            const int depot = 500;
+            HeliportDispatch.AddPort(depot, 2);
+            var heli = new Truck(default, registrator.PrototypesDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
+            entities.AddEntity(heli);
+            int id = heli.Id.Value;
+
+            Assert.True(HeliApiBridge.IsHelicopter(id));
+            Assert.False(HeliApiBridge.IsHelicopter(id + 1));
+            Assert.True(HeliApiBridge.IsEmergingOrPending(id));
+            HeliportDispatch.SimUpdate();
+            Assert.False(HeliApiBridge.IsEmergingOrPending(id));
+            Assert.Equal(2, HeliApiBridge.GetLandingState(id));
+            Assert.False(HeliApiBridge.IsManaged(id));
+
+            Assert.True(DispatchBridge.CanRecallHome);
+            Assert.True(DispatchBridge.TryRecallHeliHome(depot, heli, id));
+            Assert.False(DispatchBridge.TryRecallHeliHome(depot, heli, id));
+            Assert.Equal(depot, DispatchBridge.HomeByHeli[id]);
+            Assert.Equal(1, DispatchBridge.FreeStandsByDepot[depot]);
+            Assert.True(HeliApiBridge.IsManaged(id));
+            Assert.NotEqual(2, HeliApiBridge.GetLandingState(id));
+            // Still flying: not parked, so not released.
+            Assert.False(DispatchBridge.TryReleaseParkedHeli(id));
+
+            HeliportDispatch.SimUpdate();
+            Assert.Equal(2, HeliApiBridge.GetLandingState(id));
+            Assert.True(DispatchBridge.TryGetManagedDepot(id, out int managedDepot));
+            Assert.Equal(depot, managedDepot);
+
+            Assert.True(DispatchBridge.TryReleaseParkedHeli(id));
+            Assert.False(HeliApiBridge.IsManaged(id));
+            Assert.False(DispatchBridge.TryGetManagedDepot(id, out _));
+            Assert.Equal(2, DispatchBridge.FreeStandsByDepot[depot]);
+        }
+    }
+}
