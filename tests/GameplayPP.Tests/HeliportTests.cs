@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using CargoHelicopter;
 using CargoHelicopter.Heliport;
@@ -104,24 +105,19 @@ namespace GameplayPP.Tests
         [Fact]
         public void Bridges_follow_a_helicopter_through_recall_landing_and_release()
         {
-            ProtoRegistrator registrator = NewRegistrator();
-            var mod = new CargoHelicopterMod(new ModManifest("CargoHelicopter", "."));
-            mod.RegisterPrototypes(registrator);
-            var entities = new EntitiesManager();
-            var deps = new DependencyResolverBuilder();
-            deps.RegisterInstance(entities);
-            mod.Initialize(deps.Build(), false);
+            var game = new StandIn.StandInGame(Directory.CreateTempSubdirectory().FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)));
 
             const int depot = 500;
             HeliportDispatch.AddPort(depot, 2);
-            var heli = new Truck(default, registrator.PrototypesDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
-            entities.AddEntity(heli);
+            var heli = new Truck(default, game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
+            game.EntitiesManager.AddEntity(heli);
             int id = heli.Id.Value;
 
             Assert.True(HeliApiBridge.IsHelicopter(id));
             Assert.False(HeliApiBridge.IsHelicopter(id + 1));
             Assert.True(HeliApiBridge.IsEmergingOrPending(id));
-            HeliportDispatch.SimUpdate();
+            game.Step();
             Assert.False(HeliApiBridge.IsEmergingOrPending(id));
             Assert.Equal(2, HeliApiBridge.GetLandingState(id));
             Assert.False(HeliApiBridge.IsManaged(id));
@@ -136,7 +132,7 @@ namespace GameplayPP.Tests
             // Still flying: not parked, so not released.
             Assert.False(DispatchBridge.TryReleaseParkedHeli(id));
 
-            HeliportDispatch.SimUpdate();
+            game.Step();
             Assert.Equal(2, HeliApiBridge.GetLandingState(id));
             Assert.True(DispatchBridge.TryGetManagedDepot(id, out int managedDepot));
             Assert.Equal(depot, managedDepot);
