@@ -13,7 +13,6 @@ using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
 using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
-using Mafi.Core.Vehicles.FuelConsumption;
 using Mafi.Core.Roads;
 using Mafi.Localization;
 using Mafi.Unity;

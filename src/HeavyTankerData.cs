@@ -4,7 +4,7 @@ using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
-using Mafi.Core.Vehicles.FuelConsumption;
+using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
 
 namespace GameplayPP

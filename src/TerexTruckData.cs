@@ -31,7 +31,7 @@ internal class TerexTruckData : IModData {
             "A large transport truck for loose and unit products, carrying half again the load of a Heavy Hauler.",
             new Vector2i(60, 12),
             (id, strings, fuel) => new Mafi.Core.Vehicles.Trucks.TruckProto(id, strings,
-                new Mafi.Core.Vehicles.FuelConsumption.FuelTankProto(fuel, new Quantity(300)), 0.7f.ToFix32(),
+                new Mafi.Core.Vehicles.FuelTankProto(fuel, new Quantity(300)), 0.7f.ToFix32(),
                 "Assets/Base/Vehicles/TruckT3.prefab", new Quantity(180), Mafi.Collections.ImmutableCollections.ImmutableArray<System.Numerics.Vector3>.Empty));
     }
 }

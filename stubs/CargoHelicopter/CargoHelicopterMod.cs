@@ -11,7 +11,7 @@ using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Simulation;
 using Mafi.Core.Prototypes;
-using Mafi.Core.Vehicles.FuelConsumption;
+using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Collections.ImmutableCollections;
 
@@ -71,7 +71,7 @@ namespace CargoHelicopter
             IEntitiesManager entities = resolver.Resolve<IEntitiesManager>();
             entities.EntityAdded.AddNonSaveable(this, e =>
             {
-                if (e is Truck t && IsHelicopterProto(t.Prototype)) HeliApi.Track(t);
+                if (e is Truck t && IsHelicopterProto(t.Prototype as TruckProto)) HeliApi.Track(t);
                 else if (IsHeliport(e)) HeliportDispatch.AddPort(e.Id.Value, StandsPerPort);
             });
             entities.EntityRemoved.AddNonSaveable(this, e =>

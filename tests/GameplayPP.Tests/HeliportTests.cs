@@ -30,6 +30,9 @@ namespace GameplayPP.Tests
             return registrator;
         }
 
+        private static Truck NewTruck(TruckProto proto, int id = 0) =>
+            new Truck(new EntityId(id), proto, proto.CapacityBase, proto.FuelTank.ValueOrNull);
+
         private static void RegisterByName(ProtoRegistrator registrator, string dataClass) =>
             ((IModData)Activator.CreateInstance(typeof(HugeExcavatorData).Assembly.GetType("GameplayPP." + dataClass, true))).RegisterData(registrator);
 
@@ -82,7 +85,7 @@ namespace GameplayPP.Tests
                 TerexTruckVisualPatch.Apply(harmony);
                 HeavyTankerVisualPatch.Apply(harmony);
                 EntityMb View(string protoId, int id) => new TruckMbFactory().Create(
-                    new Truck(new EntityId(id), registrator.PrototypesDb.GetOrThrow<TruckProto>(new Proto.ID(protoId))));
+                    NewTruck(registrator.PrototypesDb.GetOrThrow<TruckProto>(new Proto.ID(protoId)), id));
 
                 foreach (var (protoId, model) in new[] { ("TruckHeavyHaulerH", "HeavyHauler.glb"), ("TruckTerex", "TerexTruck.glb"), ("TruckHeavyTanker", "HeavyTanker.glb") })
                 {
@@ -110,7 +113,7 @@ namespace GameplayPP.Tests
 
             const int depot = 500;
             HeliportDispatch.AddPort(depot, 2);
-            var heli = new Truck(default, game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
+            var heli = NewTruck(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
             game.EntitiesManager.AddEntity(heli);
             int id = heli.Id.Value;
 

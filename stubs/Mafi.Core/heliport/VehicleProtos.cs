@@ -4,9 +4,9 @@ using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
-using Mafi.Core.Vehicles.FuelConsumption;
+using Mafi.Core.Vehicles;
 
-namespace Mafi.Core.Vehicles.FuelConsumption
+namespace Mafi.Core.Vehicles
 {
     /// <summary>The fuel a vehicle burns and how much of it its tank holds.</summary>
     public partial class FuelTankProto

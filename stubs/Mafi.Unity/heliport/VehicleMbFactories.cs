@@ -16,13 +16,13 @@ namespace Mafi.Unity.Vehicles
     public partial class TruckMbFactory
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public EntityMb Create(Truck entity) => VehicleViews.Build(entity.Prototype);
+        public EntityMb Create(Truck entity) => VehicleViews.Build((DrivingEntityProto)entity.Prototype);
     }
 
     public partial class ExcavatorMbFactory
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public EntityMb Create(Excavator entity) => VehicleViews.Build(entity.Prototype);
+        public EntityMb Create(Excavator entity) => VehicleViews.Build((DrivingEntityProto)entity.Prototype);
     }
 
     internal static class VehicleViews
