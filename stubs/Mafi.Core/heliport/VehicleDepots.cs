@@ -1,0 +1,75 @@
+// Stand-in for the host game's vehicle depots (Mafi.Core.Buildings.VehicleDepots): buildings that build the vehicles their proto lists, one at a time.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles;
+
+namespace Mafi.Core.Entities.Static
+{
+    public partial interface IStaticEntityProto : IEntityProto { }
+
+    public partial class StaticEntityProto : IStaticEntityProto { }
+}
+
+namespace Mafi.Core.Buildings.VehicleDepots
+{
+    /// <summary>
+    /// A depot keeps a queue of vehicles to build (new ones, or replacements of old vehicles); the
+    /// first one is built, and once done it leaves the depot into the world.
+    /// </summary>
+    public abstract partial class VehicleDepotBase : StaticEntity
+    {
+        private readonly List<(Proto Proto, Vehicle Replaced)> m_buildQueue = new List<(Proto, Vehicle)>();
+
+        protected VehicleDepotBase(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
+
+        public new VehicleDepotProto Prototype => (VehicleDepotProto)base.Prototype;
+        public bool IsNotEnabled => !IsEnabled;
+        public IReadOnlyList<(Proto Proto, Vehicle Replaced)> BuildQueue => m_buildQueue;
+        /// <summary>True once the first vehicle of the queue is built.</summary>
+        public bool IsCurrentVehicleBuilt { get; private set; }
+
+        /// <summary>Queues a new vehicle; false when this depot does not build it.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool AddVehicleToBuildQueue(Proto vehicleProto)
+        {
+            if (!Prototype.BuildableEntities.Contains(vehicleProto)) return false;
+            m_buildQueue.Add((vehicleProto, null));
+            return true;
+        }
+
+        /// <summary>A depot takes a vehicle for replacement when it is enabled and builds that kind of vehicle.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CanAcceptForUpgrade(Vehicle vehicle) =>
+            IsEnabled && vehicle != null && Prototype.BuildableEntities.Any(p => p.Id == vehicle.Prototype.Id);
+
+        /// <summary>Queues the building of a replacement of the vehicle; false when the depot cannot take it or already has it queued.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool TryAddVehicleToReplaceQueue(Vehicle vehicle)
+        {
+            if (!CanAcceptForUpgrade(vehicle) || m_buildQueue.Any(q => q.Replaced == vehicle)) return false;
+            m_buildQueue.Add((vehicle.Prototype, vehicle));
+            return true;
+        }
+
+        /// <summary>Finishes the current vehicle at once; false when nothing is queued or it is already built.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool TryQuickBuildCurrentVehicle()
+        {
+            if (m_buildQueue.Count == 0 || IsCurrentVehicleBuilt) return false;
+            IsCurrentVehicleBuilt = true;
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CanFinalizeVehicleBuildAndAddToWorld() => IsEnabled && IsCurrentVehicleBuilt;
+    }
+
+    public partial class VehicleDepot : VehicleDepotBase
+    {
+        public VehicleDepot(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
+    }
+}
