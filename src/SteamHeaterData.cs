@@ -225,7 +225,7 @@ namespace GameplayPP {
                     bytes = new byte[stream.Length];
                     stream.Read(bytes, 0, bytes.Length);
                 }
-                s_cachedModel = GlbLoader.LoadFromBytes(bytes, meshOnly: true);
+                s_cachedModel = GlbLoader.LoadFromBytes(bytes);
                 if (s_cachedModel == null) return null;
                 s_cachedModel.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(s_cachedModel);

@@ -37,22 +37,59 @@ namespace Mafi.Collections
         public bool IsNotEmpty => Count > 0;
     }
 
+    /// <summary>First-in first-out queue over a growing ring array; items are also reachable by index from the head.</summary>
     public partial class Queueue<T> : IEnumerable<T>
     {
-        private readonly LinkedList<T> m_items = new LinkedList<T>();
-        public int Count => m_items.Count;
-        public bool IsEmpty => m_items.Count == 0;
-        public bool IsNotEmpty => m_items.Count > 0;
-        public T Peek() => m_items.First.Value;
-        public T PeekLast() => m_items.Last.Value;
-        public void Enqueue(T item) => m_items.AddLast(item);
-        public void EnqueueFirst(T item) => m_items.AddFirst(item);
-        public T Dequeue() { T v = m_items.First.Value; m_items.RemoveFirst(); return v; }
+        private T[] m_array = new T[4];
+        private int m_head;
+        private int m_tail;
+        private int m_count;
+        public int Count => m_count;
+        public bool IsEmpty => m_count == 0;
+        public bool IsNotEmpty => m_count > 0;
+        public T this[int index]
+        {
+            get => m_array[slot(index)];
+            set => m_array[slot(index)] = value;
+        }
+        private int slot(int index)
+        {
+            if ((uint)index >= (uint)m_count) throw new ArgumentOutOfRangeException(nameof(index));
+            return (m_head + index) % m_array.Length;
+        }
+        private void grow()
+        {
+            if (m_count < m_array.Length) return;
+            T[] items = this.ToArray();
+            m_array = new T[m_array.Length * 2];
+            Array.Copy(items, m_array, items.Length);
+            m_head = 0;
+            m_tail = m_count;
+        }
+        public T Peek() => this[0];
+        public T PeekLast() => this[m_count - 1];
+        public void Enqueue(T item) { grow(); m_array[m_tail] = item; m_tail = (m_tail + 1) % m_array.Length; m_count++; }
+        public void EnqueueFirst(T item) { grow(); m_head = (m_head - 1 + m_array.Length) % m_array.Length; m_array[m_head] = item; m_count++; }
+        public T Dequeue()
+        {
+            T v = this[0];
+            m_array[m_head] = default;
+            m_head = (m_head + 1) % m_array.Length;
+            m_count--;
+            return v;
+        }
         public bool TryDequeue(out T item) { if (IsEmpty) { item = default; return false; } item = Dequeue(); return true; }
-        public bool Contains(T item) => m_items.Contains(item);
-        public bool TryRemove(T item) => m_items.Remove(item);
-        public void Clear() => m_items.Clear();
-        public IEnumerator<T> GetEnumerator() => m_items.GetEnumerator();
+        public bool Contains(T item) => this.Any(x => EqualityComparer<T>.Default.Equals(x, item));
+        public bool TryRemove(T item)
+        {
+            List<T> items = this.ToList();
+            if (!items.Remove(item)) return false;
+            Clear();
+            foreach (T x in items) Enqueue(x);
+            return true;
+        }
+        public void Clear() { Array.Clear(m_array); m_head = m_tail = m_count = 0; }
+        public IEnumerator<T> GetEnumerator() { for (int i = 0; i < m_count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

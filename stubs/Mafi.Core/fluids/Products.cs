@@ -1,0 +1,210 @@
+// Stand-in for the host game's products (namespaces Mafi.Core.Products, Mafi.Core.Economy, Mafi.Core): product kinds, slim ids, product quantities and asset values.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Mafi.Collections.ImmutableCollections;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+
+namespace Mafi.Core.Products
+{
+    /// <summary>The kind of a product, named by its proto class.</summary>
+    public readonly partial struct ProductType : IEquatable<ProductType>
+    {
+        public readonly Type ProtoType;
+        public ProductType(Type protoType) { ProtoType = protoType; }
+        public bool Equals(ProductType other) => ProtoType == other.ProtoType;
+        public override bool Equals(object obj) => obj is ProductType t && Equals(t);
+        public override int GetHashCode() => ProtoType?.GetHashCode() ?? 0;
+        public override string ToString() => ProtoType?.Name ?? "None";
+    }
+
+    /// <summary>Small number standing for a product while it moves; 0 is the phantom (no product).</summary>
+    public readonly partial struct ProductSlimId : IEquatable<ProductSlimId>
+    {
+        public readonly ushort Value;
+        public ProductSlimId(ushort value) { Value = value; }
+        public bool IsPhantom => Value == 0;
+        public bool Equals(ProductSlimId other) => Value == other.Value;
+        public override bool Equals(object obj) => obj is ProductSlimId s && Equals(s);
+        public override int GetHashCode() => Value;
+    }
+
+    public partial class ProductProto
+    {
+        /// <summary>Stands for no product: what an unknown slim id resolves to.</summary>
+        public static readonly ProductProto Phantom = new ProductProto(new Proto.ID("__PhantomProduct"), Str.Empty) { IsPhantom = true };
+
+        public ProductProto(Proto.ID id, Str strings, ProductType type, Quantity maxQuantityPerTransportedProduct, bool isStorable)
+            : base(id, strings)
+        {
+            Type = type;
+            MaxQuantityPerTransportedProduct = maxQuantityPerTransportedProduct;
+            IsStorable = isStorable;
+        }
+
+        public ProductType Type { get; }
+        public Quantity MaxQuantityPerTransportedProduct { get; }
+        public bool IsStorable;
+        public bool IsPhantom { get; private init; }
+        /// <summary>Given by the ProductsSlimIdManager that registers the product.</summary>
+        public ProductSlimId SlimId { get; internal set; }
+
+        public ProductQuantity WithQuantity(Quantity quantity) => new ProductQuantity(this, quantity);
+        public ProductQuantity WithQuantity(int quantity) => new ProductQuantity(this, new Quantity(quantity));
+    }
+
+    public partial class CountableProductProto : ProductProto
+    {
+        public static readonly ProductType ProductType = new ProductType(typeof(CountableProductProto));
+
+        public CountableProductProto(ID id, Str strings, Gfx graphics, Quantity maxQuantityPerTransportedProduct, bool isStorable)
+            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable)
+        {
+            Graphics = graphics;
+        }
+
+        public Gfx Graphics { get; }
+
+        public partial class Gfx
+        {
+            public Gfx(string prefabPath, Option<string> iconPath, CountableProductStackingMode packingMode)
+            {
+                PrefabPath = prefabPath;
+                IconPath = iconPath;
+                PackingMode = packingMode;
+            }
+
+            public string PrefabPath { get; }
+            public Option<string> IconPath { get; }
+            public CountableProductStackingMode PackingMode { get; }
+        }
+    }
+
+    public enum CountableProductStackingMode { None, Auto, Manual }
+
+    public partial class LooseProductProto : ProductProto
+    {
+        public static readonly ProductType ProductType = new ProductType(typeof(LooseProductProto));
+
+        public LooseProductProto(ID id, Str strings, Quantity maxQuantityPerTransportedProduct, bool isStorable)
+            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable) { }
+
+        /// <summary>Number of the product among loose products only; given with its SlimId.</summary>
+        public ProductSlimId LooseSlimId { get; internal set; }
+    }
+
+    public partial class FluidProductProto : ProductProto
+    {
+        public static readonly ProductType ProductType = new ProductType(typeof(FluidProductProto));
+
+        public FluidProductProto(ID id, Str strings, Quantity maxQuantityPerTransportedProduct, bool isStorable)
+            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable) { }
+    }
+
+    public partial class MoltenProductProto : ProductProto
+    {
+        public static readonly ProductType ProductType = new ProductType(typeof(MoltenProductProto));
+
+        public MoltenProductProto(ID id, Str strings, Quantity maxQuantityPerTransportedProduct, bool isStorable)
+            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable) { }
+    }
+
+    /// <summary>Numbers the products in order from 1 and resolves numbers back to products.</summary>
+    public partial class ProductsSlimIdManager
+    {
+        private readonly List<ProductProto> m_products = new List<ProductProto>();
+        private int m_looseCount;
+
+        public ProductsSlimIdManager(IEnumerable<ProductProto> products)
+        {
+            foreach (ProductProto p in products) Register(p);
+        }
+
+        public void Register(ProductProto product)
+        {
+            if (product.IsPhantom || m_products.Contains(product)) return;
+            m_products.Add(product);
+            product.SlimId = new ProductSlimId((ushort)m_products.Count);
+            if (product is LooseProductProto loose) loose.LooseSlimId = new ProductSlimId((ushort)++m_looseCount);
+        }
+
+        public ProductProto ResolveOrPhantom(ProductSlimId id) =>
+            id.Value >= 1 && id.Value <= m_products.Count ? m_products[id.Value - 1] : ProductProto.Phantom;
+    }
+
+    public partial interface IProductsManager
+    {
+        ProductsSlimIdManager SlimIdManager { get; }
+    }
+
+    public partial class ProductsManager : IProductsManager
+    {
+        public ProductsManager(ProtosDb protosDb) { SlimIdManager = new ProductsSlimIdManager(protosDb.All<ProductProto>()); }
+        public ProductsSlimIdManager SlimIdManager { get; }
+    }
+}
+
+namespace Mafi.Core
+{
+    public readonly partial struct ProductQuantity
+    {
+        public readonly ProductProto Product;
+        public readonly Quantity Quantity;
+        public ProductQuantity(ProductProto product, Quantity quantity) { Product = product; Quantity = quantity; }
+        public bool IsEmpty => Product == null || Quantity.IsNotPositive;
+
+        /// <summary>Splits off up to <paramref name="quantity"/>; returns that part and puts what stays in <paramref name="rest"/>.</summary>
+        public ProductQuantity Remove(Quantity quantity, ref ProductQuantity rest)
+        {
+            Quantity taken = quantity.Max(Quantity.Zero).Min(Quantity);
+            rest = new ProductQuantity(Product, Quantity - taken);
+            return new ProductQuantity(Product, taken);
+        }
+
+        public override string ToString() => $"{Quantity} {Product}";
+    }
+}
+
+namespace Mafi.Core.Economy
+{
+    using Mafi.Core;
+
+    /// <summary>A set of product quantities, e.g. a cost.</summary>
+    public readonly partial struct AssetValue
+    {
+        private readonly ImmutableArray<ProductQuantity> m_products;
+        public AssetValue(ImmutableArray<ProductQuantity> products) { m_products = products; }
+        public AssetValue(params ProductQuantity[] products) { m_products = ImmutableArray.Create(products); }
+
+        public ImmutableArray<ProductQuantity> Products => m_products.IsEmpty ? ImmutableArray<ProductQuantity>.Empty : m_products;
+
+        public AssetValue Mul(int factor) => new AssetValue(Products.Map(pq => new ProductQuantity(pq.Product, pq.Quantity * factor)));
+
+        public static AssetValue operator +(AssetValue a, AssetValue b)
+        {
+            var sums = new List<ProductQuantity>();
+            foreach (ProductQuantity pq in a.Products.Concat(b.Products))
+            {
+                int i = sums.FindIndex(x => x.Product == pq.Product);
+                if (i < 0) sums.Add(pq);
+                else sums[i] = new ProductQuantity(pq.Product, sums[i].Quantity + pq.Quantity);
+            }
+            return new AssetValue(sums.ToArray());
+        }
+    }
+}
+
+namespace Mafi
+{
+    /// <summary>A quantity with a fraction, e.g. a flow per tick.</summary>
+    public readonly partial struct PartialQuantity
+    {
+        public readonly Fix32 Value;
+        public PartialQuantity(Fix32 value) { Value = value; }
+        public static readonly PartialQuantity Zero = new PartialQuantity(Fix32.Zero);
+        public static readonly PartialQuantity One = new PartialQuantity(Fix32.One);
+        public PartialQuantity Max(PartialQuantity other) => Value >= other.Value ? this : other;
+        public override string ToString() => Value.ToString();
+    }
+}
