@@ -1,0 +1,109 @@
+using System.Reflection;
+using GameplayPP;
+using HarmonyLib;
+using Mafi;
+using Mafi.Collections;
+using Mafi.Core.Entities;
+using Mafi.Core.Factory.Machines;
+using Mafi.Core.Factory.Recipes;
+using Mafi.Core.Factory.Transports;
+using Mafi.Core.Ports.Io;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Unity.Terrain;
+using UnityEngine;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    public class FluidsTests
+    {
+        [Fact]
+        public void PipeSorterTinter_turns_mid_grey_rust_once_and_leaves_other_pixels()
+        {
+            var grey = new Color(0.5f, 0.5f, 0.5f, 1f);
+            Color[] pixels = { grey, new Color(0.01f, 0.01f, 0.01f, 1f), new Color(0.9f, 0.1f, 0.1f, 1f), new Color(0.5f, 0.5f, 0.5f, 0f) };
+            PipeSorterTinter.TintPixelsForIcon(pixels);
+            Assert.True(pixels[0].r > 0.6f && pixels[0].g < 0.3f && pixels[0].b < 0.1f);
+            Assert.Equal(new Color(0.01f, 0.01f, 0.01f, 1f), pixels[1]);
+            Assert.Equal(new Color(0.9f, 0.1f, 0.1f, 1f), pixels[2]);
+            Assert.Equal(new Color(0.5f, 0.5f, 0.5f, 0f), pixels[3]);
+
+            var tex = new Texture2D(2, 2);
+            tex.SetPixels(new[] { grey, grey, grey, grey });
+            tex.Apply();
+            var go = new GameObject("PipeSorter");
+            var mr = go.AddComponent<MeshRenderer>();
+            mr.sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = tex };
+
+            Assert.True(PipeSorterTinter.TintAllRenderers(go));
+            Material mat = mr.sharedMaterial;
+            Assert.Contains("_pstinted", mat.name);
+            Assert.Equal(pixels[0], ((Texture2D)mat.mainTexture).GetPixels()[0]);
+            Assert.False(PipeSorterTinter.TintAllRenderers(go));
+        }
+
+        [Fact]
+        public void SteamHeaterPileMb_shows_the_fullest_loose_input_at_its_fill_level()
+        {
+            var coal = new LooseProductProto(new ProductProto.ID("TestCoal"), Proto.Str.Empty, 10.Quantity(), true);
+            var water = new FluidProductProto(new ProductProto.ID("TestWater"), Proto.Str.Empty, 10.Quantity(), true);
+            var slim = new ProductsSlimIdManager(new ProductProto[] { water, coal });
+            var recipe = new RecipeProto(new Proto.ID("TestBoil"), Proto.Str.Empty);
+            recipe.AllInputs.Add(new RecipeInput(water, 40.Quantity(), 'W'));
+            recipe.AllInputs.Add(new RecipeInput(coal, 10.Quantity(), 'C'));
+            var proto = new MachineProto(new Proto.ID("TestHeater"), Proto.Str.Empty) { BuffersMultiplier = 20 };
+            proto.Recipes.Add(recipe);
+            var machine = new Machine(new EntityId(1), proto);
+            object[] args = { coal, null };
+            typeof(Machine).GetMethod("tryGetInputBuffer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(machine, args);
+            var coalBuffer = (Machine.MachineInputBuffer)args[1];
+
+            var host = new GameObject("Heater");
+            var pile = new GameObject("Pile");
+            pile.transform.SetParent(host.transform, false);
+            var animator = pile.AddComponent<Animator>();
+            var renderer = pile.AddComponent<MeshRenderer>();
+            var materials = new LooseProductMaterialManager();
+            var mb = host.AddComponent<SteamHeaterPileMb>();
+            mb.Initialize(machine, materials);
+            Assert.False(pile.activeSelf);
+
+            coalBuffer.StoreAsMuchAs(50.Quantity());
+            MonoBehaviourRunner.RunFrame(0.3f);
+            Assert.True(pile.activeSelf);
+            Assert.Equal(0.25f, animator.CurrentNormalizedTime, 3);
+            Assert.Same(materials.GetSharedMaterial(coal.LooseSlimId), renderer.sharedMaterial);
+            Assert.Equal(0f, animator.speed);
+        }
+
+        [Fact]
+        public void ProductCompat_builds_a_countable_product_with_the_given_values()
+        {
+            CountableProductProto p = ProductCompat.CreateCountable(new ProductProto.ID("TestCrate"), Proto.Str.Empty,
+                "crate.prefab", Option.Some("crate.png"), CountableProductStackingMode.Auto, 4.Quantity(), true);
+            Assert.Equal("TestCrate", p.Id.Value);
+            Assert.Equal(4, p.MaxQuantityPerTransportedProduct.Value);
+            Assert.True(p.IsStorable);
+            Assert.Equal("crate.png", p.Graphics.IconPath.Value);
+            Assert.Equal(CountableProductStackingMode.Auto, p.Graphics.PackingMode);
+        }
+
+        [Fact]
+        public void MixedFluidPipeBlueprintPatch_keeps_the_first_transport_of_a_shared_shape()
+        {
+            MixedFluidPipeBlueprintPatch.Apply(new Harmony("test.fluids.blueprint"));
+            var shape = new IoPortShapeProto(new Proto.ID("TestPipeShape"), Proto.Str.Empty, '@', FluidProductProto.ProductType);
+            TransportProto first = MakePipe("TestPipeA", shape), second = MakePipe("TestPipeB", shape);
+            var map = new Dict<IoPortShapeProto, TransportProto>();
+            map.Add(shape, first);
+            map.Add(shape, second);
+            Assert.Same(first, map[shape]);
+        }
+
+        private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>
+            new TransportProto(new Mafi.Core.Entities.Static.StaticEntityProto.ID(id), Proto.Str.Empty, default, 4.Quantity(),
+                1.Tiles(), 1.Tiles(), new RelTile1i(0), true, true, default, default, shape, Electricity.Zero, Percent.Zero,
+                false, true, null, Duration.Zero, null);
+    }
+}
