@@ -46,13 +46,13 @@ namespace GameplayPP.Tests
         [Fact]
         public void SteamHeaterPileMb_shows_the_fullest_loose_input_at_its_fill_level()
         {
-            var coal = new LooseProductProto(new ProductProto.ID("TestCoal"), Proto.Str.Empty, 10.Quantity(), true);
-            var water = new FluidProductProto(new ProductProto.ID("TestWater"), Proto.Str.Empty, 10.Quantity(), true);
+            var coal = new LooseProductProto(new ProductProto.ID("TestCoal"), Proto.Str.Empty);
+            var water = new FluidProductProto(new ProductProto.ID("TestWater"), Proto.Str.Empty);
             var slim = new ProductsSlimIdManager(new ProductProto[] { water, coal });
             var recipe = new RecipeProto(new Proto.ID("TestBoil"), Proto.Str.Empty);
-            recipe.AllInputs.Add(new RecipeInput(water, 40.Quantity(), 'W'));
-            recipe.AllInputs.Add(new RecipeInput(coal, 10.Quantity(), 'C'));
-            var proto = new MachineProto(new Proto.ID("TestHeater"), Proto.Str.Empty) { BuffersMultiplier = 20 };
+            recipe.AllInputs.Add(new RecipeInput(water, 40.Quantity(), "W"));
+            recipe.AllInputs.Add(new RecipeInput(coal, 10.Quantity(), "C"));
+            var proto = new MachineProto(new Proto.ID("TestHeater"), Proto.Str.Empty, null, null, null, Electricity.Zero, 20);
             proto.Recipes.Add(recipe);
             var machine = new Machine(new EntityId(1), proto);
             object[] args = { coal, null };

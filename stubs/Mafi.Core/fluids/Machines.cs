@@ -1,4 +1,4 @@
-// Stand-in for the host game's machines (namespace Mafi.Core.Factory.Machines) and recipe inputs: a machine keeps one input buffer per product its recipes take.
+// Stand-in for the host game's machines (Mafi.Core.Factory.Machines) and recipe inputs and outputs with their builder calls: a machine keeps one input buffer per product its recipes take.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mafi.Collections;
@@ -11,32 +11,81 @@ namespace Mafi.Core.Factory.Recipes
 {
     public partial class RecipeInput
     {
-        public RecipeInput(ProductProto product, Quantity quantity, char portName)
+        public RecipeInput(ProductProto product, Quantity quantity, string port)
         {
             Product = product;
             Quantity = quantity;
-            PortName = portName;
+            Port = port;
         }
 
         public ProductProto Product { get; }
         public Quantity Quantity { get; }
-        public char PortName { get; }
+        /// <summary>The name of the machine's port the product comes in through.</summary>
+        public string Port { get; }
+    }
+
+    public partial class RecipeOutput
+    {
+        public RecipeOutput(ProductProto product, Quantity quantity, string port)
+        {
+            Product = product;
+            Quantity = quantity;
+            Port = port;
+        }
+
+        public ProductProto Product { get; }
+        public Quantity Quantity { get; }
+        /// <summary>The name of the machine's port the product leaves through.</summary>
+        public string Port { get; }
     }
 
     public partial class RecipeProto
     {
         public Lyst<RecipeInput> AllInputs { get; } = new Lyst<RecipeInput>();
+        public Lyst<RecipeOutput> AllOutputs { get; } = new Lyst<RecipeOutput>();
+    }
+
+    public partial class RecipeProtoBuilder
+    {
+        public partial class State
+        {
+            internal readonly List<(int quantity, ProductProto.ID product, string port, bool isInput)> Products = new List<(int, ProductProto.ID, string, bool)>();
+
+            partial void Fill(RecipeProto proto)
+            {
+                foreach (var p in Products)
+                {
+                    ProductProto product = m_registrator.PrototypesDb.GetOrThrow<ProductProto>(p.product);
+                    if (p.isInput) proto.AllInputs.Add(new RecipeInput(product, new Quantity(p.quantity), p.port));
+                    else proto.AllOutputs.Add(new RecipeOutput(product, new Quantity(p.quantity), p.port));
+                }
+            }
+        }
+    }
+}
+
+namespace Mafi.Base
+{
+    using Mafi.Core.Factory.Recipes;
+
+    public static partial class RecipeProtoBuilderExtensions
+    {
+        public static RecipeProtoBuilder.State AddInput(this RecipeProtoBuilder.State state, int quantity, ProductProto.ID product, string port)
+        {
+            state.Products.Add((quantity, product, port, true));
+            return state;
+        }
+
+        public static RecipeProtoBuilder.State AddOutput(this RecipeProtoBuilder.State state, int quantity, ProductProto.ID product, string port)
+        {
+            state.Products.Add((quantity, product, port, false));
+            return state;
+        }
     }
 }
 
 namespace Mafi.Core.Factory.Machines
 {
-    public partial class MachineProto
-    {
-        /// <summary>An input buffer holds this many times the recipe's input quantity.</summary>
-        public int BuffersMultiplier { get; set; } = 1;
-    }
-
     public partial class Machine : StaticEntity
     {
         private readonly Dict<ProductProto, MachineInputBuffer> m_inputBuffers = new Dict<ProductProto, MachineInputBuffer>();
@@ -76,7 +125,6 @@ namespace Mafi.Core.Factory.Machines
                 Quantity += stored;
                 return quantity - stored;
             }
-
         }
     }
 }

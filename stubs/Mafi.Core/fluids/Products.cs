@@ -1,24 +1,12 @@
-// Stand-in for the host game's products (namespaces Mafi.Core.Products, Mafi.Core.Economy, Mafi.Core): product kinds, slim ids, product quantities and asset values.
+// Stand-in for the host game's products (namespaces Mafi.Core.Products, Mafi.Core.Economy, Mafi.Core): slim ids, per-item quantities, countable product graphics, splitting quantities.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 
 namespace Mafi.Core.Products
 {
-    /// <summary>The kind of a product, named by its proto class.</summary>
-    public readonly partial struct ProductType : IEquatable<ProductType>
-    {
-        public readonly Type ProtoType;
-        public ProductType(Type protoType) { ProtoType = protoType; }
-        public bool Equals(ProductType other) => ProtoType == other.ProtoType;
-        public override bool Equals(object obj) => obj is ProductType t && Equals(t);
-        public override int GetHashCode() => ProtoType?.GetHashCode() ?? 0;
-        public override string ToString() => ProtoType?.Name ?? "None";
-    }
-
     /// <summary>Small number standing for a product while it moves; 0 is the phantom (no product).</summary>
     public readonly partial struct ProductSlimId : IEquatable<ProductSlimId>
     {
@@ -35,17 +23,8 @@ namespace Mafi.Core.Products
         /// <summary>Stands for no product: what an unknown slim id resolves to.</summary>
         public static readonly ProductProto Phantom = new ProductProto(new Proto.ID("__PhantomProduct"), Str.Empty) { IsPhantom = true };
 
-        public ProductProto(Proto.ID id, Str strings, ProductType type, Quantity maxQuantityPerTransportedProduct, bool isStorable)
-            : base(id, strings)
-        {
-            Type = type;
-            MaxQuantityPerTransportedProduct = maxQuantityPerTransportedProduct;
-            IsStorable = isStorable;
-        }
-
-        public ProductType Type { get; }
-        public Quantity MaxQuantityPerTransportedProduct { get; }
-        public bool IsStorable;
+        /// <summary>The most of the product one cargo item on a transport holds.</summary>
+        public Quantity MaxQuantityPerTransportedProduct { get; init; } = Quantity.One;
         public bool IsPhantom { get; private init; }
         /// <summary>Given by the ProductsSlimIdManager that registers the product.</summary>
         public ProductSlimId SlimId { get; internal set; }
@@ -54,14 +33,14 @@ namespace Mafi.Core.Products
         public ProductQuantity WithQuantity(int quantity) => new ProductQuantity(this, new Quantity(quantity));
     }
 
-    public partial class CountableProductProto : ProductProto
+    public partial class CountableProductProto
     {
-        public static readonly ProductType ProductType = new ProductType(typeof(CountableProductProto));
-
         public CountableProductProto(ID id, Str strings, Gfx graphics, Quantity maxQuantityPerTransportedProduct, bool isStorable)
-            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable)
+            : this(id, strings)
         {
             Graphics = graphics;
+            MaxQuantityPerTransportedProduct = maxQuantityPerTransportedProduct;
+            IsStorable = isStorable;
         }
 
         public Gfx Graphics { get; }
@@ -83,31 +62,10 @@ namespace Mafi.Core.Products
 
     public enum CountableProductStackingMode { None, Auto, Manual }
 
-    public partial class LooseProductProto : ProductProto
+    public partial class LooseProductProto
     {
-        public static readonly ProductType ProductType = new ProductType(typeof(LooseProductProto));
-
-        public LooseProductProto(ID id, Str strings, Quantity maxQuantityPerTransportedProduct, bool isStorable)
-            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable) { }
-
         /// <summary>Number of the product among loose products only; given with its SlimId.</summary>
         public ProductSlimId LooseSlimId { get; internal set; }
-    }
-
-    public partial class FluidProductProto : ProductProto
-    {
-        public static readonly ProductType ProductType = new ProductType(typeof(FluidProductProto));
-
-        public FluidProductProto(ID id, Str strings, Quantity maxQuantityPerTransportedProduct, bool isStorable)
-            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable) { }
-    }
-
-    public partial class MoltenProductProto : ProductProto
-    {
-        public static readonly ProductType ProductType = new ProductType(typeof(MoltenProductProto));
-
-        public MoltenProductProto(ID id, Str strings, Quantity maxQuantityPerTransportedProduct, bool isStorable)
-            : base(id, strings, ProductType, maxQuantityPerTransportedProduct, isStorable) { }
     }
 
     /// <summary>Numbers the products in order from 1 and resolves numbers back to products.</summary>
@@ -149,11 +107,6 @@ namespace Mafi.Core
 {
     public readonly partial struct ProductQuantity
     {
-        public readonly ProductProto Product;
-        public readonly Quantity Quantity;
-        public ProductQuantity(ProductProto product, Quantity quantity) { Product = product; Quantity = quantity; }
-        public bool IsEmpty => Product == null || Quantity.IsNotPositive;
-
         /// <summary>Splits off up to <paramref name="quantity"/>; returns that part and puts what stays in <paramref name="rest"/>.</summary>
         public ProductQuantity Remove(Quantity quantity, ref ProductQuantity rest)
         {
@@ -161,8 +114,6 @@ namespace Mafi.Core
             rest = new ProductQuantity(Product, Quantity - taken);
             return new ProductQuantity(Product, taken);
         }
-
-        public override string ToString() => $"{Quantity} {Product}";
     }
 }
 
@@ -170,28 +121,9 @@ namespace Mafi.Core.Economy
 {
     using Mafi.Core;
 
-    /// <summary>A set of product quantities, e.g. a cost.</summary>
     public readonly partial struct AssetValue
     {
-        private readonly ImmutableArray<ProductQuantity> m_products;
-        public AssetValue(ImmutableArray<ProductQuantity> products) { m_products = products; }
-        public AssetValue(params ProductQuantity[] products) { m_products = ImmutableArray.Create(products); }
-
-        public ImmutableArray<ProductQuantity> Products => m_products.IsEmpty ? ImmutableArray<ProductQuantity>.Empty : m_products;
-
-        public AssetValue Mul(int factor) => new AssetValue(Products.Map(pq => new ProductQuantity(pq.Product, pq.Quantity * factor)));
-
-        public static AssetValue operator +(AssetValue a, AssetValue b)
-        {
-            var sums = new List<ProductQuantity>();
-            foreach (ProductQuantity pq in a.Products.Concat(b.Products))
-            {
-                int i = sums.FindIndex(x => x.Product == pq.Product);
-                if (i < 0) sums.Add(pq);
-                else sums[i] = new ProductQuantity(pq.Product, sums[i].Quantity + pq.Quantity);
-            }
-            return new AssetValue(sums.ToArray());
-        }
+        public AssetValue(params ProductQuantity[] products) : this(ImmutableArray.Create(products)) { }
     }
 }
 

@@ -34,16 +34,14 @@ namespace Mafi.Core.Ports
 
 namespace Mafi.Core.Ports.Io
 {
-    /// <summary>The shape of a port: its layout character and the kind of products it passes.</summary>
-    public partial class IoPortShapeProto : Proto
+    public partial class IoPortShapeProto
     {
-        public IoPortShapeProto(ID id, Str strings, char layoutChar, ProductType allowedProductType) : base(id, strings)
+        public IoPortShapeProto(ID id, Str strings, char layoutChar, ProductType allowedProductType) : this(id, strings, layoutChar)
         {
-            LayoutChar = layoutChar;
             AllowedProductType = allowedProductType;
         }
 
-        public char LayoutChar { get; }
+        /// <summary>The kind of products the ports of this shape pass.</summary>
         public ProductType AllowedProductType { get; }
     }
 
