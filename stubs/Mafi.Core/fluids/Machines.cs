@@ -9,35 +9,11 @@ using Mafi.Core.Products;
 
 namespace Mafi.Core.Factory.Recipes
 {
-    public partial class RecipeInput
-    {
-        public RecipeInput(ProductProto product, Quantity quantity, string port)
-        {
-            Product = product;
-            Quantity = quantity;
-            Port = port;
-        }
+    /// <summary>A product a recipe takes, and the name of the machine's port it comes in through.</summary>
+    public partial record RecipeInput(ProductProto Product, Quantity Quantity, string Port);
 
-        public ProductProto Product { get; }
-        public Quantity Quantity { get; }
-        /// <summary>The name of the machine's port the product comes in through.</summary>
-        public string Port { get; }
-    }
-
-    public partial class RecipeOutput
-    {
-        public RecipeOutput(ProductProto product, Quantity quantity, string port)
-        {
-            Product = product;
-            Quantity = quantity;
-            Port = port;
-        }
-
-        public ProductProto Product { get; }
-        public Quantity Quantity { get; }
-        /// <summary>The name of the machine's port the product leaves through.</summary>
-        public string Port { get; }
-    }
+    /// <summary>A product a recipe makes, and the name of the machine's port it leaves through.</summary>
+    public partial record RecipeOutput(ProductProto Product, Quantity Quantity, string Port);
 
     public partial class RecipeProto
     {
