@@ -1,5 +1,6 @@
 // Stand-in for the host game's road graph connections and vehicle connectivity bookkeeping (namespaces Mafi.Core.Roads, Mafi.Core.PathFinding).
 using System;
+using System.Runtime.CompilerServices;
 using Mafi.Collections;
 using Mafi.Core.Entities;
 
@@ -60,6 +61,7 @@ namespace Mafi.Core.PathFinding
         /// <summary>Called by the game once a save is loaded.</summary>
         public void OnLoaded() => initAfterLoad();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void initAfterLoad() { }
 
         public void MarkChunkDirty(int chunk, int capability) => m_dirtyChunks.SetBit(chunk * m_capabilityCount + capability);
