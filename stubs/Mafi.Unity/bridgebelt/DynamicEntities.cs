@@ -54,6 +54,9 @@ namespace Mafi.Unity.Entities.Dynamic
             m_sync = new DynamicEntitySimSnapshot(followRoadHeight);
         }
 
+        /// <summary>Each frame, after the frame's sync, the view renders the synced state.</summary>
+        private void LateUpdate() => RenderUpdateAfterSync(new GameTime(Time.deltaTime, Time.time, 1));
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderUpdateAfterSync(GameTime time)
         {
