@@ -10,8 +10,8 @@ namespace GameplayPP;
 
 /// <summary>
 /// Redirects InspectorsManager.TryActivateFor (Mafi's switch with Excavator / Heliport /
-/// transports / RTG) to OUR custom inspectors for Parking HQ + Excavator Parking; Heliport
-/// HQ is EXCLUDED (no sim, NPE) and falls back to the vanilla switch. One shared context.
+/// transports / RTG) to OUR custom inspectors for Parking HQ + Excavator Parking + Heliport
+/// HQ. One shared context.
 /// </summary>
 public static class ParkingInspectorRedirect {
   internal static UiContext Context;
@@ -92,17 +92,12 @@ public static class ParkingInspectorRedirect {
       if (!isHq && !isExc && !isHeli) {
         return true;
       }
-      // Heliport HQ = not implemented (no sim/economic buildings, NPE) -> NO custom inspector;
-      // we leave MAFI's native inspector handle the Heliport HQ.
-      if (isHeli) {
-        return true;
-      }
       if (Context == null) {
         return true; // no context: Mafi's vanilla inspector.
       }
       // One inspector per kind is built on first use and shared by every building of that kind;
       // the bool argument selects the excavator variant.
-      ParkingInspector target = isExc ? (s_exc ?? (s_exc = new ParkingInspector(Context, true))) : (s_hq ?? (s_hq = new ParkingInspector(Context, false)));
+      IEntityInspector target = isHeli ? (s_heli ?? (s_heli = new HeliportInspector(Context))) : isExc ? (s_exc ?? (s_exc = new ParkingInspector(Context, true))) : (s_hq ?? (s_hq = new ParkingInspector(Context, false)));
       // Clicking the entity already shown reuses the open inspector without calling Activate
       // again.
       if (target.IsActive && ReferenceEquals(target.EntityUntyped, entity)) {
@@ -114,7 +109,8 @@ public static class ParkingInspectorRedirect {
       }
       RegisterOnce(__instance, target);
       target.Activate(entity);
-      target.SyncToEntity();
+      (target as ParkingInspector)?.SyncToEntity();
+      (target as HeliportInspector)?.SyncToEntity();
       PlayClick(__instance);
       inspector = target;
       __result = true;

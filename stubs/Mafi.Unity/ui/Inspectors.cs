@@ -1,6 +1,11 @@
 // Stand-in for the host's inspectors and popups (Mafi.Unity.Ui*): the UI context, the base entity inspector, the mine tower inspector, buffer sliders and proto popups.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using Mafi.Collections;
+using Mafi.Core;
+using Mafi.Core.Entities;
 using Mafi.Core.Prototypes;
 using Mafi.Localization;
 using Mafi.Unity.UiToolkit.Component;
@@ -10,6 +15,57 @@ using UnityEngine.UIElements;
 namespace Mafi.Unity.Ui
 {
     public partial class UiContext { }
+
+    /// <summary>An inspector that shows one entity at a time.</summary>
+    public partial interface IEntityInspector
+    {
+        bool IsActive { get; }
+        IEntity EntityUntyped { get; }
+        void Activate(IEntity entity);
+        void Deactivate();
+    }
+
+    /// <summary>A sound the UI plays; counts its plays.</summary>
+    public partial class UiSound
+    {
+        public int PlayCount { get; private set; }
+        public void Play() => PlayCount++;
+    }
+
+    /// <summary>Opens the inspector registered for a clicked entity's type and closes the one open before.</summary>
+    public partial class InspectorsManager
+    {
+        private readonly Dictionary<Type, IEntityInspector> m_inspectorsByEntityType = new Dictionary<Type, IEntityInspector>();
+        private readonly List<IEntityInspector> m_existingInstances = new List<IEntityInspector>();
+        private readonly UiSound m_inspectorClickSound = new UiSound();
+
+        public Option<IEntityInspector> ActiveInspector { get; private set; }
+
+        public void RegisterInspector(Type entityType, IEntityInspector inspector) => m_inspectorsByEntityType[entityType] = inspector;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool TryActivateFor(IEntity entity, out IEntityInspector inspector)
+        {
+            inspector = null;
+            for (Type t = entity?.GetType(); t != null && inspector == null; t = t.BaseType)
+                m_inspectorsByEntityType.TryGetValue(t, out inspector);
+            if (inspector == null) return false;
+            if (!m_existingInstances.Contains(inspector)) m_existingInstances.Add(inspector);
+            if (!(inspector.IsActive && inspector.EntityUntyped == entity)) inspector.Activate(entity);
+            m_inspectorClickSound.Play();
+            return true;
+        }
+
+        /// <summary>What the host does after a TryActivateFor: the inspector shown is the active one.</summary>
+        public bool Inspect(IEntity entity)
+        {
+            if (!TryActivateFor(entity, out IEntityInspector inspector)) return false;
+            foreach (IEntityInspector other in m_existingInstances)
+                if (other != inspector && other.IsActive) other.Deactivate();
+            ActiveInspector = Option.Some(inspector);
+            return true;
+        }
+    }
 }
 
 namespace Mafi.Unity.Ui.Library.Inspectors
@@ -17,14 +73,44 @@ namespace Mafi.Unity.Ui.Library.Inspectors
     using Mafi.Unity.Ui;
 
     /// <summary>An inspector of entities of type T: a column of header panels.</summary>
-    public abstract partial class BaseInspector<T> : UiComponent where T : class
+    public abstract partial class BaseInspector<T> : UiComponent, IEntityInspector where T : class, IEntity
     {
+        public bool IsActive { get; private set; }
+        protected T Entity { get; private set; }
+        public IEntity EntityUntyped => Entity;
+        /// <summary>Small displays above the panels (power, workers...).</summary>
+        protected UiComponent TopLeftDisplays { get; } = new Row();
+
+        public void Activate(IEntity entity)
+        {
+            Entity = entity as T;
+            IsActive = true;
+            RootElement.style.display = DisplayStyle.Flex;
+            OnActivated();
+        }
+
+        public void Deactivate()
+        {
+            IsActive = false;
+            Entity = null;
+            RootElement.style.display = DisplayStyle.None;
+            OnDeactivated();
+        }
+
+        protected virtual void OnActivated() { }
+        protected virtual void OnDeactivated() { }
+
         /// <summary>Collapsed state of observed panels, per inspector type and panel index.</summary>
         private static readonly Dictionary<string, bool> s_collapsedPanels = new Dictionary<string, bool>();
         private readonly List<PanelWithHeader> m_panels = new List<PanelWithHeader>();
         protected UiContext Context { get; }
 
-        protected BaseInspector(UiContext context) { Context = context; }
+        protected BaseInspector(UiContext context)
+        {
+            Context = context;
+            Add(TopLeftDisplays);
+            RootElement.style.display = DisplayStyle.None;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected PanelWithHeader AddPanelWithHeader(params UiComponent[] children) => addPanel(null, children);
@@ -68,6 +154,21 @@ namespace Mafi.Unity.Ui.Library.Inspectors
         }
     }
 
+    /// <summary>The products in a buffer with their quantities against its capacity.</summary>
+    public partial class BufferWithMultipleProductsUi : UiComponent
+    {
+        public BufferWithMultipleProductsUi(bool showCapacity) { ShowsCapacity = showCapacity; }
+        public bool ShowsCapacity { get; }
+        public IReadOnlyList<ProductQuantity> Products { get; private set; } = Array.Empty<ProductQuantity>();
+        public Quantity Capacity { get; private set; }
+
+        public void SetProducts(Lyst<ProductQuantity> products, Quantity capacity)
+        {
+            Products = products.ToArray();
+            Capacity = capacity;
+        }
+    }
+
     /// <summary>A buffer's fill slider; hovering it shows its details.</summary>
     public partial class BufferSlider : UiComponent
     {
@@ -80,6 +181,22 @@ namespace Mafi.Unity.Ui.Library.Inspectors
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void onMouseEnter(MouseEnterEvent evt) => IsHoverInfoShown = true;
+    }
+}
+
+namespace Mafi.Unity.Ui.Inspectors
+{
+    using Mafi.Unity.Ui;
+    using Mafi.Unity.Ui.Library.Inspectors;
+
+    /// <summary>Inspector of bridges: the bridge's state panel.</summary>
+    internal partial class BridgeInspector : BaseInspector<IEntity>
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public BridgeInspector(UiContext context) : base(context)
+        {
+            AddPanelWithHeader(new LocStrFormatted("Bridge"), new UiComponent());
+        }
     }
 }
 

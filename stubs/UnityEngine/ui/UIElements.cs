@@ -9,6 +9,7 @@ namespace UnityEngine.UIElements
     public enum DisplayStyle { Flex, None }
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
     public enum Wrap { NoWrap, Wrap, WrapReverse }
+    public enum Position { Relative, Absolute }
 
     /// <summary>A style value: unset until a value is given.</summary>
     public partial struct StyleFloat
@@ -49,6 +50,10 @@ namespace UnityEngine.UIElements
         public StyleFloat flexShrink;
         public StyleLength left;
         public StyleLength top;
+        public StyleLength right;
+        public StyleLength bottom;
+        public StyleLength minWidth;
+        public StyleEnum<Position> position;
         public StyleLength width;
         public StyleLength height;
         public StyleLength marginTop;
@@ -89,6 +94,9 @@ namespace UnityEngine.UIElements
             visualTree.style.height = height;
             visualTree.m_panel = this;
         }
+
+        /// <summary>The panel's frame: runs the due scheduled work of every element in its tree.</summary>
+        public void Update(long timeMs) => visualTree.RunScheduled(timeMs);
     }
 
     public partial class VisualElement
@@ -106,7 +114,15 @@ namespace UnityEngine.UIElements
         public VisualElement this[int index] => m_children[index];
         public IEnumerable<VisualElement> Children() => m_children;
 
-        public VisualElement() { resolvedStyle = new ResolvedStyle(this); }
+        public VisualElement() { resolvedStyle = new ResolvedStyle(this); schedule = new VisualElementScheduler(); }
+
+        public IVisualElementScheduler schedule { get; }
+
+        internal void RunScheduled(long timeMs)
+        {
+            ((VisualElementScheduler)schedule).Run(timeMs);
+            foreach (VisualElement c in m_children.ToArray()) c.RunScheduled(timeMs);
+        }
 
         public IPanel panel => m_panel ?? parent?.panel;
 
@@ -183,6 +199,52 @@ namespace UnityEngine.UIElements
     {
         public Label() { }
         public Label(string text) { this.text = text; }
+    }
+
+    public partial interface IVisualElementScheduler
+    {
+        IVisualElementScheduledItem Execute(Action timerUpdateEvent);
+    }
+
+    public partial interface IVisualElementScheduledItem
+    {
+        IVisualElementScheduledItem Every(long intervalMs);
+        void Pause();
+    }
+
+    /// <summary>Work runs at the panel's next update, then again each interval if one is given.</summary>
+    internal sealed class VisualElementScheduler : IVisualElementScheduler
+    {
+        private readonly List<Item> m_items = new List<Item>();
+
+        public IVisualElementScheduledItem Execute(Action timerUpdateEvent)
+        {
+            var item = new Item(timerUpdateEvent);
+            m_items.Add(item);
+            return item;
+        }
+
+        internal void Run(long timeMs)
+        {
+            foreach (Item item in m_items.ToArray())
+            {
+                if (item.Paused || (item.LastRunMs.HasValue && timeMs - item.LastRunMs.Value < item.IntervalMs)) continue;
+                item.LastRunMs = timeMs;
+                if (item.IntervalMs <= 0) m_items.Remove(item);
+                item.Action();
+            }
+        }
+
+        private sealed class Item : IVisualElementScheduledItem
+        {
+            public readonly Action Action;
+            public long IntervalMs;
+            public long? LastRunMs;
+            public bool Paused;
+            public Item(Action action) { Action = action; }
+            public IVisualElementScheduledItem Every(long intervalMs) { IntervalMs = intervalMs; return this; }
+            public void Pause() => Paused = true;
+        }
     }
 
     public abstract partial class EventBase
