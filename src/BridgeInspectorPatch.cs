@@ -1,6 +1,7 @@
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core;
+using Mafi.Core.Entities;
 using Mafi.Core.Products;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
