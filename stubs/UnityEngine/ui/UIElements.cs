@@ -59,6 +59,7 @@ namespace UnityEngine.UIElements
         public StyleLength marginTop;
         public StyleLength marginBottom;
         public StyleLength marginRight;
+        public StyleLength marginLeft;
         public StyleEnum<DisplayStyle> display;
         public StyleEnum<Align> alignItems;
         public StyleEnum<Wrap> flexWrap;
@@ -142,6 +143,13 @@ namespace UnityEngine.UIElements
         {
             child.parent?.Remove(child);
             m_children.Add(child);
+            child.parent = this;
+        }
+
+        public void Insert(int index, VisualElement child)
+        {
+            child.parent?.Remove(child);
+            m_children.Insert(Math.Clamp(index, 0, m_children.Count), child);
             child.parent = this;
         }
 
