@@ -4,6 +4,8 @@ using System.Linq;
 using HarmonyLib;
 using Mafi.Unity.Ui;
 using Mafi.Unity.Ui.Library.Inspectors;
+using Mafi.Unity.UiToolkit;
+using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -61,6 +63,26 @@ namespace GameplayPP.Tests
                 Assert.Equal(!assigner, p.IsCollapsed);
                 Assert.Equal(assigner ? DisplayStyle.Flex : DisplayStyle.None, p.Body.RootElement.resolvedStyle.display);
             }
+        }
+        [Fact]
+        public void BufferSlider_hover_is_blocked_outside_an_open_blocking_floater()
+        {
+            BufferSliderCompatPatch.Apply(new Harmony("test.ui.bufferslider"));
+            var root = new UiRoot();
+            var floater = new FloatingPanel.FloatingColumn { IsOpen = true, BlocksNewFloatersShownOnHover = true };
+            var inside = new BufferSlider();
+            floater.Add(inside);
+            var outside = new BufferSlider();
+            var column = new UiComponent();
+            column.Add(outside);
+            root.AddComponent(floater, UiLayer.TOOLBAR);
+            root.AddComponent(column, UiLayer.TOOLBAR);
+
+            inside.RootElement.SendEvent(new MouseEnterEvent());
+            outside.RootElement.SendEvent(new MouseEnterEvent());
+
+            Assert.True(inside.IsHoverInfoShown);
+            Assert.False(outside.IsHoverInfoShown);
         }
     }
 }
