@@ -1,4 +1,4 @@
-// Stand-in for the host's inspectors and popups (Mafi.Unity.Ui*): the UI context, the base entity inspector, the mine tower inspector, buffer sliders and proto popups.
+// Stand-in for the host's inspectors and popups (Mafi.Unity.Ui*): the UI context, the inspectors manager, the base entity inspector, the mine tower and bridge inspectors, buffer displays and sliders, proto popups.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UIElements: visual elements, inline styles, pointer events, manipulators and pointer capture; nothing is drawn.
+// Stand-in for UnityEngine.UIElements (visual elements, inline styles, schedules, pointer events, manipulators, pointer capture) and the text anchors and font styles they use; nothing is drawn.
 using System;
 using System.Collections.Generic;
 
