@@ -7,6 +7,7 @@ using GameplayPP;
 using HarmonyLib;
 using Mafi;
 using Mafi.Base;
+using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Mods;
@@ -144,6 +145,32 @@ namespace GameplayPP.Tests
             Assert.False(HeliApiBridge.IsManaged(id));
             Assert.False(DispatchBridge.TryGetManagedDepot(id, out _));
             Assert.Equal(2, DispatchBridge.FreeStandsByDepot[depot]);
+        }
+
+        [Fact]
+        public void Heliport_hq_is_not_registered_without_the_helicopter_mod()
+        {
+            ProtoRegistrator without = NewRegistrator();
+            without.RegisterData<HeliportHQData>();
+            Assert.False(HeliportHQData.IsHeliModPresent());
+            Assert.False(without.PrototypesDb.TryGetProto<VehicleDepotProto>(HeliportHQData.HeliportHQId, out _));
+        }
+
+        [Fact(Skip = "The stand-in layout parser does not know the HQ's ' * ' token yet")]
+        public void Heliport_hq_builds_every_helicopter_tier_and_is_a_heliport_of_the_dispatcher()
+        {
+            var game = new StandIn.StandInGame(Directory.CreateTempSubdirectory().FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)));
+            game.Registrator.RegisterData<HeliportHQData>();
+            game.Registrator.RegisterData<HeliportHQData>();
+            Assert.True(HeliportHQData.IsHeliModPresent());
+            VehicleDepotProto hq = game.ProtosDb.GetOrThrow<VehicleDepotProto>(HeliportHQData.HeliportHQId);
+            Assert.Equal(CargoHelicopterMod.Tiers.Select(t => t.Id), hq.BuildableEntities.Select(p => p.Id.Value));
+            Assert.Contains(hq.Id, game.ProtosDb.GetOrThrow<ResearchNodeProto>(Ids.Research.VehicleAssembly2).UnlockedProtoIds);
+
+            var depot = new VehicleDepot(default, hq);
+            game.EntitiesManager.AddEntity(depot);
+            Assert.Equal(CargoHelicopterMod.StandsPerPort, DispatchBridge.FreeStandsByDepot[depot.Id.Value]);
         }
     }
 }
