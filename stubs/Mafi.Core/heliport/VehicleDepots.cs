@@ -4,6 +4,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Ports;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
 
@@ -20,7 +22,7 @@ namespace Mafi.Core.Buildings.VehicleDepots
     /// A depot keeps a queue of vehicles to build (new ones, or replacements of old vehicles); the
     /// first one is built, and once done it leaves the depot into the world.
     /// </summary>
-    public abstract partial class VehicleDepotBase : StaticEntity
+    public abstract partial class VehicleDepotBase : StaticEntity, IEntityWithPorts
     {
         private readonly List<(Proto Proto, Vehicle Replaced)> m_buildQueue = new List<(Proto, Vehicle)>();
 
@@ -66,6 +68,10 @@ namespace Mafi.Core.Buildings.VehicleDepots
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanFinalizeVehicleBuildAndAddToWorld() => IsEnabled && IsCurrentVehicleBuilt;
+
+        /// <summary>A depot takes nothing in through its ports.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        Quantity IEntityWithPorts.ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort) => pq.Quantity;
     }
 
     public partial class VehicleDepot : VehicleDepotBase
