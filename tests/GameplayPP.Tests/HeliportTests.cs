@@ -172,5 +172,36 @@ namespace GameplayPP.Tests
             game.EntitiesManager.AddEntity(depot);
             Assert.Equal(CargoHelicopterMod.StandsPerPort, DispatchBridge.FreeStandsByDepot[depot.Id.Value]);
         }
+
+        [Fact]
+        public void Terex_scaler_healer_gives_terex_views_their_bridge_scaler_back_and_drops_gone_views()
+        {
+            ProtoRegistrator registrator = NewRegistrator();
+            RegisterByName(registrator, "TerexTruckData");
+            var harmony = new Harmony("tests.heliport.terex");
+            var healerHost = new GameObject("TerexScalerHealer");
+            try
+            {
+                TerexTruckVisualPatch.Apply(harmony);
+                GameObject view = new TruckMbFactory().Create(NewTruck(registrator.PrototypesDb.GetOrThrow<TruckProto>(TerexTruckData.TerexId), 21)).gameObject;
+                Assert.Null(view.GetComponent<BridgeVehicleScaler>());
+
+                healerHost.AddComponent<TerexScalerHealer>();
+                MonoBehaviourRunner.RunFrame(1f);
+                BridgeVehicleScaler scaler = view.GetComponent<BridgeVehicleScaler>();
+                Assert.NotNull(scaler);
+                Assert.Equal(0.952f, scaler.GetCurrentScale());
+                Assert.Equal(0, TerexScalerHealer.Heal());
+
+                UnityEngine.Object.Destroy(view);
+                TerexScalerHealer.Heal();
+                Assert.False(TerexTruckVisualPatch.Views.ContainsKey(21));
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+                UnityEngine.Object.Destroy(healerHost);
+            }
+        }
     }
 }
