@@ -11,7 +11,6 @@ using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
-using Mafi.Core.Input;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;

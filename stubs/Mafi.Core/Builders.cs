@@ -247,7 +247,7 @@ namespace Mafi.Core.Factory.Machines
 
 namespace Mafi.Core.Buildings.VehicleDepots
 {
-    public partial class VehicleDepotProto : LayoutEntityProto
+    public partial class VehicleDepotProto : VehicleDepotBaseProto
     {
         private readonly List<Proto> m_buildable = new List<Proto>();
 
@@ -256,8 +256,8 @@ namespace Mafi.Core.Buildings.VehicleDepots
         public Electricity ConsumedPower { get; internal set; }
         public Duration SpawnInterval { get; internal set; }
         public Duration DoorOpenCloseDuration { get; internal set; }
-        public (RelTile2f From, RelTile2f To) SpawnTiles { get; internal set; }
-        public (RelTile2f From, RelTile2f To) DespawnTiles { get; internal set; }
+        public (RelTile2f From, RelTile2f To) SpawnTiles { get => (SpawnPosition, SpawnDriveTargetPosition); internal set => (SpawnPosition, SpawnDriveTargetPosition) = value; }
+        public (RelTile2f From, RelTile2f To) DespawnTiles { get => (DespawnDriveTargetPosition, DespawnPosition); internal set => (DespawnDriveTargetPosition, DespawnPosition) = value; }
         public IReadOnlyList<Proto> BuildableEntities => m_buildable;
 
         public void AddBuildableEntity(Proto vehicleProto) => m_buildable.Add(vehicleProto);

@@ -1,0 +1,51 @@
+// Stand-in for the host game's vehicle depots (namespace Mafi.Core.Buildings.VehicleDepots): depot protos with their spawn and despawn tiles, and depot entities drawing power.
+using System.Runtime.CompilerServices;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Entities.Static.Layout;
+using Mafi.Core.Factory.ElectricPower;
+using Mafi.Core.Prototypes;
+
+namespace Mafi.Core.Buildings.VehicleDepots
+{
+    /// <summary>
+    /// What every depot proto has: where a new vehicle appears inside (SpawnPosition) and drives out
+    /// to (SpawnDriveTargetPosition), and where a returning vehicle drives to at the door
+    /// (DespawnDriveTargetPosition) before it goes inside (DespawnPosition); relative to the depot.
+    /// </summary>
+    public abstract partial class VehicleDepotBaseProto : LayoutEntityProto
+    {
+        public RelTile2f SpawnPosition;
+        public RelTile2f SpawnDriveTargetPosition;
+        public RelTile2f DespawnDriveTargetPosition;
+        public RelTile2f DespawnPosition;
+
+        protected VehicleDepotBaseProto(Proto.ID id, Str strings, EntityLayout layout, EntityCosts costs, Gfx graphics) : base(id, strings, layout, costs, graphics) { }
+    }
+
+    /// <summary>A depot building: draws its proto's power through its electricity consumer while enabled.</summary>
+    public abstract partial class VehicleDepotBase : StaticEntity
+    {
+        private IElectricityConsumer m_electricityConsumer;
+
+        protected VehicleDepotBase(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
+
+        public new VehicleDepotProto Prototype => (VehicleDepotProto)base.Prototype;
+        public bool IsNotEnabled => !IsEnabled;
+
+        /// <summary>The power the depot needs now: its proto's power while enabled, none otherwise.</summary>
+        public Electricity PowerRequired
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => IsEnabled ? Prototype.ConsumedPower : Electricity.Zero;
+        }
+
+        /// <summary>Connects the depot to the grid; the consumer asks <see cref="PowerRequired"/> for its demand.</summary>
+        public void SetElectricityConsumer(IElectricityConsumer consumer) => m_electricityConsumer = consumer;
+    }
+
+    public partial class VehicleDepot : VehicleDepotBase
+    {
+        public VehicleDepot(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
+    }
+}
