@@ -28,11 +28,6 @@ namespace Mafi.Core.Buildings.VehicleDepots
     {
         private IElectricityConsumer m_electricityConsumer;
 
-        protected VehicleDepotBase(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
-
-        public new VehicleDepotProto Prototype => (VehicleDepotProto)base.Prototype;
-        public bool IsNotEnabled => !IsEnabled;
-
         /// <summary>The power the depot needs now: its proto's power while enabled, none otherwise.</summary>
         public Electricity PowerRequired
         {
@@ -42,10 +37,5 @@ namespace Mafi.Core.Buildings.VehicleDepots
 
         /// <summary>Connects the depot to the grid; the consumer asks <see cref="PowerRequired"/> for its demand.</summary>
         public void SetElectricityConsumer(IElectricityConsumer consumer) => m_electricityConsumer = consumer;
-    }
-
-    public partial class VehicleDepot : VehicleDepotBase
-    {
-        public VehicleDepot(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
     }
 }
