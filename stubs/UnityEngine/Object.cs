@@ -54,6 +54,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             if (original is GameObject go) return go.CloneTree(null) as T;
+            if (original is Material material) return new Material(material) as T;
             return (T)original.MemberwiseClone();
         }
 

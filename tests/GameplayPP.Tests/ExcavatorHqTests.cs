@@ -1,0 +1,82 @@
+using System.Linq;
+using GameplayPP;
+using Mafi;
+using Mafi.Base;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Mods;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Research;
+using UnityEngine;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    public class ExcavatorHqTests
+    {
+        [Fact]
+        public void ExcavatorParkingData_registers_a_cargo_free_storage_with_fuel_ports_and_its_research_once()
+        {
+            var db = new ProtosDb();
+            var registrator = new ProtoRegistrator(db);
+            registrator.RegisterData<BaseData>();
+            new ExcavatorParkingData().RegisterData(registrator);
+            int count = db.All<Proto>().Count();
+            new ExcavatorParkingData().RegisterData(registrator);
+            Assert.Equal(count, db.All<Proto>().Count());
+
+            StorageProto proto = db.GetOrThrow<StorageProto>(ExcavatorParkingData.ExcavatorParkingId);
+            Assert.Equal(ExcavatorParkingData.CAPACITY, proto.Capacity.Value);
+            Assert.Empty(proto.StorableProducts);
+            Assert.Null(proto.TransferLimit);
+            Assert.Equal(ExcavatorParkingData.ServiceReductionMaxPct * ExcavatorParkingData.ServicePowerPerPctKw, proto.PowerConsumedForProductsExchange.Value);
+            Assert.Equal("ABC", new string(proto.Layout.Ports.Select(p => p.Name).OrderBy(c => c).ToArray()));
+            Assert.Equal(new RelTile2i(ExcavatorParkingData.LAYOUT_WIDTH, ExcavatorParkingData.LAYOUT_HEIGHT), proto.Layout.LayoutSize);
+
+            ResearchNodeProto node = db.GetOrThrow<ResearchNodeProto>(ExcavatorParkingData.ExcavatorParkingResearchId);
+            Assert.Equal((Proto.ID)Ids.Research.ResearchLab3, node.Parents.Single().Id);
+            Assert.Contains((Proto.ID)ExcavatorParkingData.ExcavatorParkingId, node.UnlockedProtoIds);
+        }
+
+        [Fact]
+        public void ExcavatorParkingTinter_tints_roof_and_walls_by_height_and_shares_the_tinted_copies()
+        {
+            var source = new Material(Shader.Find("Standard"));
+            GameObject first = Building(source, out MeshRenderer roof, out MeshRenderer wall);
+            GameObject second = Building(source, out MeshRenderer roof2, out MeshRenderer wall2);
+            first.AddComponent<ExcavatorParkingTinter>();
+            second.AddComponent<ExcavatorParkingTinter>();
+
+            MonoBehaviourRunner.RunFrame(0.02f);
+
+            Color roofColor = roof.sharedMaterial.GetColor("_Color");
+            Color wallColor = wall.sharedMaterial.GetColor("_Color");
+            Assert.True(roofColor.r > roofColor.g && roofColor.g > roofColor.b, "roof is terracotta");
+            Assert.True(wallColor.b > wallColor.r && wallColor.r == wallColor.g, "walls are slate");
+            Assert.Equal(Color.white, source.GetColor("_Color"));
+            Assert.Same(roof.sharedMaterial, roof2.sharedMaterial);
+            Assert.Same(wall.sharedMaterial, wall2.sharedMaterial);
+            Object.Destroy(first);
+            Object.Destroy(second);
+        }
+
+        private static GameObject Building(Material material, out MeshRenderer roof, out MeshRenderer wall)
+        {
+            var root = new GameObject("ExcavatorParking");
+            roof = Part(root, 10f, material);
+            wall = Part(root, 0f, material);
+            return root;
+        }
+
+        private static MeshRenderer Part(GameObject root, float height, Material material)
+        {
+            var go = new GameObject("part");
+            go.transform.SetParent(root.transform, false);
+            var mesh = new Mesh { vertices = new[] { new Vector3(0, height, 0), new Vector3(4, height + 2, 4), new Vector3(4, height, 0) } };
+            mesh.RecalculateBounds();
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = go.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = material;
+            return renderer;
+        }
+    }
+}
