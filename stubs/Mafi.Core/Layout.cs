@@ -161,7 +161,7 @@ namespace Mafi.Core.Entities.Static.Layout
 
     /// <summary>
     /// Parses text layouts. Each row is a run of 3-character tokens; the first row is the far side
-    /// (highest Y). Tokens: "   " nothing; "[n]" a tile n high; "_n_" a tile n high with a
+    /// (highest Y). Tokens: "   " nothing; " * " a flat tile of the building; "[n]" a tile n high; "_n_" a tile n high with a
     /// vehicle surface on top; a custom token; or a port: a name letter, a shape character and an
     /// arrow (&lt; &gt; ^ v, or + for both ways) in either order. An arrow pointing into the building
     /// makes an input, one pointing out an output.
@@ -229,6 +229,7 @@ namespace Mafi.Core.Entities.Static.Layout
         {
             foreach (CustomLayoutToken custom in p.CustomTokens)
                 if (custom.TryMatch(t, out int h)) return custom.Spec(p, h);
+            if (t == " * ") return new LayoutTokenSpec(0, 0);
             if (t[0] == '[' && t[2] == ']' && char.IsDigit(t[1])) return new LayoutTokenSpec(0, t[1] - '0');
             if (t[0] == '_' && t[2] == '_' && char.IsDigit(t[1])) return new LayoutTokenSpec(0, t[1] - '0', vehicleSurfaceHeight: Fix32.FromInt(t[1] - '0'));
             return null;

@@ -156,7 +156,7 @@ namespace GameplayPP.Tests
             Assert.False(without.PrototypesDb.TryGetProto<VehicleDepotProto>(HeliportHQData.HeliportHQId, out _));
         }
 
-        [Fact(Skip = "The stand-in layout parser does not know the HQ's ' * ' token yet")]
+        [Fact]
         public void Heliport_hq_builds_every_helicopter_tier_and_is_a_heliport_of_the_dispatcher()
         {
             var game = new StandIn.StandInGame(Directory.CreateTempSubdirectory().FullName);
