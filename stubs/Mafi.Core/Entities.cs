@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Mafi.Core.Prototypes;
 
-namespace Mafi.Core.Entities
+namespace Mafi.Core
 {
     public readonly partial struct EntityId : IEquatable<EntityId>
     {
@@ -19,7 +19,10 @@ namespace Mafi.Core.Entities
         public override int GetHashCode() => Value;
         public override string ToString() => $"#{Value}";
     }
+}
 
+namespace Mafi.Core.Entities
+{
     public partial interface IEntityProto : IProto { }
 
     public abstract partial class EntityProto : Proto, IEntityProto

@@ -1,0 +1,156 @@
+// Stand-in for the host game's product buffers and the registry that hands them to vehicles (namespaces Mafi.Core.Entities.Static, Mafi.Core.Vehicles).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Products;
+
+namespace Mafi.Core.Entities.Static
+{
+    /// <summary>A store of one product with a capacity.</summary>
+    public partial interface IProductBuffer
+    {
+        ProductProto Product { get; }
+        Quantity Capacity { get; }
+        Quantity Quantity { get; }
+        /// <summary>Stores what fits; returns what did not.</summary>
+        Quantity StoreAsMuchAs(Quantity quantity);
+        /// <summary>Removes up to the quantity; returns what was removed.</summary>
+        Quantity RemoveAsMuchAs(Quantity quantity);
+    }
+
+    public partial class ProductBuffer : IProductBuffer
+    {
+        public ProductBuffer(Quantity capacity, ProductProto product)
+        {
+            Capacity = capacity;
+            Product = product;
+        }
+
+        public ProductProto Product { get; }
+        public Quantity Capacity { get; private set; }
+        public Quantity Quantity { get; private set; }
+        public bool IsEmpty => Quantity.IsNotPositive;
+        public bool IsFull => Quantity >= Capacity;
+
+        public Quantity StoreAsMuchAs(Quantity quantity)
+        {
+            Quantity stored = quantity.Min(Capacity - Quantity).Max(Quantity.Zero);
+            Quantity += stored;
+            return quantity - stored;
+        }
+
+        public Quantity RemoveAsMuchAs(Quantity quantity)
+        {
+            Quantity removed = quantity.Min(Quantity).Max(Quantity.Zero);
+            Quantity -= removed;
+            return removed;
+        }
+
+        public void RemoveExactly(Quantity quantity)
+        {
+            if (quantity > Quantity) throw new InvalidOperationException($"Cannot remove {quantity} of {Product}, only {Quantity} stored.");
+            Quantity -= quantity;
+        }
+    }
+
+    /// <summary>An entity whose logistics input and output the player can switch off.</summary>
+    public partial interface IEntityWithSimpleLogisticsControl : IEntity
+    {
+        bool IsLogisticsInputDisabled { get; }
+    }
+}
+
+namespace Mafi.Core.Vehicles
+{
+    /// <summary>How eagerly vehicles serve a buffer: a priority (lower first) and the quantity it asks for.</summary>
+    public readonly partial struct BufferStrategy
+    {
+        public readonly int Priority;
+        public readonly Quantity Quantity;
+        public readonly bool IsIgnored;
+
+        public BufferStrategy(int priority, Quantity quantity)
+        {
+            Priority = priority;
+            Quantity = quantity;
+            IsIgnored = false;
+        }
+
+        private BufferStrategy(bool ignored)
+        {
+            Priority = int.MaxValue;
+            Quantity = Quantity.Zero;
+            IsIgnored = ignored;
+        }
+
+        /// <summary>Vehicles do not serve the buffer.</summary>
+        public static readonly BufferStrategy Ignore = new BufferStrategy(true);
+    }
+
+    public partial interface IInputBufferPriorityProvider
+    {
+        BufferStrategy GetInputPriority(IProductBuffer buffer, Quantity pendingQuantity);
+    }
+
+    /// <summary>The same strategy for every buffer.</summary>
+    public partial class StaticPriorityProvider : IInputBufferPriorityProvider
+    {
+        private readonly BufferStrategy m_strategy;
+        public StaticPriorityProvider(BufferStrategy strategy) { m_strategy = strategy; }
+
+        public BufferStrategy GetInputPriority(IProductBuffer buffer, Quantity pendingQuantity) => m_strategy;
+    }
+
+    /// <summary>Vehicle logistics zones: a bit mask per entity; the default zone is bit 0.</summary>
+    public static partial class LogisticsZone
+    {
+        public const ulong DEFAULT_ZONE_MASK = 1UL;
+    }
+
+    public partial class RegisteredInputBuffer
+    {
+        public RegisteredInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider)
+        {
+            Entity = entity;
+            Buffer = buffer;
+            PriorityProvider = priorityProvider;
+        }
+
+        public IStaticEntity Entity { get; }
+        public IProductBuffer Buffer { get; }
+        public IInputBufferPriorityProvider PriorityProvider { get; }
+        public BufferStrategy GetPriority(Quantity pendingQuantity) => PriorityProvider.GetInputPriority(Buffer, pendingQuantity);
+    }
+
+    /// <summary>The buffers vehicles deliver to: at most one input buffer per entity and product.</summary>
+    public partial interface IVehicleBuffersRegistry
+    {
+        bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider);
+        bool TryUnregisterInputBuffer(IProductBuffer buffer);
+        Option<RegisteredInputBuffer> TryGetInputBuffer(IStaticEntity entity, ProductProto product);
+    }
+
+    public partial class VehicleBuffersRegistry : IVehicleBuffersRegistry
+    {
+        private readonly List<RegisteredInputBuffer> m_inputBuffers = new List<RegisteredInputBuffer>();
+
+        public IEnumerable<RegisteredInputBuffer> InputBuffers => m_inputBuffers;
+
+        public bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider)
+        {
+            if (entity == null || buffer == null || priorityProvider == null) return false;
+            if (m_inputBuffers.Any(r => r.Buffer == buffer || (r.Entity == entity && r.Buffer.Product == buffer.Product))) return false;
+            m_inputBuffers.Add(new RegisteredInputBuffer(entity, buffer, priorityProvider));
+            return true;
+        }
+
+        public bool TryUnregisterInputBuffer(IProductBuffer buffer) => m_inputBuffers.RemoveAll(r => r.Buffer == buffer) > 0;
+
+        public Option<RegisteredInputBuffer> TryGetInputBuffer(IStaticEntity entity, ProductProto product) =>
+            m_inputBuffers.FirstOrDefault(r => r.Entity == entity && r.Buffer.Product == product);
+
+        /// <summary>Forgets every buffer (the game does so on load).</summary>
+        public void Clear() => m_inputBuffers.Clear();
+    }
+}
