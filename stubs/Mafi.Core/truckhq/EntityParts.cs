@@ -1,4 +1,4 @@
-// Stand-in for the host game's entity parts the Truck HQ touches outside the vehicles (products with quantities, static entity state and path-finding targets, storages, ports, depots, base ids).
+// Stand-in for the host game's entity parts the Truck HQ touches outside the vehicles (phantom product, entity titles, static entity state and path-finding targets, storages, ports).
 using System;
 using System.Runtime.CompilerServices;
 using Mafi.Collections;
@@ -6,23 +6,6 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
-
-namespace Mafi.Core
-{
-    public readonly partial struct ProductQuantity
-    {
-        public readonly ProductProto Product;
-        public readonly Quantity Quantity;
-
-        public ProductQuantity(ProductProto product, Quantity quantity)
-        {
-            Product = product;
-            Quantity = quantity;
-        }
-
-        public override string ToString() => $"{Quantity} {Product}";
-    }
-}
 
 namespace Mafi.Core.Products
 {
@@ -99,46 +82,4 @@ namespace Mafi.Core.Ports.Io
 namespace Mafi.Core.Factory.Transports
 {
     public partial class TransportProto { }
-}
-
-namespace Mafi.Core.Buildings.VehicleDepots
-{
-    public partial class VehicleDepotBaseProto : StaticEntityProto
-    {
-        /// <summary>Where a vehicle drives to before it despawns in the depot, relative to the depot.</summary>
-        public readonly RelTile2f DespawnDriveTargetPosition;
-        /// <summary>Where it despawns, relative to the depot.</summary>
-        public readonly RelTile2f DespawnPosition;
-
-        public VehicleDepotBaseProto(Proto.ID id, Str strings, RelTile2f despawnDriveTargetPosition, RelTile2f despawnPosition) : base(id, strings)
-        {
-            DespawnDriveTargetPosition = despawnDriveTargetPosition;
-            DespawnPosition = despawnPosition;
-        }
-    }
-
-    public partial class VehicleDepotProto : VehicleDepotBaseProto
-    {
-        public VehicleDepotProto(Proto.ID id, Str strings, RelTile2f despawnDriveTargetPosition, RelTile2f despawnPosition)
-            : base(id, strings, despawnDriveTargetPosition, despawnPosition) { }
-    }
-}
-
-namespace Mafi.Base
-{
-    public static partial class Ids
-    {
-        public static partial class Products
-        {
-            public static readonly ProductProto.ID Diesel = new ProductProto.ID("Diesel");
-            public static readonly ProductProto.ID Hydrogen = new ProductProto.ID("Hydrogen");
-            public static readonly ProductProto.ID ConstructionParts3 = new ProductProto.ID("ConstructionParts3");
-            public static readonly ProductProto.ID ConstructionParts4 = new ProductProto.ID("ConstructionParts4");
-        }
-
-        public static partial class Buildings
-        {
-            public static readonly StaticEntityProto.ID VehiclesDepot = new StaticEntityProto.ID("VehiclesDepot");
-        }
-    }
 }

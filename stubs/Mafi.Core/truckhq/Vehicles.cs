@@ -15,7 +15,24 @@ using Mafi.Core.Vehicles.Jobs;
 namespace Mafi.Core.Vehicles
 {
     /// <summary>All vehicles of the world; they are entities of the entities manager.</summary>
-    public partial interface IVehiclesManager { }
+    public partial interface IVehiclesManager
+    {
+        IEnumerable<Vehicle> AllVehicles { get; }
+    }
+
+    public partial class VehiclesManager : IVehiclesManager
+    {
+        private readonly IEntitiesManager m_entitiesManager;
+        public VehiclesManager(IEntitiesManager entitiesManager) { m_entitiesManager = entitiesManager; }
+
+        public IEnumerable<Vehicle> AllVehicles => m_entitiesManager.GetAllEntitiesOfType<Vehicle>();
+
+        /// <summary>The vehicles' part of a simulation step: each vehicle runs its current job.</summary>
+        public void SimUpdate()
+        {
+            foreach (Vehicle vehicle in AllVehicles) vehicle.SimUpdate();
+        }
+    }
 
     /// <summary>A driving entity: a position on the map, a queue of jobs run one per simulation step.</summary>
     public abstract partial class Vehicle : Entity
