@@ -108,9 +108,10 @@ namespace Mafi.Core.Vehicles
         public const ulong DEFAULT_ZONE_MASK = 1UL;
     }
 
-    public partial class RegisteredInputBuffer
+    /// <summary>A buffer of an entity that vehicles serve, with what decides how eagerly.</summary>
+    public abstract partial class RegisteredBuffer<TProvider>
     {
-        public RegisteredInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider)
+        protected RegisteredBuffer(IStaticEntity entity, IProductBuffer buffer, TProvider priorityProvider)
         {
             Entity = entity;
             Buffer = buffer;
@@ -119,23 +120,62 @@ namespace Mafi.Core.Vehicles
 
         public IStaticEntity Entity { get; }
         public IProductBuffer Buffer { get; }
-        public IInputBufferPriorityProvider PriorityProvider { get; }
+        public TProvider PriorityProvider { get; }
+    }
+
+    public partial class RegisteredInputBuffer : RegisteredBuffer<IInputBufferPriorityProvider>
+    {
+        public RegisteredInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider)
+            : base(entity, buffer, priorityProvider) { }
+
+        /// <summary>Deliveries on their way to the buffer.</summary>
+        public List<Jobs.CargoDeliveryJob> PendingDeliveries { get; } = new List<Jobs.CargoDeliveryJob>();
         public BufferStrategy GetPriority(Quantity pendingQuantity) => PriorityProvider.GetInputPriority(Buffer, pendingQuantity);
     }
 
-    /// <summary>The buffers vehicles deliver to: at most one input buffer per entity and product.</summary>
+    /// <summary>What a vehicle asks a buffer it would take products from.</summary>
+    public readonly partial struct OutputPriorityRequest
+    {
+        public readonly IProductBuffer Buffer;
+        public readonly Quantity PendingQuantity;
+
+        public OutputPriorityRequest(IProductBuffer buffer, Quantity pendingQuantity)
+        {
+            Buffer = buffer;
+            PendingQuantity = pendingQuantity;
+        }
+    }
+
+    public partial interface IOutputBufferPriorityProvider
+    {
+        BufferStrategy GetOutputPriority(OutputPriorityRequest request);
+    }
+
+    public partial class RegisteredOutputBuffer : RegisteredBuffer<IOutputBufferPriorityProvider>
+    {
+        public RegisteredOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider)
+            : base(entity, buffer, priorityProvider) { }
+    }
+
+    /// <summary>The buffers vehicles deliver to and take from: at most one of each per entity and product.</summary>
     public partial interface IVehicleBuffersRegistry
     {
         bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider);
-        bool TryUnregisterInputBuffer(IProductBuffer buffer);
+        /// <summary>When <paramref name="cancelPendingDeliveries"/>, the deliveries on their way to the buffer are cancelled.</summary>
+        bool TryUnregisterInputBuffer(IProductBuffer buffer, bool cancelPendingDeliveries = false);
         Option<RegisteredInputBuffer> TryGetInputBuffer(IStaticEntity entity, ProductProto product);
+        bool TryRegisterOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider);
+        bool TryUnregisterOutputBuffer(IProductBuffer buffer);
+        Option<RegisteredOutputBuffer> TryGetOutputBuffer(IStaticEntity entity, ProductProto product);
     }
 
     public partial class VehicleBuffersRegistry : IVehicleBuffersRegistry
     {
         private readonly List<RegisteredInputBuffer> m_inputBuffers = new List<RegisteredInputBuffer>();
+        private readonly List<RegisteredOutputBuffer> m_outputBuffers = new List<RegisteredOutputBuffer>();
 
         public IEnumerable<RegisteredInputBuffer> InputBuffers => m_inputBuffers;
+        public IEnumerable<RegisteredOutputBuffer> OutputBuffers => m_outputBuffers;
 
         public bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider)
         {
@@ -145,12 +185,37 @@ namespace Mafi.Core.Vehicles
             return true;
         }
 
-        public bool TryUnregisterInputBuffer(IProductBuffer buffer) => m_inputBuffers.RemoveAll(r => r.Buffer == buffer) > 0;
+        public bool TryUnregisterInputBuffer(IProductBuffer buffer, bool cancelPendingDeliveries = false)
+        {
+            RegisteredInputBuffer registered = m_inputBuffers.FirstOrDefault(r => r.Buffer == buffer);
+            if (registered == null) return false;
+            m_inputBuffers.Remove(registered);
+            if (cancelPendingDeliveries)
+                foreach (Jobs.CargoDeliveryJob job in registered.PendingDeliveries.ToList()) job.Vehicle.CancelJob(job);
+            return true;
+        }
 
         public Option<RegisteredInputBuffer> TryGetInputBuffer(IStaticEntity entity, ProductProto product) =>
             m_inputBuffers.FirstOrDefault(r => r.Entity == entity && r.Buffer.Product == product);
 
+        public bool TryRegisterOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider)
+        {
+            if (entity == null || buffer == null || priorityProvider == null) return false;
+            if (m_outputBuffers.Any(r => r.Buffer == buffer || (r.Entity == entity && r.Buffer.Product == buffer.Product))) return false;
+            m_outputBuffers.Add(new RegisteredOutputBuffer(entity, buffer, priorityProvider));
+            return true;
+        }
+
+        public bool TryUnregisterOutputBuffer(IProductBuffer buffer) => m_outputBuffers.RemoveAll(r => r.Buffer == buffer) > 0;
+
+        public Option<RegisteredOutputBuffer> TryGetOutputBuffer(IStaticEntity entity, ProductProto product) =>
+            m_outputBuffers.FirstOrDefault(r => r.Entity == entity && r.Buffer.Product == product);
+
         /// <summary>Forgets every buffer (the game does so on load).</summary>
-        public void Clear() => m_inputBuffers.Clear();
+        public void Clear()
+        {
+            m_inputBuffers.Clear();
+            m_outputBuffers.Clear();
+        }
     }
 }

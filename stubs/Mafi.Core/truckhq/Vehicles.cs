@@ -92,8 +92,12 @@ namespace Mafi.Core.Vehicles
 
         public void CancelAllJobsAndResetState()
         {
-            foreach (VehicleJob job in m_jobs.ToList()) job.OnCancel();
-            m_jobs.Clear();
+            foreach (VehicleJob job in m_jobs.ToList()) CancelJob(job);
+        }
+
+        public void CancelJob(VehicleJob job)
+        {
+            if (m_jobs.Remove(job)) job.OnCancel();
         }
 
         /// <summary>One simulation step: the first job does its step and leaves the queue once done.</summary>
@@ -101,7 +105,11 @@ namespace Mafi.Core.Vehicles
         {
             if (!IsSpawned || m_jobs.IsEmpty) return;
             VehicleJob job = m_jobs.First;
-            if (job.DoStep()) m_jobs.Remove(job);
+            if (job.DoStep())
+            {
+                m_jobs.Remove(job);
+                job.OnDone();
+            }
         }
 
         /// <summary>Drives one step towards the target; true once there.</summary>
@@ -221,6 +229,22 @@ namespace Mafi.Core.Vehicles.Trucks
     }
 }
 
+namespace Mafi.Core.Vehicles.TreePlanters
+{
+    public partial class TreePlanter : Vehicle
+    {
+        public TreePlanter(EntityId id, DynamicEntityProto proto, FuelTankProto fuelTank = null) : base(id, proto, fuelTank) { }
+    }
+}
+
+namespace Mafi.Core.Vehicles.TreeHarvesters
+{
+    public partial class TreeHarvester : Vehicle
+    {
+        public TreeHarvester(EntityId id, DynamicEntityProto proto, FuelTankProto fuelTank = null) : base(id, proto, fuelTank) { }
+    }
+}
+
 namespace Mafi.Core.Vehicles.Jobs
 {
     using Mafi.Core.Vehicles.Trucks;
@@ -236,6 +260,7 @@ namespace Mafi.Core.Vehicles.Jobs
         /// <summary>One simulation step; true when the job is done.</summary>
         protected internal abstract bool DoStep();
         protected internal virtual void OnCancel() { }
+        protected internal virtual void OnDone() { }
     }
 
     /// <summary>Drives the vehicle to its goal.</summary>
@@ -261,6 +286,13 @@ namespace Mafi.Core.Vehicles.Jobs
     /// <summary>Makes the jobs of vehicles waiting in a queue at a building.</summary>
     public partial class VehicleQueueJobFactory { }
 
+    /// <summary>Vehicles waiting in line at their owner (a building), first come first served.</summary>
+    public partial class VehicleQueue<TVehicle, TOwner> where TVehicle : Vehicle
+    {
+        public VehicleQueue(TOwner owner) { Owner = owner; }
+        public TOwner Owner { get; }
+    }
+
     /// <summary>Drives a truck to a registered input buffer and unloads its cargo there.</summary>
     public partial class CargoDeliveryJob : VehicleJob
     {
@@ -273,6 +305,7 @@ namespace Mafi.Core.Vehicles.Jobs
             Cargo = cargo;
             Target = target;
             m_onDelivered = onDelivered;
+            target.PendingDeliveries.Add(this);
         }
 
         public ProductQuantity Cargo { get; }
@@ -295,12 +328,17 @@ namespace Mafi.Core.Vehicles.Jobs
             return true;
         }
 
+        protected internal override void OnCancel() => Target.PendingDeliveries.Remove(this);
+        protected internal override void OnDone() => Target.PendingDeliveries.Remove(this);
+
         public partial class Factory
         {
             public Option<CargoDeliveryJob> EnqueueJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered)
             {
                 var job = new CargoDeliveryJob(truck, cargo, target, onDelivered);
-                return truck.TryEnqueueJob(job) ? job : Option<CargoDeliveryJob>.None;
+                if (truck.TryEnqueueJob(job)) return job;
+                job.OnCancel();
+                return Option<CargoDeliveryJob>.None;
             }
         }
     }
