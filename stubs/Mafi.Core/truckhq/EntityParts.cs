@@ -1,4 +1,4 @@
-// Stand-in for the host game's entity parts the Truck HQ touches outside the vehicles (phantom product, entity titles, static entity state and path-finding targets, storages, ports).
+// Stand-in for the host game's entity parts the Truck HQ touches outside the vehicles (entity titles, static entity state and path-finding targets, storages, ports).
 using System;
 using System.Runtime.CompilerServices;
 using Mafi.Collections;
@@ -6,17 +6,6 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
-
-namespace Mafi.Core.Products
-{
-    public partial class ProductProto
-    {
-        /// <summary>The product that stands for "nothing".</summary>
-        public static readonly ProductProto Phantom = new ProductProto(new Proto.ID("__PHANTOM__"), Str.Empty);
-        public bool IsPhantom => ReferenceEquals(this, Phantom);
-        public ProductQuantity WithQuantity(Quantity quantity) => new ProductQuantity(this, quantity);
-    }
-}
 
 namespace Mafi.Core.Entities
 {

@@ -42,11 +42,6 @@ namespace Mafi.Core.Vehicles
 
         private readonly Lyst<VehicleJob> m_jobs = new Lyst<VehicleJob>();
 
-        protected Vehicle(EntityId id, DynamicEntityProto proto, FuelTankProto fuelTank = null) : base(id, proto)
-        {
-            if (fuelTank != null) FuelTank = new FuelTank(fuelTank);
-        }
-
         public Tile2f Position2f { get; private set; }
         public AngleDegrees1f Direction { get; private set; }
         public bool IsSpawned { get; private set; }
@@ -55,7 +50,9 @@ namespace Mafi.Core.Vehicles
         /// <summary>The building the vehicle is inside of, if any.</summary>
         public Option<IStaticEntity> LayoutEntity { get; set; }
         public ulong ZoneMask { get; set; } = LogisticsZone.DEFAULT_ZONE_MASK;
-        public Option<FuelTank> FuelTank { get; }
+        private FuelTank m_fuelTank;
+        /// <summary>The tank made from <see cref="FuelTankProto"/>; none for a vehicle that burns no fuel.</summary>
+        public Option<FuelTank> FuelTank => FuelTankProto == null ? Option<FuelTank>.None : (m_fuelTank ??= new FuelTank(FuelTankProto));
         public VehicleMaintenance Maintenance { get; } = new VehicleMaintenance();
 
         public bool HasJobs => m_jobs.IsNotEmpty;
@@ -132,18 +129,6 @@ namespace Mafi.Core.Vehicles
         public Quantity AddFuelAsMuchAs(ProductQuantity fuel) => FuelTank.HasValue ? FuelTank.Value.AddAsMuchAs(fuel) : fuel.Quantity;
     }
 
-    public partial class FuelTankProto
-    {
-        public FuelTankProto(ProductProto product, Quantity capacity)
-        {
-            Product = product;
-            Capacity = capacity;
-        }
-
-        public ProductProto Product { get; }
-        public Quantity Capacity { get; }
-    }
-
     public partial class FuelTank
     {
         public FuelTank(FuelTankProto proto) { Proto = proto; }
@@ -215,12 +200,8 @@ namespace Mafi.Core.Vehicles.Trucks
 {
     public partial class Truck : Vehicle
     {
-        public Truck(EntityId id, DynamicEntityProto proto, Quantity cargoCapacity, FuelTankProto fuelTank = null) : base(id, proto, fuelTank)
-        {
-            Cargo = new VehicleCargo(cargoCapacity);
-        }
-
-        public VehicleCargo Cargo { get; }
+        private VehicleCargo m_cargo;
+        public VehicleCargo Cargo => m_cargo ??= new VehicleCargo(CargoCapacity);
         /// <summary>Raised when a delivery found no room for the cargo.</summary>
         public bool IsCannotDeliverNotificationActive { get; private set; }
 
