@@ -210,22 +210,6 @@ namespace Mafi.Core.Vehicles.Trucks
     }
 }
 
-namespace Mafi.Core.Vehicles.TreePlanters
-{
-    public partial class TreePlanter : Vehicle
-    {
-        public TreePlanter(EntityId id, DynamicEntityProto proto, FuelTankProto fuelTank = null) : base(id, proto, fuelTank) { }
-    }
-}
-
-namespace Mafi.Core.Vehicles.TreeHarvesters
-{
-    public partial class TreeHarvester : Vehicle
-    {
-        public TreeHarvester(EntityId id, DynamicEntityProto proto, FuelTankProto fuelTank = null) : base(id, proto, fuelTank) { }
-    }
-}
-
 namespace Mafi.Core.Vehicles.Jobs
 {
     using Mafi.Core.Vehicles.Trucks;
