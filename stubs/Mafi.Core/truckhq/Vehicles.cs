@@ -60,7 +60,6 @@ namespace Mafi.Core.Vehicles
         /// <summary>A job other than plain driving.</summary>
         public bool HasTrueJob => m_jobs.Any(j => j.IsTrueJob);
         public bool IsNavigating => m_jobs.IsNotEmpty && m_jobs.First.IsNavigating;
-        public IEnumerable<VehicleJob> Jobs => m_jobs;
 
         public void AssignTo(IEntity owner) => AssignedTo = Option.Create(owner);
         public void UnassignFromOwner() => AssignedTo = Option<IEntity>.None;
@@ -141,13 +140,6 @@ namespace Mafi.Core.Vehicles
             Quantity added = fuel.Quantity.Min(Proto.Capacity - Quantity).Max(Quantity.Zero);
             Quantity += added;
             return fuel.Quantity - added;
-        }
-
-        public Quantity RemoveAsMuchAs(Quantity quantity)
-        {
-            Quantity removed = quantity.Min(Quantity);
-            Quantity -= removed;
-            return removed;
         }
     }
 
