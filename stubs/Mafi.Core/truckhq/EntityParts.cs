@@ -1,11 +1,8 @@
 // Stand-in for the host game's entity parts the Truck HQ touches outside the vehicles (entity titles, static entity state and path-finding targets, storages, ports).
-using System;
 using System.Runtime.CompilerServices;
 using Mafi.Collections;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
-using Mafi.Core.Products;
-using Mafi.Core.Prototypes;
 
 namespace Mafi.Core.Entities
 {
@@ -66,9 +63,4 @@ namespace Mafi.Core.Ports.Io
         public IoPort(char name) { Name = name; }
         public char Name { get; }
     }
-}
-
-namespace Mafi.Core.Factory.Transports
-{
-    public partial class TransportProto { }
 }
