@@ -2,6 +2,7 @@ using System.Reflection;
 using GameplayPP;
 using HarmonyLib;
 using Mafi;
+using Mafi.Core;
 using Mafi.Collections;
 using Mafi.Core.Entities;
 using Mafi.Core.Factory.Machines;

@@ -7,6 +7,7 @@ using GameplayPP;
 using HarmonyLib;
 using Mafi;
 using Mafi.Base;
+using Mafi.Core;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
