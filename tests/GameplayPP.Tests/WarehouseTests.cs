@@ -5,6 +5,7 @@ using System.Linq;
 using HarmonyLib;
 using Mafi.Base;
 using Mafi.Core.Buildings.Storages;
+using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Products;
