@@ -124,7 +124,6 @@ namespace GameplayPP
                 m_harmony = new Harmony("com.gameplay-plus-plus.mod");
 
                 // 1. Must run FIRST.
-                VanillaCompatPatch.Apply(m_harmony);
                 VehiclesConnectivityCompatPatch.Apply(m_harmony);
 
                 // 2. Custom entity icons.
@@ -183,6 +182,7 @@ namespace GameplayPP
                 ParkingHQEntityPatch.SetModPath(Manifest.RootDirectoryPath);
                 ParkingHQEntityPatch.Apply(m_harmony);
                 ParkingHQFreezePatch.Apply(m_harmony);
+                ParkingQueueEntryPatch.Apply(m_harmony);
                 ParkingInspectorRedirect.Apply(m_harmony);
                 ExcavatorParkingEntityPatch.Apply(m_harmony);
 

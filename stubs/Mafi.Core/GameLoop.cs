@@ -73,6 +73,11 @@ namespace Mafi.Core.SaveGame
         string GameName { get; }
         event Action OnSaveStart;
     }
+}
+
+namespace Mafi.Core.Game
+{
+    using Mafi.Core.SaveGame;
 
     /// <summary>Saves the game: tells the listeners a save starts, writes it, and tells them it is done (true on success).</summary>
     public partial class SaveManager : ISaveManager

@@ -6,6 +6,7 @@ using Mafi;
 using Mafi.Base;
 using Mafi.Core;
 using Mafi.Core.Entities;
+using Mafi.Core.Game;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
