@@ -10,7 +10,6 @@ using Mafi.Core.Factory;
 using Mafi.Core.GameLoop;
 using Mafi.Unity;
 using Mafi.Unity.Entities;
-using Mafi.Unity.InputControl.Entities;
 using HarmonyLib;
 using UnityEngine;
 

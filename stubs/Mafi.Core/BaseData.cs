@@ -24,10 +24,10 @@ namespace Mafi.Base
                 Ids.Products.HeavyOil, Ids.Products.Exhaust })
                 db.Add(new FluidProductProto(id, Proto.CreateStr(id, id.Value)));
 
-            db.Add(new IoPortShapeProto(Ids.IoPortShapes.Pipe, Proto.CreateStr(Ids.IoPortShapes.Pipe, "Pipe"), '@'));
-            db.Add(new IoPortShapeProto(Ids.IoPortShapes.LooseMaterialConveyor, Proto.CreateStr(Ids.IoPortShapes.LooseMaterialConveyor, "Conveyor"), '~'));
-            db.Add(new IoPortShapeProto(Ids.IoPortShapes.FlatConveyor, Proto.CreateStr(Ids.IoPortShapes.FlatConveyor, "Flat conveyor"), '#'));
-            db.Add(new IoPortShapeProto(Ids.IoPortShapes.MoltenMetalChannel, Proto.CreateStr(Ids.IoPortShapes.MoltenMetalChannel, "Molten channel"), '\''));
+            db.Add(new IoPortShapeProto(Ids.IoPortShapes.Pipe, Proto.CreateStr(Ids.IoPortShapes.Pipe, "Pipe"), '@') { AllowedProductType = FluidProductProto.ProductType });
+            db.Add(new IoPortShapeProto(Ids.IoPortShapes.LooseMaterialConveyor, Proto.CreateStr(Ids.IoPortShapes.LooseMaterialConveyor, "Conveyor"), '~') { AllowedProductType = LooseProductProto.ProductType });
+            db.Add(new IoPortShapeProto(Ids.IoPortShapes.FlatConveyor, Proto.CreateStr(Ids.IoPortShapes.FlatConveyor, "Flat conveyor"), '#') { AllowedProductType = CountableProductProto.ProductType });
+            db.Add(new IoPortShapeProto(Ids.IoPortShapes.MoltenMetalChannel, Proto.CreateStr(Ids.IoPortShapes.MoltenMetalChannel, "Molten channel"), '\'') { AllowedProductType = MoltenProductProto.ProductType });
 
             db.Add(new ToolbarCategoryProto(Ids.ToolbarCategories.Transports_Molten, Proto.CreateStr(Ids.ToolbarCategories.Transports_Molten, "Molten"),
                 10f, "Assets/Unity/UserInterface/Toolbar/Molten.svg", true, "", null, null, null));

@@ -121,8 +121,6 @@ namespace Mafi.Core.Entities.Static.Layout
         }
     }
 
-    public enum IoPortType { Input, Output, Any }
-
     /// <summary>A port of a layout: its name letter, tile, outward direction, flow and shape.</summary>
     public partial class IoPortTemplate
     {
@@ -305,6 +303,8 @@ namespace Mafi.Core.Entities.Static.Layout
 
 namespace Mafi.Core.Ports.Io
 {
+    public enum IoPortType { Input, Output, Any }
+
     /// <summary>The kind of a port (pipe, conveyor, ...), written in layouts as its character.</summary>
     public partial class IoPortShapeProto : Proto
     {

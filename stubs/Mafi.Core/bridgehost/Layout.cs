@@ -1,24 +1,16 @@
-// Stand-in for the host game's layout of built entities (namespaces Mafi.Core.Entities.Static*): occupied tiles, centre tile, ports and add requests.
+// Stand-in for the host game's layout of built entities (namespaces Mafi.Core.Entities.Static*): centre tile, occupied tiles and ports of placed entities, and add requests.
 using System;
-using System.Linq;
 using Mafi.Collections.ImmutableCollections;
+using Mafi.Core;
 using Mafi.Collections.ReadonlyCollections;
 using Mafi.Core.Entities.Static.Layout;
+using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
-using Mafi.Core.Prototypes;
+using Mafi.Core.Products;
 
 namespace Mafi.Core.Entities.Static.Layout
 {
-    /// <summary>A tile an entity covers, relative to its centre tile.</summary>
-    public readonly partial struct OccupiedTileRelative
-    {
-        public readonly RelTile2i RelCoord;
-        public OccupiedTileRelative(RelTile2i relCoord) { RelCoord = relCoord; }
-    }
-
-    public partial interface ILayoutEntityProto : IProto { }
-
-    /// <summary>A request to place a layout entity: its proto, origin tile and the tiles it would cover.</summary>
+    /// <summary>A request to place a layout entity: its proto, origin tile and the tiles it would cover, relative to the origin.</summary>
     public partial class LayoutEntityAddRequest
     {
         public LayoutEntityAddRequest(ILayoutEntityProto proto, Tile3i origin, ReadOnlyArray<OccupiedTileRelative> occupiedTiles)
@@ -39,32 +31,40 @@ namespace Mafi.Core.Entities.Static
     public partial interface IStaticEntity
     {
         Tile3i CenterTile { get; }
+        /// <summary>Relative to the centre tile.</summary>
         ImmutableArray<OccupiedTileRelative> OccupiedTiles { get; }
         bool IsConstructed { get; }
     }
 
     public abstract partial class StaticEntity
     {
-        public Tile3i CenterTile { get; set; }
-        public ImmutableArray<OccupiedTileRelative> OccupiedTiles { get; set; } = ImmutableArray<OccupiedTileRelative>.Empty;
+        public Tile3i CenterTile { get; protected set; }
+        public ImmutableArray<OccupiedTileRelative> OccupiedTiles { get; protected set; } = ImmutableArray<OccupiedTileRelative>.Empty;
         public bool IsConstructed { get; set; }
     }
 
-    /// <summary>A static entity with a layout: it carries the ports its layout declares, placed around its centre tile.</summary>
-    public abstract partial class LayoutEntity : StaticEntity
+    /// <summary>
+    /// A static entity placed from its proto's layout: the layout's tiles and ports are laid around
+    /// the centre tile (layout tile (w/2, h/2) is the centre). It takes in nothing unless a
+    /// subclass says otherwise.
+    /// </summary>
+    public abstract partial class LayoutEntity : StaticEntity, IEntityWithPorts
     {
-        protected LayoutEntity(EntityId id, StaticEntityProto proto) : base(id, proto) { }
-
-        public ImmutableArray<IoPort> Ports { get; private set; } = ImmutableArray<IoPort>.Empty;
-
-        /// <summary>Adds a port at the given offset from the centre tile; ports keep their order of addition.</summary>
-        public IoPort AddPort(char name, IoPortType type, IoPortShapeProto shape, RelTile3i relPosition, Direction90 direction)
+        protected LayoutEntity(EntityId id, LayoutEntityProto proto, Tile3i centerTile) : base(id, proto)
         {
-            if (Ports.Any(p => p.Name == name)) throw new InvalidOperationException($"Port '{name}' already exists.");
-            var port = new IoPort((Ports.IEntityWithPorts)this, name, type, shape, CenterTile + relPosition, direction);
-            Ports = Ports.Add(port);
-            return port;
+            CenterTile = centerTile;
+            EntityLayout layout = proto.Layout;
+            int hx = layout.LayoutSize.X / 2, hy = layout.LayoutSize.Y / 2;
+            OccupiedTiles = layout.OccupiedTiles.Map(t => new OccupiedTileRelative(new RelTile2i(t.RelCoord.X - hx, t.RelCoord.Y - hy),
+                t.FromHeightRel, t.ToHeightRelExcl, t.VehicleSurfaceHeight, t.IsVehicleSurface));
+            Ports = layout.Ports.Map(t => new IoPort(this, t.Name, t.Type, t.Shape,
+                centerTile + new RelTile3i(t.RelativePosition.X - hx, t.RelativePosition.Y - hy, t.RelativePosition.Z),
+                Direction90.FromStep(t.Direction)));
         }
+
+        public ImmutableArray<IoPort> Ports { get; }
+
+        public virtual Quantity ReceiveAsMuchAs(ProductQuantity pq, IoPort sourcePort) => pq.Quantity;
     }
 }
 
@@ -109,6 +109,11 @@ namespace Mafi
         public static readonly Direction90 MinusX = new Direction90(2);
         public static readonly Direction90 MinusY = new Direction90(3);
 
+        /// <summary>The direction of a unit step along one axis.</summary>
+        public static Direction90 FromStep(RelTile2i step) =>
+            step.X > 0 ? PlusX : step.Y > 0 ? PlusY : step.X < 0 ? MinusX : step.Y < 0 ? MinusY
+            : throw new ArgumentException("A zero step has no direction.");
+
         public RelTile3i ToTileDirection() => m_index switch
         {
             0 => new RelTile3i(1, 0, 0),
@@ -120,5 +125,16 @@ namespace Mafi
         public bool Equals(Direction90 o) => m_index == o.m_index;
         public override bool Equals(object obj) => obj is Direction90 d && Equals(d);
         public override int GetHashCode() => m_index;
+    }
+
+    public readonly partial struct ColorRgba : IEquatable<ColorRgba>
+    {
+        public readonly byte R, G, B, A;
+        public ColorRgba(byte r, byte g, byte b, byte a = 255) { R = r; G = g; B = b; A = a; }
+        public static readonly ColorRgba Yellow = new ColorRgba(255, 255, 0);
+        public bool Equals(ColorRgba o) => R == o.R && G == o.G && B == o.B && A == o.A;
+        public override bool Equals(object obj) => obj is ColorRgba c && Equals(c);
+        public override int GetHashCode() => (R << 24) | (G << 16) | (B << 8) | A;
+        public override string ToString() => $"#{R:X2}{G:X2}{B:X2}{A:X2}";
     }
 }

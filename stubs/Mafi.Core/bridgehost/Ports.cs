@@ -1,9 +1,9 @@
 // Stand-in for the host game's entity ports (namespaces Mafi.Core.Ports*): ports of layout entities, their shapes and the transfer through a connection.
 using Mafi.Collections.ImmutableCollections;
+using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
-using Mafi.Core.Prototypes;
 
 namespace Mafi.Core.Ports
 {
@@ -23,19 +23,10 @@ namespace Mafi.Core.Ports
 
 namespace Mafi.Core.Ports.Io
 {
-    public enum IoPortType { Input, Output, Any }
-
-    /// <summary>The kind of port (belt, pipe, ...): its layout char and the product type it carries.</summary>
-    public partial class IoPortShapeProto : Proto
+    public partial class IoPortShapeProto
     {
-        public IoPortShapeProto(ID id, Str strings, char layoutChar, ProductType allowedProductType) : base(id, strings)
-        {
-            LayoutChar = layoutChar;
-            AllowedProductType = allowedProductType;
-        }
-
-        public char LayoutChar { get; }
-        public ProductType AllowedProductType { get; }
+        /// <summary>The kind of product the shape carries.</summary>
+        public ProductType AllowedProductType { get; set; }
     }
 
     public sealed partial class IoPort

@@ -2,6 +2,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using Mafi.Collections.ImmutableCollections;
+using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Entities.Static.Layout;
@@ -24,23 +25,10 @@ namespace Mafi.Core.Buildings.Storages
 {
     public enum LogisticsControl { Disabled, Enabled }
 
-    public partial class StorageProto : StaticEntityProto, ILayoutEntityProto
-    {
-        public StorageProto(Proto.ID id, Str strings, Quantity capacity, Func<ProductProto, bool> productsFilter) : base(id, strings)
-        {
-            Capacity = capacity;
-            ProductsFilter = productsFilter;
-        }
-
-        public Quantity Capacity { get; }
-        public Func<ProductProto, bool> ProductsFilter { get; }
-        public bool IsProductSupported(ProductProto product) => product != null && (ProductsFilter == null || ProductsFilter(product));
-    }
-
     /// <summary>Holds one product up to the proto's capacity; takes it in through its ports and sends it out through connected output ports.</summary>
     public abstract partial class StorageBase : LayoutEntity, IEntityWithPorts, IEntityWithPortsEarlyExit
     {
-        protected StorageBase(EntityId id, StorageProto proto, EntityContext context) : base(id, proto) { Context = context; }
+        protected StorageBase(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context) : base(id, proto, centerTile) { Context = context; }
 
         public new StorageProto Prototype => (StorageProto)base.Prototype;
         public EntityContext Context { get; }
@@ -96,7 +84,7 @@ namespace Mafi.Core.Buildings.Storages
         private LogisticsControl m_logisticsInputControl = LogisticsControl.Enabled;
         private LogisticsControl m_logisticsOutputControl = LogisticsControl.Enabled;
 
-        public Storage(EntityId id, StorageProto proto, EntityContext context) : base(id, proto, context) { }
+        public Storage(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context) : base(id, proto, centerTile, context) { }
 
         /// <summary>Whether vehicles may bring products to this storage.</summary>
         public LogisticsControl LogisticsInputControl
