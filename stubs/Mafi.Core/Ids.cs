@@ -50,10 +50,10 @@ namespace Mafi.Base
 
         public static partial class IoPortShapes
         {
-            public static readonly Proto.ID Pipe = new Proto.ID("PipeShape");
-            public static readonly Proto.ID LooseMaterialConveyor = new Proto.ID("LooseMaterialConveyorShape");
-            public static readonly Proto.ID FlatConveyor = new Proto.ID("FlatConveyorShape");
-            public static readonly Proto.ID MoltenMetalChannel = new Proto.ID("MoltenMetalChannelShape");
+            public static readonly Proto.ID Pipe = new Proto.ID("IoPortShape_Pipe");
+            public static readonly Proto.ID LooseMaterialConveyor = new Proto.ID("IoPortShape_LooseMaterialConveyor");
+            public static readonly Proto.ID FlatConveyor = new Proto.ID("IoPortShape_FlatConveyor");
+            public static readonly Proto.ID MoltenMetalChannel = new Proto.ID("IoPortShape_MoltenMetalChannel");
         }
 
         public static partial class Transports
