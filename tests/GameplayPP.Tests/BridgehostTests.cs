@@ -53,10 +53,10 @@ namespace GameplayPP.Tests
             var ports = (IEntityWithPorts)host;
 
             // Fluid goes to extra slot 0 up to its capacity; another fluid is refused; loose goods go to the core slot.
-            Assert.Equal(new Quantity(50), ports.ReceiveAsMuchAs(new ProductQuantity(water, new Quantity(250)), Port(host, 'C')));
+            Assert.Equal(new Quantity(50), ports.ReceiveAsMuchAsFromPort(new ProductQuantity(water, new Quantity(250)), Port(host, 'C').Data));
             Assert.Equal(new Quantity(BridgePortHostData.CAPACITY), BridgePortHostData.GetExtraBuffer(9101, 0).Quantity);
-            Assert.Equal(new Quantity(10), ports.ReceiveAsMuchAs(new ProductQuantity(Product(Ids.Products.Diesel), new Quantity(10)), Port(host, 'C')));
-            Assert.Equal(Quantity.Zero, ports.ReceiveAsMuchAs(new ProductQuantity(coal, new Quantity(40)), Port(host, 'A')));
+            Assert.Equal(new Quantity(10), ports.ReceiveAsMuchAsFromPort(new ProductQuantity(Product(Ids.Products.Diesel), new Quantity(10)), Port(host, 'C').Data));
+            Assert.Equal(Quantity.Zero, ports.ReceiveAsMuchAsFromPort(new ProductQuantity(coal, new Quantity(40)), Port(host, 'A').Data));
             Assert.Equal(new Quantity(40), host.CurrentQuantity);
 
             // Slot 1 leaves through B into the next host's loose input A; the core slot stays.
@@ -77,7 +77,7 @@ namespace GameplayPP.Tests
         [Fact]
         public void Extra_slots_stay_within_capacity_and_report_to_the_product_stats()
         {
-            var pm = new ProductsManager();
+            var pm = new ProductsManager(m_db);
             BridgePortHostData.SetProductsManager(pm);
             ProductProto coal = Product(Ids.Products.Coal);
             var buf = new BridgePortHostData.SecondaryBuffer(coal, new Quantity(200));

@@ -64,7 +64,7 @@ namespace Mafi.Core.Entities.Static
 
         public ImmutableArray<IoPort> Ports { get; }
 
-        public virtual Quantity ReceiveAsMuchAs(ProductQuantity pq, IoPort sourcePort) => pq.Quantity;
+        public virtual Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort) => pq.Quantity;
     }
 }
 

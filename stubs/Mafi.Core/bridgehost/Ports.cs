@@ -1,4 +1,4 @@
-// Stand-in for the host game's entity ports (namespaces Mafi.Core.Ports*): ports of layout entities, their shapes and the transfer through a connection.
+// Stand-in for the host game's entity ports (namespaces Mafi.Core.Ports*): the named ports of layout entities, linked through their port data.
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core;
 using Mafi.Core.Entities;
@@ -7,11 +7,9 @@ using Mafi.Core.Products;
 
 namespace Mafi.Core.Ports
 {
-    public partial interface IEntityWithPorts : IEntity
+    public partial interface IEntityWithPorts
     {
         ImmutableArray<IoPort> Ports { get; }
-        /// <summary>Takes what it can of pq arriving through sourcePort; returns what did not fit.</summary>
-        Quantity ReceiveAsMuchAs(ProductQuantity pq, IoPort sourcePort);
     }
 
     /// <summary>A receiver that can say early, before a transfer, that it takes nothing.</summary>
@@ -23,12 +21,7 @@ namespace Mafi.Core.Ports
 
 namespace Mafi.Core.Ports.Io
 {
-    public partial class IoPortShapeProto
-    {
-        /// <summary>The kind of product the shape carries.</summary>
-        public ProductType AllowedProductType { get; set; }
-    }
-
+    /// <summary>A named port of a layout entity, at a tile and facing out; Data is its link to another port.</summary>
     public sealed partial class IoPort
     {
         public IoPort(IEntityWithPorts ownerEntity, char name, IoPortType type, IoPortShapeProto shapePrototype, Tile3i position, Direction90 direction)
@@ -39,6 +32,7 @@ namespace Mafi.Core.Ports.Io
             ShapePrototype = shapePrototype;
             Position = position;
             Direction = direction;
+            Data = new IoPortData(ownerEntity);
         }
 
         public IEntityWithPorts OwnerEntity { get; }
@@ -47,42 +41,36 @@ namespace Mafi.Core.Ports.Io
         public IoPortShapeProto ShapePrototype { get; }
         public Tile3i Position { get; }
         public Direction90 Direction { get; }
+        public IoPortData Data { get; }
         public Option<IoPort> ConnectedPort { get; private set; }
 
         public bool IsConnected => ConnectedPort.HasValue;
         public bool IsConnectedAsOutput => IsConnected && Type != IoPortType.Input && ConnectedPort.Value.Type != IoPortType.Output;
 
-        /// <summary>Connects both ports to each other, dropping any earlier connection of either.</summary>
+        /// <summary>Links both ports to each other.</summary>
         public void ConnectTo(IoPort other)
         {
-            Disconnect();
-            other.Disconnect();
             ConnectedPort = other;
             other.ConnectedPort = this;
-        }
-
-        public void Disconnect()
-        {
-            if (!ConnectedPort.HasValue) return;
-            IoPort other = ConnectedPort.Value;
-            ConnectedPort = Option<IoPort>.None;
-            other.ConnectedPort = Option<IoPort>.None;
+            Data.ConnectTo(other.Data);
         }
     }
 
-    /// <summary>Sends through a port to whatever its connected port belongs to.</summary>
-    public readonly partial struct IoPortData
+    public partial class IoPortData
     {
-        public readonly IoPort Port;
-        public IoPortData(IoPort port) { Port = port; }
-
-        /// <summary>Hands pq to the connected entity; returns the quantity that was not sent.</summary>
-        public Quantity SendAsMuchAs(ProductQuantity pq)
+        /// <summary>The port's link as it is now: sending through it reaches the connected port's entity.</summary>
+        public IoPortData(IoPort port) : this(port.OwnerEntity)
         {
-            if (!Port.IsConnectedAsOutput) return pq.Quantity;
-            IoPort target = Port.ConnectedPort.Value;
-            if (target.OwnerEntity is IEntityWithPortsEarlyExit early && !early.CouldReceive(pq.Product)) return pq.Quantity;
-            return target.OwnerEntity.ReceiveAsMuchAs(pq, target);
+            if (port.IsConnected) ConnectedPort = port.ConnectedPort.Value.Data;
         }
+    }
+}
+
+namespace Mafi.Core.Factory.Transports
+{
+    public partial class Transport
+    {
+        /// <summary>A transport's end ports are its port data; it has no named layout ports.</summary>
+        public ImmutableArray<IoPort> Ports => ImmutableArray<IoPort>.Empty;
     }
 }

@@ -37,7 +37,7 @@ namespace Mafi.Core.Buildings.Storages
         public Quantity Capacity => Prototype.Capacity;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        Quantity IEntityWithPorts.ReceiveAsMuchAs(ProductQuantity pq, IoPort sourcePort)
+        Quantity IEntityWithPorts.ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort)
         {
             if (!Prototype.IsProductSupported(pq.Product)) return pq.Quantity;
             if (StoredProduct.HasValue && StoredProduct.Value != pq.Product) return pq.Quantity;
@@ -69,6 +69,7 @@ namespace Mafi.Core.Buildings.Storages
             foreach (IoPort port in Ports)
             {
                 if (!port.IsConnectedAsOutput || !StoredProduct.HasValue || !CurrentQuantity.IsPositive) continue;
+                if (port.ConnectedPort.Value.OwnerEntity is IEntityWithPortsEarlyExit target && !target.CouldReceive(StoredProduct.Value)) continue;
                 Quantity notSent = new IoPortData(port).SendAsMuchAs(new ProductQuantity(StoredProduct.Value, CurrentQuantity));
                 Quantity sent = CurrentQuantity - notSent;
                 CurrentQuantity -= sent;

@@ -5,6 +5,7 @@ using System.Linq;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Products;
 using Mafi.Localization;
+using Mafi.Unity.Ui;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using UnityEngine.UIElements;
@@ -25,18 +26,11 @@ namespace Mafi.Unity.UiToolkit.Component
         public static Px pt(this int v) => new Px(v * 4f / 3f);
     }
 
-    /// <summary>A UI component: one root element, with its children's roots under it.</summary>
     public partial class UiComponent
     {
-        public UiComponent() : this(new VisualElement()) { }
-        public UiComponent(VisualElement root) { RootElement = root; }
-
-        public VisualElement RootElement { get; }
         public IVisualElementScheduler Schedule => RootElement.schedule;
         public bool IsVisible => RootElement.resolvedStyle.display != DisplayStyle.None;
-
         public void SetVisible(bool visible) => RootElement.style.display = visible ? DisplayStyle.Flex : DisplayStyle.None;
-        public void Add(UiComponent child) => RootElement.Add(child.RootElement);
     }
 
     public static partial class UiComponentExtensions
@@ -57,6 +51,7 @@ namespace Mafi.Unity.UiToolkit.Library
     /// <summary>Children side by side, gap apart.</summary>
     public partial class Row : UiComponent
     {
+        public Row() { }
         public Row(Px gap) { Gap = gap; }
         public Px Gap { get; }
     }
@@ -77,23 +72,6 @@ namespace Mafi.Unity.UiToolkit.Library
     {
         /// <summary>A button that shows its icon and no text.</summary>
         public static readonly ButtonStyle IconOnly = new ButtonStyle(nameof(IconOnly));
-    }
-
-    /// <summary>A titled panel holding the given components.</summary>
-    public partial class PanelWithHeader : UiComponent
-    {
-        public PanelWithHeader(params UiComponent[] body)
-        {
-            foreach (UiComponent c in body) Add(c);
-        }
-
-        public LocStrFormatted TitleText { get; private set; }
-
-        public PanelWithHeader Title(LocStrFormatted title)
-        {
-            TitleText = title;
-            return this;
-        }
     }
 }
 
@@ -180,25 +158,18 @@ namespace Mafi.Unity.Ui.Library.Inspectors
     }
 
     /// <summary>The storage's inspector: a status panel and the stored product's bar, for the storage it shows.</summary>
-    public partial class StorageInspector : UiComponent
+    public partial class StorageInspector : BaseInspector<Storage>
     {
         private readonly BufferWithSlider m_buffer = new BufferWithSlider(true, true);
 
-        public StorageInspector()
+        public StorageInspector(UiContext context) : base(context)
         {
-            AddPanelWithHeader(new Label(LocStrFormatted.Empty));
+            AddPanelWithHeader(new UiToolkit.Library.Label(LocStrFormatted.Empty));
             AddPanelWithHeader(m_buffer);
             Schedule.Execute(Refresh).Every(100L);
         }
 
         public Storage Entity { get; set; }
-
-        protected PanelWithHeader AddPanelWithHeader(params UiComponent[] body)
-        {
-            var panel = new PanelWithHeader(body);
-            Add(panel);
-            return panel;
-        }
 
         private void Refresh()
         {

@@ -1,9 +1,7 @@
-// Stand-in for UnityEngine's 3D text component (TextMesh) and its text settings: the text and its settings are kept, nothing is drawn.
+// Stand-in for UnityEngine's 3D text component (TextMesh) and its text alignment: the text and its settings are kept, nothing is drawn.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextAlignment { Left, Center, Right }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public partial class TextMesh : Component
     {
