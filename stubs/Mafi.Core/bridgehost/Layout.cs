@@ -41,30 +41,22 @@ namespace Mafi.Core.Entities.Static
         public Tile3i CenterTile { get; protected set; }
         public ImmutableArray<OccupiedTileRelative> OccupiedTiles { get; protected set; } = ImmutableArray<OccupiedTileRelative>.Empty;
         public bool IsConstructed { get; set; }
-    }
 
-    /// <summary>
-    /// A static entity placed from its proto's layout: the layout's tiles and ports are laid around
-    /// the centre tile (layout tile (w/2, h/2) is the centre). It takes in nothing unless a
-    /// subclass says otherwise.
-    /// </summary>
-    public abstract partial class LayoutEntity : StaticEntity, IEntityWithPorts
-    {
-        protected LayoutEntity(EntityId id, LayoutEntityProto proto, Tile3i centerTile) : base(id, proto)
+        /// <summary>
+        /// Lays the proto's layout around the centre tile (layout tile (w/2, h/2) is the centre):
+        /// sets CenterTile and OccupiedTiles and returns the layout's ports, owned by portsOwner.
+        /// </summary>
+        protected ImmutableArray<IoPort> PlaceLayout(LayoutEntityProto proto, Tile3i centerTile, IEntityWithPorts portsOwner)
         {
             CenterTile = centerTile;
             EntityLayout layout = proto.Layout;
             int hx = layout.LayoutSize.X / 2, hy = layout.LayoutSize.Y / 2;
             OccupiedTiles = layout.OccupiedTiles.Map(t => new OccupiedTileRelative(new RelTile2i(t.RelCoord.X - hx, t.RelCoord.Y - hy),
                 t.FromHeightRel, t.ToHeightRelExcl, t.VehicleSurfaceHeight, t.IsVehicleSurface));
-            Ports = layout.Ports.Map(t => new IoPort(this, t.Name, t.Type, t.Shape,
+            return layout.Ports.Map(t => new IoPort(portsOwner, t.Name, t.Type, t.Shape,
                 centerTile + new RelTile3i(t.RelativePosition.X - hx, t.RelativePosition.Y - hy, t.RelativePosition.Z),
                 Direction90.FromStep(t.Direction)));
         }
-
-        public ImmutableArray<IoPort> Ports { get; }
-
-        public virtual Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort) => pq.Quantity;
     }
 }
 

@@ -25,13 +25,18 @@ namespace Mafi.Core.Buildings.Storages
 {
     public enum LogisticsControl { Disabled, Enabled }
 
-    /// <summary>Holds one product up to the proto's capacity; takes it in through its ports and sends it out through connected output ports.</summary>
-    public abstract partial class StorageBase : LayoutEntity, IEntityWithPorts, IEntityWithPortsEarlyExit
+    /// <summary>Holds one product up to the proto's capacity; takes it in through its layout's ports and sends it out through connected output ports.</summary>
+    public abstract partial class StorageBase : StaticEntity, IEntityWithPorts, IEntityWithPortsEarlyExit
     {
-        protected StorageBase(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context) : base(id, proto, centerTile) { Context = context; }
+        protected StorageBase(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context) : base(id, proto)
+        {
+            Context = context;
+            Ports = PlaceLayout(proto, centerTile, this);
+        }
 
         public new StorageProto Prototype => (StorageProto)base.Prototype;
         public EntityContext Context { get; }
+        public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
         public Option<ProductProto> StoredProduct { get; private set; }
         public Quantity CurrentQuantity { get; private set; }
         public Quantity Capacity => Prototype.Capacity;

@@ -1,4 +1,4 @@
-// Stand-in for the host game's entity views (namespace Mafi.Unity.Entities), their highlights, tile-to-world conversions (namespace Mafi.Unity) and the placement preview (namespace Mafi.Unity.InputControl.Factory).
+// Stand-in for the host game's entity highlights (namespace Mafi.Unity.Entities), tile-to-world conversions (namespace Mafi.Unity) and the placement preview (namespace Mafi.Unity.InputControl.Factory).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mafi.Core.Entities;
@@ -7,9 +7,6 @@ using UnityEngine;
 
 namespace Mafi.Unity.Entities
 {
-    /// <summary>The view of an entity: a behaviour on the entity's GameObject.</summary>
-    public partial class EntityMb : MonoBehaviour { }
-
     /// <summary>Keeps the colour highlights drawn over entities; each added highlight has its own handle.</summary>
     public partial class EntitiesRenderingManager
     {
