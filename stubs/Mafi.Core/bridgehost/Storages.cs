@@ -63,6 +63,15 @@ namespace Mafi.Core.Buildings.Storages
                 && CurrentQuantity < Capacity;
         }
 
+        /// <summary>Takes out up to max of the stored product; returns the quantity taken.</summary>
+        public Quantity RemoveAsMuchAs(Quantity max)
+        {
+            Quantity removed = max.Min(CurrentQuantity).Max(Quantity.Zero);
+            CurrentQuantity -= removed;
+            if (CurrentQuantity.IsZero) StoredProduct = Option<ProductProto>.None;
+            return removed;
+        }
+
         /// <summary>One simulation step: pushes the stored product out through the connected output ports.</summary>
         public void SimUpdate() => SendAllOutputsIfCan();
 
