@@ -13,6 +13,7 @@ using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Unity.Entities;
+using Mafi.Unity.InputControl.Factory;
 using UnityEngine;
 using Xunit;
 
@@ -173,6 +174,18 @@ namespace GameplayPP.Tests
             Assert.Equal(ColorRgba.Yellow, highlight.Color);
 
             BridgeHubHighlighter.ClearCandidate();
+            loop.InvokeSyncUpdate(new GameTime(0.02f, 0f, 1));
+            Assert.Empty(renderer.Highlights);
+
+            // While a hub preview is live the candidate outlasts its expiry; removing the preview drops it.
+            BridgeHubHighlighter.ApplyPatches(new Harmony("tests.bridgehost.highlighter"));
+            var preview = new LayoutEntityPreview();
+            preview.Initialize(m_hostProto);
+            BridgeHubHighlighter.ReportCandidate(entrance.Id.Value);
+            System.Threading.Thread.Sleep(300);
+            loop.InvokeSyncUpdate(new GameTime(0.02f, 0f, 1));
+            Assert.Single(renderer.Highlights);
+            preview.DestroyAndReturnToPool();
             loop.InvokeSyncUpdate(new GameTime(0.02f, 0f, 1));
             Assert.Empty(renderer.Highlights);
             BridgeHubHighlighter.Initialize(null, null, null);
