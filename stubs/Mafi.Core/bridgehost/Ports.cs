@@ -9,7 +9,8 @@ namespace Mafi.Core.Ports
 {
     public partial interface IEntityWithPorts
     {
-        ImmutableArray<IoPort> Ports { get; }
+        /// <summary>The named ports of the entity's layout; an entity whose layout is not placed has none.</summary>
+        ImmutableArray<IoPort> Ports => ImmutableArray<IoPort>.Empty;
     }
 
     /// <summary>A receiver that can say early, before a transfer, that it takes nothing.</summary>
@@ -63,14 +64,5 @@ namespace Mafi.Core.Ports.Io
         {
             if (port.IsConnected) ConnectedPort = port.ConnectedPort.Value.Data;
         }
-    }
-}
-
-namespace Mafi.Core.Factory.Transports
-{
-    public partial class Transport
-    {
-        /// <summary>A transport's end ports are its port data; it has no named layout ports.</summary>
-        public ImmutableArray<IoPort> Ports => ImmutableArray<IoPort>.Empty;
     }
 }

@@ -34,7 +34,6 @@ namespace Mafi.Core.Buildings.Storages
             Ports = PlaceLayout(proto, centerTile, this);
         }
 
-        public new StorageProto Prototype => (StorageProto)base.Prototype;
         public EntityContext Context { get; }
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
         public Option<ProductProto> StoredProduct { get; private set; }

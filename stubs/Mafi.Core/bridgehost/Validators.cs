@@ -1,4 +1,4 @@
-// Stand-in for the host game's entity validators (namespace Mafi.Core.Entities.Validators) and already-localized strings (namespace Mafi.Localization).
+// Stand-in for the host game's entity validators (namespace Mafi.Core.Entities.Validators) and their error texts (namespace Mafi.Localization).
 using Mafi.Localization;
 
 namespace Mafi.Core.Entities.Validators
@@ -26,17 +26,6 @@ namespace Mafi.Core.Entities.Validators
 
 namespace Mafi.Localization
 {
-    public static partial class LocalizationManager
-    {
-        /// <summary>A string that needs no translation: the text is its own translation under the given id.</summary>
-        public static LocStr CreateAlreadyLocalizedStr(string id, string text) => new LocStr(id, text);
-    }
-
-    public readonly partial struct LocStr
-    {
-        public LocStrFormatted AsFormatted => new LocStrFormatted(TranslatedString);
-    }
-
     public static partial class LocStrExtensions
     {
         /// <summary>Wraps an already translated text as a LocStr keyed by itself.</summary>
