@@ -137,6 +137,25 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
+        public void Host_views_get_the_texturer_and_the_port_markers_and_other_storages_do_not()
+        {
+            BridgePortHostVisualPatch.Apply(new Harmony("tests.bridgehost.visual"));
+            var factory = new Mafi.Unity.Entities.Static.StorageMbFactory(new Mafi.Unity.AssetsDb(Path.GetTempPath()));
+            Storage host = NewHost(9401, 0);
+            var unit = new Storage(new EntityId(9402), m_db.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit));
+
+            EntityMb hostView = factory.Create(host);
+            EntityMb unitView = factory.Create(unit);
+
+            Assert.NotNull(hostView.GetComponent<BridgePortHostTexturer>());
+            Assert.Same(host, hostView.GetComponent<BridgeHubPortMarkers>().Entity);
+            Assert.Null(unitView.GetComponent<BridgePortHostTexturer>());
+            Assert.Null(unitView.GetComponent<BridgeHubPortMarkers>());
+            Object.Destroy(hostView.gameObject);
+            Object.Destroy(unitView.gameObject);
+        }
+
+        [Fact]
         public void Texturer_puts_the_hub_texture_on_vertex_colour_meshes_but_not_on_the_icon()
         {
             BridgePortHostVisualPatch.SetModPath(Path.GetDirectoryName(typeof(BridgePortHostData).Assembly.Location));
