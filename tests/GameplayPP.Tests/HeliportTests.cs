@@ -7,6 +7,7 @@ using GameplayPP;
 using HarmonyLib;
 using Mafi;
 using Mafi.Base;
+using Mafi.Core;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
@@ -156,7 +157,7 @@ namespace GameplayPP.Tests
             Assert.False(without.PrototypesDb.TryGetProto<VehicleDepotProto>(HeliportHQData.HeliportHQId, out _));
         }
 
-        [Fact(Skip = "The stand-in layout parser does not know the HQ's ' * ' token yet")]
+        [Fact]
         public void Heliport_hq_builds_every_helicopter_tier_and_is_a_heliport_of_the_dispatcher()
         {
             var game = new StandIn.StandInGame(Directory.CreateTempSubdirectory().FullName);
