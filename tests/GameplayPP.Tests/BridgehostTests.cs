@@ -6,12 +6,14 @@ using Mafi.Base;
 using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles;
 using Mafi.Unity.Entities;
 using Mafi.Unity.InputControl.Factory;
 using UnityEngine;
@@ -174,6 +176,28 @@ namespace GameplayPP.Tests
             Assert.NotNull(body.sharedMaterial.mainTexture);
             Assert.Equal("Custom/VertexColor", icon.sharedMaterial.shader.name);
             Object.Destroy(go);
+        }
+
+        [Fact]
+        public void Vehicles_never_get_a_hosts_logistics_buffers_and_stale_hub_buffers_are_dropped()
+        {
+            BridgeHubVehicleAccess.ApplyPatches(new Harmony("tests.bridgehost.vehicles"));
+            var registry = new VehicleBuffersRegistry();
+            var entities = new EntitiesManager();
+            Storage host = NewHost(0, 0), other = new Storage(new EntityId(0), m_db.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit));
+            entities.AddEntity(host);
+            entities.AddEntity(other);
+            host.IsConstructed = true;
+            var provider = new StaticPriorityProvider(BufferStrategy.Ignore);
+            ProductProto coal = Product(Ids.Products.Coal);
+
+            Assert.False(registry.TryRegisterInputBuffer(host, new LogisticsBuffer(new Quantity(10), coal), provider));
+            Assert.True(registry.TryRegisterInputBuffer(host, new ProductBuffer(new Quantity(10), coal), provider));
+            Assert.True(registry.TryRegisterInputBuffer(other, new LogisticsBuffer(new Quantity(10), coal), provider));
+
+            BridgeHubVehicleAccess.Initialize(entities, registry);
+            BridgeHubVehicleAccess.SimUpdate();
+            Assert.Equal(new IStaticEntity[] { other }, registry.InputBuffers.Select(r => r.Entity).ToArray());
         }
 
         [Fact]

@@ -33,14 +33,11 @@ namespace Mafi.Core.Entities.Static
         Tile3i CenterTile { get; }
         /// <summary>Relative to the centre tile.</summary>
         ImmutableArray<OccupiedTileRelative> OccupiedTiles { get; }
-        bool IsConstructed { get; }
     }
 
     public abstract partial class StaticEntity
     {
-        public Tile3i CenterTile { get; protected set; }
         public ImmutableArray<OccupiedTileRelative> OccupiedTiles { get; protected set; } = ImmutableArray<OccupiedTileRelative>.Empty;
-        public bool IsConstructed { get; set; }
 
         /// <summary>
         /// Lays the proto's layout around the centre tile (layout tile (w/2, h/2) is the centre):

@@ -23,7 +23,7 @@ namespace Mafi.Core.Ports
 namespace Mafi.Core.Ports.Io
 {
     /// <summary>A named port of a layout entity, at a tile and facing out; Data is its link to another port.</summary>
-    public sealed partial class IoPort
+    public partial class IoPort
     {
         public IoPort(IEntityWithPorts ownerEntity, char name, IoPortType type, IoPortShapeProto shapePrototype, Tile3i position, Direction90 direction)
         {
@@ -33,16 +33,15 @@ namespace Mafi.Core.Ports.Io
             ShapePrototype = shapePrototype;
             Position = position;
             Direction = direction;
-            Data = new IoPortData(ownerEntity);
         }
 
         public IEntityWithPorts OwnerEntity { get; }
-        public char Name { get; }
         public IoPortType Type { get; }
         public IoPortShapeProto ShapePrototype { get; }
         public Tile3i Position { get; }
         public Direction90 Direction { get; }
-        public IoPortData Data { get; }
+        public IoPortData Data => m_data ??= new IoPortData(OwnerEntity);
+        private IoPortData m_data;
         public Option<IoPort> ConnectedPort { get; private set; }
 
         public bool IsConnected => ConnectedPort.HasValue;

@@ -129,11 +129,8 @@ namespace Mafi.Core.Buildings.Storages
     }
 
     /// <summary>A one-product buffer that vehicles fill or empty for a building.</summary>
-    public partial class LogisticsBuffer
+    public partial class LogisticsBuffer : ProductBuffer
     {
-        public LogisticsBuffer(Quantity capacity, ProductProto product) { Capacity = capacity; Product = product; }
-        public ProductProto Product { get; }
-        public Quantity Capacity { get; }
-        public Quantity Quantity { get; set; }
+        public LogisticsBuffer(Quantity capacity, ProductProto product) : base(capacity, product) { }
     }
 }

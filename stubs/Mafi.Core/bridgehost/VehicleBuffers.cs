@@ -1,23 +1,30 @@
-// Stand-in for the host game's registry of the buffers vehicles serve (namespace Mafi.Core.Vehicles): only the clean-up the bridge hub calls.
-using System.Collections.Generic;
+// Stand-in for the host game's registry of the buffers vehicles serve (namespace Mafi.Core.Vehicles): the clean-up of all of one entity's buffers and jobs.
+using System.Linq;
 using Mafi.Core.Entities.Static;
 
 namespace Mafi.Core.Vehicles
 {
     public partial interface IVehicleBuffersRegistry
     {
-        /// <summary>Cancels every vehicle job that goes to or from the entity.</summary>
+        /// <summary>Cancels every delivery on its way to the entity's buffers.</summary>
         void ClearAndCancelAllJobs(IStaticEntity entity);
         /// <summary>Drops every buffer of the entity from the registry.</summary>
         void UnregisterAllBuffers(IStaticEntity entity);
     }
 
-    public partial class VehicleBuffersRegistry : IVehicleBuffersRegistry
+    public partial class VehicleBuffersRegistry
     {
-        private readonly Dictionary<IStaticEntity, List<object>> m_buffers = new Dictionary<IStaticEntity, List<object>>();
-        private readonly Dictionary<IStaticEntity, List<object>> m_jobs = new Dictionary<IStaticEntity, List<object>>();
+        public void ClearAndCancelAllJobs(IStaticEntity entity)
+        {
+            foreach (RegisteredInputBuffer registered in m_inputBuffers.Where(r => r.Entity == entity).ToList())
+                foreach (Jobs.CargoDeliveryJob job in registered.PendingDeliveries.ToList())
+                    job.Vehicle.CancelJob(job);
+        }
 
-        public void ClearAndCancelAllJobs(IStaticEntity entity) => m_jobs.Remove(entity);
-        public void UnregisterAllBuffers(IStaticEntity entity) => m_buffers.Remove(entity);
+        public void UnregisterAllBuffers(IStaticEntity entity)
+        {
+            m_inputBuffers.RemoveAll(r => r.Entity == entity);
+            m_outputBuffers.RemoveAll(r => r.Entity == entity);
+        }
     }
 }
