@@ -15,8 +15,13 @@ using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
 using Mafi.Unity.Entities;
+using Mafi.Unity.Ui;
+using Mafi.Unity.Ui.Library.Inspectors;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
 using Mafi.Unity.InputControl.Factory;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace GameplayPP.Tests
@@ -117,6 +122,35 @@ namespace GameplayPP.Tests
             BridgePortHostData.OnHostRemoved(9201);
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configBefore);
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void Storage_inspector_shows_the_host_slots_for_a_host_and_its_own_panels_for_other_storages()
+        {
+            Storage host = NewHost(9501, 0);
+            var unit = new Storage(new EntityId(9502), m_db.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit));
+            BridgePortHostData.AssignExtraProduct(9501, 2, Product(Ids.Products.Water), new Quantity(BridgePortHostData.CAPACITY));
+            BridgePortHostData.GetExtraBuffer(9501, 2).StoreAsMuchAs(new Quantity(40));
+            var inspector = new StorageInspector(new UiContext());
+            var panel = new UnityEngine.UIElements.RuntimePanel(800, 600);
+            panel.visualTree.Add(inspector.RootElement);
+            var panels = inspector.Children.OfType<PanelWithHeader>().ToList();
+            PanelWithHeader fluidOut = panels.Single(p => p.TitleText.Value == "Fluid output (D)");
+            PanelWithHeader vanillaBar = panels.Single(p => p.Body.Children.OfType<BufferWithSlider>().Any());
+            bool Shown(UiComponent c) => c.RootElement.resolvedStyle.display != DisplayStyle.None;
+
+            inspector.Activate(host);
+            panel.Update(0);
+            Assert.True(Shown(fluidOut));
+            Assert.False(Shown(vanillaBar));
+            var bar = fluidOut.Body.Children.Single().Children.OfType<BufferWithSlider>().Single();
+            Assert.Equal(new Quantity(40), bar.Quantity);
+
+            inspector.Activate(unit);
+            panel.Update(20);
+            Assert.False(Shown(fluidOut));
+            Assert.True(Shown(vanillaBar));
+            BridgePortHostData.OnHostRemoved(9501);
         }
 
         [Fact]
