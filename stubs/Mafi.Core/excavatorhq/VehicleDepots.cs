@@ -24,7 +24,7 @@ namespace Mafi.Core.Buildings.VehicleDepots
     }
 
     /// <summary>A depot building: draws its proto's power through its electricity consumer while enabled.</summary>
-    public abstract partial class VehicleDepotBase : StaticEntity
+    public abstract partial class VehicleDepotBase : StaticEntity, IElectricityConsumingEntity
     {
         private IElectricityConsumer m_electricityConsumer;
 

@@ -67,10 +67,11 @@ namespace Mafi.Core.Vehicles
     public readonly partial struct BufferStrategy
     {
         public readonly int Priority;
-        public readonly Quantity Quantity;
+        /// <summary>None: as much as the buffer takes.</summary>
+        public readonly Quantity? Quantity;
         public readonly bool IsIgnored;
 
-        public BufferStrategy(int priority, Quantity quantity)
+        public BufferStrategy(int priority, Quantity? quantity)
         {
             Priority = priority;
             Quantity = quantity;
@@ -80,7 +81,7 @@ namespace Mafi.Core.Vehicles
         private BufferStrategy(bool ignored)
         {
             Priority = int.MaxValue;
-            Quantity = Quantity.Zero;
+            Quantity = Mafi.Quantity.Zero;
             IsIgnored = ignored;
         }
 
@@ -160,7 +161,8 @@ namespace Mafi.Core.Vehicles
     /// <summary>The buffers vehicles deliver to and take from: at most one of each per entity and product.</summary>
     public partial interface IVehicleBuffersRegistry
     {
-        bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider);
+        bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider,
+            bool notRead4 = false, bool notRead5 = false, bool notRead6 = false, bool notRead7 = false);
         /// <summary>When <paramref name="cancelPendingDeliveries"/>, the deliveries on their way to the buffer are cancelled.</summary>
         bool TryUnregisterInputBuffer(IProductBuffer buffer, bool cancelPendingDeliveries = false);
         Option<RegisteredInputBuffer> TryGetInputBuffer(IStaticEntity entity, ProductProto product);
@@ -177,7 +179,8 @@ namespace Mafi.Core.Vehicles
         public IEnumerable<RegisteredInputBuffer> InputBuffers => m_inputBuffers;
         public IEnumerable<RegisteredOutputBuffer> OutputBuffers => m_outputBuffers;
 
-        public bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider)
+        public bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider,
+            bool notRead4 = false, bool notRead5 = false, bool notRead6 = false, bool notRead7 = false)
         {
             if (entity == null || buffer == null || priorityProvider == null) return false;
             if (m_inputBuffers.Any(r => r.Buffer == buffer || (r.Entity == entity && r.Buffer.Product == buffer.Product))) return false;

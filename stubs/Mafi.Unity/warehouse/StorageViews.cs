@@ -23,7 +23,7 @@ namespace Mafi.Unity
         public AssetsDb(string rootPath) { m_rootPath = rootPath; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Sprite GetSharedSprite(string spriteAssetPath)
+        public Sprite GetSharedSprite(string spriteAssetPath, object notRead2 = null)
         {
             if (m_sprites.TryGetValue(spriteAssetPath, out Sprite sprite)) return sprite;
             Texture2D tex = TryLoadTexture(spriteAssetPath);
