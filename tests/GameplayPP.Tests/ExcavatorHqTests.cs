@@ -1,11 +1,15 @@
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using GameplayPP;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
+using Mafi.Unity;
 using UnityEngine;
 using Xunit;
 
@@ -57,6 +61,30 @@ namespace GameplayPP.Tests
             Assert.Same(wall.sharedMaterial, wall2.sharedMaterial);
             Object.Destroy(first);
             Object.Destroy(second);
+        }
+
+        [Fact]
+        public void ExcavatorParkingVisualPatch_icon_is_the_garage_icon_retinted_once()
+        {
+            var db = new ProtosDb();
+            new ProtoRegistrator(db).RegisterData<BaseData>();
+            string root = Directory.CreateTempSubdirectory("gpp-exc-").FullName;
+            string icon = Path.Combine(root, db.GetOrThrow<LayoutEntityProto>(Ids.Buildings.VehiclesDepotT3).Graphics.IconPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(icon));
+            // White (lum 1), grey 102 (lum 0.4) and near-black 10 (kept).
+            object[] pixels = { 3, 1, new byte[] { 255, 255, 255, 255, 102, 102, 102, 255, 10, 10, 10, 255 } };
+            File.WriteAllBytes(icon, (byte[])typeof(WarehouseTests).GetMethod("Png", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, pixels));
+            ExcavatorParkingVisualPatch.SetProtosDb(db);
+
+            Sprite sprite = null;
+            Assert.False(ExcavatorParkingVisualPatch.TryGetIcon(new AssetsDb(root), ref sprite));
+            Color[] px = sprite.texture.GetPixels();
+            Assert.Equal(0.75f, px[0].r, 2); Assert.Equal(0.48f, px[0].g, 2); Assert.Equal(0.26f, px[0].b, 2);
+            Assert.Equal(0.24f, px[1].r, 2); Assert.Equal(0.24f, px[1].g, 2); Assert.Equal(0.26f, px[1].b, 2);
+            Assert.Equal(10 / 255f, px[2].r, 3);
+            Sprite again = null;
+            Assert.False(ExcavatorParkingVisualPatch.TryGetIcon(new AssetsDb(root), ref again));
+            Assert.Same(sprite, again);
         }
 
         private static GameObject Building(Material material, out MeshRenderer roof, out MeshRenderer wall)
