@@ -14,6 +14,12 @@ namespace Mafi.Core.Entities.Static
     public partial interface IStaticEntityProto : IEntityProto { }
 
     public partial class StaticEntityProto : IStaticEntityProto { }
+
+    public abstract partial class StaticEntity
+    {
+        /// <summary>The middle of the centre tile.</summary>
+        public Tile2f Position2f => CenterTile.Xy.CenterTile2f;
+    }
 }
 
 namespace Mafi.Core.Buildings.VehicleDepots
