@@ -1,8 +1,11 @@
+using System.Linq;
 using GameplayPP;
 using HarmonyLib;
 using Mafi;
+using Mafi.Base;
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
@@ -10,6 +13,7 @@ using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding;
 using Mafi.Core.Ports.Io;
+using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Roads;
 using Mafi.Core.Vehicles;
@@ -154,6 +158,42 @@ namespace GameplayPP.Tests
             Assert.Equal(source.ConstructionDuration, belt.ConstructionDuration);
             Assert.Equal("GPP_BridgeBelt_NoIcon", belt.Graphics.IconPath);
             Assert.Equal("belt.mat", belt.Graphics.MaterialPath);
+        }
+        [Fact]
+        public void Transport_manager_carries_goods_across_a_bridge_from_the_host_at_one_end_to_the_other()
+        {
+            var registrator = new ProtoRegistrator(new ProtosDb());
+            registrator.RegisterData<BaseData>();
+            registrator.RegisterData<BridgePortHostData>();
+            ProtosDb db = registrator.PrototypesDb;
+            var hostProto = db.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId);
+            ProductProto coal = db.GetOrThrow<ProductProto>(Ids.Products.Coal);
+            var em = new EntitiesManager();
+            var hostA = new Storage(new EntityId(9701), hostProto, new Tile3i(0, 0, 0), new EntityContext(db));
+            int x = hostA.CenterTile.X + hostA.OccupiedTiles.Max(t => t.RelCoord.X) + 1;
+            var entrance = new BridgeRoadEntranceProto(new Proto.ID("BridgeEntrance"), Proto.Str.Empty, default, default, default);
+            var deck = new BridgeRoadProto(new Proto.ID("BridgeDeck"), Proto.Str.Empty, default, default, default);
+            var segments = new[] { new BridgeRoadEntity(new EntityId(9711), entrance, new Tile3i(x, 0, 0)),
+                new BridgeRoadEntity(new EntityId(9712), deck, new Tile3i(x + 1, 0, 0)), new BridgeRoadEntity(new EntityId(9713), deck, new Tile3i(x + 2, 0, 0)),
+                new BridgeRoadEntity(new EntityId(9714), entrance, new Tile3i(x + 3, 0, 0)) };
+            var hostB = new Storage(new EntityId(9702), hostProto, new Tile3i(x + 4 - hostA.OccupiedTiles.Min(t => t.RelCoord.X), 0, 0), new EntityContext(db));
+            for (int i = 1; i < segments.Length; i++) segments[i - 1].ConnectTo(segments[i]);
+            var manager = new BridgeTransportManager(em);
+            manager.StartEntityTracking();
+            foreach (var e in new Entity[] { hostA, hostB }.Concat(segments)) em.AddEntity(e);
+            ((Mafi.Core.Ports.IEntityWithPorts)hostA).ReceiveAsMuchAsFromPort(new ProductQuantity(coal, new Quantity(40)), hostA.Ports.First(p => p.Name == 'A').Data);
+            Assert.Equal(new Quantity(40), hostA.CurrentQuantity);
+
+            MonoBehaviourRunner.RunFrame(0.05f);
+            for (int i = 0; i < 300; i++) manager.Tick();
+
+            Assert.Equal(new[] { 0, 1, 2, 3 }, segments.Select(s => manager.GetState(s.Id.Value).ChainIndex));
+            BridgePortHostData.SecondaryBuffer delivered = BridgePortHostData.GetExtraBuffer(9702, 1);
+            Assert.Same(coal, delivered.Product);
+            Assert.True(delivered.Quantity.IsPositive);
+            int inTransit = segments.Sum(s => manager.GetState(s.Id.Value).BeltForward.Sum(t => t.Quantity.Value));
+            Assert.Equal(40, hostA.CurrentQuantity.Value + delivered.Quantity.Value + inTransit);
+            Assert.Null(BridgePortHostData.GetExtraBuffer(9701, 1));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Prototypes;
 
 namespace Mafi.Core.Roads
@@ -139,7 +140,12 @@ namespace Mafi.Core.Roads
     {
         private readonly List<BridgeRoadEntity> m_connected = new List<BridgeRoadEntity>();
 
-        public BridgeRoadEntity(EntityId id, BridgeRoadProto proto) : base(id, proto) { }
+        /// <summary>A piece is one tile of deck, one tile high, that vehicles drive on.</summary>
+        public BridgeRoadEntity(EntityId id, BridgeRoadProto proto, Tile3i centerTile) : base(id, proto)
+        {
+            CenterTile = centerTile;
+            OccupiedTiles = ImmutableArray.Create(new OccupiedTileRelative(new RelTile2i(0, 0), 0, 1, Fix32.One, true));
+        }
 
         public new BridgeRoadProto Prototype => (BridgeRoadProto)base.Prototype;
 
