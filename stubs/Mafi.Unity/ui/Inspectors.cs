@@ -200,23 +200,6 @@ namespace Mafi.Unity.Ui.Inspectors
     }
 }
 
-namespace Mafi.Unity.Ui.Inspectors
-{
-    using Mafi.Core.Buildings.Storages;
-    using Mafi.Unity.Ui;
-    using Mafi.Unity.Ui.Library.Inspectors;
-
-    /// <summary>Inspector of storages: the stored product's buffer with its sliders.</summary>
-    internal partial class StorageInspector : BaseInspector<Storage>
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public StorageInspector(UiContext context) : base(context)
-        {
-            AddPanelWithHeader(new LocStrFormatted("Storage"), new BufferWithSlider(true, true));
-        }
-    }
-}
-
 namespace Mafi.Unity.Ui.ProtoPopups
 {
     /// <summary>The popup describing a proto; one row lists the trucks that can serve it.</summary>
