@@ -3,11 +3,6 @@ using System.Runtime.CompilerServices;
 using Mafi.Core;
 using UnityEngine;
 
-namespace Mafi.Unity.Entities
-{
-    public partial class EntityMb : MonoBehaviour { }
-}
-
 namespace Mafi.Unity.Entities.Dynamic
 {
     /// <summary>The simulation's pose of a vehicle at its last sync.</summary>
