@@ -1,4 +1,4 @@
-// Stand-in for the host's inspectors and popups (Mafi.Unity.Ui*): the UI context, the inspectors manager, the base entity inspector, the mine tower, bridge and storage inspectors, buffer displays and sliders, proto popups.
+// Stand-in for the host's inspectors and popups (Mafi.Unity.Ui*): the UI context, the inspectors manager, the base entity inspector, the mine tower and bridge inspectors, buffer displays and sliders, proto popups.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -196,23 +196,6 @@ namespace Mafi.Unity.Ui.Inspectors
         public BridgeInspector(UiContext context) : base(context)
         {
             AddPanelWithHeader(new LocStrFormatted("Bridge"), new UiComponent());
-        }
-    }
-}
-
-namespace Mafi.Unity.Ui.Inspectors
-{
-    using Mafi.Core.Buildings.Storages;
-    using Mafi.Unity.Ui;
-    using Mafi.Unity.Ui.Library.Inspectors;
-
-    /// <summary>Inspector of storages: the stored product's buffer with its sliders.</summary>
-    internal partial class StorageInspector : BaseInspector<Storage>
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public StorageInspector(UiContext context) : base(context)
-        {
-            AddPanelWithHeader(new LocStrFormatted("Storage"), new BufferWithSlider(true, true));
         }
     }
 }
