@@ -28,6 +28,6 @@ namespace Mafi.Core.Vehicles.Excavators
 {
     public partial class Excavator : Vehicle
     {
-        public Excavator(EntityId id, DynamicEntityProto proto) : base(id, proto) { }
+        public Excavator(EntityId id, DynamicEntityProto proto, FuelTankProto fuelTank = null) : base(id, proto, fuelTank) { }
     }
 }
