@@ -15,6 +15,7 @@ using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
 using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Excavators;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Entities;
 using Mafi.Unity.Vehicles;
@@ -99,6 +100,12 @@ namespace GameplayPP.Tests
                     Assert.False(view.transform.Find("Body").GetComponent<MeshRenderer>().enabled);
                 }
                 Assert.Same(View("TruckTerexH", 8).gameObject, TerexTruckVisualPatch.Views[8]);
+
+                HugeExcavatorVisualPatch.Apply(harmony);
+                RegisterByName(registrator, "HugeExcavatorData");
+                EntityMb excavator = new ExcavatorMbFactory().Create(new Excavator(new EntityId(10),
+                    registrator.PrototypesDb.GetOrThrow<DrivingEntityProto>(HugeExcavatorData.HugeExcavatorHydrogenId)));
+                Assert.NotNull(excavator.transform.Find(HeavyHaulerVisualPatch.ModelChildName));
 
                 EntityMb heli = View("CargoHelicopter", 9);
                 Assert.Null(heli.transform.Find(HeavyHaulerVisualPatch.ModelChildName));
