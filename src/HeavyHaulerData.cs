@@ -7,6 +7,7 @@ using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static.Layout;
+using Mafi.Core.Game;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -14,6 +15,7 @@ using Mafi.Core.Research;
 using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Core.Roads;
+using Mafi.Core.Terrain;
 using Mafi.Localization;
 using Mafi.Unity;
 

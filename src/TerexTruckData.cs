@@ -11,6 +11,7 @@ using Mafi.Core.Prototypes;
 using Mafi.Core.Products;
 using Mafi.Core.Research;
 using Mafi.Localization;
+using Mafi.Unity.Entities.Dynamic;
 
 internal class TerexTruckData : IModData {
     /// <summary>
