@@ -7,6 +7,7 @@ using Mafi.Collections;
 using Mafi.Core;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Simulation;
@@ -72,7 +73,7 @@ namespace CargoHelicopter
             entities.EntityAdded.AddNonSaveable(this, e =>
             {
                 if (e is Truck t && IsHelicopterProto(t.Prototype as TruckProto)) HeliApi.Track(t);
-                else if (IsHeliport(e)) HeliportDispatch.AddPort(e.Id.Value, StandsPerPort);
+                else if (IsHeliport(e)) HeliportDispatch.AddPort(e.Id.Value, ((StaticEntity)e).Position2f, StandsPerPort);
             });
             entities.EntityRemoved.AddNonSaveable(this, e =>
             {

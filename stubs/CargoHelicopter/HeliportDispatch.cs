@@ -10,12 +10,13 @@ namespace CargoHelicopter.Heliport
 {
     public static class HeliportDispatch
     {
-        /// <summary>A heliport the helicopters land at: a depot with a number of landing stands.</summary>
+        /// <summary>A heliport the helicopters land at: a depot at a position with a number of landing stands.</summary>
         public sealed class Port
         {
             public readonly int DepotId;
+            public readonly Tile2f Position;
             public readonly int Stands;
-            public Port(int depotId, int stands) { DepotId = depotId; Stands = stands; }
+            public Port(int depotId, Tile2f position, int stands) { DepotId = depotId; Position = position; Stands = stands; }
         }
 
         /// <summary>A helicopter the dispatcher holds: flying home, or parked at a stand of DepotId.</summary>
@@ -41,9 +42,9 @@ namespace CargoHelicopter.Heliport
             HeliApi.s_helis.Clear();
         }
 
-        public static void AddPort(int depotId, int stands)
+        public static void AddPort(int depotId, Tile2f position, int stands)
         {
-            s_ports[depotId] = new Port(depotId, stands);
+            s_ports[depotId] = new Port(depotId, position, stands);
             s_freeStandsByDepot[depotId] = stands;
         }
 
@@ -108,7 +109,7 @@ namespace CargoHelicopter.Heliport
             return true;
         }
 
-        /// <summary>One simulation step: emerging helicopters are out; flying helicopters land and park at their stand.</summary>
+        /// <summary>One simulation step: emerging helicopters are out; flying helicopters land and park at their port.</summary>
         public static void SimUpdate()
         {
             foreach (HeliApi.Heli h in HeliApi.s_helis.Values) h.Emerging = false;
@@ -116,7 +117,9 @@ namespace CargoHelicopter.Heliport
             {
                 if (kv.Value.State != Managed.ST_RETURNING) continue;
                 kv.Value.State = Managed.ST_PARKED;
-                if (HeliApi.s_helis.TryGetValue(kv.Key, out HeliApi.Heli h)) h.LandingState = HeliLandingState.Landed;
+                if (!HeliApi.s_helis.TryGetValue(kv.Key, out HeliApi.Heli h)) continue;
+                h.LandingState = HeliLandingState.Landed;
+                if (s_ports.TryGetValue(kv.Value.DepotId, out Port port)) h.Truck.Spawn(port.Position, h.Truck.Direction);
             }
         }
     }

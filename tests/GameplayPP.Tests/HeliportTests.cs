@@ -121,7 +121,8 @@ namespace GameplayPP.Tests
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)));
 
             const int depot = 500;
-            HeliportDispatch.AddPort(depot, 2);
+            var stands = new Tile2f(Fix32.FromInt(40), Fix32.FromInt(25));
+            HeliportDispatch.AddPort(depot, stands, 2);
             var heli = NewTruck(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
             game.EntitiesManager.AddEntity(heli);
             int id = heli.Id.Value;
@@ -146,6 +147,7 @@ namespace GameplayPP.Tests
 
             game.Step();
             Assert.Equal(2, HeliApiBridge.GetLandingState(id));
+            Assert.Equal(stands, heli.Position2f);
             Assert.True(DispatchBridge.TryGetManagedDepot(id, out int managedDepot));
             Assert.Equal(depot, managedDepot);
 
