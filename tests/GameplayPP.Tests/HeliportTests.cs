@@ -15,6 +15,7 @@ using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
 using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Excavators;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Entities;
 using Mafi.Unity.Vehicles;
@@ -100,6 +101,12 @@ namespace GameplayPP.Tests
                 }
                 Assert.Same(View("TruckTerexH", 8).gameObject, TerexTruckVisualPatch.Views[8]);
 
+                HugeExcavatorVisualPatch.Apply(harmony);
+                RegisterByName(registrator, "HugeExcavatorData");
+                EntityMb excavator = new ExcavatorMbFactory().Create(new Excavator(new EntityId(10),
+                    registrator.PrototypesDb.GetOrThrow<DrivingEntityProto>(HugeExcavatorData.HugeExcavatorHydrogenId)));
+                Assert.NotNull(excavator.transform.Find(HeavyHaulerVisualPatch.ModelChildName));
+
                 EntityMb heli = View("CargoHelicopter", 9);
                 Assert.Null(heli.transform.Find(HeavyHaulerVisualPatch.ModelChildName));
                 Assert.True(heli.transform.Find("Body").GetComponent<MeshRenderer>().enabled);
@@ -114,7 +121,8 @@ namespace GameplayPP.Tests
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)));
 
             const int depot = 500;
-            HeliportDispatch.AddPort(depot, 2);
+            var stands = new Tile2f(Fix32.FromInt(40), Fix32.FromInt(25));
+            HeliportDispatch.AddPort(depot, stands, 2);
             var heli = NewTruck(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
             game.EntitiesManager.AddEntity(heli);
             int id = heli.Id.Value;
@@ -139,6 +147,7 @@ namespace GameplayPP.Tests
 
             game.Step();
             Assert.Equal(2, HeliApiBridge.GetLandingState(id));
+            Assert.Equal(stands, heli.Position2f);
             Assert.True(DispatchBridge.TryGetManagedDepot(id, out int managedDepot));
             Assert.Equal(depot, managedDepot);
 
