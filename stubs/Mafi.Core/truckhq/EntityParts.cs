@@ -47,14 +47,6 @@ namespace Mafi.Core.Entities.Static
     }
 }
 
-namespace Mafi.Core.Buildings.Storages
-{
-    public partial class Storage : StaticEntity
-    {
-        public Storage(EntityId id, StaticEntityProto proto) : base(id, proto) { }
-    }
-}
-
 namespace Mafi.Core.Ports.Io
 {
     /// <summary>A port of a building, named by a letter.</summary>
