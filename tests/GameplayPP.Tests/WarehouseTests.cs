@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using HarmonyLib;
 using Mafi.Base;
+using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static.Layout;
