@@ -6,6 +6,7 @@ using HarmonyLib;
 using Mafi.Base;
 using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
+using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Products;
