@@ -1,8 +1,9 @@
-// Stand-in for the host's storage view factory (Mafi.Unity.Entities.Static) and its asset database (Mafi.Unity.AssetsDb): plain GameObjects and real pixels, nothing is drawn.
+// Stand-in for the host's entity views and storage view factory (Mafi.Unity.Entities*) and its asset database (Mafi.Unity.AssetsDb): plain GameObjects and real pixels, nothing is drawn.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Unity.Entities;
 using UnityEngine;
@@ -55,6 +56,18 @@ namespace Mafi.Unity
             m_textures[assetPath] = tex;
             return tex;
         }
+    }
+}
+
+namespace Mafi.Unity.Entities
+{
+    /// <summary>The view of an entity; the host calls Initialize with the entity once the view is made.</summary>
+    public partial class EntityMb : MonoBehaviour
+    {
+        public IEntity Entity { get; private set; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Initialize(IEntity entity) { Entity = entity; }
     }
 }
 
