@@ -13,7 +13,7 @@ namespace Mafi.Core.Products
     {
         public ProductStats(ProductProto product) { Product = product; }
         public ProductProto Product { get; }
-        public Quantity StoredAvailableQuantity { get; private set; }
+        public QuantityLarge StoredAvailableQuantity { get; private set; }
 
         public void StoredAvailableQuantityChange(Quantity diff, bool isFromNewEntity)
         {

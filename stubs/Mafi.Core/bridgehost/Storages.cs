@@ -25,7 +25,11 @@ namespace Mafi.Core.Buildings.Storages
 {
     public enum LogisticsControl { Disabled, Enabled }
 
-    /// <summary>Holds one product up to the proto's capacity; takes it in through its layout's ports and sends it out through connected output ports.</summary>
+    /// <summary>
+    /// Holds one product up to the proto's capacity in its Buffer; takes it in through its layout's
+    /// ports and, each step, sends it out through connected output ports unless its fill is at or
+    /// below TransportFromPercent.
+    /// </summary>
     public abstract partial class StorageBase : StaticEntity, IEntityWithPorts, IEntityWithPortsEarlyExit
     {
         protected StorageBase(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context) : base(id, proto)
@@ -36,23 +40,27 @@ namespace Mafi.Core.Buildings.Storages
 
         public EntityContext Context { get; }
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
-        public Option<ProductProto> StoredProduct { get; private set; }
-        public Quantity CurrentQuantity { get; private set; }
+        /// <summary>The buffer of the stored product; none until a product first comes in.</summary>
+        public Option<LogisticsBuffer> Buffer { get; private set; }
+        public Option<ProductProto> StoredProduct => Buffer.HasValue && Buffer.Value.Quantity.IsPositive ? Buffer.Value.Product : Option<ProductProto>.None;
+        public Quantity CurrentQuantity => Buffer.HasValue ? Buffer.Value.Quantity : Quantity.Zero;
         public Quantity Capacity => Prototype.Capacity;
+        /// <summary>The fill at or below which nothing is sent out through the ports (zero: always send).</summary>
+        public Percent TransportFromPercent { get; set; }
+
+        public bool IsProductSupported(ProductProto product) => Prototype.IsProductSupported(product);
+
+        /// <summary>Stores what fits of pq (the storage then keeps that product); returns what did not fit.</summary>
+        public Quantity StoreAsMuchAs(ProductQuantity pq)
+        {
+            if (!IsProductSupported(pq.Product)) return pq.Quantity;
+            if (StoredProduct.HasValue && StoredProduct.Value != pq.Product) return pq.Quantity;
+            if (!Buffer.HasValue || Buffer.Value.Product != pq.Product) Buffer = new LogisticsBuffer(Capacity, pq.Product);
+            return Buffer.Value.StoreAsMuchAs(pq.Quantity);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        Quantity IEntityWithPorts.ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort)
-        {
-            if (!Prototype.IsProductSupported(pq.Product)) return pq.Quantity;
-            if (StoredProduct.HasValue && StoredProduct.Value != pq.Product) return pq.Quantity;
-            Quantity stored = pq.Quantity.Min(Capacity - CurrentQuantity).Max(Quantity.Zero);
-            if (stored.IsPositive)
-            {
-                StoredProduct = pq.Product;
-                CurrentQuantity += stored;
-            }
-            return pq.Quantity - stored;
-        }
+        Quantity IEntityWithPorts.ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort) => StoreAsMuchAs(pq);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool IEntityWithPortsEarlyExit.CouldReceive(ProductProto product)
@@ -63,32 +71,26 @@ namespace Mafi.Core.Buildings.Storages
         }
 
         /// <summary>Takes out up to max of the stored product; returns the quantity taken.</summary>
-        public Quantity RemoveAsMuchAs(Quantity max)
-        {
-            Quantity removed = max.Min(CurrentQuantity).Max(Quantity.Zero);
-            CurrentQuantity -= removed;
-            if (CurrentQuantity.IsZero) StoredProduct = Option<ProductProto>.None;
-            return removed;
-        }
+        public Quantity RemoveAsMuchAs(Quantity max) => Buffer.HasValue ? Buffer.Value.RemoveAsMuchAs(max) : Quantity.Zero;
 
-        /// <summary>One simulation step: pushes the stored product out through the connected output ports.</summary>
-        public void SimUpdate() => SendAllOutputsIfCan();
+        /// <summary>One simulation step.</summary>
+        public void SimUpdate() => SimUpdateStep();
+
+        protected virtual void SimUpdateStep() => SendAllOutputsIfCan();
 
         /// <summary>Returns the quantity sent.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected Quantity SendAllOutputsIfCan()
         {
             Quantity sentTotal = Quantity.Zero;
+            if (TransportFromPercent.IsPositive && Percent.FromRatio(CurrentQuantity.Value, Capacity.Value) <= TransportFromPercent) return sentTotal;
             foreach (IoPort port in Ports)
             {
-                if (!port.IsConnectedAsOutput || !StoredProduct.HasValue || !CurrentQuantity.IsPositive) continue;
+                if (!port.IsConnectedAsOutput || !StoredProduct.HasValue) continue;
                 if (port.ConnectedPort.Value.OwnerEntity is IEntityWithPortsEarlyExit target && !target.CouldReceive(StoredProduct.Value)) continue;
                 Quantity notSent = new IoPortData(port).SendAsMuchAs(new ProductQuantity(StoredProduct.Value, CurrentQuantity));
-                Quantity sent = CurrentQuantity - notSent;
-                CurrentQuantity -= sent;
-                sentTotal += sent;
+                sentTotal += RemoveAsMuchAs(CurrentQuantity - notSent);
             }
-            if (CurrentQuantity.IsZero) StoredProduct = Option<ProductProto>.None;
             return sentTotal;
         }
     }
@@ -126,11 +128,5 @@ namespace Mafi.Core.Buildings.Storages
                     : ImmutableArray<ProductProto>.Empty;
             }
         }
-    }
-
-    /// <summary>A one-product buffer that vehicles fill or empty for a building.</summary>
-    public partial class LogisticsBuffer : ProductBuffer
-    {
-        public LogisticsBuffer(Quantity capacity, ProductProto product) : base(capacity, product) { }
     }
 }
