@@ -166,7 +166,8 @@ namespace Mafi.Core.Vehicles
         /// <summary>When <paramref name="cancelPendingDeliveries"/>, the deliveries on their way to the buffer are cancelled.</summary>
         bool TryUnregisterInputBuffer(IProductBuffer buffer, bool cancelPendingDeliveries = false);
         Option<RegisteredInputBuffer> TryGetInputBuffer(IStaticEntity entity, ProductProto product);
-        bool TryRegisterOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider);
+        bool TryRegisterOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider,
+            bool notRead4 = false, bool notRead5 = false, bool notRead6 = false, bool notRead7 = false);
         bool TryUnregisterOutputBuffer(IProductBuffer buffer);
         Option<RegisteredOutputBuffer> TryGetOutputBuffer(IStaticEntity entity, ProductProto product);
     }
@@ -201,7 +202,8 @@ namespace Mafi.Core.Vehicles
         public Option<RegisteredInputBuffer> TryGetInputBuffer(IStaticEntity entity, ProductProto product) =>
             m_inputBuffers.FirstOrDefault(r => r.Entity == entity && r.Buffer.Product == product);
 
-        public bool TryRegisterOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider)
+        public bool TryRegisterOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider,
+            bool notRead4 = false, bool notRead5 = false, bool notRead6 = false, bool notRead7 = false)
         {
             if (entity == null || buffer == null || priorityProvider == null) return false;
             if (m_outputBuffers.Any(r => r.Buffer == buffer || (r.Entity == entity && r.Buffer.Product == buffer.Product))) return false;
