@@ -74,6 +74,30 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
+        public void Warehouse_tinter_turns_the_model_orange_and_tints_materials_that_appear_later_once()
+        {
+            StandInGame game = NewGame();
+            var unit = new Storage(new EntityId(3), game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit));
+            EntityMb view = new StorageMbFactory(new AssetsDb(Path.GetTempPath())).Create(unit);
+            view.gameObject.AddComponent<WarehouseTinter>();
+            game.Frame(1);
+            Renderer model = view.GetComponentsInChildren<Renderer>().Single(r => r.gameObject.name == "UnitT1");
+            Texture2D tinted = (Texture2D)model.sharedMaterial.mainTexture;
+            // White: lum 1 gives (0.75, 0.48, 0.26).
+            Assert.Equal(0.75f, tinted.GetPixel(1, 1).r, 3); Assert.Equal(0.48f, tinted.GetPixel(1, 1).g, 3); Assert.Equal(0.26f, tinted.GetPixel(1, 1).b, 3);
+
+            var late = new GameObject("late");
+            late.transform.SetParent(view.transform, false);
+            var lateMat = new Material(Shader.Find("Standard")) { name = "late", mainTexture = new Texture2D(2, 2) };
+            late.AddComponent<MeshRenderer>().sharedMaterial = lateMat;
+            game.Frame(31);
+            Assert.Equal("late_whtinted", late.GetComponent<Renderer>().sharedMaterial.name);
+            // Materials already tinted are skipped: the model keeps the same copy and one suffix.
+            Assert.Same(tinted, model.sharedMaterial.mainTexture);
+            Assert.Equal("UnitT1_whtinted", model.sharedMaterial.name);
+        }
+
+        [Fact]
         public void Loose_warehouse_icon_is_the_storage_unit_icon_tinted_dark_red()
         {
             StandInGame game = NewGame();
