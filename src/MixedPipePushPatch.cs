@@ -194,8 +194,8 @@ namespace GameplayPP
                     ProductProto proto = slim.ResolveOrPhantom(item.SlimId);
                     if (proto.IsPhantom) { i++; continue; }
 
-                    // The return value is treated as the accepted quantity, so what is left is the
-                    // item's quantity minus it.
+                    // SendAsMuchAs returns what the port did not take, so "accepted" is the part that
+                    // stays in the pipe and "remaining" the part that was sent.
                     Quantity accepted = outPort.SendAsMuchAs(proto.WithQuantity(item.Quantity));
                     int remaining = item.Quantity.Value - accepted.Value;
                     forfeited.Add(item.SlimId.Value);

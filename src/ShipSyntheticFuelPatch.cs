@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Collections.Generic;
 using Mafi;
 using Mafi.Base;
-using Mafi.Base.Prototypes;
 using Mafi.Core.Buildings.Cargo.Ships;
 using Mafi.Core.Economy;
 using Mafi.Core.Prototypes;

@@ -57,6 +57,10 @@ namespace Mafi.Base
                 .SetLayout("[3][3][3][3][3]", "[3]_1__1__1_[3]", "[3]_1__1__1_[3]", "[3][3][3][3][3]")
                 .SetPrefabPath("Assets/Base/Buildings/VehicleDepots/VehicleDepotT3.prefab")
                 .BuildAndAdd();
+            RegisterTransports(registrator);
         }
+
+        /// <summary>The base game's transports (stubs/Mafi.Core/fluids/BaseTransports.cs).</summary>
+        partial void RegisterTransports(ProtoRegistrator registrator);
     }
 }

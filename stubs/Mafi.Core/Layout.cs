@@ -209,9 +209,12 @@ namespace Mafi.Core.Entities.Static.Layout
                 int arrowIdx = token.IndexOf(arrow);
                 // The name is the letter at the end opposite the arrow; what remains is the shape.
                 int nameIdx = arrowIdx == 0 ? 2 : arrowIdx == 2 ? 0 : -1;
+                int shapeIdx = 1;
+                // The name may also sit in the middle, with the shape at the end ("<W@").
+                if (nameIdx >= 0 && !char.IsLetter(token[nameIdx]) && char.IsLetter(token[1])) (nameIdx, shapeIdx) = (1, nameIdx);
                 if (nameIdx < 0 || !char.IsLetter(token[nameIdx])) throw new FormatException($"Bad port token '{token}'.");
                 char name = token[nameIdx];
-                char shapeChar = token[1];
+                char shapeChar = token[shapeIdx];
                 IoPortShapeProto shape = m_protosDb.All<IoPortShapeProto>().FirstOrDefault(s => s.LayoutChar == shapeChar)
                     ?? throw new FormatException($"No port shape uses '{shapeChar}' (token '{token}').");
                 RelTile2i outward = FindOutward(tiles, at, arrow) ?? throw new FormatException($"Port '{token}' touches no tile of the building.");

@@ -2,11 +2,17 @@ using System.Reflection;
 using GameplayPP;
 using HarmonyLib;
 using Mafi;
+using Mafi.Base;
+using Mafi.Collections.ImmutableCollections;
+using Mafi.Core.Buildings.Cargo.Ships;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Economy;
 using Mafi.Collections;
 using Mafi.Core.Entities;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Recipes;
 using Mafi.Core.Factory.Transports;
+using Mafi.Core.Mods;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -99,6 +105,44 @@ namespace GameplayPP.Tests
             map.Add(shape, first);
             map.Add(shape, second);
             Assert.Same(first, map[shape]);
+        }
+
+        [Fact]
+        public void ShipSyntheticFuelPatch_adds_synthetic_diesel_and_widens_the_diesel_option()
+        {
+            var db = new ProtosDb();
+            new ProtoRegistrator(db).RegisterData<BaseData>();
+            var synthetic = db.Add(new FluidProductProto(new ProductProto.ID("SyntheticDiesel"), Proto.Str.Empty));
+            ProductProto diesel = db.GetOrThrow<ProductProto>(Ids.Products.Diesel), heavyOil = db.GetOrThrow<ProductProto>(Ids.Products.HeavyOil);
+            var dieselFuel = new CargoShipProto.FuelData(diesel, 50.Quantity(), 20.Quantity(), diesel, ImmutableArray<ProductProto>.Empty,
+                new AssetValue(), Percent.Hundred, Option<CargoShipProto.Gfx>.None);
+            CargoShipProto ship = db.Add(new CargoShipProto(new Proto.ID("TestShip"), Proto.Str.Empty, ImmutableArray.Create(dieselFuel)));
+
+            ShipSyntheticFuelPatch.PatchShipFuels(db);
+
+            Assert.Equal(2, ship.AvailableFuels.Length);
+            Assert.Equal(new[] { heavyOil, synthetic }, ship.AvailableFuels[0].AcceptedProducts.ToArray());
+            Assert.Equal(50, ship.AvailableFuels[0].FuelPerJourneyBase.Value);
+            Assert.Same(synthetic, ship.AvailableFuels[1].FuelProto);
+            Assert.Equal(new[] { diesel }, ship.AvailableFuels[1].AcceptedProducts.ToArray());
+        }
+
+        [Fact]
+        public void MoltenStorageT2_stores_molten_products_and_only_it()
+        {
+            var db = new ProtosDb();
+            var reg = new ProtoRegistrator(db);
+            reg.RegisterData<BaseData>();
+            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenIron"), Proto.Str.Empty));
+            reg.RegisterData<MoltenStorageT2Data>();
+            MoltenStorageT2Data.Apply(new Harmony("test.fluids.molten"));
+            MoltenStorageT2Data.PatchProducts(db);
+
+            var storage = db.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
+            Assert.True(storage.IsProductSupported(molten));
+            Assert.Contains(molten, storage.StorableProducts);
+            Assert.False(db.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2).IsProductSupported(molten));
+            Assert.False(storage.IsProductSupported(db.GetOrThrow<ProductProto>(Ids.Products.Water)));
         }
 
         private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>

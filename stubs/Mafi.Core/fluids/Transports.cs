@@ -1,4 +1,4 @@
-// Stand-in for the host game's ports and transports (namespaces Mafi.Core.Ports*, Mafi.Core.Factory.Transports): port shapes, port links, transport protos and transports moving cargo along a trajectory.
+// Stand-in for the host game's ports and transports (namespaces Mafi.Core.Ports*, Mafi.Core.Factory.Transports): port shapes, ports and sending through them, transport protos and transports moving cargo along a trajectory.
 using System;
 using System.Runtime.CompilerServices;
 using Mafi.Collections;
@@ -27,8 +27,8 @@ namespace Mafi.Core.Ports
     /// <summary>An entity that takes products in through its ports.</summary>
     public partial interface IEntityWithPorts : IEntity
     {
-        /// <summary>Takes as much of <paramref name="pq"/> as it can; returns the quantity not taken.</summary>
-        Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort);
+        /// <summary>Takes as much of <paramref name="pq"/> arriving through <paramref name="sourcePort"/> as it can; returns the quantity not taken.</summary>
+        Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPort sourcePort);
     }
 }
 
@@ -45,24 +45,36 @@ namespace Mafi.Core.Ports.Io
         public ProductType AllowedProductType { get; }
     }
 
-    /// <summary>A port of a built entity; linked to at most one port of another entity.</summary>
-    public partial class IoPortData
+    /// <summary>A port of a built entity; connected to at most one port of another entity.</summary>
+    public sealed partial class IoPort
     {
-        public IoPortData(IEntityWithPorts owner) { Owner = owner; }
+        public IoPort(IEntityWithPorts ownerEntity) { OwnerEntity = ownerEntity; }
 
-        public IEntityWithPorts Owner { get; }
-        public IoPortData ConnectedPort { get; private set; }
-        public bool IsConnected => ConnectedPort != null;
+        public IEntityWithPorts OwnerEntity { get; }
+        public Option<IoPort> ConnectedPort { get; private set; }
+        public bool IsConnected => ConnectedPort.HasValue;
 
-        public void ConnectTo(IoPortData other)
+        public void ConnectTo(IoPort other)
         {
             ConnectedPort = other;
             other.ConnectedPort = this;
         }
+    }
 
-        /// <summary>Offers <paramref name="pq"/> to the linked entity; returns the quantity it did not take.</summary>
-        public Quantity SendAsMuchAs(ProductQuantity pq) =>
-            IsConnected ? ConnectedPort.Owner.ReceiveAsMuchAsFromPort(pq, ConnectedPort) : pq.Quantity;
+    /// <summary>Sends through a port to whatever its connected port belongs to.</summary>
+    public readonly partial struct IoPortData
+    {
+        public readonly IoPort Port;
+        public IoPortData(IoPort port) { Port = port; }
+        public bool IsConnected => Port.IsConnected;
+
+        /// <summary>Offers <paramref name="pq"/> to the connected entity; returns the quantity it did not take.</summary>
+        public Quantity SendAsMuchAs(ProductQuantity pq)
+        {
+            if (!Port.IsConnected) return pq.Quantity;
+            IoPort target = Port.ConnectedPort.Value;
+            return target.OwnerEntity.ReceiveAsMuchAsFromPort(pq, target);
+        }
     }
 }
 
@@ -215,7 +227,7 @@ namespace Mafi.Core.Factory.Transports
         {
             Trajectory = trajectory;
             m_productsManager = productsManager;
-            m_endOutputPortFast = new IoPortData(this);
+            m_endOutputPortFast = new IoPortData(new IoPort(this));
         }
 
         public new TransportProto Prototype => (TransportProto)base.Prototype;
@@ -250,7 +262,7 @@ namespace Mafi.Core.Factory.Transports
 
         /// <summary>Puts one item (up to the per-item maximum) on the first waypoint when it is free; returns what was not taken.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort)
+        public Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPort sourcePort)
         {
             if (pq.IsEmpty || !CanReceiveProducts || !pq.Product.Type.Equals(Prototype.PortsShape.AllowedProductType)) return pq.Quantity;
             if (m_products.IsNotEmpty && m_products.PeekLast().TrajectoryIndexRelative + ProductsIndexBase <= 0) return pq.Quantity;

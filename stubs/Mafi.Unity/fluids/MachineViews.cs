@@ -1,4 +1,4 @@
-// Stand-in for the host's views of machines and layout entities (Mafi.Unity.Entities*) and the loose-product materials (Mafi.Unity.Terrain): plain GameObjects, nothing is drawn.
+// Stand-in for the host's views of machines, zippers and layout entities (Mafi.Unity.Entities*) and the loose-product materials (Mafi.Unity.Terrain): plain GameObjects, nothing is drawn.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mafi.Core.Entities.Static;
@@ -41,8 +41,7 @@ namespace Mafi.Unity.Entities.Static
         [MethodImpl(MethodImplOptions.NoInlining)]
         public MachineMb Create(Machine entity)
         {
-            GameObject go = m_modelFactory.Create(entity.Prototype);
-            MachineMb mb = go.AddComponent<MachineMb>();
+            MachineMb mb = m_modelFactory.Create(entity.Prototype).AddComponent<MachineMb>();
             mb.Machine = entity;
             return mb;
         }
@@ -82,5 +81,30 @@ namespace Mafi.Unity.Terrain
         }
 
         public void SetTexture(ProductSlimId looseSlimId) => m_renderer.sharedMaterial = m_manager.GetSharedMaterial(looseSlimId);
+    }
+}
+
+namespace Mafi.Unity.Entities.Static
+{
+    using Mafi.Core.Factory.Zippers;
+
+    public partial class ZipperMb : EntityMb
+    {
+        public Zipper Zipper { get; internal set; }
+    }
+
+    /// <summary>Builds a zipper's view: its layout model carrying a ZipperMb.</summary>
+    public partial class ZipperMbFactory
+    {
+        private readonly LayoutEntityModelFactory m_modelFactory;
+        public ZipperMbFactory(LayoutEntityModelFactory modelFactory) { m_modelFactory = modelFactory; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ZipperMb Create(Zipper entity)
+        {
+            ZipperMb mb = m_modelFactory.Create(entity.Prototype).AddComponent<ZipperMb>();
+            mb.Zipper = entity;
+            return mb;
+        }
     }
 }
