@@ -15,6 +15,8 @@ using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
 using Mafi.Core.Prototypes;
 using Mafi.Unity.Terrain;
 using UnityEngine;
@@ -143,6 +145,27 @@ namespace GameplayPP.Tests
             Assert.Contains(molten, storage.StorableProducts);
             Assert.False(db.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2).IsProductSupported(molten));
             Assert.False(storage.IsProductSupported(db.GetOrThrow<ProductProto>(Ids.Products.Water)));
+        }
+
+        [Fact]
+        public void MoltenTransportPatch_lets_tank_trucks_carry_molten_products()
+        {
+            var db = new ProtosDb();
+            new ProtoRegistrator(db).RegisterData<BaseData>();
+            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenSteel"), Proto.Str.Empty));
+            ProductProto water = db.GetOrThrow<ProductProto>(Ids.Products.Water), coal = db.GetOrThrow<ProductProto>(Ids.Products.Coal);
+            var tank = new TankAttachmentProto(p => p is FluidProductProto);
+            TruckProto Truck(string id, AttachmentProto a) => db.Add(new TruckProto(new Proto.ID(id), Proto.Str.Empty, Option<FuelTankProto>.None,
+                Fix32.One, "truck.prefab", 20.Quantity(), ImmutableArray<System.Numerics.Vector3>.Empty, ImmutableArray.Create(a),
+                p => a.EligibleProductsFilter(p), db.All<ProductProto>()));
+            TruckProto tanker = Truck("TestTanker", tank), dumper = Truck("TestDumper", new AttachmentProto(p => p is LooseProductProto));
+
+            MoltenTransportPatch.Patch(db);
+
+            Assert.True(tank.EligibleProductsFilter(molten) && tank.EligibleProductsFilter(water) && !tank.EligibleProductsFilter(coal));
+            Assert.Contains(molten, tanker.AllowedProducts);
+            Assert.Contains(water, tanker.AllowedProducts);
+            Assert.DoesNotContain(molten, dumper.AllowedProducts);
         }
 
         private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>

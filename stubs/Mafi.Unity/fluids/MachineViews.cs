@@ -7,11 +7,6 @@ using Mafi.Core.Products;
 using Mafi.Unity.Entities;
 using UnityEngine;
 
-namespace Mafi.Unity.Entities
-{
-    public partial class EntityMb : MonoBehaviour { }
-}
-
 namespace Mafi.Unity.Entities.Static
 {
     public partial class MachineMb : EntityMb
