@@ -4,6 +4,7 @@ using HarmonyLib;
 using Mafi;
 using Mafi.Base;
 using Mafi.Collections.ImmutableCollections;
+using Mafi.Core;
 using Mafi.Core.Buildings.Cargo.Ships;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Economy;
