@@ -88,7 +88,7 @@ namespace Mafi.Unity.Entities.Static
         {
             LayoutEntityProto proto = entity.Prototype;
             var go = new GameObject(proto.Id.Value);
-            EntityMb mb = go.AddComponent<EntityMb>();
+            EntityMb mb = addView(go, entity);
             string prefabPath = proto.Graphics?.PrefabPath ?? "";
             Material modelMat = new Material(Shader.Find("Standard")) { name = Path.GetFileNameWithoutExtension(prefabPath) };
             modelMat.mainTexture = m_assetsDb.GetModelTexture(prefabPath);
