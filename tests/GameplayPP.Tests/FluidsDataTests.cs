@@ -84,7 +84,7 @@ namespace GameplayPP.Tests
             public EntityId Id => new EntityId(900);
             public EntityProto Prototype => null;
             public bool IsDestroyed => false;
-            public Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPort sourcePort)
+            public Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort)
             {
                 if (pq.Product != Takes) return pq.Quantity;
                 Received += pq.Quantity;
@@ -114,7 +114,7 @@ namespace GameplayPP.Tests
             var pipe = new Transport(new EntityId(3), db.GetOrThrow<TransportProto>(MixedFluidPipeData.MixedFluidPipeId), path, products);
             var sink = new Sink { Takes = oil };
             var end = (IoPortData)typeof(Transport).GetField("m_endOutputPortFast", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(pipe);
-            end.Port.ConnectTo(new IoPort(sink));
+            end.ConnectTo(new IoPortData(sink));
             pipe.ReceiveAsMuchAsFromPort(water.WithQuantity(1), null);
             pipe.SimUpdate();
             pipe.ReceiveAsMuchAsFromPort(oil.WithQuantity(1), null);

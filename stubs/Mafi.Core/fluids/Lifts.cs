@@ -10,11 +10,6 @@ using Mafi.Core.Prototypes;
 
 namespace Mafi
 {
-    public readonly partial struct Option<T>
-    {
-        public static Option<T> Some(T value) => Option.Some(value);
-    }
-
     public static partial class Make
     {
         public static KeyValuePair<TKey, TValue> Kvp<TKey, TValue>(TKey key, TValue value) => new KeyValuePair<TKey, TValue>(key, value);
@@ -22,8 +17,6 @@ namespace Mafi
 
     public readonly partial struct ColorRgba
     {
-        public readonly byte R, G, B, A;
-        public ColorRgba(byte r, byte g, byte b, byte a = 255) { R = r; G = g; B = b; A = a; }
         public static readonly ColorRgba White = new ColorRgba(255, 255, 255);
     }
 }

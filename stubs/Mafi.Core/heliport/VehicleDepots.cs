@@ -14,6 +14,12 @@ namespace Mafi.Core.Entities.Static
     public partial interface IStaticEntityProto : IEntityProto { }
 
     public partial class StaticEntityProto : IStaticEntityProto { }
+
+    public abstract partial class StaticEntity
+    {
+        /// <summary>The middle of the centre tile.</summary>
+        public Tile2f Position2f => CenterTile.Xy.CenterTile2f;
+    }
 }
 
 namespace Mafi.Core.Buildings.VehicleDepots
@@ -71,7 +77,7 @@ namespace Mafi.Core.Buildings.VehicleDepots
 
         /// <summary>A depot takes nothing in through its ports.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        Quantity IEntityWithPorts.ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPort sourcePort) => pq.Quantity;
+        Quantity IEntityWithPorts.ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort) => pq.Quantity;
     }
 
     public partial class VehicleDepot : VehicleDepotBase
