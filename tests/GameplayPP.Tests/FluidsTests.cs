@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using GameplayPP;
 using HarmonyLib;
@@ -15,10 +17,13 @@ using Mafi.Core.Factory.Recipes;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports.Io;
+using Mafi.Core.Ports;
 using Mafi.Core.Products;
 using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Core.Prototypes;
+using Mafi.Unity;
+using Mafi.Unity.Entities.Static;
 using Mafi.Unity.Terrain;
 using UnityEngine;
 using Xunit;
@@ -167,6 +172,38 @@ namespace GameplayPP.Tests
             Assert.Contains(molten, tanker.AllowedProducts);
             Assert.Contains(water, tanker.AllowedProducts);
             Assert.DoesNotContain(molten, dumper.AllowedProducts);
+        }
+
+        [Fact]
+        public void Molten_storage_view_darkens_its_body_and_glows_while_it_holds_molten()
+        {
+            var db = new ProtosDb();
+            var reg = new ProtoRegistrator(db);
+            reg.RegisterData<BaseData>();
+            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenCopper"), Proto.Str.Empty));
+            reg.RegisterData<MoltenStorageT2Data>();
+            MoltenStorageT2Data.Apply(new Harmony("test.fluids.moltenview"));
+            MoltenStorageT2Data.PatchProducts(db);
+            MoltenStorageVisualPatch.Apply(new Harmony("test.fluids.moltenview"));
+            var views = new StorageMbFactory(new AssetsDb(Path.GetTempPath()));
+            var storage = new Storage(new EntityId(7301), db.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id));
+            GameObject go = views.Create(storage).gameObject;
+            Assert.Null(views.Create(new Storage(new EntityId(7302), db.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit))).GetComponent<MoltenStorageGlowTinter>());
+            Assert.NotNull(go.GetComponent<MoltenStorageGlowTinter>());
+
+            MonoBehaviourRunner.RunFrame(0.5f);
+            Renderer body = go.GetComponentsInChildren<Renderer>().First(r => r.name == "GasT2");
+            Renderer gauge = go.GetComponentsInChildren<Renderer>().First(r => r.name.Contains("liquid"));
+            Assert.EndsWith("_msgreytinted", body.sharedMaterial.name);
+            Assert.DoesNotContain("_msgreytinted", gauge.sharedMaterial.name);
+            Light[] lights = go.GetComponentsInChildren<Light>(true);
+            Assert.Equal(4, lights.Length);
+            Assert.All(lights, l => Assert.False(l.enabled));
+
+            ((IEntityWithPorts)storage).ReceiveAsMuchAsFromPort(molten.WithQuantity(100), null);
+            for (int i = 0; i < 31; i++) MonoBehaviourRunner.RunFrame(0.5f);
+            Assert.All(lights, l => Assert.True(l.enabled && l.intensity > 2f));
+            Assert.Equal(new Color(1f, 0.392f, 0.118f), gauge.sharedMaterials[0].GetColor("_Color"));
         }
 
         private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>
