@@ -204,6 +204,18 @@ namespace GameplayPP.Tests
             for (int i = 0; i < 31; i++) MonoBehaviourRunner.RunFrame(0.5f);
             Assert.All(lights, l => Assert.True(l.enabled && l.intensity > 2f));
             Assert.Equal(new Color(1f, 0.392f, 0.118f), gauge.sharedMaterials[0].GetColor("_Color"));
+
+            // Its icon is the fluid tank's, greyed.
+            string root = Path.Combine(Path.GetTempPath(), "fluids-icons-" + System.Guid.NewGuid().ToString("N"));
+            string tankIcon = Path.Combine(root, "Assets/Unity/Generated/Icons/LayoutEntity/FluidT2.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(tankIcon));
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MoltenStorageVisualPatch).Assembly.Location), "Assets", "HeaterGenICON.png"), tankIcon);
+            MoltenStorageVisualPatch.SetProtosDb(db);
+            Sprite icon = null;
+            Assert.False(MoltenStorageVisualPatch.TryGetIcon(new AssetsDb(root), ref icon));
+            Assert.Contains(icon.texture.GetPixels(), c => c.a >= 0.01f);
+            Assert.All(icon.texture.GetPixels().Where(c => c.a >= 0.01f), c => Assert.True(c.r == c.g && c.g == c.b && c.r >= 0.06f && c.r <= 0.48f));
+            Directory.Delete(root, true);
         }
 
         private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>
