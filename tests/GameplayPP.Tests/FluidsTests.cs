@@ -1,16 +1,29 @@
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using GameplayPP;
 using HarmonyLib;
 using Mafi;
+using Mafi.Base;
+using Mafi.Collections.ImmutableCollections;
 using Mafi.Core;
+using Mafi.Core.Buildings.Cargo.Ships;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Economy;
 using Mafi.Collections;
 using Mafi.Core.Entities;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Recipes;
 using Mafi.Core.Factory.Transports;
+using Mafi.Core.Mods;
 using Mafi.Core.Ports.Io;
+using Mafi.Core.Ports;
 using Mafi.Core.Products;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
 using Mafi.Core.Prototypes;
+using Mafi.Unity;
+using Mafi.Unity.Entities.Static;
 using Mafi.Unity.Terrain;
 using UnityEngine;
 using Xunit;
@@ -100,6 +113,109 @@ namespace GameplayPP.Tests
             map.Add(shape, first);
             map.Add(shape, second);
             Assert.Same(first, map[shape]);
+        }
+
+        [Fact]
+        public void ShipSyntheticFuelPatch_adds_synthetic_diesel_and_widens_the_diesel_option()
+        {
+            var db = new ProtosDb();
+            new ProtoRegistrator(db).RegisterData<BaseData>();
+            var synthetic = db.Add(new FluidProductProto(new ProductProto.ID("SyntheticDiesel"), Proto.Str.Empty));
+            ProductProto diesel = db.GetOrThrow<ProductProto>(Ids.Products.Diesel), heavyOil = db.GetOrThrow<ProductProto>(Ids.Products.HeavyOil);
+            var dieselFuel = new CargoShipProto.FuelData(diesel, 50.Quantity(), 20.Quantity(), diesel, ImmutableArray<ProductProto>.Empty,
+                new AssetValue(), Percent.Hundred, Option<CargoShipProto.Gfx>.None);
+            CargoShipProto ship = db.Add(new CargoShipProto(new Proto.ID("TestShip"), Proto.Str.Empty, ImmutableArray.Create(dieselFuel)));
+
+            ShipSyntheticFuelPatch.PatchShipFuels(db);
+
+            Assert.Equal(2, ship.AvailableFuels.Length);
+            Assert.Equal(new[] { heavyOil, synthetic }, ship.AvailableFuels[0].AcceptedProducts.ToArray());
+            Assert.Equal(50, ship.AvailableFuels[0].FuelPerJourneyBase.Value);
+            Assert.Same(synthetic, ship.AvailableFuels[1].FuelProto);
+            Assert.Equal(new[] { diesel }, ship.AvailableFuels[1].AcceptedProducts.ToArray());
+        }
+
+        [Fact]
+        public void MoltenStorageT2_stores_molten_products_and_only_it()
+        {
+            var db = new ProtosDb();
+            var reg = new ProtoRegistrator(db);
+            reg.RegisterData<BaseData>();
+            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenIron"), Proto.Str.Empty));
+            reg.RegisterData<MoltenStorageT2Data>();
+            MoltenStorageT2Data.Apply(new Harmony("test.fluids.molten"));
+            MoltenStorageT2Data.PatchProducts(db);
+
+            var storage = db.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
+            Assert.True(storage.IsProductSupported(molten));
+            Assert.Contains(molten, storage.StorableProducts);
+            Assert.False(db.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2).IsProductSupported(molten));
+            Assert.False(storage.IsProductSupported(db.GetOrThrow<ProductProto>(Ids.Products.Water)));
+        }
+
+        [Fact]
+        public void MoltenTransportPatch_lets_tank_trucks_carry_molten_products()
+        {
+            var db = new ProtosDb();
+            new ProtoRegistrator(db).RegisterData<BaseData>();
+            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenSteel"), Proto.Str.Empty));
+            ProductProto water = db.GetOrThrow<ProductProto>(Ids.Products.Water), coal = db.GetOrThrow<ProductProto>(Ids.Products.Coal);
+            var tank = new TankAttachmentProto(p => p is FluidProductProto);
+            TruckProto Truck(string id, AttachmentProto a) => db.Add(new TruckProto(new Proto.ID(id), Proto.Str.Empty, Option<FuelTankProto>.None,
+                Fix32.One, "truck.prefab", 20.Quantity(), ImmutableArray<System.Numerics.Vector3>.Empty, ImmutableArray.Create(a),
+                p => a.EligibleProductsFilter(p), db.All<ProductProto>()));
+            TruckProto tanker = Truck("TestTanker", tank), dumper = Truck("TestDumper", new AttachmentProto(p => p is LooseProductProto));
+
+            MoltenTransportPatch.Patch(db);
+
+            Assert.True(tank.EligibleProductsFilter(molten) && tank.EligibleProductsFilter(water) && !tank.EligibleProductsFilter(coal));
+            Assert.Contains(molten, tanker.AllowedProducts);
+            Assert.Contains(water, tanker.AllowedProducts);
+            Assert.DoesNotContain(molten, dumper.AllowedProducts);
+        }
+
+        [Fact]
+        public void Molten_storage_view_darkens_its_body_and_glows_while_it_holds_molten()
+        {
+            var db = new ProtosDb();
+            var reg = new ProtoRegistrator(db);
+            reg.RegisterData<BaseData>();
+            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenCopper"), Proto.Str.Empty));
+            reg.RegisterData<MoltenStorageT2Data>();
+            MoltenStorageT2Data.Apply(new Harmony("test.fluids.moltenview"));
+            MoltenStorageT2Data.PatchProducts(db);
+            MoltenStorageVisualPatch.Apply(new Harmony("test.fluids.moltenview"));
+            var views = new StorageMbFactory(new AssetsDb(Path.GetTempPath()));
+            var storage = new Storage(new EntityId(7301), db.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id));
+            GameObject go = views.Create(storage).gameObject;
+            Assert.Null(views.Create(new Storage(new EntityId(7302), db.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit))).GetComponent<MoltenStorageGlowTinter>());
+            Assert.NotNull(go.GetComponent<MoltenStorageGlowTinter>());
+
+            MonoBehaviourRunner.RunFrame(0.5f);
+            Renderer body = go.GetComponentsInChildren<Renderer>().First(r => r.name == "GasT2");
+            Renderer gauge = go.GetComponentsInChildren<Renderer>().First(r => r.name.Contains("liquid"));
+            Assert.EndsWith("_msgreytinted", body.sharedMaterial.name);
+            Assert.DoesNotContain("_msgreytinted", gauge.sharedMaterial.name);
+            Light[] lights = go.GetComponentsInChildren<Light>(true);
+            Assert.Equal(4, lights.Length);
+            Assert.All(lights, l => Assert.False(l.enabled));
+
+            ((IEntityWithPorts)storage).ReceiveAsMuchAsFromPort(molten.WithQuantity(100), null);
+            for (int i = 0; i < 31; i++) MonoBehaviourRunner.RunFrame(0.5f);
+            Assert.All(lights, l => Assert.True(l.enabled && l.intensity > 2f));
+            Assert.Equal(new Color(1f, 0.392f, 0.118f), gauge.sharedMaterials[0].GetColor("_Color"));
+
+            // Its icon is the fluid tank's, greyed.
+            string root = Path.Combine(Path.GetTempPath(), "fluids-icons-" + System.Guid.NewGuid().ToString("N"));
+            string tankIcon = Path.Combine(root, "Assets/Unity/Generated/Icons/LayoutEntity/FluidT2.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(tankIcon));
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MoltenStorageVisualPatch).Assembly.Location), "Assets", "HeaterGenICON.png"), tankIcon);
+            MoltenStorageVisualPatch.SetProtosDb(db);
+            Sprite icon = null;
+            Assert.False(MoltenStorageVisualPatch.TryGetIcon(new AssetsDb(root), ref icon));
+            Assert.Contains(icon.texture.GetPixels(), c => c.a >= 0.01f);
+            Assert.All(icon.texture.GetPixels().Where(c => c.a >= 0.01f), c => Assert.True(c.r == c.g && c.g == c.b && c.r >= 0.06f && c.r <= 0.48f));
+            Directory.Delete(root, true);
         }
 
         private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>
