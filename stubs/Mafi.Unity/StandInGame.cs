@@ -1,26 +1,58 @@
-// Stand-in for the host game's loop: creates the game's services, loads mods in the game's order and runs steps, frames, saves and the end.
+// Stand-in for the host game's loop: creates the game's services, loads mods in the game's order and runs steps, frames, builds, saves and the end.
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core;
+using Mafi.Core.Buildings.Settlements;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Machines;
+using Mafi.Core.Factory.Transports;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
+using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Population;
+using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.SaveGame;
 using Mafi.Core.Simulation;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Excavators;
+using Mafi.Core.Vehicles.Jobs;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity;
+using Mafi.Unity.Camera;
+using Mafi.Unity.Entities;
+using Mafi.Unity.Entities.Static;
+using Mafi.Unity.InputControl;
+using Mafi.Unity.Terrain;
+using Mafi.Unity.Ui;
+using Mafi.Unity.UiToolkit;
+using Mafi.Unity.Vehicles;
 using UnityEngine;
 
 namespace StandIn
 {
+    /// <summary>
+    /// The game's part of running mods, plainly: one world (entities, vehicles, buffers), its
+    /// views and UI, and the loop that steps the simulation and renders frames.
+    /// </summary>
     public partial class StandInGame
     {
         private readonly List<IMod> m_mods = new List<IMod>();
         private readonly DependencyResolverBuilder m_builder = new DependencyResolverBuilder();
+        private readonly Dictionary<IEntity, EntityMb> m_views = new Dictionary<IEntity, EntityMb>();
+        private readonly StorageMbFactory m_storageMbFactory;
+        private readonly MachineMbFactory m_machineMbFactory;
+        private readonly TruckMbFactory m_truckMbFactory = new TruckMbFactory();
+        private readonly ExcavatorMbFactory m_excavatorMbFactory = new ExcavatorMbFactory();
         private bool m_loaded;
 
+        /// <param name="modFolder">The folder of the mod being run; the stand-in game has no art of its own, so asset paths are looked up there too.</param>
         public StandInGame(string modFolder, string gameName = "StandInGame")
         {
             ModFolder = modFolder;
@@ -28,26 +60,39 @@ namespace StandIn
             Registrator = new ProtoRegistrator(ProtosDb);
             Registrator.RegisterData<BaseData>();
             EntitiesManager = new EntitiesManager();
+            VehiclesManager = new VehiclesManager(EntitiesManager);
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
-            foreach (object service in new object[] { ProtosDb, Registrator, EntitiesManager, SimLoopEvents, GameLoopEvents, SaveManager })
+            InspectorsManager = new InspectorsManager();
+            var assetsDb = new AssetsDb(modFolder);
+            var modelFactory = new LayoutEntityModelFactory();
+            m_storageMbFactory = new StorageMbFactory(assetsDb);
+            m_machineMbFactory = new MachineMbFactory(modelFactory);
+            var settlements = new SettlementsManager();
+            foreach (object service in new object[] {
+                ProtosDb, Registrator, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
+                SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
+                settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
+                m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
+                new UiRoot(), new UiContext(), InspectorsManager, new CameraController(), new GameSpeedController() })
                 m_builder.RegisterInstance(service);
-            CreateServices(m_builder);
+            // The products are numbered once every mod has registered its protos, so the resolver makes them on first use.
+            m_builder.RegisterDependency<ProductsManager>().AsAllInterfaces();
         }
 
         public string ModFolder { get; }
         public ProtosDb ProtosDb { get; }
         public ProtoRegistrator Registrator { get; }
         public EntitiesManager EntitiesManager { get; }
+        public VehiclesManager VehiclesManager { get; }
         public SimLoopEvents SimLoopEvents { get; }
         public GameLoopEvents GameLoopEvents { get; }
         public SaveManager SaveManager { get; }
+        public InspectorsManager InspectorsManager { get; }
+        /// <summary>Serves the game's services and the mods' own dependencies; made by <see cref="Load"/>.</summary>
         public DependencyResolver Resolver { get; private set; }
         public IReadOnlyList<IMod> Mods => m_mods;
-
-        /// <summary>The other services of the game, made in the files beside this one.</summary>
-        partial void CreateServices(DependencyResolverBuilder builder);
 
         /// <summary>
         /// The game's loading sequence, each phase for every mod in order: prototypes twice (the
@@ -66,17 +111,20 @@ namespace StandIn
             foreach (IMod mod in mods) mod.Initialize(Resolver, false);
         }
 
-        /// <summary>Runs n simulation steps.</summary>
+        /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
         public void Step(int n = 1)
         {
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step, added by the files beside this one.</summary>
-        partial void EntitiesSimUpdateParts();
-        private void EntitiesSimUpdate() => EntitiesSimUpdateParts();
+        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products.</summary>
+        private void EntitiesSimUpdate()
+        {
+            VehiclesManager.SimUpdate();
+            foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
+        }
 
-        /// <summary>Runs n engine frames of the given length.</summary>
+        /// <summary>Runs n engine frames of the given length: the live behaviours' Start/Update/LateUpdate, then SyncUpdate.</summary>
         public void Frame(int n = 1, float deltaTime = 1f / 60f)
         {
             for (int i = 0; i < n; i++)
@@ -85,6 +133,58 @@ namespace StandIn
                 GameLoopEvents.InvokeSyncUpdate(new GameTime(deltaTime, Time.time, 1));
             }
         }
+
+        /// <summary>
+        /// What the game does when the player builds: the entity is made from its proto at the tile
+        /// (a vehicle comes out there), constructed, added to the world (EntityAdded), and its view is
+        /// made by its factory and initialized with it.
+        /// </summary>
+        public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
+        {
+            Entity entity = proto switch
+            {
+                StorageProto p => new Storage(default, p),
+                MachineProto p => new Machine(default, p),
+                VehicleDepotProto p => new VehicleDepot(default, p),
+                TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
+                ExcavatorProto p => new Excavator(default, p),
+                _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
+            };
+            if (entity is StaticEntity se)
+            {
+                se.CenterTile = new Tile3i(at.X, at.Y, 0);
+                se.IsConstructed = true;
+            }
+            if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
+            EntitiesManager.AddEntity(entity);
+            EntityMb view = entity switch
+            {
+                Storage s => m_storageMbFactory.Create(s),
+                Machine m => m_machineMbFactory.Create(m),
+                Truck t => m_truckMbFactory.Create(t),
+                Excavator x => m_excavatorMbFactory.Create(x),
+                _ => null,
+            };
+            if (view != null)
+            {
+                view.Initialize(entity);
+                m_views[entity] = view;
+            }
+            return (T)entity;
+        }
+
+        /// <summary>The view made for a built entity; null for an entity with no view in the stand-in (depots).</summary>
+        public EntityMb ViewOf(IEntity entity) => m_views.TryGetValue(entity, out EntityMb view) ? view : null;
+
+        /// <summary>Demolishes the entity: it leaves the world (EntityRemoved) and its view is destroyed.</summary>
+        public void Remove(Entity entity)
+        {
+            EntitiesManager.RemoveAndDestroyEntity(entity);
+            if (m_views.Remove(entity, out EntityMb view)) UnityEngine.Object.Destroy(view.gameObject);
+        }
+
+        /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
+        public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
 
         public void Save() => SaveManager.Save();
 
