@@ -1,0 +1,42 @@
+// The host's part of running Gameplay++: lays out a mod folder from the build output, loads the cargo
+// helicopter mod and then Gameplay++ into the stand-in game, runs it, saves once, ends it, and prints the
+// prototypes the mod registered and the side files it wrote.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using GameplayPP;
+using Mafi.Core.Mods;
+using Mafi.Core.Prototypes;
+using StandIn;
+
+string buildOutput = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location);
+string root = Directory.CreateTempSubdirectory("gameplaypp-example-").FullName;
+string modFolder = Path.Combine(root, "Mods", "GameplayPP");
+string heliFolder = Directory.CreateDirectory(Path.Combine(root, "Mods", "CargoHelicopter")).FullName;
+foreach (string file in Directory.GetFiles(Path.Combine(buildOutput, "Assets"), "*", SearchOption.AllDirectories).Append(Path.Combine(buildOutput, "GameplayPP.dll")))
+{
+    string target = Path.Combine(modFolder, Path.GetRelativePath(buildOutput, file));
+    Directory.CreateDirectory(Path.GetDirectoryName(target));
+    File.Copy(file, target);
+}
+HashSet<string> laidOut = Directory.GetFiles(modFolder, "*", SearchOption.AllDirectories).ToHashSet();
+// The mod keeps its per-save settings under ApplicationData, which is $XDG_CONFIG_HOME on Linux (once the folder exists).
+Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+
+var game = new StandInGame(modFolder);
+HashSet<string> before = game.ProtosDb.All().Select(p => p.Id.Value).Concat(CargoHelicopterMod.Tiers.Select(t => t.Id)).ToHashSet();
+game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", heliFolder)),
+    new GameplayPPMod(new ModManifest("GameplayPP", modFolder)));
+game.Step(100);
+game.Frame(60);
+game.Save();
+game.Terminate();
+
+List<Proto> registered = game.ProtosDb.All().Where(p => !before.Contains(p.Id.Value)).ToList();
+Console.WriteLine($"Prototypes registered by Gameplay++ ({registered.Count}):");
+foreach (Proto proto in registered) Console.WriteLine($"  {proto.GetType().Name,-24} {proto.Id.Value}");
+Console.WriteLine($"Side files written (under {root}):");
+foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).Where(f => !laidOut.Contains(f)).OrderBy(f => f))
+    Console.WriteLine($"  {Path.GetRelativePath(root, file)} ({new FileInfo(file).Length} bytes)");
