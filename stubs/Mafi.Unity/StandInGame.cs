@@ -51,6 +51,7 @@ namespace StandIn
         private readonly MachineMbFactory m_machineMbFactory;
         private readonly TruckMbFactory m_truckMbFactory = new TruckMbFactory();
         private readonly ExcavatorMbFactory m_excavatorMbFactory = new ExcavatorMbFactory();
+        private readonly EntityContext m_entityContext;
         private bool m_loaded;
 
         /// <param name="modFolder">The folder of the mod being run; the stand-in game has no art of its own, so asset paths are looked up there too.</param>
@@ -66,13 +67,14 @@ namespace StandIn
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
             InspectorsManager = new InspectorsManager();
+            m_entityContext = new EntityContext(ProtosDb);
             var assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
             m_storageMbFactory = new StorageMbFactory(assetsDb);
             m_machineMbFactory = new MachineMbFactory(modelFactory);
             var settlements = new SettlementsManager();
             foreach (object service in new object[] {
-                ProtosDb, Registrator, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
+                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
                 settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
@@ -118,11 +120,12 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products.</summary>
+        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out.</summary>
         private void EntitiesSimUpdate()
         {
             VehiclesManager.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
+            foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
         }
 
         /// <summary>Runs n engine frames of the given length: the live behaviours' Start/Update/LateUpdate, then SyncUpdate.</summary>
@@ -142,9 +145,10 @@ namespace StandIn
         /// </summary>
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
+            var tile = new Tile3i(at.X, at.Y, 0);
             Entity entity = proto switch
             {
-                StorageProto p => new Storage(default, p),
+                StorageProto p => new Storage(default, p, tile, m_entityContext),
                 MachineProto p => new Machine(default, p),
                 VehicleDepotProto p => new VehicleDepot(default, p),
                 TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
@@ -153,7 +157,7 @@ namespace StandIn
             };
             if (entity is StaticEntity se)
             {
-                se.CenterTile = new Tile3i(at.X, at.Y, 0);
+                se.CenterTile = tile;
                 se.IsConstructed = true;
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
