@@ -1,7 +1,6 @@
 // Stand-in for the host game's loop: creates the game's services, loads mods in the game's order and runs steps, frames, builds, saves and the end.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core;
