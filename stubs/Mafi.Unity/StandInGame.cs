@@ -31,6 +31,7 @@ using Mafi.Unity.Entities.Static;
 using Mafi.Unity.InputControl;
 using Mafi.Unity.Terrain;
 using Mafi.Unity.Ui;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit;
 using Mafi.Unity.Vehicles;
 using UnityEngine;
@@ -51,6 +52,7 @@ namespace StandIn
         private readonly TruckMbFactory m_truckMbFactory = new TruckMbFactory();
         private readonly ExcavatorMbFactory m_excavatorMbFactory = new ExcavatorMbFactory();
         private readonly EntityContext m_entityContext;
+        private readonly UiContext m_uiContext = new UiContext();
         private bool m_loaded;
 
         /// <param name="modFolder">The folder of the mod being run; the stand-in game has no art of its own, so asset paths are looked up there too.</param>
@@ -77,7 +79,7 @@ namespace StandIn
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
                 settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
-                new UiRoot(), new UiContext(), InspectorsManager, new CameraController(), new GameSpeedController() })
+                new UiRoot(), m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
                 m_builder.RegisterInstance(service);
             // The products are numbered once every mod has registered its protos, so the resolver makes them on first use.
             m_builder.RegisterDependency<ProductsManager>().AsAllInterfaces();
@@ -111,6 +113,8 @@ namespace StandIn
             Resolver = m_builder.Build();
             foreach (IMod mod in mods) mod.EarlyInit(Resolver);
             foreach (IMod mod in mods) mod.Initialize(Resolver, false);
+            // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
+            InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>

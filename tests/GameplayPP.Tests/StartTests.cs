@@ -42,7 +42,7 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void A_built_storage_is_added_then_gets_its_initialized_view_and_a_removed_one_loses_it()
+        public void A_built_storage_is_added_gets_its_initialized_view_and_inspector_and_a_removed_one_loses_its_view()
         {
             var game = new StandInGame(Directory.CreateTempSubdirectory("gpp-start-").FullName);
             game.Load();
@@ -58,6 +58,8 @@ namespace GameplayPP.Tests
             Assert.Equal(new Tile2i(4, 7), unit.CenterTile.Xy);
             Assert.Same(unit, view.Entity);
             Assert.Equal(new[] { "UnitT1", "sign", "EntityIcon" }, view.GetComponentsInChildren<Renderer>().Select(r => r.gameObject.name));
+            Assert.True(game.Inspect(unit));
+            Assert.Same(unit, game.InspectorsManager.ActiveInspector.Value.EntityUntyped);
 
             game.Remove(unit);
             Assert.Equal(new IEntity[] { unit }, removed);
