@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Mafi;
+using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Unity.UiToolkit.Component;
 using UnityEngine.UIElements;
