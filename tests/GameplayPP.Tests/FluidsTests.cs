@@ -209,12 +209,13 @@ namespace GameplayPP.Tests
             string root = Path.Combine(Path.GetTempPath(), "fluids-icons-" + System.Guid.NewGuid().ToString("N"));
             string tankIcon = Path.Combine(root, "Assets/Unity/Generated/Icons/LayoutEntity/FluidT2.png");
             Directory.CreateDirectory(Path.GetDirectoryName(tankIcon));
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MoltenStorageVisualPatch).Assembly.Location), "Assets", "HeaterGenICON.png"), tankIcon);
+            // A 2x1 PNG: one orange pixel, one blue.
+            File.WriteAllBytes(tankIcon, System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAYAAAD0In+KAAAAEUlEQVR4nGM4YSPyX67izn8AEfcEiSO9qLAAAAAASUVORK5CYII="));
             MoltenStorageVisualPatch.SetProtosDb(db);
             Sprite icon = null;
             Assert.False(MoltenStorageVisualPatch.TryGetIcon(new AssetsDb(root), ref icon));
-            Assert.Contains(icon.texture.GetPixels(), c => c.a >= 0.01f);
-            Assert.All(icon.texture.GetPixels().Where(c => c.a >= 0.01f), c => Assert.True(c.r == c.g && c.g == c.b && c.r >= 0.06f && c.r <= 0.48f));
+            Assert.Equal(2, icon.texture.GetPixels().Length);
+            Assert.All(icon.texture.GetPixels(), c => Assert.True(c.r == c.g && c.g == c.b && c.r >= 0.06f && c.r <= 0.48f && c.a == 1f));
             Directory.Delete(root, true);
         }
 
