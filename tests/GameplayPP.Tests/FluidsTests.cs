@@ -12,6 +12,7 @@ using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Economy;
 using Mafi.Collections;
 using Mafi.Core.Entities;
+using Mafi.Core.Factory.Lifts;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Recipes;
 using Mafi.Core.Factory.Transports;
@@ -217,6 +218,20 @@ namespace GameplayPP.Tests
             Assert.Equal(2, icon.texture.GetPixels().Length);
             Assert.All(icon.texture.GetPixels(), c => Assert.True(c.r == c.g && c.g == c.b && c.r >= 0.06f && c.r <= 0.48f && c.a == 1f));
             Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void MoltenLiftData_registers_twelve_lifts_combined_under_one_toolbar_entry()
+        {
+            var db = new ProtosDb();
+            var reg = new ProtoRegistrator(db);
+            reg.RegisterData<BaseData>();
+            reg.RegisterData<MoltenLiftData>();
+            LiftProto[] lifts = db.All<LiftProto>().ToArray();
+            Assert.Equal(new[] { -6, -5, -4, -3, -2, -1, 1, 2, 3, 4, 5, 6 }, lifts.Select(l => l.HeightDelta.Value).ToArray());
+            Assert.All(lifts, l => Assert.Same(lifts[0], l.Params.OfType<CombineUnderProtoParam>().Single().CombineUnder));
+            Assert.Equal(new[] { 1 }, lifts.Where(l => l.Graphics.Categories.IsNotEmpty).Select(l => l.HeightDelta.Value).ToArray());
+            Assert.True(lifts[11].Costs.BaseConstructionCost.Products.First().Quantity.Value > lifts[6].Costs.BaseConstructionCost.Products.First().Quantity.Value);
         }
 
         private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>
