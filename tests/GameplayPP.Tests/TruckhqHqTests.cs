@@ -44,7 +44,7 @@ namespace GameplayPP.Tests
             ParkingHQManager.Initialize(m_entities, m_vehicles, new VehicleGoalsFactory(), new NavigateToJob.Factory(), m_db, m_registry,
                 new VehicleQueueJobFactory(), 30, 60, 22, 0, new CargoDeliveryJob.Factory());
             ParkingHQManager.SetSaveName("truckhq-" + Guid.NewGuid().ToString("N"), m_db);
-            m_hq = new Storage(EntityId.Invalid, m_db.GetOrThrow<StaticEntityProto>(ParkingHouseData.ParkingHQId)) { IsConstructed = true, CenterTile = new Tile3i(50, 50, 0) };
+            m_hq = new Storage(EntityId.Invalid, m_db.GetOrThrow<StorageProto>(ParkingHouseData.ParkingHQId)) { IsConstructed = true, CenterTile = new Tile3i(50, 50, 0) };
             m_entities.AddEntity(m_hq);
             ParkingHQManager.RegisterHQ(m_hq.Id.Value, new Tile2f(50, 50), new Tile2i(60, 50), new Tile2i(50, 50), new Tile2i(70, 50), null);
         }
@@ -113,7 +113,7 @@ namespace GameplayPP.Tests
             var harmony = new Harmony("test.truckhq.view");
             ParkingHQEntityPatch.Apply(harmony);
             ParkingQueueEntryPatch.Apply(harmony);
-            var other = new Storage(EntityId.Invalid, m_db.GetOrThrow<StaticEntityProto>(ParkingHouseData.ParkingHQId)) { IsConstructed = true, CenterTile = new Tile3i(100, 20, 0) };
+            var other = new Storage(EntityId.Invalid, m_db.GetOrThrow<StorageProto>(ParkingHouseData.ParkingHQId)) { IsConstructed = true, CenterTile = new Tile3i(100, 20, 0) };
             m_entities.AddEntity(other);
             Assert.Equal(new Tile2i(100, 20), other.GetVehicleTargetTile());
 
