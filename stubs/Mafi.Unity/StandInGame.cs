@@ -107,7 +107,10 @@ namespace StandIn
             if (m_loaded) throw new InvalidOperationException("Mods are loaded once per game.");
             m_loaded = true;
             m_mods.AddRange(mods);
-            foreach (IMod mod in mods) mod.RegisterPrototypes(Registrator);
+            // The validation pass registers everything into a throwaway ProtosDb first.
+            var validation = new ProtoRegistrator(new ProtosDb());
+            validation.RegisterData<BaseData>();
+            foreach (IMod mod in mods) mod.RegisterPrototypes(validation);
             foreach (IMod mod in mods) mod.RegisterPrototypes(Registrator);
             foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, false);
             Resolver = m_builder.Build();

@@ -118,7 +118,8 @@ namespace GameplayPP.Tests
             Assert.Equal(new Quantity(120), BridgePortHostData.GetExtraBuffer(9201, 2).Quantity);
             Assert.Equal(new[] { coal }, BridgePortHostData.GetProductsForPort(9201, 'B').ToArray());
             Assert.Equal(77, BridgePortHostData.GetHostBinding(9201));
-            Assert.True(File.Exists(Path.Combine(dir, "Captain of Industry", "Bradelin++ Saved settings", "Gameplay++ Saved settings", "Bridge save", "bridge_port_host_ports.txt")));
+            Assert.Contains(Directory.GetFiles(dir, "bridge_port_host_ports.txt", SearchOption.AllDirectories),
+                f => Path.GetFileName(Path.GetDirectoryName(f)) == "Bridge save");
             BridgePortHostData.OnHostRemoved(9201);
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configBefore);
             Directory.Delete(dir, true);

@@ -84,6 +84,7 @@ namespace GameplayPP.Tests
             var harmony = new Harmony("tests.heliport.models");
             try
             {
+                HeavyHaulerVisualPatch.SetModPath(Path.GetDirectoryName(typeof(HeavyHaulerVisualPatch).Assembly.Location));
                 HeavyHaulerVisualPatch.Apply(harmony);
                 TerexTruckVisualPatch.Apply(harmony);
                 HeavyTankerVisualPatch.Apply(harmony);
