@@ -40,3 +40,5 @@ foreach (Proto proto in registered) Console.WriteLine($"  {proto.GetType().Name,
 Console.WriteLine($"Side files written (under {root}):");
 foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).Where(f => !laidOut.Contains(f)).OrderBy(f => f))
     Console.WriteLine($"  {Path.GetRelativePath(root, file)} ({new FileInfo(file).Length} bytes)");
+Console.WriteLine("Session ended: the mod's Harmony patches are "
+    + (HarmonyLib.Harmony.HasAnyPatches("com.gameplay-plus-plus.mod") ? "still applied." : "removed."));
