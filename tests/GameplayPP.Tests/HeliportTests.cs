@@ -9,6 +9,7 @@ using Mafi;
 using Mafi.Base;
 using Mafi.Core;
 using Mafi.Core.Buildings.VehicleDepots;
+using Mafi.Core.Products;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Mods;
@@ -213,6 +214,43 @@ namespace GameplayPP.Tests
                 harmony.UnpatchAll(harmony.Id);
                 UnityEngine.Object.Destroy(healerHost);
             }
+        }
+
+        [Fact]
+        public void Heliport_hq_stores_piped_diesel_and_refuels_the_landed_helicopters_in_its_radius()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+            var game = new StandIn.StandInGame(Directory.CreateTempSubdirectory().FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)));
+            game.Registrator.RegisterData<HeliportHQData>();
+            var registry = new VehicleBuffersRegistry();
+            HeliportHQManager.Initialize(game.EntitiesManager, registry, game.ProtosDb, 30, 60, 22);
+            HeliportHQManager.SetSaveName("heliport-" + Guid.NewGuid().ToString("N"));
+            var depot = new VehicleDepot(default, game.ProtosDb.GetOrThrow<VehicleDepotProto>(HeliportHQData.HeliportHQId)) { CenterTile = new Tile3i(100, 100, 0) };
+            game.EntitiesManager.AddEntity(depot);
+            HeliportHQManager.Tick();
+            Assert.True(HeliportHQManager.IsOurHq(depot.Id.Value));
+            ProductProto diesel = HeliportHQManager.GetDieselProto();
+            Assert.Same(HeliportHqFuelPriorityProvider.Shared, registry.TryGetInputBuffer(depot, diesel).Value.PriorityProvider);
+
+            // Diesel piped in goes into the HQ's buffer, up to its capacity.
+            Quantity notTaken = Quantity.Zero;
+            Assert.False(HeliportHQManager.HandleDepotPortReceive(depot, new ProductQuantity(diesel, new Quantity(100)), ref notTaken));
+            Assert.Equal(Quantity.Zero, notTaken);
+            Assert.Equal(new Quantity(100), HeliportHQManager.GetFuelQuantity(depot.Id.Value));
+
+            TruckProto tier = game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopter"));
+            Truck near = NewTruck(tier), far = NewTruck(tier);
+            foreach (Truck heli in new[] { near, far }) game.EntitiesManager.AddEntity(heli);
+            near.Spawn(new Tile2f(Fix32.FromInt(120), Fix32.FromInt(100)), default);
+            far.Spawn(new Tile2f(Fix32.FromInt(200), Fix32.FromInt(100)), default);
+            game.Step();
+            HeliportHQManager.Tick();
+
+            Assert.Equal(1, HeliportHQManager.GetLandedCount(depot.Id.Value));
+            Assert.Equal(new Quantity(HeliportHQManager.FUEL_REFUEL_RATE_PER_TICK), near.FuelTank.Value.Quantity);
+            Assert.Equal(Quantity.Zero, far.FuelTank.Value.Quantity);
+            Assert.Equal(new Quantity(100 - HeliportHQManager.FUEL_REFUEL_RATE_PER_TICK), HeliportHQManager.GetFuelQuantity(depot.Id.Value));
         }
     }
 }
