@@ -187,7 +187,7 @@ namespace GameplayPP
                     int n = Mathf.Min(portCount, panels.Length);
                     for (int i = 0; i < n; i++)
                     {
-                        Vector3 portWorld = Mafi.Unity.UnityExtensions.ToCenterVector3(ports[i].ExpectedConnectedPortCoord);
+                        Vector3 portWorld = ports[i].ExpectedConnectedPortCoord.ToCenterVector3();
                         Vector3 screen = cam.WorldToScreenPoint(portWorld);
                         // The screen depth is dropped, and x and y are clamped to the range [0,
                         // maxPos].

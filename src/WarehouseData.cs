@@ -1412,7 +1412,7 @@ namespace GameplayPP
                                 object hasVal = buf?.GetType().GetProperty("HasValue")?.GetValue(buf);
                                 if (hasVal is bool && (bool)hasVal)
                                 {
-                                    object poValue = buf.GetType().GetProperty("Value")?.GetValue(buf);
+                                    object poValue = buf.GetType().GetField("Value")?.GetValue(buf);
                                     MethodInfo rm = poValue?.GetType()
                                         .GetMethod("RemoveAsMuchAs", BindingFlags.Instance | BindingFlags.Public);
                                     if (rm != null)

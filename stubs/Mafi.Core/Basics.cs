@@ -6,16 +6,16 @@ namespace Mafi
 {
     public readonly partial struct Option<T> where T : class
     {
-        private readonly T m_value;
-        public Option(T value) { m_value = value; }
+        /// <summary>The value, or null for None.</summary>
+        public readonly T Value;
+        public Option(T value) { Value = value; }
         public static Option<T> None => default;
-        public bool HasValue => m_value != null;
-        public bool IsNone => m_value == null;
-        public T Value => m_value ?? throw new InvalidOperationException("Option has no value.");
-        public T ValueOrNull => m_value;
-        public T ValueOr(T other) => m_value ?? other;
+        public bool HasValue => Value != null;
+        public bool IsNone => Value == null;
+        public T ValueOrNull => Value;
+        public T ValueOr(T other) => Value ?? other;
         public static implicit operator Option<T>(T value) => new Option<T>(value);
-        public override string ToString() => HasValue ? m_value.ToString() : "None";
+        public override string ToString() => HasValue ? Value.ToString() : "None";
     }
 
     public static partial class Option

@@ -10,3 +10,12 @@ namespace Mafi.Unity
         public static Vector3 ToCenterVector3(this Tile3i tile) => new Vector3(tile.X + 0.5f, tile.Z, tile.Y + 0.5f);
     }
 }
+
+namespace Mafi
+{
+    /// <summary>The same conversion, for code that has only <c>using Mafi</c>.</summary>
+    public static partial class TileVectorExtensions
+    {
+        public static Vector3 ToCenterVector3(this Tile3i tile) => Mafi.Unity.UnityExtensions.ToCenterVector3(tile);
+    }
+}
