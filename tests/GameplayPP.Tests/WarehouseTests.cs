@@ -3,12 +3,15 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using HarmonyLib;
+using Mafi;
 using Mafi.Base;
 using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static.Layout;
+using Mafi.Core.Ports;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Unity;
@@ -117,6 +120,63 @@ namespace GameplayPP.Tests
             Sprite again = null;
             WarehouseLooseVisualPatch.TryGetIcon(new AssetsDb(root), ref again);
             Assert.Same(sprite, again);
+        }
+
+        [Fact]
+        public void Warehouse_slots_take_their_product_from_the_ports_and_a_mapped_port_sends_only_its_products()
+        {
+            StandInGame game = NewGame();
+            new WarehouseData().RegisterData(game.Registrator);
+            var harmony = new Harmony("test.warehouse.data");
+            WarehouseData.ApplyPatches(harmony);
+            try
+            {
+                Storage wh = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseData.WarehouseId), new Tile2i(0, 0));
+                Storage unit = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit), new Tile2i(40, 0));
+                WarehouseData.OnWarehouseRemoved(wh.Id.Value, null);
+                ProductProto iron = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Iron);
+                ProductProto steel = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel);
+                WarehouseData.AssignExtraProduct(wh, 0, steel, wh.Prototype.Capacity);
+                var fromA = new IoPortData(wh.Ports.Single(p => p.Name == 'A'));
+
+                Assert.Equal(0, ((IEntityWithPorts)wh).ReceiveAsMuchAsFromPort(steel.WithQuantity(500), fromA).Value);
+                Assert.Equal(0, ((IEntityWithPorts)wh).ReceiveAsMuchAsFromPort(iron.WithQuantity(300), fromA).Value);
+                Assert.Equal((500, 300), (WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value, wh.CurrentQuantity.Value));
+
+                WarehouseData.AssignProductToPort(wh.Id.Value, 'B', steel);
+                wh.Ports.Single(p => p.Name == 'B').ConnectTo(unit.Ports.Single(p => p.Name == 'A'));
+                game.Step(1);
+                // The unit takes 180 steel; the iron is not mapped to B and stays.
+                Assert.Equal((steel, 180), (unit.StoredProduct.Value, unit.CurrentQuantity.Value));
+                Assert.Equal((320, 300), (WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value, wh.CurrentQuantity.Value));
+            }
+            finally { harmony.UnpatchAll("test.warehouse.data"); }
+        }
+
+        [Fact]
+        public void Warehouse_slots_and_port_maps_are_saved_per_game_and_loaded_back()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("gpp-wh-cfg-").FullName);
+            StandInGame game = NewGame();
+            new WarehouseData().RegisterData(game.Registrator);
+            Storage wh = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseData.WarehouseId), new Tile2i(0, 0));
+            ProductProto steel = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel);
+            WarehouseData.SetSaveName("wh save", game.ProtosDb);
+            WarehouseData.AssignExtraProduct(wh, 1, steel, new Quantity(4000));
+            WarehouseData.GetExtraBuffer(wh.Id.Value, 1).StoreAsMuchAs(new Quantity(1500));
+            WarehouseData.SetExtraExportStep(wh, 1, 6);
+            WarehouseData.SetExtraTransportFromStep(wh, 1, 3);
+            WarehouseData.SetExtraTransportUntilStep(wh, 1, 8);
+            WarehouseData.AssignProductToPort(wh.Id.Value, 'D', steel);
+            WarehouseData.SaveNow();
+
+            WarehouseData.SetSaveName("other save", game.ProtosDb);
+            Assert.Null(WarehouseData.GetExtraBuffer(wh.Id.Value, 1));
+            WarehouseData.SetSaveName("wh save", game.ProtosDb);
+            WarehouseData.SecondaryBuffer buf = WarehouseData.GetExtraBuffer(wh.Id.Value, 1);
+            Assert.Equal((steel, 1500, 4000), (buf.Product, buf.Quantity.Value, buf.Capacity.Value));
+            Assert.Equal((0, 6, 3, 8), (buf.ImportStep, buf.ExportStep, buf.TransportFromStep, buf.TransportUntilStep));
+            Assert.Equal(new[] { steel }, WarehouseData.GetProductsForPort(wh.Id.Value, 'D'));
         }
 
         /// <summary>An uncompressed-filter RGBA PNG (the decoder does not check CRCs).</summary>
