@@ -179,6 +179,27 @@ namespace GameplayPP.Tests
             Assert.Equal(new[] { steel }, WarehouseData.GetProductsForPort(wh.Id.Value, 'D'));
         }
 
+        [Fact]
+        public void Deferred_reconcile_waits_ten_seconds_then_sets_the_stored_totals_to_the_stock_and_goes_away()
+        {
+            StandInGame game = NewGame();
+            Storage unit = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit), new Tile2i(0, 0));
+            ProductProto electronics = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Electronics);
+            unit.StoreAsMuchAs(electronics.WithQuantity(100));
+            var pm = new ProductsManager(game.ProtosDb);
+            pm.GetStatsFor(electronics).StoredAvailableQuantityChange(new Quantity(40), false);
+            var go = new GameObject("reconcile");
+            WarehouseReconcileDeferred deferred = go.AddComponent<WarehouseReconcileDeferred>();
+            deferred.ProductsManager = pm;
+            deferred.EntitiesManager = game.EntitiesManager;
+
+            game.Frame(9, 1f);
+            Assert.Equal(40, pm.GetStatsFor(electronics).StoredAvailableQuantity.Value);
+            game.Frame(3, 1f);
+            Assert.Equal(100, pm.GetStatsFor(electronics).StoredAvailableQuantity.Value);
+            Assert.False(go);
+        }
+
         /// <summary>An uncompressed-filter RGBA PNG (the decoder does not check CRCs).</summary>
         private static byte[] Png(int w, int h, params byte[] rgba)
         {
