@@ -1,7 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
+using Mafi;
+using Mafi.Base;
+using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities;
+using Mafi.Core.Mods;
+using Mafi.Core.Prototypes;
+using Mafi.Unity.Camera;
 using Mafi.Unity.Ui;
 using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit;
@@ -83,6 +92,43 @@ namespace GameplayPP.Tests
 
             Assert.True(inside.IsHoverInfoShown);
             Assert.False(outside.IsHoverInfoShown);
+        }
+        [Fact]
+        public void ParkingHqHudOverlay_lists_the_snapshot_pans_on_click_and_hides_while_blocked()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gpp-ov-" + Guid.NewGuid().ToString("N"))).FullName);
+            var db = new ProtosDb();
+            new ProtoRegistrator(db).RegisterData<BaseData>();
+            var em = new EntitiesManager();
+            var hq = new Storage(EntityId.Invalid, db.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit));
+            em.AddEntity(hq);
+            var camera = new CameraController();
+            var overlay = new ParkingHqHudOverlay(em, camera, typeof(CameraController).GetMethod("PanTo"));
+            var center = new Tile2f(Fix32.FromInt(5), Fix32.FromInt(7));
+            List<ParkingHQManager.ParkingHudRow> before = ParkingHQManager.s_hudSnapshot;
+            try
+            {
+                ParkingHQManager.s_hudSnapshot = new List<ParkingHQManager.ParkingHudRow>();
+                overlay.SetMenuBlocked(false);
+                Assert.Equal(DisplayStyle.None, overlay.RootElement.resolvedStyle.display);   // no HQ: hidden
+
+                ParkingHQManager.s_hudSnapshot = new List<ParkingHQManager.ParkingHudRow> {
+                    new ParkingHQManager.ParkingHudRow { Id = hq.Id.Value, Title = "HQ A", Parked = 3, EffMax = 10, Center = center },
+                    new ParkingHQManager.ParkingHudRow { Id = 999, Title = "Gone", Parked = 0, EffMax = 5, Center = default } };
+                overlay.SetMenuBlocked(false);
+                Assert.Equal(DisplayStyle.Flex, overlay.RootElement.resolvedStyle.display);
+                var rows = overlay.RootElement[1].Children().Cast<UnityEngine.UIElements.Label>().ToArray();
+                Assert.Equal(new[] { "HQ A   3/10", "Gone   0/5" }, rows.Select(r => r.text));
+
+                rows[1].SendEvent(new ClickEvent());   // a demolished HQ is not panned to
+                Assert.Equal(default(Tile2f), camera.Target);
+                rows[0].SendEvent(new ClickEvent());
+                Assert.Equal(center, camera.Target);
+
+                overlay.SetMenuBlocked(true);
+                Assert.Equal(DisplayStyle.None, overlay.RootElement.resolvedStyle.display);
+            }
+            finally { ParkingHQManager.s_hudSnapshot = before; }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the host's inspectors and popups (Mafi.Unity.Ui*): the UI context, the inspectors manager, the base entity inspector, the mine tower and bridge inspectors, buffer displays and sliders, proto popups.
+// Stand-in for the host's inspectors and popups (Mafi.Unity.Ui*): the UI context, the inspectors manager, the base entity inspector, the mine tower, bridge and zipper inspectors, buffer displays and sliders, proto popups.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -186,8 +186,11 @@ namespace Mafi.Unity.Ui.Library.Inspectors
 
 namespace Mafi.Unity.Ui.Inspectors
 {
+    using Mafi.Collections.ImmutableCollections;
+    using Mafi.Core.Factory.Zippers;
     using Mafi.Unity.Ui;
     using Mafi.Unity.Ui.Library.Inspectors;
+    using UnityEngine;
 
     /// <summary>Inspector of bridges: the bridge's state panel.</summary>
     internal partial class BridgeInspector : BaseInspector<IEntity>
@@ -196,6 +199,51 @@ namespace Mafi.Unity.Ui.Inspectors
         public BridgeInspector(UiContext context) : base(context)
         {
             AddPanelWithHeader(new LocStrFormatted("Bridge"), new UiComponent());
+        }
+    }
+
+    /// <summary>Inspector of zippers: a view of the zipper from its own camera with each port's number
+    /// placed over the port on screen, kept in place by RenderUpdate on every panel update.</summary>
+    internal partial class ZipperInspector : BaseInspector<Zipper>
+    {
+        private static readonly Vector2 MAX_POS = new Vector2(420f, 420f);
+        private const float VIEW_DISTANCE = 30f;
+        private readonly UnityEngine.Camera m_zipperViewCamera;
+        private ImmutableArray<UiComponent> m_portNumberPanels = ImmutableArray<UiComponent>.Empty;
+        private readonly UiComponent m_portsView = new UiComponent();
+
+        public ZipperInspector(UiContext context) : base(context)
+        {
+            m_zipperViewCamera = new GameObject("Zipper view camera").AddComponent<UnityEngine.Camera>();
+            m_zipperViewCamera.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
+            AddPanelWithHeader(new LocStrFormatted("Ports"), m_portsView);
+            Schedule.Execute(RenderUpdate).Every(1);
+        }
+
+        protected override void OnActivated()
+        {
+            m_portsView.Clear();
+            var panels = new UiComponent[Entity?.Ports.Length ?? 0];
+            for (int i = 0; i < panels.Length; i++)
+                m_portsView.Add(panels[i] = new Mafi.Unity.UiToolkit.Library.Label(new LocStrFormatted((i + 1).ToString())));
+            m_portNumberPanels = ImmutableArray.Create(panels);
+        }
+
+        /// <summary>Aims the camera at the zipper and puts each port's number over its port, kept within MAX_POS.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RenderUpdate()
+        {
+            if (Entity == null || Entity.Ports.Length == 0) return;
+            Vector3 center = Vector3.zero;
+            for (int i = 0; i < Entity.Ports.Length; i++) center += Entity.Ports[i].ExpectedConnectedPortCoord.ToCenterVector3();
+            center /= Entity.Ports.Length;
+            m_zipperViewCamera.transform.localPosition = center - m_zipperViewCamera.transform.forward * VIEW_DISTANCE;
+            for (int i = 0; i < m_portNumberPanels.Length && i < Entity.Ports.Length; i++)
+            {
+                Vector2 screen = m_zipperViewCamera.WorldToScreenPoint(Entity.Ports[i].ExpectedConnectedPortCoord.ToCenterVector3());
+                screen = Vector2.Max(Vector2.zero, Vector2.Min(screen, MAX_POS));
+                m_portNumberPanels[i].AbsolutePosition(bottom: new Px(Mathf.RoundToInt(screen.y)), left: new Px(Mathf.RoundToInt(screen.x)));
+            }
         }
     }
 }
