@@ -13,6 +13,7 @@ using Mafi.Core.Products;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Mods;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
 using Mafi.Core.Vehicles;
@@ -36,6 +37,17 @@ namespace GameplayPP.Tests
 
         private static Truck NewTruck(TruckProto proto, int id = 0) =>
             new Truck(new EntityId(id), proto, proto.CapacityBase, proto.FuelTank.ValueOrNull);
+
+        /// <summary>A game with the helicopter mod, the Heliport HQ proto and the HQ manager started on the registry.</summary>
+        private static StandIn.StandInGame NewGameWithHqManager(VehicleBuffersRegistry registry)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+            var game = new StandIn.StandInGame(Directory.CreateTempSubdirectory().FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)));
+            game.Registrator.RegisterData<HeliportHQData>();
+            HeliportHQManager.Initialize(game.EntitiesManager, registry, game.ProtosDb, 30, 60, 22);
+            return game;
+        }
 
         private static void RegisterByName(ProtoRegistrator registrator, string dataClass) =>
             ((IModData)Activator.CreateInstance(typeof(HugeExcavatorData).Assembly.GetType("GameplayPP." + dataClass, true))).RegisterData(registrator);
@@ -219,12 +231,8 @@ namespace GameplayPP.Tests
         [Fact]
         public void Heliport_hq_stores_piped_diesel_and_refuels_the_landed_helicopters_in_its_radius()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
-            var game = new StandIn.StandInGame(Directory.CreateTempSubdirectory().FullName);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)));
-            game.Registrator.RegisterData<HeliportHQData>();
             var registry = new VehicleBuffersRegistry();
-            HeliportHQManager.Initialize(game.EntitiesManager, registry, game.ProtosDb, 30, 60, 22);
+            StandIn.StandInGame game = NewGameWithHqManager(registry);
             HeliportHQManager.SetSaveName("heliport-" + Guid.NewGuid().ToString("N"));
             var depot = new VehicleDepot(default, game.ProtosDb.GetOrThrow<VehicleDepotProto>(HeliportHQData.HeliportHQId)) { CenterTile = new Tile3i(100, 100, 0) };
             game.EntitiesManager.AddEntity(depot);
@@ -251,6 +259,37 @@ namespace GameplayPP.Tests
             Assert.Equal(new Quantity(HeliportHQManager.FUEL_REFUEL_RATE_PER_TICK), near.FuelTank.Value.Quantity);
             Assert.Equal(Quantity.Zero, far.FuelTank.Value.Quantity);
             Assert.Equal(new Quantity(100 - HeliportHQManager.FUEL_REFUEL_RATE_PER_TICK), HeliportHQManager.GetFuelQuantity(depot.Id.Value));
+        }
+
+        [Fact]
+        public void Heliport_hq_patches_keep_the_hq_from_building_or_losing_helicopters_and_ask_for_diesel()
+        {
+            StandIn.StandInGame game = NewGameWithHqManager(new VehicleBuffersRegistry());
+            VehicleDepotProto hqProto = game.ProtosDb.GetOrThrow<VehicleDepotProto>(HeliportHQData.HeliportHQId);
+            var hq = new VehicleDepot(default, hqProto);
+            game.EntitiesManager.AddEntity(hq);
+            HeliportHQManager.Tick();
+            TruckProto tier = game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopter"));
+            VehicleDepotProto heliport = game.ProtosDb.GetOrThrow<VehicleDepotProto>(Ids.Buildings.VehiclesDepot);
+            heliport.AddBuildableEntity(tier);
+            var other = new VehicleDepot(default, heliport);
+            var harmony = new Harmony("tests.heliport.hqpatches");
+            try
+            {
+                HeliportHQPatches.Apply(harmony);
+                Assert.False(hq.AddVehicleToBuildQueue(tier));
+                Assert.True(other.AddVehicleToBuildQueue(tier));
+
+                // A blocked helicopter is never moved away from the HQ; from another home it is.
+                game.EntitiesManager.AddEntity(other);
+                Assert.False(HeliportDispatch.TryMigrateBlockedHeli(77, hq.Id.Value));
+                HeliportDispatch.AddPort(500, default, 1);
+                Assert.True(HeliportDispatch.TryMigrateBlockedHeli(77, 500));
+
+                ProductProto diesel = HeliportHQManager.GetDieselProto();
+                Assert.Equal(new[] { diesel }, new PortProductsResolver(game.ProtosDb).GetPortProducts(hqProto, 'A'));
+            }
+            finally { harmony.UnpatchAll(harmony.Id); }
         }
     }
 }
