@@ -68,6 +68,7 @@ namespace StandIn
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
             InspectorsManager = new InspectorsManager();
+            UiRoot = new UiRoot();
             m_entityContext = new EntityContext(ProtosDb);
             var assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
@@ -79,7 +80,7 @@ namespace StandIn
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
                 settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
-                new UiRoot(), m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
+                UiRoot, m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
                 m_builder.RegisterInstance(service);
             // The products are numbered once every mod has registered its protos, so the resolver makes them on first use.
             m_builder.RegisterDependency<ProductsManager>().AsAllInterfaces();
@@ -94,6 +95,7 @@ namespace StandIn
         public GameLoopEvents GameLoopEvents { get; }
         public SaveManager SaveManager { get; }
         public InspectorsManager InspectorsManager { get; }
+        public UiRoot UiRoot { get; }
         /// <summary>Serves the game's services and the mods' own dependencies; made by <see cref="Load"/>.</summary>
         public DependencyResolver Resolver { get; private set; }
         public IReadOnlyList<IMod> Mods => m_mods;
@@ -140,6 +142,7 @@ namespace StandIn
             for (int i = 0; i < n; i++)
             {
                 MonoBehaviourRunner.RunFrame(deltaTime);
+                UiRoot.Panel.Update((long)(Time.unscaledTime * 1000));
                 GameLoopEvents.InvokeSyncUpdate(new GameTime(deltaTime, Time.time, 1));
             }
         }
