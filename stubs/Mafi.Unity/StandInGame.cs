@@ -27,6 +27,7 @@ using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity;
 using Mafi.Unity.Camera;
 using Mafi.Unity.Entities;
+using Mafi.Unity.Entities.Dynamic;
 using Mafi.Unity.Entities.Static;
 using Mafi.Unity.InputControl;
 using Mafi.Unity.Terrain;
@@ -141,9 +142,25 @@ namespace StandIn
         {
             for (int i = 0; i < n; i++)
             {
+                SyncVehicleViews();
                 MonoBehaviourRunner.RunFrame(deltaTime);
                 UiRoot.Panel.Update((long)(Time.unscaledTime * 1000));
                 GameLoopEvents.InvokeSyncUpdate(new GameTime(deltaTime, Time.time, 1));
+            }
+        }
+
+        private readonly Dictionary<IEntity, Vector3> m_syncedPositions = new Dictionary<IEntity, Vector3>();
+
+        /// <summary>Hands each vehicle view the simulation's pose: its position and how far it moved since the last frame.</summary>
+        private void SyncVehicleViews()
+        {
+            foreach (var (entity, view) in m_views)
+            {
+                if (!(entity is Vehicle vehicle) || !(view is DynamicGroundEntityMb ground)) continue;
+                var position = new Vector3(vehicle.Position2f.X.ToFloat(), 0f, vehicle.Position2f.Y.ToFloat());
+                float moved = m_syncedPositions.TryGetValue(entity, out Vector3 last) ? (position - last).magnitude : 0f;
+                m_syncedPositions[entity] = position;
+                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, false);
             }
         }
 

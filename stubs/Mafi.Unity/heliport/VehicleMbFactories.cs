@@ -27,7 +27,7 @@ namespace Mafi.Unity.Vehicles
 
     internal static class VehicleViews
     {
-        /// <summary>The view of a vehicle: a GameObject named after the proto's prefab, whose "Body" child carries the vehicle's renderer.</summary>
+        /// <summary>The view of a ground vehicle: a GameObject named after the proto's prefab, whose "Body" child carries the vehicle's renderer.</summary>
         public static EntityMb Build(DrivingEntityProto proto)
         {
             var root = new GameObject(proto.PrefabPath ?? proto.Id.Value);
@@ -35,7 +35,7 @@ namespace Mafi.Unity.Vehicles
             body.transform.SetParent(root.transform, false);
             body.AddComponent<MeshFilter>().sharedMesh = new Mesh();
             body.AddComponent<MeshRenderer>();
-            return root.AddComponent<EntityMb>();
+            return root.AddComponent<Mafi.Unity.Entities.Dynamic.DynamicGroundEntityMb>();
         }
     }
 }
