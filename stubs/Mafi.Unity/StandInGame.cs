@@ -27,6 +27,7 @@ using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity;
 using Mafi.Unity.Camera;
 using Mafi.Unity.Entities;
+using Mafi.Unity.Entities.Dynamic;
 using Mafi.Unity.Entities.Static;
 using Mafi.Unity.InputControl;
 using Mafi.Unity.Terrain;
@@ -68,6 +69,7 @@ namespace StandIn
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
             InspectorsManager = new InspectorsManager();
+            UiRoot = new UiRoot();
             m_entityContext = new EntityContext(ProtosDb);
             var assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
@@ -79,7 +81,7 @@ namespace StandIn
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
                 settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
-                new UiRoot(), m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
+                UiRoot, m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
                 m_builder.RegisterInstance(service);
             // The products are numbered once every mod has registered its protos, so the resolver makes them on first use.
             m_builder.RegisterDependency<ProductsManager>().AsAllInterfaces();
@@ -94,6 +96,7 @@ namespace StandIn
         public GameLoopEvents GameLoopEvents { get; }
         public SaveManager SaveManager { get; }
         public InspectorsManager InspectorsManager { get; }
+        public UiRoot UiRoot { get; }
         /// <summary>Serves the game's services and the mods' own dependencies; made by <see cref="Load"/>.</summary>
         public DependencyResolver Resolver { get; private set; }
         public IReadOnlyList<IMod> Mods => m_mods;
@@ -139,8 +142,25 @@ namespace StandIn
         {
             for (int i = 0; i < n; i++)
             {
+                SyncVehicleViews();
                 MonoBehaviourRunner.RunFrame(deltaTime);
+                UiRoot.Panel.Update((long)(Time.unscaledTime * 1000));
                 GameLoopEvents.InvokeSyncUpdate(new GameTime(deltaTime, Time.time, 1));
+            }
+        }
+
+        private readonly Dictionary<IEntity, Vector3> m_syncedPositions = new Dictionary<IEntity, Vector3>();
+
+        /// <summary>Hands each vehicle view the simulation's pose: its position and how far it moved since the last frame.</summary>
+        private void SyncVehicleViews()
+        {
+            foreach (var (entity, view) in m_views)
+            {
+                if (!(entity is Vehicle vehicle) || !(view is DynamicGroundEntityMb ground)) continue;
+                var position = new Vector3(vehicle.Position2f.X.ToFloat(), 0f, vehicle.Position2f.Y.ToFloat());
+                float moved = m_syncedPositions.TryGetValue(entity, out Vector3 last) ? (position - last).magnitude : 0f;
+                m_syncedPositions[entity] = position;
+                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, false);
             }
         }
 
