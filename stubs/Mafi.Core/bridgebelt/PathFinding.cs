@@ -93,7 +93,7 @@ namespace Mafi.Core.Entities.Dynamic
 
     public partial class DrivingEntityProto
     {
-        /// <summary>Set by the proto's builder.</summary>
+        /// <summary>Set by the proto's constructor.</summary>
         public VehiclePathFindingParams PathFindingParams;
     }
 }

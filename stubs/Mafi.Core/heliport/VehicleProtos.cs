@@ -28,6 +28,8 @@ namespace Mafi.Core.Entities.Dynamic
             FuelTank = fuelTank;
             MaxSpeed = maxSpeed;
             PrefabPath = prefabPath;
+            // Ground vehicles drive on the ordinary road lanes (lane bit 1) and need 2 tiles of room.
+            PathFindingParams = new Mafi.Core.PathFinding.VehiclePathFindingParams(2, new RelTile1f(2), default, default, default);
         }
 
         public Option<FuelTankProto> FuelTank { get; }
