@@ -41,7 +41,7 @@ namespace Mafi.Core.Prototypes
 
         private TSelf Self => (TSelf)this;
         public TSelf Description(string descShort, string translationComment = null) { DescShort = descShort; return Self; }
-        public TSelf SetCost(EntityCostsTpl costs, bool useDefaultMaintenance = true) { CostsTpl = costs; return Self; }
+        public TSelf SetCost(EntityCostsTpl costs, bool notRead = true) { CostsTpl = costs; return Self; }
         public TSelf SetCategories(params Proto.ID[] categories) { Categories = categories; return Self; }
         public TSelf SetLayout(EntityLayoutParams layoutParams, params string[] rows) { LayoutParams = layoutParams; LayoutRows = rows; return Self; }
         public TSelf SetLayout(params string[] rows) => SetLayout(EntityLayoutParams.Default, rows);
