@@ -1,14 +1,17 @@
 // The host's part of running Gameplay++: lays out a mod folder from the build output, loads the cargo
-// helicopter mod and then Gameplay++ into the stand-in game, runs it, saves once, ends it, and prints the
-// prototypes the mod registered and the side files it wrote.
+// helicopter mod and then Gameplay++ into the stand-in game, builds a Truck HQ and three trucks, runs it,
+// saves once, ends it, and prints what the HQ did, the prototypes the mod registered and the side files it wrote.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CargoHelicopter;
 using GameplayPP;
+using Mafi;
+using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles.Trucks;
 using StandIn;
 
 string buildOutput = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location);
@@ -29,11 +32,20 @@ var game = new StandInGame(modFolder);
 HashSet<string> before = game.ProtosDb.All().Select(p => p.Id.Value).Concat(CargoHelicopterMod.Tiers.Select(t => t.Id)).ToHashSet();
 game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", heliFolder)),
     new GameplayPPMod(new ModManifest("GameplayPP", modFolder)));
-game.Step(100);
-game.Frame(60);
+// The player builds a Truck HQ and three heavy haulers beside it; idle trucks are recalled to the HQ.
+var hq = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(ParkingHouseData.ParkingHQId), new Tile2i(40, 40));
+for (int i = 0; i < 3; i++)
+    game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("TruckHeavyHauler")), new Tile2i(60 + 3 * i, 40));
+for (int second = 0; second < 60; second++)
+{
+    game.Step(10);
+    game.Frame(1);
+}
 game.Save();
 game.Terminate();
 
+foreach (ParkingHQManager.ParkingHudRow row in ParkingHQManager.s_hudSnapshot)
+    Console.WriteLine($"{row.Title} #{row.Id}: {row.Parked}/{row.EffMax} trucks parked after 60 s");
 List<Proto> registered = game.ProtosDb.All().Where(p => !before.Contains(p.Id.Value)).ToList();
 Console.WriteLine($"Prototypes registered by Gameplay++ ({registered.Count}):");
 foreach (Proto proto in registered) Console.WriteLine($"  {proto.GetType().Name,-24} {proto.Id.Value}");
