@@ -4,12 +4,14 @@ using HarmonyLib;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core;
+using Mafi.Core.Buildings.Settlements;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Population;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
@@ -130,6 +132,31 @@ namespace GameplayPP.Tests
             Assert.NotNull(view.GetComponent<ExcavatorParkingTinter>());
             Assert.Equal(other.Id.Value, view.GetComponentInChildren<ExcavatorParkingDoorAnimator>().HQEntityId);
             UnityEngine.Object.Destroy(view.gameObject);
+        }
+
+        [Fact]
+        public void The_service_setting_holds_back_mechanics_and_scales_the_hq_power()
+        {
+            var workers = new WorkersManager(new SettlementsManager { Population = 1000 });
+            ServiceGaragePatch.SetMaxPct(30);
+            ServiceGaragePatch.Apply(new Harmony("test.exchq.service"));
+            ServiceGaragePatch.SetEntitiesManager(m_entities);
+            ServiceGaragePatch.SetWorkersManager(workers);
+            Electricity full = m_db.GetOrThrow<StorageProto>(ExcavatorParkingData.ExcavatorParkingId).PowerConsumedForProductsExchange;
+
+            ExcavatorParkingManager.SetServicePct(m_hq.Id.Value, 50);
+            Assert.Equal(30, ExcavatorParkingManager.GetServicePct(m_hq.Id.Value));
+            // 30% at 22 mechanics per 10%, times 1.5.
+            Assert.Equal(99, workers.NumberOfWorkersWithheld);
+            Assert.Equal(full, m_hq.PowerRequired);
+
+            ExcavatorParkingManager.SetServicePct(m_hq.Id.Value, 10);
+            Assert.Equal(33, workers.NumberOfWorkersWithheld);
+            Assert.Equal(full.Value / 3, m_hq.PowerRequired.Value);
+
+            ExcavatorParkingManager.SetServicePct(m_hq.Id.Value, 0);
+            Assert.Equal(0, workers.NumberOfWorkersWithheld);
+            Assert.Equal(Electricity.Zero, m_hq.PowerRequired);
         }
     }
 }
