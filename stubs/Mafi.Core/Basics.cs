@@ -13,7 +13,6 @@ namespace Mafi
         public bool HasValue => Value != null;
         public bool IsNone => Value == null;
         public T ValueOrNull => Value;
-        public T ValueOr(T other) => Value ?? other;
         public static implicit operator Option<T>(T value) => new Option<T>(value);
         public override string ToString() => HasValue ? Value.ToString() : "None";
     }
@@ -85,7 +84,6 @@ namespace Mafi
         public static Percent FromRatio(int num, int den) => den == 0 ? Zero : new Percent((int)((long)num * SCALE / den));
         public static Percent FromRatio(long num, long den) => den == 0 ? Zero : new Percent((int)(num * SCALE / den));
         public static Percent FromPercentVal(int percent) => new Percent(percent * (SCALE / 100));
-        public int ToIntPercentRounded() => (int)Math.Round(RawValue * 100.0 / SCALE);
         public float ToFloat() => RawValue / (float)SCALE;
         public Fix32 ToFix32() => Fix32.FromDouble(RawValue / (double)SCALE);
         public bool IsZero => RawValue == 0;
@@ -167,7 +165,6 @@ namespace Mafi
         public static Duration FromSec(int seconds) => new Duration(seconds * TICKS_PER_SECOND);
         public static Duration FromKeyframes(int keyframes) => new Duration(keyframes);
         public int Seconds => Ticks / TICKS_PER_SECOND;
-        public Fix32 Sec => Fix32.FromFraction(Ticks, TICKS_PER_SECOND);
         public bool IsZero => Ticks == 0;
         public bool IsPositive => Ticks > 0;
         public static Duration operator +(Duration a, Duration b) => new Duration(a.Ticks + b.Ticks);
@@ -227,7 +224,6 @@ namespace Mafi
     public static partial class ElectricityExtensions
     {
         public static Electricity Kw(this int v) => new Electricity(v);
-        public static Electricity Mw(this int v) => new Electricity(v * 1000);
     }
 
     public readonly partial struct Vector2i : IEquatable<Vector2i>

@@ -16,8 +16,6 @@ namespace Mafi.Collections
         public T First => this[0];
         public T Last => this[Count - 1];
         public void AddRange(params T[] items) => base.AddRange(items);
-        public bool AddIfNotPresent(T item) { if (Contains(item)) return false; Add(item); return true; }
-        public void RemoveAtReplaceWithLast(int index) { this[index] = this[Count - 1]; RemoveAt(Count - 1); }
         public ImmutableCollections.ImmutableArray<T> ToImmutableArray() => ImmutableCollections.ImmutableArray.Create(ToArray());
     }
 
@@ -26,7 +24,6 @@ namespace Mafi.Collections
         public Dict() { }
         public Dict(int capacity) : base(capacity) { }
         public bool IsEmpty => Count == 0;
-        public TValue GetValueOrDefault(TKey key) => TryGetValue(key, out TValue v) ? v : default;
     }
 
     public partial class Set<T> : HashSet<T>
@@ -66,10 +63,8 @@ namespace Mafi.Collections
             m_head = 0;
             m_tail = m_count;
         }
-        public T Peek() => this[0];
         public T PeekLast() => this[m_count - 1];
         public void Enqueue(T item) { grow(); m_array[m_tail] = item; m_tail = (m_tail + 1) % m_array.Length; m_count++; }
-        public void EnqueueFirst(T item) { grow(); m_head = (m_head - 1 + m_array.Length) % m_array.Length; m_array[m_head] = item; m_count++; }
         public T Dequeue()
         {
             T v = this[0];
@@ -78,7 +73,6 @@ namespace Mafi.Collections
             m_count--;
             return v;
         }
-        public bool TryDequeue(out T item) { if (IsEmpty) { item = default; return false; } item = Dequeue(); return true; }
         public bool Contains(T item) => this.Any(x => EqualityComparer<T>.Default.Equals(x, item));
         public bool TryRemove(T item)
         {
@@ -98,10 +92,7 @@ namespace Mafi.Collections
         private readonly BitArray m_bits;
         public BitMap(int size) { m_bits = new BitArray(size); }
         public int Size => m_bits.Length;
-        public bool IsSet(int i) => m_bits[i];
         public void SetBit(int i) => m_bits[i] = true;
-        public void ClearBit(int i) => m_bits[i] = false;
-        public void ClearAllBits() => m_bits.SetAll(false);
     }
 }
 
@@ -122,7 +113,6 @@ namespace Mafi.Collections.ImmutableCollections
         public bool Contains(T item) => Items.Contains(item);
         public int IndexOf(T item) => Array.IndexOf(Items, item);
         public T[] ToArray() => (T[])Items.Clone();
-        public Lyst<T> ToLyst() => new Lyst<T>(Items);
         public ImmutableArray<T> Add(T item) => new ImmutableArray<T>(Items.Append(item).ToArray());
         public ImmutableArray<T> AddRange(IEnumerable<T> items) => new ImmutableArray<T>(Items.Concat(items).ToArray());
         public ImmutableArray<T> Remove(T item) { var l = Items.ToList(); l.Remove(item); return new ImmutableArray<T>(l.ToArray()); }

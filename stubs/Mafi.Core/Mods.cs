@@ -175,6 +175,5 @@ namespace Mafi
             return r.HasValue ? (T)r.Value : Option<T>.None;
         }
 
-        public IEnumerable<object> AllResolved => m_instances.Values.Distinct();
     }
 }

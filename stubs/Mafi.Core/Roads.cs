@@ -41,7 +41,6 @@ namespace Mafi.Core.PathFinding
     {
         private object[] m_data;
         public ClearancePathabilityProvider(int chunksCount) { m_data = new object[chunksCount]; }
-        public int ChunksCount => m_data.Length;
     }
 
     /// <summary>Tracks which terrain chunks need their connectivity recomputed, one bit per chunk and vehicle clearance type.</summary>
@@ -58,12 +57,8 @@ namespace Mafi.Core.PathFinding
             m_dirtyChunks = new BitMap(savedDirtyBits);
         }
 
-        /// <summary>Called by the game once a save is loaded.</summary>
-        public void OnLoaded() => initAfterLoad();
-
+        /// <summary>Run by the game once a save is loaded (the stand-in game loads none).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void initAfterLoad() { }
-
-        public void MarkChunkDirty(int chunk, int capability) => m_dirtyChunks.SetBit(chunk * m_capabilityCount + capability);
     }
 }

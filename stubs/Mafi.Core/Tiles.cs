@@ -12,7 +12,6 @@ namespace Mafi
         public static bool operator ==(Tile2i a, Tile2i b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Tile2i a, Tile2i b) => !(a == b);
         public Tile2f CenterTile2f => new Tile2f(Fix32.FromInt(X) + Fix32.Half, Fix32.FromInt(Y) + Fix32.Half);
-        public Tile2f ToTile2f() => new Tile2f(Fix32.FromInt(X), Fix32.FromInt(Y));
         public int DistanceSqrTo(Tile2i o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y);
         public bool Equals(Tile2i o) => this == o;
         public override bool Equals(object obj) => obj is Tile2i t && t == this;

@@ -204,9 +204,6 @@ namespace StandIn
             return (T)entity;
         }
 
-        /// <summary>The view made for a built entity; null for an entity with no view in the stand-in (depots).</summary>
-        public EntityMb ViewOf(IEntity entity) => m_views.TryGetValue(entity, out EntityMb view) ? view : null;
-
         /// <summary>Demolishes the entity: it leaves the world (EntityRemoved) and its view is destroyed.</summary>
         public void Remove(Entity entity)
         {

@@ -145,12 +145,6 @@ namespace UnityEngine
             float pitch = (float)Math.Asin(Mathf.Clamp(-f.y, -1f, 1f)) * Mathf.Rad2Deg;
             return Euler(pitch, yaw, 0);
         }
-
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w);
-            return (float)(2.0 * Math.Acos(Math.Min(dot, 1f))) * Mathf.Rad2Deg;
-        }
     }
 
     public partial struct Color
@@ -178,22 +172,6 @@ namespace UnityEngine
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = Math.Max(c.r, Math.Max(c.g, c.b)), min = Math.Min(c.r, Math.Min(c.g, c.b)), d = max - min;
-            v = max;
-            s = max == 0 ? 0 : d / max;
-            if (d == 0) h = 0;
-            else if (max == c.r) h = ((c.g - c.b) / d + 6f) % 6f / 6f;
-            else if (max == c.g) h = ((c.b - c.r) / d + 2f) / 6f;
-            else h = ((c.r - c.g) / d + 4f) / 6f;
-        }
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            float c = v * s, hp = (h % 1f) * 6f, x = c * (1 - Math.Abs(hp % 2 - 1)), m = v - c;
-            (float r, float g, float b) = hp < 1 ? (c, x, 0f) : hp < 2 ? (x, c, 0f) : hp < 3 ? (0f, c, x) : hp < 4 ? (0f, x, c) : hp < 5 ? (x, 0f, c) : (c, 0f, x);
-            return new Color(r + m, g + m, b + m, 1f);
-        }
         public override bool Equals(object o) => o is Color c && c == this;
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
@@ -213,8 +191,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 position => new Vector2(x, y);
@@ -251,11 +227,9 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
-        public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
         public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
         public static float Floor(float v) => (float)Math.Floor(v);
-        public static float Ceil(float v) => (float)Math.Ceiling(v);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Max(params float[] v) { float m = v[0]; foreach (float f in v) m = Math.Max(m, f); return m; }
@@ -271,12 +245,8 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sign(float v) => v >= 0 ? 1f : -1f;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
         public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-        public static bool Approximately(float a, float b) => Math.Abs(a - b) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f);
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
         private static readonly List<GameObject> s_liveObjects = new List<GameObject>();
         internal bool m_destroyed;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
         public static implicit operator bool(Object o) => !(o is null) && !o.m_destroyed;
         public static bool operator ==(Object a, Object b)
@@ -183,7 +182,6 @@ namespace UnityEngine
     public partial class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     /// <summary>
@@ -213,8 +211,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine) => MonoBehaviourRunner.Coroutines.RemoveAll(p => p.co == routine);
-        public void StopAllCoroutines() => MonoBehaviourRunner.Coroutines.RemoveAll(p => p.owner == this);
     }
 
     public sealed class Coroutine
@@ -274,7 +270,6 @@ namespace UnityEngine
 
         public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public Vector3 position
         {
@@ -289,7 +284,6 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 lossyScale
         {
@@ -311,7 +305,6 @@ namespace UnityEngine
             Vector3 s = lossyScale;
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -329,7 +322,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { position = pos; rotation = rot; }
         public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
 
@@ -344,7 +336,6 @@ namespace UnityEngine
             return t;
         }
 
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
 
         internal T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 

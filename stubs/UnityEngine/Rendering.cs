@@ -13,7 +13,6 @@ namespace UnityEngine
             if (!s_shaders.TryGetValue(name, out Shader s)) s_shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public partial class Material : Object
@@ -36,7 +35,6 @@ namespace UnityEngine
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords => m_keywords.ToArray();
 
         public bool HasProperty(string n) => m_props.ContainsKey(n) || n == "_Color" || n == "_MainTex";
         public void SetFloat(string n, float v) => m_props[n] = v;
@@ -47,10 +45,8 @@ namespace UnityEngine
         public Color GetColor(string n) => m_props.TryGetValue(n, out object v) && v is Color c ? c : Color.white;
         public void SetTexture(string n, Texture t) => m_props[n] = t;
         public Texture GetTexture(string n) => m_props.TryGetValue(n, out object v) ? v as Texture : null;
-        public void SetVector(string n, Vector4 v) => m_props[n] = v;
         public void EnableKeyword(string k) => m_keywords.Add(k);
         public void DisableKeyword(string k) => m_keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
     }
 
     [Flags]
@@ -61,7 +57,6 @@ namespace UnityEngine
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         internal Color[] m_pixels = new Color[0];
         internal void Resize(int w, int h) { width = w; height = h; m_pixels = new Color[w * h]; }
     }
@@ -79,7 +74,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
 
         public Color GetPixel(int x, int y) => m_pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = c; }
@@ -89,12 +83,9 @@ namespace UnityEngine
             if (colors.Length != m_pixels.Length) throw new ArgumentException("Array size must match the texture size.");
             Array.Copy(colors, m_pixels, colors.Length);
         }
-        public Color32[] GetPixels32() => m_pixels.Select(c => (Color32)c).ToArray();
-        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public bool Reinitialize(int w, int h) { Resize(w, h); return true; }
 
         /// <summary>Reads the pixels of the active render texture in the given rectangle into this texture at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY)

@@ -9,8 +9,6 @@ namespace UnityEngine
         public static readonly List<string> Messages = new List<string>();
         public static void Log(object message) => Messages.Add(message?.ToString());
         public static void LogWarning(object message) => Messages.Add("Warning: " + message);
-        public static void LogError(object message) => Messages.Add("Error: " + message);
-        public static void LogException(Exception e) => Messages.Add("Exception: " + e);
     }
 
     public static partial class Time
@@ -19,7 +17,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
@@ -29,7 +26,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> s_downFrame = new Dictionary<KeyCode, int>();
-        public static Vector3 mousePosition { get; set; }
 
         public static void SetKey(KeyCode key, bool held)
         {
@@ -38,8 +34,6 @@ namespace UnityEngine
         }
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && s_downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
     }
 
     public static partial class Screen
