@@ -55,9 +55,7 @@ namespace CargoHelicopter.Heliport
             foreach (int heli in s_heli.Where(kv => kv.Value.DepotId == depotId).Select(kv => kv.Key).ToList()) s_heli.Remove(heli);
         }
 
-        public static void SetHome(int heliId, int depotId) => s_homeDepotByHeli[heliId] = depotId;
 
-        public static bool TryGetHome(int heliId, out int depotId) => s_homeDepotByHeli.TryGetValue(heliId, out depotId);
 
         public static int FreeStands(int depotId) => s_freeStandsByDepot.TryGetValue(depotId, out int n) ? n : 0;
 

@@ -74,14 +74,6 @@ namespace Mafi.Collections
             return v;
         }
         public bool Contains(T item) => this.Any(x => EqualityComparer<T>.Default.Equals(x, item));
-        public bool TryRemove(T item)
-        {
-            List<T> items = this.ToList();
-            if (!items.Remove(item)) return false;
-            Clear();
-            foreach (T x in items) Enqueue(x);
-            return true;
-        }
         public void Clear() { Array.Clear(m_array); m_head = m_tail = m_count = 0; }
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < m_count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -92,7 +84,6 @@ namespace Mafi.Collections
         private readonly BitArray m_bits;
         public BitMap(int size) { m_bits = new BitArray(size); }
         public int Size => m_bits.Length;
-        public void SetBit(int i) => m_bits[i] = true;
     }
 }
 

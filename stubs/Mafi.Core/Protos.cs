@@ -63,12 +63,6 @@ namespace Mafi.Core.Prototypes
             return proto;
         }
 
-        public bool RemoveAndAllReferences(Proto.ID id)
-        {
-            if (!m_protos.Remove(id, out Proto p)) return false;
-            m_ordered.Remove(p);
-            return true;
-        }
 
         public bool TryGetProto<T>(Proto.ID id, out T proto) where T : class
         {

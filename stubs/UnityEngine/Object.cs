@@ -72,7 +72,6 @@ namespace UnityEngine
         }
     }
 
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
 
     public partial class GameObject : Object
     {

@@ -62,7 +62,6 @@ namespace UnityEngine
     }
 
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
@@ -263,24 +262,9 @@ namespace UnityEngine
                 return b;
             }
         }
-
-        public void SetPropertyBlock(MaterialPropertyBlock block) => PropertyBlock = block;
-        public void GetPropertyBlock(MaterialPropertyBlock block) { if (PropertyBlock != null) block.CopyFrom(PropertyBlock); }
-        internal MaterialPropertyBlock PropertyBlock;
     }
 
     public partial class MeshRenderer : Renderer { }
-    public partial class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
-
-    public partial class MaterialPropertyBlock
-    {
-        private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
-        public void SetColor(string n, Color c) => m_values[n] = c;
-        public void SetFloat(string n, float f) => m_values[n] = f;
-        public Color GetColor(string n) => m_values.TryGetValue(n, out object v) && v is Color c ? c : Color.clear;
-        public void Clear() => m_values.Clear();
-        internal void CopyFrom(MaterialPropertyBlock other) { m_values.Clear(); foreach (var kv in other.m_values) m_values[kv.Key] = kv.Value; }
-    }
 }
 
 namespace UnityEngine.Rendering

@@ -12,7 +12,6 @@ namespace Mafi.Core.Population
         public WorkersManager(SettlementsManager settlementsManager) { m_settlementsManager = settlementsManager; }
 
         public int NumberOfWorkersWithheld { get; private set; }
-        public int AvailableWorkers => Math.Max(0, m_settlementsManager.GetTotalPopulationWithoutHomeless() - NumberOfWorkersWithheld);
 
         public void WithholdWorkers(int count) => NumberOfWorkersWithheld += Math.Max(0, count);
         public void ReturnWithheldWorkers(int count) => NumberOfWorkersWithheld = Math.Max(0, NumberOfWorkersWithheld - Math.Max(0, count));

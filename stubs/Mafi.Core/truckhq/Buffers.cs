@@ -31,7 +31,6 @@ namespace Mafi.Core.Entities.Static
         public Quantity Capacity { get; private set; }
         public Quantity Quantity { get; private set; }
         public bool IsEmpty => Quantity.IsNotPositive;
-        public bool IsFull => Quantity >= Capacity;
 
         public Quantity StoreAsMuchAs(Quantity quantity)
         {
@@ -178,7 +177,6 @@ namespace Mafi.Core.Vehicles
         private readonly List<RegisteredOutputBuffer> m_outputBuffers = new List<RegisteredOutputBuffer>();
 
         public IEnumerable<RegisteredInputBuffer> InputBuffers => m_inputBuffers;
-        public IEnumerable<RegisteredOutputBuffer> OutputBuffers => m_outputBuffers;
 
         public bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider,
             bool notRead4 = false, bool notRead5 = false, bool notRead6 = false, bool notRead7 = false)

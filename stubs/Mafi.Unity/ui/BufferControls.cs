@@ -84,7 +84,6 @@ namespace Mafi.Unity.Ui.Library
             return true;
         }
 
-        public void ClearSelection() => m_onClear?.Invoke();
     }
 
     /// <summary>Picks any number of products among the options; adding or removing runs the callbacks.</summary>
@@ -135,14 +134,6 @@ namespace Mafi.Unity.Ui.Library.Inspectors
 
         public BufferSlider OnValueChanged(Action<int> callback) { m_onChanged.Add(callback); return this; }
 
-        /// <summary>The player's move: while enabled, a new step runs the change callbacks.</summary>
-        public void MoveTo(int step)
-        {
-            step = Math.Clamp(step, 0, MAX_STEP);
-            if (!Enabled || step == Step) return;
-            Step = step;
-            foreach (Action<int> a in m_onChanged.ToArray()) a(step);
-        }
 
         internal void SetPercentWithoutNotify(Percent p) => Step = Math.Clamp((int)Math.Round(p.ToFloat() * MAX_STEP), 0, MAX_STEP);
     }

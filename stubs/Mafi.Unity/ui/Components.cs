@@ -97,7 +97,6 @@ namespace Mafi.Unity.UiToolkit.Library
         public float Max { get; private set; } = 1f;
         public float CurrentValue { get; private set; }
         public LocStrFormatted LabelText { get; private set; }
-        public string ValueText => m_valueLabel.Text;
 
         public Slider Range(float min, float max)
         {
@@ -161,7 +160,6 @@ namespace Mafi.Unity.UiToolkit.Library
 
         public IReadOnlyList<T> Options => m_options;
         public int SelectedIndex { get; private set; } = -1;
-        public T SelectedValue => SelectedIndex >= 0 ? m_options[SelectedIndex] : default;
 
         public Dropdown<T> SetOptions(IEnumerable<T> options)
         {

@@ -158,7 +158,6 @@ namespace UnityEngine.UIElements
             if (m_children.Remove(child)) child.parent = null;
         }
 
-        public void RemoveFromHierarchy() => parent?.Remove(this);
 
         public void Clear()
         {
