@@ -72,7 +72,6 @@ namespace UnityEngine
         }
     }
 
-
     public partial class GameObject : Object
     {
         private readonly List<Component> m_components = new List<Component>();
