@@ -11,6 +11,8 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
+using Mafi.Core.Factory.Zippers;
+using Mafi.Core.Ports;
 using Mafi.Core.Game;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
@@ -32,6 +34,7 @@ using Mafi.Unity.Entities.Static;
 using Mafi.Unity.InputControl;
 using Mafi.Unity.Terrain;
 using Mafi.Unity.Ui;
+using Mafi.Unity.Ui.Inspectors;
 using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit;
 using Mafi.Unity.Vehicles;
@@ -50,6 +53,7 @@ namespace StandIn
         private readonly Dictionary<IEntity, EntityMb> m_views = new Dictionary<IEntity, EntityMb>();
         private readonly StorageMbFactory m_storageMbFactory;
         private readonly MachineMbFactory m_machineMbFactory;
+        private readonly ZipperMbFactory m_zipperMbFactory;
         private readonly TruckMbFactory m_truckMbFactory = new TruckMbFactory();
         private readonly ExcavatorMbFactory m_excavatorMbFactory = new ExcavatorMbFactory();
         private readonly EntityContext m_entityContext;
@@ -75,6 +79,7 @@ namespace StandIn
             var modelFactory = new LayoutEntityModelFactory();
             m_storageMbFactory = new StorageMbFactory(assetsDb);
             m_machineMbFactory = new MachineMbFactory(modelFactory);
+            m_zipperMbFactory = new ZipperMbFactory(modelFactory);
             var settlements = new SettlementsManager();
             foreach (object service in new object[] {
                 ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
@@ -121,6 +126,7 @@ namespace StandIn
             foreach (IMod mod in mods) mod.Initialize(Resolver, false);
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -176,6 +182,7 @@ namespace StandIn
             {
                 StorageProto p => new Storage(default, p, tile, m_entityContext),
                 MachineProto p => new Machine(default, p),
+                ZipperProto p => new Zipper(default, p, tile),
                 VehicleDepotProto p => new VehicleDepot(default, p),
                 TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
                 ExcavatorProto p => new Excavator(default, p),
@@ -188,10 +195,12 @@ namespace StandIn
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
             EntitiesManager.AddEntity(entity);
+            if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
             EntityMb view = entity switch
             {
                 Storage s => m_storageMbFactory.Create(s),
                 Machine m => m_machineMbFactory.Create(m),
+                Zipper z => m_zipperMbFactory.Create(z),
                 Truck t => m_truckMbFactory.Create(t),
                 Excavator x => m_excavatorMbFactory.Create(x),
                 _ => null,

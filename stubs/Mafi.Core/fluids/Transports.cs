@@ -215,7 +215,24 @@ namespace Mafi.Core.Factory.Transports
         {
             Trajectory = trajectory;
             m_productsManager = productsManager;
-            m_endOutputPortFast = new IoPortData(this);
+            Ports = ImmutableArray.Create(EndPort(IoPortType.Input, 0, 1, Direction90.MinusX), EndPort(IoPortType.Output, trajectory.Waypoints.Length - 1, -1, Direction90.PlusX));
+            m_endOutputPortFast = Ports[1].Data;
+        }
+
+        /// <summary>Its two ends: 'A' takes products in at the first waypoint, 'B' sends them out at the last; each faces out along the path.</summary>
+        public ImmutableArray<IoPort> Ports { get; }
+
+        private IoPort EndPort(IoPortType type, int index, int inward, Direction90 alone)
+        {
+            Tile3f at = Trajectory.Waypoints[index];
+            var tile = new Tile3i(at.X.ToIntRounded(), at.Y.ToIntRounded(), at.Z.ToIntRounded());
+            Direction90 outward = alone;
+            if (Trajectory.Waypoints.Length > 1)
+            {
+                Tile3f next = Trajectory.Waypoints[index + inward];
+                outward = Direction90.FromStep(new RelTile2i((at.X - next.X).ToIntRounded(), (at.Y - next.Y).ToIntRounded()));
+            }
+            return new IoPort(this, type == IoPortType.Input ? 'A' : 'B', type, Prototype.PortsShape, tile, outward);
         }
 
         public new TransportProto Prototype => (TransportProto)base.Prototype;

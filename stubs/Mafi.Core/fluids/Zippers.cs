@@ -43,7 +43,7 @@ namespace Mafi.Core.Factory.Zippers
             for (int i = 0; i < Ports.Length && left.IsPositive; i++)
             {
                 IoPort port = Ports[(m_nextPort + i) % Ports.Length];
-                if (port.Data == sourcePort || port.Type == IoPortType.Input) continue;
+                if (port.Data == sourcePort || !port.IsConnectedAsOutput) continue;
                 left = port.Data.SendAsMuchAs(new ProductQuantity(pq.Product, left));
                 if (left < pq.Quantity) m_nextPort = (m_nextPort + i + 1) % Ports.Length;
             }
