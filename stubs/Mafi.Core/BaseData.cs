@@ -51,11 +51,15 @@ namespace Mafi.Base
                 .SetCost(Costs.Build.CP(60))
                 .SetLayout("[2][2][2][2]", "[2]_1__1_[2]", "[2]_1__1_[2]", "[2][2][2][2]")
                 .SetPrefabPath("Assets/Base/Buildings/VehicleDepots/VehicleDepot.prefab")
+                .SetSpawnTiles(new RelTile2f(0, 0), new RelTile2f(4, 0))
+                .SetDespawnTiles(new RelTile2f(4, -1), new RelTile2f(0, -1))
                 .BuildAndAdd();
             registrator.VehicleDepotProtoBuilder.Start("Vehicles depot 3", Ids.Buildings.VehiclesDepotT3)
                 .SetCost(Costs.Build.CP3(60))
                 .SetLayout("[3][3][3][3][3]", "[3]_1__1__1_[3]", "[3]_1__1__1_[3]", "[3][3][3][3][3]")
                 .SetPrefabPath("Assets/Base/Buildings/VehicleDepots/VehicleDepotT3.prefab")
+                .SetSpawnTiles(new RelTile2f(0, 0), new RelTile2f(5, 0))
+                .SetDespawnTiles(new RelTile2f(5, -1), new RelTile2f(0, -1))
                 .BuildAndAdd();
             RegisterTransports(registrator);
         }

@@ -15,23 +15,25 @@ namespace StandIn
     public partial class StandInGame
     {
         /// <summary>
-        /// The player lays a belt or pipe from one tile to another. Each end leaves along the axis of
-        /// the port that faces it (X when none does), turning once or twice on the way; its ends face
-        /// out along the path and join the ports that face them.
+        /// The player lays a belt or pipe from one tile to another. Where a port points at an end
+        /// tile, the path leaves it (or comes into it) straight away from that port; in between it
+        /// goes along X, then along Y. Its ends face out along the path and join the ports that face them.
         /// </summary>
         public Transport Build(TransportProto proto, Tile2i from, Tile2i to)
         {
-            bool startAlongX = LeavesAlongX(from), endAlongX = LeavesAlongX(to);
             var waypoints = new List<Tile3f>();
             int x = from.X, y = from.Y;
             void Add() => waypoints.Add(new Tile3f(Fix32.FromInt(x), Fix32.FromInt(y), Fix32.Zero));
-            void GoX(int toX) { while (x != toX) { x += Math.Sign(toX - x); Add(); } }
-            void GoY(int toY) { while (y != toY) { y += Math.Sign(toY - y); Add(); } }
+            void GoTo(Tile2i tile)
+            {
+                while (x != tile.X) { x += Math.Sign(tile.X - x); Add(); }
+                while (y != tile.Y) { y += Math.Sign(tile.Y - y); Add(); }
+            }
             Add();
-            if (startAlongX && endAlongX) { GoX((from.X + to.X) / 2); GoY(to.Y); GoX(to.X); }
-            else if (startAlongX) { GoX(to.X); GoY(to.Y); }
-            else if (endAlongX) { GoY(to.Y); GoX(to.X); }
-            else { GoY((from.Y + to.Y) / 2); GoX(to.X); GoY(to.Y); }
+            RelTile3i? startPort = PortPointingAt(from), endPort = PortPointingAt(to);
+            if (startPort.HasValue) GoTo(new Tile2i(from.X + startPort.Value.X, from.Y + startPort.Value.Y));
+            GoTo(endPort.HasValue ? new Tile2i(to.X + endPort.Value.X, to.Y + endPort.Value.Y) : to);
+            GoTo(to);
             var transport = new Transport(default, proto, new TransportTrajectory(waypoints.ToImmutableArray()), Resolver.Resolve<IProductsManager>());
             transport.CenterTile = new Tile3i(from.X, from.Y, 0);
             transport.IsConstructed = true;
@@ -40,14 +42,14 @@ namespace StandIn
             return transport;
         }
 
-        /// <summary>Whether the port that points at the tile, if any, points along X.</summary>
-        private bool LeavesAlongX(Tile2i tile)
+        /// <summary>The outward step of the port that points at the tile, if any.</summary>
+        private RelTile3i? PortPointingAt(Tile2i tile)
         {
             var at = new Tile3i(tile.X, tile.Y, 0);
             foreach (IEntityWithPorts entity in EntitiesManager.GetAllEntitiesOfType<IEntityWithPorts>())
                 foreach (IoPort port in entity.Ports)
-                    if (port.ExpectedConnectedPortCoord == at) return port.Direction.ToTileDirection().X != 0;
-            return true;
+                    if (!port.IsConnected && port.ExpectedConnectedPortCoord == at) return port.Direction.ToTileDirection();
+            return null;
         }
 
         /// <summary>Links each free port of the new entity to a free port of another entity that faces it: same shape, each one's ExpectedConnectedPortCoord at the other's tile, not two inputs or two outputs.</summary>

@@ -4,6 +4,12 @@ using CargoHelicopter;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Ports;
+using Mafi.Core.Ports.Io;
+using Mafi.Core.Vehicles;
+using System.Linq;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
 using Mafi.Core.Mods;
@@ -15,16 +21,21 @@ using Xunit;
 namespace GameplayPP.Tests
 {
     /// <summary>The player builds what the mod adds, joins it to other buildings, and lets the game run.</summary>
-    public class BuildAndRunTests
+    public class BuildAndRunTests : IDisposable
     {
-        private static StandInGame LoadedGame()
+        private StandInGame m_game;
+
+        /// <summary>Each game ends as the player leaves it, so the mod's patches go with it.</summary>
+        public void Dispose() => m_game?.Terminate();
+
+        private StandInGame LoadedGame()
         {
             string root = Directory.CreateTempSubdirectory("gpp-build-").FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
             var game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName);
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
                 new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
-            return game;
+            return m_game = game;
         }
 
         private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product, int quantity)
@@ -32,6 +43,36 @@ namespace GameplayPP.Tests
             Storage tank = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2), new Tile2i(x, y));
             if (quantity > 0) tank.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(product).WithQuantity(quantity));
             return tank;
+        }
+
+        private static IoPort Port(IEntityWithPorts entity, char name) => entity.Ports.Single(p => p.Name == name);
+
+        /// <summary>The player lays a pipe from the tile in front of one port to the tile in front of the other.</summary>
+        private static Transport Pipe(StandInGame game, IoPort from, IoPort to) =>
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), from.ExpectedConnectedPortCoord.Xy, to.ExpectedConnectedPortCoord.Xy);
+
+        [Theory]
+        [InlineData("ParkingHQ", "TruckHeavyHauler")]
+        [InlineData("ExcavatorParking", "ExcavatorHuge")]
+        [InlineData("BradelinHeliportHQ", "CargoHelicopter")]
+        public void Diesel_piped_into_an_hq_reaches_its_fuel_buffer_and_the_tanks_of_its_vehicles(string hqId, string vehicleId)
+        {
+            StandInGame game = LoadedGame();
+            EntityProto hqProto = game.ProtosDb.GetOrThrow<EntityProto>(new Proto.ID(hqId));
+            var hq = (IEntityWithPorts)game.Build<StaticEntity>(hqProto, new Tile2i(100, 100));
+            IoPort fuelPort = Port(hq, 'A');
+            Storage tank = Tank(game, fuelPort.ExpectedConnectedPortCoord.X - 20, fuelPort.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Diesel, 300);
+            Pipe(game, Port(tank, 'B'), fuelPort);
+            Vehicle vehicle = game.Build<Vehicle>(game.ProtosDb.GetOrThrow<EntityProto>(new Proto.ID(vehicleId)), new Tile2i(110, 100));
+
+            for (int i = 0; i < 60; i++)
+            {
+                game.Step(10);
+                game.Frame(1);
+            }
+
+            Assert.True(tank.CurrentQuantity.Value < 300, $"diesel left in the tank: {tank.CurrentQuantity}");
+            Assert.True(vehicle.FuelTank.Value.Quantity.IsPositive, $"{vehicleId}'s tank is empty");
         }
 
         [Fact]
@@ -61,13 +102,13 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             Tank(game, 0, 0, Ids.Products.Water, 40);
             game.Build<Zipper>(game.ProtosDb.GetOrThrow<ZipperProto>(PipeBalancerData.PipeBalancer4WayId), new Tile2i(10, 0));
+            Storage east = Tank(game, 20, 0, Ids.Products.Water, 0);
+            Storage south = Tank(game, 20, -10, Ids.Products.Water, 0);
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(2, 0), new Tile2i(8, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(12, 0), new Tile2i(18, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(10, -2), new Tile2i(18, -10));
-            Storage east = Tank(game, 20, 0, Ids.Products.Water, 0);
-            Storage south = Tank(game, 20, -10, Ids.Products.Water, 0);
 
-            game.Step(200);
+            game.Step(300);
 
             Assert.Equal(40, east.CurrentQuantity.Value + south.CurrentQuantity.Value);
             Assert.InRange(east.CurrentQuantity.Value - south.CurrentQuantity.Value, -1, 1);

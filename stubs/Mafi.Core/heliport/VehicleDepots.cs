@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Ports;
@@ -33,6 +34,14 @@ namespace Mafi.Core.Buildings.VehicleDepots
         private readonly List<(Proto Proto, Vehicle Replaced)> m_buildQueue = new List<(Proto, Vehicle)>();
 
         protected VehicleDepotBase(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
+
+        /// <summary>A depot placed in the world: its layout's ports around the centre tile.</summary>
+        protected VehicleDepotBase(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto)
+        {
+            Ports = PlaceLayout(proto, centerTile, this);
+        }
+
+        public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
 
         public new VehicleDepotProto Prototype => (VehicleDepotProto)base.Prototype;
         public bool IsNotEnabled => !IsEnabled;
@@ -83,5 +92,6 @@ namespace Mafi.Core.Buildings.VehicleDepots
     public partial class VehicleDepot : VehicleDepotBase
     {
         public VehicleDepot(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
+        public VehicleDepot(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto, centerTile) { }
     }
 }
