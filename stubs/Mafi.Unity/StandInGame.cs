@@ -135,12 +135,13 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out.</summary>
+        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out, machines run their recipes.</summary>
         private void EntitiesSimUpdate()
         {
             VehiclesManager.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
             foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
+            foreach (Machine machine in EntitiesManager.GetAllEntitiesOfType<Machine>()) machine.SimUpdate();
         }
 
         /// <summary>Runs n engine frames of the given length: the live behaviours' Start/Update/LateUpdate, then SyncUpdate.</summary>
@@ -181,7 +182,7 @@ namespace StandIn
             Entity entity = proto switch
             {
                 StorageProto p => new Storage(default, p, tile, m_entityContext),
-                MachineProto p => new Machine(default, p),
+                MachineProto p => new Machine(default, p, tile),
                 ZipperProto p => new Zipper(default, p, tile),
                 VehicleDepotProto p => new VehicleDepot(default, p, tile),
                 TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),

@@ -6,6 +6,7 @@ using Mafi.Base;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Machines;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Vehicles;
@@ -47,9 +48,9 @@ namespace GameplayPP.Tests
 
         private static IoPort Port(IEntityWithPorts entity, char name) => entity.Ports.Single(p => p.Name == name);
 
-        /// <summary>The player lays a pipe from the tile in front of one port to the tile in front of the other.</summary>
-        private static Transport Pipe(StandInGame game, IoPort from, IoPort to) =>
-            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), from.ExpectedConnectedPortCoord.Xy, to.ExpectedConnectedPortCoord.Xy);
+        /// <summary>The player lays a pipe (or another transport) from the tile in front of one port to the tile in front of the other.</summary>
+        private static Transport Pipe(StandInGame game, IoPort from, IoPort to, string transportId = "PipeT4") =>
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID(transportId)), from.ExpectedConnectedPortCoord.Xy, to.ExpectedConnectedPortCoord.Xy);
 
         [Theory]
         [InlineData("ParkingHQ", "TruckHeavyHauler")]
@@ -112,6 +113,28 @@ namespace GameplayPP.Tests
 
             Assert.Equal(40, east.CurrentQuantity.Value + south.CurrentQuantity.Value);
             Assert.InRange(east.CurrentQuantity.Value - south.CurrentQuantity.Value, -1, 1);
+        }
+    
+        [Fact]
+        public void The_steam_heater_burns_coal_with_water_into_depleted_steam_that_a_district_heater_turns_back_into_water()
+        {
+            StandInGame game = LoadedGame();
+            var heater = game.Build<Machine>(game.ProtosDb.GetOrThrow<MachineProto>(SteamHeaterData.SteamHeaterId), new Tile2i(50, 50));
+            var district = game.Build<Machine>(game.ProtosDb.GetOrThrow<MachineProto>(DistrictHeatingData.DistrictHeaterId), new Tile2i(80, 30));
+            Storage water = Tank(game, 40, 60, Ids.Products.Water, 200);
+            Storage coal = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseLooseData.WarehouseLooseId), new Tile2i(20, 20));
+            coal.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Coal).WithQuantity(100));
+            Storage returned = Tank(game, 100, 29, Ids.Products.Water, 0);
+            Pipe(game, Port(water, 'B'), Port(heater, 'W'));
+            Pipe(game, Port(coal, 'B'), Port(heater, 'C'), "LooseMaterialConveyorT3");
+            Pipe(game, Port(heater, 'S'), Port(district, 'S'));
+            Pipe(game, Port(district, 'W'), Port(returned, 'A'));
+
+            game.Step(1600);
+
+            Assert.True(coal.CurrentQuantity.Value < 100 && water.CurrentQuantity.Value < 200);
+            Assert.Equal(Ids.Products.Water, returned.StoredProduct.Value.Id);
+            Assert.Equal(40, returned.CurrentQuantity.Value);
         }
     }
 }

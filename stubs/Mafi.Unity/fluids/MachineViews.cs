@@ -23,6 +23,7 @@ namespace Mafi.Unity.Entities.Static
             var go = new GameObject(proto.Id.Value);
             go.AddComponent<MeshFilter>();
             go.AddComponent<MeshRenderer>();
+            AddPrefabParts(go, proto);
             return go;
         }
     }
