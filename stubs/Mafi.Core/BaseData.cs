@@ -62,9 +62,13 @@ namespace Mafi.Base
                 .SetDespawnTiles(new RelTile2f(5, -1), new RelTile2f(0, -1))
                 .BuildAndAdd();
             RegisterTransports(registrator);
+            RegisterBuildContent(registrator);
         }
 
         /// <summary>The base game's transports (stubs/Mafi.Core/fluids/BaseTransports.cs).</summary>
         partial void RegisterTransports(ProtoRegistrator registrator);
+
+        /// <summary>What the built entities' jobs name (stubs/Mafi.Core/build/BuildContent.cs).</summary>
+        partial void RegisterBuildContent(ProtoRegistrator registrator);
     }
 }

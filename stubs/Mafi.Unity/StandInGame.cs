@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core;
+using Mafi.Core.Buildings.Mine;
 using Mafi.Core.Buildings.Settlements;
+using Mafi.Core.Buildings.Shipyard;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
@@ -74,7 +76,7 @@ namespace StandIn
             SaveManager = new SaveManager(gameName);
             InspectorsManager = new InspectorsManager();
             UiRoot = new UiRoot();
-            m_entityContext = new EntityContext(ProtosDb);
+            m_entityContext = new EntityContext(ProtosDb, EntitiesManager);
             var assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
             m_storageMbFactory = new StorageMbFactory(assetsDb);
@@ -127,6 +129,7 @@ namespace StandIn
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -184,6 +187,8 @@ namespace StandIn
                 StorageProto p => new Storage(default, p, tile, m_entityContext),
                 MachineProto p => new Machine(default, p, tile),
                 ZipperProto p => new Zipper(default, p, tile),
+                MineTowerProto p => new MineTower(default, p),
+                ShipyardProto p => new Shipyard(default, p),
                 VehicleDepotProto p => new VehicleDepot(default, p, tile),
                 TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
                 ExcavatorProto p => new Excavator(default, p, p.FuelTank.ValueOrNull),

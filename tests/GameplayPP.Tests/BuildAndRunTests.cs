@@ -3,6 +3,8 @@ using System.IO;
 using CargoHelicopter;
 using Mafi;
 using Mafi.Base;
+using Mafi.Core.Buildings.Cargo.Ships;
+using Mafi.Core.Buildings.Mine;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
@@ -16,6 +18,8 @@ using Mafi.Core.Factory.Zippers;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Unity.Ui.Library.Inspectors;
+using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
 
@@ -135,6 +139,28 @@ namespace GameplayPP.Tests
             Assert.True(coal.CurrentQuantity.Value < 100 && water.CurrentQuantity.Value < 200);
             Assert.Equal(Ids.Products.Water, returned.StoredProduct.Value.Id);
             Assert.Equal(40, returned.CurrentQuantity.Value);
+        }
+    
+        [Fact]
+        public void A_clicked_mine_tower_opens_its_inspector_with_only_the_vehicle_panel_expanded()
+        {
+            StandInGame game = LoadedGame();
+            MineTower tower = game.Build<MineTower>(game.ProtosDb.GetOrThrow<MineTowerProto>(new Proto.ID("MineTower")), new Tile2i(10, 10));
+
+            Assert.True(game.Inspect(tower));
+
+            var inspector = (MineTowerInspector)game.InspectorsManager.ActiveInspector.Value;
+            Assert.Equal(new[] { true, false, true }, inspector.Children.OfType<PanelWithHeader>().Select(p => p.IsCollapsed));
+        }
+
+        [Fact]
+        public void The_cargo_ship_offers_synthetic_diesel_and_takes_it_in_place_of_diesel()
+        {
+            StandInGame game = LoadedGame();
+
+            CargoShipProto ship = game.ProtosDb.All<CargoShipProto>().Single();
+            Assert.Equal(new[] { "Diesel", "SyntheticDiesel" }, ship.AvailableFuels.Select(f => f.FuelProto.Id.Value));
+            Assert.Contains(ship.AvailableFuels[0].AcceptedProducts, p => p.Id.Value == "SyntheticDiesel");
         }
     }
 }
