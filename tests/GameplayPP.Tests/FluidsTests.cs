@@ -121,7 +121,7 @@ namespace GameplayPP.Tests
         {
             var db = new ProtosDb();
             new ProtoRegistrator(db).RegisterData<BaseData>();
-            var synthetic = db.Add(new FluidProductProto(new ProductProto.ID("SyntheticDiesel"), Proto.Str.Empty));
+            ProductProto synthetic = db.GetOrThrow<ProductProto>(new ProductProto.ID("SyntheticDiesel"));
             ProductProto diesel = db.GetOrThrow<ProductProto>(Ids.Products.Diesel), heavyOil = db.GetOrThrow<ProductProto>(Ids.Products.HeavyOil);
             var dieselFuel = new CargoShipProto.FuelData(diesel, 50.Quantity(), 20.Quantity(), diesel, ImmutableArray<ProductProto>.Empty,
                 new AssetValue(), Percent.Hundred, Option<CargoShipProto.Gfx>.None);
