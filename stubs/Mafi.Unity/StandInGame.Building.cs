@@ -16,41 +16,44 @@ namespace StandIn
     {
         /// <summary>
         /// The player lays a belt or pipe from one tile to another. Where a port points at an end
-        /// tile, the path leaves it (or comes into it) straight away from that port; in between it
-        /// goes along X, then along Y. Its ends face out along the path and join the ports that face them.
+        /// tile, the path leaves it (or comes into it) straight away from that port, at that port's
+        /// height; in between it goes along X, then along Y. Its ends face out along the path and
+        /// join the ports that face them.
         /// </summary>
         public Transport Build(TransportProto proto, Tile2i from, Tile2i to)
         {
             var waypoints = new List<Tile3f>();
-            int x = from.X, y = from.Y;
-            void Add() => waypoints.Add(new Tile3f(Fix32.FromInt(x), Fix32.FromInt(y), Fix32.Zero));
+            IoPort startPort = PortPointingAt(from), endPort = PortPointingAt(to);
+            int x = from.X, y = from.Y, z = startPort?.Position.Z ?? 0;
+            void Add() => waypoints.Add(new Tile3f(Fix32.FromInt(x), Fix32.FromInt(y), Fix32.FromInt(z)));
             void GoTo(Tile2i tile)
             {
                 while (x != tile.X) { x += Math.Sign(tile.X - x); Add(); }
                 while (y != tile.Y) { y += Math.Sign(tile.Y - y); Add(); }
             }
             Add();
-            RelTile3i? startPort = PortPointingAt(from), endPort = PortPointingAt(to);
-            if (startPort.HasValue) GoTo(new Tile2i(from.X + startPort.Value.X, from.Y + startPort.Value.Y));
-            GoTo(endPort.HasValue ? new Tile2i(to.X + endPort.Value.X, to.Y + endPort.Value.Y) : to);
+            if (startPort != null) GoTo(from + Step(startPort));
+            GoTo(endPort != null ? to + Step(endPort) : to);
+            z = endPort?.Position.Z ?? z;
             GoTo(to);
             var transport = new Transport(default, proto, new TransportTrajectory(waypoints.ToImmutableArray()), Resolver.Resolve<IProductsManager>());
-            transport.CenterTile = new Tile3i(from.X, from.Y, 0);
+            transport.CenterTile = new Tile3i(from.X, from.Y, startPort?.Position.Z ?? 0);
             transport.IsConstructed = true;
             EntitiesManager.AddEntity(transport);
             JoinPorts(transport);
             return transport;
         }
 
-        /// <summary>The outward step of the port that points at the tile, if any.</summary>
-        private RelTile3i? PortPointingAt(Tile2i tile)
+        /// <summary>The free port that points at the tile (at any height), if any.</summary>
+        private IoPort PortPointingAt(Tile2i tile)
         {
-            var at = new Tile3i(tile.X, tile.Y, 0);
             foreach (IEntityWithPorts entity in EntitiesManager.GetAllEntitiesOfType<IEntityWithPorts>())
                 foreach (IoPort port in entity.Ports)
-                    if (!port.IsConnected && port.ExpectedConnectedPortCoord == at) return port.Direction.ToTileDirection();
+                    if (!port.IsConnected && port.ExpectedConnectedPortCoord.Xy == tile) return port;
             return null;
         }
+
+        private static RelTile2i Step(IoPort port) => new RelTile2i(port.Direction.ToTileDirection().X, port.Direction.ToTileDirection().Y);
 
         /// <summary>Links each free port of the new entity to a free port of another entity that faces it: same shape, each one's ExpectedConnectedPortCoord at the other's tile, not two inputs or two outputs.</summary>
         private void JoinPorts(IEntityWithPorts entity)

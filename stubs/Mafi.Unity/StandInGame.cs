@@ -11,6 +11,7 @@ using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Lifts;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
@@ -187,6 +188,7 @@ namespace StandIn
                 StorageProto p => new Storage(default, p, tile, m_entityContext),
                 MachineProto p => new Machine(default, p, tile),
                 ZipperProto p => new Zipper(default, p, tile),
+                LiftProto p => new Lift(default, p, tile),
                 MineTowerProto p => new MineTower(default, p),
                 ShipyardProto p => new Shipyard(default, p),
                 VehicleDepotProto p => new VehicleDepot(default, p, tile),

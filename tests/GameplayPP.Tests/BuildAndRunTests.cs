@@ -8,6 +8,7 @@ using Mafi.Core.Buildings.Mine;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Lifts;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
@@ -15,6 +16,7 @@ using Mafi.Core.Vehicles;
 using System.Linq;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
+using Mafi.Core;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -161,6 +163,27 @@ namespace GameplayPP.Tests
             CargoShipProto ship = game.ProtosDb.All<CargoShipProto>().Single();
             Assert.Equal(new[] { "Diesel", "SyntheticDiesel" }, ship.AvailableFuels.Select(f => f.FuelProto.Id.Value));
             Assert.Contains(ship.AvailableFuels[0].AcceptedProducts, p => p.Id.Value == "SyntheticDiesel");
+        }
+    
+        [Fact]
+        public void Molten_iron_goes_up_a_molten_lift_along_a_raised_channel_and_down_into_molten_storage()
+        {
+            StandInGame game = LoadedGame();
+            StorageProto moltenStorage = game.ProtosDb.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
+            Storage source = game.Build<Storage>(moltenStorage, new Tile2i(0, 0));
+            Assert.Equal(0, source.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten")).WithQuantity(30)).Value);
+            Proto.ID shape = Ids.IoPortShapes.MoltenMetalChannel;
+            Lift up = game.Build<Lift>(game.ProtosDb.GetOrThrow<LiftProto>(IdsCore.Transports.GetLiftIdFor(shape, 2)), new Tile2i(10, 1));
+            Lift down = game.Build<Lift>(game.ProtosDb.GetOrThrow<LiftProto>(IdsCore.Transports.GetLiftIdFor(shape, -2)), new Tile2i(30, 1));
+            Storage target = game.Build<Storage>(moltenStorage, new Tile2i(20, -10));
+            Pipe(game, Port(source, 'X'), Port(up, 'A'), "MoltenMetalChannel");
+            Transport raised = Pipe(game, Port(up, 'X'), Port(down, 'X'), "MoltenMetalChannel");
+            Pipe(game, Port(down, 'A'), Port(target, 'A'), "MoltenMetalChannel");
+
+            game.Step(200);
+
+            Assert.Equal(3, raised.Trajectory.Waypoints[5].Z.ToIntRounded());
+            Assert.Equal(("IronMolten", 30), (target.StoredProduct.Value.Id.Value, target.CurrentQuantity.Value));
         }
     }
 }
