@@ -185,5 +185,21 @@ namespace GameplayPP.Tests
             Assert.Equal(3, raised.Trajectory.Waypoints[5].Z.ToIntRounded());
             Assert.Equal(("IronMolten", 30), (target.StoredProduct.Value.Id.Value, target.CurrentQuantity.Value));
         }
+    
+        [Fact]
+        public void A_bridge_port_host_takes_piped_water_at_c_into_its_fluid_slot()
+        {
+            StandInGame game = LoadedGame();
+            Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(50, 50));
+            IoPort c = Port(host, 'C');
+            Storage tank = Tank(game, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Water, 60);
+            Pipe(game, Port(tank, 'B'), c);
+
+            game.Step(300);
+
+            Assert.Equal(0, tank.CurrentQuantity.Value);
+            BridgePortHostData.SecondaryBuffer slot = BridgePortHostData.GetExtraBuffer(host.Id.Value, 0);
+            Assert.Equal((Ids.Products.Water, 60), (slot.Product.Id, slot.Quantity.Value));
+        }
     }
 }
