@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using CargoHelicopter;
 using Mafi;
@@ -20,7 +21,9 @@ using Mafi.Core;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Unity.Ui.Library;
 using Mafi.Unity.Ui.Library.Inspectors;
+using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
@@ -200,6 +203,33 @@ namespace GameplayPP.Tests
             Assert.Equal(0, tank.CurrentQuantity.Value);
             BridgePortHostData.SecondaryBuffer slot = BridgePortHostData.GetExtraBuffer(host.Id.Value, 0);
             Assert.Equal((Ids.Products.Water, 60), (slot.Product.Id, slot.Quantity.Value));
+        }
+    
+        private static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+        [Fact]
+        public void A_warehouse_takes_goods_from_its_ports_into_its_slots_and_sends_the_product_mapped_to_a_port_out_of_it()
+        {
+            StandInGame game = LoadedGame();
+            StorageProto unitProto = game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit);
+            ProductProto steel = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel), iron = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Iron);
+            Storage wh = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseData.WarehouseId), new Tile2i(50, 50));
+            // Storage units built right against the warehouse's ports A and C (in) and B (out).
+            Storage Unit(char port, int dx) => game.Build<Storage>(unitProto, Port(wh, port).Position.Xy + new RelTile2i(dx, 0));
+            Unit('A', -2).StoreAsMuchAs(steel.WithQuantity(50));
+            Unit('C', -2).StoreAsMuchAs(iron.WithQuantity(50));
+            Storage output = Unit('B', 2);
+
+            // The player opens the warehouse, picks steel for its second product, then maps steel to port B.
+            Assert.True(game.Inspect(wh));
+            UiComponent inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
+            Assert.True(Descendants(inspector).OfType<SingleProductPickerUi>().First().Select(steel));
+            game.Step(1);
+            Descendants(inspector).OfType<MultipleProductsPickerUi>().First().Toggle(steel);
+            game.Step(100);
+
+            Assert.Equal((iron, 50), (wh.StoredProduct.Value, wh.CurrentQuantity.Value));
+            Assert.Equal((steel, 50), (output.StoredProduct.Value, output.CurrentQuantity.Value));
         }
     }
 }
