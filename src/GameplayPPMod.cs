@@ -308,6 +308,12 @@ namespace GameplayPP
                 WarehouseData.SetProductsManager(pm);
                 BridgePortHostData.SetProductsManager(pm);
                 DistrictHeatingData.SetProductsManager(pm);
+                if (gameWasLoaded)
+                {
+                    WarehouseReconcileDeferred reconcile = new GameObject("WarehouseReconcileDeferred").AddComponent<WarehouseReconcileDeferred>();
+                    reconcile.ProductsManager = pm;
+                    reconcile.EntitiesManager = resolver.Resolve<IEntitiesManager>();
+                }
             }
             catch { }
 
@@ -335,6 +341,7 @@ namespace GameplayPP
                 // re-registration after a save is attached only when this cast succeeds.
                 if (sm is SaveManager saveManager)
                 {
+                    saveManager.OnSaveDone += _ => WarehouseData.ReregisterAllWithGlobalPool();
                     saveManager.OnSaveDone += _ => WarehouseData.ReregisterAllWithTrucks();
                 }
                 // This block has a single try, so if any Resolve above throws, the bridge-port

@@ -83,7 +83,9 @@ namespace Mafi.Core.Entities
 
         public void AddEntity(Entity entity)
         {
+            // A loaded entity keeps its saved id; new ones are numbered after it.
             if (!entity.Id.IsValid) entity.Id = NewId();
+            else m_lastId = Math.Max(m_lastId, entity.Id.Value);
             m_entities.Add(entity.Id, entity);
             entity.OnAdded();
             m_entityAdded.Invoke(entity);

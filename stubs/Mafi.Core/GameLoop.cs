@@ -79,7 +79,7 @@ namespace Mafi.Core.Game
 {
     using Mafi.Core.SaveGame;
 
-    /// <summary>Saves the game: tells the listeners a save starts, writes it, and tells them it is done (true on success).</summary>
+    /// <summary>Saves the game: tells the listeners a save starts, writes it (the game's world, given by the caller), and tells them it is done (true on success).</summary>
     public partial class SaveManager : ISaveManager
     {
         public SaveManager(string gameName) { GameName = gameName; }
@@ -88,9 +88,10 @@ namespace Mafi.Core.Game
         public event Action<bool> OnSaveDone;
         public int SavesCount { get; private set; }
 
-        public void Save()
+        public void Save(Action write)
         {
             OnSaveStart?.Invoke();
+            write();
             SavesCount++;
             OnSaveDone?.Invoke(true);
         }

@@ -41,7 +41,7 @@ namespace Mafi.Core.Mods
 
     /// <summary>
     /// The mod's settings: config.json in the mod folder declares each key with its "default";
-    /// a "value" beside it, when present, is the player's setting.
+    /// the player's own values, which the game keeps apart (<see cref="PlayerModSettings"/>), override them.
     /// </summary>
     public partial class ModJsonConfig
     {
@@ -52,16 +52,17 @@ namespace Mafi.Core.Mods
         {
             ModId = mod.Manifest.Id;
             string path = Path.Combine(mod.Manifest.RootDirectoryPath, "config.json");
-            if (!File.Exists(path)) return;
-            using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
-            foreach (JsonProperty p in doc.RootElement.EnumerateObject())
+            if (File.Exists(path))
             {
-                if (p.Value.ValueKind != JsonValueKind.Object) continue;
-                JsonElement v;
-                if (!p.Value.TryGetProperty("value", out v) && !p.Value.TryGetProperty("default", out v)) continue;
-                m_parameters[p.Name] = v.ValueKind == JsonValueKind.Number ? v.GetDouble() : (object)v.ToString();
+                using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
+                foreach (JsonProperty p in doc.RootElement.EnumerateObject())
+                    if (p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("default", out JsonElement v)) m_parameters[p.Name] = ValueOf(v);
             }
+            foreach (var kv in PlayerModSettings.Read(ModId)) m_parameters[kv.Key] = kv.Value;
         }
+
+        /// <summary>A setting as kept: a number as a double, anything else as its text.</summary>
+        internal static object ValueOf(JsonElement v) => v.ValueKind == JsonValueKind.Number ? v.GetDouble() : (object)v.ToString();
 
         public int GetInt(string key, int defaultValue)
         {

@@ -57,7 +57,12 @@ namespace Mafi.Core.PathFinding
             m_dirtyChunks = new BitMap(savedDirtyBits);
         }
 
-        /// <summary>Run by the game once a save is loaded (the stand-in game loads none).</summary>
+        /// <summary>The size of the dirty-chunk map, which a save keeps.</summary>
+        public int DirtyChunksCount => m_dirtyChunks.Size;
+
+        /// <summary>The game's after-load step, once a save is loaded.</summary>
+        public void OnGameLoaded() => initAfterLoad();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void initAfterLoad() { }
     }

@@ -115,12 +115,15 @@ namespace StandIn
             validation.RegisterData<BaseData>();
             foreach (IMod mod in mods) mod.RegisterPrototypes(validation);
             foreach (IMod mod in mods) mod.RegisterPrototypes(Registrator);
-            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, false);
+            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, m_save != null);
             Resolver = m_builder.Build();
             foreach (IMod mod in mods) mod.EarlyInit(Resolver);
-            foreach (IMod mod in mods) mod.Initialize(Resolver, false);
+            List<Entity> loaded = MakeWorld();
+            foreach (IMod mod in mods) mod.Initialize(Resolver, m_save != null);
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
+            foreach (Entity entity in loaded) MakeView(entity);
+            if (m_save != null) m_connectivity.OnGameLoaded();
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -171,14 +174,23 @@ namespace StandIn
         /// </summary>
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
+            Entity entity = Create(proto, at, default);
+            EntitiesManager.AddEntity(entity);
+            MakeView(entity);
+            return (T)entity;
+        }
+
+        /// <summary>Makes the entity from its proto at the tile with the id (default: a new one); a vehicle comes out there.</summary>
+        private Entity Create(EntityProto proto, Tile2i at, EntityId id)
+        {
             var tile = new Tile3i(at.X, at.Y, 0);
             Entity entity = proto switch
             {
-                StorageProto p => new Storage(default, p, tile, m_entityContext),
-                MachineProto p => new Machine(default, p),
-                VehicleDepotProto p => new VehicleDepot(default, p),
-                TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
-                ExcavatorProto p => new Excavator(default, p),
+                StorageProto p => new Storage(id, p, tile, m_entityContext),
+                MachineProto p => new Machine(id, p),
+                VehicleDepotProto p => new VehicleDepot(id, p),
+                TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
+                ExcavatorProto p => new Excavator(id, p),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
             if (entity is StaticEntity se)
@@ -187,7 +199,12 @@ namespace StandIn
                 se.IsConstructed = true;
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
-            EntitiesManager.AddEntity(entity);
+            return entity;
+        }
+
+        /// <summary>The entity's view: made by its factory and initialized with it.</summary>
+        private void MakeView(Entity entity)
+        {
             EntityMb view = entity switch
             {
                 Storage s => m_storageMbFactory.Create(s),
@@ -201,7 +218,6 @@ namespace StandIn
                 view.Initialize(entity);
                 m_views[entity] = view;
             }
-            return (T)entity;
         }
 
         /// <summary>Demolishes the entity: it leaves the world (EntityRemoved) and its view is destroyed.</summary>
@@ -213,8 +229,6 @@ namespace StandIn
 
         /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
         public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
-
-        public void Save() => SaveManager.Save();
 
         /// <summary>The end of the game session: Terminate, then each mod is disposed.</summary>
         public void Terminate()

@@ -98,7 +98,12 @@ namespace Mafi.Core.Products
 
     public partial class ProductsManager : IProductsManager
     {
-        public ProductsManager(ProtosDb protosDb) { SlimIdManager = new ProductsSlimIdManager(protosDb.All<ProductProto>()); }
+        /// <summary>Every product has its stats from the start.</summary>
+        public ProductsManager(ProtosDb protosDb)
+        {
+            SlimIdManager = new ProductsSlimIdManager(protosDb.All<ProductProto>());
+            foreach (ProductProto product in protosDb.All<ProductProto>()) GetStatsFor(product);
+        }
         public ProductsSlimIdManager SlimIdManager { get; }
     }
 }

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using HarmonyLib;
+using Mafi;
+using Mafi.Base;
+using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Buildings.VehicleDepots;
+using Mafi.Core.Entities;
+using Mafi.Core.Mods;
+using Mafi.Core.Ports;
+using Mafi.Core.Ports.Io;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles.Trucks;
+using StandIn;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    /// <summary>A game saved and loaded back, with the mod's buildings, their side files and the player's settings.</summary>
+    [Collection("ParkingHQManager")]
+    public class SaveLoadTests
+    {
+        private readonly string m_modFolder;
+
+        public SaveLoadTests()
+        {
+            string root = Directory.CreateTempSubdirectory("gpp-save-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+            m_modFolder = Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName;
+        }
+
+        /// <summary>A new game (or the save loaded) with the helicopter mod and, unless left out, Gameplay++.</summary>
+        private StandInGame Start(GameSave save = null, bool withMod = true)
+        {
+            StandInGame game = save == null ? new StandInGame(m_modFolder, "save-load") : new StandInGame(m_modFolder, save);
+            var heli = new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_modFolder));
+            if (withMod) game.Load(heli, new GameplayPPMod(new ModManifest("GameplayPP", m_modFolder)));
+            else game.Load(heli);
+            return game;
+        }
+
+        private static T Build<T>(StandInGame game, Proto.ID proto, int x, int y) where T : Entity =>
+            game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(proto), new Tile2i(x, y));
+
+        private static Quantity Receive(IEntityWithPorts entity, char port, ProductProto product, int quantity) =>
+            entity.ReceiveAsMuchAsFromPort(product.WithQuantity(quantity), new IoPortData(((Storage)entity).Ports.Single(p => p.Name == port)));
+
+        [Fact]
+        public void A_saved_game_is_loaded_back_with_each_hq_warehouse_and_host_its_settings_and_contents()
+        {
+            StandInGame game = Start();
+            ProductProto steel = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel), iron = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Iron);
+            Storage truckHq = Build<Storage>(game, ParkingHouseData.ParkingHQId, 20, 20);
+            Storage excavatorHq = Build<Storage>(game, ExcavatorParkingData.ExcavatorParkingId, 60, 20);
+            VehicleDepot heliHq = Build<VehicleDepot>(game, HeliportHQData.HeliportHQId, 100, 20);
+            Storage warehouse = Build<Storage>(game, WarehouseData.WarehouseId, 20, 80);
+            Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 80, 80);
+            Truck truck = Build<Truck>(game, HeavyHaulerData.HeavyHaulerId, 20, 50);
+            game.Step(600);
+
+            // What the buildings' inspectors set, and what their ports and the trucks bring.
+            ParkingHQManager.SetMaxAllowed(truckHq.Id.Value, 4);
+            ExcavatorParkingManager.SetServicePct(excavatorHq.Id.Value, 20);
+            HeliportHQManager.SetPriority(heliHq.Id.Value, 0);
+            WarehouseData.AssignExtraProduct(warehouse, 0, steel, warehouse.Prototype.Capacity);
+            WarehouseData.AssignExtraProduct(warehouse, 1, iron, warehouse.Prototype.Capacity);
+            WarehouseData.AssignProductToPort(warehouse.Id.Value, 'B', iron);
+            Receive(warehouse, 'A', steel, 500);
+            Receive(warehouse, 'A', iron, 300);
+            Receive(host, 'C', game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water), 40);
+            int parked = ParkingHQManager.GetParkedCount(truckHq.Id.Value);
+            GameSave save = game.Save();
+            game.Terminate();
+
+            StandInGame loaded = Start(save);
+            loaded.Step(10);
+            Assert.True(parked > 0);
+            Assert.Equal((4, parked), (ParkingHQManager.GetMaxAllowed(truckHq.Id.Value), ParkingHQManager.GetParkedCount(truckHq.Id.Value)));
+            Assert.Equal(20, ExcavatorParkingManager.GetServicePct(excavatorHq.Id.Value));
+            Assert.Equal(0, HeliportHQManager.GetPriority(heliHq.Id.Value));
+            Assert.Equal((500, 300), (WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity.Value, WarehouseData.GetExtraBuffer(warehouse.Id.Value, 1).Quantity.Value));
+            Assert.Equal(new[] { iron.Id }, WarehouseData.GetProductsForPort(warehouse.Id.Value, 'B').Select(p => p.Id));
+            Assert.Equal(40, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
+            Assert.True(loaded.EntitiesManager.TryGetEntity(truck.Id, out Truck back));
+            Assert.Equal(truck.Position2f, back.Position2f);
+            // Ten seconds after the load the warehouse slots count in the game's stored totals.
+            loaded.Frame(11, 1f);
+            Assert.Equal(500, loaded.Resolver.Resolve<IProductsManager>().GetStatsFor(loaded.ProtosDb.GetOrThrow<ProductProto>(steel.Id)).StoredAvailableQuantity.Value);
+        }
+
+        [Fact]
+        public void A_save_from_before_the_mod_loads_with_it_the_players_setting_and_its_config_in_the_next_save()
+        {
+            StandInGame game = Start(withMod: false);
+            GameSave before = game.Save();
+            game.Terminate();
+            game.SetModSetting("GameplayPP", "service_reduction_max_pct", 45);
+
+            StandInGame loaded = Start(before);
+            Assert.Equal(45, ParkingHouseData.ServiceReductionMaxPct);
+            // The mod's vehicles drive on bridge lanes: the save's dirty-chunk map is resized for them on load.
+            Assert.Contains(UnityEngine.Debug.Messages, m => m.StartsWith("[GP++] Vehicle connectivity dirty-chunk buffer was sized for 64 but needs 128"));
+            // The save writes the mod's settings through the guarded SerializeData.
+            Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(ModJsonConfig), "SerializeData")).Prefixes, p => p.owner == "com.gameplay-plus-plus.mod");
+            Assert.Contains("service_reduction_max_pct=45", loaded.Save().ModConfigs["Gameplay++"]);
+        }
+    }
+}
