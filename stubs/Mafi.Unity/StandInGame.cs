@@ -103,7 +103,8 @@ namespace StandIn
 
         /// <summary>
         /// The game's loading sequence, each phase for every mod in order: prototypes twice (the
-        /// game validates), dependencies, early init, init.
+        /// game validates), dependencies, early init, init. A game made with a save rebuilds its world
+        /// before init, then makes the loaded entities' views and runs the game's after-load steps.
         /// </summary>
         public void Load(params IMod[] mods)
         {
