@@ -90,6 +90,7 @@ namespace GameplayPP.Tests
             // Ten seconds after the load the warehouse slots count in the game's stored totals.
             loaded.Frame(11, 1f);
             Assert.Equal(500, loaded.Resolver.Resolve<IProductsManager>().GetStatsFor(loaded.ProtosDb.GetOrThrow<ProductProto>(steel.Id)).StoredAvailableQuantity.Value);
+            loaded.Terminate();
         }
 
         [Fact]
@@ -107,6 +108,7 @@ namespace GameplayPP.Tests
             // The save writes the mod's settings through the guarded SerializeData.
             Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(ModJsonConfig), "SerializeData")).Prefixes, p => p.owner == "com.gameplay-plus-plus.mod");
             Assert.Contains("service_reduction_max_pct=45", loaded.Save().ModConfigs["Gameplay++"]);
+            loaded.Terminate();
         }
     }
 }
