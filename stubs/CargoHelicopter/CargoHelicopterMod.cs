@@ -9,10 +9,12 @@ using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Mods;
+using Mafi.Core.PathFinding.Goals;
 using Mafi.Core.Products;
 using Mafi.Core.Simulation;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Jobs;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Collections.ImmutableCollections;
 
@@ -27,6 +29,9 @@ namespace CargoHelicopter
             ("CargoHelicopterT2", "Cargo helicopter II", 80, 300),
             ("CargoHelicopterT3", "Cargo helicopter III", 120, 400),
         };
+
+        /// <summary>The mod's own heliport, the Open Heliport: a vehicle depot that builds the helicopters.</summary>
+        public static readonly StaticEntityProto.ID OpenHeliportId = new StaticEntityProto.ID("OpenHeliport");
 
         /// <summary>Landing stands of each heliport (any vehicle depot that builds helicopters).</summary>
         public const int StandsPerPort = 40;
@@ -56,6 +61,12 @@ namespace CargoHelicopter
                 db.Add(new TruckProto(id, Proto.CreateStr(id, tier.Name), tank, Fix32.FromInt(1),
                     "Assets/CargoHelicopter/" + tier.Id + ".prefab", new Quantity(tier.Capacity), ImmutableArray<System.Numerics.Vector3>.Empty));
             }
+            if (db.TryGetProto(OpenHeliportId, out VehicleDepotProto _)) return;
+            VehicleDepotProto heliport = registrator.VehicleDepotProtoBuilder.Start("Open Heliport", OpenHeliportId)
+                .SetLayout("[2][2][2]", "[2][2][2]", "[2][2][2]")
+                .SetPrefabPath("Assets/OpenHeliport/Prefabs/open_heliport.prefab")
+                .BuildAndAdd();
+            foreach (var tier in Tiers) heliport.AddBuildableEntity(db.GetOrThrow<TruckProto>(new Proto.ID(tier.Id)));
         }
 
         public void RegisterDependencies(DependencyResolverBuilder depBuilder, ProtosDb protosDb, bool gameWasLoaded) { }
@@ -64,15 +75,19 @@ namespace CargoHelicopter
 
         /// <summary>
         /// Starts a fresh dispatcher and follows the heliports and helicopters as they are built and
-        /// removed; the dispatcher runs once per simulation step.
+        /// removed (a helicopter built gets its home); the dispatcher runs once per simulation step.
         /// </summary>
         public void Initialize(DependencyResolver resolver, bool gameWasLoaded)
         {
-            HeliportDispatch.Reset();
+            HeliportDispatch.Reset(resolver.Resolve<VehicleGoalsFactory>(), resolver.Resolve<NavigateToJob.Factory>());
             IEntitiesManager entities = resolver.Resolve<IEntitiesManager>();
             entities.EntityAdded.AddNonSaveable(this, e =>
             {
-                if (e is Truck t && IsHelicopterProto(t.Prototype as TruckProto)) HeliApi.Track(t);
+                if (e is Truck t && IsHelicopterProto(t.Prototype as TruckProto))
+                {
+                    HeliApi.Track(t);
+                    HeliportDispatch.HomeAtNearestPort(t);
+                }
                 else if (IsHeliport(e)) HeliportDispatch.AddPort(e.Id.Value, ((StaticEntity)e).Position2f, StandsPerPort);
             });
             entities.EntityRemoved.AddNonSaveable(this, e =>

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using CargoHelicopter.Api;
 using Mafi;
+using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Vehicles.Jobs;
 using Mafi.Core.Vehicles.Trucks;
 
 namespace CargoHelicopter.Heliport
@@ -32,9 +34,14 @@ namespace CargoHelicopter.Heliport
         private static readonly Dictionary<int, int> s_freeStandsByDepot = new Dictionary<int, int>();
         internal static readonly Dictionary<int, Managed> s_heli = new Dictionary<int, Managed>();
         private static readonly Dictionary<int, Port> s_ports = new Dictionary<int, Port>();
+        private static VehicleGoalsFactory s_goalsFactory;
+        private static NavigateToJob.Factory s_navJobFactory;
 
-        public static void Reset()
+        /// <summary>Starts a fresh dispatcher whose helicopters fly to their goals as the game's vehicles go to theirs.</summary>
+        public static void Reset(VehicleGoalsFactory goalsFactory, NavigateToJob.Factory navJobFactory)
         {
+            s_goalsFactory = goalsFactory;
+            s_navJobFactory = navJobFactory;
             s_homeDepotByHeli.Clear();
             s_freeStandsByDepot.Clear();
             s_heli.Clear();
@@ -59,6 +66,14 @@ namespace CargoHelicopter.Heliport
 
         public static int FreeStands(int depotId) => s_freeStandsByDepot.TryGetValue(depotId, out int n) ? n : 0;
 
+        /// <summary>Homes a helicopter just built at the nearest port with a free stand; it stays without a home when no port has one.</summary>
+        internal static void HomeAtNearestPort(Truck truck)
+        {
+            Port nearest = s_ports.Values.Where(p => FreeStands(p.DepotId) > 0)
+                .OrderBy(p => p.Position.DistanceSqrTo(truck.Position2f)).FirstOrDefault();
+            if (nearest != null) s_homeDepotByHeli[truck.Id.Value] = nearest.DepotId;
+        }
+
         /// <summary>Drops a helicopter that left the world, giving back its stand.</summary>
         internal static void Forget(int heliId)
         {
@@ -69,7 +84,7 @@ namespace CargoHelicopter.Heliport
 
         /// <summary>
         /// Starts a return flight of the helicopter to the port: it takes one of the port's stands, takes off and
-        /// lands on a later sim step. A port without a free stand refuses unless allowWithoutStand, and the
+        /// flies there, a tile per sim step as vehicles go, then lands. A port without a free stand refuses unless allowWithoutStand, and the
         /// helicopter is then offered to another port with TryMigrateBlockedHeli.
         /// </summary>
         public static bool TryBeginReturn(Port port, int depotId, Truck truck, int heliId, bool allowWithoutStand)
@@ -85,6 +100,7 @@ namespace CargoHelicopter.Heliport
             s_homeDepotByHeli[heliId] = depotId;
             s_heli[heliId] = new Managed { State = Managed.ST_RETURNING, DepotId = depotId };
             heli.LandingState = HeliLandingState.Airborne;
+            truck.GoTo(port.Position.Tile2i, s_goalsFactory, s_navJobFactory);
             return true;
         }
 
@@ -107,15 +123,18 @@ namespace CargoHelicopter.Heliport
             return true;
         }
 
-        /// <summary>One simulation step: emerging helicopters are out; flying helicopters land and park at their port.</summary>
+        /// <summary>One simulation step: emerging helicopters are out; flying helicopters that reached their port land and park there.</summary>
         public static void SimUpdate()
         {
             foreach (HeliApi.Heli h in HeliApi.s_helis.Values) h.Emerging = false;
             foreach (var kv in s_heli)
             {
                 if (kv.Value.State != Managed.ST_RETURNING) continue;
+                HeliApi.s_helis.TryGetValue(kv.Key, out HeliApi.Heli h);
+                // Still flying: the return flight is the helicopter's job until it reaches the port.
+                if (h != null && !h.Truck.IsIdle) continue;
                 kv.Value.State = Managed.ST_PARKED;
-                if (!HeliApi.s_helis.TryGetValue(kv.Key, out HeliApi.Heli h)) continue;
+                if (h == null) continue;
                 h.LandingState = HeliLandingState.Landed;
                 if (s_ports.TryGetValue(kv.Value.DepotId, out Port port)) h.Truck.Spawn(port.Position, h.Truck.Direction);
             }

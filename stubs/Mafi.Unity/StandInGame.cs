@@ -129,12 +129,13 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out.</summary>
+        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out, depots build vehicles.</summary>
         private void EntitiesSimUpdate()
         {
             VehiclesManager.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
             foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
+            BuildDepotVehicles();
         }
 
         /// <summary>Runs n engine frames of the given length: the live behaviours' Start/Update/LateUpdate, then SyncUpdate.</summary>

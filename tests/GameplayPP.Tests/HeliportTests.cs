@@ -138,6 +138,7 @@ namespace GameplayPP.Tests
             var stands = new Tile2f(Fix32.FromInt(40), Fix32.FromInt(25));
             HeliportDispatch.AddPort(depot, stands, 2);
             var heli = NewTruck(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopterT2")));
+            heli.Spawn(default, default);
             game.EntitiesManager.AddEntity(heli);
             int id = heli.Id.Value;
 
@@ -159,7 +160,8 @@ namespace GameplayPP.Tests
             // Still flying: not parked, so not released.
             Assert.False(DispatchBridge.TryReleaseParkedHeli(id));
 
-            game.Step();
+            // The flight takes a step per tile, 48 to the stands' tile, and it lands on the next.
+            game.Step(49);
             Assert.Equal(2, HeliApiBridge.GetLandingState(id));
             Assert.Equal(stands, heli.Position2f);
             Assert.True(DispatchBridge.TryGetManagedDepot(id, out int managedDepot));

@@ -30,7 +30,11 @@ namespace Mafi.Core.Buildings.VehicleDepots
     /// </summary>
     public abstract partial class VehicleDepotBase : StaticEntity, IEntityWithPorts
     {
+        /// <summary>Simulation steps a depot takes to build one vehicle.</summary>
+        public const int VEHICLE_BUILD_STEPS = 20;
+
         private readonly List<(Proto Proto, Vehicle Replaced)> m_buildQueue = new List<(Proto, Vehicle)>();
+        private int m_buildStepsDone;
 
         protected VehicleDepotBase(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
 
@@ -74,6 +78,25 @@ namespace Mafi.Core.Buildings.VehicleDepots
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanFinalizeVehicleBuildAndAddToWorld() => IsEnabled && IsCurrentVehicleBuilt;
+
+        /// <summary>
+        /// One simulation step: while enabled, the first queued vehicle is built on; once built and the
+        /// depot can finalize it, it leaves the queue and is returned (with the vehicle it replaces, if
+        /// any) for the world to add.
+        /// </summary>
+        public bool SimUpdate(out Proto built, out Vehicle replaced)
+        {
+            built = null;
+            replaced = null;
+            if (IsEnabled && m_buildQueue.Count > 0 && !IsCurrentVehicleBuilt && ++m_buildStepsDone >= VEHICLE_BUILD_STEPS)
+                IsCurrentVehicleBuilt = true;
+            if (m_buildQueue.Count == 0 || !CanFinalizeVehicleBuildAndAddToWorld()) return false;
+            (built, replaced) = m_buildQueue[0];
+            m_buildQueue.RemoveAt(0);
+            IsCurrentVehicleBuilt = false;
+            m_buildStepsDone = 0;
+            return true;
+        }
 
         /// <summary>A depot takes nothing in through its ports.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

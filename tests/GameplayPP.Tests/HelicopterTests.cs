@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using CargoHelicopter.Api;
+using Mafi;
+using Mafi.Core.Buildings.VehicleDepots;
+using Mafi.Core.Mods;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.UiToolkit.Component;
+using StandIn;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    /// <summary>Helicopters of the helicopter mod, built at its Open Heliport, and the Heliport HQ of the loaded mod.</summary>
+    public class HelicopterTests
+    {
+        private static StandInGame NewGame(out VehicleDepot hq, out VehicleDepot heliport, out TruckProto tier)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+            var game = new StandInGame(Directory.CreateTempSubdirectory().FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            hq = game.Build<VehicleDepot>(game.ProtosDb.GetOrThrow<VehicleDepotProto>(HeliportHQData.HeliportHQId), new Tile2i(100, 0));
+            heliport = game.Build<VehicleDepot>(game.ProtosDb.GetOrThrow<VehicleDepotProto>(CargoHelicopterMod.OpenHeliportId), new Tile2i(0, 0));
+            tier = game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopter"));
+            return game;
+        }
+
+        private static IEnumerable<string> Texts(VisualElement e) =>
+            (e is TextElement t ? new[] { t.text } : new string[0]).Concat(e.Children().SelectMany(Texts));
+
+        [Fact]
+        public void Helicopters_built_away_from_the_hq_are_rehomed_to_it_recalled_and_land_there_and_its_panel_counts_them()
+        {
+            StandInGame game = NewGame(out VehicleDepot hq, out VehicleDepot heliport, out TruckProto tier);
+            try
+            {
+                Assert.True(heliport.AddVehicleToBuildQueue(tier));
+                game.Step(VehicleDepotBase.VEHICLE_BUILD_STEPS);
+                Truck heli = Assert.Single(game.EntitiesManager.GetAllEntitiesOfType<Truck>());
+                Assert.Equal(heliport.Position2f, heli.Position2f);
+
+                // Rehomed on the HQ's next tick, recalled after 8 idle ticks away from it, then 100 tiles of flight.
+                game.Step(300);
+                Assert.Equal(hq.Position2f, heli.Position2f);
+                Assert.Equal(HeliLandingState.Landed, HeliApi.GetLandingState(heli.Id.Value));
+
+                Assert.True(game.Inspect(hq));
+                string[] texts = Texts(((UiComponent)game.InspectorsManager.ActiveInspector.Value).RootElement).ToArray();
+                Assert.Contains("Helicopters based here: 1/40", texts);
+                Assert.Contains("On the deck now: 1", texts);
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void The_hq_refuses_to_build_or_replace_a_helicopter_while_an_open_heliport_replaces_it()
+        {
+            StandInGame game = NewGame(out VehicleDepot hq, out VehicleDepot heliport, out TruckProto tier);
+            try
+            {
+                Truck old = game.Build<Truck>(tier, new Tile2i(10, 0));
+                Assert.False(hq.AddVehicleToBuildQueue(tier));
+                Assert.False(hq.CanAcceptForUpgrade(old));
+                Assert.False(hq.TryAddVehicleToReplaceQueue(old));
+
+                Assert.True(heliport.TryAddVehicleToReplaceQueue(old));
+                Assert.True(heliport.TryQuickBuildCurrentVehicle());
+                game.Step();
+                Truck built = Assert.Single(game.EntitiesManager.GetAllEntitiesOfType<Truck>());
+                Assert.NotSame(old, built);
+                Assert.Same(tier, built.Prototype);
+                Assert.Equal(heliport.Position2f, built.Position2f);
+            }
+            finally { game.Terminate(); }
+        }
+    }
+}
