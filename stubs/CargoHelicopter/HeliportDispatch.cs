@@ -83,9 +83,9 @@ namespace CargoHelicopter.Heliport
         }
 
         /// <summary>
-        /// Starts a return flight of the helicopter to the port: it takes one of the port's stands, takes off and
-        /// flies there, a tile per sim step as vehicles go, then lands. A port without a free stand refuses unless allowWithoutStand, and the
-        /// helicopter is then offered to another port with TryMigrateBlockedHeli.
+        /// Starts a return flight of the helicopter to the port: it takes one of the port's stands, takes off,
+        /// flies there a tile per sim step as vehicles go, and lands. A port without a free stand refuses unless
+        /// allowWithoutStand, and the helicopter is then offered to another port with TryMigrateBlockedHeli.
         /// </summary>
         public static bool TryBeginReturn(Port port, int depotId, Truck truck, int heliId, bool allowWithoutStand)
         {
