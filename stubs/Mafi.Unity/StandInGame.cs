@@ -232,11 +232,12 @@ namespace StandIn
         /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
         public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
 
-        /// <summary>The end of the game session: Terminate, then each mod is disposed.</summary>
+        /// <summary>The end of the game session: Terminate, then each mod is disposed and the world's views go.</summary>
         public void Terminate()
         {
             GameLoopEvents.InvokeTerminate();
             foreach (IMod mod in m_mods) (mod as IDisposable)?.Dispose();
+            foreach (EntityMb view in m_views.Values) UnityEngine.Object.Destroy(view.gameObject);
         }
     }
 }
