@@ -53,6 +53,7 @@ namespace StandIn
         private readonly TruckMbFactory m_truckMbFactory = new TruckMbFactory();
         private readonly ExcavatorMbFactory m_excavatorMbFactory = new ExcavatorMbFactory();
         private readonly EntityContext m_entityContext;
+        private readonly AssetsDb m_assetsDb;
         private readonly UiContext m_uiContext = new UiContext();
         private bool m_loaded;
 
@@ -68,20 +69,20 @@ namespace StandIn
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
-            InspectorsManager = new InspectorsManager();
             UiRoot = new UiRoot();
+            InspectorsManager = new InspectorsManager(UiRoot);
             m_entityContext = new EntityContext(ProtosDb);
-            var assetsDb = new AssetsDb(modFolder);
+            m_assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
-            m_storageMbFactory = new StorageMbFactory(assetsDb);
+            m_storageMbFactory = new StorageMbFactory(m_assetsDb);
             m_machineMbFactory = new MachineMbFactory(modelFactory);
             var settlements = new SettlementsManager();
             foreach (object service in new object[] {
                 ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
-                settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
+                settlements, new WorkersManager(settlements), m_assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
-                UiRoot, m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
+                UiRoot, m_uiContext, InspectorsManager, new CameraController(), m_gameSpeed })
                 m_builder.RegisterInstance(service);
             // The products are numbered once every mod has registered its protos, so the resolver makes them on first use.
             m_builder.RegisterDependency<ProductsManager>().AsAllInterfaces();

@@ -13,7 +13,8 @@ namespace Mafi.Unity.UiToolkit.Component
 
 namespace Mafi.Unity.Ui.Library.Inspectors
 {
-    /// <summary>The inspector of storages: a status panel and the bar of the inspected storage's product.</summary>
+    /// <summary>The inspector of storages: a status panel, the bar of the inspected storage's product
+    /// and the cheat control that sets the storage's cheat mode.</summary>
     public partial class StorageInspector : BaseInspector<Storage>
     {
         private readonly BufferWithSlider m_buffer = new BufferWithSlider(true, true);
@@ -22,8 +23,16 @@ namespace Mafi.Unity.Ui.Library.Inspectors
         {
             AddPanelWithHeader(new UiToolkit.Library.Label(LocStrFormatted.Empty));
             AddPanelWithHeader(m_buffer);
+            CheatMode.SetOptions((Storage.StorageCheatMode[])System.Enum.GetValues(typeof(Storage.StorageCheatMode)));
+            CheatMode.OnValueChanged((mode, _) => { if (Entity != null) Entity.CheatMode = mode; });
+            TopLeftDisplays.Add(CheatMode);
             Schedule.Execute(Refresh).Every(100L);
         }
+
+        public UiToolkit.Library.Dropdown<Storage.StorageCheatMode> CheatMode { get; } = new UiToolkit.Library.Dropdown<Storage.StorageCheatMode>(
+            (mode, index, selected) => new UiToolkit.Library.Label(new LocStrFormatted(mode.ToString())));
+
+        protected override void OnActivated() => CheatMode.SetValue(Entity.CheatMode, notify: false);
 
         private void Refresh()
         {

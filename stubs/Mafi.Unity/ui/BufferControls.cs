@@ -5,7 +5,9 @@ using System.Linq;
 using Mafi.Core;
 using Mafi.Core.Products;
 using Mafi.Localization;
+using Mafi.Unity.UiToolkit;
 using Mafi.Unity.UiToolkit.Component;
+using UnityEngine.UIElements;
 
 namespace Mafi.Unity.UiToolkit.Component
 {
@@ -55,13 +57,16 @@ namespace Mafi.Unity.Ui.Library
 {
     using Mafi.Unity.UiToolkit.Library;
 
-    /// <summary>Picks one product among the options; selecting or clearing runs the callbacks.</summary>
+    /// <summary>Picks one product among the options; selecting or clearing runs the callbacks. A click on
+    /// it opens a floating column of the options (blocking hover floaters elsewhere); a click on an
+    /// option picks it and closes the column; a click on its clear button clears the pick.</summary>
     public partial class SingleProductPickerUi : UiComponent
     {
         private readonly Func<IEnumerable<ProductProto>> m_options;
         private readonly Action<ProductProto> m_onSelect;
         private readonly Func<Option<ProductProto>> m_current;
         private readonly Action m_onClear;
+        private readonly FloatingPanel.FloatingColumn m_column = new FloatingPanel.FloatingColumn { BlocksNewFloatersShownOnHover = true };
 
         public SingleProductPickerUi(Func<IEnumerable<ProductProto>> options, Action<ProductProto> onSelect,
             Func<Option<ProductProto>> current, Action onClear, Func<ProductProto, LocStrFormatted> tooltip = null,
@@ -71,8 +76,15 @@ namespace Mafi.Unity.Ui.Library
             m_onSelect = onSelect;
             m_current = current;
             m_onClear = onClear;
+            Add(OpenButton, ClearButton);
+            OpenButton.RootElement.RegisterCallback<ClickEvent>(_ => open());
+            ClearButton.RootElement.RegisterCallback<ClickEvent>(_ => m_onClear());
         }
 
+        public UiComponent OpenButton { get; } = new UiComponent();
+        public UiComponent ClearButton { get; } = new UiComponent();
+        /// <summary>The column of options, under the UI root once opened.</summary>
+        public FloatingPanel.FloatingColumn OptionsColumn => m_column;
         public IEnumerable<ProductProto> Options => m_options();
         public Option<ProductProto> Current => m_current();
 
@@ -84,6 +96,25 @@ namespace Mafi.Unity.Ui.Library
             return true;
         }
 
+        private void open()
+        {
+            if (m_column.Parent == null) Root.ValueOrNull?.AddComponent(m_column, UiLayer.FLOATERS);
+            m_column.Clear();
+            foreach (ProductProto product in m_options())
+            {
+                var option = new Icon(product);
+                option.RootElement.RegisterCallback<ClickEvent>(_ => { close(); Select(product); });
+                m_column.Add(option);
+            }
+            m_column.IsOpen = true;
+            m_column.Visible(true);
+        }
+
+        private void close()
+        {
+            m_column.IsOpen = false;
+            m_column.Visible(false);
+        }
     }
 
     /// <summary>Picks any number of products among the options; adding or removing runs the callbacks.</summary>
@@ -133,6 +164,16 @@ namespace Mafi.Unity.Ui.Library.Inspectors
         public int Step { get; private set; }
 
         public BufferSlider OnValueChanged(Action<int> callback) { m_onChanged.Add(callback); return this; }
+
+        /// <summary>The player drags the enabled slider to a step: it moves there and runs the change callbacks.</summary>
+        public void Drag(int step)
+        {
+            if (!Enabled) return;
+            int old = Step;
+            Step = Math.Clamp(step, 0, MAX_STEP);
+            if (Step != old)
+                foreach (Action<int> a in m_onChanged.ToArray()) a(Step);
+        }
 
 
         internal void SetPercentWithoutNotify(Percent p) => Step = Math.Clamp((int)Math.Round(p.ToFloat() * MAX_STEP), 0, MAX_STEP);

@@ -6,6 +6,7 @@ namespace Mafi.Unity.InputControl
     public partial class GameSpeedController
     {
         public bool IsPaused { get; private set; }
+        public void SetPaused(bool paused) => IsPaused = paused;
     }
 }
 

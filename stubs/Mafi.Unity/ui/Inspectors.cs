@@ -32,9 +32,13 @@ namespace Mafi.Unity.Ui
         public void Play() => PlayCount++;
     }
 
-    /// <summary>Opens the inspector registered for a clicked entity's type and closes the one open before.</summary>
+    /// <summary>Opens the inspector registered for a clicked entity's type and closes the one open before;
+    /// an open inspector lives under the UI root's inspectors layer.</summary>
     public partial class InspectorsManager
     {
+        private readonly Mafi.Unity.UiToolkit.UiRoot m_uiRoot;
+        public InspectorsManager(Mafi.Unity.UiToolkit.UiRoot uiRoot) { m_uiRoot = uiRoot; }
+
         private readonly Dictionary<Type, IEntityInspector> m_inspectorsByEntityType = new Dictionary<Type, IEntityInspector>();
         private readonly List<IEntityInspector> m_existingInstances = new List<IEntityInspector>();
         private readonly UiSound m_inspectorClickSound = new UiSound();
@@ -56,14 +60,23 @@ namespace Mafi.Unity.Ui
             return true;
         }
 
-        /// <summary>What the host does after a TryActivateFor: the inspector shown is the active one.</summary>
+        /// <summary>What the host does after a TryActivateFor: the inspector shown is the active one, under the UI root.</summary>
         public bool Inspect(IEntity entity)
         {
             if (!TryActivateFor(entity, out IEntityInspector inspector)) return false;
             foreach (IEntityInspector other in m_existingInstances)
-                if (other != inspector && other.IsActive) other.Deactivate();
+                if (other != inspector && other.IsActive) close(other);
+            if (inspector is UiComponent shown && shown.Parent == null)
+                m_uiRoot.AddComponent(shown, Mafi.Unity.UiToolkit.UiLayer.INSPECTORS);
             ActiveInspector = Option.Some(inspector);
             return true;
+        }
+
+        /// <summary>A closed inspector leaves the UI root.</summary>
+        private static void close(IEntityInspector inspector)
+        {
+            inspector.Deactivate();
+            if (inspector is UiComponent shown) shown.Parent?.Remove(shown);
         }
     }
 }

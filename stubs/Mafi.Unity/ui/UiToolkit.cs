@@ -15,7 +15,12 @@ namespace Mafi.Unity.UiToolkit
         public readonly string Name;
         public readonly int Order;
         public UiLayer(string name, int order) { Name = name; Order = order; }
+        /// <summary>Full-screen menus (the pause and game menus).</summary>
+        public static readonly UiLayer MENUS = new UiLayer("Menus", 0);
+        public static readonly UiLayer INSPECTORS = new UiLayer("Inspectors", 50);
         public static readonly UiLayer TOOLBAR = new UiLayer("Toolbar", 100);
+        /// <summary>Floating columns and popups, over everything else.</summary>
+        public static readonly UiLayer FLOATERS = new UiLayer("Floaters", 200);
     }
 
     /// <summary>Holds one full-screen container per layer in a screen-sized panel.</summary>
@@ -36,6 +41,8 @@ namespace Mafi.Unity.UiToolkit
             {
                 container = new UiComponent();
                 container.RootElement.name = layer.Name;
+                container.RootElement.style.width = Panel.visualTree.style.width.value;
+                container.RootElement.style.height = Panel.visualTree.style.height.value;
                 container.m_root = this;
                 m_containers[layer] = container;
                 Panel.visualTree.Add(container.RootElement);

@@ -75,11 +75,12 @@ namespace Mafi.Unity.Entities.Static
 {
     /// <summary>
     /// Builds a storage's view: a GameObject named after the proto carrying an EntityMb, with
-    /// three renderers as children: the model (named after the prefab, textured from the assets),
-    /// the "sign" and the "EntityIcon".
+    /// three renderers as children: the model (named after the prefab, textured from the assets,
+    /// vertex-coloured), the "sign" and the "EntityIcon"; a depot model also has its door animators.
     /// </summary>
     public partial class StorageMbFactory
     {
+        private const string DEPOTS_FOLDER = "Assets/Base/Buildings/VehicleDepots/";
         private readonly AssetsDb m_assetsDb;
         public StorageMbFactory(AssetsDb assetsDb) { m_assetsDb = assetsDb; }
 
@@ -90,9 +91,18 @@ namespace Mafi.Unity.Entities.Static
             var go = new GameObject(proto.Id.Value);
             EntityMb mb = addView(go, entity);
             string prefabPath = proto.Graphics?.PrefabPath ?? "";
-            Material modelMat = new Material(Shader.Find("Standard")) { name = Path.GetFileNameWithoutExtension(prefabPath) };
+            // The game's storage models are drawn with its vertex-colour material.
+            Material modelMat = new Material(Shader.Find("Custom/VertexColor")) { name = Path.GetFileNameWithoutExtension(prefabPath) };
             modelMat.mainTexture = m_assetsDb.GetModelTexture(prefabPath);
             AddRenderer(go, modelMat.name, modelMat);
+            // A vehicle depot's model carries its two doors, the entry and then the exit, each played by an Animator.
+            if (prefabPath.StartsWith(DEPOTS_FOLDER))
+                foreach (string door in new[] { "EntryDoor", "ExitDoor" })
+                {
+                    var doorGo = new GameObject(door);
+                    doorGo.transform.SetParent(go.transform, false);
+                    doorGo.AddComponent<Animator>();
+                }
             AddRenderer(go, "sign", new Material(Shader.Find("Standard")) { name = "sign" });
             AddRenderer(go, "EntityIcon", new Material(Shader.Find("Standard")) { name = "EntityIcon" });
             return mb;

@@ -127,16 +127,29 @@ namespace UnityEngine.UIElements
 
         public IPanel panel => m_panel ?? parent?.panel;
 
-        /// <summary>Left/top offsets add up from the root; an unset width or height is the parent's (the root has the panel's size).</summary>
+        /// <summary>Left/top offsets add up from the root; an unset width or height is measured by the
+        /// content: the widest shown child, and the children's heights stacked (a column).</summary>
         public Rect worldBound
         {
             get
             {
                 Rect p = parent?.worldBound ?? new Rect(0, 0, 0, 0);
-                return new Rect(p.x + style.left.value, p.y + style.top.value,
-                    style.width.isSet ? style.width.value : p.width,
-                    style.height.isSet ? style.height.value : p.height);
+                return new Rect(p.x + style.left.value, p.y + style.top.value, measure(true), measure(false));
             }
+        }
+
+        private float measure(bool width)
+        {
+            StyleLength set = width ? style.width : style.height;
+            if (set.isSet) return set.value;
+            float size = 0f;
+            foreach (VisualElement c in m_children)
+            {
+                if (c.style.display.value == DisplayStyle.None) continue;
+                float s = c.measure(width);
+                size = width ? Math.Max(size, s) : size + s;
+            }
+            return size;
         }
 
         public void Add(VisualElement child)
