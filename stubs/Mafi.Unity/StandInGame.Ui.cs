@@ -1,4 +1,6 @@
 // Stand-in for the host's menus and game speed: the player pauses the game, opens the game menu and the build menu.
+using Mafi.Core.Entities;
+using Mafi.Unity.Entities;
 using Mafi.Unity.InputControl;
 using Mafi.Unity.Ui.Toolbar;
 using Mafi.Unity.UiToolkit;
@@ -11,6 +13,9 @@ namespace StandIn
     {
         private readonly GameSpeedController m_gameSpeed = new GameSpeedController();
         private UiComponent m_gameMenu;
+
+        /// <summary>The view the game shows for a built entity.</summary>
+        public EntityMb ViewOf(IEntity entity) => m_views[entity];
 
         /// <summary>The player pauses or resumes the game.</summary>
         public void SetPaused(bool paused) => m_gameSpeed.SetPaused(paused);

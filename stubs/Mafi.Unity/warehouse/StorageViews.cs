@@ -11,11 +11,13 @@ using UnityEngine;
 namespace Mafi.Unity
 {
     /// <summary>
-    /// The game's art, found by asset path under a root folder: an image at "root/path" is loaded
-    /// once and shared. Paths with no image give no sprite.
+    /// The game's art, found by asset path under a root folder, else among the game's own icons
+    /// (GameArt beside this assembly): an image at "root/path" is loaded once and shared. Paths
+    /// with no image give no sprite.
     /// </summary>
     public partial class AssetsDb
     {
+        private static readonly string s_gameArtPath = Path.Combine(Path.GetDirectoryName(typeof(AssetsDb).Assembly.Location), "GameArt");
         private readonly string m_rootPath;
         private readonly Dictionary<string, Sprite> m_sprites = new Dictionary<string, Sprite>();
         private readonly Dictionary<string, Texture2D> m_textures = new Dictionary<string, Texture2D>();
@@ -50,6 +52,7 @@ namespace Mafi.Unity
             if (string.IsNullOrEmpty(assetPath)) return null;
             if (m_textures.TryGetValue(assetPath, out Texture2D tex)) return tex;
             string file = Path.Combine(m_rootPath ?? "", assetPath);
+            if (!File.Exists(file)) file = Path.Combine(s_gameArtPath, assetPath);
             if (!File.Exists(file)) return null;
             tex = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(assetPath) };
             if (!tex.LoadImage(File.ReadAllBytes(file))) return null;
