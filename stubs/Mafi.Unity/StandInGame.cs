@@ -57,7 +57,7 @@ namespace StandIn
         private readonly UiContext m_uiContext = new UiContext();
         private bool m_loaded;
 
-        /// <param name="modFolder">The folder of the mod being run; the stand-in game has no art of its own, so asset paths are looked up there too.</param>
+        /// <param name="modFolder">The folder of the mod being run; the stand-in game's own art is only blank icons (GameArt), so asset paths are looked up there first.</param>
         public StandInGame(string modFolder, string gameName = "StandInGame")
         {
             ModFolder = modFolder;

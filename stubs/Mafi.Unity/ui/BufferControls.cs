@@ -66,7 +66,6 @@ namespace Mafi.Unity.Ui.Library
         private readonly Action<ProductProto> m_onSelect;
         private readonly Func<Option<ProductProto>> m_current;
         private readonly Action m_onClear;
-        private readonly FloatingPanel.FloatingColumn m_column = new FloatingPanel.FloatingColumn { BlocksNewFloatersShownOnHover = true };
 
         public SingleProductPickerUi(Func<IEnumerable<ProductProto>> options, Action<ProductProto> onSelect,
             Func<Option<ProductProto>> current, Action onClear, Func<ProductProto, LocStrFormatted> tooltip = null,
@@ -84,7 +83,7 @@ namespace Mafi.Unity.Ui.Library
         public UiComponent OpenButton { get; } = new UiComponent();
         public UiComponent ClearButton { get; } = new UiComponent();
         /// <summary>The column of options, under the UI root once opened.</summary>
-        public FloatingPanel.FloatingColumn OptionsColumn => m_column;
+        public FloatingPanel.FloatingColumn OptionsColumn { get; } = new FloatingPanel.FloatingColumn { BlocksNewFloatersShownOnHover = true };
         public IEnumerable<ProductProto> Options => m_options();
         public Option<ProductProto> Current => m_current();
 
@@ -98,22 +97,22 @@ namespace Mafi.Unity.Ui.Library
 
         private void open()
         {
-            if (m_column.Parent == null) Root.ValueOrNull?.AddComponent(m_column, UiLayer.FLOATERS);
-            m_column.Clear();
+            if (OptionsColumn.Parent == null) Root.ValueOrNull?.AddComponent(OptionsColumn, UiLayer.FLOATERS);
+            OptionsColumn.Clear();
             foreach (ProductProto product in m_options())
             {
                 var option = new Icon(product);
                 option.RootElement.RegisterCallback<ClickEvent>(_ => { close(); Select(product); });
-                m_column.Add(option);
+                OptionsColumn.Add(option);
             }
-            m_column.IsOpen = true;
-            m_column.Visible(true);
+            OptionsColumn.IsOpen = true;
+            OptionsColumn.Visible(true);
         }
 
         private void close()
         {
-            m_column.IsOpen = false;
-            m_column.Visible(false);
+            OptionsColumn.IsOpen = false;
+            OptionsColumn.Visible(false);
         }
     }
 
