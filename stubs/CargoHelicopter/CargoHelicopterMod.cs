@@ -81,15 +81,9 @@ namespace CargoHelicopter
         {
             HeliportDispatch.Reset(resolver.Resolve<VehicleGoalsFactory>(), resolver.Resolve<NavigateToJob.Factory>());
             IEntitiesManager entities = resolver.Resolve<IEntitiesManager>();
-            entities.EntityAdded.AddNonSaveable(this, e =>
-            {
-                if (e is Truck t && IsHelicopterProto(t.Prototype as TruckProto))
-                {
-                    HeliApi.Track(t);
-                    HeliportDispatch.HomeAtNearestPort(t);
-                }
-                else if (IsHeliport(e)) HeliportDispatch.AddPort(e.Id.Value, ((StaticEntity)e).Position2f, StandsPerPort);
-            });
+            // A loaded game's world is already there: its heliports first, then its helicopters.
+            foreach (IEntity e in entities.GetAllEntitiesOfType<IEntity>().OrderBy(e => IsHeliport(e) ? 0 : 1).ToList()) OnEntityAdded(e);
+            entities.EntityAdded.AddNonSaveable(this, OnEntityAdded);
             entities.EntityRemoved.AddNonSaveable(this, e =>
             {
                 if (IsHeliport(e)) HeliportDispatch.RemovePort(e.Id.Value);
@@ -97,6 +91,16 @@ namespace CargoHelicopter
             });
             Option<ISimLoopEvents> sim = resolver.TryResolve<ISimLoopEvents>();
             if (sim.HasValue) sim.Value.Update.AddNonSaveable(this, HeliportDispatch.SimUpdate);
+        }
+
+        private static void OnEntityAdded(IEntity e)
+        {
+            if (e is Truck t && IsHelicopterProto(t.Prototype as TruckProto))
+            {
+                HeliApi.Track(t);
+                HeliportDispatch.HomeAtNearestPort(t);
+            }
+            else if (IsHeliport(e)) HeliportDispatch.AddPort(e.Id.Value, ((StaticEntity)e).Position2f, StandsPerPort);
         }
 
         private static bool IsHeliport(IEntity e) =>
