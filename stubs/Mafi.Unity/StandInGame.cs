@@ -60,10 +60,11 @@ namespace StandIn
         private readonly TruckMbFactory m_truckMbFactory = new TruckMbFactory();
         private readonly ExcavatorMbFactory m_excavatorMbFactory = new ExcavatorMbFactory();
         private readonly EntityContext m_entityContext;
+        private readonly AssetsDb m_assetsDb;
         private readonly UiContext m_uiContext = new UiContext();
         private bool m_loaded;
 
-        /// <param name="modFolder">The folder of the mod being run; the stand-in game has no art of its own, so asset paths are looked up there too.</param>
+        /// <param name="modFolder">The folder of the mod being run; the stand-in game's own art is only blank icons (GameArt), so asset paths are looked up there first.</param>
         public StandInGame(string modFolder, string gameName = "StandInGame")
         {
             ModFolder = modFolder;
@@ -75,21 +76,21 @@ namespace StandIn
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
-            InspectorsManager = new InspectorsManager();
             UiRoot = new UiRoot();
+            InspectorsManager = new InspectorsManager(UiRoot);
             m_entityContext = new EntityContext(ProtosDb, EntitiesManager);
-            var assetsDb = new AssetsDb(modFolder);
+            m_assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
-            m_storageMbFactory = new StorageMbFactory(assetsDb);
+            m_storageMbFactory = new StorageMbFactory(m_assetsDb);
             m_machineMbFactory = new MachineMbFactory(modelFactory);
             m_zipperMbFactory = new ZipperMbFactory(modelFactory);
             var settlements = new SettlementsManager();
             foreach (object service in new object[] {
                 ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
-                settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
+                settlements, new WorkersManager(settlements), m_assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
-                UiRoot, m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
+                UiRoot, m_uiContext, InspectorsManager, new CameraController(), m_gameSpeed })
                 m_builder.RegisterInstance(service);
             // The products are numbered once every mod has registered its protos, so the resolver makes them on first use.
             m_builder.RegisterDependency<ProductsManager>().AsAllInterfaces();
@@ -111,7 +112,8 @@ namespace StandIn
 
         /// <summary>
         /// The game's loading sequence, each phase for every mod in order: prototypes twice (the
-        /// game validates), dependencies, early init, init.
+        /// game validates), dependencies, early init, init. A game made with a save rebuilds its world
+        /// before init, then makes the loaded entities' views and runs the game's after-load steps.
         /// </summary>
         public void Load(params IMod[] mods)
         {
@@ -123,14 +125,17 @@ namespace StandIn
             validation.RegisterData<BaseData>();
             foreach (IMod mod in mods) mod.RegisterPrototypes(validation);
             foreach (IMod mod in mods) mod.RegisterPrototypes(Registrator);
-            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, false);
+            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, m_save != null);
             Resolver = m_builder.Build();
             foreach (IMod mod in mods) mod.EarlyInit(Resolver);
-            foreach (IMod mod in mods) mod.Initialize(Resolver, false);
+            List<Entity> loaded = MakeWorld();
+            foreach (IMod mod in mods) mod.Initialize(Resolver, m_save != null);
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
+            foreach (Entity entity in loaded) MakeView(entity);
+            if (m_save != null) m_connectivity.OnGameLoaded();
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -139,13 +144,14 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out, machines run their recipes.</summary>
+        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out, machines run their recipes, depots build vehicles.</summary>
         private void EntitiesSimUpdate()
         {
             VehiclesManager.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
             foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
             foreach (Machine machine in EntitiesManager.GetAllEntitiesOfType<Machine>()) machine.SimUpdate();
+            BuildDepotVehicles();
         }
 
         /// <summary>Runs n engine frames of the given length: the live behaviours' Start/Update/LateUpdate, then SyncUpdate.</summary>
@@ -182,18 +188,28 @@ namespace StandIn
         /// </summary>
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
+            Entity entity = Create(proto, at, default);
+            EntitiesManager.AddEntity(entity);
+            if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
+            MakeView(entity);
+            return (T)entity;
+        }
+
+        /// <summary>Makes the entity from its proto at the tile with the id (default: a new one); a vehicle comes out there.</summary>
+        private Entity Create(EntityProto proto, Tile2i at, EntityId id)
+        {
             var tile = new Tile3i(at.X, at.Y, 0);
             Entity entity = proto switch
             {
-                StorageProto p => new Storage(default, p, tile, m_entityContext),
-                MachineProto p => new Machine(default, p, tile),
-                ZipperProto p => new Zipper(default, p, tile),
-                LiftProto p => new Lift(default, p, tile),
-                MineTowerProto p => new MineTower(default, p),
-                ShipyardProto p => new Shipyard(default, p),
-                VehicleDepotProto p => new VehicleDepot(default, p, tile),
-                TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
-                ExcavatorProto p => new Excavator(default, p, p.FuelTank.ValueOrNull),
+                StorageProto p => new Storage(id, p, tile, m_entityContext),
+                MachineProto p => new Machine(id, p, tile),
+                ZipperProto p => new Zipper(id, p, tile),
+                LiftProto p => new Lift(id, p, tile),
+                MineTowerProto p => new MineTower(id, p),
+                ShipyardProto p => new Shipyard(id, p),
+                VehicleDepotProto p => new VehicleDepot(id, p, tile),
+                TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
+                ExcavatorProto p => new Excavator(id, p, p.FuelTank.ValueOrNull),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
             if (entity is StaticEntity se)
@@ -202,8 +218,12 @@ namespace StandIn
                 se.IsConstructed = true;
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
-            EntitiesManager.AddEntity(entity);
-            if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
+            return entity;
+        }
+
+        /// <summary>The entity's view: made by its factory and initialized with it.</summary>
+        private void MakeView(Entity entity)
+        {
             EntityMb view = entity switch
             {
                 Storage s => m_storageMbFactory.Create(s),
@@ -218,7 +238,6 @@ namespace StandIn
                 view.Initialize(entity);
                 m_views[entity] = view;
             }
-            return (T)entity;
         }
 
         /// <summary>Demolishes the entity: it leaves the world (EntityRemoved) and its view is destroyed.</summary>
@@ -231,13 +250,12 @@ namespace StandIn
         /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
         public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
 
-        public void Save() => SaveManager.Save();
-
-        /// <summary>The end of the game session: Terminate, then each mod is disposed.</summary>
+        /// <summary>The end of the game session: Terminate, then each mod is disposed and the world's views go.</summary>
         public void Terminate()
         {
             GameLoopEvents.InvokeTerminate();
             foreach (IMod mod in m_mods) (mod as IDisposable)?.Dispose();
+            foreach (EntityMb view in m_views.Values) UnityEngine.Object.Destroy(view.gameObject);
         }
     }
 }

@@ -11,11 +11,13 @@ using UnityEngine;
 namespace Mafi.Unity
 {
     /// <summary>
-    /// The game's art, found by asset path under a root folder: an image at "root/path" is loaded
-    /// once and shared. Paths with no image give no sprite.
+    /// The game's art, found by asset path under a root folder, else among the game's own icons
+    /// (GameArt beside this assembly): an image at "root/path" is loaded once and shared. Paths
+    /// with no image give no sprite.
     /// </summary>
     public partial class AssetsDb
     {
+        private static readonly string s_gameArtPath = Path.Combine(Path.GetDirectoryName(typeof(AssetsDb).Assembly.Location), "GameArt");
         private readonly string m_rootPath;
         private readonly Dictionary<string, Sprite> m_sprites = new Dictionary<string, Sprite>();
         private readonly Dictionary<string, Texture2D> m_textures = new Dictionary<string, Texture2D>();
@@ -50,6 +52,7 @@ namespace Mafi.Unity
             if (string.IsNullOrEmpty(assetPath)) return null;
             if (m_textures.TryGetValue(assetPath, out Texture2D tex)) return tex;
             string file = Path.Combine(m_rootPath ?? "", assetPath);
+            if (!File.Exists(file)) file = Path.Combine(s_gameArtPath, assetPath);
             if (!File.Exists(file)) return null;
             tex = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(assetPath) };
             if (!tex.LoadImage(File.ReadAllBytes(file))) return null;
@@ -75,11 +78,12 @@ namespace Mafi.Unity.Entities.Static
 {
     /// <summary>
     /// Builds a storage's view: a GameObject named after the proto carrying an EntityMb, with
-    /// three renderers as children: the model (named after the prefab, textured from the assets),
-    /// the "sign" and the "EntityIcon".
+    /// three renderers as children: the model (named after the prefab, textured from the assets,
+    /// vertex-coloured), the "sign" and the "EntityIcon"; a depot model also has its door animators.
     /// </summary>
     public partial class StorageMbFactory
     {
+        private const string DEPOTS_FOLDER = "Assets/Base/Buildings/VehicleDepots/";
         private readonly AssetsDb m_assetsDb;
         public StorageMbFactory(AssetsDb assetsDb) { m_assetsDb = assetsDb; }
 
@@ -90,9 +94,18 @@ namespace Mafi.Unity.Entities.Static
             var go = new GameObject(proto.Id.Value);
             EntityMb mb = addView(go, entity);
             string prefabPath = proto.Graphics?.PrefabPath ?? "";
-            Material modelMat = new Material(Shader.Find("Standard")) { name = Path.GetFileNameWithoutExtension(prefabPath) };
+            // The game's storage models are drawn with its vertex-colour material.
+            Material modelMat = new Material(Shader.Find("Custom/VertexColor")) { name = Path.GetFileNameWithoutExtension(prefabPath) };
             modelMat.mainTexture = m_assetsDb.GetModelTexture(prefabPath);
             AddRenderer(go, modelMat.name, modelMat);
+            // A vehicle depot's model carries its two doors, the entry and then the exit, each played by an Animator.
+            if (prefabPath.StartsWith(DEPOTS_FOLDER))
+                foreach (string door in new[] { "EntryDoor", "ExitDoor" })
+                {
+                    var doorGo = new GameObject(door);
+                    doorGo.transform.SetParent(go.transform, false);
+                    doorGo.AddComponent<Animator>();
+                }
             AddRenderer(go, "sign", new Material(Shader.Find("Standard")) { name = "sign" });
             AddRenderer(go, "EntityIcon", new Material(Shader.Find("Standard")) { name = "EntityIcon" });
             return mb;
