@@ -144,6 +144,9 @@ namespace GameplayPP.Tests
             Assert.True(coal.CurrentQuantity.Value < 100 && water.CurrentQuantity.Value < 200);
             Assert.Equal(Ids.Products.Water, returned.StoredProduct.Value.Id);
             Assert.Equal(40, returned.CurrentQuantity.Value);
+            // The coal in the heater shows as its pile.
+            game.Frame(2);
+            Assert.True(game.ViewOf(heater).transform.Find("Pile").gameObject.activeSelf);
         }
     
         [Fact]
@@ -169,7 +172,7 @@ namespace GameplayPP.Tests
         }
     
         [Fact]
-        public void Molten_iron_goes_up_a_molten_lift_along_a_raised_channel_and_down_into_molten_storage()
+        public void Molten_iron_goes_up_a_molten_lift_along_a_raised_channel_and_down_into_molten_storage_which_glows()
         {
             StandInGame game = LoadedGame();
             StorageProto moltenStorage = game.ProtosDb.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
@@ -187,6 +190,11 @@ namespace GameplayPP.Tests
 
             Assert.Equal(3, raised.Trajectory.Waypoints[5].Z.ToIntRounded());
             Assert.Equal(("IronMolten", 30), (target.StoredProduct.Value.Id.Value, target.CurrentQuantity.Value));
+            // Filled, it glows: its lights come on.
+            game.Frame(40, 0.5f);
+            UnityEngine.Light[] lights = game.ViewOf(target).GetComponentsInChildren<UnityEngine.Light>(true);
+            Assert.NotEmpty(lights);
+            Assert.All(lights, l => Assert.True(l.enabled));
         }
     
         [Fact]
