@@ -27,8 +27,6 @@ namespace Mafi.Core.Factory.Machines
         }
 
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
-        /// <summary>The recipe being run, if any.</summary>
-        public Option<RecipeProto> CurrentRecipe => m_currentRecipe == null ? Option<RecipeProto>.None : m_currentRecipe;
 
         public Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort)
         {
@@ -63,7 +61,7 @@ namespace Mafi.Core.Factory.Machines
             }
         }
 
-        public Quantity OutputQuantity(ProductProto product) => m_outputs.TryGetValue(product, out Quantity q) ? q : Quantity.Zero;
+        private Quantity OutputQuantity(ProductProto product) => m_outputs.TryGetValue(product, out Quantity q) ? q : Quantity.Zero;
 
         private bool CanStart(RecipeProto recipe) =>
             recipe.AllInputs.All(i => m_inputBuffers.TryGetValue(i.Product, out MachineInputBuffer b) && b.Quantity >= i.Quantity)
