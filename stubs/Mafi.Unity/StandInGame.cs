@@ -9,6 +9,7 @@ using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.ElectricPower;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Game;
@@ -54,6 +55,9 @@ namespace StandIn
         private readonly ExcavatorMbFactory m_excavatorMbFactory = new ExcavatorMbFactory();
         private readonly EntityContext m_entityContext;
         private readonly UiContext m_uiContext = new UiContext();
+        private readonly VehicleBuffersRegistry m_vehicleBuffers = new VehicleBuffersRegistry();
+        private readonly CargoDeliveryJob.Factory m_cargoDeliveryJobs = new CargoDeliveryJob.Factory();
+        private readonly ElectricityConsumerFactory m_electricity = new ElectricityConsumerFactory();
         private bool m_loaded;
 
         /// <param name="modFolder">The folder of the mod being run; the stand-in game has no art of its own, so asset paths are looked up there too.</param>
@@ -70,15 +74,15 @@ namespace StandIn
             SaveManager = new SaveManager(gameName);
             InspectorsManager = new InspectorsManager();
             UiRoot = new UiRoot();
-            m_entityContext = new EntityContext(ProtosDb);
+            m_entityContext = new EntityContext(ProtosDb) { ElectricityConsumerFactory = m_electricity };
             var assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
             m_storageMbFactory = new StorageMbFactory(assetsDb);
             m_machineMbFactory = new MachineMbFactory(modelFactory);
-            var settlements = new SettlementsManager();
+            var settlements = new SettlementsManager { Population = STARTING_POPULATION };
             foreach (object service in new object[] {
-                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
-                SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
+                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, m_vehicleBuffers, SimLoopEvents, GameLoopEvents,
+                SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), m_cargoDeliveryJobs,
                 settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
                 UiRoot, m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })
@@ -129,10 +133,11 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out.</summary>
+        /// <summary>The entities' own work in a step: vehicles get and run their jobs, consumers draw power, belts and pipes move their products, storages send theirs out.</summary>
         private void EntitiesSimUpdate()
         {
-            VehiclesManager.SimUpdate();
+            VehiclesSimUpdate();
+            m_electricity.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
             foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
         }
@@ -181,10 +186,12 @@ namespace StandIn
                 ExcavatorProto p => new Excavator(default, p),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
+            entity.Context = m_entityContext;
             if (entity is StaticEntity se)
             {
                 se.CenterTile = tile;
                 se.IsConstructed = true;
+                PlaceInZones(se);
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
             EntitiesManager.AddEntity(entity);

@@ -38,7 +38,6 @@ namespace Mafi.Core.Buildings.Storages
             Ports = PlaceLayout(proto, centerTile, this);
         }
 
-        public EntityContext Context { get; }
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
         /// <summary>The buffer of the stored product; none until a product first comes in.</summary>
         public Option<LogisticsBuffer> Buffer { get; private set; }

@@ -1,4 +1,5 @@
-// Stand-in for the host game's electricity consumers (namespace Mafi.Core.Factory.ElectricPower) as the service garages reach them, and the entity context that makes them.
+// Stand-in for the host game's electricity consumers and grid (namespace Mafi.Core.Factory.ElectricPower) as the service garages reach them, and the entity context that makes them.
+using System.Collections.Generic;
 using Mafi.Core.Entities;
 using Mafi.Core.Factory.ElectricPower;
 
@@ -19,7 +20,7 @@ namespace Mafi.Core.Factory.ElectricPower
         bool TryConsume(bool simulateOnly);
     }
 
-    /// <summary>The stand-in grid has no limit: every demand is met and added up.</summary>
+    /// <summary>The stand-in grid has no limit: every demand is met.</summary>
     public partial class ElectricityConsumer : IElectricityConsumer
     {
         private readonly IElectricityConsumingEntity m_owner;
@@ -30,21 +31,47 @@ namespace Mafi.Core.Factory.ElectricPower
             OnPowerRequiredChanged();
         }
 
+        public IElectricityConsumingEntity Owner => m_owner;
         public Electricity PowerDemanded { get; private set; }
-        public Electricity ConsumedTotal { get; private set; }
+        /// <summary>What the consumer drew the last time it consumed.</summary>
+        public Electricity PowerDrawn { get; private set; }
 
         public void OnPowerRequiredChanged() => PowerDemanded = m_owner.PowerRequired;
 
         public bool TryConsume(bool simulateOnly)
         {
-            if (!simulateOnly) ConsumedTotal += PowerDemanded;
+            if (!simulateOnly) PowerDrawn = PowerDemanded;
             return true;
         }
     }
 
+    /// <summary>Makes the consumers and, as the grid, draws what each asks for every simulation step.</summary>
     public partial class ElectricityConsumerFactory
     {
-        public IElectricityConsumer CreateConsumer(IElectricityConsumingEntity owner) => new ElectricityConsumer(owner);
+        private readonly List<ElectricityConsumer> m_consumers = new List<ElectricityConsumer>();
+
+        /// <summary>The power all consumers drew in the last step.</summary>
+        public Electricity DrawnLastStep { get; private set; }
+
+        public IElectricityConsumer CreateConsumer(IElectricityConsumingEntity owner)
+        {
+            var consumer = new ElectricityConsumer(owner);
+            m_consumers.Add(consumer);
+            return consumer;
+        }
+
+        /// <summary>The grid's step: each consumer of a live entity draws its demand.</summary>
+        public void SimUpdate()
+        {
+            m_consumers.RemoveAll(c => c.Owner.IsDestroyed);
+            Electricity drawn = Electricity.Zero;
+            foreach (ElectricityConsumer consumer in m_consumers)
+            {
+                consumer.TryConsume(false);
+                drawn += consumer.PowerDrawn;
+            }
+            DrawnLastStep = drawn;
+        }
     }
 }
 

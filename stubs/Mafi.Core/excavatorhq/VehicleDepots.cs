@@ -35,7 +35,10 @@ namespace Mafi.Core.Buildings.VehicleDepots
             get => IsEnabled ? Prototype.ConsumedPower : Electricity.Zero;
         }
 
-        /// <summary>Connects the depot to the grid; the consumer asks <see cref="PowerRequired"/> for its demand.</summary>
-        public void SetElectricityConsumer(IElectricityConsumer consumer) => m_electricityConsumer = consumer;
+        /// <summary>A built depot joins the grid through its context's factory; the consumer asks <see cref="PowerRequired"/> for its demand.</summary>
+        protected internal override void OnAdded()
+        {
+            if (Context?.ElectricityConsumerFactory != null) m_electricityConsumer = Context.ElectricityConsumerFactory.CreateConsumer(this);
+        }
     }
 }

@@ -155,6 +155,10 @@ namespace Mafi.Core.Vehicles
     {
         public RegisteredOutputBuffer(IStaticEntity entity, IProductBuffer buffer, IOutputBufferPriorityProvider priorityProvider)
             : base(entity, buffer, priorityProvider) { }
+
+        /// <summary>Trucks on their way to take products from the buffer.</summary>
+        public List<Jobs.CargoDeliveryJob> PendingPickups { get; } = new List<Jobs.CargoDeliveryJob>();
+        public BufferStrategy GetPriority(Quantity pendingQuantity) => PriorityProvider.GetOutputPriority(new OutputPriorityRequest(Buffer, pendingQuantity));
     }
 
     /// <summary>The buffers vehicles deliver to and take from: at most one of each per entity and product.</summary>
@@ -177,6 +181,7 @@ namespace Mafi.Core.Vehicles
         private readonly List<RegisteredOutputBuffer> m_outputBuffers = new List<RegisteredOutputBuffer>();
 
         public IEnumerable<RegisteredInputBuffer> InputBuffers => m_inputBuffers;
+        public IEnumerable<RegisteredOutputBuffer> OutputBuffers => m_outputBuffers;
 
         public bool TryRegisterInputBuffer(IStaticEntity entity, IProductBuffer buffer, IInputBufferPriorityProvider priorityProvider,
             bool notRead4 = false, bool notRead5 = false, bool notRead6 = false, bool notRead7 = false)

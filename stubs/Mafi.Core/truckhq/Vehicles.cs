@@ -249,19 +249,25 @@ namespace Mafi.Core.Vehicles.Jobs
         public TOwner Owner { get; }
     }
 
-    /// <summary>Drives a truck to a registered input buffer and unloads its cargo there.</summary>
+    /// <summary>
+    /// Drives a truck to a registered input buffer and unloads its cargo there; with a source, the
+    /// truck first drives to the source's entity and loads the cargo from its buffer.
+    /// </summary>
     public partial class CargoDeliveryJob : VehicleJob
     {
         private readonly Truck m_truck;
         private readonly Action m_onDelivered;
+        private RegisteredOutputBuffer m_source;
 
-        private CargoDeliveryJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered) : base(truck)
+        private CargoDeliveryJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered, RegisteredOutputBuffer source) : base(truck)
         {
             m_truck = truck;
             Cargo = cargo;
             Target = target;
             m_onDelivered = onDelivered;
+            m_source = source;
             target.PendingDeliveries.Add(this);
+            source?.PendingPickups.Add(this);
         }
 
         public ProductQuantity Cargo { get; }
@@ -269,6 +275,15 @@ namespace Mafi.Core.Vehicles.Jobs
 
         protected internal override bool DoStep()
         {
+            if (m_source != null)
+            {
+                if (m_source.Entity is StaticEntity from && !m_truck.DriveTowards(from.GetVehicleTargetTile().CenterTile2f)) return false;
+                Quantity taken = m_source.Buffer.RemoveAsMuchAs(Cargo.Quantity);
+                m_source.Buffer.StoreAsMuchAs(m_truck.Cargo.StoreAsMuchAs(new ProductQuantity(Cargo.Product, taken)));
+                m_source.PendingPickups.Remove(this);
+                m_source = null;
+                if (taken.IsZero) return true;
+            }
             if (Target.Entity is StaticEntity se && !m_truck.DriveTowards(se.GetVehicleTargetTile().CenterTile2f)) return false;
             Quantity unloaded = m_truck.Cargo.RemoveAsMuchAs(Cargo.Product, Cargo.Quantity);
             Quantity notStored = Target.Buffer.StoreAsMuchAs(unloaded);
@@ -284,15 +299,26 @@ namespace Mafi.Core.Vehicles.Jobs
             return true;
         }
 
-        protected internal override void OnCancel() => Target.PendingDeliveries.Remove(this);
-        protected internal override void OnDone() => Target.PendingDeliveries.Remove(this);
+        protected internal override void OnCancel() => OnDone();
+
+        protected internal override void OnDone()
+        {
+            Target.PendingDeliveries.Remove(this);
+            m_source?.PendingPickups.Remove(this);
+        }
 
         public partial class Factory
         {
-            public Option<CargoDeliveryJob> EnqueueJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered)
+            public Option<CargoDeliveryJob> EnqueueJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered) =>
+                Enqueue(new CargoDeliveryJob(truck, cargo, target, onDelivered, null));
+
+            /// <summary>The truck fetches the cargo from the source, then delivers it to the target.</summary>
+            public Option<CargoDeliveryJob> EnqueueJob(Truck truck, ProductQuantity cargo, RegisteredOutputBuffer source, RegisteredInputBuffer target) =>
+                Enqueue(new CargoDeliveryJob(truck, cargo, target, null, source));
+
+            private static Option<CargoDeliveryJob> Enqueue(CargoDeliveryJob job)
             {
-                var job = new CargoDeliveryJob(truck, cargo, target, onDelivered);
-                if (truck.TryEnqueueJob(job)) return job;
+                if (job.m_truck.TryEnqueueJob(job)) return job;
                 job.OnCancel();
                 return Option<CargoDeliveryJob>.None;
             }
