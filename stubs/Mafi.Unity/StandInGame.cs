@@ -82,7 +82,7 @@ namespace StandIn
             var settlements = new SettlementsManager { Population = STARTING_POPULATION };
             foreach (object service in new object[] {
                 ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, m_vehicleBuffers, SimLoopEvents, GameLoopEvents,
-                SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), m_cargoDeliveryJobs,
+                SaveManager, m_electricity, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), m_cargoDeliveryJobs,
                 settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
                 UiRoot, m_uiContext, InspectorsManager, new CameraController(), new GameSpeedController() })

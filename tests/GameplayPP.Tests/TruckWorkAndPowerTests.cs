@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using Mafi;
+using Mafi.Base;
+using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Factory.ElectricPower;
+using Mafi.Core.Population;
+using Mafi.Core.Mods;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
+using StandIn;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    /// <summary>Trucks given work by the stand-in game, buildings drawing power, zones: with Gameplay++ loaded.</summary>
+    [Collection("ParkingHQManager")]
+    public class TruckWorkAndPowerTests
+    {
+        private readonly StandInGame m_game;
+
+        public TruckWorkAndPowerTests()
+        {
+            string root = Directory.CreateTempSubdirectory("gpp-work-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+            m_game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, "work-" + Guid.NewGuid().ToString("N"));
+            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+        }
+
+        private T Build<T>(Proto.ID id, int x, int y) where T : Mafi.Core.Entities.Entity => m_game.Build<T>(m_game.ProtosDb.GetOrThrow<Mafi.Core.Entities.EntityProto>(id), new Tile2i(x, y));
+
+        private ProductProto Product(ProductProto.ID id) => m_game.ProtosDb.GetOrThrow<ProductProto>(id);
+
+        /// <summary>A storage unit holding the product, offering all of it (export from 0 %) or asking to be filled (import until 100 %).</summary>
+        private Storage StorageOf(ProductProto.ID product, int quantity, bool offers, int x, int y)
+        {
+            Storage storage = Build<Storage>(Ids.Buildings.StorageUnit, x, y);
+            storage.StoreAsMuchAs(new ProductQuantity(Product(product), new Quantity(quantity)));
+            if (offers) storage.Buffer.Value.SetExportStep(0);
+            else storage.Buffer.Value.SetImportStep(10);
+            return storage;
+        }
+
+        [Fact]
+        public void A_terex_carries_goods_from_one_storage_to_another_that_asks_for_them()
+        {
+            Storage from = StorageOf(Ids.Products.Steel, 180, true, 10, 10);
+            Storage to = StorageOf(Ids.Products.Steel, 10, false, 40, 10);
+            Truck terex = Build<Truck>(TerexTruckData.TerexId, 20, 20);
+            m_game.Step(80);
+            Assert.Equal(new Quantity(180), to.CurrentQuantity);
+            Assert.Equal(new Quantity(10), from.CurrentQuantity);
+            Assert.True(terex.Cargo.IsEmpty);
+        }
+    
+
+        [Fact]
+        public void A_warehouse_slot_asking_for_steel_is_filled_by_a_truck()
+        {
+            Storage warehouse = Build<Storage>(WarehouseData.WarehouseId, 40, 40);
+            WarehouseData.AssignExtraProduct(warehouse, 0, Product(Ids.Products.Steel), new Quantity(1000));
+            WarehouseData.SetExtraImportStep(warehouse, 0, 10);
+            Storage steel = StorageOf(Ids.Products.Steel, 180, true, 10, 40);
+            Build<Truck>(HeavyHaulerData.HeavyHaulerId, 20, 30);
+            m_game.Step(150);
+            Assert.Equal(new Quantity(180), WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity);
+            Assert.Equal(Quantity.Zero, steel.CurrentQuantity);
+        }
+
+        [Fact]
+        public void A_bridge_hubs_buffer_is_kept_from_trucks_which_serve_the_storages_beside_it()
+        {
+            Storage hub = Build<Storage>(BridgePortHostData.BridgePortHostId, 20, 10);
+            hub.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
+            hub.Buffer.Value.SetExportStep(0);
+            Storage source = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 60, 10);
+            source.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
+            source.Buffer.Value.SetExportStep(0);
+            Storage sink = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 30, 10);
+            sink.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(10)));
+            sink.Buffer.Value.SetImportStep(10);
+            Build<Truck>(HeavyHaulerData.HeavyHaulerId, 25, 10);
+            m_game.Step(150);
+            Assert.Equal(new Quantity(100), hub.CurrentQuantity);
+            Assert.Equal(new Quantity(110), sink.CurrentQuantity);
+        }
+
+        private static IEnumerable<UiComponent> Tree(UiComponent c) => new[] { c }.Concat(c.Children.SelectMany(Tree));
+
+        private UiComponent Inspector(Storage hq)
+        {
+            Assert.True(m_game.Inspect(hq));
+            return (UiComponent)m_game.InspectorsManager.ActiveInspector.Value;
+        }
+
+        [Fact]
+        public void The_serviced_garage_at_15_percent_draws_half_its_power_and_holds_back_mechanics()
+        {
+            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
+            Tree(Inspector(hq)).OfType<Slider>().Single(s => s.Max == 30f).Value(15f);
+            m_game.Step(1);
+            Assert.Equal(hq.Prototype.PowerConsumedForProductsExchange.Value / 2, m_game.Resolver.Resolve<ElectricityConsumerFactory>().DrawnLastStep.Value);
+            // 15 % at 22 mechanics per 10 %, times 1.5, rounded up.
+            Assert.Equal(50, m_game.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld);
+        }
+
+        [Fact]
+        public void Zone_priority_turns_on_for_an_hq_inside_a_drawn_zone_and_is_refused_outside_one()
+        {
+            Storage inside = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
+            Storage outside = Build<Storage>(ParkingHouseData.ParkingHQId, 80, 80);
+            m_game.DrawLogisticsZone(new Tile2i(0, 0), new Tile2i(40, 40));
+            foreach (Storage hq in new[] { inside, outside })
+            {
+                UiComponent inspector = Inspector(hq);
+                Row row = Tree(inspector).OfType<Row>().Single(r => r.Children.OfType<Label>().Any(l => l.Text == "Zone Priority"));
+                row.Children.OfType<Toggle>().Last().Value(true);
+            }
+            Assert.True(ParkingHQManager.GetZonePriority(inside.Id.Value));
+            Assert.False(ParkingHQManager.GetZonePriority(outside.Id.Value));
+        }
+    }
+}
