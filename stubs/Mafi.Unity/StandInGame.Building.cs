@@ -65,6 +65,7 @@ namespace StandIn
                         if (!facing.ExpectedConnectedPortCoord.Equals(port.Position) || !port.ExpectedConnectedPortCoord.Equals(facing.Position)) continue;
                         if (facing.Type != IoPortType.Any && facing.Type == port.Type) continue;
                         port.ConnectTo(facing);
+                        AskPortProducts(port, facing);
                         break;
                     }
                 }

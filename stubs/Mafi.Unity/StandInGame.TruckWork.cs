@@ -1,4 +1,4 @@
-// Stand-in for the host game's truck logistics, power grid, starting settlement and logistics zones: idle trucks get deliveries between the registered buffers, storages offer theirs, consumers draw each step, drawn zones tag the buildings inside.
+// Stand-in for the host game's truck logistics, power grid, starting settlement, port product questions and logistics zones: idle trucks get deliveries between the registered buffers, storages offer theirs, consumers draw each step, an attached belt or pipe asks its port's products, drawn zones tag the buildings inside.
 using System.Collections.Generic;
 using System.Linq;
 using Mafi;
@@ -6,6 +6,8 @@ using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Transports;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Jobs;
@@ -126,6 +128,19 @@ namespace StandIn
 
         private static Fix32 DistanceTo(Truck truck, IStaticEntity entity) =>
             entity is StaticEntity se ? truck.Position2f.DistanceTo(se.Position2f) : Fix32.Zero;
+
+        private readonly Storage.StoragePortProductResolver m_storagePortProducts = new Storage.StoragePortProductResolver();
+        private PortProductsResolver m_portProducts;
+
+        /// <summary>When a belt or pipe is attached to a building's port, it asks the building what the port passes: a storage through its own resolver, any other building through the ports' resolver.</summary>
+        private void AskPortProducts(IoPort port, IoPort facing)
+        {
+            IoPort buildingPort = port.OwnerEntity is Transport ? facing : port;
+            if (!((buildingPort == port ? facing : port).OwnerEntity is Transport transport) || buildingPort.OwnerEntity is Transport) return;
+            transport.PortProducts = buildingPort.OwnerEntity is StorageBase
+                ? m_storagePortProducts.GetPortProduct(buildingPort.OwnerEntity, buildingPort)
+                : (m_portProducts ??= new PortProductsResolver(ProtosDb)).GetPortProducts(buildingPort);
+        }
 
         /// <summary>
         /// The player draws a logistics zone over the tiles from min to max (both included): the

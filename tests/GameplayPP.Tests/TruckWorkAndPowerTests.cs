@@ -8,6 +8,8 @@ using Mafi.Base;
 using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Factory.ElectricPower;
+using Mafi.Core.Factory.Transports;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Population;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
@@ -126,6 +128,19 @@ namespace GameplayPP.Tests
             }
             Assert.True(ParkingHQManager.GetZonePriority(inside.Id.Value));
             Assert.False(ParkingHQManager.GetZonePriority(outside.Id.Value));
+        }
+    
+
+        [Fact]
+        public void A_pipe_attached_to_a_truck_hq_fuel_port_learns_the_fuel_that_port_takes()
+        {
+            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
+            IoPort port = hq.Ports.Single(p => p.Name == 'C');
+            Tile2i at = port.ExpectedConnectedPortCoord.Xy;
+            RelTile3i outward = port.Direction.ToTileDirection();
+            Transport pipe = m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(at.X + 6 * outward.X, at.Y + 6 * outward.Y), at);
+            Assert.True(port.IsConnected);
+            Assert.Equal(new[] { Product(Ids.Products.Hydrogen) }, pipe.PortProducts.ToArray());
         }
     }
 }
