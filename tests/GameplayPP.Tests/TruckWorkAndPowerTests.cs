@@ -7,6 +7,8 @@ using Mafi;
 using Mafi.Base;
 using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Buildings.VehicleDepots;
+using Mafi.Core.Entities.Static;
 using Mafi.Core.Factory.ElectricPower;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Ports.Io;
@@ -14,6 +16,7 @@ using Mafi.Core.Population;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
@@ -141,6 +144,30 @@ namespace GameplayPP.Tests
             Transport pipe = m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(at.X + 6 * outward.X, at.Y + 6 * outward.Y), at);
             Assert.True(port.IsConnected);
             Assert.Equal(new[] { Product(Ids.Products.Hydrogen) }, pipe.PortProducts.ToArray());
+        }
+    
+
+        [Fact]
+        public void A_truck_fills_the_fuel_buffers_of_the_hqs_that_ask_for_diesel_nearest_first()
+        {
+            Storage tank = Build<Storage>(WarehouseFluidData.WarehouseFluidId, 40, 40);
+            tank.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Diesel), new Quantity(2000)));
+            tank.Buffer.Value.SetExportStep(0);
+            Storage truckHq = Build<Storage>(ParkingHouseData.ParkingHQId, 30, 40);
+            Storage excavatorHq = Build<Storage>(ExcavatorParkingData.ExcavatorParkingId, 55, 40);
+            VehicleDepot heliportHq = Build<VehicleDepot>(HeliportHQData.HeliportHQId, 40, 70);
+            // The player turns the Truck HQ's logistics input off: its fuel provider then asks for nothing.
+            truckHq.LogisticsInputControl = LogisticsControl.Disabled;
+            Build<Truck>(HeavyTankerData.HeavyTankerId, 45, 45);
+            var registry = m_game.Resolver.Resolve<IVehicleBuffersRegistry>();
+            int Fuel(IStaticEntity hq) => registry.TryGetInputBuffer(hq, Product(Ids.Products.Diesel)).Value.Buffer.Quantity.Value;
+
+            // The two HQs ask at the same priority: the nearer one is filled first.
+            m_game.Step(100);
+            Assert.Equal((0, 0), (Fuel(truckHq), Fuel(heliportHq)));
+            Assert.True(Fuel(excavatorHq) > 0);
+            m_game.Step(600);
+            Assert.Equal((0, 800, 800, 400), (Fuel(truckHq), Fuel(excavatorHq), Fuel(heliportHq), tank.CurrentQuantity.Value));
         }
     }
 }
