@@ -90,7 +90,9 @@ namespace StandIn
             ProductQuantity cargo = truck.Cargo.FirstOrPhantom;
             foreach (var (input, wanted) in Wanting(truck, p => p == cargo.Product))
             {
-                m_cargoDeliveryJobs.EnqueueJob(truck, new ProductQuantity(cargo.Product, cargo.Quantity.Min(wanted)), input, null);
+                // A truck that found where to take its cargo no longer shows that it cannot deliver it.
+                if (m_cargoDeliveryJobs.EnqueueJob(truck, new ProductQuantity(cargo.Product, cargo.Quantity.Min(wanted)), input, null).HasValue)
+                    truck.DeactivateCannotDeliver();
                 return;
             }
         }

@@ -169,5 +169,30 @@ namespace GameplayPP.Tests
             m_game.Step(600);
             Assert.Equal((0, 800, 800, 400), (Fuel(truckHq), Fuel(excavatorHq), Fuel(heliportHq), tank.CurrentQuantity.Value));
         }
+    
+
+        [Fact]
+        public void A_loaded_truck_parked_at_the_truck_hq_leaves_for_a_delivery_and_frees_its_slot()
+        {
+            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
+            Storage from = StorageOf(Ids.Products.Steel, 180, true, 10, 10);
+            Storage to = StorageOf(Ids.Products.Steel, 10, false, 30, 10);
+            Truck truck = Build<Truck>(HeavyHaulerData.HeavyHaulerId, 12, 12);
+            m_game.Step(20);
+            // The player fills the target while the truck is on its way: the truck cannot deliver and the HQ takes it in, loaded.
+            to.CheatMode = Storage.StorageCheatMode.PlaceFull;
+            m_game.Step(300);
+            Assert.Equal((1, 120), (ParkingHQManager.GetParkedCount(hq.Id.Value), truck.Cargo.TotalQuantity.Value));
+
+            // Emptied, the target asks again: the parked truck takes the delivery and leaves its slot.
+            to.CheatMode = Storage.StorageCheatMode.KeepEmpty;
+            m_game.Step(1);
+            to.CheatMode = Storage.StorageCheatMode.None;
+            m_game.Step(10);
+            Assert.Equal(0, ParkingHQManager.GetParkedCount(hq.Id.Value));
+            Assert.True(truck.HasTrueJob);
+            m_game.Step(100);
+            Assert.Equal((180, 0), (to.CurrentQuantity.Value, from.CurrentQuantity.Value));
+        }
     }
 }
