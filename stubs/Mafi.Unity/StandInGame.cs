@@ -188,7 +188,7 @@ namespace StandIn
                 StorageProto p => new Storage(default, p, tile, m_entityContext),
                 MachineProto p => new Machine(default, p),
                 ZipperProto p => new Zipper(default, p, tile),
-                VehicleDepotProto p => new VehicleDepot(default, p),
+                VehicleDepotProto p => new VehicleDepot(default, p, tile),
                 TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
                 ExcavatorProto p => new Excavator(default, p),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),

@@ -135,19 +135,6 @@ namespace GameplayPP.Tests
     
 
         [Fact]
-        public void A_pipe_attached_to_a_truck_hq_fuel_port_learns_the_fuel_that_port_takes()
-        {
-            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
-            IoPort port = hq.Ports.Single(p => p.Name == 'C');
-            Tile2i at = port.ExpectedConnectedPortCoord.Xy;
-            RelTile3i outward = port.Direction.ToTileDirection();
-            Transport pipe = m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(at.X + 6 * outward.X, at.Y + 6 * outward.Y), at);
-            Assert.True(port.IsConnected);
-            Assert.Equal(new[] { Product(Ids.Products.Hydrogen) }, pipe.PortProducts.ToArray());
-        }
-    
-
-        [Fact]
         public void A_truck_fills_the_fuel_buffers_of_the_hqs_that_ask_for_diesel_nearest_first()
         {
             Storage tank = Build<Storage>(WarehouseFluidData.WarehouseFluidId, 40, 40);
@@ -193,6 +180,27 @@ namespace GameplayPP.Tests
             Assert.True(truck.HasTrueJob);
             m_game.Step(100);
             Assert.Equal((180, 0), (to.CurrentQuantity.Value, from.CurrentQuantity.Value));
+        }
+    
+
+        /// <summary>The player lays a pipe from six tiles out up to the building's port.</summary>
+        private Transport PipeTo(IoPort port)
+        {
+            Tile3i at = port.ExpectedConnectedPortCoord;
+            RelTile3i outward = port.Direction.ToTileDirection();
+            Transport pipe = m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(at.X + 6 * outward.X, at.Y + 6 * outward.Y), at.Xy);
+            Assert.True(port.IsConnected);
+            return pipe;
+        }
+
+        [Fact]
+        public void A_pipe_attached_to_an_hq_fuel_port_learns_the_fuel_that_port_takes()
+        {
+            Storage truckHq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
+            VehicleDepot heliportHq = Build<VehicleDepot>(HeliportHQData.HeliportHQId, 200, 200);
+            // A storage's port is answered by the storage resolver, any other building's by the ports resolver.
+            Assert.Equal(new[] { Product(Ids.Products.Hydrogen) }, PipeTo(truckHq.Ports.Single(p => p.Name == 'C')).PortProducts.ToArray());
+            Assert.Equal(new[] { Product(Ids.Products.Diesel) }, PipeTo(heliportHq.Ports.Single(p => p.Name == 'A')).PortProducts.ToArray());
         }
     }
 }

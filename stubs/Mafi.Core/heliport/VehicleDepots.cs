@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Ports;
@@ -37,6 +38,8 @@ namespace Mafi.Core.Buildings.VehicleDepots
         public new VehicleDepotProto Prototype => (VehicleDepotProto)base.Prototype;
         public bool IsNotEnabled => !IsEnabled;
         public IReadOnlyList<(Proto Proto, Vehicle Replaced)> BuildQueue => m_buildQueue;
+        /// <summary>The ports of its layout once placed in the world.</summary>
+        public ImmutableArray<IoPort> Ports { get; protected set; } = ImmutableArray<IoPort>.Empty;
         /// <summary>True once the first vehicle of the queue is built.</summary>
         public bool IsCurrentVehicleBuilt { get; private set; }
 
@@ -83,5 +86,11 @@ namespace Mafi.Core.Buildings.VehicleDepots
     public partial class VehicleDepot : VehicleDepotBase
     {
         public VehicleDepot(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
+
+        /// <summary>A depot placed in the world around the centre tile, with its layout's ports.</summary>
+        public VehicleDepot(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto)
+        {
+            Ports = PlaceLayout(proto, centerTile, this);
+        }
     }
 }
