@@ -65,7 +65,6 @@ namespace GameplayPP.Tests
             Assert.Equal(new Quantity(10), from.CurrentQuantity);
             Assert.True(terex.Cargo.IsEmpty);
         }
-    
 
         [Fact]
         public void A_warehouse_slot_asking_for_steel_is_filled_by_a_truck()
@@ -132,7 +131,6 @@ namespace GameplayPP.Tests
             Assert.True(ParkingHQManager.GetZonePriority(inside.Id.Value));
             Assert.False(ParkingHQManager.GetZonePriority(outside.Id.Value));
         }
-    
 
         [Fact]
         public void A_truck_fills_the_fuel_buffers_of_the_hqs_that_ask_for_diesel_nearest_first()
@@ -156,7 +154,6 @@ namespace GameplayPP.Tests
             m_game.Step(600);
             Assert.Equal((0, 800, 800, 400), (Fuel(truckHq), Fuel(excavatorHq), Fuel(heliportHq), tank.CurrentQuantity.Value));
         }
-    
 
         [Fact]
         public void A_loaded_truck_parked_at_the_truck_hq_leaves_for_a_delivery_and_frees_its_slot()
@@ -181,7 +178,6 @@ namespace GameplayPP.Tests
             m_game.Step(100);
             Assert.Equal((180, 0), (to.CurrentQuantity.Value, from.CurrentQuantity.Value));
         }
-    
 
         /// <summary>The player lays a pipe from six tiles out up to the building's port.</summary>
         private Transport PipeTo(IoPort port)
