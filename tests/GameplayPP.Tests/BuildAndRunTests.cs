@@ -53,6 +53,7 @@ namespace GameplayPP.Tests
             // The water at the head cannot enter the diesel tank; the diesel behind it still does.
             Assert.Equal(Ids.Products.Diesel, target.StoredProduct.Value.Id);
             Assert.True(target.CurrentQuantity.Value > 10, $"diesel in the tank: {target.CurrentQuantity}");
+            game.Terminate();
         }
 
         [Fact]
@@ -71,6 +72,7 @@ namespace GameplayPP.Tests
 
             Assert.Equal(40, east.CurrentQuantity.Value + south.CurrentQuantity.Value);
             Assert.InRange(east.CurrentQuantity.Value - south.CurrentQuantity.Value, -1, 1);
+            game.Terminate();
         }
     }
 }

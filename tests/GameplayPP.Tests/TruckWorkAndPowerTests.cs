@@ -27,7 +27,7 @@ namespace GameplayPP.Tests
 {
     /// <summary>Trucks given work by the stand-in game, buildings drawing power, zones: with Gameplay++ loaded.</summary>
     [Collection("ParkingHQManager")]
-    public class TruckWorkAndPowerTests
+    public class TruckWorkAndPowerTests : IDisposable
     {
         private readonly StandInGame m_game;
 
@@ -39,6 +39,8 @@ namespace GameplayPP.Tests
             m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
                 new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
         }
+
+        public void Dispose() => m_game.Terminate();
 
         private T Build<T>(Proto.ID id, int x, int y) where T : Mafi.Core.Entities.Entity => m_game.Build<T>(m_game.ProtosDb.GetOrThrow<Mafi.Core.Entities.EntityProto>(id), new Tile2i(x, y));
 
