@@ -277,6 +277,7 @@ namespace Mafi.Core.Vehicles.Jobs
         {
             if (m_source != null)
             {
+                if (m_source.Entity.IsDestroyed) return true;
                 if (m_source.Entity is StaticEntity from && !m_truck.DriveTowards(from.GetVehicleTargetTile().CenterTile2f)) return false;
                 Quantity taken = m_source.Buffer.RemoveAsMuchAs(Cargo.Quantity);
                 m_source.Buffer.StoreAsMuchAs(m_truck.Cargo.StoreAsMuchAs(new ProductQuantity(Cargo.Product, taken)));
