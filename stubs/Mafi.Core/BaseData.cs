@@ -58,9 +58,13 @@ namespace Mafi.Base
                 .SetPrefabPath("Assets/Base/Buildings/VehicleDepots/VehicleDepotT3.prefab")
                 .BuildAndAdd();
             RegisterTransports(registrator);
+            RegisterRoads(registrator);
         }
 
         /// <summary>The base game's transports (stubs/Mafi.Core/fluids/BaseTransports.cs).</summary>
         partial void RegisterTransports(ProtoRegistrator registrator);
+
+        /// <summary>The base game's roads and bridges (stubs/Mafi.Core/roads/BaseRoads.cs).</summary>
+        partial void RegisterRoads(ProtoRegistrator registrator);
     }
 }

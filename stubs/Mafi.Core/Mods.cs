@@ -140,8 +140,11 @@ namespace Mafi
         private readonly Dictionary<Type, object> m_instances;
         private readonly Dictionary<Type, Type> m_types = new Dictionary<Type, Type>();
 
+        private readonly List<DependencyResolverBuilder.Registration> m_registrations;
+
         internal DependencyResolver(DependencyResolverBuilder builder)
         {
+            m_registrations = builder.Registrations.ToList();
             m_instances = new Dictionary<Type, object>(builder.Instances);
             m_instances[typeof(DependencyResolver)] = this;
             foreach (var r in builder.Registrations)
@@ -160,12 +163,19 @@ namespace Mafi
         {
             if (m_instances.TryGetValue(type, out object inst)) return inst;
             if (!m_types.TryGetValue(type, out Type impl)) return Option<object>.None;
-            if (m_instances.TryGetValue(impl, out inst)) { m_instances[type] = inst; return inst; }
+            object created = GetOrCreate(impl);
+            m_instances[type] = created;
+            return created;
+        }
+
+        /// <summary>The one instance of a registered type, built on first use with its constructor's dependencies.</summary>
+        private object GetOrCreate(Type impl)
+        {
+            if (m_instances.TryGetValue(impl, out object inst)) return inst;
             ConstructorInfo ctor = impl.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                 .OrderByDescending(c => c.GetParameters().Length).First();
             object created = ctor.Invoke(ctor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray());
             m_instances[impl] = created;
-            m_instances[type] = created;
             return created;
         }
 
@@ -174,6 +184,10 @@ namespace Mafi
             Option<object> r = TryResolve(typeof(T));
             return r.HasValue ? (T)r.Value : Option<T>.None;
         }
+
+        /// <summary>Every registered type served as T (each built once), in the order they were registered.</summary>
+        public IEnumerable<T> ResolveAll<T>() =>
+            m_registrations.Where(r => r.As.Contains(typeof(T))).Select(r => (T)GetOrCreate(r.Type)).Distinct().ToList();
 
     }
 }

@@ -15,6 +15,7 @@ using Mafi.Core.Game;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Roads;
 using Mafi.Core.Population;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -32,6 +33,7 @@ using Mafi.Unity.Entities.Static;
 using Mafi.Unity.InputControl;
 using Mafi.Unity.Terrain;
 using Mafi.Unity.Ui;
+using Mafi.Unity.Ui.Inspectors;
 using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit;
 using Mafi.Unity.Vehicles;
@@ -64,7 +66,8 @@ namespace StandIn
             Registrator = new ProtoRegistrator(ProtosDb);
             Registrator.RegisterData<BaseData>();
             EntitiesManager = new EntitiesManager();
-            VehiclesManager = new VehiclesManager(EntitiesManager);
+            Roads = new RoadsManager();
+            VehiclesManager = new VehiclesManager(EntitiesManager, Roads);
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
@@ -77,7 +80,7 @@ namespace StandIn
             m_machineMbFactory = new MachineMbFactory(modelFactory);
             var settlements = new SettlementsManager();
             foreach (object service in new object[] {
-                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
+                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, Roads, Roads.Pathability, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
                 settlements, new WorkersManager(settlements), assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
@@ -121,6 +124,7 @@ namespace StandIn
             foreach (IMod mod in mods) mod.Initialize(Resolver, false);
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -160,17 +164,19 @@ namespace StandIn
                 var position = new Vector3(vehicle.Position2f.X.ToFloat(), 0f, vehicle.Position2f.Y.ToFloat());
                 float moved = m_syncedPositions.TryGetValue(entity, out Vector3 last) ? (position - last).magnitude : 0f;
                 m_syncedPositions[entity] = position;
-                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, false);
+                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, vehicle.IsOnRoad);
             }
         }
 
         /// <summary>
-        /// What the game does when the player builds: the entity is made from its proto at the tile
-        /// (a vehicle comes out there), constructed, added to the world (EntityAdded), and its view is
+        /// What the game does when the player builds: the placement validators are asked (a refusal throws
+        /// with its message), the entity is made from its proto at the tile (a vehicle comes out there),
+        /// constructed, added to the world (EntityAdded; a road piece joins the roads), and its view is
         /// made by its factory and initialized with it.
         /// </summary>
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
+            CheckPlacement(proto, at);
             var tile = new Tile3i(at.X, at.Y, 0);
             Entity entity = proto switch
             {
@@ -179,6 +185,7 @@ namespace StandIn
                 VehicleDepotProto p => new VehicleDepot(default, p),
                 TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
                 ExcavatorProto p => new Excavator(default, p),
+                RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(default, b, tile) : new RoadEntity(default, p, tile),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
             if (entity is StaticEntity se)
@@ -188,12 +195,14 @@ namespace StandIn
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
             EntitiesManager.AddEntity(entity);
+            if (entity is RoadEntity road) Roads.Add(road);
             EntityMb view = entity switch
             {
                 Storage s => m_storageMbFactory.Create(s),
                 Machine m => m_machineMbFactory.Create(m),
                 Truck t => m_truckMbFactory.Create(t),
                 Excavator x => m_excavatorMbFactory.Create(x),
+                RoadEntity r => CreateRoadView(r),
                 _ => null,
             };
             if (view != null)
@@ -212,7 +221,12 @@ namespace StandIn
         }
 
         /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
-        public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
+        public bool Inspect(IEntity entity)
+        {
+            if (!InspectorsManager.Inspect(entity)) return false;
+            ShowActiveInspector();
+            return true;
+        }
 
         public void Save() => SaveManager.Save();
 

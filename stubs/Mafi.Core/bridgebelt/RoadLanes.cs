@@ -136,16 +136,12 @@ namespace Mafi.Core.Roads
     }
 
     /// <summary>A built bridge piece, joined to the pieces next to it.</summary>
-    public partial class BridgeRoadEntity : StaticEntity
+    public partial class BridgeRoadEntity : RoadEntity
     {
         private readonly List<BridgeRoadEntity> m_connected = new List<BridgeRoadEntity>();
 
         /// <summary>A piece is one tile of deck, one tile high, that vehicles drive on.</summary>
-        public BridgeRoadEntity(EntityId id, BridgeRoadProto proto, Tile3i centerTile) : base(id, proto)
-        {
-            CenterTile = centerTile;
-            OccupiedTiles = ImmutableArray.Create(new OccupiedTileRelative(new RelTile2i(0, 0), 0, 1, Fix32.One, true));
-        }
+        public BridgeRoadEntity(EntityId id, BridgeRoadProto proto, Tile3i centerTile) : base(id, proto, centerTile) { }
 
         public new BridgeRoadProto Prototype => (BridgeRoadProto)base.Prototype;
 

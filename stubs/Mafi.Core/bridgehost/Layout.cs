@@ -24,6 +24,17 @@ namespace Mafi.Core.Entities.Static.Layout
         public Tile3i Origin { get; }
         public ReadOnlyArray<OccupiedTileRelative> OccupiedTiles { get; }
     }
+
+    public partial class EntityLayout
+    {
+        /// <summary>The occupied tiles relative to the centre tile: layout tile (w/2, h/2) is the centre.</summary>
+        public ImmutableArray<OccupiedTileRelative> GetOccupiedTilesAroundCenter()
+        {
+            int hx = LayoutSize.X / 2, hy = LayoutSize.Y / 2;
+            return OccupiedTiles.Map(t => new OccupiedTileRelative(new RelTile2i(t.RelCoord.X - hx, t.RelCoord.Y - hy),
+                t.FromHeightRel, t.ToHeightRelExcl, t.VehicleSurfaceHeight, t.IsVehicleSurface));
+        }
+    }
 }
 
 namespace Mafi.Core.Entities.Static
@@ -48,8 +59,7 @@ namespace Mafi.Core.Entities.Static
             CenterTile = centerTile;
             EntityLayout layout = proto.Layout;
             int hx = layout.LayoutSize.X / 2, hy = layout.LayoutSize.Y / 2;
-            OccupiedTiles = layout.OccupiedTiles.Map(t => new OccupiedTileRelative(new RelTile2i(t.RelCoord.X - hx, t.RelCoord.Y - hy),
-                t.FromHeightRel, t.ToHeightRelExcl, t.VehicleSurfaceHeight, t.IsVehicleSurface));
+            OccupiedTiles = layout.GetOccupiedTilesAroundCenter();
             return layout.Ports.Map(t => new IoPort(portsOwner, t.Name, t.Type, t.Shape,
                 centerTile + new RelTile3i(t.RelativePosition.X - hx, t.RelativePosition.Y - hy, t.RelativePosition.Z),
                 Direction90.FromStep(t.Direction)));

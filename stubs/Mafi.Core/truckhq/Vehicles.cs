@@ -9,6 +9,7 @@ using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Maintenance;
 using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Roads;
 using Mafi.Core.Products;
 using Mafi.Core.Vehicles.Jobs;
 
@@ -23,14 +24,25 @@ namespace Mafi.Core.Vehicles
     public partial class VehiclesManager : IVehiclesManager
     {
         private readonly IEntitiesManager m_entitiesManager;
-        public VehiclesManager(IEntitiesManager entitiesManager) { m_entitiesManager = entitiesManager; }
+        private readonly RoadsManager m_roads;
+
+        /// <param name="roads">The roads vehicles keep to; without them vehicles drive straight.</param>
+        public VehiclesManager(IEntitiesManager entitiesManager, RoadsManager roads = null)
+        {
+            m_entitiesManager = entitiesManager;
+            m_roads = roads;
+        }
 
         public IEnumerable<Vehicle> AllVehicles => m_entitiesManager.GetAllEntitiesOfType<Vehicle>();
 
-        /// <summary>The vehicles' part of a simulation step: each vehicle runs its current job.</summary>
+        /// <summary>The vehicles' part of a simulation step: each vehicle runs its current job on the world's roads.</summary>
         public void SimUpdate()
         {
-            foreach (Vehicle vehicle in AllVehicles) vehicle.SimUpdate();
+            foreach (Vehicle vehicle in AllVehicles)
+            {
+                vehicle.Roads = m_roads;
+                vehicle.SimUpdate();
+            }
         }
     }
 
@@ -65,6 +77,7 @@ namespace Mafi.Core.Vehicles
 
         public void Spawn(Tile2f position, AngleDegrees1f direction)
         {
+            m_route = null;
             Position2f = position;
             Direction = direction;
             IsSpawned = true;
@@ -107,20 +120,49 @@ namespace Mafi.Core.Vehicles
             }
         }
 
-        /// <summary>Drives one step towards the target; true once there.</summary>
+        /// <summary>The roads of the world the vehicle drives in; set by the vehicles manager.</summary>
+        internal RoadsManager Roads { get; set; }
+        /// <summary>True while the vehicle drives on a road lane.</summary>
+        public bool IsOnRoad { get; private set; }
+        private List<(Tile2f Point, bool OnRoad)> m_route;
+        private int m_routeIndex;
+        private Tile2f m_routeTarget;
+
+        /// <summary>
+        /// Drives one step towards the target, along the route the roads give for the lanes its proto allows
+        /// (straight without roads); true once there. Stays put while there is no route.
+        /// </summary>
         internal bool DriveTowards(Tile2f target)
         {
-            RelTile2f d = target - Position2f;
-            Fix32 dist = Position2f.DistanceTo(target);
-            if (dist <= s_stepDistance)
+            if (m_route == null || m_routeTarget != target)
             {
-                Position2f = target;
-                return true;
+                byte lanes = (Prototype as DrivingEntityProto)?.PathFindingParams.RoadLaneTypeMask ?? 0;
+                m_route = Roads != null ? Roads.FindRoute(Position2f, target, lanes) : new List<(Tile2f, bool)> { (target, false) };
+                m_routeTarget = target;
+                m_routeIndex = 0;
+                if (m_route == null) return false;
             }
-            double k = s_stepDistance.ToDouble() / dist.ToDouble();
-            Position2f = new Tile2f(Position2f.X + Fix32.FromDouble(d.X.ToDouble() * k), Position2f.Y + Fix32.FromDouble(d.Y.ToDouble() * k));
-            Direction = AngleDegrees1f.FromDegrees((float)(Math.Atan2(d.Y.ToDouble(), d.X.ToDouble()) * 180 / Math.PI));
-            return false;
+            Fix32 left = s_stepDistance;
+            while (m_routeIndex < m_route.Count)
+            {
+                (Tile2f point, bool onRoad) = m_route[m_routeIndex];
+                IsOnRoad = onRoad;
+                RelTile2f d = point - Position2f;
+                Fix32 dist = Position2f.DistanceTo(point);
+                if (dist > left)
+                {
+                    double k = left.ToDouble() / dist.ToDouble();
+                    Position2f = new Tile2f(Position2f.X + Fix32.FromDouble(d.X.ToDouble() * k), Position2f.Y + Fix32.FromDouble(d.Y.ToDouble() * k));
+                    Direction = AngleDegrees1f.FromDegrees((float)(Math.Atan2(d.Y.ToDouble(), d.X.ToDouble()) * 180 / Math.PI));
+                    return false;
+                }
+                Position2f = point;
+                left -= dist;
+                m_routeIndex++;
+            }
+            m_route = null;
+            IsOnRoad = false;
+            return true;
         }
 
         /// <summary>Fills the fuel tank; returns what did not fit (everything when the vehicle has no tank or burns another fuel).</summary>
