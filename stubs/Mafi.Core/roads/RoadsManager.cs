@@ -67,7 +67,7 @@ namespace Mafi.Core.Roads
                     Id = m_lanes.Count, Piece = piece, Type = piece.Prototype.LanesData[i].LaneType,
                     Points = trajectories[i].LaneCenterSamples.Select(p => new Tile2f(origin.X + p.X, origin.Y + p.Y)).ToArray(),
                 };
-                foreach (Lane other in m_lanes)
+                foreach (Lane other in m_lanes.Where(l => l.Piece != piece))
                 {
                     if (lane.Next == null && other.Prev == null && Meet(lane.Points[^1], other.Points[0])) { lane.Next = other; other.Prev = lane; }
                     if (lane.Prev == null && other.Next == null && Meet(other.Points[^1], lane.Points[0])) { other.Next = lane; lane.Prev = other; }

@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using Mafi;
+using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Mods;
+using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Ports;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Roads;
+using Mafi.Core.Vehicles.Jobs;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.Entities;
+using Mafi.Unity.Entities.Dynamic;
+using Mafi.Unity.Ui.Library.Inspectors;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    /// <summary>Roads and bridges built in the game with the mod loaded: vehicles on their lanes, bridge-port hosts at their ends.</summary>
+    public class RoadsAndBridgesTests
+    {
+        // Each test builds on its own row: the views of earlier games stay in the scene.
+        private static StandInGame NewGame(string settings = null)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings ?? Directory.CreateTempSubdirectory("gpp-roads-").FullName);
+            var game = new StandInGame(Directory.CreateTempSubdirectory("gpp-roads-mod-").FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            return game;
+        }
+
+        /// <summary>An entrance, the deck pieces and the other entrance, from x eastwards on row y.</summary>
+        private static BridgeRoadEntity[] BuildBridge(StandInGame game, string kind, int x, int y, int decks) =>
+            Enumerable.Range(0, decks + 2).Select(i => game.Build<BridgeRoadEntity>(
+                game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID(i == 0 || i == decks + 1 ? kind + "Entrance" : kind)), new Tile2i(x + i, y))).ToArray();
+
+        private static Truck Drive(StandInGame game, string protoId, int fromX, int toX, int y)
+        {
+            Truck truck = game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID(protoId)), new Tile2i(fromX, y));
+            truck.GoTo(new Tile2i(toX, y), game.Resolver.Resolve<VehicleGoalsFactory>(), game.Resolver.Resolve<NavigateToJob.Factory>());
+            return truck;
+        }
+
+        private static DynamicGroundEntityMb ViewOf(Truck truck) => UnityEngine.Object.FindObjectsOfType<DynamicGroundEntityMb>().Single(v => v.Entity == truck);
+
+        /// <summary>Runs a drive east over the deck (x 10 to 14); returns the rows the truck kept to on the deck's lanes.</summary>
+        private static double[] RowsOnDeck(StandInGame game, Truck truck)
+        {
+            var rows = new System.Collections.Generic.List<double>();
+            for (int i = 0; i < 20; i++)
+            {
+                game.Step();
+                double x = truck.Position2f.X.ToDouble();
+                if (x > 10.5 && x < 13.5) rows.Add(truck.IsOnRoad ? Math.Round(truck.Position2f.Y.ToDouble(), 3) : double.NaN);
+            }
+            return rows.Distinct().ToArray();
+        }
+
+        [Fact]
+        public void Heavy_hauler_and_terex_cross_a_bridge_on_lanes_of_a_type_no_truck_has_and_keep_to_the_centre_once_centre_driving_is_on()
+        {
+            string settings = Directory.CreateTempSubdirectory("gpp-roads-").FullName;
+            StandInGame game = NewGame(settings);
+            BuildBridge(game, "BridgeTruss", 10, 5, 2);
+            Truck hauler = Drive(game, "TruckHeavyHauler", 4, 18, 5), terex = Drive(game, "TruckTerex", 4, 18, 5);
+            Assert.False(((DrivingEntityProto)hauler.Prototype).PathFindingParams.CanUseLanes(RoadLaneType.Lane3));
+
+            // The eastbound lane runs a quarter tile right (south) of the bridge's centre line.
+            Assert.Equal(new[] { 5.25 }, RowsOnDeck(game, hauler));
+            Assert.Equal(new Tile2i(18, 5).CenterTile2f, hauler.Position2f);
+            Assert.Equal(new Tile2i(18, 5).CenterTile2f, terex.Position2f);
+
+            // Centre driving is a line of the toggles file beside the mod's own settings folder, which a save makes.
+            game.Save();
+            game.Terminate();
+            string shared = Path.GetDirectoryName(Directory.GetDirectories(settings, "Gameplay++ Saved settings", SearchOption.AllDirectories).Single());
+            string toggles = Directory.CreateDirectory(Path.Combine(shared, "Tweaks++ Saved settings")).FullName;
+            File.WriteAllLines(Path.Combine(toggles, "toggles.txt"), Enumerable.Range(0, 29).Select(i => i >= 24 ? "true" : "false"));
+            System.Threading.Thread.Sleep(2100); // the mod re-reads the toggles at most every 2 s
+
+            game = NewGame(settings);
+            BuildBridge(game, "BridgeCableStayed", 10, 15, 2);
+            hauler = Drive(game, "TruckHeavyHauler", 4, 18, 15);
+            Assert.Equal(new[] { 15.5 }, RowsOnDeck(game, hauler));
+            Assert.Equal(new Tile2i(18, 15).CenterTile2f, hauler.Position2f);
+            game.Terminate();
+        }
+
+        [Fact]
+        public void Terex_turns_its_wheels_on_a_road_shrinks_on_a_bridge_deck_and_is_restored_after_it()
+        {
+            StandInGame game = NewGame();
+            foreach (int x in Enumerable.Range(2, 3)) game.Build<RoadEntity>(game.ProtosDb.GetOrThrow<RoadEntityProtoBase>(new Proto.ID("Road")), new Tile2i(x, 25));
+            BuildBridge(game, "BridgeTruss", 8, 25, 2);
+            Truck terex = Drive(game, "TruckTerex", 0, 20, 25);
+            DynamicGroundEntityMb view = ViewOf(terex);
+            var scaler = view.GetComponent<BridgeVehicleScaler>();
+
+            bool turnedOnRoad = false, shrunk = false;
+            for (int i = 0; i < 25; i++)
+            {
+                game.Step();
+                float wheels = view.WheelsAngleRad;
+                game.Frame(1, 0.1f);
+                double x = terex.Position2f.X.ToDouble();
+                if (terex.IsOnRoad && x < 5) turnedOnRoad |= view.WheelsAngleRad > wheels;
+                if (x > 8.5 && x < 11.5)
+                {
+                    Assert.Equal(0.952f * 0.7f, view.transform.localScale.x, 3);
+                    shrunk = true;
+                }
+            }
+            Assert.True(turnedOnRoad);
+            Assert.True(shrunk);
+            Assert.False(scaler.IsOnBridge());
+            Assert.Equal(0.952f, view.transform.localScale.x, 3);
+            game.Terminate();
+        }
+
+        [Fact]
+        public void Goods_put_into_a_host_at_one_end_of_a_bridge_come_out_of_the_host_at_the_other_and_the_bridge_inspector_shows_them_in_transit()
+        {
+            StandInGame game = NewGame();
+            BridgeRoadEntity[] bridge = BuildBridge(game, "BridgeTruss", 10, 35, 2);
+            var hostProto = game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId);
+            Storage hostA = game.Build<Storage>(hostProto, new Tile2i(7, 35)), hostB = game.Build<Storage>(hostProto, new Tile2i(16, 35));
+            ProductProto coal = game.ProtosDb.GetOrThrow<ProductProto>(Mafi.Base.Ids.Products.Coal);
+            // A belt at port A hands the host its goods.
+            ((IEntityWithPorts)hostA).ReceiveAsMuchAsFromPort(new ProductQuantity(coal, new Quantity(40)), hostA.Ports.First(p => p.Name == 'A').Data);
+
+            game.Frame(125);
+            Assert.True(game.Inspect(bridge[1]));
+            game.Frame(10);
+            var inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
+            var shown = inspector.Children.OfType<PanelWithHeader>().Single(p => p.TitleText.Value == "Bridge Belt (Loose) - Going to Exit Hub")
+                .Body.Children.OfType<BufferWithMultipleProductsUi>().Single();
+            Assert.Contains(shown.Products, pq => pq.Product == coal && pq.Quantity.IsPositive);
+
+            game.Frame(300);
+            Assert.Equal(Quantity.Zero, hostA.CurrentQuantity);
+            BridgePortHostData.SecondaryBuffer delivered = BridgePortHostData.GetExtraBuffer(hostB.Id.Value, 1);
+            Assert.Same(coal, delivered.Product);
+            Assert.Equal(new Quantity(40), delivered.Quantity);
+            Assert.Empty(shown.Products);
+            game.Terminate();
+        }
+
+        [Fact]
+        public void A_bridge_port_host_is_refused_away_from_an_entrance_and_twice_at_one_end_and_the_entrance_is_highlighted_while_placing()
+        {
+            StandInGame game = NewGame();
+            BridgeRoadEntity[] bridge = BuildBridge(game, "BridgeCableStayed", 10, 45, 1);
+            var hostProto = game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId);
+            var renderer = game.Resolver.Resolve<EntitiesRenderingManager>();
+
+            Assert.Equal("Must be placed next to a bridge entrance.",
+                Assert.Throws<InvalidOperationException>(() => game.Build<Storage>(hostProto, new Tile2i(40, 45))).Message);
+            Assert.Null(game.Hover(hostProto, new Tile2i(7, 45)));
+            game.Frame();
+            Assert.Same(bridge[0], Assert.Single(renderer.Highlights).Entity);
+
+            game.Build<Storage>(hostProto, new Tile2i(7, 45));
+            game.Frame();
+            Assert.Empty(renderer.Highlights);
+            Assert.StartsWith("Another Bridge Port Host is already on this end",
+                Assert.Throws<InvalidOperationException>(() => game.Build<Storage>(hostProto, new Tile2i(7, 46))).Message);
+            game.Terminate();
+        }
+    }
+}
