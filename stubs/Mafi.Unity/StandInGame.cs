@@ -231,11 +231,13 @@ namespace StandIn
 
         public void Save() => SaveManager.Save();
 
-        /// <summary>The end of the game session: Terminate, then each mod is disposed.</summary>
+        /// <summary>The end of the game session: Terminate, then each mod is disposed and the world's views go with the scene.</summary>
         public void Terminate()
         {
             GameLoopEvents.InvokeTerminate();
             foreach (IMod mod in m_mods) (mod as IDisposable)?.Dispose();
+            foreach (EntityMb view in m_views.Values) UnityEngine.Object.Destroy(view.gameObject);
+            m_views.Clear();
         }
     }
 }

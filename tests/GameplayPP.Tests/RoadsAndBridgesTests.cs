@@ -33,7 +33,15 @@ namespace GameplayPP.Tests
         private static StandInGame NewGame(string settings = null)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings ?? Directory.CreateTempSubdirectory("gpp-roads-").FullName);
-            var game = new StandInGame(Directory.CreateTempSubdirectory("gpp-roads-mod-").FullName);
+            // The mod folder as installed: the mod's art beside it (the hosts' views load their texture from it).
+            string mod = Directory.CreateTempSubdirectory("gpp-roads-mod-").FullName, built = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location);
+            foreach (string file in Directory.GetFiles(Path.Combine(built, "Assets"), "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(mod, Path.GetRelativePath(built, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            var game = new StandInGame(mod);
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
                 new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
             return game;
