@@ -10,15 +10,12 @@ using Mafi.Core.Roads;
 using Mafi.Unity;
 using Mafi.Unity.Entities;
 using Mafi.Unity.InputControl.Factory;
-using Mafi.Unity.UiToolkit;
-using Mafi.Unity.UiToolkit.Component;
 using UnityEngine;
 
 namespace StandIn
 {
     public partial class StandInGame
     {
-        private static readonly UiLayer s_inspectorsLayer = new UiLayer("Inspectors", 200);
         private readonly LayoutEntityPreview m_preview = new LayoutEntityPreview();
 
         /// <summary>The roads and bridges of the world, which vehicles keep to.</summary>
@@ -69,13 +66,6 @@ namespace StandIn
                 deck.center = new Vector3(0f, -0.125f, 0f);
             }
             return go.AddComponent<EntityMb>();
-        }
-
-        /// <summary>The inspector just opened is shown on screen, where its panels refresh.</summary>
-        private void ShowActiveInspector()
-        {
-            var shown = (UiComponent)InspectorsManager.ActiveInspector.Value;
-            if (shown.RootElement.parent == null) UiRoot.AddComponent(shown, s_inspectorsLayer);
         }
     }
 }

@@ -223,12 +223,7 @@ namespace StandIn
         }
 
         /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
-        public bool Inspect(IEntity entity)
-        {
-            if (!InspectorsManager.Inspect(entity)) return false;
-            ShowActiveInspector();
-            return true;
-        }
+        public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
 
         public void Save() => SaveManager.Save();
 

@@ -9,6 +9,7 @@ using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Core.Roads;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Ui.Library;
 using Mafi.Unity.Ui.Library.Inspectors;
@@ -241,6 +242,8 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             try
             {
+                // A host is built beside a bridge's entrance.
+                game.Build<BridgeRoadEntity>(game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID("BridgeTrussEntrance")), new Tile2i(43, 40));
                 Storage host = BuildStorage(game, BridgePortHostData.BridgePortHostId, 40);
                 game.Frame(1);
                 Renderer model = game.ViewOf(host).GetComponentsInChildren<Renderer>().First(r => r.gameObject.name != "sign" && r.gameObject.name != "EntityIcon");

@@ -59,8 +59,6 @@ namespace GameplayPP.Tests
             return truck;
         }
 
-        private static DynamicGroundEntityMb ViewOf(Truck truck) => UnityEngine.Object.FindObjectsOfType<DynamicGroundEntityMb>().Single(v => v.Entity == truck);
-
         /// <summary>Runs a drive east over the deck (x 10 to 14); returns the rows the truck kept to on the deck's lanes.</summary>
         private static double[] RowsOnDeck(StandInGame game, Truck truck)
         {
@@ -111,7 +109,7 @@ namespace GameplayPP.Tests
             foreach (int x in Enumerable.Range(2, 3)) game.Build<RoadEntity>(game.ProtosDb.GetOrThrow<RoadEntityProtoBase>(new Proto.ID("Road")), new Tile2i(x, 25));
             BuildBridge(game, "BridgeTruss", 8, 25, 2);
             Truck terex = Drive(game, "TruckTerex", 0, 20, 25);
-            DynamicGroundEntityMb view = ViewOf(terex);
+            var view = (DynamicGroundEntityMb)game.ViewOf(terex);
             var scaler = view.GetComponent<BridgeVehicleScaler>();
 
             bool turnedOnRoad = false, shrunk = false;
