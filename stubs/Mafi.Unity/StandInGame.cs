@@ -67,7 +67,7 @@ namespace StandIn
             Registrator = new ProtoRegistrator(ProtosDb);
             Registrator.RegisterData<BaseData>();
             EntitiesManager = new EntitiesManager();
-            Roads = new RoadsManager();
+            Roads = new RoadsManager(MAP_CHUNKS);
             VehiclesManager = new VehiclesManager(EntitiesManager, Roads);
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
@@ -107,7 +107,8 @@ namespace StandIn
 
         /// <summary>
         /// The game's loading sequence, each phase for every mod in order: prototypes twice (the
-        /// game validates), dependencies, early init, init.
+        /// game validates), dependencies, early init, init. A game made with a save rebuilds its world
+        /// before init, then makes the loaded entities' views and runs the game's after-load steps.
         /// </summary>
         public void Load(params IMod[] mods)
         {
@@ -119,13 +120,16 @@ namespace StandIn
             validation.RegisterData<BaseData>();
             foreach (IMod mod in mods) mod.RegisterPrototypes(validation);
             foreach (IMod mod in mods) mod.RegisterPrototypes(Registrator);
-            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, false);
+            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, m_save != null);
             Resolver = m_builder.Build();
             foreach (IMod mod in mods) mod.EarlyInit(Resolver);
-            foreach (IMod mod in mods) mod.Initialize(Resolver, false);
+            List<Entity> loaded = MakeWorld();
+            foreach (IMod mod in mods) mod.Initialize(Resolver, m_save != null);
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
+            foreach (Entity entity in loaded) MakeView(entity);
+            if (m_save != null) m_connectivity.OnGameLoaded();
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -179,15 +183,25 @@ namespace StandIn
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
             CheckPlacement(proto, at);
+            Entity entity = Create(proto, at, default);
+            EntitiesManager.AddEntity(entity);
+            if (entity is RoadEntity road) Roads.Add(road);
+            MakeView(entity);
+            return (T)entity;
+        }
+
+        /// <summary>Makes the entity from its proto at the tile with the id (default: a new one); a vehicle comes out there.</summary>
+        private Entity Create(EntityProto proto, Tile2i at, EntityId id)
+        {
             var tile = new Tile3i(at.X, at.Y, 0);
             Entity entity = proto switch
             {
-                StorageProto p => new Storage(default, p, tile, m_entityContext),
-                MachineProto p => new Machine(default, p),
-                VehicleDepotProto p => new VehicleDepot(default, p),
-                TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
-                ExcavatorProto p => new Excavator(default, p),
-                RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(default, b, tile) : new RoadEntity(default, p, tile),
+                StorageProto p => new Storage(id, p, tile, m_entityContext),
+                MachineProto p => new Machine(id, p),
+                VehicleDepotProto p => new VehicleDepot(id, p),
+                TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
+                ExcavatorProto p => new Excavator(id, p),
+                RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(id, b, tile) : new RoadEntity(id, p, tile),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
             if (entity is StaticEntity se)
@@ -196,8 +210,12 @@ namespace StandIn
                 se.IsConstructed = true;
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
-            EntitiesManager.AddEntity(entity);
-            if (entity is RoadEntity road) Roads.Add(road);
+            return entity;
+        }
+
+        /// <summary>The entity's view: made by its factory and initialized with it.</summary>
+        private void MakeView(Entity entity)
+        {
             EntityMb view = entity switch
             {
                 Storage s => m_storageMbFactory.Create(s),
@@ -212,7 +230,6 @@ namespace StandIn
                 view.Initialize(entity);
                 m_views[entity] = view;
             }
-            return (T)entity;
         }
 
         /// <summary>Demolishes the entity: it leaves the world (EntityRemoved) and its view is destroyed.</summary>
@@ -225,15 +242,12 @@ namespace StandIn
         /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
         public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
 
-        public void Save() => SaveManager.Save();
-
-        /// <summary>The end of the game session: Terminate, then each mod is disposed and the world's views go with the scene.</summary>
+        /// <summary>The end of the game session: Terminate, then each mod is disposed and the world's views go.</summary>
         public void Terminate()
         {
             GameLoopEvents.InvokeTerminate();
             foreach (IMod mod in m_mods) (mod as IDisposable)?.Dispose();
             foreach (EntityMb view in m_views.Values) UnityEngine.Object.Destroy(view.gameObject);
-            m_views.Clear();
         }
     }
 }

@@ -44,9 +44,10 @@ namespace Mafi.Core.Roads
         private readonly List<(Tile2i Tile, Lane Lane)> m_entries = new List<(Tile2i, Lane)>();
         private readonly Event<GraphTerrainConnection> m_roadConnectionAdded = new Event<GraphTerrainConnection>();
 
-        public RoadsManager()
+        /// <param name="chunksCount">The map's terrain chunks, which the path-finding keeps its data by.</param>
+        public RoadsManager(int chunksCount)
         {
-            Pathability = new ClearancePathabilityProvider(1, m_roadConnectionAdded);
+            Pathability = new ClearancePathabilityProvider(chunksCount, m_roadConnectionAdded);
         }
 
         public IEvent<GraphTerrainConnection> RoadConnectionAdded => m_roadConnectionAdded;
