@@ -29,7 +29,7 @@ namespace GameplayPP.Tests
     /// <summary>Roads and bridges built in the game with the mod loaded: vehicles on their lanes, bridge-port hosts at their ends.</summary>
     public class RoadsAndBridgesTests
     {
-        // Each test builds on its own row: the views of earlier games stay in the scene.
+        // Each test builds on its own row: views stay in the scene until their game ends.
         private static StandInGame NewGame(string settings = null)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings ?? Directory.CreateTempSubdirectory("gpp-roads-").FullName);
