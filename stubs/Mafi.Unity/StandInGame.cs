@@ -18,6 +18,7 @@ using Mafi.Core.Game;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Roads;
 using Mafi.Core.Population;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -73,7 +74,8 @@ namespace StandIn
             Registrator = new ProtoRegistrator(ProtosDb);
             Registrator.RegisterData<BaseData>();
             EntitiesManager = new EntitiesManager();
-            VehiclesManager = new VehiclesManager(EntitiesManager);
+            Roads = new RoadsManager(MAP_CHUNKS);
+            VehiclesManager = new VehiclesManager(EntitiesManager, Roads);
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
@@ -87,7 +89,7 @@ namespace StandIn
             m_zipperMbFactory = new ZipperMbFactory(modelFactory);
             var settlements = new SettlementsManager { Population = STARTING_POPULATION };
             foreach (object service in new object[] {
-                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, m_vehicleBuffers, SimLoopEvents, GameLoopEvents,
+                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, Roads, Roads.Pathability, m_vehicleBuffers, SimLoopEvents, GameLoopEvents,
                 SaveManager, m_electricity, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), m_cargoDeliveryJobs,
                 settlements, new WorkersManager(settlements), m_assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
@@ -134,6 +136,7 @@ namespace StandIn
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
             foreach (Entity entity in loaded) MakeView(entity);
             if (m_save != null) m_connectivity.OnGameLoaded();
         }
@@ -177,20 +180,23 @@ namespace StandIn
                 var position = new Vector3(vehicle.Position2f.X.ToFloat(), 0f, vehicle.Position2f.Y.ToFloat());
                 float moved = m_syncedPositions.TryGetValue(entity, out Vector3 last) ? (position - last).magnitude : 0f;
                 m_syncedPositions[entity] = position;
-                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, false);
+                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, vehicle.IsOnRoad);
             }
         }
 
         /// <summary>
-        /// What the game does when the player builds: the entity is made from its proto at the tile
-        /// (a vehicle comes out there), constructed, added to the world (EntityAdded), and its view is
+        /// What the game does when the player builds: the placement validators are asked (a refusal throws
+        /// with its message), the entity is made from its proto at the tile (a vehicle comes out there),
+        /// constructed, added to the world (EntityAdded; a road piece joins the roads), and its view is
         /// made by its factory and initialized with it.
         /// </summary>
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
+            CheckPlacement(proto, at);
             Entity entity = Create(proto, at, default);
             EntitiesManager.AddEntity(entity);
             if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
+            if (entity is RoadEntity road) Roads.Add(road);
             MakeView(entity);
             return (T)entity;
         }
@@ -207,6 +213,7 @@ namespace StandIn
                 VehicleDepotProto p => new VehicleDepot(id, p, tile),
                 TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
                 ExcavatorProto p => new Excavator(id, p),
+                RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(id, b, tile) : new RoadEntity(id, p, tile),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
             entity.Context = m_entityContext;
@@ -230,6 +237,7 @@ namespace StandIn
                 Zipper z => m_zipperMbFactory.Create(z),
                 Truck t => m_truckMbFactory.Create(t),
                 Excavator x => m_excavatorMbFactory.Create(x),
+                RoadEntity r => CreateRoadView(r),
                 _ => null,
             };
             if (view != null)

@@ -15,6 +15,7 @@ using Mafi.Core.Ports.Io;
 using Mafi.Core.Population;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
+using Mafi.Core.Roads;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
@@ -84,6 +85,7 @@ namespace GameplayPP.Tests
         [Fact]
         public void A_bridge_hubs_buffer_is_kept_from_trucks_which_serve_the_storages_beside_it()
         {
+            Build<BridgeRoadEntity>(new Proto.ID("BridgeTrussEntrance"), 23, 10); // a hub stands beside a bridge's entrance
             Storage hub = Build<Storage>(BridgePortHostData.BridgePortHostId, 20, 10);
             hub.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
             hub.Buffer.Value.SetExportStep(0);
