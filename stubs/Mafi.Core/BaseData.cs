@@ -63,6 +63,7 @@ namespace Mafi.Base
                 .BuildAndAdd();
             RegisterTransports(registrator);
             RegisterBuildContent(registrator);
+            RegisterRoads(registrator);
         }
 
         /// <summary>The base game's transports (stubs/Mafi.Core/fluids/BaseTransports.cs).</summary>
@@ -70,5 +71,8 @@ namespace Mafi.Base
 
         /// <summary>What the built entities' jobs name (stubs/Mafi.Core/build/BuildContent.cs).</summary>
         partial void RegisterBuildContent(ProtoRegistrator registrator);
+
+        /// <summary>The base game's roads and bridges (stubs/Mafi.Core/roads/BaseRoads.cs).</summary>
+        partial void RegisterRoads(ProtoRegistrator registrator);
     }
 }

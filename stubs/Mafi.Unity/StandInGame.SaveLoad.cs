@@ -9,6 +9,7 @@ using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding;
+using Mafi.Core.Roads;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
@@ -67,7 +68,7 @@ namespace StandIn
         private List<Entity> MakeWorld()
         {
             int capabilities = ProtosDb.All<DrivingEntityProto>().Select(p => p.PathFindingParams.PathabilityQueryMask).Distinct().Count();
-            m_connectivity = new VehiclesConnectivityManager(new ClearancePathabilityProvider(MAP_CHUNKS), capabilities,
+            m_connectivity = new VehiclesConnectivityManager(Roads.Pathability, capabilities,
                 m_save?.ConnectivityDirtyBits ?? MAP_CHUNKS * capabilities);
             var loaded = new List<Entity>();
             foreach (SavedEntity saved in m_save?.Entities ?? new List<SavedEntity>())
@@ -86,6 +87,7 @@ namespace StandIn
                     if (v.FuelTank.HasValue) v.AddFuelAsMuchAs(new ProductQuantity(v.FuelTank.Value.Proto.Product, saved.Fuel));
                 }
                 EntitiesManager.AddEntity(entity);
+                if (entity is RoadEntity road) Roads.Add(road);
                 loaded.Add(entity);
             }
             return loaded;

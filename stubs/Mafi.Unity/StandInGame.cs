@@ -12,6 +12,7 @@ using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Factory.Lifts;
+using Mafi.Core.Factory.ElectricPower;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
@@ -20,6 +21,7 @@ using Mafi.Core.Game;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Roads;
 using Mafi.Core.Population;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -62,6 +64,9 @@ namespace StandIn
         private readonly EntityContext m_entityContext;
         private readonly AssetsDb m_assetsDb;
         private readonly UiContext m_uiContext = new UiContext();
+        private readonly VehicleBuffersRegistry m_vehicleBuffers = new VehicleBuffersRegistry();
+        private readonly CargoDeliveryJob.Factory m_cargoDeliveryJobs = new CargoDeliveryJob.Factory();
+        private readonly ElectricityConsumerFactory m_electricity = new ElectricityConsumerFactory();
         private bool m_loaded;
 
         /// <param name="modFolder">The folder of the mod being run; the stand-in game's own art is only blank icons (GameArt), so asset paths are looked up there first.</param>
@@ -72,22 +77,23 @@ namespace StandIn
             Registrator = new ProtoRegistrator(ProtosDb);
             Registrator.RegisterData<BaseData>();
             EntitiesManager = new EntitiesManager();
-            VehiclesManager = new VehiclesManager(EntitiesManager);
+            Roads = new RoadsManager(MAP_CHUNKS);
+            VehiclesManager = new VehiclesManager(EntitiesManager, Roads);
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
             UiRoot = new UiRoot();
             InspectorsManager = new InspectorsManager(UiRoot);
-            m_entityContext = new EntityContext(ProtosDb, EntitiesManager);
+            m_entityContext = new EntityContext(ProtosDb, EntitiesManager) { ElectricityConsumerFactory = m_electricity };
             m_assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
             m_storageMbFactory = new StorageMbFactory(m_assetsDb);
             m_machineMbFactory = new MachineMbFactory(modelFactory);
             m_zipperMbFactory = new ZipperMbFactory(modelFactory);
-            var settlements = new SettlementsManager();
+            var settlements = new SettlementsManager { Population = STARTING_POPULATION };
             foreach (object service in new object[] {
-                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
-                SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
+                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, Roads, Roads.Pathability, m_vehicleBuffers, SimLoopEvents, GameLoopEvents,
+                SaveManager, m_electricity, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), m_cargoDeliveryJobs,
                 settlements, new WorkersManager(settlements), m_assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
                 UiRoot, m_uiContext, InspectorsManager, new CameraController(), m_gameSpeed })
@@ -134,6 +140,7 @@ namespace StandIn
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
             foreach (Entity entity in loaded) MakeView(entity);
             if (m_save != null) m_connectivity.OnGameLoaded();
         }
@@ -144,10 +151,11 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out, machines run their recipes, depots build vehicles.</summary>
+        /// <summary>The entities' own work in a step: vehicles get and run their jobs, consumers draw power, belts and pipes move their products, storages send theirs out, machines run their recipes, depots build vehicles.</summary>
         private void EntitiesSimUpdate()
         {
-            VehiclesManager.SimUpdate();
+            VehiclesSimUpdate();
+            m_electricity.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
             foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
             foreach (Machine machine in EntitiesManager.GetAllEntitiesOfType<Machine>()) machine.SimUpdate();
@@ -177,20 +185,23 @@ namespace StandIn
                 var position = new Vector3(vehicle.Position2f.X.ToFloat(), 0f, vehicle.Position2f.Y.ToFloat());
                 float moved = m_syncedPositions.TryGetValue(entity, out Vector3 last) ? (position - last).magnitude : 0f;
                 m_syncedPositions[entity] = position;
-                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, false);
+                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, vehicle.IsOnRoad);
             }
         }
 
         /// <summary>
-        /// What the game does when the player builds: the entity is made from its proto at the tile
-        /// (a vehicle comes out there), constructed, added to the world (EntityAdded), and its view is
+        /// What the game does when the player builds: the placement validators are asked (a refusal throws
+        /// with its message), the entity is made from its proto at the tile (a vehicle comes out there),
+        /// constructed, added to the world (EntityAdded; a road piece joins the roads), and its view is
         /// made by its factory and initialized with it.
         /// </summary>
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
+            CheckPlacement(proto, at);
             Entity entity = Create(proto, at, default);
             EntitiesManager.AddEntity(entity);
             if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
+            if (entity is RoadEntity road) Roads.Add(road);
             MakeView(entity);
             return (T)entity;
         }
@@ -210,12 +221,15 @@ namespace StandIn
                 VehicleDepotProto p => new VehicleDepot(id, p, tile),
                 TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
                 ExcavatorProto p => new Excavator(id, p, p.FuelTank.ValueOrNull),
+                RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(id, b, tile) : new RoadEntity(id, p, tile),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
+            entity.Context = m_entityContext;
             if (entity is StaticEntity se)
             {
                 se.CenterTile = tile;
                 se.IsConstructed = true;
+                PlaceInZones(se);
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
             return entity;
@@ -231,6 +245,7 @@ namespace StandIn
                 Zipper z => m_zipperMbFactory.Create(z),
                 Truck t => m_truckMbFactory.Create(t),
                 Excavator x => m_excavatorMbFactory.Create(x),
+                RoadEntity r => CreateRoadView(r),
                 _ => null,
             };
             if (view != null)

@@ -20,6 +20,7 @@ using Mafi.Core.Factory.Zippers;
 using Mafi.Core;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
+using Mafi.Core.Roads;
 using Mafi.Core.Prototypes;
 using Mafi.Unity.Ui.Library;
 using Mafi.Unity.Ui.Library.Inspectors;
@@ -104,6 +105,7 @@ namespace GameplayPP.Tests
             // The water at the head cannot enter the diesel tank; the diesel behind it still does.
             Assert.Equal(Ids.Products.Diesel, target.StoredProduct.Value.Id);
             Assert.True(target.CurrentQuantity.Value > 10, $"diesel in the tank: {target.CurrentQuantity}");
+            game.Terminate();
         }
 
         [Fact]
@@ -122,6 +124,7 @@ namespace GameplayPP.Tests
 
             Assert.Equal(40, east.CurrentQuantity.Value + south.CurrentQuantity.Value);
             Assert.InRange(east.CurrentQuantity.Value - south.CurrentQuantity.Value, -1, 1);
+            game.Terminate();
         }
     
         [Fact]
@@ -201,7 +204,10 @@ namespace GameplayPP.Tests
         public void A_bridge_port_host_takes_piped_water_at_c_into_its_fluid_slot()
         {
             StandInGame game = LoadedGame();
-            Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(50, 50));
+            // A one-deck bridge, and the host at its west entrance.
+            for (int i = 0; i < 3; i++)
+                game.Build<BridgeRoadEntity>(game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID(i == 1 ? "BridgeTruss" : "BridgeTrussEntrance")), new Tile2i(50 + i, 50));
+            Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(47, 50));
             IoPort c = Port(host, 'C');
             Storage tank = Tank(game, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Water, 60);
             Pipe(game, Port(tank, 'B'), c);

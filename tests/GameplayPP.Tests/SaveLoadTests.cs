@@ -60,6 +60,7 @@ namespace GameplayPP.Tests
             Storage excavatorHq = Build<Storage>(game, ExcavatorParkingData.ExcavatorParkingId, 60, 20);
             VehicleDepot heliHq = Build<VehicleDepot>(game, HeliportHQData.HeliportHQId, 100, 20);
             Storage warehouse = Build<Storage>(game, WarehouseData.WarehouseId, 20, 80);
+            Build<Mafi.Core.Roads.BridgeRoadEntity>(game, new Proto.ID("BridgeTrussEntrance"), 83, 80); // a host stands beside a bridge's entrance
             Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 80, 80);
             Truck truck = Build<Truck>(game, HeavyHaulerData.HeavyHaulerId, 20, 50);
             game.Step(600);

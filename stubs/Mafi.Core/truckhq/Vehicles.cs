@@ -9,6 +9,7 @@ using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Maintenance;
 using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Roads;
 using Mafi.Core.Products;
 using Mafi.Core.Vehicles.Jobs;
 
@@ -23,14 +24,25 @@ namespace Mafi.Core.Vehicles
     public partial class VehiclesManager : IVehiclesManager
     {
         private readonly IEntitiesManager m_entitiesManager;
-        public VehiclesManager(IEntitiesManager entitiesManager) { m_entitiesManager = entitiesManager; }
+        private readonly RoadsManager m_roads;
+
+        /// <param name="roads">The roads vehicles keep to; without them vehicles drive straight.</param>
+        public VehiclesManager(IEntitiesManager entitiesManager, RoadsManager roads = null)
+        {
+            m_entitiesManager = entitiesManager;
+            m_roads = roads;
+        }
 
         public IEnumerable<Vehicle> AllVehicles => m_entitiesManager.GetAllEntitiesOfType<Vehicle>();
 
-        /// <summary>The vehicles' part of a simulation step: each vehicle runs its current job.</summary>
+        /// <summary>The vehicles' part of a simulation step: each vehicle runs its current job on the world's roads.</summary>
         public void SimUpdate()
         {
-            foreach (Vehicle vehicle in AllVehicles) vehicle.SimUpdate();
+            foreach (Vehicle vehicle in AllVehicles)
+            {
+                vehicle.Roads = m_roads;
+                vehicle.SimUpdate();
+            }
         }
     }
 
@@ -65,6 +77,7 @@ namespace Mafi.Core.Vehicles
 
         public void Spawn(Tile2f position, AngleDegrees1f direction)
         {
+            m_route = null;
             Position2f = position;
             Direction = direction;
             IsSpawned = true;
@@ -107,20 +120,49 @@ namespace Mafi.Core.Vehicles
             }
         }
 
-        /// <summary>Drives one step towards the target; true once there.</summary>
+        /// <summary>The roads of the world the vehicle drives in; set by the vehicles manager.</summary>
+        internal RoadsManager Roads { get; set; }
+        /// <summary>True while the vehicle drives on a road lane.</summary>
+        public bool IsOnRoad { get; private set; }
+        private List<(Tile2f Point, bool OnRoad)> m_route;
+        private int m_routeIndex;
+        private Tile2f m_routeTarget;
+
+        /// <summary>
+        /// Drives one step towards the target, along the route the roads give for the lanes its proto allows
+        /// (straight without roads); true once there. Stays put while there is no route.
+        /// </summary>
         internal bool DriveTowards(Tile2f target)
         {
-            RelTile2f d = target - Position2f;
-            Fix32 dist = Position2f.DistanceTo(target);
-            if (dist <= s_stepDistance)
+            if (m_route == null || m_routeTarget != target)
             {
-                Position2f = target;
-                return true;
+                byte lanes = (Prototype as DrivingEntityProto)?.PathFindingParams.RoadLaneTypeMask ?? 0;
+                m_route = Roads != null ? Roads.FindRoute(Position2f, target, lanes) : new List<(Tile2f, bool)> { (target, false) };
+                m_routeTarget = target;
+                m_routeIndex = 0;
+                if (m_route == null) return false;
             }
-            double k = s_stepDistance.ToDouble() / dist.ToDouble();
-            Position2f = new Tile2f(Position2f.X + Fix32.FromDouble(d.X.ToDouble() * k), Position2f.Y + Fix32.FromDouble(d.Y.ToDouble() * k));
-            Direction = AngleDegrees1f.FromDegrees((float)(Math.Atan2(d.Y.ToDouble(), d.X.ToDouble()) * 180 / Math.PI));
-            return false;
+            Fix32 left = s_stepDistance;
+            while (m_routeIndex < m_route.Count)
+            {
+                (Tile2f point, bool onRoad) = m_route[m_routeIndex];
+                IsOnRoad = onRoad;
+                RelTile2f d = point - Position2f;
+                Fix32 dist = Position2f.DistanceTo(point);
+                if (dist > left)
+                {
+                    double k = left.ToDouble() / dist.ToDouble();
+                    Position2f = new Tile2f(Position2f.X + Fix32.FromDouble(d.X.ToDouble() * k), Position2f.Y + Fix32.FromDouble(d.Y.ToDouble() * k));
+                    Direction = AngleDegrees1f.FromDegrees((float)(Math.Atan2(d.Y.ToDouble(), d.X.ToDouble()) * 180 / Math.PI));
+                    return false;
+                }
+                Position2f = point;
+                left -= dist;
+                m_routeIndex++;
+            }
+            m_route = null;
+            IsOnRoad = false;
+            return true;
         }
 
         /// <summary>Fills the fuel tank; returns what did not fit (everything when the vehicle has no tank or burns another fuel).</summary>
@@ -249,19 +291,25 @@ namespace Mafi.Core.Vehicles.Jobs
         public TOwner Owner { get; }
     }
 
-    /// <summary>Drives a truck to a registered input buffer and unloads its cargo there.</summary>
+    /// <summary>
+    /// Drives a truck to a registered input buffer and unloads its cargo there; with a source, the
+    /// truck first drives to the source's entity and loads the cargo from its buffer.
+    /// </summary>
     public partial class CargoDeliveryJob : VehicleJob
     {
         private readonly Truck m_truck;
         private readonly Action m_onDelivered;
+        private RegisteredOutputBuffer m_source;
 
-        private CargoDeliveryJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered) : base(truck)
+        private CargoDeliveryJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered, RegisteredOutputBuffer source) : base(truck)
         {
             m_truck = truck;
             Cargo = cargo;
             Target = target;
             m_onDelivered = onDelivered;
+            m_source = source;
             target.PendingDeliveries.Add(this);
+            source?.PendingPickups.Add(this);
         }
 
         public ProductQuantity Cargo { get; }
@@ -269,6 +317,16 @@ namespace Mafi.Core.Vehicles.Jobs
 
         protected internal override bool DoStep()
         {
+            if (m_source != null)
+            {
+                if (m_source.Entity.IsDestroyed) return true;
+                if (m_source.Entity is StaticEntity from && !m_truck.DriveTowards(from.GetVehicleTargetTile().CenterTile2f)) return false;
+                Quantity taken = m_source.Buffer.RemoveAsMuchAs(Cargo.Quantity);
+                m_source.Buffer.StoreAsMuchAs(m_truck.Cargo.StoreAsMuchAs(new ProductQuantity(Cargo.Product, taken)));
+                m_source.PendingPickups.Remove(this);
+                m_source = null;
+                if (taken.IsZero) return true;
+            }
             if (Target.Entity is StaticEntity se && !m_truck.DriveTowards(se.GetVehicleTargetTile().CenterTile2f)) return false;
             Quantity unloaded = m_truck.Cargo.RemoveAsMuchAs(Cargo.Product, Cargo.Quantity);
             Quantity notStored = Target.Buffer.StoreAsMuchAs(unloaded);
@@ -284,15 +342,26 @@ namespace Mafi.Core.Vehicles.Jobs
             return true;
         }
 
-        protected internal override void OnCancel() => Target.PendingDeliveries.Remove(this);
-        protected internal override void OnDone() => Target.PendingDeliveries.Remove(this);
+        protected internal override void OnCancel() => OnDone();
+
+        protected internal override void OnDone()
+        {
+            Target.PendingDeliveries.Remove(this);
+            m_source?.PendingPickups.Remove(this);
+        }
 
         public partial class Factory
         {
-            public Option<CargoDeliveryJob> EnqueueJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered)
+            public Option<CargoDeliveryJob> EnqueueJob(Truck truck, ProductQuantity cargo, RegisteredInputBuffer target, Action onDelivered) =>
+                Enqueue(new CargoDeliveryJob(truck, cargo, target, onDelivered, null));
+
+            /// <summary>The truck fetches the cargo from the source, then delivers it to the target.</summary>
+            public Option<CargoDeliveryJob> EnqueueJob(Truck truck, ProductQuantity cargo, RegisteredOutputBuffer source, RegisteredInputBuffer target) =>
+                Enqueue(new CargoDeliveryJob(truck, cargo, target, null, source));
+
+            private static Option<CargoDeliveryJob> Enqueue(CargoDeliveryJob job)
             {
-                var job = new CargoDeliveryJob(truck, cargo, target, onDelivered);
-                if (truck.TryEnqueueJob(job)) return job;
+                if (job.m_truck.TryEnqueueJob(job)) return job;
                 job.OnCancel();
                 return Option<CargoDeliveryJob>.None;
             }

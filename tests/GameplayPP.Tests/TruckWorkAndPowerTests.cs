@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using Mafi;
+using Mafi.Base;
+using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Buildings.VehicleDepots;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.ElectricPower;
+using Mafi.Core.Factory.Transports;
+using Mafi.Core.Ports.Io;
+using Mafi.Core.Population;
+using Mafi.Core.Mods;
+using Mafi.Core.Products;
+using Mafi.Core.Roads;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
+using StandIn;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    /// <summary>Trucks given work by the stand-in game, buildings drawing power, zones: with Gameplay++ loaded.</summary>
+    [Collection("ParkingHQManager")]
+    public class TruckWorkAndPowerTests : IDisposable
+    {
+        private readonly StandInGame m_game;
+
+        public TruckWorkAndPowerTests()
+        {
+            string root = Directory.CreateTempSubdirectory("gpp-work-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+            m_game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, "work-" + Guid.NewGuid().ToString("N"));
+            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+        }
+
+        public void Dispose() => m_game.Terminate();
+
+        private T Build<T>(Proto.ID id, int x, int y) where T : Mafi.Core.Entities.Entity => m_game.Build<T>(m_game.ProtosDb.GetOrThrow<Mafi.Core.Entities.EntityProto>(id), new Tile2i(x, y));
+
+        private ProductProto Product(ProductProto.ID id) => m_game.ProtosDb.GetOrThrow<ProductProto>(id);
+
+        /// <summary>A storage unit holding the product, offering all of it (export from 0 %) or asking to be filled (import until 100 %).</summary>
+        private Storage StorageOf(ProductProto.ID product, int quantity, bool offers, int x, int y)
+        {
+            Storage storage = Build<Storage>(Ids.Buildings.StorageUnit, x, y);
+            storage.StoreAsMuchAs(new ProductQuantity(Product(product), new Quantity(quantity)));
+            if (offers) storage.Buffer.Value.SetExportStep(0);
+            else storage.Buffer.Value.SetImportStep(10);
+            return storage;
+        }
+
+        [Fact]
+        public void A_terex_carries_goods_from_one_storage_to_another_that_asks_for_them()
+        {
+            Storage from = StorageOf(Ids.Products.Steel, 180, true, 10, 10);
+            Storage to = StorageOf(Ids.Products.Steel, 10, false, 40, 10);
+            Truck terex = Build<Truck>(TerexTruckData.TerexId, 20, 20);
+            m_game.Step(80);
+            Assert.Equal(new Quantity(180), to.CurrentQuantity);
+            Assert.Equal(new Quantity(10), from.CurrentQuantity);
+            Assert.True(terex.Cargo.IsEmpty);
+        }
+
+        [Fact]
+        public void A_warehouse_slot_asking_for_steel_is_filled_by_a_truck()
+        {
+            Storage warehouse = Build<Storage>(WarehouseData.WarehouseId, 40, 40);
+            WarehouseData.AssignExtraProduct(warehouse, 0, Product(Ids.Products.Steel), new Quantity(1000));
+            WarehouseData.SetExtraImportStep(warehouse, 0, 10);
+            Storage steel = StorageOf(Ids.Products.Steel, 180, true, 10, 40);
+            Build<Truck>(HeavyHaulerData.HeavyHaulerId, 20, 30);
+            m_game.Step(150);
+            Assert.Equal(new Quantity(180), WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity);
+            Assert.Equal(Quantity.Zero, steel.CurrentQuantity);
+        }
+
+        [Fact]
+        public void A_bridge_hubs_buffer_is_kept_from_trucks_which_serve_the_storages_beside_it()
+        {
+            Build<BridgeRoadEntity>(new Proto.ID("BridgeTrussEntrance"), 23, 10); // a hub stands beside a bridge's entrance
+            Storage hub = Build<Storage>(BridgePortHostData.BridgePortHostId, 20, 10);
+            hub.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
+            hub.Buffer.Value.SetExportStep(0);
+            Storage source = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 60, 10);
+            source.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
+            source.Buffer.Value.SetExportStep(0);
+            Storage sink = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 30, 10);
+            sink.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(10)));
+            sink.Buffer.Value.SetImportStep(10);
+            Build<Truck>(HeavyHaulerData.HeavyHaulerId, 25, 10);
+            m_game.Step(150);
+            Assert.Equal(new Quantity(100), hub.CurrentQuantity);
+            Assert.Equal(new Quantity(110), sink.CurrentQuantity);
+        }
+
+        private static IEnumerable<UiComponent> Tree(UiComponent c) => new[] { c }.Concat(c.Children.SelectMany(Tree));
+
+        private UiComponent Inspector(Storage hq)
+        {
+            Assert.True(m_game.Inspect(hq));
+            return (UiComponent)m_game.InspectorsManager.ActiveInspector.Value;
+        }
+
+        [Fact]
+        public void The_serviced_garage_at_15_percent_draws_half_its_power_and_holds_back_mechanics()
+        {
+            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
+            Tree(Inspector(hq)).OfType<Slider>().Single(s => s.Max == 30f).Value(15f);
+            m_game.Step(1);
+            Assert.Equal(hq.Prototype.PowerConsumedForProductsExchange.Value / 2, m_game.Resolver.Resolve<ElectricityConsumerFactory>().DrawnLastStep.Value);
+            // 15 % at 22 mechanics per 10 %, times 1.5, rounded up.
+            Assert.Equal(50, m_game.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld);
+        }
+
+        [Fact]
+        public void Zone_priority_turns_on_for_an_hq_inside_a_drawn_zone_and_is_refused_outside_one()
+        {
+            Storage inside = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
+            Storage outside = Build<Storage>(ParkingHouseData.ParkingHQId, 80, 80);
+            m_game.DrawLogisticsZone(new Tile2i(0, 0), new Tile2i(40, 40));
+            foreach (Storage hq in new[] { inside, outside })
+            {
+                UiComponent inspector = Inspector(hq);
+                Row row = Tree(inspector).OfType<Row>().Single(r => r.Children.OfType<Label>().Any(l => l.Text == "Zone Priority"));
+                row.Children.OfType<Toggle>().Last().Value(true);
+            }
+            Assert.True(ParkingHQManager.GetZonePriority(inside.Id.Value));
+            Assert.False(ParkingHQManager.GetZonePriority(outside.Id.Value));
+        }
+
+        [Fact]
+        public void A_truck_fills_the_fuel_buffers_of_the_hqs_that_ask_for_diesel_nearest_first()
+        {
+            Storage tank = Build<Storage>(WarehouseFluidData.WarehouseFluidId, 40, 40);
+            tank.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Diesel), new Quantity(2000)));
+            tank.Buffer.Value.SetExportStep(0);
+            Storage truckHq = Build<Storage>(ParkingHouseData.ParkingHQId, 30, 40);
+            Storage excavatorHq = Build<Storage>(ExcavatorParkingData.ExcavatorParkingId, 55, 40);
+            VehicleDepot heliportHq = Build<VehicleDepot>(HeliportHQData.HeliportHQId, 40, 70);
+            // The player turns the Truck HQ's logistics input off: its fuel provider then asks for nothing.
+            truckHq.LogisticsInputControl = LogisticsControl.Disabled;
+            Build<Truck>(HeavyTankerData.HeavyTankerId, 45, 45);
+            var registry = m_game.Resolver.Resolve<IVehicleBuffersRegistry>();
+            int Fuel(IStaticEntity hq) => registry.TryGetInputBuffer(hq, Product(Ids.Products.Diesel)).Value.Buffer.Quantity.Value;
+
+            // The two HQs ask at the same priority: the nearer one is filled first.
+            m_game.Step(100);
+            Assert.Equal((0, 0), (Fuel(truckHq), Fuel(heliportHq)));
+            Assert.True(Fuel(excavatorHq) > 0);
+            m_game.Step(600);
+            Assert.Equal((0, 800, 800, 400), (Fuel(truckHq), Fuel(excavatorHq), Fuel(heliportHq), tank.CurrentQuantity.Value));
+        }
+
+        [Fact]
+        public void A_loaded_truck_parked_at_the_truck_hq_leaves_for_a_delivery_and_frees_its_slot()
+        {
+            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
+            Storage from = StorageOf(Ids.Products.Steel, 180, true, 10, 10);
+            Storage to = StorageOf(Ids.Products.Steel, 10, false, 30, 10);
+            Truck truck = Build<Truck>(HeavyHaulerData.HeavyHaulerId, 12, 12);
+            m_game.Step(20);
+            // The player fills the target while the truck is on its way: the truck cannot deliver and the HQ takes it in, loaded.
+            to.CheatMode = Storage.StorageCheatMode.PlaceFull;
+            m_game.Step(300);
+            Assert.Equal((1, 120), (ParkingHQManager.GetParkedCount(hq.Id.Value), truck.Cargo.TotalQuantity.Value));
+
+            // Emptied, the target asks again: the parked truck takes the delivery and leaves its slot.
+            to.CheatMode = Storage.StorageCheatMode.KeepEmpty;
+            m_game.Step(1);
+            to.CheatMode = Storage.StorageCheatMode.None;
+            m_game.Step(10);
+            Assert.Equal(0, ParkingHQManager.GetParkedCount(hq.Id.Value));
+            Assert.True(truck.HasTrueJob);
+            m_game.Step(100);
+            Assert.Equal((180, 0), (to.CurrentQuantity.Value, from.CurrentQuantity.Value));
+        }
+
+        /// <summary>The player lays a pipe from six tiles out up to the building's port.</summary>
+        private Transport PipeTo(IoPort port)
+        {
+            Tile3i at = port.ExpectedConnectedPortCoord;
+            RelTile3i outward = port.Direction.ToTileDirection();
+            Transport pipe = m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(at.X + 6 * outward.X, at.Y + 6 * outward.Y), at.Xy);
+            Assert.True(port.IsConnected);
+            return pipe;
+        }
+
+        [Fact]
+        public void A_pipe_attached_to_an_hq_fuel_port_learns_the_fuel_that_port_takes()
+        {
+            Storage truckHq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
+            VehicleDepot heliportHq = Build<VehicleDepot>(HeliportHQData.HeliportHQId, 200, 200);
+            // A storage's port is answered by the storage resolver, any other building's by the ports resolver.
+            Assert.Equal(new[] { Product(Ids.Products.Hydrogen) }, PipeTo(truckHq.Ports.Single(p => p.Name == 'C')).PortProducts.ToArray());
+            Assert.Equal(new[] { Product(Ids.Products.Diesel) }, PipeTo(heliportHq.Ports.Single(p => p.Name == 'A')).PortProducts.ToArray());
+        }
+    }
+}
