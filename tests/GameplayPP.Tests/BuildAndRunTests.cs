@@ -14,6 +14,7 @@ using Mafi.Core.Factory.Machines;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Trucks;
 using System.Linq;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
@@ -244,6 +245,25 @@ namespace GameplayPP.Tests
 
             Assert.Equal((iron, 50), (wh.StoredProduct.Value, wh.CurrentQuantity.Value));
             Assert.Equal((steel, 50), (output.StoredProduct.Value, output.CurrentQuantity.Value));
+        }
+    
+        [Fact]
+        public void A_heavy_tanker_loads_molten_iron_at_one_molten_storage_and_brings_it_to_another()
+        {
+            StandInGame game = LoadedGame();
+            StorageProto moltenStorage = game.ProtosDb.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
+            ProductProto iron = game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten"));
+            Storage source = game.Build<Storage>(moltenStorage, new Tile2i(0, 0)), target = game.Build<Storage>(moltenStorage, new Tile2i(30, 0));
+            source.StoreAsMuchAs(iron.WithQuantity(300));
+            target.StoreAsMuchAs(iron.WithQuantity(1));
+            source.Buffer.Value.SetExportStep(0);
+            target.Buffer.Value.SetImportStep(10);
+            Truck tanker = game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(HeavyTankerData.HeavyTankerId), new Tile2i(15, 5));
+
+            game.Step(600);
+
+            Assert.True(target.CurrentQuantity.Value > 1, $"molten iron in the target: {target.CurrentQuantity}");
+            Assert.Equal(301, source.CurrentQuantity.Value + target.CurrentQuantity.Value + tanker.Cargo.TotalQuantity.Value);
         }
     }
 }
