@@ -7,6 +7,7 @@ using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Ports;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding;
 using Mafi.Core.Roads;
@@ -87,6 +88,7 @@ namespace StandIn
                     if (v.FuelTank.HasValue) v.AddFuelAsMuchAs(new ProductQuantity(v.FuelTank.Value.Proto.Product, saved.Fuel));
                 }
                 EntitiesManager.AddEntity(entity);
+                if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
                 if (entity is RoadEntity road) Roads.Add(road);
                 loaded.Add(entity);
             }
