@@ -1001,9 +1001,9 @@ namespace GameplayPP
         }
 
         /// <summary>
-        /// CouldReceive prefix.  For a host whose first extra slot still
-        /// has room, answers true and skips vanilla; otherwise vanilla
-        /// decides.
+        /// CouldReceive prefix.  For a host whose first extra slot is
+        /// unassigned or still has room, answers true and skips vanilla;
+        /// otherwise vanilla decides.
         /// </summary>
         public static bool EarlyExitPrefix(object __instance, ref bool __result)
         {
@@ -1017,19 +1017,19 @@ namespace GameplayPP
                 }
 
                 int entityId = storage.Id.Value;
-                // Before any fluid has arrived or any slot has been assigned, there is no buffer
-                // array, so vanilla decides whether the host can receive.
-                if (!s_extraBuffers.TryGetValue(entityId, out var slots))
+                // Before any fluid has arrived, slot 0 is unassigned and adopts the first fluid
+                // offered (ReceiveFromPortPrefix), so the host can receive.
+                if (!s_extraBuffers.TryGetValue(entityId, out var slots) || slots[0] == null)
                 {
-                    // No extra slots yet — let vanilla answer.
-                    return true;
+                    __result = true;
+                    return false;
                 }
 
                 // The fluid slot still has room: accept.
                 if (slots[0] != null && slots[0].Quantity < slots[0].Capacity)
                 {
                     // Only slot 0 is consulted, whatever product is being offered. If slot 0 is
-                    // full or unassigned, the answer is left to vanilla.
+                    // full, the answer is left to vanilla.
                     __result = true;
                     return false;
                 }
@@ -1227,6 +1227,8 @@ namespace GameplayPP
                 Action<ProductProto> setProduct = delegate(ProductProto product) {
                     var storage = s_inspEntityProp?.GetValue(inspector) as Storage;
                     if (storage == null) return;
+                    // Picking the product the slot already holds keeps its stock.
+                    if (GetExtraBuffer(storage.Id.Value, cap)?.Product == product) return;
                     AssignExtraProduct(storage.Id.Value, cap, product, new Quantity(CAPACITY));
                 };
                 Func<Option<ProductProto>> getCurrentProduct = () =>

@@ -595,6 +595,11 @@ namespace GameplayPP
                         }
                     }
                 }
+                // Loaded items whose bridge has not been discovered yet are kept as they were read.
+                foreach (var pending in _pendingLoad)
+                    foreach (var ch in pending.Value)
+                        foreach (var item in ch.Value)
+                            lines.Add($"{pending.Key}:{(int)ch.Key}:{item.Product.Id.Value}:{item.Quantity.Value}");
                 // The file is rewritten whole on each save. With nothing in transit it is written
                 // empty.
                 System.IO.File.WriteAllLines(System.IO.Path.Combine(_configDir, "bridge_transit.txt"), lines);

@@ -1,11 +1,9 @@
-using HarmonyLib;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Recipes;
 using Mafi.Core.Mods;
-using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
 
@@ -21,20 +19,6 @@ namespace GameplayPP
         public static readonly MachineProto.ID DistrictHeaterId = new MachineProto.ID("DistrictHeater");
         public static readonly RecipeProto.ID DistrictHeaterRecipeId = new RecipeProto.ID("Recipe_DistrictHeater_Steam");
         public static readonly ResearchNodeProto.ID DistrictHeatingResearchId = new ResearchNodeProto.ID("GameplayPP_DistrictHeating");
-
-        /// <summary>The mod's folder, set before the patches are applied.</summary>
-        public static string ModPath { get; private set; }
-        /// <summary>Set once the game's services are up.</summary>
-        public static IProductsManager ProductsManager { get; private set; }
-
-        public static void SetModPath(string modPath) => ModPath = modPath;
-        public static void SetProductsManager(IProductsManager productsManager) => ProductsManager = productsManager;
-
-        /// <summary>
-        /// Called with the mod's other patches. Nothing in the mod names a method the district
-        /// heater patches, so it patches none.
-        /// </summary>
-        public static void ApplyPatches(Harmony harmony) { }
 
         public void RegisterData(ProtoRegistrator registrator)
         {

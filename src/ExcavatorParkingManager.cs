@@ -338,7 +338,7 @@ namespace GameplayPP
 
         /// <summary>
         /// Reapplies the current percentage only to vehicles marked IsParked at this HQ. Inbound or
-        /// queued vehicles get it later, when FinalizeExcavatorParkedInside runs.
+        /// queued vehicles get it later, when they park.
         /// </summary>
         private static void ReapplyServiceToParkedExcavators(int hqEntityId)
         {
@@ -1914,8 +1914,8 @@ namespace GameplayPP
 
         /// <summary>
         /// Sends one vehicle to the nearest unpaused HQ with a free slot under its MaxAllowed. A
-        /// vehicle already tracked reports success with no action. Per-type caps and priorities are
-        /// not consulted here.
+        /// vehicle already tracked reports success with no action. Per-type caps are consulted;
+        /// priorities are not.
         /// </summary>
         public static bool ForceRecallExcavator(Vehicle ex)
         {
@@ -1949,6 +1949,10 @@ namespace GameplayPP
 
                     // The HQ is skipped when every slot is occupied or the cap has been reached.
                     if (emptyIdx < 0 || occupied >= data.MaxAllowed)
+                        continue;
+                    // The per-type cap is a hard cap, as in TryPullOne.
+                    string groupKey = GroupOf(ex.Prototype.Id.Value);
+                    if (CountParkedOfGroup(data, groupKey) >= GetTypeMax(data.EntityId, groupKey))
                         continue;
 
                     // The zone filter applies only to HQs with zone priority on and a non-default
@@ -2752,6 +2756,7 @@ namespace GameplayPP
                         // Parking ends the inbound count for this vehicle. The other paths skip
                         // decrementing once IsParked is set.
                         data.InboundCount = Math.Max(0, data.InboundCount - 1);
+                        ApplyServiceReduction(ex, data.EntityId);
                     }
                 }
             }

@@ -146,9 +146,7 @@ namespace GameplayPP
                 // 5. Bridge-belt access + flip support.
                 BridgeAccessPatch.Apply(m_harmony);
 
-                // 5a. District heating and Steam Heater.
-                DistrictHeatingData.SetModPath(Manifest.RootDirectoryPath);
-                DistrictHeatingData.ApplyPatches(m_harmony);
+                // 5a. Steam Heater.
                 SteamHeaterData.ApplyPatches(m_harmony);
                 // 5b. Warehouse — storage for mining trucks with a programmable dump filter.
                 WarehouseVisualPatch.Apply(m_harmony);
@@ -302,12 +300,11 @@ namespace GameplayPP
             // Inject IProductsManager so WarehouseData can decode cargo IDs.
             try
             {
-                // All three setters share one Resolve. If it throws, none of them are called and
+                // Both setters share one Resolve. If it throws, neither is called and
                 // the failure is swallowed.
                 IProductsManager pm = resolver.Resolve<IProductsManager>();
                 WarehouseData.SetProductsManager(pm);
                 BridgePortHostData.SetProductsManager(pm);
-                DistrictHeatingData.SetProductsManager(pm);
             }
             catch { }
 

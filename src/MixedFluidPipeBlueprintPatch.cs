@@ -29,12 +29,13 @@ namespace GameplayPP
 
         /// <summary>
         /// Returning false skips Add. The first transport registered for a shape stays mapped, and
-        /// a later one sharing that shape is left out instead of throwing.
+        /// a later one sharing that shape is left out instead of throwing. Every map of reference
+        /// types shares the patched code, so only the shape-to-transport map is touched.
         /// </summary>
-        static bool DictAddPrefix(Dict<IoPortShapeProto, TransportProto> __instance, IoPortShapeProto key)
+        static bool DictAddPrefix(object __instance, object key)
         {
             // Skip if key already exists (happens when two transport types share IoPortShapeProto)
-            return !__instance.ContainsKey(key);
+            return !(__instance is Dict<IoPortShapeProto, TransportProto> map && map.ContainsKey((IoPortShapeProto)key));
         }
     }
 }

@@ -1288,6 +1288,7 @@ public class ParkingHQManager {
                         ParkingHQFreezePatch.LockedTrucks.Remove(vid);
                         CancelPendingTeleportForVehicle(vid);
                         s_parked.Remove(vid);
+                        RemoveServiceReduction(truck);
                         try {
                             truck.GoTo(data.EvictDriveTile, s_goalsFactory, s_navJobFactory);
                         } catch (Exception) {
@@ -1345,6 +1346,7 @@ public class ParkingHQManager {
                 } catch {
                 }
                 if (truck != null) {
+                    RemoveServiceReduction(truck);
                     try {
                         truck.GoTo(data.EvictDriveTile, s_goalsFactory, s_navJobFactory);
                     } catch (Exception) {
@@ -1847,6 +1849,7 @@ public class ParkingHQManager {
                     }
                 } catch { }
                 if (truck != null) {
+                    RemoveServiceReduction(truck);
                     try {
                         truck.GoTo(data.EvictDriveTile, s_goalsFactory, s_navJobFactory);
                     } catch (Exception) { }
@@ -1915,6 +1918,7 @@ public class ParkingHQManager {
                 } catch {
                 }
                 if (truck != null) {
+                    RemoveServiceReduction(truck);
                     try {
                         truck.GoTo(data.EvictDriveTile, s_goalsFactory, s_navJobFactory);
                     } catch (Exception) {
@@ -1967,6 +1971,7 @@ public class ParkingHQManager {
                     }
                 } catch { }
                 if (truck != null) {
+                    RemoveServiceReduction(truck);
                     try {
                         truck.GoTo(data.EvictDriveTile, s_goalsFactory, s_navJobFactory);
                     } catch (Exception) { }
@@ -3136,8 +3141,8 @@ public class ParkingHQManager {
         data.InboundCount = Math.Max(0, data.InboundCount - 1);
         ParkingHQFreezePatch.LockedTrucks.Remove(vehicleId);
         CancelPendingInsideRestore(vehicleId);
-        // The service discount is applied only on finalize. Every path that releases a parked
-        // truck calls RemoveServiceReduction or evicts it.
+        // The service discount is applied only on finalize. Every path that releases or evicts a
+        // parked truck calls RemoveServiceReduction.
         ApplyServiceReduction(truck, data.EntityId);
     }
 

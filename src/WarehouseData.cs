@@ -1515,7 +1515,9 @@ namespace GameplayPP
                     Quantity limit = buf.Capacity.ScaledBy(buf.TransportUntilPercent) - buf.Quantity;
                     if (limit.IsPositive)
                     {
-                        __result = buf.StoreAsMuchAs(pq.Quantity < limit ? pq.Quantity : limit);
+                        // The result is what was not taken: the part cut by the limit plus what did not fit.
+                        Quantity offer = pq.Quantity < limit ? pq.Quantity : limit;
+                        __result = pq.Quantity - offer + buf.StoreAsMuchAs(offer);
                         return false; // skip vanilla: only buffer used + deposited
                     }
                 }
@@ -1678,7 +1680,8 @@ namespace GameplayPP
                     Storage st = s_inspEntityProp?.GetValue(inspector) as Storage;
                     if (st == null) return;
                     // The slot capacity is taken from the proto, so it matches the primary's
-                    // capacity.
+                    // capacity. The old product's stock is handled as ClearExtraProduct handles it.
+                    ClearExtraProduct(st.Id.Value, slot, st.Context.EntitiesManager);
                     AssignExtraProduct(st, slot, product, st.Prototype.Capacity);
                 };
 

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using HarmonyLib;
+using Mafi;
+using Mafi.Base;
+using Mafi.Collections;
+using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities;
+using Mafi.Core.Mods;
+using Mafi.Core.Ports;
+using Mafi.Core.Ports.Io;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Core.Vehicles;
+using Mafi.Core.Vehicles.Excavators;
+using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.Ui.Library;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
+using StandIn;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    /// <summary>The mod's fluid routing and the slips seen in runs, each through the loaded mod and the player's actions.</summary>
+    [Collection("ParkingHQManager")]
+    public class RoutingAndSlipsTests
+    {
+        private readonly string m_settings;
+
+        public RoutingAndSlipsTests()
+        {
+            m_settings = Directory.CreateTempSubdirectory("gpp-routing-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_settings);
+        }
+
+        private StandInGame LoadedGame()
+        {
+            var game = new StandInGame(Directory.CreateTempSubdirectory("gpp-routing-mod-").FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            return game;
+        }
+
+        private static T Build<T>(StandInGame game, Proto.ID id, int x, int y) where T : Entity =>
+            game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(id), new Tile2i(x, y));
+
+        private static ProductProto Product(StandInGame game, ProductProto.ID id) => game.ProtosDb.GetOrThrow<ProductProto>(id);
+
+        private static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
+
+        /// <summary>The player clicks the entity and finds the control of type T in the panel with the title.</summary>
+        private static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
+        {
+            Assert.True(game.Inspect(entity));
+            var inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
+            PanelWithHeader panel = Descendants(inspector).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
+            return Descendants(panel).OfType<T>().First();
+        }
+
+        private static Quantity Offer(Storage storage, char port, ProductProto product, int quantity) =>
+            ((IEntityWithPorts)storage).ReceiveAsMuchAsFromPort(product.WithQuantity(quantity), storage.Ports.Single(p => p.Name == port).Data);
+
+        [Fact]
+        public void Warehouse_slot_gives_back_what_its_transport_limit_or_room_leaves_of_a_port_offer()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
+                ProductProto steel = Product(game, Ids.Products.Steel);
+                Assert.True(Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(steel));
+                Assert.Equal(0, Offer(wh, 'A', steel, 150).Value);
+                Assert.Equal(150, Offer(wh, 'A', steel, 4000).Value);
+                Assert.Equal(4000, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value);
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void Picking_another_product_for_a_warehouse_slot_takes_its_stock_out_of_the_stats()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
+                ProductProto steel = Product(game, Ids.Products.Steel);
+                var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
+                picker.Select(steel);
+                Offer(wh, 'A', steel, 4000);
+                IProductsManager stats = game.Resolver.Resolve<IProductsManager>();
+                Assert.Equal(4000, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
+
+                picker.Select(Product(game, Ids.Products.Electronics));
+                Assert.Equal(0, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
+                Assert.Equal(0, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value);
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void Bridge_host_adopts_the_first_fluid_piped_in_and_keeps_it_when_the_same_product_is_picked()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 0, 0);
+                Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, 20, 0);
+                ProductProto water = Product(game, Ids.Products.Water);
+                tank.StoreAsMuchAs(water.WithQuantity(120));
+                tank.Ports.Single(p => p.Name == 'B').ConnectTo(host.Ports.Single(p => p.Name == 'C'));
+                game.Step(1);
+                Assert.Equal((water, 120), (BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Product, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Quantity.Value ?? 0));
+
+                Assert.True(Control<SingleProductPickerUi>(game, host, "Fluid input (C)").Select(water));
+                Assert.Equal(120, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
+                // Its view and port markers go with it, out of the way of the other tests' frames.
+                game.Remove(host);
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void A_save_before_the_bridges_are_found_keeps_the_goods_in_transit_of_the_loaded_file()
+        {
+            StandInGame game = LoadedGame();
+            game.Save();
+            game.Terminate();
+            string file = Directory.GetFiles(m_settings, "bridge_transit.txt", SearchOption.AllDirectories).Single();
+            File.WriteAllLines(file, new[] { "7:2:" + Ids.Products.Water.Value + ":63" });
+
+            game = LoadedGame();
+            try
+            {
+                game.Save();
+                Assert.Equal(new[] { "7:2:" + Ids.Products.Water.Value + ":63" }, File.ReadAllLines(file));
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void An_excavator_hq_recalls_no_idle_excavator_of_a_type_capped_at_zero()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                Storage hq = Build<Storage>(game, ExcavatorParkingData.ExcavatorParkingId, 50, 50);
+                Control<Slider>(game, hq, "Excavator Types").Value(0f);
+                Excavator ex = Build<Excavator>(game, HugeExcavatorData.HugeExcavatorId, 10, 10);
+                Tile2f start = ex.Position2f;
+                game.Step(400);
+                Assert.Equal(start, ex.Position2f);
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void An_excavator_parking_after_the_service_is_set_gets_the_maintenance_reduction()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                Storage hq = Build<Storage>(game, ExcavatorParkingData.ExcavatorParkingId, 50, 50);
+                Control<Slider>(game, hq, "Serviced Garage").Value(30f);
+                Excavator ex = Build<Excavator>(game, HugeExcavatorData.HugeExcavatorId, 10, 10);
+                game.Step(400);
+                Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(hq.Id.Value));
+                Assert.Equal(Percent.FromPercentVal(70), ex.Maintenance.DynamicExtraMultiplier);
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void A_truck_sent_out_by_a_lowered_cap_loses_the_garage_maintenance_reduction()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                Storage hq = Build<Storage>(game, ParkingHouseData.ParkingHQId, 50, 50);
+                Control<Slider>(game, hq, "Serviced Garage").Value(15f);
+                Truck truck = Build<Truck>(game, HeavyHaulerData.HeavyHaulerId, 10, 10);
+                game.Step(400);
+                Assert.Equal(1, ParkingHQManager.GetParkedCount(hq.Id.Value));
+                Assert.Equal(Percent.FromPercentVal(85), truck.Maintenance.DynamicExtraMultiplier);
+
+                Control<Slider>(game, hq, "Parking").Value(0f);
+                Assert.Equal(0, ParkingHQManager.GetParkedCount(hq.Id.Value));
+                Assert.Equal(Percent.Hundred, truck.Maintenance.DynamicExtraMultiplier);
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void The_shape_to_transport_map_patch_leaves_other_maps_throwing_on_a_duplicate_key()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                var map = new Dict<string, string>();
+                map.Add("a", "1");
+                Assert.Throws<ArgumentException>(() => map.Add("a", "2"));
+            }
+            finally { game.Terminate(); }
+        }
+    }
+}
