@@ -1,7 +1,11 @@
+using System;
 using HarmonyLib;
 using Mafi;
+using Mafi.Core;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Zippers;
 using Mafi.Core.Mods;
+using Mafi.Core.Ports.Io;
 using Mafi.Core.Research;
 
 namespace GameplayPP
@@ -27,10 +31,32 @@ namespace GameplayPP
                 new Vector2i(116, -11), PipeSorterData.PipeSorterResearchId, GasLiquidSorterId);
         }
 
+        /// <summary>Routes what the sorter receives; its icon comes from BuildingIconPatch.</summary>
+        public static void ApplyPatches(Harmony harmony) =>
+            PipeSorterData.PatchZipperReceive(harmony, typeof(GasLiquidSorterData), nameof(ReceivePrefix));
+
         /// <summary>
-        /// Called with the mod's other patches. Nothing in the mod names a method this sorter
-        /// patches, so it patches none; its icon comes from BuildingIconPatch.
+        /// Gases leave the Gas/Liquid Sorter through X and liquids through Y. A fluid whose proto
+        /// type names say neither is not taken. Other zippers are left to vanilla.
         /// </summary>
-        public static void ApplyPatches(Harmony harmony) { }
+        static bool ReceivePrefix(object __instance, ProductQuantity pq, ref Quantity __result)
+        {
+            Zipper sorter = __instance as Zipper;
+            if (sorter == null || sorter.Prototype.Id.Value != GasLiquidSorterId.Value) return true;
+            __result = pq.Quantity;
+            char outputName = '\0';
+            // Read from the proto's type names, as BridgePortHostData.IsFluid reads them.
+            for (Type t = pq.Product.GetType(); t != null && outputName == '\0'; t = t.BaseType)
+            {
+                if (t.Name.Contains("Gas")) outputName = 'X';
+                else if (t.Name.Contains("Liquid")) outputName = 'Y';
+            }
+            foreach (IoPort port in sorter.Ports)
+            {
+                if (port.Name == outputName && port.IsConnectedAsOutput)
+                    __result = new IoPortData(port).SendAsMuchAs(pq);
+            }
+            return false;
+        }
     }
 }

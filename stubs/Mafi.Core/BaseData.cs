@@ -20,9 +20,10 @@ namespace Mafi.Base
                 db.Add(new CountableProductProto(id, Proto.CreateStr(id, id.Value)));
             foreach (ProductProto.ID id in new[] { Ids.Products.Coal, Ids.Products.Woodchips, Ids.Products.Biomass })
                 db.Add(new LooseProductProto(id, Proto.CreateStr(id, id.Value)));
-            foreach (ProductProto.ID id in new[] { Ids.Products.Water, Ids.Products.SteamDepleted, Ids.Products.Diesel, Ids.Products.Hydrogen,
-                Ids.Products.HeavyOil, Ids.Products.Exhaust })
-                db.Add(new FluidProductProto(id, Proto.CreateStr(id, id.Value)));
+            foreach (ProductProto.ID id in new[] { Ids.Products.Water, Ids.Products.Diesel, Ids.Products.HeavyOil })
+                db.Add(new LiquidProductProto(id, Proto.CreateStr(id, id.Value)));
+            foreach (ProductProto.ID id in new[] { Ids.Products.SteamDepleted, Ids.Products.Hydrogen, Ids.Products.Exhaust })
+                db.Add(new GasProductProto(id, Proto.CreateStr(id, id.Value)));
 
             db.Add(new IoPortShapeProto(Ids.IoPortShapes.Pipe, Proto.CreateStr(Ids.IoPortShapes.Pipe, "Pipe"), '@', FluidProductProto.ProductType));
             db.Add(new IoPortShapeProto(Ids.IoPortShapes.LooseMaterialConveyor, Proto.CreateStr(Ids.IoPortShapes.LooseMaterialConveyor, "Conveyor"), '~', LooseProductProto.ProductType));

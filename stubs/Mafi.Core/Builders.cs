@@ -93,7 +93,16 @@ namespace Mafi.Core.Products
         /// <summary>Whether the product may be kept in storages.</summary>
         public bool IsStorable = true;
         public int Radioactivity { get; set; }
-        public ProductType Type => new ProductType(GetType());
+        /// <summary>The product's kind: its class right under ProductProto (a gas or a liquid is a fluid).</summary>
+        public ProductType Type
+        {
+            get
+            {
+                System.Type kind = GetType();
+                while (kind != typeof(ProductProto) && kind.BaseType != typeof(ProductProto)) kind = kind.BaseType;
+                return new ProductType(kind);
+            }
+        }
     }
 
     public partial class CountableProductProto : ProductProto

@@ -10,6 +10,8 @@ using Mafi.Collections;
 using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
+using Mafi.Core.Factory.Transports;
+using Mafi.Core.Factory.Zippers;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
@@ -65,6 +67,62 @@ namespace GameplayPP.Tests
         private static Quantity Offer(Storage storage, char port, ProductProto product, int quantity) =>
             ((IEntityWithPorts)storage).ReceiveAsMuchAsFromPort(product.WithQuantity(quantity), storage.Ports.Single(p => p.Name == port).Data);
 
+        private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product = default, int quantity = 0)
+        {
+            Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, x, y);
+            if (quantity > 0) tank.StoreAsMuchAs(Product(game, product).WithQuantity(quantity));
+            return tank;
+        }
+
+        private static void Pipe(StandInGame game, Proto.ID id, int fromX, int fromY, int toX, int toY) =>
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(id), new Tile2i(fromX, fromY), new Tile2i(toX, toY));
+
+        /// <summary>
+        /// Tanks of the two fluids feed a 4-way balancer whose third port leads a Mixed Fluid Pipe into
+        /// the sorter; pipes from its X and Y lead into empty tanks, which are returned.
+        /// </summary>
+        private static (Storage X, Storage Y) SortFromMixedPipe(StandInGame game, Proto.ID sorter, ProductProto.ID first, ProductProto.ID second)
+        {
+            Tank(game, 0, 0, first, 30);
+            Tank(game, 0, 10, second, 30);
+            Build<Zipper>(game, PipeBalancerData.PipeBalancer4WayId, 10, 0);
+            Pipe(game, Ids.Transports.PipeT4, 2, 0, 8, 0);
+            Pipe(game, Ids.Transports.PipeT4, 2, 10, 10, 2);
+            Pipe(game, MixedFluidPipeData.MixedFluidPipeId, 12, 0, 18, 0);
+            Build<Zipper>(game, sorter, 20, 0);
+            Pipe(game, Ids.Transports.PipeT4, 22, 0, 28, 0);
+            Pipe(game, Ids.Transports.PipeT4, 22, -1, 28, -10);
+            (Storage X, Storage Y) outputs = (Tank(game, 30, 0), Tank(game, 30, -10));
+            game.Step(120);
+            return outputs;
+        }
+
+        [Fact]
+        public void Pipe_sorter_sends_the_two_fluids_of_a_mixed_pipe_out_on_two_pipes()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                (Storage x, Storage y) = SortFromMixedPipe(game, PipeSorterData.PipeSorterId, Ids.Products.Water, Ids.Products.HeavyOil);
+                Assert.Equal(new[] { Ids.Products.HeavyOil, Ids.Products.Water }, new[] { x.StoredProduct.Value.Id, y.StoredProduct.Value.Id }.OrderBy(id => id.Value));
+                Assert.Equal((30, 30), (x.CurrentQuantity.Value, y.CurrentQuantity.Value));
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void Gas_liquid_sorter_sends_gases_out_of_x_and_liquids_out_of_y()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                (Storage x, Storage y) = SortFromMixedPipe(game, GasLiquidSorterData.GasLiquidSorterId, Ids.Products.Water, Ids.Products.SteamDepleted);
+                Assert.Equal((Ids.Products.SteamDepleted, 30), (x.StoredProduct.Value.Id, x.CurrentQuantity.Value));
+                Assert.Equal((Ids.Products.Water, 30), (y.StoredProduct.Value.Id, y.CurrentQuantity.Value));
+            }
+            finally { game.Terminate(); }
+        }
+
         [Fact]
         public void Warehouse_slot_gives_back_what_its_transport_limit_or_room_leaves_of_a_port_offer()
         {
@@ -109,9 +167,9 @@ namespace GameplayPP.Tests
             try
             {
                 Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 0, 0);
-                Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, 20, 0);
+                Storage tank = Tank(game, 20, 0, Ids.Products.Water, 120);
                 ProductProto water = Product(game, Ids.Products.Water);
-                tank.StoreAsMuchAs(water.WithQuantity(120));
+                // The tank's output joined straight to the host's fluid input: the tank asks the host first whether it could take any.
                 tank.Ports.Single(p => p.Name == 'B').ConnectTo(host.Ports.Single(p => p.Name == 'C'));
                 game.Step(1);
                 Assert.Equal((water, 120), (BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Product, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Quantity.Value ?? 0));

@@ -20,6 +20,7 @@ namespace Mafi.Core.Factory.Zippers
 
 namespace Mafi.Core.Factory.Zippers
 {
+    using System.Runtime.CompilerServices;
     using Mafi.Collections.ImmutableCollections;
     using Mafi.Core.Ports;
     using Mafi.Core.Ports.Io;
@@ -37,6 +38,7 @@ namespace Mafi.Core.Factory.Zippers
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
 
         /// <summary>Offers the product to the other connected ports, starting after the last one used; returns what none took.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort)
         {
             Quantity left = pq.Quantity;
