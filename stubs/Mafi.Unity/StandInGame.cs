@@ -4,11 +4,14 @@ using System.Collections.Generic;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core;
+using Mafi.Core.Buildings.Mine;
 using Mafi.Core.Buildings.Settlements;
+using Mafi.Core.Buildings.Shipyard;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Lifts;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
@@ -75,7 +78,7 @@ namespace StandIn
             SaveManager = new SaveManager(gameName);
             UiRoot = new UiRoot();
             InspectorsManager = new InspectorsManager(UiRoot);
-            m_entityContext = new EntityContext(ProtosDb);
+            m_entityContext = new EntityContext(ProtosDb, EntitiesManager);
             m_assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
             m_storageMbFactory = new StorageMbFactory(m_assetsDb);
@@ -128,6 +131,7 @@ namespace StandIn
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -136,12 +140,13 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out, depots build vehicles.</summary>
+        /// <summary>The entities' own work in a step: vehicles run their jobs, belts and pipes move their products, storages send theirs out, machines run their recipes, depots build vehicles.</summary>
         private void EntitiesSimUpdate()
         {
             VehiclesManager.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
             foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
+            foreach (Machine machine in EntitiesManager.GetAllEntitiesOfType<Machine>()) machine.SimUpdate();
             BuildDepotVehicles();
         }
 
@@ -183,11 +188,14 @@ namespace StandIn
             Entity entity = proto switch
             {
                 StorageProto p => new Storage(default, p, tile, m_entityContext),
-                MachineProto p => new Machine(default, p),
+                MachineProto p => new Machine(default, p, tile),
                 ZipperProto p => new Zipper(default, p, tile),
-                VehicleDepotProto p => new VehicleDepot(default, p),
+                LiftProto p => new Lift(default, p, tile),
+                MineTowerProto p => new MineTower(default, p),
+                ShipyardProto p => new Shipyard(default, p),
+                VehicleDepotProto p => new VehicleDepot(default, p, tile),
                 TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
-                ExcavatorProto p => new Excavator(default, p),
+                ExcavatorProto p => new Excavator(default, p, p.FuelTank.ValueOrNull),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
             if (entity is StaticEntity se)
@@ -227,11 +235,14 @@ namespace StandIn
 
         public void Save() => SaveManager.Save();
 
-        /// <summary>The end of the game session: Terminate, then each mod is disposed.</summary>
+        /// <summary>The end of the game session: Terminate, then each mod is disposed and the views are destroyed.</summary>
         public void Terminate()
         {
             GameLoopEvents.InvokeTerminate();
             foreach (IMod mod in m_mods) (mod as IDisposable)?.Dispose();
+            // The session's scene goes with it: the entities' views are destroyed.
+            foreach (EntityMb view in m_views.Values) UnityEngine.Object.Destroy(view.gameObject);
+            m_views.Clear();
         }
     }
 }

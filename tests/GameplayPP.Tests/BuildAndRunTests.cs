@@ -3,28 +3,46 @@ using System.IO;
 using CargoHelicopter;
 using Mafi;
 using Mafi.Base;
+using Mafi.Core.Buildings.Cargo.Ships;
+using Mafi.Core.Buildings.Mine;
 using Mafi.Core.Buildings.Storages;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Lifts;
+using Mafi.Core.Factory.Machines;
+using Mafi.Core.Ports;
+using Mafi.Core.Ports.Io;
+using Mafi.Core.Vehicles;
+using System.Linq;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
+using Mafi.Core;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Unity.Ui.Library.Inspectors;
+using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
 
 namespace GameplayPP.Tests
 {
     /// <summary>The player builds what the mod adds, joins it to other buildings, and lets the game run.</summary>
-    public class BuildAndRunTests
+    public class BuildAndRunTests : IDisposable
     {
-        private static StandInGame LoadedGame()
+        private StandInGame m_game;
+
+        /// <summary>Each game ends as the player leaves it, so the mod's patches go with it.</summary>
+        public void Dispose() => m_game?.Terminate();
+
+        private StandInGame LoadedGame()
         {
             string root = Directory.CreateTempSubdirectory("gpp-build-").FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
             var game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName);
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
                 new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
-            return game;
+            return m_game = game;
         }
 
         private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product, int quantity)
@@ -32,6 +50,36 @@ namespace GameplayPP.Tests
             Storage tank = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2), new Tile2i(x, y));
             if (quantity > 0) tank.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(product).WithQuantity(quantity));
             return tank;
+        }
+
+        private static IoPort Port(IEntityWithPorts entity, char name) => entity.Ports.Single(p => p.Name == name);
+
+        /// <summary>The player lays a pipe (or another transport) from the tile in front of one port to the tile in front of the other.</summary>
+        private static Transport Pipe(StandInGame game, IoPort from, IoPort to, string transportId = "PipeT4") =>
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID(transportId)), from.ExpectedConnectedPortCoord.Xy, to.ExpectedConnectedPortCoord.Xy);
+
+        [Theory]
+        [InlineData("ParkingHQ", "TruckHeavyHauler")]
+        [InlineData("ExcavatorParking", "ExcavatorHuge")]
+        [InlineData("BradelinHeliportHQ", "CargoHelicopter")]
+        public void Diesel_piped_into_an_hq_reaches_its_fuel_buffer_and_the_tanks_of_its_vehicles(string hqId, string vehicleId)
+        {
+            StandInGame game = LoadedGame();
+            EntityProto hqProto = game.ProtosDb.GetOrThrow<EntityProto>(new Proto.ID(hqId));
+            var hq = (IEntityWithPorts)game.Build<StaticEntity>(hqProto, new Tile2i(100, 100));
+            IoPort fuelPort = Port(hq, 'A');
+            Storage tank = Tank(game, fuelPort.ExpectedConnectedPortCoord.X - 20, fuelPort.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Diesel, 300);
+            Pipe(game, Port(tank, 'B'), fuelPort);
+            Vehicle vehicle = game.Build<Vehicle>(game.ProtosDb.GetOrThrow<EntityProto>(new Proto.ID(vehicleId)), new Tile2i(110, 100));
+
+            for (int i = 0; i < 60; i++)
+            {
+                game.Step(10);
+                game.Frame(1);
+            }
+
+            Assert.True(tank.CurrentQuantity.Value < 300, $"diesel left in the tank: {tank.CurrentQuantity}");
+            Assert.True(vehicle.FuelTank.Value.Quantity.IsPositive, $"{vehicleId}'s tank is empty");
         }
 
         [Fact]
@@ -61,16 +109,97 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             Tank(game, 0, 0, Ids.Products.Water, 40);
             game.Build<Zipper>(game.ProtosDb.GetOrThrow<ZipperProto>(PipeBalancerData.PipeBalancer4WayId), new Tile2i(10, 0));
+            Storage east = Tank(game, 20, 0, Ids.Products.Water, 0);
+            Storage south = Tank(game, 20, -10, Ids.Products.Water, 0);
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(2, 0), new Tile2i(8, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(12, 0), new Tile2i(18, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(10, -2), new Tile2i(18, -10));
-            Storage east = Tank(game, 20, 0, Ids.Products.Water, 0);
-            Storage south = Tank(game, 20, -10, Ids.Products.Water, 0);
 
-            game.Step(200);
+            game.Step(300);
 
             Assert.Equal(40, east.CurrentQuantity.Value + south.CurrentQuantity.Value);
             Assert.InRange(east.CurrentQuantity.Value - south.CurrentQuantity.Value, -1, 1);
+        }
+    
+        [Fact]
+        public void The_steam_heater_burns_coal_with_water_into_depleted_steam_that_a_district_heater_turns_back_into_water()
+        {
+            StandInGame game = LoadedGame();
+            var heater = game.Build<Machine>(game.ProtosDb.GetOrThrow<MachineProto>(SteamHeaterData.SteamHeaterId), new Tile2i(50, 50));
+            var district = game.Build<Machine>(game.ProtosDb.GetOrThrow<MachineProto>(DistrictHeatingData.DistrictHeaterId), new Tile2i(80, 30));
+            Storage water = Tank(game, 40, 60, Ids.Products.Water, 200);
+            Storage coal = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseLooseData.WarehouseLooseId), new Tile2i(20, 20));
+            coal.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Coal).WithQuantity(100));
+            Storage returned = Tank(game, 100, 29, Ids.Products.Water, 0);
+            Pipe(game, Port(water, 'B'), Port(heater, 'W'));
+            Pipe(game, Port(coal, 'B'), Port(heater, 'C'), "LooseMaterialConveyorT3");
+            Pipe(game, Port(heater, 'S'), Port(district, 'S'));
+            Pipe(game, Port(district, 'W'), Port(returned, 'A'));
+
+            game.Step(1600);
+
+            Assert.True(coal.CurrentQuantity.Value < 100 && water.CurrentQuantity.Value < 200);
+            Assert.Equal(Ids.Products.Water, returned.StoredProduct.Value.Id);
+            Assert.Equal(40, returned.CurrentQuantity.Value);
+        }
+    
+        [Fact]
+        public void A_clicked_mine_tower_opens_its_inspector_with_only_the_vehicle_panel_expanded()
+        {
+            StandInGame game = LoadedGame();
+            MineTower tower = game.Build<MineTower>(game.ProtosDb.GetOrThrow<MineTowerProto>(new Proto.ID("MineTower")), new Tile2i(10, 10));
+
+            Assert.True(game.Inspect(tower));
+
+            var inspector = (MineTowerInspector)game.InspectorsManager.ActiveInspector.Value;
+            Assert.Equal(new[] { true, false, true }, inspector.Children.OfType<PanelWithHeader>().Select(p => p.IsCollapsed));
+        }
+
+        [Fact]
+        public void The_cargo_ship_offers_synthetic_diesel_and_takes_it_in_place_of_diesel()
+        {
+            StandInGame game = LoadedGame();
+
+            CargoShipProto ship = game.ProtosDb.All<CargoShipProto>().Single();
+            Assert.Equal(new[] { "Diesel", "SyntheticDiesel" }, ship.AvailableFuels.Select(f => f.FuelProto.Id.Value));
+            Assert.Contains(ship.AvailableFuels[0].AcceptedProducts, p => p.Id.Value == "SyntheticDiesel");
+        }
+    
+        [Fact]
+        public void Molten_iron_goes_up_a_molten_lift_along_a_raised_channel_and_down_into_molten_storage()
+        {
+            StandInGame game = LoadedGame();
+            StorageProto moltenStorage = game.ProtosDb.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
+            Storage source = game.Build<Storage>(moltenStorage, new Tile2i(0, 0));
+            Assert.Equal(0, source.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten")).WithQuantity(30)).Value);
+            Proto.ID shape = Ids.IoPortShapes.MoltenMetalChannel;
+            Lift up = game.Build<Lift>(game.ProtosDb.GetOrThrow<LiftProto>(IdsCore.Transports.GetLiftIdFor(shape, 2)), new Tile2i(10, 1));
+            Lift down = game.Build<Lift>(game.ProtosDb.GetOrThrow<LiftProto>(IdsCore.Transports.GetLiftIdFor(shape, -2)), new Tile2i(30, 1));
+            Storage target = game.Build<Storage>(moltenStorage, new Tile2i(20, -10));
+            Pipe(game, Port(source, 'X'), Port(up, 'A'), "MoltenMetalChannel");
+            Transport raised = Pipe(game, Port(up, 'X'), Port(down, 'X'), "MoltenMetalChannel");
+            Pipe(game, Port(down, 'A'), Port(target, 'A'), "MoltenMetalChannel");
+
+            game.Step(200);
+
+            Assert.Equal(3, raised.Trajectory.Waypoints[5].Z.ToIntRounded());
+            Assert.Equal(("IronMolten", 30), (target.StoredProduct.Value.Id.Value, target.CurrentQuantity.Value));
+        }
+    
+        [Fact]
+        public void A_bridge_port_host_takes_piped_water_at_c_into_its_fluid_slot()
+        {
+            StandInGame game = LoadedGame();
+            Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(50, 50));
+            IoPort c = Port(host, 'C');
+            Storage tank = Tank(game, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Water, 60);
+            Pipe(game, Port(tank, 'B'), c);
+
+            game.Step(300);
+
+            Assert.Equal(0, tank.CurrentQuantity.Value);
+            BridgePortHostData.SecondaryBuffer slot = BridgePortHostData.GetExtraBuffer(host.Id.Value, 0);
+            Assert.Equal((Ids.Products.Water, 60), (slot.Product.Id, slot.Quantity.Value));
         }
     }
 }

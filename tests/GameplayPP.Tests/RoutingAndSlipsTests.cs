@@ -90,9 +90,9 @@ namespace GameplayPP.Tests
             Pipe(game, Ids.Transports.PipeT4, 2, 10, 10, 2);
             Pipe(game, MixedFluidPipeData.MixedFluidPipeId, 12, 0, 18, 0);
             Build<Zipper>(game, sorter, 20, 0);
+            (Storage X, Storage Y) outputs = (Tank(game, 30, 0), Tank(game, 30, -10));
             Pipe(game, Ids.Transports.PipeT4, 22, 0, 28, 0);
             Pipe(game, Ids.Transports.PipeT4, 22, -1, 28, -10);
-            (Storage X, Storage Y) outputs = (Tank(game, 30, 0), Tank(game, 30, -10));
             game.Step(120);
             return outputs;
         }
@@ -176,8 +176,6 @@ namespace GameplayPP.Tests
 
                 Assert.True(Control<SingleProductPickerUi>(game, host, "Fluid input (C)").Select(water));
                 Assert.Equal(120, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
-                // Its view and port markers go with it, out of the way of the other tests' frames.
-                game.Remove(host);
             }
             finally { game.Terminate(); }
         }
