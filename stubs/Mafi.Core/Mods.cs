@@ -41,7 +41,7 @@ namespace Mafi.Core.Mods
 
     /// <summary>
     /// The mod's settings: config.json in the mod folder declares each key with its "default";
-    /// a "value" beside it, when present, is the player's setting.
+    /// the player's own values, which the game keeps apart (<see cref="PlayerModSettings"/>), override them.
     /// </summary>
     public partial class ModJsonConfig
     {
@@ -52,16 +52,17 @@ namespace Mafi.Core.Mods
         {
             ModId = mod.Manifest.Id;
             string path = Path.Combine(mod.Manifest.RootDirectoryPath, "config.json");
-            if (!File.Exists(path)) return;
-            using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
-            foreach (JsonProperty p in doc.RootElement.EnumerateObject())
+            if (File.Exists(path))
             {
-                if (p.Value.ValueKind != JsonValueKind.Object) continue;
-                JsonElement v;
-                if (!p.Value.TryGetProperty("value", out v) && !p.Value.TryGetProperty("default", out v)) continue;
-                m_parameters[p.Name] = v.ValueKind == JsonValueKind.Number ? v.GetDouble() : (object)v.ToString();
+                using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
+                foreach (JsonProperty p in doc.RootElement.EnumerateObject())
+                    if (p.Value.ValueKind == JsonValueKind.Object && p.Value.TryGetProperty("default", out JsonElement v)) m_parameters[p.Name] = ValueOf(v);
             }
+            foreach (var kv in PlayerModSettings.Read(ModId)) m_parameters[kv.Key] = kv.Value;
         }
+
+        /// <summary>A setting as kept: a number as a double, anything else as its text.</summary>
+        internal static object ValueOf(JsonElement v) => v.ValueKind == JsonValueKind.Number ? v.GetDouble() : (object)v.ToString();
 
         public int GetInt(string key, int defaultValue)
         {
@@ -140,8 +141,11 @@ namespace Mafi
         private readonly Dictionary<Type, object> m_instances;
         private readonly Dictionary<Type, Type> m_types = new Dictionary<Type, Type>();
 
+        private readonly List<DependencyResolverBuilder.Registration> m_registrations;
+
         internal DependencyResolver(DependencyResolverBuilder builder)
         {
+            m_registrations = builder.Registrations.ToList();
             m_instances = new Dictionary<Type, object>(builder.Instances);
             m_instances[typeof(DependencyResolver)] = this;
             foreach (var r in builder.Registrations)
@@ -160,12 +164,19 @@ namespace Mafi
         {
             if (m_instances.TryGetValue(type, out object inst)) return inst;
             if (!m_types.TryGetValue(type, out Type impl)) return Option<object>.None;
-            if (m_instances.TryGetValue(impl, out inst)) { m_instances[type] = inst; return inst; }
+            object created = GetOrCreate(impl);
+            m_instances[type] = created;
+            return created;
+        }
+
+        /// <summary>The one instance of a registered type, built on first use with its constructor's dependencies.</summary>
+        private object GetOrCreate(Type impl)
+        {
+            if (m_instances.TryGetValue(impl, out object inst)) return inst;
             ConstructorInfo ctor = impl.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                 .OrderByDescending(c => c.GetParameters().Length).First();
             object created = ctor.Invoke(ctor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray());
             m_instances[impl] = created;
-            m_instances[type] = created;
             return created;
         }
 
@@ -174,6 +185,10 @@ namespace Mafi
             Option<object> r = TryResolve(typeof(T));
             return r.HasValue ? (T)r.Value : Option<T>.None;
         }
+
+        /// <summary>Every registered type served as T (each built once), in the order they were registered.</summary>
+        public IEnumerable<T> ResolveAll<T>() =>
+            m_registrations.Where(r => r.As.Contains(typeof(T))).Select(r => (T)GetOrCreate(r.Type)).Distinct().ToList();
 
     }
 }

@@ -20,6 +20,7 @@ using Mafi.Core.Game;
 using Mafi.Core.GameLoop;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding.Goals;
+using Mafi.Core.Roads;
 using Mafi.Core.Population;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -72,7 +73,8 @@ namespace StandIn
             Registrator = new ProtoRegistrator(ProtosDb);
             Registrator.RegisterData<BaseData>();
             EntitiesManager = new EntitiesManager();
-            VehiclesManager = new VehiclesManager(EntitiesManager);
+            Roads = new RoadsManager(MAP_CHUNKS);
+            VehiclesManager = new VehiclesManager(EntitiesManager, Roads);
             SimLoopEvents = new SimLoopEvents();
             GameLoopEvents = new GameLoopEvents();
             SaveManager = new SaveManager(gameName);
@@ -86,7 +88,7 @@ namespace StandIn
             m_zipperMbFactory = new ZipperMbFactory(modelFactory);
             var settlements = new SettlementsManager();
             foreach (object service in new object[] {
-                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
+                ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, Roads, Roads.Pathability, new VehicleBuffersRegistry(), SimLoopEvents, GameLoopEvents,
                 SaveManager, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), new CargoDeliveryJob.Factory(),
                 settlements, new WorkersManager(settlements), m_assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
@@ -112,7 +114,8 @@ namespace StandIn
 
         /// <summary>
         /// The game's loading sequence, each phase for every mod in order: prototypes twice (the
-        /// game validates), dependencies, early init, init.
+        /// game validates), dependencies, early init, init. A game made with a save rebuilds its world
+        /// before init, then makes the loaded entities' views and runs the game's after-load steps.
         /// </summary>
         public void Load(params IMod[] mods)
         {
@@ -124,14 +127,18 @@ namespace StandIn
             validation.RegisterData<BaseData>();
             foreach (IMod mod in mods) mod.RegisterPrototypes(validation);
             foreach (IMod mod in mods) mod.RegisterPrototypes(Registrator);
-            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, false);
+            foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, m_save != null);
             Resolver = m_builder.Build();
             foreach (IMod mod in mods) mod.EarlyInit(Resolver);
-            foreach (IMod mod in mods) mod.Initialize(Resolver, false);
+            List<Entity> loaded = MakeWorld();
+            foreach (IMod mod in mods) mod.Initialize(Resolver, m_save != null);
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
+            foreach (Entity entity in loaded) MakeView(entity);
+            if (m_save != null) m_connectivity.OnGameLoaded();
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -173,29 +180,43 @@ namespace StandIn
                 var position = new Vector3(vehicle.Position2f.X.ToFloat(), 0f, vehicle.Position2f.Y.ToFloat());
                 float moved = m_syncedPositions.TryGetValue(entity, out Vector3 last) ? (position - last).magnitude : 0f;
                 m_syncedPositions[entity] = position;
-                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, false);
+                ground.SyncUpdate(new DynamicEntitySyncPose { Position = position, SpeedTpt = moved }, vehicle.IsOnRoad);
             }
         }
 
         /// <summary>
-        /// What the game does when the player builds: the entity is made from its proto at the tile
-        /// (a vehicle comes out there), constructed, added to the world (EntityAdded), and its view is
+        /// What the game does when the player builds: the placement validators are asked (a refusal throws
+        /// with its message), the entity is made from its proto at the tile (a vehicle comes out there),
+        /// constructed, added to the world (EntityAdded; a road piece joins the roads), and its view is
         /// made by its factory and initialized with it.
         /// </summary>
         public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
         {
+            CheckPlacement(proto, at);
+            Entity entity = Create(proto, at, default);
+            EntitiesManager.AddEntity(entity);
+            if (entity is RoadEntity road) Roads.Add(road);
+            if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
+            MakeView(entity);
+            return (T)entity;
+        }
+
+        /// <summary>Makes the entity from its proto at the tile with the id (default: a new one); a vehicle comes out there.</summary>
+        private Entity Create(EntityProto proto, Tile2i at, EntityId id)
+        {
             var tile = new Tile3i(at.X, at.Y, 0);
             Entity entity = proto switch
             {
-                StorageProto p => new Storage(default, p, tile, m_entityContext),
-                MachineProto p => new Machine(default, p, tile),
-                ZipperProto p => new Zipper(default, p, tile),
-                LiftProto p => new Lift(default, p, tile),
-                MineTowerProto p => new MineTower(default, p),
-                ShipyardProto p => new Shipyard(default, p),
-                VehicleDepotProto p => new VehicleDepot(default, p, tile),
-                TruckProto p => new Truck(default, p, p.CapacityBase, p.FuelTank.ValueOrNull),
-                ExcavatorProto p => new Excavator(default, p, p.FuelTank.ValueOrNull),
+                StorageProto p => new Storage(id, p, tile, m_entityContext),
+                MachineProto p => new Machine(id, p, tile),
+                ZipperProto p => new Zipper(id, p, tile),
+                LiftProto p => new Lift(id, p, tile),
+                MineTowerProto p => new MineTower(id, p),
+                ShipyardProto p => new Shipyard(id, p),
+                VehicleDepotProto p => new VehicleDepot(id, p, tile),
+                TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
+                ExcavatorProto p => new Excavator(id, p, p.FuelTank.ValueOrNull),
+                RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(id, b, tile) : new RoadEntity(id, p, tile),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };
             if (entity is StaticEntity se)
@@ -204,8 +225,12 @@ namespace StandIn
                 se.IsConstructed = true;
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
-            EntitiesManager.AddEntity(entity);
-            if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
+            return entity;
+        }
+
+        /// <summary>The entity's view: made by its factory and initialized with it.</summary>
+        private void MakeView(Entity entity)
+        {
             EntityMb view = entity switch
             {
                 Storage s => m_storageMbFactory.Create(s),
@@ -213,6 +238,7 @@ namespace StandIn
                 Zipper z => m_zipperMbFactory.Create(z),
                 Truck t => m_truckMbFactory.Create(t),
                 Excavator x => m_excavatorMbFactory.Create(x),
+                RoadEntity r => CreateRoadView(r),
                 _ => null,
             };
             if (view != null)
@@ -220,7 +246,6 @@ namespace StandIn
                 view.Initialize(entity);
                 m_views[entity] = view;
             }
-            return (T)entity;
         }
 
         /// <summary>Demolishes the entity: it leaves the world (EntityRemoved) and its view is destroyed.</summary>
@@ -233,16 +258,12 @@ namespace StandIn
         /// <summary>The player clicks the entity: the inspector registered for it opens; false when none is.</summary>
         public bool Inspect(IEntity entity) => InspectorsManager.Inspect(entity);
 
-        public void Save() => SaveManager.Save();
-
-        /// <summary>The end of the game session: Terminate, then each mod is disposed and the views are destroyed.</summary>
+        /// <summary>The end of the game session: Terminate, then each mod is disposed and the world's views go.</summary>
         public void Terminate()
         {
             GameLoopEvents.InvokeTerminate();
             foreach (IMod mod in m_mods) (mod as IDisposable)?.Dispose();
-            // The session's scene goes with it: the entities' views are destroyed.
             foreach (EntityMb view in m_views.Values) UnityEngine.Object.Destroy(view.gameObject);
-            m_views.Clear();
         }
     }
 }

@@ -20,6 +20,7 @@ using Mafi.Core;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Core.Roads;
 using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
@@ -190,6 +191,7 @@ namespace GameplayPP.Tests
         public void A_bridge_port_host_takes_piped_water_at_c_into_its_fluid_slot()
         {
             StandInGame game = LoadedGame();
+            game.Build<BridgeRoadEntity>(game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID("BridgeTrussEntrance")), new Tile2i(53, 50));
             Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(50, 50));
             IoPort c = Port(host, 'C');
             Storage tank = Tank(game, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Water, 60);

@@ -14,6 +14,7 @@ using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports;
+using Mafi.Core.Roads;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -166,6 +167,8 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             try
             {
+                // A host is built beside a bridge's entrance.
+                Build<BridgeRoadEntity>(game, new Proto.ID("BridgeTrussEntrance"), 3, 0);
                 Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 0, 0);
                 Storage tank = Tank(game, 20, 0, Ids.Products.Water, 120);
                 ProductProto water = Product(game, Ids.Products.Water);
