@@ -20,9 +20,10 @@ namespace Mafi.Base
                 db.Add(new CountableProductProto(id, Proto.CreateStr(id, id.Value)));
             foreach (ProductProto.ID id in new[] { Ids.Products.Coal, Ids.Products.Woodchips, Ids.Products.Biomass })
                 db.Add(new LooseProductProto(id, Proto.CreateStr(id, id.Value)));
-            foreach (ProductProto.ID id in new[] { Ids.Products.Water, Ids.Products.SteamDepleted, Ids.Products.Diesel, Ids.Products.Hydrogen,
-                Ids.Products.HeavyOil, Ids.Products.Exhaust })
-                db.Add(new FluidProductProto(id, Proto.CreateStr(id, id.Value)));
+            foreach (ProductProto.ID id in new[] { Ids.Products.Water, Ids.Products.Diesel, Ids.Products.HeavyOil })
+                db.Add(new LiquidProductProto(id, Proto.CreateStr(id, id.Value)));
+            foreach (ProductProto.ID id in new[] { Ids.Products.SteamDepleted, Ids.Products.Hydrogen, Ids.Products.Exhaust })
+                db.Add(new GasProductProto(id, Proto.CreateStr(id, id.Value)));
 
             db.Add(new IoPortShapeProto(Ids.IoPortShapes.Pipe, Proto.CreateStr(Ids.IoPortShapes.Pipe, "Pipe"), '@', FluidProductProto.ProductType));
             db.Add(new IoPortShapeProto(Ids.IoPortShapes.LooseMaterialConveyor, Proto.CreateStr(Ids.IoPortShapes.LooseMaterialConveyor, "Conveyor"), '~', LooseProductProto.ProductType));
@@ -51,18 +52,26 @@ namespace Mafi.Base
                 .SetCost(Costs.Build.CP(60))
                 .SetLayout("[2][2][2][2]", "[2]_1__1_[2]", "[2]_1__1_[2]", "[2][2][2][2]")
                 .SetPrefabPath("Assets/Base/Buildings/VehicleDepots/VehicleDepot.prefab")
+                .SetSpawnTiles(new RelTile2f(0, 0), new RelTile2f(4, 0))
+                .SetDespawnTiles(new RelTile2f(4, -1), new RelTile2f(0, -1))
                 .BuildAndAdd();
             registrator.VehicleDepotProtoBuilder.Start("Vehicles depot 3", Ids.Buildings.VehiclesDepotT3)
                 .SetCost(Costs.Build.CP3(60))
                 .SetLayout("[3][3][3][3][3]", "[3]_1__1__1_[3]", "[3]_1__1__1_[3]", "[3][3][3][3][3]")
                 .SetPrefabPath("Assets/Base/Buildings/VehicleDepots/VehicleDepotT3.prefab")
+                .SetSpawnTiles(new RelTile2f(0, 0), new RelTile2f(5, 0))
+                .SetDespawnTiles(new RelTile2f(5, -1), new RelTile2f(0, -1))
                 .BuildAndAdd();
             RegisterTransports(registrator);
+            RegisterBuildContent(registrator);
             RegisterRoads(registrator);
         }
 
         /// <summary>The base game's transports (stubs/Mafi.Core/fluids/BaseTransports.cs).</summary>
         partial void RegisterTransports(ProtoRegistrator registrator);
+
+        /// <summary>What the built entities' jobs name (stubs/Mafi.Core/build/BuildContent.cs).</summary>
+        partial void RegisterBuildContent(ProtoRegistrator registrator);
 
         /// <summary>The base game's roads and bridges (stubs/Mafi.Core/roads/BaseRoads.cs).</summary>
         partial void RegisterRoads(ProtoRegistrator registrator);

@@ -4,12 +4,15 @@ using System.Collections.Generic;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core;
+using Mafi.Core.Buildings.Mine;
 using Mafi.Core.Buildings.Settlements;
+using Mafi.Core.Buildings.Shipyard;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Factory.ElectricPower;
+using Mafi.Core.Factory.Lifts;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
@@ -81,7 +84,7 @@ namespace StandIn
             SaveManager = new SaveManager(gameName);
             UiRoot = new UiRoot();
             InspectorsManager = new InspectorsManager(UiRoot);
-            m_entityContext = new EntityContext(ProtosDb) { ElectricityConsumerFactory = m_electricity };
+            m_entityContext = new EntityContext(ProtosDb, EntitiesManager) { ElectricityConsumerFactory = m_electricity };
             m_assetsDb = new AssetsDb(modFolder);
             var modelFactory = new LayoutEntityModelFactory();
             m_storageMbFactory = new StorageMbFactory(m_assetsDb);
@@ -136,6 +139,7 @@ namespace StandIn
             // The game's UI, and with it the inspectors, is made once the mods are in, so their patches on it apply.
             InspectorsManager.RegisterInspector(typeof(Storage), new StorageInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
             foreach (Entity entity in loaded) MakeView(entity);
             if (m_save != null) m_connectivity.OnGameLoaded();
@@ -147,13 +151,14 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles get and run their jobs, consumers draw power, belts and pipes move their products, storages send theirs out, depots build vehicles.</summary>
+        /// <summary>The entities' own work in a step: vehicles get and run their jobs, consumers draw power, belts and pipes move their products, storages send theirs out, machines run their recipes, depots build vehicles.</summary>
         private void EntitiesSimUpdate()
         {
             VehiclesSimUpdate();
             m_electricity.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();
             foreach (StorageBase storage in EntitiesManager.GetAllEntitiesOfType<StorageBase>()) storage.SimUpdate();
+            foreach (Machine machine in EntitiesManager.GetAllEntitiesOfType<Machine>()) machine.SimUpdate();
             BuildDepotVehicles();
         }
 
@@ -208,11 +213,14 @@ namespace StandIn
             Entity entity = proto switch
             {
                 StorageProto p => new Storage(id, p, tile, m_entityContext),
-                MachineProto p => new Machine(id, p),
+                MachineProto p => new Machine(id, p, tile),
                 ZipperProto p => new Zipper(id, p, tile),
+                LiftProto p => new Lift(id, p, tile),
+                MineTowerProto p => new MineTower(id, p),
+                ShipyardProto p => new Shipyard(id, p),
                 VehicleDepotProto p => new VehicleDepot(id, p, tile),
                 TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
-                ExcavatorProto p => new Excavator(id, p),
+                ExcavatorProto p => new Excavator(id, p, p.FuelTank.ValueOrNull),
                 RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(id, b, tile) : new RoadEntity(id, p, tile),
                 _ => throw new NotSupportedException($"The stand-in game cannot build a {proto.GetType().Name}."),
             };

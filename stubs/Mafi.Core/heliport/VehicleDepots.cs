@@ -39,11 +39,17 @@ namespace Mafi.Core.Buildings.VehicleDepots
 
         protected VehicleDepotBase(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
 
+        /// <summary>A depot placed in the world: its layout's ports around the centre tile.</summary>
+        protected VehicleDepotBase(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto)
+        {
+            Ports = PlaceLayout(proto, centerTile, this);
+        }
+
+        public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
+
         public new VehicleDepotProto Prototype => (VehicleDepotProto)base.Prototype;
         public bool IsNotEnabled => !IsEnabled;
         public IReadOnlyList<(Proto Proto, Vehicle Replaced)> BuildQueue => m_buildQueue;
-        /// <summary>The ports of its layout once placed in the world.</summary>
-        public ImmutableArray<IoPort> Ports { get; protected set; } = ImmutableArray<IoPort>.Empty;
         /// <summary>True once the first vehicle of the queue is built.</summary>
         public bool IsCurrentVehicleBuilt { get; private set; }
 
@@ -109,11 +115,6 @@ namespace Mafi.Core.Buildings.VehicleDepots
     public partial class VehicleDepot : VehicleDepotBase
     {
         public VehicleDepot(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
-
-        /// <summary>A depot placed in the world around the centre tile, with its layout's ports.</summary>
-        public VehicleDepot(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto)
-        {
-            Ports = PlaceLayout(proto, centerTile, this);
-        }
+        public VehicleDepot(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto, centerTile) { }
     }
 }
