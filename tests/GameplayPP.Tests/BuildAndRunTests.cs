@@ -205,10 +205,8 @@ namespace GameplayPP.Tests
         public void A_bridge_port_host_takes_piped_water_at_c_into_its_fluid_slot()
         {
             StandInGame game = LoadedGame();
-            // A one-deck bridge, and the host at its west entrance.
-            for (int i = 0; i < 3; i++)
-                game.Build<BridgeRoadEntity>(game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID(i == 1 ? "BridgeTruss" : "BridgeTrussEntrance")), new Tile2i(50 + i, 50));
-            Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(47, 50));
+            game.Build<BridgeRoadEntity>(game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID("BridgeTrussEntrance")), new Tile2i(53, 50));
+            Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(50, 50));
             IoPort c = Port(host, 'C');
             Storage tank = Tank(game, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Water, 60);
             Pipe(game, Port(tank, 'B'), c);
