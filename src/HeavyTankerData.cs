@@ -2,6 +2,7 @@ using Mafi;
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Mods;
+using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
 using Mafi.Core.Vehicles;
@@ -27,7 +28,10 @@ namespace GameplayPP
                 "A tank truck for fluids that carries twice the load of a T2 tanker.",
                 new Vector2i(60, 16),
                 (id, strings, fuel) => new TruckProto(id, strings, new FuelTankProto(fuel, new Quantity(250)), 0.7f.ToFix32(),
-                    "Assets/Base/Vehicles/TankerT2.prefab", new Quantity(160), ImmutableArray<System.Numerics.Vector3>.Empty));
+                    "Assets/Base/Vehicles/TankerT2.prefab", new Quantity(160), ImmutableArray<System.Numerics.Vector3>.Empty,
+                    // A tank: it carries fluids (MoltenTransportPatch widens tanks to molten products).
+                    ImmutableArray.Create<AttachmentProto>(new TankAttachmentProto(p => p is FluidProductProto)),
+                    p => p is FluidProductProto, registrator.PrototypesDb.All<ProductProto>()));
         }
     }
 }
