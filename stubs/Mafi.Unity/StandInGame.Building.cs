@@ -36,11 +36,19 @@ namespace StandIn
             GoTo(endPort != null ? to + Step(endPort) : to);
             z = endPort?.Position.Z ?? z;
             GoTo(to);
-            var transport = new Transport(default, proto, new TransportTrajectory(waypoints.ToImmutableArray()), Resolver.Resolve<IProductsManager>());
-            transport.CenterTile = new Tile3i(from.X, from.Y, startPort?.Position.Z ?? 0);
-            transport.IsConstructed = true;
+            Transport transport = NewTransport(proto, new TransportTrajectory(waypoints.ToImmutableArray()), default);
             EntitiesManager.AddEntity(transport);
             JoinPorts(transport);
+            return transport;
+        }
+
+        /// <summary>A constructed transport along the trajectory, with the id (default: a new one); its centre is its first waypoint.</summary>
+        private Transport NewTransport(TransportProto proto, TransportTrajectory trajectory, EntityId id)
+        {
+            Tile3f first = trajectory.Waypoints[0];
+            var transport = new Transport(id, proto, trajectory, Resolver.Resolve<IProductsManager>());
+            transport.CenterTile = new Tile3i(first.X.ToIntRounded(), first.Y.ToIntRounded(), first.Z.ToIntRounded());
+            transport.IsConstructed = true;
             return transport;
         }
 

@@ -7,6 +7,7 @@ using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.Transports;
 using Mafi.Core.Ports;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding;
@@ -54,7 +55,7 @@ namespace StandIn
                     Vehicle v = e as Vehicle;
                     Tile2i tile = e is StaticEntity se ? se.CenterTile.Xy : default;
                     save.Entities.Add(new SavedEntity(e.Prototype.Id, e.Id.Value, tile, products, v?.IsSpawned ?? false, v?.Position2f ?? default,
-                        v?.Direction ?? default, v != null && v.FuelTank.HasValue ? v.FuelTank.Value.Quantity : Quantity.Zero));
+                        v?.Direction ?? default, v != null && v.FuelTank.HasValue ? v.FuelTank.Value.Quantity : Quantity.Zero, (e as Transport)?.Trajectory));
                 }
                 foreach (IMod mod in m_mods)
                     if (mod.JsonConfig != null) save.ModConfigs[mod.Name] = mod.JsonConfig.Serialize();
@@ -74,7 +75,9 @@ namespace StandIn
             var loaded = new List<Entity>();
             foreach (SavedEntity saved in m_save?.Entities ?? new List<SavedEntity>())
             {
-                Entity entity = Create(ProtosDb.GetOrThrow<EntityProto>(saved.Proto), saved.Tile, new EntityId(saved.Id));
+                Entity entity = saved.Trajectory != null
+                    ? NewTransport(ProtosDb.GetOrThrow<TransportProto>(saved.Proto), saved.Trajectory, new EntityId(saved.Id))
+                    : Create(ProtosDb.GetOrThrow<EntityProto>(saved.Proto), saved.Tile, new EntityId(saved.Id));
                 foreach ((Proto.ID id, Quantity quantity) in saved.Products)
                 {
                     var pq = new ProductQuantity(ProtosDb.GetOrThrow<ProductProto>(id), quantity);

@@ -9,6 +9,7 @@ using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities;
+using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
@@ -48,9 +49,6 @@ namespace GameplayPP.Tests
         private static T Build<T>(StandInGame game, Proto.ID proto, int x, int y) where T : Entity =>
             game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(proto), new Tile2i(x, y));
 
-        private static Quantity Receive(IEntityWithPorts entity, char port, ProductProto product, int quantity) =>
-            entity.ReceiveAsMuchAsFromPort(product.WithQuantity(quantity), new IoPortData(((Storage)entity).Ports.Single(p => p.Name == port)));
-
         [Fact]
         public void A_saved_game_is_loaded_back_with_each_hq_warehouse_and_host_its_settings_and_contents()
         {
@@ -63,6 +61,11 @@ namespace GameplayPP.Tests
             Build<Mafi.Core.Roads.BridgeRoadEntity>(game, new Proto.ID("BridgeTrussEntrance"), 83, 80); // a host stands beside a bridge's entrance
             Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 80, 80);
             Truck truck = Build<Truck>(game, HeavyHaulerData.HeavyHaulerId, 20, 50);
+            // A tank of water piped into the host's fluid port C.
+            IoPort c = host.Ports.Single(p => p.Name == 'C');
+            Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20);
+            tank.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water).WithQuantity(40));
+            Transport pipe = game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), tank.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, c.ExpectedConnectedPortCoord.Xy);
             game.Step(600);
 
             // What the buildings' inspectors set, and what their ports and the trucks bring.
@@ -72,9 +75,11 @@ namespace GameplayPP.Tests
             WarehouseData.AssignExtraProduct(warehouse, 0, steel, warehouse.Prototype.Capacity);
             WarehouseData.AssignExtraProduct(warehouse, 1, iron, warehouse.Prototype.Capacity);
             WarehouseData.AssignProductToPort(warehouse.Id.Value, 'B', iron);
-            Receive(warehouse, 'A', steel, 500);
-            Receive(warehouse, 'A', iron, 300);
-            Receive(host, 'C', game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water), 40);
+            // Storage units against the warehouse's input ports A and C.
+            foreach ((char port, ProductProto product, int quantity) in new[] { ('A', steel, 150), ('C', iron, 100) })
+                Build<Storage>(game, Ids.Buildings.StorageUnit, warehouse.Ports.Single(p => p.Name == port).Position.X - 2, warehouse.Ports.Single(p => p.Name == port).Position.Y)
+                    .StoreAsMuchAs(product.WithQuantity(quantity));
+            game.Step(100);
             int parked = ParkingHQManager.GetParkedCount(truckHq.Id.Value);
             GameSave save = game.Save();
             game.Terminate();
@@ -85,14 +90,15 @@ namespace GameplayPP.Tests
             Assert.Equal((4, parked), (ParkingHQManager.GetMaxAllowed(truckHq.Id.Value), ParkingHQManager.GetParkedCount(truckHq.Id.Value)));
             Assert.Equal(20, ExcavatorParkingManager.GetServicePct(excavatorHq.Id.Value));
             Assert.Equal(0, HeliportHQManager.GetPriority(heliHq.Id.Value));
-            Assert.Equal((500, 300), (WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity.Value, WarehouseData.GetExtraBuffer(warehouse.Id.Value, 1).Quantity.Value));
+            Assert.Equal((150, 100), (WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity.Value, WarehouseData.GetExtraBuffer(warehouse.Id.Value, 1).Quantity.Value));
             Assert.Equal(new[] { iron.Id }, WarehouseData.GetProductsForPort(warehouse.Id.Value, 'B').Select(p => p.Id));
             Assert.Equal(40, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
+            Assert.True(loaded.EntitiesManager.TryGetEntity(pipe.Id, out Transport pipeBack) && pipeBack.Ports.All(p => p.IsConnected));
             Assert.True(loaded.EntitiesManager.TryGetEntity(truck.Id, out Truck back));
             Assert.Equal(truck.Position2f, back.Position2f);
             // Ten seconds after the load the warehouse slots count in the game's stored totals.
             loaded.Frame(11, 1f);
-            Assert.Equal(500, loaded.Resolver.Resolve<IProductsManager>().GetStatsFor(loaded.ProtosDb.GetOrThrow<ProductProto>(steel.Id)).StoredAvailableQuantity.Value);
+            Assert.Equal(150, loaded.Resolver.Resolve<IProductsManager>().GetStatsFor(loaded.ProtosDb.GetOrThrow<ProductProto>(steel.Id)).StoredAvailableQuantity.Value);
             loaded.Terminate();
         }
 

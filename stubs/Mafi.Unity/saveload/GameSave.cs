@@ -1,6 +1,7 @@
 // Stand-in for the host game's save: the world as the game stores it and each mod's serialized settings.
 using System.Collections.Generic;
 using Mafi;
+using Mafi.Core.Factory.Transports;
 using Mafi.Core.Prototypes;
 
 namespace StandIn
@@ -22,7 +23,7 @@ namespace StandIn
         public Dictionary<string, string> ModConfigs { get; } = new Dictionary<string, string>();
     }
 
-    /// <summary>One entity as the game stores it: proto, id, tile, what it holds (a storage's contents, a truck's cargo), a vehicle's pose and fuel.</summary>
+    /// <summary>One entity as the game stores it: proto, id, tile, what it holds (a storage's contents, a truck's cargo), a vehicle's pose and fuel, a transport's path.</summary>
     internal sealed record SavedEntity(Proto.ID Proto, int Id, Tile2i Tile, List<(Proto.ID Product, Quantity Quantity)> Products,
-        bool IsSpawned, Tile2f Position, AngleDegrees1f Direction, Quantity Fuel);
+        bool IsSpawned, Tile2f Position, AngleDegrees1f Direction, Quantity Fuel, TransportTrajectory Trajectory);
 }
