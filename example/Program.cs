@@ -29,7 +29,8 @@ HashSet<string> laidOut = Directory.GetFiles(modFolder, "*", SearchOption.AllDir
 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
 
 var game = new StandInGame(modFolder);
-HashSet<string> before = game.ProtosDb.All().Select(p => p.Id.Value).Concat(CargoHelicopterMod.Tiers.Select(t => t.Id)).ToHashSet();
+HashSet<string> before = game.ProtosDb.All().Select(p => p.Id.Value).Concat(CargoHelicopterMod.Tiers.Select(t => t.Id))
+    .Append(CargoHelicopterMod.OpenHeliportId.Value).ToHashSet();
 game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", heliFolder)),
     new GameplayPPMod(new ModManifest("GameplayPP", modFolder)));
 // The player builds a Truck HQ and three heavy haulers beside it; idle trucks are recalled to the HQ.
