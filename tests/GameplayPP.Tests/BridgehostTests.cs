@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using CargoHelicopter;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Factory.Transports;
-using Mafi.Core.Mods;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
@@ -28,14 +25,7 @@ namespace GameplayPP.Tests
     {
         private readonly StandInGame m_game;
 
-        public BridgehostTests()
-        {
-            string root = Directory.CreateTempSubdirectory("gpp-host-").FullName;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            m_game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName);
-            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
-        }
+        public BridgehostTests() { m_game = WarehouseTests.InstalledGame("gpp-host-"); }
 
         public void Dispose() => m_game.Terminate();
 

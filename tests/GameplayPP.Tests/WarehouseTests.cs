@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using CargoHelicopter;
 using Mafi;
@@ -16,18 +17,26 @@ using Xunit;
 
 namespace GameplayPP.Tests
 {
-    /// <summary>The three warehouses as built in the game: their looks, their icons and the fluid warehouse's pipes.</summary>
+    /// <summary>The three warehouses as built in the game: their looks, their icons and the fluid warehouse's pipes.
+    /// With the game UI tests: the build menu asks every icon, which the mod makes once per process.</summary>
+    [Collection("Game UI")]
     public class WarehouseTests : IDisposable
     {
         private readonly StandInGame m_game;
 
-        public WarehouseTests()
+        public WarehouseTests() { m_game = InstalledGame("gpp-wh-"); }
+
+        /// <summary>A game with both mods loaded from a mod folder that carries the mod's art, as the build output lays it out.</summary>
+        internal static StandInGame InstalledGame(string prefix)
         {
-            string root = Directory.CreateTempSubdirectory("gpp-wh-").FullName;
+            string root = Directory.CreateTempSubdirectory(prefix).FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            m_game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName);
-            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+            string modFolder = Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName;
+            Directory.CreateSymbolicLink(Path.Combine(modFolder, "Assets"), Path.Combine(Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location), "Assets"));
+            var game = new StandInGame(modFolder);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            return game;
         }
 
         public void Dispose() => m_game.Terminate();
@@ -86,6 +95,29 @@ namespace GameplayPP.Tests
             m_game.Step(300);
 
             Assert.Equal((Ids.Products.Water, 60), (fluid.StoredProduct.Value.Id, fluid.CurrentQuantity.Value));
+        }
+
+        /// <summary>An uncompressed-filter RGBA PNG (the decoder does not check CRCs); ExcavatorHqTests reads it by name.</summary>
+        private static byte[] Png(int w, int h, params byte[] rgba)
+        {
+            var raw = new MemoryStream();
+            for (int y = 0; y < h; y++) { raw.WriteByte(0); raw.Write(rgba, y * w * 4, w * 4); }
+            var z = new MemoryStream();
+            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) zs.Write(raw.ToArray());
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            void Chunk(string type, byte[] data)
+            {
+                png.Write(BitConverter.GetBytes(data.Length).Reverse().ToArray());
+                png.Write(System.Text.Encoding.ASCII.GetBytes(type));
+                png.Write(data);
+                png.Write(new byte[4]);
+            }
+            byte[] ihdr = BitConverter.GetBytes(w).Reverse().Concat(BitConverter.GetBytes(h).Reverse()).Concat(new byte[] { 8, 6, 0, 0, 0 }).ToArray();
+            Chunk("IHDR", ihdr);
+            Chunk("IDAT", z.ToArray());
+            Chunk("IEND", new byte[0]);
+            return png.ToArray();
         }
     }
 }
