@@ -10,6 +10,7 @@ using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Roads;
+using Mafi.Unity.Entities;
 using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
@@ -123,6 +124,16 @@ namespace GameplayPP.Tests
 
             m_game.Remove(host);
             Assert.Empty(Markers("GPP_HubPortLabel").Concat(Markers("GPP_HubPortArrow")).Except(labelsBefore).Except(arrowsBefore));
+        }
+
+        [Fact]
+        public void The_entrance_stays_highlighted_while_the_host_tool_is_held_still_beside_it()
+        {
+            BridgeRoadEntity entrance = m_game.Build<BridgeRoadEntity>(m_game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID("BridgeTrussEntrance")), new Tile2i(53, 50));
+            Assert.Null(m_game.Hover(m_game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(50, 50)));
+            System.Threading.Thread.Sleep(300); // longer than a reported entrance lasts without the host's tool in hand
+            m_game.Frame();
+            Assert.Same(entrance, Assert.Single(m_game.Resolver.Resolve<EntitiesRenderingManager>().Highlights).Entity);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -10,7 +11,9 @@ using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Unity.Ui.Library;
 using Mafi.Unity.Ui.Toolbar;
+using Mafi.Unity.UiToolkit.Component;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -22,7 +25,7 @@ namespace GameplayPP.Tests
     [Collection("Game UI")]
     public class WarehouseTests : IDisposable
     {
-        private readonly StandInGame m_game;
+        private StandInGame m_game;
 
         public WarehouseTests() { m_game = InstalledGame("gpp-wh-"); }
 
@@ -95,6 +98,24 @@ namespace GameplayPP.Tests
             m_game.Step(300);
 
             Assert.Equal((Ids.Products.Water, 60), (fluid.StoredProduct.Value.Id, fluid.CurrentQuantity.Value));
+        }
+
+        [Fact]
+        public void A_new_game_starts_without_the_warehouse_slots_of_another_saved_game()
+        {
+            Storage warehouse = Build(WarehouseData.WarehouseId, 0);
+            Assert.True(m_game.Inspect(warehouse));
+            UiComponent inspector = (UiComponent)m_game.InspectorsManager.ActiveInspector.Value;
+            IEnumerable<UiComponent> Tree(UiComponent c) => c.Children.SelectMany(Tree).Prepend(c);
+            Assert.True(Tree(inspector).OfType<SingleProductPickerUi>().First().Select(m_game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel)));
+            m_game.Save();
+            m_game.Terminate();
+
+            m_game = new StandInGame(m_game.ModFolder, "another game");
+            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+            Assert.Equal(warehouse.Id, Build(WarehouseData.WarehouseId, 0).Id);
+            Assert.Null(WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0));
         }
 
         /// <summary>An uncompressed-filter RGBA PNG (the decoder does not check CRCs); ExcavatorHqTests reads it by name.</summary>
