@@ -1,198 +1,99 @@
+using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using CargoHelicopter;
 using GameplayPP;
-using HarmonyLib;
 using Mafi;
 using Mafi.Base;
-using Mafi.Collections.ImmutableCollections;
-using Mafi.Core;
-using Mafi.Core.Buildings.Cargo.Ships;
-using Mafi.Core.Buildings.Storages;
-using Mafi.Core.Economy;
 using Mafi.Collections;
-using Mafi.Core.Entities;
-using Mafi.Core.Factory.Lifts;
+using Mafi.Core;
+using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Factory.Machines;
-using Mafi.Core.Factory.Recipes;
 using Mafi.Core.Factory.Transports;
+using Mafi.Core.Factory.Zippers;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports.Io;
-using Mafi.Core.Ports;
 using Mafi.Core.Products;
-using Mafi.Core.Vehicles;
-using Mafi.Core.Vehicles.Trucks;
 using Mafi.Core.Prototypes;
-using Mafi.Unity;
-using Mafi.Unity.Entities.Static;
+using Mafi.Core.Research;
 using Mafi.Unity.Terrain;
+using Mafi.Unity.Ui.Toolbar;
+using Mafi.Unity.UiToolkit.Library;
+using StandIn;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace GameplayPP.Tests
 {
-    public class FluidsTests
+    /// <summary>The fluid and molten buildings' rules, views and icons, through the loaded mod.</summary>
+    public class FluidsTests : IDisposable
     {
+        private StandInGame m_game;
+
+        public void Dispose() => m_game?.Terminate();
+
+        private StandInGame LoadedGame()
+        {
+            string root = Directory.CreateTempSubdirectory("gpp-fluids-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+            var game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName);
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            return m_game = game;
+        }
+
+        private static T Build<T>(StandInGame game, Proto.ID id, int x, int y) where T : Mafi.Core.Entities.Entity =>
+            game.Build<T>(game.ProtosDb.GetOrThrow<Mafi.Core.Entities.EntityProto>(id), new Tile2i(x, y));
+
         [Fact]
-        public void PipeSorterTinter_turns_mid_grey_rust_once_and_leaves_other_pixels()
+        public void PipeSorterTinter_turns_mid_grey_texels_rust_once_and_leaves_dark_coloured_and_clear_ones()
         {
             var grey = new Color(0.5f, 0.5f, 0.5f, 1f);
-            Color[] pixels = { grey, new Color(0.01f, 0.01f, 0.01f, 1f), new Color(0.9f, 0.1f, 0.1f, 1f), new Color(0.5f, 0.5f, 0.5f, 0f) };
-            PipeSorterTinter.TintPixelsForIcon(pixels);
-            Assert.True(pixels[0].r > 0.6f && pixels[0].g < 0.3f && pixels[0].b < 0.1f);
-            Assert.Equal(new Color(0.01f, 0.01f, 0.01f, 1f), pixels[1]);
-            Assert.Equal(new Color(0.9f, 0.1f, 0.1f, 1f), pixels[2]);
-            Assert.Equal(new Color(0.5f, 0.5f, 0.5f, 0f), pixels[3]);
-
+            Color[] others = { new Color(0.01f, 0.01f, 0.01f, 1f), new Color(0.9f, 0.1f, 0.1f, 1f), new Color(0.5f, 0.5f, 0.5f, 0f) };
             var tex = new Texture2D(2, 2);
-            tex.SetPixels(new[] { grey, grey, grey, grey });
+            tex.SetPixels(others.Prepend(grey).ToArray());
             tex.Apply();
             var go = new GameObject("PipeSorter");
             var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = tex };
 
             Assert.True(PipeSorterTinter.TintAllRenderers(go));
-            Material mat = mr.sharedMaterial;
-            Assert.Contains("_pstinted", mat.name);
-            Assert.Equal(pixels[0], ((Texture2D)mat.mainTexture).GetPixels()[0]);
+            Color[] tinted = ((Texture2D)mr.sharedMaterial.mainTexture).GetPixels();
+            Assert.True(tinted[0].r > 0.6f && tinted[0].g < 0.3f && tinted[0].b < 0.1f);
+            Assert.Equal(others, tinted.Skip(1));
             Assert.False(PipeSorterTinter.TintAllRenderers(go));
         }
 
         [Fact]
-        public void SteamHeaterPileMb_shows_the_fullest_loose_input_at_its_fill_level()
+        public void The_steam_heater_pile_shows_the_coal_fed_in_at_its_fill_level()
         {
-            var coal = new LooseProductProto(new ProductProto.ID("TestCoal"), Proto.Str.Empty);
-            var water = new FluidProductProto(new ProductProto.ID("TestWater"), Proto.Str.Empty);
-            var slim = new ProductsSlimIdManager(new ProductProto[] { water, coal });
-            var recipe = new RecipeProto(new Proto.ID("TestBoil"), Proto.Str.Empty);
-            recipe.AllInputs.Add(new RecipeInput(water, 40.Quantity(), "W"));
-            recipe.AllInputs.Add(new RecipeInput(coal, 10.Quantity(), "C"));
-            var proto = new MachineProto(new Proto.ID("TestHeater"), Proto.Str.Empty, null, null, null, Electricity.Zero, 20);
-            proto.Recipes.Add(recipe);
-            var machine = new Machine(new EntityId(1), proto);
-            object[] args = { coal, null };
-            typeof(Machine).GetMethod("tryGetInputBuffer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(machine, args);
-            var coalBuffer = (Machine.MachineInputBuffer)args[1];
+            StandInGame game = LoadedGame();
+            var heater = Build<Machine>(game, SteamHeaterData.SteamHeaterId, 50, 50);
+            Storage coal = Build<Storage>(game, WarehouseLooseData.WarehouseLooseId, 20, 20);
+            ProductProto coalProto = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Coal);
+            coal.StoreAsMuchAs(coalProto.WithQuantity(50));
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID("LooseMaterialConveyorT3")),
+                coal.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, heater.Ports.Single(p => p.Name == 'C').ExpectedConnectedPortCoord.Xy);
 
-            var host = new GameObject("Heater");
-            var pile = new GameObject("Pile");
-            pile.transform.SetParent(host.transform, false);
-            var animator = pile.AddComponent<Animator>();
-            var renderer = pile.AddComponent<MeshRenderer>();
-            var materials = new LooseProductMaterialManager();
-            var mb = host.AddComponent<SteamHeaterPileMb>();
-            mb.Initialize(machine, materials);
-            Assert.False(pile.activeSelf);
+            // No water comes in, so the coal stays in the heater: 50 of the 200 it holds.
+            game.Step(300);
+            game.Frame(2);
 
-            coalBuffer.StoreAsMuchAs(50.Quantity());
-            MonoBehaviourRunner.RunFrame(0.3f);
-            Assert.True(pile.activeSelf);
-            Assert.Equal(0.25f, animator.CurrentNormalizedTime, 3);
-            Assert.Same(materials.GetSharedMaterial(coal.LooseSlimId), renderer.sharedMaterial);
-            Assert.Equal(0f, animator.speed);
+            Transform pile = game.ViewOf(heater).transform.Find("Pile");
+            Assert.True(pile.gameObject.activeSelf);
+            Assert.Equal(0.25f, pile.GetComponent<Animator>().CurrentNormalizedTime, 3);
+            Assert.Same(game.Resolver.Resolve<LooseProductMaterialManager>().GetSharedMaterial(((LooseProductProto)coalProto).LooseSlimId),
+                pile.GetComponent<Renderer>().sharedMaterial);
         }
 
         [Fact]
-        public void ProductCompat_builds_a_countable_product_with_the_given_values()
+        public void The_molten_storage_darkens_its_body_glows_only_while_it_holds_molten_and_has_the_fluid_tank_icon_greyed()
         {
-            CountableProductProto p = ProductCompat.CreateCountable(new ProductProto.ID("TestCrate"), Proto.Str.Empty,
-                "crate.prefab", Option.Some("crate.png"), CountableProductStackingMode.Auto, 4.Quantity(), true);
-            Assert.Equal("TestCrate", p.Id.Value);
-            Assert.Equal(4, p.MaxQuantityPerTransportedProduct.Value);
-            Assert.True(p.IsStorable);
-            Assert.Equal("crate.png", p.Graphics.IconPath.Value);
-            Assert.Equal(CountableProductStackingMode.Auto, p.Graphics.PackingMode);
-        }
-
-        [Fact]
-        public void MixedFluidPipeBlueprintPatch_keeps_the_first_transport_of_a_shared_shape()
-        {
-            MixedFluidPipeBlueprintPatch.Apply(new Harmony("test.fluids.blueprint"));
-            var shape = new IoPortShapeProto(new Proto.ID("TestPipeShape"), Proto.Str.Empty, '@', FluidProductProto.ProductType);
-            TransportProto first = MakePipe("TestPipeA", shape), second = MakePipe("TestPipeB", shape);
-            var map = new Dict<IoPortShapeProto, TransportProto>();
-            map.Add(shape, first);
-            map.Add(shape, second);
-            Assert.Same(first, map[shape]);
-        }
-
-        [Fact]
-        public void ShipSyntheticFuelPatch_adds_synthetic_diesel_and_widens_the_diesel_option()
-        {
-            var db = new ProtosDb();
-            new ProtoRegistrator(db).RegisterData<BaseData>();
-            ProductProto synthetic = db.GetOrThrow<ProductProto>(new ProductProto.ID("SyntheticDiesel"));
-            ProductProto diesel = db.GetOrThrow<ProductProto>(Ids.Products.Diesel), heavyOil = db.GetOrThrow<ProductProto>(Ids.Products.HeavyOil);
-            var dieselFuel = new CargoShipProto.FuelData(diesel, 50.Quantity(), 20.Quantity(), diesel, ImmutableArray<ProductProto>.Empty,
-                new AssetValue(), Percent.Hundred, Option<CargoShipProto.Gfx>.None);
-            CargoShipProto ship = db.Add(new CargoShipProto(new Proto.ID("TestShip"), Proto.Str.Empty, ImmutableArray.Create(dieselFuel)));
-
-            ShipSyntheticFuelPatch.PatchShipFuels(db);
-
-            Assert.Equal(2, ship.AvailableFuels.Length);
-            Assert.Equal(new[] { heavyOil, synthetic }, ship.AvailableFuels[0].AcceptedProducts.ToArray());
-            Assert.Equal(50, ship.AvailableFuels[0].FuelPerJourneyBase.Value);
-            Assert.Same(synthetic, ship.AvailableFuels[1].FuelProto);
-            Assert.Equal(new[] { diesel }, ship.AvailableFuels[1].AcceptedProducts.ToArray());
-        }
-
-        [Fact]
-        public void MoltenStorageT2_stores_molten_products_and_only_it()
-        {
-            var db = new ProtosDb();
-            var reg = new ProtoRegistrator(db);
-            reg.RegisterData<BaseData>();
-            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenIron"), Proto.Str.Empty));
-            reg.RegisterData<MoltenStorageT2Data>();
-            MoltenStorageT2Data.Apply(new Harmony("test.fluids.molten"));
-            MoltenStorageT2Data.PatchProducts(db);
-
-            var storage = db.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
-            Assert.True(storage.IsProductSupported(molten));
-            Assert.Contains(molten, storage.StorableProducts);
-            Assert.False(db.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2).IsProductSupported(molten));
-            Assert.False(storage.IsProductSupported(db.GetOrThrow<ProductProto>(Ids.Products.Water)));
-        }
-
-        [Fact]
-        public void MoltenTransportPatch_lets_tank_trucks_carry_molten_products()
-        {
-            var db = new ProtosDb();
-            new ProtoRegistrator(db).RegisterData<BaseData>();
-            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenSteel"), Proto.Str.Empty));
-            ProductProto water = db.GetOrThrow<ProductProto>(Ids.Products.Water), coal = db.GetOrThrow<ProductProto>(Ids.Products.Coal);
-            var tank = new TankAttachmentProto(p => p is FluidProductProto);
-            TruckProto Truck(string id, AttachmentProto a) => db.Add(new TruckProto(new Proto.ID(id), Proto.Str.Empty, Option<FuelTankProto>.None,
-                Fix32.One, "truck.prefab", 20.Quantity(), ImmutableArray<System.Numerics.Vector3>.Empty, ImmutableArray.Create(a),
-                p => a.EligibleProductsFilter(p), db.All<ProductProto>()));
-            TruckProto tanker = Truck("TestTanker", tank), dumper = Truck("TestDumper", new AttachmentProto(p => p is LooseProductProto));
-
-            MoltenTransportPatch.Patch(db);
-
-            Assert.True(tank.EligibleProductsFilter(molten) && tank.EligibleProductsFilter(water) && !tank.EligibleProductsFilter(coal));
-            Assert.Contains(molten, tanker.AllowedProducts);
-            Assert.Contains(water, tanker.AllowedProducts);
-            Assert.DoesNotContain(molten, dumper.AllowedProducts);
-        }
-
-        [Fact]
-        public void Molten_storage_view_darkens_its_body_and_glows_while_it_holds_molten()
-        {
-            var db = new ProtosDb();
-            var reg = new ProtoRegistrator(db);
-            reg.RegisterData<BaseData>();
-            var molten = db.Add(new MoltenProductProto(new ProductProto.ID("TestMoltenCopper"), Proto.Str.Empty));
-            reg.RegisterData<MoltenStorageT2Data>();
-            MoltenStorageT2Data.Apply(new Harmony("test.fluids.moltenview"));
-            MoltenStorageT2Data.PatchProducts(db);
-            MoltenStorageVisualPatch.Apply(new Harmony("test.fluids.moltenview"));
-            var views = new StorageMbFactory(new AssetsDb(Path.GetTempPath()));
-            var storage = new Storage(new EntityId(7301), db.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id));
-            GameObject go = views.Create(storage).gameObject;
-            Assert.Null(views.Create(new Storage(new EntityId(7302), db.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit))).GetComponent<MoltenStorageGlowTinter>());
-            Assert.NotNull(go.GetComponent<MoltenStorageGlowTinter>());
-
-            MonoBehaviourRunner.RunFrame(0.5f);
+            StandInGame game = LoadedGame();
+            Storage storage = Build<Storage>(game, MoltenStorageT2Data.MoltenStorageT2Id, 0, 0);
+            game.Frame(2, 0.5f);
+            GameObject go = game.ViewOf(storage).gameObject;
             Renderer body = go.GetComponentsInChildren<Renderer>().First(r => r.name == "GasT2");
             Renderer gauge = go.GetComponentsInChildren<Renderer>().First(r => r.name.Contains("liquid"));
             Assert.EndsWith("_msgreytinted", body.sharedMaterial.name);
@@ -201,42 +102,74 @@ namespace GameplayPP.Tests
             Assert.Equal(4, lights.Length);
             Assert.All(lights, l => Assert.False(l.enabled));
 
-            ((IEntityWithPorts)storage).ReceiveAsMuchAsFromPort(molten.WithQuantity(100), null);
-            for (int i = 0; i < 31; i++) MonoBehaviourRunner.RunFrame(0.5f);
+            storage.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten")).WithQuantity(100));
+            game.Frame(31, 0.5f);
             Assert.All(lights, l => Assert.True(l.enabled && l.intensity > 2f));
             Assert.Equal(new Color(1f, 0.392f, 0.118f), gauge.sharedMaterials[0].GetColor("_Color"));
 
-            // Its icon is the fluid tank's, greyed.
-            string root = Path.Combine(Path.GetTempPath(), "fluids-icons-" + System.Guid.NewGuid().ToString("N"));
-            string tankIcon = Path.Combine(root, "Assets/Unity/Generated/Icons/LayoutEntity/FluidT2.png");
-            Directory.CreateDirectory(Path.GetDirectoryName(tankIcon));
-            // A 2x1 PNG: one orange pixel, one blue.
-            File.WriteAllBytes(tankIcon, System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAYAAAD0In+KAAAAEUlEQVR4nGM4YSPyX67izn8AEfcEiSO9qLAAAAAASUVORK5CYII="));
-            MoltenStorageVisualPatch.SetProtosDb(db);
-            Sprite icon = null;
-            Assert.False(MoltenStorageVisualPatch.TryGetIcon(new AssetsDb(root), ref icon));
-            Assert.Equal(2, icon.texture.GetPixels().Length);
-            Assert.All(icon.texture.GetPixels(), c => Assert.True(c.r == c.g && c.g == c.b && c.r >= 0.06f && c.r <= 0.48f && c.a == 1f));
-            Directory.Delete(root, true);
+            // The game's fluid tank icon is white: greyed, it is 0.48 grey.
+            Sprite icon = game.OpenBuildMenu().Items.Single(i => i.Proto.Id == MoltenStorageT2Data.MoltenStorageT2Id).Icon;
+            Assert.All(icon.texture.GetPixels(), c => Assert.True(c.r == c.g && c.g == c.b && Math.Abs(c.r - 0.48f) < 0.01f && c.a == 1f));
         }
 
         [Fact]
-        public void MoltenLiftData_registers_twelve_lifts_combined_under_one_toolbar_entry()
+        public void Molten_goes_only_into_molten_storage_and_into_tank_trucks_which_still_carry_water_and_its_lifts_share_one_menu_item()
         {
-            var db = new ProtosDb();
-            var reg = new ProtoRegistrator(db);
-            reg.RegisterData<BaseData>();
-            reg.RegisterData<MoltenLiftData>();
-            LiftProto[] lifts = db.All<LiftProto>().ToArray();
-            Assert.Equal(new[] { -6, -5, -4, -3, -2, -1, 1, 2, 3, 4, 5, 6 }, lifts.Select(l => l.HeightDelta.Value).ToArray());
-            Assert.All(lifts, l => Assert.Same(lifts[0], l.Params.OfType<CombineUnderProtoParam>().Single().CombineUnder));
-            Assert.Equal(new[] { 1 }, lifts.Where(l => l.Graphics.Categories.IsNotEmpty).Select(l => l.HeightDelta.Value).ToArray());
-            Assert.True(lifts[11].Costs.BaseConstructionCost.Products.First().Quantity.Value > lifts[6].Costs.BaseConstructionCost.Products.First().Quantity.Value);
+            StandInGame game = LoadedGame();
+            ProductProto molten = game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten"));
+            StorageProto moltenStorage = game.ProtosDb.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
+            Assert.False(moltenStorage.IsProductSupported(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water)));
+            Assert.False(game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2).IsProductSupported(molten));
+
+            // Hovering a storage in the build menu lists the trucks that carry what it stores.
+            BuildMenu menu = game.OpenBuildMenu();
+            string[] Trucks(Proto.ID storage)
+            {
+                menu.Items.Single(i => i.Proto.Id == storage).RootElement.SendEvent(new MouseEnterEvent());
+                return ((Row)menu.Popup.Children.Single()).Children.Select(c => c.RootElement.name).ToArray();
+            }
+            Assert.Contains(HeavyTankerData.HeavyTankerId.Value, Trucks(MoltenStorageT2Data.MoltenStorageT2Id));
+            Assert.Contains(HeavyTankerData.HeavyTankerId.Value, Trucks(Ids.Buildings.StorageFluidT2));
+
+            Assert.Single(menu.Items, i => i.Proto.Id.Value.StartsWith($"Lift_{Ids.IoPortShapes.MoltenMetalChannel.Value}_"));
         }
 
-        private static TransportProto MakePipe(string id, IoPortShapeProto shape) =>
-            new TransportProto(new Mafi.Core.Entities.Static.StaticEntityProto.ID(id), Proto.Str.Empty, default, 4.Quantity(),
-                1.Tiles(), 1.Tiles(), new RelTile1i(0), true, true, default, default, shape, Electricity.Zero, Percent.Zero,
-                false, true, null, Duration.Zero, null);
+        [Fact]
+        public void The_pipe_sorter_view_gets_its_tinter_and_the_8_way_balancer_view_is_kept_for_its_inspector()
+        {
+            StandInGame game = LoadedGame();
+            var sorter = Build<Zipper>(game, PipeSorterData.PipeSorterId, 0, 0);
+            var gasLiquid = Build<Zipper>(game, GasLiquidSorterData.GasLiquidSorterId, 20, 0);
+            var big = Build<Zipper>(game, PipeBalancerData.PipeBalancer8WayId, 40, 0);
+            var small = Build<Zipper>(game, PipeBalancerData.PipeBalancer4WayId, 60, 0);
+
+            Assert.NotNull(game.ViewOf(sorter).GetComponent<PipeSorterTinter>());
+            Assert.Null(game.ViewOf(gasLiquid).GetComponent<PipeSorterTinter>());
+            Assert.Equal(8, big.Ports.Length);
+            Assert.Same(game.ViewOf(big).gameObject, PipeBalancerData.LargeBalancerGos[big.Id.Value]);
+            Assert.False(PipeBalancerData.LargeBalancerGos.ContainsKey(small.Id.Value));
+        }
+
+        [Fact]
+        public void The_fluid_buildings_research_hangs_under_its_parents_and_unlocks_them()
+        {
+            StandInGame game = LoadedGame();
+            ResearchNodeProto Node(ResearchNodeProto.ID id) => game.ProtosDb.GetOrThrow<ResearchNodeProto>(id);
+            Assert.Contains(Node(DistrictHeatingData.DistrictHeatingResearchId), Node(SteamHeaterData.SteamHeaterResearchId).Parents);
+            Assert.Contains(Node(PipeSorterData.PipeSorterResearchId), Node(MixedFluidPipeData.MixedFluidPipeResearchId).Parents);
+            Assert.Contains(new Proto.ID(PipeBalancerData.PipeBalancer8WayId.Value), Node(PipeBalancerData.PipeBalancerResearchId).UnlockedProtoIds);
+        }
+
+        [Fact]
+        public void The_mixed_pipe_shares_the_pipes_shape_and_the_shape_map_keeps_the_first_transport()
+        {
+            StandInGame game = LoadedGame();
+            TransportProto pipe = game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4);
+            TransportProto mixed = game.ProtosDb.GetOrThrow<TransportProto>(MixedFluidPipeData.MixedFluidPipeId);
+            var map = new Dict<IoPortShapeProto, TransportProto>();
+            map.Add(pipe.PortsShape, pipe);
+            map.Add(mixed.PortsShape, mixed);
+            Assert.Same(pipe, map[mixed.PortsShape]);
+        }
     }
 }

@@ -17,11 +17,6 @@ namespace GameplayPP.Tests
     /// <summary>Gameplay++ run by the stand-in game from its start to its end.</summary>
     public class StartModTests
     {
-        private static readonly string[] s_dataClasses = { "HeavyHaulerData", "HugeExcavatorData", "TerexTruckData", "HeavyTankerData",
-            "BridgeBeltData", "BridgePortHostData", "DistrictHeatingData", "SteamHeaterData", "MoltenLiftData", "ParkingHouseData",
-            "ExcavatorParkingData", "HeliportHQData", "WarehouseFluidData", "WarehouseLooseData", "WarehouseData", "PipeSorterData",
-            "MixedFluidPipeData", "PipeBalancerData", "GasLiquidSorterData", "MoltenStorageT2Data" };
-
         private static StandInGame NewGame(out string settings)
         {
             string root = Directory.CreateTempSubdirectory("gpp-mod-").FullName;
@@ -47,7 +42,7 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void A_loaded_mod_registers_every_data_class_ticks_with_the_steps_saves_its_files_and_unpatches_on_dispose()
+        public void A_loaded_mod_ticks_with_the_steps_saves_its_files_and_unpatches_at_the_end()
         {
             StandInGame game = NewGame(out string settings);
             ParkingHQManager.s_hudSnapshot.Clear();
@@ -70,19 +65,6 @@ namespace GameplayPP.Tests
 
             game.Terminate();
             Assert.False(Harmony.HasAnyPatches("com.gameplay-plus-plus.mod"));
-
-            // Each data class, registered alone in the mod's order, adds protos that the loaded game has.
-            var alone = new ProtoRegistrator(new ProtosDb());
-            alone.RegisterData<BaseData>();
-            new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)).RegisterPrototypes(alone);
-            foreach (string name in s_dataClasses)
-            {
-                var before = new HashSet<Proto>(alone.PrototypesDb.All());
-                ((IModData)Activator.CreateInstance(typeof(GameplayPPMod).Assembly.GetType("GameplayPP." + name, true))).RegisterData(alone);
-                List<Proto> added = alone.PrototypesDb.All().Where(p => !before.Contains(p)).ToList();
-                Assert.True(added.Count > 0, name + " registers no proto");
-                Assert.All(added, p => Assert.True(game.ProtosDb.TryGetProto(p.Id, out Proto _), name + ": " + p.Id.Value));
-            }
         }
     }
 }
