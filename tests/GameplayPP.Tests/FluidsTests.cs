@@ -26,7 +26,8 @@ using Xunit;
 
 namespace GameplayPP.Tests
 {
-    /// <summary>The fluid and molten buildings' rules, views and icons, through the loaded mod.</summary>
+    /// <summary>The fluid and molten buildings' rules, views and icons, through the loaded mod; with the game UI tests, as it opens the build menu.</summary>
+    [Collection("Game UI")]
     public class FluidsTests : IDisposable
     {
         private StandInGame m_game;
@@ -129,7 +130,7 @@ namespace GameplayPP.Tests
                 return ((Row)menu.Popup.Children.Single()).Children.Select(c => c.RootElement.name).ToArray();
             }
             Assert.Contains(HeavyTankerData.HeavyTankerId.Value, Trucks(MoltenStorageT2Data.MoltenStorageT2Id));
-            Assert.Contains(HeavyTankerData.HeavyTankerId.Value, Trucks(Ids.Buildings.StorageFluidT2));
+            Assert.Contains(HeavyTankerData.HeavyTankerId.Value, Trucks(WarehouseFluidData.WarehouseFluidId));
 
             Assert.Single(menu.Items, i => i.Proto.Id.Value.StartsWith($"Lift_{Ids.IoPortShapes.MoltenMetalChannel.Value}_"));
         }
