@@ -254,8 +254,8 @@ namespace GameplayPP.Tests
             Storage source = game.Build<Storage>(moltenStorage, new Tile2i(0, 0)), target = game.Build<Storage>(moltenStorage, new Tile2i(30, 0));
             source.StoreAsMuchAs(iron.WithQuantity(300));
             target.StoreAsMuchAs(iron.WithQuantity(1));
-            source.Buffer.Value.SetExportStep(0);
-            target.Buffer.Value.SetImportStep(10);
+            TruckWorkAndPowerTests.DragTruckSlider(game, source, true, 0);
+            TruckWorkAndPowerTests.DragTruckSlider(game, target, false, 10);
             Truck tanker = game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(HeavyTankerData.HeavyTankerId), new Tile2i(15, 5));
 
             game.Step(600);

@@ -19,6 +19,8 @@ using Mafi.Core.Roads;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.Ui.Library;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
@@ -47,14 +49,22 @@ namespace GameplayPP.Tests
 
         private ProductProto Product(ProductProto.ID id) => m_game.ProtosDb.GetOrThrow<ProductProto>(id);
 
-        /// <summary>A storage unit holding the product, offering all of it (export from 0 %) or asking to be filled (import until 100 %).</summary>
+        /// <summary>A storage unit holding the product at the start, which the player sets to offer all of it (export from 0 %) or to ask to be filled (import until 100 %).</summary>
         private Storage StorageOf(ProductProto.ID product, int quantity, bool offers, int x, int y)
         {
             Storage storage = Build<Storage>(Ids.Buildings.StorageUnit, x, y);
             storage.StoreAsMuchAs(new ProductQuantity(Product(product), new Quantity(quantity)));
-            if (offers) storage.Buffer.Value.SetExportStep(0);
-            else storage.Buffer.Value.SetImportStep(10);
+            DragTruckSlider(m_game, storage, offers, offers ? 0 : 10);
             return storage;
+        }
+
+        /// <summary>The player opens the storage's inspector and drags the truck export slider (or the import slider) of its own product's bar.</summary>
+        internal static void DragTruckSlider(StandInGame game, Storage storage, bool export, int step)
+        {
+            Assert.True(game.Inspect(storage));
+            BufferSlider[] own = Tree((UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<BufferSlider>()
+                .Where(s => !s.Parent.Parent.Children.OfType<SingleProductPickerUi>().Any()).ToArray();
+            own[export ? 1 : 0].Drag(step);
         }
 
         [Fact]
@@ -72,9 +82,12 @@ namespace GameplayPP.Tests
         [Fact]
         public void A_warehouse_slot_asking_for_steel_is_filled_by_a_truck()
         {
+            // The player picks steel for the warehouse's second product and drags its truck import slider to the top.
             Storage warehouse = Build<Storage>(WarehouseData.WarehouseId, 40, 40);
-            WarehouseData.AssignExtraProduct(warehouse, 0, Product(Ids.Products.Steel), new Quantity(1000));
-            WarehouseData.SetExtraImportStep(warehouse, 0, 10);
+            SingleProductPickerUi picker = Tree(Inspector(warehouse)).OfType<SingleProductPickerUi>().First();
+            Assert.True(picker.Select(Product(Ids.Products.Steel)));
+            m_game.Frame(1);
+            Tree(picker.Parent).OfType<BufferSlider>().ElementAt(2).Drag(10);
             Storage steel = StorageOf(Ids.Products.Steel, 180, true, 10, 40);
             Build<Truck>(HeavyHaulerData.HeavyHaulerId, 20, 30);
             m_game.Step(150);
@@ -88,13 +101,13 @@ namespace GameplayPP.Tests
             Build<BridgeRoadEntity>(new Proto.ID("BridgeTrussEntrance"), 23, 10); // a hub stands beside a bridge's entrance
             Storage hub = Build<Storage>(BridgePortHostData.BridgePortHostId, 20, 10);
             hub.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
-            hub.Buffer.Value.SetExportStep(0);
+            DragTruckSlider(m_game, hub, true, 0);
             Storage source = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 60, 10);
             source.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
-            source.Buffer.Value.SetExportStep(0);
+            DragTruckSlider(m_game, source, true, 0);
             Storage sink = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 30, 10);
             sink.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(10)));
-            sink.Buffer.Value.SetImportStep(10);
+            DragTruckSlider(m_game, sink, false, 10);
             Build<Truck>(HeavyHaulerData.HeavyHaulerId, 25, 10);
             m_game.Step(150);
             Assert.Equal(new Quantity(100), hub.CurrentQuantity);
@@ -141,7 +154,7 @@ namespace GameplayPP.Tests
         {
             Storage tank = Build<Storage>(WarehouseFluidData.WarehouseFluidId, 40, 40);
             tank.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Diesel), new Quantity(2000)));
-            tank.Buffer.Value.SetExportStep(0);
+            DragTruckSlider(m_game, tank, true, 0);
             Storage truckHq = Build<Storage>(ParkingHouseData.ParkingHQId, 30, 40);
             Storage excavatorHq = Build<Storage>(ExcavatorParkingData.ExcavatorParkingId, 55, 40);
             VehicleDepot heliportHq = Build<VehicleDepot>(HeliportHQData.HeliportHQId, 40, 70);
@@ -167,15 +180,16 @@ namespace GameplayPP.Tests
             Storage to = StorageOf(Ids.Products.Steel, 10, false, 30, 10);
             Truck truck = Build<Truck>(HeavyHaulerData.HeavyHaulerId, 12, 12);
             m_game.Step(20);
-            // The player fills the target while the truck is on its way: the truck cannot deliver and the HQ takes it in, loaded.
-            to.CheatMode = Storage.StorageCheatMode.PlaceFull;
+            // The player cheat-fills the target while the truck is on its way: the truck cannot deliver and the HQ takes it in, loaded.
+            var cheat = ((StorageInspector)Inspector(to)).CheatMode;
+            cheat.SetValue(Storage.StorageCheatMode.PlaceFull);
             m_game.Step(300);
             Assert.Equal((1, 120), (ParkingHQManager.GetParkedCount(hq.Id.Value), truck.Cargo.TotalQuantity.Value));
 
             // Emptied, the target asks again: the parked truck takes the delivery and leaves its slot.
-            to.CheatMode = Storage.StorageCheatMode.KeepEmpty;
+            cheat.SetValue(Storage.StorageCheatMode.KeepEmpty);
             m_game.Step(1);
-            to.CheatMode = Storage.StorageCheatMode.None;
+            cheat.SetValue(Storage.StorageCheatMode.None);
             m_game.Step(10);
             Assert.Equal(0, ParkingHQManager.GetParkedCount(hq.Id.Value));
             Assert.True(truck.HasTrueJob);

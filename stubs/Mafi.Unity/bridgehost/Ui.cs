@@ -14,15 +14,19 @@ namespace Mafi.Unity.UiToolkit.Component
 namespace Mafi.Unity.Ui.Library.Inspectors
 {
     /// <summary>The inspector of storages: a status panel, the bar of the inspected storage's product
-    /// and the cheat control that sets the storage's cheat mode.</summary>
+    /// with its truck import and export sliders, and the cheat control that sets the storage's cheat mode.</summary>
     public partial class StorageInspector : BaseInspector<Storage>
     {
         private readonly BufferWithSlider m_buffer = new BufferWithSlider(true, true);
+        private readonly BufferSlider m_importSlider;
+        private readonly BufferSlider m_exportSlider;
 
         public StorageInspector(UiContext context) : base(context)
         {
             AddPanelWithHeader(new UiToolkit.Library.Label(LocStrFormatted.Empty));
             AddPanelWithHeader(m_buffer);
+            m_importSlider = m_buffer.AddTruckImportSlider().OnValueChanged(step => { if (Entity != null && Entity.Buffer.HasValue) Entity.Buffer.Value.SetImportStep(step); });
+            m_exportSlider = m_buffer.AddTruckExportSlider().OnValueChanged(step => { if (Entity != null && Entity.Buffer.HasValue) Entity.Buffer.Value.SetExportStep(step); });
             CheatMode.SetOptions((Storage.StorageCheatMode[])System.Enum.GetValues(typeof(Storage.StorageCheatMode)));
             CheatMode.OnValueChanged((mode, _) => { if (Entity != null) Entity.CheatMode = mode; });
             TopLeftDisplays.Add(CheatMode);
@@ -32,7 +36,15 @@ namespace Mafi.Unity.Ui.Library.Inspectors
         public UiToolkit.Library.Dropdown<Storage.StorageCheatMode> CheatMode { get; } = new UiToolkit.Library.Dropdown<Storage.StorageCheatMode>(
             (mode, index, selected) => new UiToolkit.Library.Label(new LocStrFormatted(mode.ToString())));
 
-        protected override void OnActivated() => CheatMode.SetValue(Entity.CheatMode, notify: false);
+        /// <summary>The controls show the storage's own cheat mode and its buffer's import and export levels.</summary>
+        protected override void OnActivated()
+        {
+            CheatMode.SetValue(Entity.CheatMode, notify: false);
+            bool hasBuffer = Entity.Buffer.HasValue;
+            BufferWithSlider.UpdateImportExportSlidersHelper(m_importSlider, m_exportSlider, Option<BufferSlider>.None, Option<BufferSlider>.None,
+                hasBuffer, Entity.Capacity, hasBuffer ? Entity.Buffer.Value.ImportUntilPercent : Percent.Zero,
+                hasBuffer ? Entity.Buffer.Value.ExportFromPercent : Percent.Hundred, Percent.Zero, Percent.Hundred);
+        }
 
         private void Refresh()
         {
