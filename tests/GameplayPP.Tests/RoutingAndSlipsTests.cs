@@ -54,10 +54,10 @@ namespace GameplayPP.Tests
 
         private static ProductProto Product(StandInGame game, ProductProto.ID id) => game.ProtosDb.GetOrThrow<ProductProto>(id);
 
-        private static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
+        internal static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
 
         /// <summary>The player clicks the entity and finds the control of type T in the panel with the title.</summary>
-        private static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
+        internal static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
         {
             Assert.True(game.Inspect(entity));
             var inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;

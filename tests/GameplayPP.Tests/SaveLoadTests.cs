@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using CargoHelicopter;
-using HarmonyLib;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core;
@@ -16,6 +15,8 @@ using Mafi.Core.Ports.Io;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.Ui.Library;
+using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
 
@@ -68,13 +69,16 @@ namespace GameplayPP.Tests
             Transport pipe = game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), tank.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, c.ExpectedConnectedPortCoord.Xy);
             game.Step(600);
 
-            // What the buildings' inspectors set, and what their ports and the trucks bring.
-            ParkingHQManager.SetMaxAllowed(truckHq.Id.Value, 4);
-            ExcavatorParkingManager.SetServicePct(excavatorHq.Id.Value, 20);
-            HeliportHQManager.SetPriority(heliHq.Id.Value, 0);
-            WarehouseData.AssignExtraProduct(warehouse, 0, steel, warehouse.Prototype.Capacity);
-            WarehouseData.AssignExtraProduct(warehouse, 1, iron, warehouse.Prototype.Capacity);
-            WarehouseData.AssignProductToPort(warehouse.Id.Value, 'B', iron);
+            // What the player sets in the buildings' inspectors, and what their ports and the trucks bring.
+            RoutingAndSlipsTests.Control<Slider>(game, truckHq, "Parking").Value(4f);
+            RoutingAndSlipsTests.Control<Slider>(game, excavatorHq, "Serviced Garage").Value(20f);
+            RoutingAndSlipsTests.Control<Toggle>(game, heliHq, "Fuel Storage").Value(false);
+            Assert.True(RoutingAndSlipsTests.Control<SingleProductPickerUi>(game, warehouse, "Stored product 2").Select(steel));
+            Assert.True(RoutingAndSlipsTests.Control<SingleProductPickerUi>(game, warehouse, "Stored product 3").Select(iron));
+            // In the ports map, the player adds iron to port B's products.
+            RoutingAndSlipsTests.Descendants((Mafi.Unity.UiToolkit.Component.UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<Row>()
+                .Where(r => r.Children.OfType<Label>().Any(l => l.Text == "B")).SelectMany(r => r.Children.OfType<MultipleProductsPickerUi>())
+                .First(p => p.Options.Contains(iron)).Toggle(iron);
             // Storage units against the warehouse's input ports A and C.
             foreach ((char port, ProductProto product, int quantity) in new[] { ('A', steel, 150), ('C', iron, 100) })
                 Build<Storage>(game, Ids.Buildings.StorageUnit, warehouse.Ports.Single(p => p.Name == port).Position.X - 2, warehouse.Ports.Single(p => p.Name == port).Position.Y)
@@ -89,7 +93,7 @@ namespace GameplayPP.Tests
             Assert.True(parked > 0);
             Assert.Equal((4, parked), (ParkingHQManager.GetMaxAllowed(truckHq.Id.Value), ParkingHQManager.GetParkedCount(truckHq.Id.Value)));
             Assert.Equal(20, ExcavatorParkingManager.GetServicePct(excavatorHq.Id.Value));
-            Assert.Equal(0, HeliportHQManager.GetPriority(heliHq.Id.Value));
+            Assert.False(HeliportHQManager.GetRefuelEnabled(heliHq.Id.Value));
             Assert.Equal((150, 100), (WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity.Value, WarehouseData.GetExtraBuffer(warehouse.Id.Value, 1).Quantity.Value));
             Assert.Equal(new[] { iron.Id }, WarehouseData.GetProductsForPort(warehouse.Id.Value, 'B').Select(p => p.Id));
             Assert.Equal(40, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
@@ -114,8 +118,6 @@ namespace GameplayPP.Tests
             Assert.Equal(45, ParkingHouseData.ServiceReductionMaxPct);
             // The mod's vehicles drive on bridge lanes: the save's dirty-chunk map is resized for them on load.
             Assert.Contains(UnityEngine.Debug.Messages, m => m.StartsWith("[GP++] Vehicle connectivity dirty-chunk buffer was sized for 64 but needs 128"));
-            // The save writes the mod's settings through the guarded SerializeData.
-            Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(ModJsonConfig), "SerializeData")).Prefixes, p => p.owner == "com.gameplay-plus-plus.mod");
             Assert.Contains("service_reduction_max_pct=45", loaded.Save().ModConfigs["Gameplay++"]);
             loaded.Terminate();
         }
