@@ -22,6 +22,7 @@ using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Excavators;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Ui.Library;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
@@ -64,9 +65,6 @@ namespace GameplayPP.Tests
             PanelWithHeader panel = Descendants(inspector).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
             return Descendants(panel).OfType<T>().First();
         }
-
-        private static Quantity Offer(Storage storage, char port, ProductProto product, int quantity) =>
-            ((IEntityWithPorts)storage).ReceiveAsMuchAsFromPort(product.WithQuantity(quantity), storage.Ports.Single(p => p.Name == port).Data);
 
         private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product = default, int quantity = 0)
         {
@@ -125,17 +123,23 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void Warehouse_slot_gives_back_what_its_transport_limit_or_room_leaves_of_a_port_offer()
+        public void A_warehouse_slot_takes_what_a_joined_storage_sends_up_to_its_transport_limit_and_the_rest_goes_to_the_main_product()
         {
             StandInGame game = LoadedGame();
             try
             {
-                Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
+                // A warehouse full of steel, with a second warehouse built with its port A against the first one's port B.
                 ProductProto steel = Product(game, Ids.Products.Steel);
-                Assert.True(Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(steel));
-                Assert.Equal(0, Offer(wh, 'A', steel, 150).Value);
-                Assert.Equal(150, Offer(wh, 'A', steel, 4000).Value);
-                Assert.Equal(4000, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value);
+                Storage source = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
+                source.StoreAsMuchAs(steel.WithQuantity(4000));
+                Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 12, 0);
+                // The player picks steel for its second product and drags that slot's "transport until" slider to half.
+                var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
+                Assert.True(picker.Select(steel));
+                game.Frame(1);
+                Descendants(picker.Parent).OfType<BufferSlider>().ElementAt(1).Drag(5);
+                game.Step(10);
+                Assert.Equal((2000, 2000, 0), (WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value, wh.CurrentQuantity.Value, source.CurrentQuantity.Value));
             }
             finally { game.Terminate(); }
         }
@@ -150,9 +154,12 @@ namespace GameplayPP.Tests
                 ProductProto steel = Product(game, Ids.Products.Steel);
                 var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
                 picker.Select(steel);
-                Offer(wh, 'A', steel, 4000);
+                // A storage unit of steel built against the warehouse's port A.
+                Tile3i a = wh.Ports.Single(p => p.Name == 'A').Position;
+                Build<Storage>(game, Ids.Buildings.StorageUnit, a.X - 2, a.Y).StoreAsMuchAs(steel.WithQuantity(180));
+                game.Step(10);
                 IProductsManager stats = game.Resolver.Resolve<IProductsManager>();
-                Assert.Equal(4000, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
+                Assert.Equal(180, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
 
                 picker.Select(Product(game, Ids.Products.Electronics));
                 Assert.Equal(0, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
