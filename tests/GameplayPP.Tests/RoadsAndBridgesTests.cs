@@ -7,6 +7,7 @@ using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding.Goals;
 using Mafi.Core.Ports;
@@ -141,8 +142,13 @@ namespace GameplayPP.Tests
             var hostProto = game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId);
             Storage hostA = game.Build<Storage>(hostProto, new Tile2i(7, 35)), hostB = game.Build<Storage>(hostProto, new Tile2i(16, 35));
             ProductProto coal = game.ProtosDb.GetOrThrow<ProductProto>(Mafi.Base.Ids.Products.Coal);
-            // A belt at port A hands the host its goods.
-            ((IEntityWithPorts)hostA).ReceiveAsMuchAsFromPort(new ProductQuantity(coal, new Quantity(40)), hostA.Ports.First(p => p.Name == 'A').Data);
+            // A belt from a loose warehouse holding coal hands the host its goods at port A.
+            Storage store = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseLooseData.WarehouseLooseId), new Tile2i(-20, 15));
+            store.StoreAsMuchAs(new ProductQuantity(coal, new Quantity(40)));
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID("LooseMaterialConveyorT3")),
+                store.Ports.First(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, hostA.Ports.First(p => p.Name == 'A').ExpectedConnectedPortCoord.Xy);
+            game.Step(300);
+            Assert.Equal(Quantity.Zero, store.CurrentQuantity);
 
             game.Frame(125);
             Assert.True(game.Inspect(bridge[1]));
