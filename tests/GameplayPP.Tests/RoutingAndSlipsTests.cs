@@ -42,9 +42,11 @@ namespace GameplayPP.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_settings);
         }
 
-        private StandInGame LoadedGame()
+        /// <summary>A new game, or the save loaded, with both mods.</summary>
+        private StandInGame LoadedGame(GameSave save = null)
         {
-            var game = new StandInGame(Directory.CreateTempSubdirectory("gpp-routing-mod-").FullName);
+            string modFolder = Directory.CreateTempSubdirectory("gpp-routing-mod-").FullName;
+            var game = save == null ? new StandInGame(modFolder) : new StandInGame(modFolder, save);
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
                 new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
             return game;
@@ -191,19 +193,32 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void A_save_before_the_bridges_are_found_keeps_the_goods_in_transit_of_the_loaded_file()
+        public void A_save_of_a_loaded_game_before_its_bridges_are_found_keeps_the_goods_in_transit()
         {
+            // Coal belted into a host at one end of a bridge goes in transit to the host at the other; the game is saved.
             StandInGame game = LoadedGame();
-            game.Save();
+            foreach ((int x, string kind) in new[] { (10, "BridgeTrussEntrance"), (11, "BridgeTruss"), (12, "BridgeTruss"), (13, "BridgeTrussEntrance") })
+                Build<BridgeRoadEntity>(game, new Proto.ID(kind), x, 0);
+            Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 7, 0);
+            Build<Storage>(game, BridgePortHostData.BridgePortHostId, 16, 0);
+            Storage store = Build<Storage>(game, WarehouseLooseData.WarehouseLooseId, -20, -20);
+            store.StoreAsMuchAs(Product(game, Ids.Products.Coal).WithQuantity(40));
+            IoPort from = store.Ports.Single(p => p.Name == 'B'), to = host.Ports.Single(p => p.Name == 'A');
+            Pipe(game, new Proto.ID("LooseMaterialConveyorT3"), from.ExpectedConnectedPortCoord.X, from.ExpectedConnectedPortCoord.Y, to.ExpectedConnectedPortCoord.X, to.ExpectedConnectedPortCoord.Y);
+            game.Step(300);
+            game.Frame(130);
+            GameSave save = game.Save();
             game.Terminate();
             string file = Directory.GetFiles(m_settings, "bridge_transit.txt", SearchOption.AllDirectories).Single();
-            File.WriteAllLines(file, new[] { "7:2:" + Ids.Products.Water.Value + ":63" });
+            string[] inTransit = File.ReadAllLines(file);
+            Assert.NotEmpty(inTransit);
 
-            game = LoadedGame();
+            // Loaded, the game is saved again before it has found its bridges.
+            game = LoadedGame(save);
             try
             {
                 game.Save();
-                Assert.Equal(new[] { "7:2:" + Ids.Products.Water.Value + ":63" }, File.ReadAllLines(file));
+                Assert.Equal(inTransit, File.ReadAllLines(file));
             }
             finally { game.Terminate(); }
         }
