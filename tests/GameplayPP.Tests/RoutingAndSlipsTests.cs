@@ -171,7 +171,7 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void Bridge_host_adopts_the_first_fluid_piped_in_and_keeps_it_when_the_same_product_is_picked()
+        public void Bridge_host_adopts_the_first_fluid_a_joined_tank_offers_and_keeps_it_when_the_same_product_is_picked()
         {
             StandInGame game = LoadedGame();
             try
@@ -181,7 +181,8 @@ namespace GameplayPP.Tests
                 Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 0, 0);
                 Storage tank = Tank(game, 20, 0, Ids.Products.Water, 120);
                 ProductProto water = Product(game, Ids.Products.Water);
-                // The tank's output joined straight to the host's fluid input: the tank asks the host first whether it could take any.
+                // The tank's output joined straight to the host's fluid input: the tank asks the host first whether it could take any
+                // (a pipe does not ask). No storage has a fluid output facing the host's C (+Y) and buildings are not rotated here, so the two are joined by hand.
                 tank.Ports.Single(p => p.Name == 'B').ConnectTo(host.Ports.Single(p => p.Name == 'C'));
                 game.Step(1);
                 Assert.Equal((water, 120), (BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Product, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Quantity.Value ?? 0));
