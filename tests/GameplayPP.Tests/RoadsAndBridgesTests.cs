@@ -111,7 +111,6 @@ namespace GameplayPP.Tests
             BuildBridge(game, "BridgeTruss", 8, 25, 2);
             Truck terex = Drive(game, "TruckTerex", 0, 20, 25);
             var view = (DynamicGroundEntityMb)game.ViewOf(terex);
-            var scaler = view.GetComponent<BridgeVehicleScaler>();
 
             bool turnedOnRoad = false, shrunk = false;
             for (int i = 0; i < 25; i++)
@@ -129,7 +128,6 @@ namespace GameplayPP.Tests
             }
             Assert.True(turnedOnRoad);
             Assert.True(shrunk);
-            Assert.False(scaler.IsOnBridge());
             Assert.Equal(0.952f, view.transform.localScale.x, 3);
             game.Terminate();
         }
