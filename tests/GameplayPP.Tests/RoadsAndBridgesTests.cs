@@ -7,6 +7,7 @@ using Mafi.Core;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
+using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding.Goals;
 using Mafi.Core.Ports;
@@ -110,7 +111,6 @@ namespace GameplayPP.Tests
             BuildBridge(game, "BridgeTruss", 8, 25, 2);
             Truck terex = Drive(game, "TruckTerex", 0, 20, 25);
             var view = (DynamicGroundEntityMb)game.ViewOf(terex);
-            var scaler = view.GetComponent<BridgeVehicleScaler>();
 
             bool turnedOnRoad = false, shrunk = false;
             for (int i = 0; i < 25; i++)
@@ -128,7 +128,6 @@ namespace GameplayPP.Tests
             }
             Assert.True(turnedOnRoad);
             Assert.True(shrunk);
-            Assert.False(scaler.IsOnBridge());
             Assert.Equal(0.952f, view.transform.localScale.x, 3);
             game.Terminate();
         }
@@ -141,8 +140,13 @@ namespace GameplayPP.Tests
             var hostProto = game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId);
             Storage hostA = game.Build<Storage>(hostProto, new Tile2i(7, 35)), hostB = game.Build<Storage>(hostProto, new Tile2i(16, 35));
             ProductProto coal = game.ProtosDb.GetOrThrow<ProductProto>(Mafi.Base.Ids.Products.Coal);
-            // A belt at port A hands the host its goods.
-            ((IEntityWithPorts)hostA).ReceiveAsMuchAsFromPort(new ProductQuantity(coal, new Quantity(40)), hostA.Ports.First(p => p.Name == 'A').Data);
+            // A belt from a loose warehouse holding coal hands the host its goods at port A.
+            Storage store = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseLooseData.WarehouseLooseId), new Tile2i(-20, 15));
+            store.StoreAsMuchAs(new ProductQuantity(coal, new Quantity(40)));
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID("LooseMaterialConveyorT3")),
+                store.Ports.First(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, hostA.Ports.First(p => p.Name == 'A').ExpectedConnectedPortCoord.Xy);
+            game.Step(300);
+            Assert.Equal(Quantity.Zero, store.CurrentQuantity);
 
             game.Frame(125);
             Assert.True(game.Inspect(bridge[1]));

@@ -22,6 +22,7 @@ using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Excavators;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Ui.Library;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
@@ -41,9 +42,11 @@ namespace GameplayPP.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_settings);
         }
 
-        private StandInGame LoadedGame()
+        /// <summary>A new game, or the save loaded, with both mods.</summary>
+        private StandInGame LoadedGame(GameSave save = null)
         {
-            var game = new StandInGame(Directory.CreateTempSubdirectory("gpp-routing-mod-").FullName);
+            string modFolder = Directory.CreateTempSubdirectory("gpp-routing-mod-").FullName;
+            var game = save == null ? new StandInGame(modFolder) : new StandInGame(modFolder, save);
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
                 new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
             return game;
@@ -54,19 +57,16 @@ namespace GameplayPP.Tests
 
         private static ProductProto Product(StandInGame game, ProductProto.ID id) => game.ProtosDb.GetOrThrow<ProductProto>(id);
 
-        private static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
+        internal static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
 
         /// <summary>The player clicks the entity and finds the control of type T in the panel with the title.</summary>
-        private static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
+        internal static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
         {
             Assert.True(game.Inspect(entity));
             var inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
             PanelWithHeader panel = Descendants(inspector).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
             return Descendants(panel).OfType<T>().First();
         }
-
-        private static Quantity Offer(Storage storage, char port, ProductProto product, int quantity) =>
-            ((IEntityWithPorts)storage).ReceiveAsMuchAsFromPort(product.WithQuantity(quantity), storage.Ports.Single(p => p.Name == port).Data);
 
         private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product = default, int quantity = 0)
         {
@@ -125,17 +125,23 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void Warehouse_slot_gives_back_what_its_transport_limit_or_room_leaves_of_a_port_offer()
+        public void A_warehouse_slot_takes_what_a_joined_storage_sends_up_to_its_transport_limit_and_the_rest_goes_to_the_main_product()
         {
             StandInGame game = LoadedGame();
             try
             {
-                Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
+                // A warehouse full of steel, with a second warehouse built with its port A against the first one's port B.
                 ProductProto steel = Product(game, Ids.Products.Steel);
-                Assert.True(Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(steel));
-                Assert.Equal(0, Offer(wh, 'A', steel, 150).Value);
-                Assert.Equal(150, Offer(wh, 'A', steel, 4000).Value);
-                Assert.Equal(4000, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value);
+                Storage source = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
+                source.StoreAsMuchAs(steel.WithQuantity(4000));
+                Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 12, 0);
+                // The player picks steel for its second product and drags that slot's "transport until" slider to half.
+                var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
+                Assert.True(picker.Select(steel));
+                game.Frame(1);
+                Descendants(picker.Parent).OfType<BufferSlider>().ElementAt(1).Drag(5);
+                game.Step(10);
+                Assert.Equal((2000, 2000, 0), (WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value, wh.CurrentQuantity.Value, source.CurrentQuantity.Value));
             }
             finally { game.Terminate(); }
         }
@@ -150,9 +156,12 @@ namespace GameplayPP.Tests
                 ProductProto steel = Product(game, Ids.Products.Steel);
                 var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
                 picker.Select(steel);
-                Offer(wh, 'A', steel, 4000);
+                // A storage unit of steel built against the warehouse's port A.
+                Tile3i a = wh.Ports.Single(p => p.Name == 'A').Position;
+                Build<Storage>(game, Ids.Buildings.StorageUnit, a.X - 2, a.Y).StoreAsMuchAs(steel.WithQuantity(180));
+                game.Step(10);
                 IProductsManager stats = game.Resolver.Resolve<IProductsManager>();
-                Assert.Equal(4000, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
+                Assert.Equal(180, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
 
                 picker.Select(Product(game, Ids.Products.Electronics));
                 Assert.Equal(0, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
@@ -162,7 +171,7 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void Bridge_host_adopts_the_first_fluid_piped_in_and_keeps_it_when_the_same_product_is_picked()
+        public void Bridge_host_adopts_the_first_fluid_a_joined_tank_offers_and_keeps_it_when_the_same_product_is_picked()
         {
             StandInGame game = LoadedGame();
             try
@@ -172,7 +181,8 @@ namespace GameplayPP.Tests
                 Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 0, 0);
                 Storage tank = Tank(game, 20, 0, Ids.Products.Water, 120);
                 ProductProto water = Product(game, Ids.Products.Water);
-                // The tank's output joined straight to the host's fluid input: the tank asks the host first whether it could take any.
+                // The tank's output joined straight to the host's fluid input: the tank asks the host first whether it could take any
+                // (a pipe does not ask). No storage has a fluid output facing the host's C (+Y) and buildings are not rotated here, so the two are joined by hand.
                 tank.Ports.Single(p => p.Name == 'B').ConnectTo(host.Ports.Single(p => p.Name == 'C'));
                 game.Step(1);
                 Assert.Equal((water, 120), (BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Product, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Quantity.Value ?? 0));
@@ -184,19 +194,32 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void A_save_before_the_bridges_are_found_keeps_the_goods_in_transit_of_the_loaded_file()
+        public void A_save_of_a_loaded_game_before_its_bridges_are_found_keeps_the_goods_in_transit()
         {
+            // Coal belted into a host at one end of a bridge goes in transit to the host at the other; the game is saved.
             StandInGame game = LoadedGame();
-            game.Save();
+            foreach ((int x, string kind) in new[] { (10, "BridgeTrussEntrance"), (11, "BridgeTruss"), (12, "BridgeTruss"), (13, "BridgeTrussEntrance") })
+                Build<BridgeRoadEntity>(game, new Proto.ID(kind), x, 0);
+            Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 7, 0);
+            Build<Storage>(game, BridgePortHostData.BridgePortHostId, 16, 0);
+            Storage store = Build<Storage>(game, WarehouseLooseData.WarehouseLooseId, -20, -20);
+            store.StoreAsMuchAs(Product(game, Ids.Products.Coal).WithQuantity(40));
+            IoPort from = store.Ports.Single(p => p.Name == 'B'), to = host.Ports.Single(p => p.Name == 'A');
+            Pipe(game, new Proto.ID("LooseMaterialConveyorT3"), from.ExpectedConnectedPortCoord.X, from.ExpectedConnectedPortCoord.Y, to.ExpectedConnectedPortCoord.X, to.ExpectedConnectedPortCoord.Y);
+            game.Step(300);
+            game.Frame(130);
+            GameSave save = game.Save();
             game.Terminate();
             string file = Directory.GetFiles(m_settings, "bridge_transit.txt", SearchOption.AllDirectories).Single();
-            File.WriteAllLines(file, new[] { "7:2:" + Ids.Products.Water.Value + ":63" });
+            string[] inTransit = File.ReadAllLines(file);
+            Assert.NotEmpty(inTransit);
 
-            game = LoadedGame();
+            // Loaded, the game is saved again before it has found its bridges.
+            game = LoadedGame(save);
             try
             {
                 game.Save();
-                Assert.Equal(new[] { "7:2:" + Ids.Products.Water.Value + ":63" }, File.ReadAllLines(file));
+                Assert.Equal(inTransit, File.ReadAllLines(file));
             }
             finally { game.Terminate(); }
         }
