@@ -70,7 +70,7 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Each idle free truck: with cargo, it takes the cargo to the input buffer that wants it
+        /// Each free truck without a true job (one only driving is free too): with cargo, it takes the cargo to the input buffer that wants it
         /// first; empty, it fetches for the first input buffer that wants a product it may carry,
         /// from the first output buffer of another building that offers it. First is the lowest
         /// priority the buffer's provider gives, then the nearest.
@@ -79,7 +79,7 @@ namespace StandIn
         {
             foreach (Truck truck in VehiclesManager.AllVehicles.OfType<Truck>())
             {
-                if (!truck.IsSpawned || truck.HasJobs || truck.AssignedTo.HasValue || truck.LayoutEntity.HasValue) continue;
+                if (!truck.IsSpawned || truck.HasTrueJob || truck.AssignedTo.HasValue || truck.LayoutEntity.HasValue) continue;
                 if (truck.Cargo.IsEmpty) Fetch(truck);
                 else Deliver(truck);
             }

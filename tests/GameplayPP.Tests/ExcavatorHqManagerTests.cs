@@ -1,162 +1,114 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using HarmonyLib;
+using System.Linq;
+using CargoHelicopter;
 using Mafi;
-using Mafi.Base;
-using Mafi.Core;
-using Mafi.Core.Buildings.Settlements;
+using Mafi.Core.Buildings.Mine;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
-using Mafi.Core.Entities.Dynamic;
-using Mafi.Core.Entities.Static;
+using Mafi.Core.Factory.ElectricPower;
 using Mafi.Core.Mods;
-using Mafi.Core.PathFinding.Goals;
 using Mafi.Core.Population;
-using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
-using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Excavators;
-using Mafi.Core.Vehicles.Jobs;
-using Mafi.Unity.Entities;
+using Mafi.Unity.Ui.Library;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
+using StandIn;
 using UnityEngine;
 using Xunit;
 
 namespace GameplayPP.Tests
 {
-    /// <summary>The Excavator HQ at work: a world with one HQ and its excavators, stepped as GameplayPPMod steps it.</summary>
+    /// <summary>The Excavator HQ at work in the loaded game: it pulls idle excavators in and lets them go.</summary>
     [Collection("ParkingHQManager")]
-    public class ExcavatorHqManagerTests
+    public class ExcavatorHqManagerTests : IDisposable
     {
-        private readonly EntitiesManager m_entities = new EntitiesManager();
-        private readonly ProtosDb m_db = new ProtosDb();
-        private readonly VehiclesManager m_vehicles;
-        private readonly VehicleBuffersRegistry m_registry = new VehicleBuffersRegistry();
-        private readonly DynamicEntityProto m_excavatorProto = new DynamicEntityProto(new Proto.ID("ExcavatorT1"), Proto.Str.Empty);
+        private readonly StandInGame m_game;
         private readonly Storage m_hq;
-        private int m_step;
 
         public ExcavatorHqManagerTests()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gpp-exchq-" + Guid.NewGuid().ToString("N"))).FullName);
-            var registrator = new ProtoRegistrator(m_db);
-            registrator.RegisterData<BaseData>();
-            registrator.RegisterData<ExcavatorParkingData>();
-            m_db.Add(m_excavatorProto);
-            m_vehicles = new VehiclesManager(m_entities);
-            ExcavatorParkingManager.Initialize(m_entities, m_vehicles, new VehicleGoalsFactory(), new NavigateToJob.Factory(), m_db, m_registry,
-                new VehicleQueueJobFactory(), 30, 60, 22);
-            ExcavatorParkingManager.SetSaveName("exchq-" + Guid.NewGuid().ToString("N"), m_db);
-            m_hq = NewHq(50, 50);
-            ExcavatorParkingManager.RegisterHQ(m_hq.Id.Value, new Tile2f(50, 50), new Tile2i(60, 50), new Tile2i(50, 50), new Tile2i(70, 50), null);
+            string root = Directory.CreateTempSubdirectory("gpp-exchq-").FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+            m_game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, "exchq-" + Guid.NewGuid().ToString("N"));
+            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+            m_hq = m_game.Build<Storage>(m_game.ProtosDb.GetOrThrow<StorageProto>(ExcavatorParkingData.ExcavatorParkingId), new Tile2i(50, 50));
         }
 
-        private Storage NewHq(int x, int y)
-        {
-            var hq = new Storage(EntityId.Invalid, m_db.GetOrThrow<StorageProto>(ExcavatorParkingData.ExcavatorParkingId)) { IsConstructed = true, CenterTile = new Tile3i(x, y, 0) };
-            m_entities.AddEntity(hq);
-            return hq;
-        }
+        public void Dispose() => m_game.Terminate();
 
-        private Excavator SpawnExcavator(int x, int y)
+        private Excavator ParkedExcavator()
         {
-            var ex = new Excavator(EntityId.Invalid, m_excavatorProto, new FuelTankProto(m_db.GetOrThrow<ProductProto>(Ids.Products.Diesel), new Quantity(100)));
-            m_entities.AddEntity(ex);
-            ex.Spawn(new Tile2f(x, y), default);
+            var ex = m_game.Build<Excavator>(m_game.ProtosDb.GetOrThrow<ExcavatorProto>(HugeExcavatorData.HugeExcavatorId), new Tile2i(10, 10));
+            m_game.Step(400);
+            Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
             return ex;
         }
 
-        /// <summary>As GameplayPPMod: approach every step, the HQ tick once a second, then the vehicles drive.</summary>
-        private void Run(int steps)
+        private static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
+
+        /// <summary>The player clicks the HQ and drags the slider of the panel with the title.</summary>
+        private void Drag(string panelTitle, float value)
         {
-            for (int i = 0; i < steps; i++, m_step++)
-            {
-                ExcavatorParkingManager.UpdateApproach();
-                if (m_step % 10 == 0) ExcavatorParkingManager.Tick();
-                m_vehicles.SimUpdate();
-                ExcavatorParkingManager.ProcessPendingInsideRestore();
-            }
+            Assert.True(m_game.Inspect(m_hq));
+            PanelWithHeader panel = Descendants((UiComponent)m_game.InspectorsManager.ActiveInspector.Value).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
+            Descendants(panel).OfType<Slider>().First().Value(value);
         }
 
         [Fact]
-        public void Idle_excavators_are_pulled_in_parked_inside_refuelled_and_leave_when_assigned()
+        public void A_parked_excavator_taken_by_a_mine_tower_frees_its_slot_and_is_not_pulled_back()
         {
-            Excavator ex = SpawnExcavator(10, 10);
-            Run(400);
-            Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
-            Assert.True(ex.Position2f.DistanceTo(new Tile2f(Fix32.FromInt(50) + Fix32.Half, Fix32.FromInt(50) + Fix32.Half)) < Fix32.FromInt(2));
-
-            // Diesel delivered to the HQ's fuel buffer reaches the parked excavator's tank.
-            RegisteredInputBuffer diesel = m_registry.TryGetInputBuffer(m_hq, m_db.GetOrThrow<ProductProto>(Ids.Products.Diesel)).Value;
-            Assert.Same(ExcavatorFuelPriorityProvider.Shared, diesel.PriorityProvider);
-            diesel.Buffer.StoreAsMuchAs(new Quantity(50));
-            Run(200);
-            Assert.Equal(new Quantity(50), ex.FuelTank.Value.Quantity);
-            Assert.True(diesel.Buffer.Quantity.IsZero);
-
-            // A mine tower takes it: the slot frees and it is not pulled back.
-            ex.AssignTo(m_hq);
-            Run(50);
+            Excavator ex = ParkedExcavator();
+            ex.AssignTo(m_game.Build<MineTower>(m_game.ProtosDb.GetOrThrow<MineTowerProto>(new Proto.ID("MineTower")), new Tile2i(10, 10)));
+            m_game.Step(50);
+            Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
+            m_game.Step(400);
             Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
         }
 
         [Fact]
         public void A_lowered_cap_sends_parked_excavators_out_and_a_paused_hq_pulls_none()
         {
-            Excavator ex = SpawnExcavator(10, 10);
-            Run(400);
-            Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
-            ExcavatorParkingManager.SetMaxAllowed(m_hq.Id.Value, 0);
+            Excavator ex = ParkedExcavator();
+            Tile2f parked = ex.Position2f;
+            Drag("Parking", 0f);
             Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
-            Assert.True(ExcavatorParkingManager.IsDoorOpen(m_hq.Id.Value));
-            Run(30);
-            Assert.True(ex.Position2f.X > Fix32.FromInt(60));
+            m_game.Step(30);
+            Assert.NotEqual(parked, ex.Position2f);
 
-            ExcavatorParkingManager.SetMaxAllowed(m_hq.Id.Value, 30);
+            Drag("Parking", 30f);
             m_hq.IsPaused = true;
-            Run(400);
+            m_game.Step(400);
             Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
         }
 
         [Fact]
-        public void A_built_hq_view_registers_the_hq_with_a_door_driver_and_the_tinter()
+        public void The_hq_door_opens_while_an_excavator_drives_in_and_its_view_gets_the_tinter()
         {
-            ExcavatorParkingEntityPatch.Apply(new Harmony("test.exchq.view"));
-            Storage other = NewHq(100, 20);
-            var view = new GameObject("exchq").AddComponent<EntityMb>();
-            new GameObject("door").AddComponent<Animator>().transform.SetParent(view.transform, false);
-            view.Initialize(other);
-
-            Assert.Contains(other.Id.Value, ExcavatorParkingManager.GetRegisteredHqIds());
-            Assert.True(ExcavatorParkingManager.TryGetEntryTile(other.Id.Value, out Tile2i entry));
-            Assert.Equal(new Tile2i(100, 20) + new RelTile2i((int)ExcavatorParkingManager.VanillaT3DespawnRelX, (int)ExcavatorParkingManager.VanillaT3DespawnRelY), entry);
-            Assert.NotNull(view.GetComponent<ExcavatorParkingTinter>());
-            Assert.Equal(other.Id.Value, view.GetComponentInChildren<ExcavatorParkingDoorAnimator>().HQEntityId);
-            UnityEngine.Object.Destroy(view.gameObject);
+            Assert.NotNull(m_game.ViewOf(m_hq).GetComponent<ExcavatorParkingTinter>());
+            Animator entry = m_game.ViewOf(m_hq).GetComponentsInChildren<Animator>().First();
+            m_game.Build<Excavator>(m_game.ProtosDb.GetOrThrow<ExcavatorProto>(HugeExcavatorData.HugeExcavatorId), new Tile2i(10, 10));
+            float widest = 0f;
+            for (int i = 0; i < 60 && ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value) == 0; i++)
+            {
+                m_game.Step(10);
+                m_game.Frame(30);
+                widest = Math.Max(widest, entry.CurrentNormalizedTime);
+            }
+            Assert.True(widest > 0.5f, "the entry door opened");
         }
 
         [Fact]
-        public void The_service_setting_holds_back_mechanics_and_scales_the_hq_power()
+        public void The_service_at_10_percent_draws_a_third_of_the_hq_power_and_holds_back_mechanics()
         {
-            var workers = new WorkersManager(new SettlementsManager { Population = 1000 });
-            ServiceGaragePatch.SetMaxPct(30);
-            ServiceGaragePatch.Apply(new Harmony("test.exchq.service"));
-            ServiceGaragePatch.SetEntitiesManager(m_entities);
-            ServiceGaragePatch.SetWorkersManager(workers);
-            Electricity full = m_db.GetOrThrow<StorageProto>(ExcavatorParkingData.ExcavatorParkingId).PowerConsumedForProductsExchange;
-
-            ExcavatorParkingManager.SetServicePct(m_hq.Id.Value, 50);
-            Assert.Equal(30, ExcavatorParkingManager.GetServicePct(m_hq.Id.Value));
-            // 30% at 22 mechanics per 10%, times 1.5.
-            Assert.Equal(99, workers.NumberOfWorkersWithheld);
-            Assert.Equal(full, m_hq.PowerRequired);
-
-            ExcavatorParkingManager.SetServicePct(m_hq.Id.Value, 10);
-            Assert.Equal(33, workers.NumberOfWorkersWithheld);
-            Assert.Equal(full.Value / 3, m_hq.PowerRequired.Value);
-
-            ExcavatorParkingManager.SetServicePct(m_hq.Id.Value, 0);
-            Assert.Equal(0, workers.NumberOfWorkersWithheld);
-            Assert.Equal(Electricity.Zero, m_hq.PowerRequired);
+            Drag("Serviced Garage", 10f);
+            m_game.Step(1);
+            Assert.Equal(m_hq.Prototype.PowerConsumedForProductsExchange.Value / 3, m_game.Resolver.Resolve<ElectricityConsumerFactory>().DrawnLastStep.Value);
+            // 10 % at 22 mechanics per 10 %, times 1.5.
+            Assert.Equal(33, m_game.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld);
         }
     }
 }

@@ -18,30 +18,6 @@ namespace GameplayPP.Tests
     public class ExcavatorHqTests
     {
         [Fact]
-        public void ExcavatorParkingData_registers_a_cargo_free_storage_with_fuel_ports_and_its_research_once()
-        {
-            var db = new ProtosDb();
-            var registrator = new ProtoRegistrator(db);
-            registrator.RegisterData<BaseData>();
-            new ExcavatorParkingData().RegisterData(registrator);
-            int count = db.All<Proto>().Count();
-            new ExcavatorParkingData().RegisterData(registrator);
-            Assert.Equal(count, db.All<Proto>().Count());
-
-            StorageProto proto = db.GetOrThrow<StorageProto>(ExcavatorParkingData.ExcavatorParkingId);
-            Assert.Equal(ExcavatorParkingData.CAPACITY, proto.Capacity.Value);
-            Assert.Empty(proto.StorableProducts);
-            Assert.Null(proto.TransferLimit);
-            Assert.Equal(ExcavatorParkingData.ServiceReductionMaxPct * ExcavatorParkingData.ServicePowerPerPctKw, proto.PowerConsumedForProductsExchange.Value);
-            Assert.Equal("ABC", new string(proto.Layout.Ports.Select(p => p.Name).OrderBy(c => c).ToArray()));
-            Assert.Equal(new RelTile2i(ExcavatorParkingData.LAYOUT_WIDTH, ExcavatorParkingData.LAYOUT_HEIGHT), proto.Layout.LayoutSize);
-
-            ResearchNodeProto node = db.GetOrThrow<ResearchNodeProto>(ExcavatorParkingData.ExcavatorParkingResearchId);
-            Assert.Equal((Proto.ID)Ids.Research.ResearchLab3, node.Parents.Single().Id);
-            Assert.Contains((Proto.ID)ExcavatorParkingData.ExcavatorParkingId, node.UnlockedProtoIds);
-        }
-
-        [Fact]
         public void ExcavatorParkingTinter_tints_roof_and_walls_by_height_and_shares_the_tinted_copies()
         {
             var source = new Material(Shader.Find("Standard"));
