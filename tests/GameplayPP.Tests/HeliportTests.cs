@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using CargoHelicopter;
+using CargoHelicopter.Heliport;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core.Buildings.VehicleDepots;
@@ -11,8 +14,10 @@ using Mafi.Core.Research;
 using Mafi.Core.Vehicles;
 using Mafi.Core.Vehicles.Excavators;
 using Mafi.Core.Vehicles.Trucks;
+using Mafi.Unity.UiToolkit.Component;
 using StandIn;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace GameplayPP.Tests
@@ -110,6 +115,45 @@ namespace GameplayPP.Tests
                 game.Remove(terex);
                 game.Frame(70);
                 Assert.False(TerexTruckVisualPatch.Views.ContainsKey(terex.Id.Value));
+            }
+            finally { game.Terminate(); }
+        }
+
+        private static VehicleDepot BuildDepot(StandInGame game, Proto.ID id, int x) =>
+            game.Build<VehicleDepot>(game.ProtosDb.GetOrThrow<VehicleDepotProto>(id), new Tile2i(x, 60));
+
+        private static IEnumerable<string> Texts(VisualElement e) =>
+            (e is TextElement t ? new[] { t.text } : new string[0]).Concat(e.Children().SelectMany(Texts));
+
+        [Fact]
+        public void The_hq_counts_on_its_deck_only_the_landed_helicopters_in_its_radius()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                VehicleDepot hq = BuildDepot(game, HeliportHQData.HeliportHQId, 100);
+                Build<Truck>(game, "CargoHelicopter", 110);
+                Build<Truck>(game, "CargoHelicopter", 200);
+                game.Step(20);
+                Assert.True(game.Inspect(hq));
+                Assert.Contains("On the deck now: 1", Texts(((UiComponent)game.InspectorsManager.ActiveInspector.Value).RootElement));
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
+        public void A_helicopter_blocked_at_the_hq_is_kept_there_while_one_blocked_at_another_port_is_moved()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                VehicleDepot hq = BuildDepot(game, HeliportHQData.HeliportHQId, 100);
+                VehicleDepot heliport = BuildDepot(game, CargoHelicopterMod.OpenHeliportId, 0);
+                game.Step(10);
+                // The helicopter mod offers a helicopter that finds no free stand at its home to another port;
+                // no stand-in action fills a port's stands, so the offer is made here.
+                Assert.False(HeliportDispatch.TryMigrateBlockedHeli(77, hq.Id.Value));
+                Assert.True(HeliportDispatch.TryMigrateBlockedHeli(77, heliport.Id.Value));
             }
             finally { game.Terminate(); }
         }
