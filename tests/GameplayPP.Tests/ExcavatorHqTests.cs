@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using GameplayPP;
 using Mafi;
 using Mafi.Base;
@@ -48,8 +47,7 @@ namespace GameplayPP.Tests
             string icon = Path.Combine(root, db.GetOrThrow<LayoutEntityProto>(Ids.Buildings.VehiclesDepotT3).Graphics.IconPath);
             Directory.CreateDirectory(Path.GetDirectoryName(icon));
             // White (lum 1), grey 102 (lum 0.4) and near-black 10 (kept).
-            object[] pixels = { 3, 1, new byte[] { 255, 255, 255, 255, 102, 102, 102, 255, 10, 10, 10, 255 } };
-            File.WriteAllBytes(icon, (byte[])typeof(WarehouseTests).GetMethod("Png", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, pixels));
+            File.WriteAllBytes(icon, WarehouseTests.Png(3, 1, 255, 255, 255, 255, 102, 102, 102, 255, 10, 10, 10, 255));
             ExcavatorParkingVisualPatch.SetProtosDb(db);
 
             Sprite sprite = null;

@@ -118,8 +118,8 @@ namespace GameplayPP.Tests
             Assert.Null(WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0));
         }
 
-        /// <summary>An uncompressed-filter RGBA PNG (the decoder does not check CRCs); ExcavatorHqTests reads it by name.</summary>
-        private static byte[] Png(int w, int h, params byte[] rgba)
+        /// <summary>An uncompressed-filter RGBA PNG (the decoder does not check CRCs).</summary>
+        internal static byte[] Png(int w, int h, params byte[] rgba)
         {
             var raw = new MemoryStream();
             for (int y = 0; y < h; y++) { raw.WriteByte(0); raw.Write(rgba, y * w * 4, w * 4); }
