@@ -18,6 +18,7 @@ using StandIn;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {

@@ -29,6 +29,7 @@ using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -42,12 +43,7 @@ namespace GameplayPP.Tests
 
         private StandInGame LoadedGame()
         {
-            string root = Directory.CreateTempSubdirectory("gpp-build-").FullName;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            var game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
-            return m_game = game;
+            return m_game = NewGame("gpp-build-");
         }
 
         private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product, int quantity)
@@ -218,7 +214,6 @@ namespace GameplayPP.Tests
             Assert.Equal((Ids.Products.Water, 60), (slot.Product.Id, slot.Quantity.Value));
         }
     
-        private static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
         [Fact]
         public void A_warehouse_takes_goods_from_its_ports_into_its_slots_and_sends_the_product_mapped_to_a_port_out_of_it()

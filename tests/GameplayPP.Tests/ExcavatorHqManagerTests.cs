@@ -18,6 +18,7 @@ using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -30,11 +31,7 @@ namespace GameplayPP.Tests
 
         public ExcavatorHqManagerTests()
         {
-            string root = Directory.CreateTempSubdirectory("gpp-exchq-").FullName;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            m_game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, "exchq-" + Guid.NewGuid().ToString("N"));
-            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+            m_game = NewGame("gpp-exchq-", "exchq-" + Guid.NewGuid().ToString("N"));
             m_hq = m_game.Build<Storage>(m_game.ProtosDb.GetOrThrow<StorageProto>(ExcavatorParkingData.ExcavatorParkingId), new Tile2i(50, 50));
         }
 
@@ -48,7 +45,6 @@ namespace GameplayPP.Tests
             return ex;
         }
 
-        private static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
 
         /// <summary>The player clicks the HQ and drags the slider of the panel with the title.</summary>
         private void Drag(string panelTitle, float value)

@@ -11,6 +11,7 @@ using Mafi.Core.Research;
 using Mafi.Unity;
 using UnityEngine;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {

@@ -23,6 +23,7 @@ using StandIn;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -36,16 +37,8 @@ namespace GameplayPP.Tests
 
         private StandInGame LoadedGame()
         {
-            string root = Directory.CreateTempSubdirectory("gpp-fluids-").FullName;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            var game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
-            return m_game = game;
+            return m_game = NewGame("gpp-fluids-");
         }
-
-        private static T Build<T>(StandInGame game, Proto.ID id, int x, int y) where T : Mafi.Core.Entities.Entity =>
-            game.Build<T>(game.ProtosDb.GetOrThrow<Mafi.Core.Entities.EntityProto>(id), new Tile2i(x, y));
 
         [Fact]
         public void PipeSorterTinter_turns_mid_grey_texels_rust_once_and_leaves_dark_coloured_and_clear_ones()

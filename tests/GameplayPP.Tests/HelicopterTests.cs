@@ -23,8 +23,7 @@ namespace GameplayPP.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
             var game = new StandInGame(Directory.CreateTempSubdirectory().FullName);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            game.LoadMods();
             hq = game.Build<VehicleDepot>(game.ProtosDb.GetOrThrow<VehicleDepotProto>(HeliportHQData.HeliportHQId), new Tile2i(100, 0));
             heliport = game.Build<VehicleDepot>(game.ProtosDb.GetOrThrow<VehicleDepotProto>(CargoHelicopterMod.OpenHeliportId), new Tile2i(0, 0));
             tier = game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID("CargoHelicopter"));

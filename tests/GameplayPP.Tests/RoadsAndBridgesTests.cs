@@ -43,8 +43,7 @@ namespace GameplayPP.Tests
                 File.Copy(file, target);
             }
             var game = new StandInGame(mod);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            game.LoadMods();
             return game;
         }
 

@@ -27,6 +27,7 @@ using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -47,25 +48,8 @@ namespace GameplayPP.Tests
         {
             string modFolder = Directory.CreateTempSubdirectory("gpp-routing-mod-").FullName;
             var game = save == null ? new StandInGame(modFolder) : new StandInGame(modFolder, save);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            game.LoadMods();
             return game;
-        }
-
-        private static T Build<T>(StandInGame game, Proto.ID id, int x, int y) where T : Entity =>
-            game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(id), new Tile2i(x, y));
-
-        private static ProductProto Product(StandInGame game, ProductProto.ID id) => game.ProtosDb.GetOrThrow<ProductProto>(id);
-
-        internal static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
-
-        /// <summary>The player clicks the entity and finds the control of type T in the panel with the title.</summary>
-        internal static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
-        {
-            Assert.True(game.Inspect(entity));
-            var inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
-            PanelWithHeader panel = Descendants(inspector).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
-            return Descendants(panel).OfType<T>().First();
         }
 
         private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product = default, int quantity = 0)

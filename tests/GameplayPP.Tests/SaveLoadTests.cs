@@ -19,6 +19,7 @@ using Mafi.Unity.Ui.Library;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -47,9 +48,6 @@ namespace GameplayPP.Tests
             return game;
         }
 
-        private static T Build<T>(StandInGame game, Proto.ID proto, int x, int y) where T : Entity =>
-            game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(proto), new Tile2i(x, y));
-
         [Fact]
         public void A_saved_game_is_loaded_back_with_each_hq_warehouse_and_host_its_settings_and_contents()
         {
@@ -70,13 +68,13 @@ namespace GameplayPP.Tests
             game.Step(600);
 
             // What the player sets in the buildings' inspectors, and what their ports and the trucks bring.
-            RoutingAndSlipsTests.Control<Slider>(game, truckHq, "Parking").Value(4f);
-            RoutingAndSlipsTests.Control<Slider>(game, excavatorHq, "Serviced Garage").Value(20f);
-            RoutingAndSlipsTests.Control<Toggle>(game, heliHq, "Fuel Storage").Value(false);
-            Assert.True(RoutingAndSlipsTests.Control<SingleProductPickerUi>(game, warehouse, "Stored product 2").Select(steel));
-            Assert.True(RoutingAndSlipsTests.Control<SingleProductPickerUi>(game, warehouse, "Stored product 3").Select(iron));
+            Control<Slider>(game, truckHq, "Parking").Value(4f);
+            Control<Slider>(game, excavatorHq, "Serviced Garage").Value(20f);
+            Control<Toggle>(game, heliHq, "Fuel Storage").Value(false);
+            Assert.True(Control<SingleProductPickerUi>(game, warehouse, "Stored product 2").Select(steel));
+            Assert.True(Control<SingleProductPickerUi>(game, warehouse, "Stored product 3").Select(iron));
             // In the ports map, the player adds iron to port B's products.
-            RoutingAndSlipsTests.Descendants((Mafi.Unity.UiToolkit.Component.UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<Row>()
+            Descendants((Mafi.Unity.UiToolkit.Component.UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<Row>()
                 .Where(r => r.Children.OfType<Label>().Any(l => l.Text == "B")).SelectMany(r => r.Children.OfType<MultipleProductsPickerUi>())
                 .First(p => p.Options.Contains(iron)).Toggle(iron);
             // Storage units against the warehouse's input ports A and C.

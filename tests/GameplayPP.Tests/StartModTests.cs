@@ -46,8 +46,7 @@ namespace GameplayPP.Tests
         {
             StandInGame game = NewGame(out string settings);
             ParkingHQManager.s_hudSnapshot.Clear();
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            game.LoadMods();
             Assert.True(Harmony.HasAnyPatches("com.gameplay-plus-plus.mod"));
 
             // The Truck HQ's row reaches the HUD on the first once-a-second tick of the sim-loop handler.

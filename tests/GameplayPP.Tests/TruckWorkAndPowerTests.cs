@@ -25,6 +25,7 @@ using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -36,11 +37,7 @@ namespace GameplayPP.Tests
 
         public TruckWorkAndPowerTests()
         {
-            string root = Directory.CreateTempSubdirectory("gpp-work-").FullName;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            m_game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, "work-" + Guid.NewGuid().ToString("N"));
-            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+            m_game = NewGame("gpp-work-", "work-" + Guid.NewGuid().ToString("N"));
         }
 
         public void Dispose() => m_game.Terminate();

@@ -11,6 +11,7 @@ using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles.Trucks;
 using StandIn;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -21,11 +22,7 @@ namespace GameplayPP.Tests
         [Fact]
         public void A_truck_on_its_way_into_the_hq_takes_no_delivery_until_it_has_parked()
         {
-            string root = Directory.CreateTempSubdirectory("gpp-truckhq-").FullName;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            var game = new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, "truckhq-" + Guid.NewGuid().ToString("N"));
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            var game = NewGame("gpp-truckhq-", "truckhq-" + Guid.NewGuid().ToString("N"));
             try
             {
                 game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(ParkingHouseData.ParkingHQId), new Tile2i(50, 50));

@@ -24,8 +24,7 @@ namespace GameplayPP.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_settings);
             var game = new StandInGame(Directory.CreateTempSubdirectory("gpp-ui-mod-").FullName);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            game.LoadMods();
             return game;
         }
 

@@ -17,6 +17,7 @@ using Mafi.Unity.UiToolkit.Component;
 using StandIn;
 using UnityEngine;
 using Xunit;
+using static GameplayPP.Tests.GameActions;
 
 namespace GameplayPP.Tests
 {
@@ -37,8 +38,7 @@ namespace GameplayPP.Tests
             string modFolder = Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName;
             Directory.CreateSymbolicLink(Path.Combine(modFolder, "Assets"), Path.Combine(Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location), "Assets"));
             var game = new StandInGame(modFolder);
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            game.LoadMods();
             return game;
         }
 
@@ -106,14 +106,12 @@ namespace GameplayPP.Tests
             Storage warehouse = Build(WarehouseData.WarehouseId, 0);
             Assert.True(m_game.Inspect(warehouse));
             UiComponent inspector = (UiComponent)m_game.InspectorsManager.ActiveInspector.Value;
-            IEnumerable<UiComponent> Tree(UiComponent c) => c.Children.SelectMany(Tree).Prepend(c);
-            Assert.True(Tree(inspector).OfType<SingleProductPickerUi>().First().Select(m_game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel)));
+            Assert.True(Descendants(inspector).OfType<SingleProductPickerUi>().First().Select(m_game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel)));
             m_game.Save();
             m_game.Terminate();
 
             m_game = new StandInGame(m_game.ModFolder, "another game");
-            m_game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", m_game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", m_game.ModFolder)));
+            m_game.LoadMods();
             Assert.Equal(warehouse.Id, Build(WarehouseData.WarehouseId, 0).Id);
             Assert.Null(WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0));
         }

@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CargoHelicopter;
+using Mafi;
+using Mafi.Core.Entities;
+using Mafi.Core.Mods;
+using Mafi.Core.Products;
+using Mafi.Core.Prototypes;
+using Mafi.Unity.UiToolkit.Component;
+using Mafi.Unity.UiToolkit.Library;
+using StandIn;
+using Xunit;
+
+namespace GameplayPP.Tests
+{
+    /// <summary>What the tests do as the player does: start a game with both mods, build, and find an open inspector's controls.</summary>
+    internal static class GameActions
+    {
+        /// <summary>Loads the helicopter mod and Gameplay++ from the game's mod folder, as the host starts them.</summary>
+        internal static StandInGame LoadMods(this StandInGame game)
+        {
+            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
+                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            return game;
+        }
+
+        /// <summary>A new game of the name with both mods, its mod folder and the player's settings in a fresh temporary folder.</summary>
+        internal static StandInGame NewGame(string prefix, string gameName = "StandInGame")
+        {
+            string root = Directory.CreateTempSubdirectory(prefix).FullName;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+            return new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, gameName).LoadMods();
+        }
+
+        internal static T Build<T>(StandInGame game, Proto.ID id, int x, int y) where T : Entity =>
+            game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(id), new Tile2i(x, y));
+
+        internal static ProductProto Product(StandInGame game, ProductProto.ID id) => game.ProtosDb.GetOrThrow<ProductProto>(id);
+
+        internal static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
+
+        /// <summary>The player clicks the entity and finds the control of type T in the panel with the title.</summary>
+        internal static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
+        {
+            Assert.True(game.Inspect(entity));
+            var inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
+            PanelWithHeader panel = Descendants(inspector).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
+            return Descendants(panel).OfType<T>().First();
+        }
+    }
+}
