@@ -37,8 +37,7 @@ namespace StandIn
             z = endPort?.Position.Z ?? z;
             GoTo(to);
             Transport transport = NewTransport(proto, new TransportTrajectory(waypoints.ToImmutableArray()), default);
-            EntitiesManager.AddEntity(transport);
-            JoinPorts(transport);
+            AddToWorld(transport);
             return transport;
         }
 

@@ -8,10 +8,8 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Factory.Transports;
-using Mafi.Core.Ports;
 using Mafi.Core.Mods;
 using Mafi.Core.PathFinding;
-using Mafi.Core.Roads;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
@@ -90,9 +88,7 @@ namespace StandIn
                     if (!saved.IsSpawned) v.Despawn();
                     if (v.FuelTank.HasValue) v.AddFuelAsMuchAs(new ProductQuantity(v.FuelTank.Value.Proto.Product, saved.Fuel));
                 }
-                EntitiesManager.AddEntity(entity);
-                if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
-                if (entity is RoadEntity road) Roads.Add(road);
+                AddToWorld(entity);
                 loaded.Add(entity);
             }
             return loaded;

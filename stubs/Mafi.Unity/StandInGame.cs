@@ -199,11 +199,17 @@ namespace StandIn
         {
             CheckPlacement(proto, at);
             Entity entity = Create(proto, at, default);
+            AddToWorld(entity);
+            MakeView(entity);
+            return (T)entity;
+        }
+
+        /// <summary>The entity enters the world (EntityAdded): its ports join the facing ones, a road piece joins the roads.</summary>
+        private void AddToWorld(Entity entity)
+        {
             EntitiesManager.AddEntity(entity);
             if (entity is IEntityWithPorts withPorts) JoinPorts(withPorts);
             if (entity is RoadEntity road) Roads.Add(road);
-            MakeView(entity);
-            return (T)entity;
         }
 
         /// <summary>Makes the entity from its proto at the tile with the id (default: a new one); a vehicle comes out there.</summary>
