@@ -151,9 +151,10 @@ namespace StandIn
             for (int i = 0; i < n; i++) SimLoopEvents.RunStep(EntitiesSimUpdate);
         }
 
-        /// <summary>The entities' own work in a step: vehicles get and run their jobs, consumers draw power, belts and pipes move their products, storages send theirs out, machines run their recipes, depots build vehicles.</summary>
+        /// <summary>The entities' own work in a step: mine towers call their vehicles, vehicles get and run their jobs, consumers draw power, belts and pipes move their products, storages send theirs out, machines run their recipes, depots build vehicles.</summary>
         private void EntitiesSimUpdate()
         {
+            MineTowersSimUpdate();
             VehiclesSimUpdate();
             m_electricity.SimUpdate();
             foreach (Transport transport in EntitiesManager.GetAllEntitiesOfType<Transport>()) transport.SimUpdate();

@@ -13,6 +13,7 @@ using Mafi.Core.Population;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles.Excavators;
 using Mafi.Unity.Ui.Library;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
@@ -54,19 +55,31 @@ namespace GameplayPP.Tests
             Descendants(panel).OfType<Slider>().First().Value(value);
         }
 
+        private static void Click(UiComponent c) => c.RootElement.SendEvent(new UnityEngine.UIElements.ClickEvent());
+
+        /// <summary>The player clicks the tower: its vehicle assigner.</summary>
+        private VehicleAssignerUi Assigner(MineTower tower) => Control<VehicleAssignerUi>(m_game, tower, "Assigned vehicles");
+
         [Fact]
-        public void A_parked_excavator_taken_by_a_mine_tower_frees_its_slot_and_is_not_pulled_back()
+        public void A_parked_excavator_assigned_to_a_mine_tower_leaves_for_it_and_is_pulled_back_once_unassigned()
         {
             Excavator ex = ParkedExcavator();
-            ex.AssignTo(m_game.Build<MineTower>(m_game.ProtosDb.GetOrThrow<MineTowerProto>(new Proto.ID("MineTower")), new Tile2i(10, 10)));
+            MineTower tower = m_game.Build<MineTower>(m_game.ProtosDb.GetOrThrow<MineTowerProto>(new Proto.ID("MineTower")), new Tile2i(20, 10));
+            Click(Assigner(tower).AssignButton);
+            Click(Assigner(tower).FreeVehicles.Children.Single());
             m_game.Step(50);
             Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
             m_game.Step(400);
             Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
+            Assert.Equal(tower.CenterTile.Xy.CenterTile2f, ex.Position2f);
+
+            Click(Assigner(tower).AssignedVehicles.Children.Single());
+            m_game.Step(400);
+            Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
         }
 
         [Fact]
-        public void A_lowered_cap_sends_parked_excavators_out_and_a_paused_hq_pulls_none()
+        public void A_lowered_cap_sends_parked_excavators_out()
         {
             Excavator ex = ParkedExcavator();
             Tile2f parked = ex.Position2f;
@@ -74,11 +87,23 @@ namespace GameplayPP.Tests
             Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
             m_game.Step(30);
             Assert.NotEqual(parked, ex.Position2f);
+        }
 
-            Drag("Parking", 30f);
-            m_hq.IsPaused = true;
+        [Fact]
+        public void A_paused_hq_lets_its_excavator_go_and_pulls_it_back_once_resumed()
+        {
+            Excavator ex = ParkedExcavator();
+            Tile2f parked = ex.Position2f;
+            Assert.True(m_game.Inspect(m_hq));
+            Toggle pause = ((BaseInspector<Storage>)m_game.InspectorsManager.ActiveInspector.Value).PauseToggle;
+            pause.Value(true);
             m_game.Step(400);
             Assert.Equal(0, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
+            Assert.NotEqual(parked, ex.Position2f);
+
+            pause.Value(false);
+            m_game.Step(400);
+            Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
         }
 
         [Fact]

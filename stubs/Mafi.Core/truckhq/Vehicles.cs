@@ -74,6 +74,7 @@ namespace Mafi.Core.Vehicles
         public bool IsNavigating => m_jobs.IsNotEmpty && m_jobs.First.IsNavigating;
 
         public void AssignTo(IEntity owner) => AssignedTo = Option.Create(owner);
+        public void Unassign() => AssignedTo = Option<IEntity>.None;
 
         public void Spawn(Tile2f position, AngleDegrees1f direction)
         {

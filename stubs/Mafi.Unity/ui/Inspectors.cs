@@ -99,6 +99,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
             Entity = entity as T;
             IsActive = true;
             RootElement.style.display = DisplayStyle.Flex;
+            ShowPaused();
             OnActivated();
         }
 
@@ -122,6 +123,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
         {
             Context = context;
             Add(TopLeftDisplays);
+            AddPauseToggle();
             RootElement.style.display = DisplayStyle.None;
         }
 
@@ -158,13 +160,17 @@ namespace Mafi.Unity.Ui.Library.Inspectors
     /// <summary>Inspector of mine towers: status, assigned vehicles and mining speed.</summary>
     public partial class MineTowerInspector : BaseInspector<Mafi.Core.Entities.IEntity>
     {
+        private readonly VehicleAssignerUi m_vehicles = new VehicleAssignerUi();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public MineTowerInspector(UiContext context) : base(context)
         {
             AddPanelWithHeader(new UiComponent());
-            AddPanelWithHeader(new LocStrFormatted("Assigned vehicles"), new VehicleAssignerUi());
+            AddPanelWithHeader(new LocStrFormatted("Assigned vehicles"), m_vehicles);
             AddPanelWithHeader(new LocStrFormatted("Mining speed"), new UiComponent());
         }
+
+        protected override void OnActivated() => m_vehicles.SetOwner(Entity);
     }
 
     /// <summary>The products in a buffer with their quantities against its capacity.</summary>

@@ -127,7 +127,7 @@ namespace Mafi.Unity.UiToolkit.Library
         }
     }
 
-    /// <summary>A titled panel whose body (its children) is hidden while collapsed.</summary>
+    /// <summary>A titled panel whose body (its children) is hidden while collapsed; a click on its header collapses or expands it.</summary>
     public partial class PanelWithHeader : UiComponent
     {
         private readonly List<Action<bool>> m_onCollapsed = new List<Action<bool>>();
@@ -140,6 +140,7 @@ namespace Mafi.Unity.UiToolkit.Library
         {
             base.Add(Header, Body);
             Body.Add(children);
+            Header.RootElement.RegisterCallback<ClickEvent>(_ => Collapsed(!IsCollapsed));
         }
 
         public PanelWithHeader Title(LocStrFormatted title) { TitleText = title; return this; }
