@@ -1187,10 +1187,10 @@ namespace GameplayPP
         }
 
         /// <summary>Counts parked excavators at this HQ whose prototype maps to the given group key.</summary>
-        private static int CountParkedOfGroup(HQSlotData data, string groupKey)
+        private static int CountParkedOfGroup(HQSlotData data, string groupKey, bool withInbound = false)
         {
-            // Only vehicles with IsParked set count, so reserved slots of inbound vehicles do not
-            // count toward the type cap.
+            // Only vehicles with IsParked set count, unless withInbound also counts the reserved
+            // slots of inbound vehicles.
             int n = 0;
             for (int i = 0; i < data.Slots.Length; i++)
             {
@@ -1203,7 +1203,7 @@ namespace GameplayPP
                     Vehicle ex = vent.Value as Vehicle;
                     if (ex == null) continue;
                     ParkedState ps;
-                    if (!s_parked.TryGetValue(vid, out ps) || !ps.IsParked) continue;
+                    if (!s_parked.TryGetValue(vid, out ps) || !(ps.IsParked || withInbound)) continue;
                     if (GroupOf(ex.Prototype.Id.Value) == groupKey) n++;
                 }
                 catch { }
@@ -1952,7 +1952,7 @@ namespace GameplayPP
                         continue;
                     // The per-type cap is a hard cap, as in TryPullOne.
                     string groupKey = GroupOf(ex.Prototype.Id.Value);
-                    if (CountParkedOfGroup(data, groupKey) >= GetTypeMax(data.EntityId, groupKey))
+                    if (CountParkedOfGroup(data, groupKey, withInbound: true) >= GetTypeMax(data.EntityId, groupKey))
                         continue;
 
                     // The zone filter applies only to HQs with zone priority on and a non-default
@@ -2955,9 +2955,9 @@ namespace GameplayPP
                 string groupKey = GroupOf(proto.Id.Value);
 
                 // ---- Per-type MAX enforcement (hard cap, independent of priority / free room) ----
-                int groupParked = CountParkedOfGroup(data, groupKey);
+                int groupParked = CountParkedOfGroup(data, groupKey, withInbound: true);
                 int typeMax = GetTypeMax(data.EntityId, groupKey);
-                // Only vehicles with IsParked set count toward this cap.
+                // Vehicles of the group on their way in count toward this cap, as they do toward MaxAllowed.
                 if (groupParked >= typeMax) return false;  // this type is at its cap
 
                 // ---- Priority logistics gate ----

@@ -1728,12 +1728,12 @@ public class ParkingHQManager {
         return CountParkedOfGroup(data, groupKey);
     }
 
-    private static int CountParkedOfGroup(HQSlotData data, string groupKey) {
+    private static int CountParkedOfGroup(HQSlotData data, string groupKey, bool withInbound = false) {
         int n = 0;
         for (int i = 0; i < data.Slots.Length; i++) {
             int vid = data.Slots[i];
-            // Only slots whose truck is confirmed parked inside count here. Reservations still
-            // inbound are skipped.
+            // Only slots whose truck is confirmed parked inside count here, unless withInbound
+            // also counts the reservations still inbound.
             if (vid == 0 || s_entitiesManager == null) {
                 continue;
             }
@@ -1745,7 +1745,7 @@ public class ParkingHQManager {
                 if (!(opt.Value is Truck t)) {
                     continue;
                 }
-                if (!IsVehicleParkedInside(vid)) {
+                if (!withInbound && !IsVehicleParkedInside(vid)) {
                     continue;
                 }
                 // Counts by group, so all fuel variants of a truck share one per-type cap.
@@ -2709,9 +2709,8 @@ public class ParkingHQManager {
         try {
             string g = GroupOf(proto.Id.Value);
 
-            // CountParkedOfGroup counts only trucks already parked inside. Inbound reservations of
-            // the same group do not count toward this cap until they are finalized.
-            if (CountParkedOfGroup(data, g) >= ScaledPerTypeMax(data, GetTypeMax(data.EntityId, g))) {
+            // Trucks of the group on their way in count toward this cap, as they do toward MaxAllowed.
+            if (CountParkedOfGroup(data, g, withInbound: true) >= ScaledPerTypeMax(data, GetTypeMax(data.EntityId, g))) {
                 return false;
             }
             bool zonePri = GetZonePriority(data.EntityId);

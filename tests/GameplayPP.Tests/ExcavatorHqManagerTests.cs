@@ -106,6 +106,20 @@ namespace GameplayPP.Tests
             Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
         }
 
+        /// <summary>The player sets the per-type cap of huge excavators in the inspector's types panel.</summary>
+        [Fact]
+        public void A_per_type_cap_of_one_lets_one_of_three_idle_excavators_park()
+        {
+            Assert.True(m_game.Inspect(m_hq));
+            PanelWithHeader types = Descendants((UiComponent)m_game.InspectorsManager.ActiveInspector.Value).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == "Excavator Types");
+            Row row = Descendants(types).OfType<Row>().Single(r => r.Children.OfType<Icon>().Any(i => i.Proto.Id.Value == HugeExcavatorData.HugeExcavatorId.Value));
+            row.Children.OfType<Slider>().Single().Value(1f);
+            for (int i = 0; i < 3; i++)
+                m_game.Build<Excavator>(m_game.ProtosDb.GetOrThrow<ExcavatorProto>(HugeExcavatorData.HugeExcavatorId), new Tile2i(10, 10));
+            m_game.Step(400);
+            Assert.Equal(1, ExcavatorParkingManager.GetParkedCount(m_hq.Id.Value));
+        }
+
         [Fact]
         public void The_hq_door_opens_while_an_excavator_drives_in_and_its_view_gets_the_tinter()
         {

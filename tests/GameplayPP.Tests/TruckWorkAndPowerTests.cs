@@ -131,6 +131,18 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
+        public void A_per_type_max_of_two_lets_two_of_four_idle_haulers_park()
+        {
+            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
+            PanelWithHeader types = Tree(Inspector(hq)).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == "Truck Types");
+            Row hauler = Tree(types).OfType<Row>().Single(r => r.Children.OfType<Icon>().Any(i => i.Proto.Id.Value == HeavyHaulerData.HeavyHaulerId.Value));
+            hauler.Children.OfType<Slider>().Single().Value(2f);
+            for (int i = 0; i < 4; i++) Build<Truck>(HeavyHaulerData.HeavyHaulerId, 10, 10);
+            m_game.Step(400);
+            Assert.Equal(2, ParkingHQManager.GetParkedCount(hq.Id.Value));
+        }
+
+        [Fact]
         public void Zone_priority_turns_on_for_an_hq_inside_a_drawn_zone_and_is_refused_outside_one()
         {
             Storage inside = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
