@@ -460,8 +460,8 @@ public static class ServiceGaragePatch
 
     /// <summary>
     /// Pump for the Storage-derived Parking HQ / Excavator Parking garages. For each garage with a
-    /// positive service pct, resolves (or creates) its consumer and calls OnPowerRequiredChanged +
-    /// TryConsume — analogous to the Heliport pump above.
+    /// positive service pct, resolves (or creates) its consumer (at 0 pct, the one it already has)
+    /// and calls OnPowerRequiredChanged + TryConsume — analogous to the Heliport pump above.
     /// </summary>
     private static void PumpPowerForProto(string protoId)
     {
@@ -488,10 +488,9 @@ public static class ServiceGaragePatch
                         pct = ExcavatorParkingManager.GetServicePct(id);
                     else
                         continue;
-                    // Garages at 0 pct are skipped, so no consumer is created for them.
-                    if (pct <= 0) continue; // nothing to reserve for
-
-                    var consumer = ResolveOrCreateConsumer(id);
+                    // Garages at 0 pct get no new consumer, but the one they have is still told
+                    // that their demand changed.
+                    var consumer = pct > 0 ? ResolveOrCreateConsumer(id) : s_consumerCache.GetValueOrDefault(id);
                     if (consumer == null) continue;
 
                     consumer.OnPowerRequiredChanged();

@@ -120,14 +120,18 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void The_serviced_garage_at_15_percent_draws_half_its_power_and_holds_back_mechanics()
+        public void The_serviced_garage_at_15_percent_draws_half_its_power_and_holds_back_mechanics_and_at_0_draws_none()
         {
             Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
-            Tree(Inspector(hq)).OfType<Slider>().Single(s => s.Max == 30f).Value(15f);
+            Slider service = Tree(Inspector(hq)).OfType<Slider>().Single(s => s.Max == 30f);
+            service.Value(15f);
             m_game.Step(1);
             Assert.Equal(hq.Prototype.PowerConsumedForProductsExchange.Value / 2, m_game.Resolver.Resolve<ElectricityConsumerFactory>().DrawnLastStep.Value);
             // 15 % at 22 mechanics per 10 %, times 1.5, rounded up.
             Assert.Equal(50, m_game.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld);
+            service.Value(0f);
+            m_game.Step(1);
+            Assert.Equal(0, m_game.Resolver.Resolve<ElectricityConsumerFactory>().DrawnLastStep.Value);
         }
 
         [Fact]
