@@ -398,6 +398,7 @@ public class ParkingHQManager {
             s_exitingTrucks.Clear();
             s_stuckLoadedSince.Clear();
             s_zonePriorityByHq.Clear();
+            s_hudSnapshot = new List<ParkingHudRow>();
             // The tick counter restarts at 0 for each savegame, and every tick-stamped dictionary
             // is cleared with it so no stale stamps are compared.
             s_tickCount = 0;

@@ -45,7 +45,6 @@ namespace GameplayPP.Tests
         public void A_loaded_mod_ticks_with_the_steps_saves_its_files_and_unpatches_at_the_end()
         {
             StandInGame game = NewGame(out string settings);
-            ParkingHQManager.s_hudSnapshot.Clear();
             game.LoadMods();
             Assert.True(Harmony.HasAnyPatches("com.gameplay-plus-plus.mod"));
 

@@ -73,6 +73,20 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
+        public void A_new_game_shows_no_hud_rows_of_the_last_game_before_its_first_tick()
+        {
+            StandInGame game = LoadedGame();
+            Hq(game, 40);
+            Assert.Single(Hud(game)[1].Children());
+            game.Terminate();
+
+            game = LoadedGame();
+            game.Frame(1);
+            Assert.Empty(Tree(game.UiRoot.Panel.visualTree).Single(e => e.name == "parkingHqOverlay")[1].Children());
+            game.Terminate();
+        }
+
+        [Fact]
         public void A_click_on_an_hq_row_of_the_hud_pans_the_camera_to_that_hq_but_not_to_one_demolished_since()
         {
             StandInGame game = LoadedGame();
