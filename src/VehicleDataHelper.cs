@@ -2,6 +2,7 @@ using System;
 using Mafi;
 using Mafi.Base;
 using Mafi.Collections.ImmutableCollections;
+using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -32,6 +33,9 @@ namespace GameplayPP
                     db.GetOrThrow<ProductProto>(Ids.Products.Diesel)));
                 DrivingEntityProto hydrogen = db.Add(create(hydrogenId, Proto.CreateStr(hydrogenId, locHydrogen, locDesc),
                     db.GetOrThrow<ProductProto>(Ids.Products.Hydrogen)));
+                VehicleDepotProto depot = db.GetOrThrow<VehicleDepotProto>(Ids.Buildings.VehiclesDepot);
+                depot.AddBuildableEntity(diesel);
+                depot.AddBuildableEntity(hydrogen);
                 db.Add(new VehicleGroupProto(groupId, Proto.CreateStr(groupId, locName), ImmutableArray.Create(diesel, hydrogen)));
 
                 ResearchNodeProto node = registrator.ResearchNodeProtoBuilder

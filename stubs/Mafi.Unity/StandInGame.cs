@@ -141,6 +141,7 @@ namespace StandIn
             InspectorsManager.RegisterInspector(typeof(Zipper), new ZipperInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
+            InspectorsManager.RegisterInspector(typeof(VehicleDepotBase), new VehicleDepotInspector(m_uiContext, VehiclesManager));
             foreach (Entity entity in loaded) MakeView(entity);
             if (m_save != null) m_connectivity.OnGameLoaded();
         }

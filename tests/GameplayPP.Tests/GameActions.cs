@@ -41,6 +41,16 @@ namespace GameplayPP.Tests
 
         internal static IEnumerable<UiComponent> Descendants(UiComponent c) => c.Children.SelectMany(k => Descendants(k).Prepend(k));
 
+        /// <summary>The player clicks the control.</summary>
+        internal static void Click(UiComponent c) => c.RootElement.SendEvent(new UnityEngine.UIElements.ClickEvent());
+
+        /// <summary>The player clicks the entity, then the button of its inspector that reads the text.</summary>
+        internal static void ClickButton(StandInGame game, IEntity entity, string text)
+        {
+            Assert.True(game.Inspect(entity));
+            Click(Descendants((UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<Label>().Single(l => l.Text == text));
+        }
+
         /// <summary>The player clicks the entity and finds the control of type T in the panel with the title.</summary>
         internal static T Control<T>(StandInGame game, IEntity entity, string panelTitle) where T : UiComponent
         {

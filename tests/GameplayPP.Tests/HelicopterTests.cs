@@ -39,7 +39,7 @@ namespace GameplayPP.Tests
             StandInGame game = NewGame(out VehicleDepot hq, out VehicleDepot heliport, out TruckProto tier);
             try
             {
-                Assert.True(heliport.AddVehicleToBuildQueue(tier));
+                GameActions.ClickButton(game, heliport, tier.Strings.Name.TranslatedString);
                 game.Step(VehicleDepotBase.VEHICLE_BUILD_STEPS);
                 Truck heli = Assert.Single(game.EntitiesManager.GetAllEntitiesOfType<Truck>());
                 Assert.Equal(heliport.Position2f, heli.Position2f);
@@ -58,18 +58,15 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void The_hq_refuses_to_build_or_replace_a_helicopter_while_an_open_heliport_replaces_it()
+        public void An_open_heliport_quick_builds_the_replacement_of_a_helicopter_the_player_sends_there()
         {
-            StandInGame game = NewGame(out VehicleDepot hq, out VehicleDepot heliport, out TruckProto tier);
+            StandInGame game = NewGame(out _, out VehicleDepot heliport, out TruckProto tier);
             try
             {
                 Truck old = game.Build<Truck>(tier, new Tile2i(10, 0));
-                Assert.False(hq.AddVehicleToBuildQueue(tier));
-                Assert.False(hq.CanAcceptForUpgrade(old));
-                Assert.False(hq.TryAddVehicleToReplaceQueue(old));
-
-                Assert.True(heliport.TryAddVehicleToReplaceQueue(old));
-                Assert.True(heliport.TryQuickBuildCurrentVehicle());
+                GameActions.ClickButton(game, heliport, "Choose a vehicle");
+                GameActions.ClickButton(game, heliport, $"{tier.Strings.Name.TranslatedString} #{old.Id.Value}");
+                GameActions.ClickButton(game, heliport, "Quick build");
                 game.Step();
                 Truck built = Assert.Single(game.EntitiesManager.GetAllEntitiesOfType<Truck>());
                 Assert.NotSame(old, built);

@@ -78,22 +78,26 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void Model_overrides_put_their_model_on_their_own_vehicles_views_only()
+        public void The_mods_vehicles_are_built_at_the_vehicles_depot_each_with_its_own_model_on_its_view_only()
         {
             StandInGame game = LoadedGame();
             try
             {
-                int x = 0;
-                foreach (Vehicle vehicle in new Vehicle[] { Build<Truck>(game, "TruckHeavyHaulerH", x += 5), Build<Truck>(game, "TruckTerex", x += 5),
-                    Build<Truck>(game, "TruckHeavyTanker", x += 5), Build<Excavator>(game, "ExcavatorHuge", x += 5) })
+                VehicleDepot depot = BuildDepot(game, Ids.Buildings.VehiclesDepot, 0);
+                string[] ids = { "TruckHeavyHaulerH", "TruckTerex", "TruckHeavyTanker", "ExcavatorHuge" };
+                foreach (string id in ids)
+                    GameActions.ClickButton(game, depot, game.ProtosDb.GetOrThrow<Proto>(new Proto.ID(id)).Strings.Name.TranslatedString);
+                game.Step(ids.Length * VehicleDepotBase.VEHICLE_BUILD_STEPS);
+                foreach (string id in ids)
                 {
+                    Vehicle vehicle = Assert.Single(game.EntitiesManager.GetAllEntitiesOfType<Vehicle>(), v => v.Prototype.Id.Value == id);
                     Transform view = game.ViewOf(vehicle).transform, model = view.Find(HeavyHaulerVisualPatch.ModelChildName);
                     Assert.True(model != null && model.gameObject.activeSelf, vehicle.Prototype.Id.Value);
                     Assert.Equal(3, Assert.Single(model.GetComponentsInChildren<MeshFilter>()).sharedMesh.vertexCount);
                     if (vehicle is Truck) Assert.False(view.Find("Body").GetComponent<MeshRenderer>().enabled);
                 }
 
-                Transform heli = game.ViewOf(Build<Truck>(game, "CargoHelicopter", x += 5)).transform;
+                Transform heli = game.ViewOf(Build<Truck>(game, "CargoHelicopter", 30)).transform;
                 Assert.Null(heli.Find(HeavyHaulerVisualPatch.ModelChildName));
                 Assert.True(heli.Find("Body").GetComponent<MeshRenderer>().enabled);
             }
