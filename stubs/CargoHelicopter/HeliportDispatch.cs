@@ -66,12 +66,16 @@ namespace CargoHelicopter.Heliport
 
         public static int FreeStands(int depotId) => s_freeStandsByDepot.TryGetValue(depotId, out int n) ? n : 0;
 
-        /// <summary>Homes a helicopter just built at the nearest port with a free stand; it stays without a home when no port has one.</summary>
+        /// <summary>
+        /// A helicopter just built is based at the nearest port and lands on one of its stands; at a port
+        /// without a free stand it is blocked, and TryBeginReturn offers it to another port.
+        /// </summary>
         internal static void HomeAtNearestPort(Truck truck)
         {
-            Port nearest = s_ports.Values.Where(p => FreeStands(p.DepotId) > 0)
-                .OrderBy(p => p.Position.DistanceSqrTo(truck.Position2f)).FirstOrDefault();
-            if (nearest != null) s_homeDepotByHeli[truck.Id.Value] = nearest.DepotId;
+            Port nearest = s_ports.Values.OrderBy(p => p.Position.DistanceSqrTo(truck.Position2f)).FirstOrDefault();
+            if (nearest == null) return;
+            s_homeDepotByHeli[truck.Id.Value] = nearest.DepotId;
+            TryBeginReturn(nearest, nearest.DepotId, truck, truck.Id.Value, false);
         }
 
         /// <summary>Drops a helicopter that left the world, giving back its stand.</summary>

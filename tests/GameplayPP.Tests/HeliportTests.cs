@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CargoHelicopter;
-using CargoHelicopter.Heliport;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core.Buildings.VehicleDepots;
@@ -136,6 +135,7 @@ namespace GameplayPP.Tests
             try
             {
                 VehicleDepot hq = BuildDepot(game, HeliportHQData.HeliportHQId, 100);
+                BuildDepot(game, CargoHelicopterMod.OpenHeliportId, 200);
                 Build<Truck>(game, "CargoHelicopter", 110);
                 Build<Truck>(game, "CargoHelicopter", 200);
                 game.Step(20);
@@ -146,18 +146,18 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void A_helicopter_blocked_at_the_hq_is_kept_there_while_one_blocked_at_another_port_is_moved()
+        public void A_helicopter_blocked_at_the_full_hq_stays_based_there_though_an_open_heliport_has_free_stands()
         {
             StandInGame game = LoadedGame();
             try
             {
                 VehicleDepot hq = BuildDepot(game, HeliportHQData.HeliportHQId, 100);
-                VehicleDepot heliport = BuildDepot(game, CargoHelicopterMod.OpenHeliportId, 0);
+                BuildDepot(game, CargoHelicopterMod.OpenHeliportId, 0);
                 game.Step(10);
-                // The helicopter mod offers a helicopter that finds no free stand at its home to another port;
-                // no stand-in action fills a port's stands, so the offer is made here.
-                Assert.False(HeliportDispatch.TryMigrateBlockedHeli(77, hq.Id.Value));
-                Assert.True(HeliportDispatch.TryMigrateBlockedHeli(77, heliport.Id.Value));
+                // Each helicopter built at the HQ lands on one of its stands; the one built after the last stand is blocked.
+                for (int i = 0; i <= CargoHelicopterMod.StandsPerPort; i++) Build<Truck>(game, "CargoHelicopter", 100);
+                Assert.True(game.Inspect(hq));
+                Assert.Contains("Helicopters based here: 41/40", Texts(((UiComponent)game.InspectorsManager.ActiveInspector.Value).RootElement));
             }
             finally { game.Terminate(); }
         }
