@@ -33,9 +33,6 @@ namespace GameplayPP
                     db.GetOrThrow<ProductProto>(Ids.Products.Diesel)));
                 DrivingEntityProto hydrogen = db.Add(create(hydrogenId, Proto.CreateStr(hydrogenId, locHydrogen, locDesc),
                     db.GetOrThrow<ProductProto>(Ids.Products.Hydrogen)));
-                VehicleDepotProto depot = db.GetOrThrow<VehicleDepotProto>(Ids.Buildings.VehiclesDepot);
-                depot.AddBuildableEntity(diesel);
-                depot.AddBuildableEntity(hydrogen);
                 db.Add(new VehicleGroupProto(groupId, Proto.CreateStr(groupId, locName), ImmutableArray.Create(diesel, hydrogen)));
 
                 ResearchNodeProto node = registrator.ResearchNodeProtoBuilder
@@ -46,6 +43,9 @@ namespace GameplayPP
                     .BuildAndAdd();
                 node.AddProtoToUnlock(diesel, false);
                 node.AddProtoToUnlock(hydrogen, false);
+                VehicleDepotProto depot = db.GetOrThrow<VehicleDepotProto>(Ids.Buildings.VehiclesDepot);
+                depot.AddBuildableEntity(diesel);
+                depot.AddBuildableEntity(hydrogen);
             }
             catch (Exception ex)
             {
