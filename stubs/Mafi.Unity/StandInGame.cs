@@ -142,6 +142,7 @@ namespace StandIn
             InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(VehicleDepotBase), new VehicleDepotInspector(m_uiContext, VehiclesManager));
+            InspectorsManager.RegisterInspector(typeof(Vehicle), new VehicleInspector(m_uiContext, EntitiesManager));
             foreach (Entity entity in loaded) MakeView(entity);
             if (m_save != null) m_connectivity.OnGameLoaded();
         }

@@ -75,5 +75,21 @@ namespace GameplayPP.Tests
             }
             finally { game.Terminate(); }
         }
+
+        [Fact]
+        public void A_helicopter_sent_to_upgrade_next_to_the_hq_is_replaced_at_an_open_heliport_farther_away()
+        {
+            StandInGame game = NewGame(out _, out VehicleDepot heliport, out TruckProto tier);
+            try
+            {
+                Truck old = game.Build<Truck>(tier, new Tile2i(90, 0));
+                GameActions.ClickButton(game, old, "Upgrade");
+                game.Step(VehicleDepotBase.VEHICLE_BUILD_STEPS);
+                Truck built = Assert.Single(game.EntitiesManager.GetAllEntitiesOfType<Truck>());
+                Assert.NotSame(old, built);
+                Assert.Equal(heliport.Position2f, built.Position2f);
+            }
+            finally { game.Terminate(); }
+        }
     }
 }

@@ -1,7 +1,8 @@
-// Stand-in for the host's vehicle depot inspector: the player queues the vehicles the depot builds, quick-builds the current one and sends a vehicle to be replaced there.
+// Stand-in for the host's vehicle depot and vehicle inspectors: the player queues the vehicles a depot builds, quick-builds the current one and sends a vehicle to be replaced (upgraded) at a depot.
 using System;
 using System.Linq;
 using Mafi.Core.Buildings.VehicleDepots;
+using Mafi.Core.Entities;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles;
 using Mafi.Localization;
@@ -50,11 +51,25 @@ namespace Mafi.Unity.Ui.Inspectors
                 }));
         }
 
-        private static Label button(string text, Action onClick)
+        internal static Label button(string text, Action onClick)
         {
             var button = new Label(new LocStrFormatted(text));
             button.RootElement.RegisterCallback<ClickEvent>(_ => onClick());
             return button;
+        }
+    }
+
+    /// <summary>
+    /// Inspector of vehicles: an upgrade button that asks the depots, nearest first, whether they
+    /// accept the vehicle for upgrade, and queues its replacement at the first that does.
+    /// </summary>
+    internal partial class VehicleInspector : BaseInspector<Vehicle>
+    {
+        public VehicleInspector(UiContext context, IEntitiesManager entities) : base(context)
+        {
+            AddPanelWithHeader(new LocStrFormatted("Vehicle"), VehicleDepotInspector.button("Upgrade", () =>
+                entities.GetAllEntitiesOfType<VehicleDepotBase>().OrderBy(d => d.Position2f.DistanceTo(Entity.Position2f))
+                    .FirstOrDefault(d => d.CanAcceptForUpgrade(Entity))?.TryAddVehicleToReplaceQueue(Entity)));
         }
     }
 }
