@@ -2,6 +2,7 @@ using System;
 using Mafi;
 using Mafi.Base;
 using Mafi.Collections.ImmutableCollections;
+using Mafi.Core.Buildings.VehicleDepots;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
@@ -42,6 +43,9 @@ namespace GameplayPP
                     .BuildAndAdd();
                 node.AddProtoToUnlock(diesel, false);
                 node.AddProtoToUnlock(hydrogen, false);
+                VehicleDepotProto depot = db.GetOrThrow<VehicleDepotProto>(Ids.Buildings.VehiclesDepot);
+                depot.AddBuildableEntity(diesel);
+                depot.AddBuildableEntity(hydrogen);
             }
             catch (Exception ex)
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CargoHelicopter;
-using CargoHelicopter.Heliport;
 using Mafi;
 using Mafi.Base;
 using Mafi.Core.Buildings.VehicleDepots;
@@ -78,22 +77,26 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void Model_overrides_put_their_model_on_their_own_vehicles_views_only()
+        public void The_mods_vehicles_are_built_at_the_vehicles_depot_each_with_its_own_model_on_its_view_only()
         {
             StandInGame game = LoadedGame();
             try
             {
-                int x = 0;
-                foreach (Vehicle vehicle in new Vehicle[] { Build<Truck>(game, "TruckHeavyHaulerH", x += 5), Build<Truck>(game, "TruckTerex", x += 5),
-                    Build<Truck>(game, "TruckHeavyTanker", x += 5), Build<Excavator>(game, "ExcavatorHuge", x += 5) })
+                VehicleDepot depot = BuildDepot(game, Ids.Buildings.VehiclesDepot, 0);
+                string[] ids = { "TruckHeavyHaulerH", "TruckTerex", "TruckHeavyTanker", "ExcavatorHuge" };
+                foreach (string id in ids)
+                    GameActions.ClickButton(game, depot, game.ProtosDb.GetOrThrow<Proto>(new Proto.ID(id)).Strings.Name.TranslatedString);
+                game.Step(ids.Length * VehicleDepotBase.VEHICLE_BUILD_STEPS);
+                foreach (string id in ids)
                 {
+                    Vehicle vehicle = Assert.Single(game.EntitiesManager.GetAllEntitiesOfType<Vehicle>(), v => v.Prototype.Id.Value == id);
                     Transform view = game.ViewOf(vehicle).transform, model = view.Find(HeavyHaulerVisualPatch.ModelChildName);
                     Assert.True(model != null && model.gameObject.activeSelf, vehicle.Prototype.Id.Value);
                     Assert.Equal(3, Assert.Single(model.GetComponentsInChildren<MeshFilter>()).sharedMesh.vertexCount);
                     if (vehicle is Truck) Assert.False(view.Find("Body").GetComponent<MeshRenderer>().enabled);
                 }
 
-                Transform heli = game.ViewOf(Build<Truck>(game, "CargoHelicopter", x += 5)).transform;
+                Transform heli = game.ViewOf(Build<Truck>(game, "CargoHelicopter", 30)).transform;
                 Assert.Null(heli.Find(HeavyHaulerVisualPatch.ModelChildName));
                 Assert.True(heli.Find("Body").GetComponent<MeshRenderer>().enabled);
             }
@@ -132,6 +135,7 @@ namespace GameplayPP.Tests
             try
             {
                 VehicleDepot hq = BuildDepot(game, HeliportHQData.HeliportHQId, 100);
+                BuildDepot(game, CargoHelicopterMod.OpenHeliportId, 200);
                 Build<Truck>(game, "CargoHelicopter", 110);
                 Build<Truck>(game, "CargoHelicopter", 200);
                 game.Step(20);
@@ -142,18 +146,18 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void A_helicopter_blocked_at_the_hq_is_kept_there_while_one_blocked_at_another_port_is_moved()
+        public void A_helicopter_blocked_at_the_full_hq_stays_based_there_though_an_open_heliport_has_free_stands()
         {
             StandInGame game = LoadedGame();
             try
             {
                 VehicleDepot hq = BuildDepot(game, HeliportHQData.HeliportHQId, 100);
-                VehicleDepot heliport = BuildDepot(game, CargoHelicopterMod.OpenHeliportId, 0);
+                BuildDepot(game, CargoHelicopterMod.OpenHeliportId, 0);
                 game.Step(10);
-                // The helicopter mod offers a helicopter that finds no free stand at its home to another port;
-                // no stand-in action fills a port's stands, so the offer is made here.
-                Assert.False(HeliportDispatch.TryMigrateBlockedHeli(77, hq.Id.Value));
-                Assert.True(HeliportDispatch.TryMigrateBlockedHeli(77, heliport.Id.Value));
+                // Each helicopter built at the HQ lands on one of its stands; the one built after the last stand is blocked.
+                for (int i = 0; i <= CargoHelicopterMod.StandsPerPort; i++) Build<Truck>(game, "CargoHelicopter", 100);
+                Assert.True(game.Inspect(hq));
+                Assert.Contains("Helicopters based here: 41/40", Texts(((UiComponent)game.InspectorsManager.ActiveInspector.Value).RootElement));
             }
             finally { game.Terminate(); }
         }
