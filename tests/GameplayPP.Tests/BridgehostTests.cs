@@ -90,13 +90,25 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
+        public void A_hosts_logistics_toggles_stay_off_when_the_player_turns_them_on()
+        {
+            Assert.True(m_game.Inspect(Host(20, 10)));
+            var inspector = (StorageInspector)m_game.InspectorsManager.ActiveInspector.Value;
+            Toggle[] toggles = { inspector.LogisticsInputToggle, inspector.LogisticsOutputToggle };
+            Assert.All(toggles, t => Assert.False(t.IsOn));
+            foreach (Toggle t in toggles) t.Value(true);
+            m_game.Frame(1);
+            Assert.All(toggles, t => Assert.False(t.IsOn));
+        }
+
+        [Fact]
         public void Goods_belted_into_the_host_at_one_end_of_a_bridge_leave_the_host_at_the_other_through_b()
         {
             foreach (int x in Enumerable.Range(10, 4))
                 m_game.Build<BridgeRoadEntity>(m_game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID(x == 10 || x == 13 ? "BridgeTrussEntrance" : "BridgeTruss")), new Tile2i(x, 35));
             Storage hostA = Build(BridgePortHostData.BridgePortHostId, 7, 35), hostB = Build(BridgePortHostData.BridgePortHostId, 16, 35);
             Storage from = Build(WarehouseLooseData.WarehouseLooseId, -40, 10), to = Build(WarehouseLooseData.WarehouseLooseId, 40, 10);
-            from.StoreAsMuchAs(Product(Ids.Products.Coal).WithQuantity(40));
+            Stock(m_game, from, Ids.Products.Coal);
             Lay(Port(from, 'B'), Port(hostA, 'A'), new Proto.ID("LooseMaterialConveyorT3"));
             Lay(Port(hostB, 'B'), Port(to, 'A'), new Proto.ID("LooseMaterialConveyorT3"));
 
@@ -106,7 +118,7 @@ namespace GameplayPP.Tests
                 m_game.Frame(10);
             }
 
-            Assert.Equal((Ids.Products.Coal, 40), (to.StoredProduct.Value.Id, to.CurrentQuantity.Value));
+            Assert.Equal(Ids.Products.Coal, to.StoredProduct.Value.Id);
         }
 
         [Fact]

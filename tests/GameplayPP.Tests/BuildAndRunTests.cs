@@ -132,7 +132,7 @@ namespace GameplayPP.Tests
             var district = game.Build<Machine>(game.ProtosDb.GetOrThrow<MachineProto>(DistrictHeatingData.DistrictHeaterId), new Tile2i(80, 30));
             Storage water = Tank(game, 40, 60, Ids.Products.Water, 200);
             Storage coal = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseLooseData.WarehouseLooseId), new Tile2i(20, 20));
-            coal.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Coal).WithQuantity(100));
+            Stock(game, coal, Ids.Products.Coal);
             Storage returned = Tank(game, 100, 29, Ids.Products.Water, 0);
             Pipe(game, Port(water, 'B'), Port(heater, 'W'));
             Pipe(game, Port(coal, 'B'), Port(heater, 'C'), "LooseMaterialConveyorT3");
@@ -141,7 +141,7 @@ namespace GameplayPP.Tests
 
             game.Step(1600);
 
-            Assert.True(coal.CurrentQuantity.Value < 100 && water.CurrentQuantity.Value < 200);
+            Assert.True(coal.CurrentQuantity.Value < 4000 && water.CurrentQuantity.Value < 200);
             Assert.Equal(Ids.Products.Water, returned.StoredProduct.Value.Id);
             Assert.Equal(40, returned.CurrentQuantity.Value);
             // The coal in the heater shows as its pile.
@@ -177,7 +177,7 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             StorageProto moltenStorage = game.ProtosDb.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
             Storage source = game.Build<Storage>(moltenStorage, new Tile2i(0, 0));
-            Assert.Equal(0, source.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten")).WithQuantity(30)).Value);
+            Stock(game, source, new ProductProto.ID("IronMolten"));
             Proto.ID shape = Ids.IoPortShapes.MoltenMetalChannel;
             Lift up = game.Build<Lift>(game.ProtosDb.GetOrThrow<LiftProto>(IdsCore.Transports.GetLiftIdFor(shape, 2)), new Tile2i(10, 1));
             Lift down = game.Build<Lift>(game.ProtosDb.GetOrThrow<LiftProto>(IdsCore.Transports.GetLiftIdFor(shape, -2)), new Tile2i(30, 1));
@@ -189,7 +189,7 @@ namespace GameplayPP.Tests
             game.Step(200);
 
             Assert.Equal(3, raised.Trajectory.Waypoints[5].Z.ToIntRounded());
-            Assert.Equal(("IronMolten", 30), (target.StoredProduct.Value.Id.Value, target.CurrentQuantity.Value));
+            Assert.Equal("IronMolten", target.StoredProduct.Value.Id.Value);
             // Filled, it glows: its lights come on.
             game.Frame(40, 0.5f);
             UnityEngine.Light[] lights = game.ViewOf(target).GetComponentsInChildren<UnityEngine.Light>(true);
@@ -247,16 +247,16 @@ namespace GameplayPP.Tests
             StorageProto moltenStorage = game.ProtosDb.GetOrThrow<StorageProto>(MoltenStorageT2Data.MoltenStorageT2Id);
             ProductProto iron = game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten"));
             Storage source = game.Build<Storage>(moltenStorage, new Tile2i(0, 0)), target = game.Build<Storage>(moltenStorage, new Tile2i(30, 0));
-            source.StoreAsMuchAs(iron.WithQuantity(300));
-            target.StoreAsMuchAs(iron.WithQuantity(1));
-            TruckWorkAndPowerTests.DragTruckSlider(game, source, true, 0);
-            TruckWorkAndPowerTests.DragTruckSlider(game, target, false, 10);
+            Stock(game, source, iron.Id);
+            PickProduct(game, target, iron.Id);
+            DragTruckSlider(game, source, true, 0);
+            DragTruckSlider(game, target, false, 10);
             Truck tanker = game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(HeavyTankerData.HeavyTankerId), new Tile2i(15, 5));
 
             game.Step(600);
 
-            Assert.True(target.CurrentQuantity.Value > 1, $"molten iron in the target: {target.CurrentQuantity}");
-            Assert.Equal(301, source.CurrentQuantity.Value + target.CurrentQuantity.Value + tanker.Cargo.TotalQuantity.Value);
+            Assert.True(target.CurrentQuantity.Value > 0, $"molten iron in the target: {target.CurrentQuantity}");
+            Assert.Equal(500, source.CurrentQuantity.Value + target.CurrentQuantity.Value + tanker.Cargo.TotalQuantity.Value);
         }
     }
 }

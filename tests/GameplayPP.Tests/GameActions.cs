@@ -4,10 +4,13 @@ using System.IO;
 using System.Linq;
 using CargoHelicopter;
 using Mafi;
+using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
+using Mafi.Unity.Ui.Library;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
@@ -49,5 +52,23 @@ namespace GameplayPP.Tests
             PanelWithHeader panel = Descendants(inspector).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
             return Descendants(panel).OfType<T>().First();
         }
+
+        /// <summary>The player picks the storage's product in its storage panel.</summary>
+        internal static void PickProduct(StandInGame game, Storage storage, ProductProto.ID product) =>
+            Assert.True(Control<SingleProductPickerUi>(game, storage, "Storage").Select(Product(game, product)));
+
+        /// <summary>A storage stocked as the game's production would: the player picks its product and keeps it full by cheat mode for a step, so it holds its capacity.</summary>
+        internal static void Stock(StandInGame game, Storage storage, ProductProto.ID product)
+        {
+            PickProduct(game, storage, product);
+            var cheat = ((StorageInspector)game.InspectorsManager.ActiveInspector.Value).CheatMode;
+            cheat.SetValue(Storage.StorageCheatMode.PlaceFull);
+            game.Step();
+            cheat.SetValue(Storage.StorageCheatMode.None);
+        }
+
+        /// <summary>The player drags the truck import slider (or the export slider) in the storage's storage panel.</summary>
+        internal static void DragTruckSlider(StandInGame game, Storage storage, bool export, int step) =>
+            Control<BufferWithSlider>(game, storage, "Storage").Children.OfType<BufferSlider>().ElementAt(export ? 1 : 0).Drag(step);
     }
 }

@@ -97,10 +97,8 @@ namespace GameplayPP.Tests
         /// <summary>The warehouse's first extra slot in its open inspector: its picker and its four sliders.</summary>
         private static (SingleProductPickerUi Picker, BufferSlider[] Sliders) FirstSlot(StandInGame game, Storage warehouse)
         {
-            Assert.True(game.Inspect(warehouse));
+            SingleProductPickerUi picker = GameActions.Control<SingleProductPickerUi>(game, warehouse, "Stored product 2");
             game.Frame(1);
-            var inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
-            SingleProductPickerUi picker = Tree(inspector).OfType<SingleProductPickerUi>().First();
             return (picker, Tree(picker.Parent).OfType<BufferSlider>().ToArray());
         }
 

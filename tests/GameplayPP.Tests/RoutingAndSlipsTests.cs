@@ -117,7 +117,7 @@ namespace GameplayPP.Tests
                 // A warehouse full of steel, with a second warehouse built with its port A against the first one's port B.
                 ProductProto steel = Product(game, Ids.Products.Steel);
                 Storage source = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
-                source.StoreAsMuchAs(steel.WithQuantity(4000));
+                Stock(game, source, steel.Id);
                 Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 12, 0);
                 // The player picks steel for its second product and drags that slot's "transport until" slider to half.
                 var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
@@ -187,7 +187,7 @@ namespace GameplayPP.Tests
             Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 7, 0);
             Build<Storage>(game, BridgePortHostData.BridgePortHostId, 16, 0);
             Storage store = Build<Storage>(game, WarehouseLooseData.WarehouseLooseId, -20, -20);
-            store.StoreAsMuchAs(Product(game, Ids.Products.Coal).WithQuantity(40));
+            Stock(game, store, Ids.Products.Coal);
             IoPort from = store.Ports.Single(p => p.Name == 'B'), to = host.Ports.Single(p => p.Name == 'A');
             Pipe(game, new Proto.ID("LooseMaterialConveyorT3"), from.ExpectedConnectedPortCoord.X, from.ExpectedConnectedPortCoord.Y, to.ExpectedConnectedPortCoord.X, to.ExpectedConnectedPortCoord.Y);
             game.Step(300);

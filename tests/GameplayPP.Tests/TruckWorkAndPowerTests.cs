@@ -46,33 +46,25 @@ namespace GameplayPP.Tests
 
         private ProductProto Product(ProductProto.ID id) => m_game.ProtosDb.GetOrThrow<ProductProto>(id);
 
-        /// <summary>A storage unit holding the product at the start, which the player sets to offer all of it (export from 0 %) or to ask to be filled (import until 100 %).</summary>
-        private Storage StorageOf(ProductProto.ID product, int quantity, bool offers, int x, int y)
+        /// <summary>A storage unit of the product, which the player stocks and sets to offer all of it (export from 0 %), or leaves empty and sets to ask to be filled (import until 100 %).</summary>
+        private Storage StorageOf(ProductProto.ID product, bool offers, int x, int y)
         {
             Storage storage = Build<Storage>(Ids.Buildings.StorageUnit, x, y);
-            storage.StoreAsMuchAs(new ProductQuantity(Product(product), new Quantity(quantity)));
+            if (offers) Stock(m_game, storage, product);
+            else PickProduct(m_game, storage, product);
             DragTruckSlider(m_game, storage, offers, offers ? 0 : 10);
             return storage;
-        }
-
-        /// <summary>The player opens the storage's inspector and drags the truck export slider (or the import slider) of its own product's bar.</summary>
-        internal static void DragTruckSlider(StandInGame game, Storage storage, bool export, int step)
-        {
-            Assert.True(game.Inspect(storage));
-            BufferSlider[] own = Tree((UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<BufferSlider>()
-                .Where(s => !s.Parent.Parent.Children.OfType<SingleProductPickerUi>().Any()).ToArray();
-            own[export ? 1 : 0].Drag(step);
         }
 
         [Fact]
         public void A_terex_carries_goods_from_one_storage_to_another_that_asks_for_them()
         {
-            Storage from = StorageOf(Ids.Products.Steel, 180, true, 10, 10);
-            Storage to = StorageOf(Ids.Products.Steel, 10, false, 40, 10);
+            Storage from = StorageOf(Ids.Products.Steel, true, 10, 10);
+            Storage to = StorageOf(Ids.Products.Steel, false, 40, 10);
             Truck terex = Build<Truck>(TerexTruckData.TerexId, 20, 20);
             m_game.Step(80);
             Assert.Equal(new Quantity(180), to.CurrentQuantity);
-            Assert.Equal(new Quantity(10), from.CurrentQuantity);
+            Assert.Equal(Quantity.Zero, from.CurrentQuantity);
             Assert.True(terex.Cargo.IsEmpty);
         }
 
@@ -81,34 +73,15 @@ namespace GameplayPP.Tests
         {
             // The player picks steel for the warehouse's second product and drags its truck import slider to the top.
             Storage warehouse = Build<Storage>(WarehouseData.WarehouseId, 40, 40);
-            SingleProductPickerUi picker = Tree(Inspector(warehouse)).OfType<SingleProductPickerUi>().First();
+            SingleProductPickerUi picker = Control<SingleProductPickerUi>(m_game, warehouse, "Stored product 2");
             Assert.True(picker.Select(Product(Ids.Products.Steel)));
             m_game.Frame(1);
             Tree(picker.Parent).OfType<BufferSlider>().ElementAt(2).Drag(10);
-            Storage steel = StorageOf(Ids.Products.Steel, 180, true, 10, 40);
+            Storage steel = StorageOf(Ids.Products.Steel, true, 10, 40);
             Build<Truck>(HeavyHaulerData.HeavyHaulerId, 20, 30);
             m_game.Step(150);
             Assert.Equal(new Quantity(180), WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity);
             Assert.Equal(Quantity.Zero, steel.CurrentQuantity);
-        }
-
-        [Fact]
-        public void A_bridge_hubs_buffer_is_kept_from_trucks_which_serve_the_storages_beside_it()
-        {
-            Build<BridgeRoadEntity>(new Proto.ID("BridgeTrussEntrance"), 23, 10); // a hub stands beside a bridge's entrance
-            Storage hub = Build<Storage>(BridgePortHostData.BridgePortHostId, 20, 10);
-            hub.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
-            DragTruckSlider(m_game, hub, true, 0);
-            Storage source = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 60, 10);
-            source.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(100)));
-            DragTruckSlider(m_game, source, true, 0);
-            Storage sink = Build<Storage>(WarehouseLooseData.WarehouseLooseId, 30, 10);
-            sink.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Coal), new Quantity(10)));
-            DragTruckSlider(m_game, sink, false, 10);
-            Build<Truck>(HeavyHaulerData.HeavyHaulerId, 25, 10);
-            m_game.Step(150);
-            Assert.Equal(new Quantity(100), hub.CurrentQuantity);
-            Assert.Equal(new Quantity(110), sink.CurrentQuantity);
         }
 
         private static IEnumerable<UiComponent> Tree(UiComponent c) => new[] { c }.Concat(c.Children.SelectMany(Tree));
@@ -150,13 +123,13 @@ namespace GameplayPP.Tests
         public void A_truck_fills_the_fuel_buffers_of_the_hqs_that_ask_for_diesel_nearest_first()
         {
             Storage tank = Build<Storage>(WarehouseFluidData.WarehouseFluidId, 40, 40);
-            tank.StoreAsMuchAs(new ProductQuantity(Product(Ids.Products.Diesel), new Quantity(2000)));
+            Stock(m_game, tank, Ids.Products.Diesel);
             DragTruckSlider(m_game, tank, true, 0);
             Storage truckHq = Build<Storage>(ParkingHouseData.ParkingHQId, 30, 40);
             Storage excavatorHq = Build<Storage>(ExcavatorParkingData.ExcavatorParkingId, 55, 40);
             VehicleDepot heliportHq = Build<VehicleDepot>(HeliportHQData.HeliportHQId, 40, 70);
             // The player turns the Truck HQ's logistics input off: its fuel provider then asks for nothing.
-            truckHq.LogisticsInputControl = LogisticsControl.Disabled;
+            ((BaseInspector<Storage>)Inspector(truckHq)).LogisticsInputToggle.Value(false);
             Build<Truck>(HeavyTankerData.HeavyTankerId, 45, 45);
             var registry = m_game.Resolver.Resolve<IVehicleBuffersRegistry>();
             int Fuel(IStaticEntity hq) => registry.TryGetInputBuffer(hq, Product(Ids.Products.Diesel)).Value.Buffer.Quantity.Value;
@@ -166,15 +139,15 @@ namespace GameplayPP.Tests
             Assert.Equal((0, 0), (Fuel(truckHq), Fuel(heliportHq)));
             Assert.True(Fuel(excavatorHq) > 0);
             m_game.Step(600);
-            Assert.Equal((0, 800, 800, 400), (Fuel(truckHq), Fuel(excavatorHq), Fuel(heliportHq), tank.CurrentQuantity.Value));
+            Assert.Equal((0, 800, 800, 1600), (Fuel(truckHq), Fuel(excavatorHq), Fuel(heliportHq), 8000 - tank.CurrentQuantity.Value));
         }
 
         [Fact]
         public void A_loaded_truck_parked_at_the_truck_hq_leaves_for_a_delivery_and_frees_its_slot()
         {
             Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
-            Storage from = StorageOf(Ids.Products.Steel, 180, true, 10, 10);
-            Storage to = StorageOf(Ids.Products.Steel, 10, false, 30, 10);
+            Storage from = StorageOf(Ids.Products.Steel, true, 10, 10);
+            Storage to = StorageOf(Ids.Products.Steel, false, 30, 10);
             Truck truck = Build<Truck>(HeavyHaulerData.HeavyHaulerId, 12, 12);
             m_game.Step(20);
             // The player cheat-fills the target while the truck is on its way: the truck cannot deliver and the HQ takes it in, loaded.

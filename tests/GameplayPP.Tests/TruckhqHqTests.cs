@@ -31,13 +31,12 @@ namespace GameplayPP.Tests
                 Assert.True(ParkingHQManager.IsTruckCommittedToHq(truck));
 
                 // Steel is offered and asked for beside the truck while it drives in.
-                ProductProto steel = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel);
                 foreach (var (x, offers) in new[] { (10, true), (20, false) })
                 {
-                    Storage storage = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageUnit), new Tile2i(x, 20));
-                    storage.StoreAsMuchAs(new ProductQuantity(steel, new Quantity(offers ? 100 : 10)));
-                    if (offers) storage.Buffer.Value.SetExportStep(0);
-                    else storage.Buffer.Value.SetImportStep(10);
+                    Storage storage = Build<Storage>(game, Ids.Buildings.StorageUnit, x, 20);
+                    if (offers) Stock(game, storage, Ids.Products.Steel);
+                    else PickProduct(game, storage, Ids.Products.Steel);
+                    DragTruckSlider(game, storage, offers, offers ? 0 : 10);
                 }
                 int stepsIn = 0;
                 for (; stepsIn < 400 && ParkingHQManager.IsTruckCommittedToHq(truck); stepsIn++)

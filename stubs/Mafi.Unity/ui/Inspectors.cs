@@ -99,6 +99,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
             Entity = entity as T;
             IsActive = true;
             RootElement.style.display = DisplayStyle.Flex;
+            ShowLogisticsToggles();
             OnActivated();
         }
 
@@ -122,6 +123,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
         {
             Context = context;
             Add(TopLeftDisplays);
+            AddLogisticsToggles();
             RootElement.style.display = DisplayStyle.None;
         }
 
