@@ -1023,18 +1023,10 @@ namespace GameplayPP
                                 importStep = ClampStep(importStep);
                                 exportStep = ClampStep(exportStep);
                                 SecondaryBuffer sb = arr[slotIndex];
-                                // Only one threshold is applied to the buffer. Export wins when it
-                                // is below 10, and import is applied only when export is at 10.
-                                // The stored steps are then re-read from what the buffer settled
-                                // on.
-                                if (exportStep < 10)
-                                {
-                                    sb.Lb.SetExportStep(exportStep);
-                                }
-                                else if (importStep > 0)
-                                {
-                                    sb.Lb.SetImportStep(importStep);
-                                }
+                                // Both thresholds are applied to the buffer, import first. The
+                                // stored steps are then re-read from what the buffer settled on.
+                                sb.Lb.SetImportStep(importStep);
+                                sb.Lb.SetExportStep(exportStep);
                                 sb.ImportStep = StepFromPercent(sb.Lb.ImportUntilPercent);
                                 sb.ExportStep = StepFromPercent(sb.Lb.ExportFromPercent);
                                 sb.TransportFromStep = ClampStep(tfStep);

@@ -12,6 +12,7 @@ using Mafi.Core.Mods;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Unity.Ui.Library;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.Ui.Toolbar;
 using Mafi.Unity.UiToolkit.Component;
 using StandIn;
@@ -114,6 +115,31 @@ namespace GameplayPP.Tests
             m_game.LoadMods();
             Assert.Equal(warehouse.Id, Build(WarehouseData.WarehouseId, 0).Id);
             Assert.Null(WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0));
+        }
+
+        [Fact]
+        public void A_warehouse_slots_import_and_export_levels_come_back_after_a_load()
+        {
+            Storage warehouse = Build(WarehouseData.WarehouseId, 0);
+            BufferSlider[] Sliders(StandInGame game, Storage wh)
+            {
+                SingleProductPickerUi picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
+                if (!picker.Current.HasValue) Assert.True(picker.Select(Product(game, Ids.Products.Steel)));
+                game.Frame(1);
+                return Descendants(picker.Parent).OfType<BufferSlider>().ToArray();
+            }
+            // The player sets the slot's truck import and export levels both to 30 %.
+            BufferSlider[] sliders = Sliders(m_game, warehouse);
+            sliders[2].Drag(3);
+            sliders[3].Drag(3);
+            GameSave save = m_game.Save();
+            m_game.Terminate();
+
+            m_game = new StandInGame(m_game.ModFolder, save);
+            m_game.LoadMods();
+            Assert.True(m_game.EntitiesManager.TryGetEntity(warehouse.Id, out Storage loaded));
+            sliders = Sliders(m_game, loaded);
+            Assert.Equal((3, 3), (sliders[2].Step, sliders[3].Step));
         }
 
         /// <summary>An uncompressed-filter RGBA PNG (the decoder does not check CRCs).</summary>
