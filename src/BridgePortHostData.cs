@@ -1229,6 +1229,7 @@ namespace GameplayPP
                     if (storage == null) return;
                     // Picking the product the slot already holds keeps its stock.
                     if (GetExtraBuffer(storage.Id.Value, cap)?.Product == product) return;
+                    ClearExtraProduct(storage.Id.Value, cap);
                     AssignExtraProduct(storage.Id.Value, cap, product, new Quantity(CAPACITY));
                 };
                 Func<Option<ProductProto>> getCurrentProduct = () =>

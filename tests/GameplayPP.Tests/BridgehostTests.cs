@@ -11,6 +11,7 @@ using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Roads;
 using Mafi.Unity.Entities;
+using Mafi.Unity.Ui.Library;
 using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
@@ -48,11 +49,12 @@ namespace GameplayPP.Tests
         private Transport Lay(IoPort from, IoPort to, Proto.ID transport) =>
             m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(transport), from.ExpectedConnectedPortCoord.Xy, to.ExpectedConnectedPortCoord.Xy);
 
-        private (Storage Tank, Transport Pipe) PipedTank(Storage host, ProductProto.ID product, int quantity)
+        /// <summary>A stocked tank of the product piped into the host's C.</summary>
+        private (Storage Tank, Transport Pipe) PipedTank(Storage host, ProductProto.ID product)
         {
             IoPort c = Port(host, 'C');
             Storage tank = Build(Ids.Buildings.StorageFluidT2, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20);
-            tank.StoreAsMuchAs(Product(product).WithQuantity(quantity));
+            Stock(m_game, tank, product);
             return (tank, Lay(Port(tank, 'B'), c, Ids.Transports.PipeT4));
         }
 
@@ -62,16 +64,16 @@ namespace GameplayPP.Tests
         public void A_host_keeps_the_first_fluid_piped_into_c_refuses_another_and_its_inspector_shows_its_slots_in_place_of_the_storage_bar()
         {
             Storage host = Host(50, 50);
-            (Storage water, Transport pipe) = PipedTank(host, Ids.Products.Water, 60);
-            m_game.Step(300);
-            Assert.Equal(60, m_game.Resolver.Resolve<IProductsManager>().GetStatsFor(Product(Ids.Products.Water)).StoredAvailableQuantity.Value);
+            (Storage water, Transport pipe) = PipedTank(host, Ids.Products.Water);
+            m_game.Step(600);
+            Assert.Equal(200, m_game.Resolver.Resolve<IProductsManager>().GetStatsFor(Product(Ids.Products.Water)).StoredAvailableQuantity.Value);
             m_game.Remove(pipe);
             m_game.Remove(water);
-            PipedTank(host, Ids.Products.Diesel, 30);
+            PipedTank(host, Ids.Products.Diesel);
             m_game.Step(300);
 
             BridgePortHostData.SecondaryBuffer slot = BridgePortHostData.GetExtraBuffer(host.Id.Value, 0);
-            Assert.Equal((Ids.Products.Water, 60), (slot.Product.Id, slot.Quantity.Value));
+            Assert.Equal((Ids.Products.Water, 200), (slot.Product.Id, slot.Quantity.Value));
             Assert.Equal(0, host.CurrentQuantity.Value);
 
             // The storage inspector shows a host's slots and hides its own bar; for another storage, the reverse.
@@ -83,10 +85,23 @@ namespace GameplayPP.Tests
             bool Shown(UiComponent c) => c.RootElement.resolvedStyle.display != DisplayStyle.None;
             m_game.Frame(1);
             Assert.Equal((true, false), (Shown(fluidIn), Shown(storageBar)));
-            Assert.Equal(60, Tree(fluidIn).OfType<BufferWithSlider>().Single().Quantity.Value);
+            Assert.Equal(200, Tree(fluidIn).OfType<BufferWithSlider>().Single().Quantity.Value);
             Assert.True(m_game.Inspect(unit));
             m_game.Frame(1);
             Assert.Equal((false, true), (Shown(fluidIn), Shown(storageBar)));
+        }
+
+        [Fact]
+        public void Picking_another_fluid_for_a_stocked_host_slot_takes_its_stock_out_of_the_stats()
+        {
+            Storage host = Host(50, 50);
+            PipedTank(host, Ids.Products.Water);
+            m_game.Step(600);
+            ProductStats water = m_game.Resolver.Resolve<IProductsManager>().GetStatsFor(Product(Ids.Products.Water));
+            Assert.Equal(200, water.StoredAvailableQuantity.Value);
+
+            Assert.True(Control<SingleProductPickerUi>(m_game, host, "Fluid input (C)").Select(Product(Ids.Products.Diesel)));
+            Assert.Equal(0, water.StoredAvailableQuantity.Value);
         }
 
         [Fact]
