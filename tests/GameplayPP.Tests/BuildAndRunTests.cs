@@ -224,8 +224,8 @@ namespace GameplayPP.Tests
             Storage wh = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseData.WarehouseId), new Tile2i(50, 50));
             // Storage units built right against the warehouse's ports A and C (in) and B (out).
             Storage Unit(char port, int dx) => game.Build<Storage>(unitProto, Port(wh, port).Position.Xy + new RelTile2i(dx, 0));
-            Unit('A', -2).StoreAsMuchAs(steel.WithQuantity(50));
-            Unit('C', -2).StoreAsMuchAs(iron.WithQuantity(50));
+            Stock(game, Unit('A', -2), steel.Id);
+            Stock(game, Unit('C', -2), iron.Id);
             Storage output = Unit('B', 2);
 
             // The player opens the warehouse, picks steel for its second product, then maps steel to port B.
@@ -236,8 +236,8 @@ namespace GameplayPP.Tests
             Descendants(inspector).OfType<MultipleProductsPickerUi>().First().Toggle(steel);
             game.Step(100);
 
-            Assert.Equal((iron, 50), (wh.StoredProduct.Value, wh.CurrentQuantity.Value));
-            Assert.Equal((steel, 50), (output.StoredProduct.Value, output.CurrentQuantity.Value));
+            Assert.Equal((iron, 180), (wh.StoredProduct.Value, wh.CurrentQuantity.Value));
+            Assert.Equal((steel, 180), (output.StoredProduct.Value, output.CurrentQuantity.Value));
         }
     
         [Fact]

@@ -138,16 +138,15 @@ namespace GameplayPP.Tests
             {
                 Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
                 ProductProto steel = Product(game, Ids.Products.Steel);
-                var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
-                picker.Select(steel);
+                Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(steel);
                 // A storage unit of steel built against the warehouse's port A.
                 Tile3i a = wh.Ports.Single(p => p.Name == 'A').Position;
-                Build<Storage>(game, Ids.Buildings.StorageUnit, a.X - 2, a.Y).StoreAsMuchAs(steel.WithQuantity(180));
+                Stock(game, Build<Storage>(game, Ids.Buildings.StorageUnit, a.X - 2, a.Y), steel.Id);
                 game.Step(10);
                 IProductsManager stats = game.Resolver.Resolve<IProductsManager>();
                 Assert.Equal(180, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
 
-                picker.Select(Product(game, Ids.Products.Electronics));
+                Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(Product(game, Ids.Products.Electronics));
                 Assert.Equal(0, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
                 Assert.Equal(0, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value);
             }

@@ -92,13 +92,13 @@ namespace GameplayPP.Tests
         {
             Storage fluid = Build(WarehouseFluidData.WarehouseFluidId, 40);
             Storage tank = m_game.Build<Storage>(m_game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2), new Tile2i(0, 20));
-            tank.StoreAsMuchAs(m_game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water).WithQuantity(60));
+            Stock(m_game, tank, Ids.Products.Water);
             m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), tank.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy,
                 fluid.Ports.Single(p => p.Name == 'A').ExpectedConnectedPortCoord.Xy);
 
-            m_game.Step(300);
+            m_game.Step(900);
 
-            Assert.Equal((Ids.Products.Water, 60), (fluid.StoredProduct.Value.Id, fluid.CurrentQuantity.Value));
+            Assert.Equal((Ids.Products.Water, 300), (fluid.StoredProduct.Value.Id, fluid.CurrentQuantity.Value));
         }
 
         [Fact]
