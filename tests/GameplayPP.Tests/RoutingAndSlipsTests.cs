@@ -117,7 +117,7 @@ namespace GameplayPP.Tests
                 // A warehouse full of steel, with a second warehouse built with its port A against the first one's port B.
                 ProductProto steel = Product(game, Ids.Products.Steel);
                 Storage source = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
-                source.StoreAsMuchAs(steel.WithQuantity(4000));
+                Stock(game, source, steel.Id);
                 Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 12, 0);
                 // The player picks steel for its second product and drags that slot's "transport until" slider to half.
                 var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
@@ -138,16 +138,15 @@ namespace GameplayPP.Tests
             {
                 Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
                 ProductProto steel = Product(game, Ids.Products.Steel);
-                var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
-                picker.Select(steel);
+                Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(steel);
                 // A storage unit of steel built against the warehouse's port A.
                 Tile3i a = wh.Ports.Single(p => p.Name == 'A').Position;
-                Build<Storage>(game, Ids.Buildings.StorageUnit, a.X - 2, a.Y).StoreAsMuchAs(steel.WithQuantity(180));
+                Stock(game, Build<Storage>(game, Ids.Buildings.StorageUnit, a.X - 2, a.Y), steel.Id);
                 game.Step(10);
                 IProductsManager stats = game.Resolver.Resolve<IProductsManager>();
                 Assert.Equal(180, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
 
-                picker.Select(Product(game, Ids.Products.Electronics));
+                Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(Product(game, Ids.Products.Electronics));
                 Assert.Equal(0, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
                 Assert.Equal(0, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value);
             }
@@ -187,7 +186,7 @@ namespace GameplayPP.Tests
             Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 7, 0);
             Build<Storage>(game, BridgePortHostData.BridgePortHostId, 16, 0);
             Storage store = Build<Storage>(game, WarehouseLooseData.WarehouseLooseId, -20, -20);
-            store.StoreAsMuchAs(Product(game, Ids.Products.Coal).WithQuantity(40));
+            Stock(game, store, Ids.Products.Coal);
             IoPort from = store.Ports.Single(p => p.Name == 'B'), to = host.Ports.Single(p => p.Name == 'A');
             Pipe(game, new Proto.ID("LooseMaterialConveyorT3"), from.ExpectedConnectedPortCoord.X, from.ExpectedConnectedPortCoord.Y, to.ExpectedConnectedPortCoord.X, to.ExpectedConnectedPortCoord.Y);
             game.Step(300);

@@ -100,6 +100,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
             IsActive = true;
             RootElement.style.display = DisplayStyle.Flex;
             ShowPaused();
+            ShowLogisticsToggles();
             OnActivated();
         }
 
@@ -124,6 +125,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
             Context = context;
             Add(TopLeftDisplays);
             AddPauseToggle();
+            AddLogisticsToggles();
             RootElement.style.display = DisplayStyle.None;
         }
 
