@@ -33,17 +33,17 @@ namespace StandIn
         }
 
         /// <summary>Before a build: every placement validator is asked (a refusal stops the build with its message), then placing ends.</summary>
-        private void CheckPlacement(EntityProto proto, Tile2i at)
+        private void CheckPlacement(EntityProto proto, Tile2i at, Direction90 rotation)
         {
-            string refusal = proto is ILayoutEntityProto layout ? Validate(layout, at) : null;
+            string refusal = proto is ILayoutEntityProto layout ? Validate(layout, at, rotation) : null;
             if (refusal != null) throw new InvalidOperationException(refusal);
             if (m_preview.Proto != null) m_preview.DestroyAndReturnToPool();
         }
 
-        private string Validate(ILayoutEntityProto proto, Tile2i at)
+        private string Validate(ILayoutEntityProto proto, Tile2i at, Direction90 rotation = default)
         {
-            var request = new LayoutEntityAddRequest(proto, new Tile3i(at.X, at.Y, 0),
-                new ReadOnlyArray<OccupiedTileRelative>(proto.Layout.GetOccupiedTilesAroundCenter().ToArray()));
+            var request = new LayoutEntityAddRequest(proto, new Tile3i(at.X, at.Y, 0), new ReadOnlyArray<OccupiedTileRelative>(proto.Layout.GetOccupiedTilesAroundCenter()
+                .Select(t => new OccupiedTileRelative(rotation.Rotate(t.RelCoord), t.FromHeightRel, t.ToHeightRelExcl, t.VehicleSurfaceHeight, t.IsVehicleSurface)).ToArray()));
             // The validators are the mods' and the game's services, there once the mods are loaded.
             var validators = Resolver?.ResolveAll<IEntityAdditionValidator<LayoutEntityAddRequest>>() ?? Enumerable.Empty<IEntityAdditionValidator<LayoutEntityAddRequest>>();
             foreach (var validator in validators.OrderBy(v => v.Priority))

@@ -191,14 +191,15 @@ namespace StandIn
 
         /// <summary>
         /// What the game does when the player builds: the placement validators are asked (a refusal throws
-        /// with its message), the entity is made from its proto at the tile (a vehicle comes out there),
+        /// with its message), the entity is made from its proto at the tile, turned so that its layout's +X
+        /// side faces <paramref name="rotation"/> (a vehicle comes out there),
         /// constructed, added to the world (EntityAdded; a road piece joins the roads), and its view is
         /// made by its factory and initialized with it.
         /// </summary>
-        public T Build<T>(EntityProto proto, Tile2i at) where T : Entity
+        public T Build<T>(EntityProto proto, Tile2i at, Direction90 rotation = default) where T : Entity
         {
-            CheckPlacement(proto, at);
-            Entity entity = Create(proto, at, default);
+            CheckPlacement(proto, at, rotation);
+            Entity entity = Create(proto, at, default, rotation);
             AddToWorld(entity);
             MakeView(entity);
             return (T)entity;
@@ -212,19 +213,19 @@ namespace StandIn
             if (entity is RoadEntity road) Roads.Add(road);
         }
 
-        /// <summary>Makes the entity from its proto at the tile with the id (default: a new one); a vehicle comes out there.</summary>
-        private Entity Create(EntityProto proto, Tile2i at, EntityId id)
+        /// <summary>Makes the entity from its proto at the tile with the id (default: a new one), turned to the rotation; a vehicle comes out there.</summary>
+        private Entity Create(EntityProto proto, Tile2i at, EntityId id, Direction90 rotation = default)
         {
             var tile = new Tile3i(at.X, at.Y, 0);
             Entity entity = proto switch
             {
-                StorageProto p => new Storage(id, p, tile, m_entityContext),
-                MachineProto p => new Machine(id, p, tile),
-                ZipperProto p => new Zipper(id, p, tile),
-                LiftProto p => new Lift(id, p, tile),
+                StorageProto p => new Storage(id, p, tile, m_entityContext, rotation),
+                MachineProto p => new Machine(id, p, tile, rotation),
+                ZipperProto p => new Zipper(id, p, tile, rotation),
+                LiftProto p => new Lift(id, p, tile, rotation),
                 MineTowerProto p => new MineTower(id, p),
                 ShipyardProto p => new Shipyard(id, p),
-                VehicleDepotProto p => new VehicleDepot(id, p, tile),
+                VehicleDepotProto p => new VehicleDepot(id, p, tile, rotation),
                 TruckProto p => new Truck(id, p, p.CapacityBase, p.FuelTank.ValueOrNull),
                 ExcavatorProto p => new Excavator(id, p, p.FuelTank.ValueOrNull),
                 RoadEntityProtoBase p => p is BridgeRoadProto b ? new BridgeRoadEntity(id, b, tile) : new RoadEntity(id, p, tile),
@@ -241,7 +242,7 @@ namespace StandIn
             return entity;
         }
 
-        /// <summary>The entity's view: made by its factory and initialized with it.</summary>
+        /// <summary>The entity's view: made by its factory and initialized with it; a building's view stands at its centre tile, turned as the building is.</summary>
         private void MakeView(Entity entity)
         {
             EntityMb view = entity switch
@@ -256,6 +257,12 @@ namespace StandIn
             };
             if (view != null)
             {
+                if (entity is StaticEntity building)
+                {
+                    RelTile3i facing = building.Rotation.ToTileDirection();
+                    view.transform.position = UnityExtensions.ToCenterVector3(building.CenterTile);
+                    view.transform.rotation = Quaternion.Euler(0f, -Mathf.Atan2(facing.Y, facing.X) * Mathf.Rad2Deg, 0f);
+                }
                 view.Initialize(entity);
                 m_views[entity] = view;
             }

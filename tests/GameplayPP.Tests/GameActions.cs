@@ -34,8 +34,8 @@ namespace GameplayPP.Tests
             return new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, gameName).LoadMods();
         }
 
-        internal static T Build<T>(StandInGame game, Proto.ID id, int x, int y) where T : Entity =>
-            game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(id), new Tile2i(x, y));
+        internal static T Build<T>(StandInGame game, Proto.ID id, int x, int y, Direction90 rotation = default) where T : Entity =>
+            game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(id), new Tile2i(x, y), rotation);
 
         internal static ProductProto Product(StandInGame game, ProductProto.ID id) => game.ProtosDb.GetOrThrow<ProductProto>(id);
 

@@ -96,6 +96,32 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
+        public void A_plain_pipe_takes_no_second_fluid_while_it_carries_one_and_the_mixed_pipe_carries_both()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                // A tank with a drop of water and one of heavy oil, turned to face it, are built against a 4-way balancer's A and D;
+                // the pipe from its C leads into a tank of heavy oil, which refuses the water.
+                (Storage Oil, Storage Into) Feed(Proto.ID pipe, int y)
+                {
+                    Tank(game, 7, y, Ids.Products.Water, 1);
+                    Storage oil = Build<Storage>(game, Ids.Buildings.StorageFluidT2, 10, y - 3, Direction90.PlusY);
+                    oil.StoreAsMuchAs(Product(game, Ids.Products.HeavyOil).WithQuantity(30));
+                    Build<Zipper>(game, PipeBalancerData.PipeBalancer4WayId, 10, y);
+                    Pipe(game, pipe, 12, y, 18, y);
+                    return (oil, Tank(game, 20, y, Ids.Products.HeavyOil, 10));
+                }
+                var plain = Feed(Ids.Transports.PipeT4, 0);
+                var mixed = Feed(MixedFluidPipeData.MixedFluidPipeId, 40);
+                game.Step(120);
+                Assert.Equal((30, 10), (plain.Oil.CurrentQuantity.Value, plain.Into.CurrentQuantity.Value));
+                Assert.Equal((0, 40), (mixed.Oil.CurrentQuantity.Value, mixed.Into.CurrentQuantity.Value));
+            }
+            finally { game.Terminate(); }
+        }
+
+        [Fact]
         public void Gas_liquid_sorter_sends_gases_out_of_x_and_liquids_out_of_y()
         {
             StandInGame game = LoadedGame();
@@ -163,11 +189,11 @@ namespace GameplayPP.Tests
                 // A host is built beside a bridge's entrance.
                 Build<BridgeRoadEntity>(game, new Proto.ID("BridgeTrussEntrance"), 3, 0);
                 Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 0, 0);
-                Storage tank = Tank(game, 20, 0, Ids.Products.Water, 120);
                 ProductProto water = Product(game, Ids.Products.Water);
-                // The tank's output joined straight to the host's fluid input: the tank asks the host first whether it could take any
-                // (a pipe does not ask). No storage has a fluid output facing the host's C (+Y) and buildings are not rotated here, so the two are joined by hand.
-                tank.Ports.Single(p => p.Name == 'B').ConnectTo(host.Ports.Single(p => p.Name == 'C'));
+                // A tank turned so that its output B faces +Y is built with B against the host's fluid input C (-Y): the tank asks
+                // the host first whether it could take any (a pipe does not ask).
+                Tile3i c = host.Ports.Single(p => p.Name == 'C').Position;
+                Build<Storage>(game, Ids.Buildings.StorageFluidT2, c.X, c.Y - 2, Direction90.PlusY).StoreAsMuchAs(water.WithQuantity(120));
                 game.Step(1);
                 Assert.Equal((water, 120), (BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Product, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Quantity.Value ?? 0));
 

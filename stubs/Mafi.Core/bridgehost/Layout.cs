@@ -51,19 +51,28 @@ namespace Mafi.Core.Entities.Static
         public ImmutableArray<OccupiedTileRelative> OccupiedTiles { get; protected set; } = ImmutableArray<OccupiedTileRelative>.Empty;
 
         /// <summary>
-        /// Lays the proto's layout around the centre tile (layout tile (w/2, h/2) is the centre):
-        /// sets CenterTile and OccupiedTiles and returns the layout's ports, owned by portsOwner.
+        /// Lays the proto's layout around the centre tile (layout tile (w/2, h/2) is the centre), turned
+        /// about that tile so that the layout's +X side faces <paramref name="rotation"/>:
+        /// sets CenterTile, Rotation and OccupiedTiles and returns the layout's ports, owned by portsOwner.
         /// </summary>
-        protected ImmutableArray<IoPort> PlaceLayout(LayoutEntityProto proto, Tile3i centerTile, IEntityWithPorts portsOwner)
+        protected ImmutableArray<IoPort> PlaceLayout(LayoutEntityProto proto, Tile3i centerTile, IEntityWithPorts portsOwner, Direction90 rotation = default)
         {
             CenterTile = centerTile;
+            Rotation = rotation;
             EntityLayout layout = proto.Layout;
             int hx = layout.LayoutSize.X / 2, hy = layout.LayoutSize.Y / 2;
-            OccupiedTiles = layout.GetOccupiedTilesAroundCenter();
-            return layout.Ports.Map(t => new IoPort(portsOwner, t.Name, t.Type, t.Shape,
-                centerTile + new RelTile3i(t.RelativePosition.X - hx, t.RelativePosition.Y - hy, t.RelativePosition.Z),
-                Direction90.FromStep(t.Direction)));
+            OccupiedTiles = layout.GetOccupiedTilesAroundCenter().Map(t => new OccupiedTileRelative(rotation.Rotate(t.RelCoord),
+                t.FromHeightRel, t.ToHeightRelExcl, t.VehicleSurfaceHeight, t.IsVehicleSurface));
+            return layout.Ports.Map(t =>
+            {
+                RelTile2i at = rotation.Rotate(new RelTile2i(t.RelativePosition.X - hx, t.RelativePosition.Y - hy));
+                return new IoPort(portsOwner, t.Name, t.Type, t.Shape, centerTile + new RelTile3i(at.X, at.Y, t.RelativePosition.Z),
+                    Direction90.FromStep(rotation.Rotate(t.Direction)));
+            });
         }
+
+        /// <summary>The direction the layout's +X side faces (PlusX: as drawn).</summary>
+        public Direction90 Rotation { get; private set; }
     }
 }
 
@@ -107,6 +116,15 @@ namespace Mafi
         public static readonly Direction90 PlusY = new Direction90(1);
         public static readonly Direction90 MinusX = new Direction90(2);
         public static readonly Direction90 MinusY = new Direction90(3);
+
+        /// <summary>The step turned as +X is turned to this direction (counter-clockwise by a quarter turn per index).</summary>
+        public RelTile2i Rotate(RelTile2i step) => m_index switch
+        {
+            0 => step,
+            1 => new RelTile2i(-step.Y, step.X),
+            2 => new RelTile2i(-step.X, -step.Y),
+            _ => new RelTile2i(step.Y, -step.X),
+        };
 
         /// <summary>The direction of a unit step along one axis.</summary>
         public static Direction90 FromStep(RelTile2i step) =>

@@ -32,10 +32,10 @@ namespace Mafi.Core.Buildings.Storages
     /// </summary>
     public abstract partial class StorageBase : StaticEntity, IEntityWithPorts, IEntityWithPortsEarlyExit
     {
-        protected StorageBase(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context) : base(id, proto)
+        protected StorageBase(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context, Direction90 rotation = default) : base(id, proto)
         {
             Context = context;
-            Ports = PlaceLayout(proto, centerTile, this);
+            Ports = PlaceLayout(proto, centerTile, this, rotation);
         }
 
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
@@ -99,7 +99,7 @@ namespace Mafi.Core.Buildings.Storages
         private LogisticsControl m_logisticsInputControl = LogisticsControl.Enabled;
         private LogisticsControl m_logisticsOutputControl = LogisticsControl.Enabled;
 
-        public Storage(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context) : base(id, proto, centerTile, context) { }
+        public Storage(EntityId id, StorageProto proto, Tile3i centerTile, EntityContext context, Direction90 rotation = default) : base(id, proto, centerTile, context, rotation) { }
 
         /// <summary>Whether vehicles may bring products to this storage.</summary>
         public LogisticsControl LogisticsInputControl

@@ -11,9 +11,9 @@ namespace Mafi.Core.Factory.Lifts
 {
     public partial class Lift : StaticEntity, IEntityWithPorts
     {
-        public Lift(EntityId id, LiftProto proto, Tile3i centerTile) : base(id, proto)
+        public Lift(EntityId id, LiftProto proto, Tile3i centerTile, Direction90 rotation = default) : base(id, proto)
         {
-            Ports = PlaceLayout(proto, centerTile, this);
+            Ports = PlaceLayout(proto, centerTile, this, rotation);
         }
 
         public new LiftProto Prototype => (LiftProto)base.Prototype;

@@ -21,9 +21,9 @@ namespace Mafi.Core.Factory.Machines
         private RecipeProto m_currentRecipe;
         private int m_stepsLeft;
 
-        public Machine(EntityId id, MachineProto proto, Tile3i centerTile) : this(id, proto)
+        public Machine(EntityId id, MachineProto proto, Tile3i centerTile, Direction90 rotation = default) : this(id, proto)
         {
-            Ports = PlaceLayout(proto, centerTile, this);
+            Ports = PlaceLayout(proto, centerTile, this, rotation);
         }
 
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;

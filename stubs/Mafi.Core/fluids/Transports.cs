@@ -265,12 +265,14 @@ namespace Mafi.Core.Factory.Transports
             m_products[0] = head;
         }
 
-        /// <summary>Puts one item (up to the per-item maximum) on the first waypoint when it is free; returns what was not taken.</summary>
+        /// <summary>Puts one item (up to the per-item maximum) on the first waypoint when it is free and, unless the proto allows mixed products, the transport carries no other product; returns what was not taken.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Quantity ReceiveAsMuchAsFromPort(ProductQuantity pq, IoPortData sourcePort)
         {
             if (pq.IsEmpty || !CanReceiveProducts || !pq.Product.Type.Equals(Prototype.PortsShape.AllowedProductType)) return pq.Quantity;
             if (m_products.IsNotEmpty && m_products.PeekLast().TrajectoryIndexRelative + ProductsIndexBase <= 0) return pq.Quantity;
+            // A transport that does not mix products carries one product at a time.
+            if (!Prototype.AllowMixedProducts && m_products.IsNotEmpty && !m_products[0].SlimId.Equals(pq.Product.SlimId)) return pq.Quantity;
             Quantity taken = pq.Quantity.Min(pq.Product.MaxQuantityPerTransportedProduct.Min(Prototype.MaxQuantityPerTransportedProduct));
             if (taken.IsNotPositive) return pq.Quantity;
             m_products.Enqueue(new TransportedProductMutable(pq.Product.SlimId, (short)-ProductsIndexBase, taken, 0, 0));

@@ -30,9 +30,9 @@ namespace Mafi.Core.Factory.Zippers
     {
         private int m_nextPort;
 
-        public Zipper(EntityId id, ZipperProto proto, Tile3i centerTile) : this(id, proto)
+        public Zipper(EntityId id, ZipperProto proto, Tile3i centerTile, Direction90 rotation = default) : this(id, proto)
         {
-            Ports = PlaceLayout(proto, centerTile, this);
+            Ports = PlaceLayout(proto, centerTile, this, rotation);
         }
 
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;

@@ -40,9 +40,9 @@ namespace Mafi.Core.Buildings.VehicleDepots
         protected VehicleDepotBase(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
 
         /// <summary>A depot placed in the world: its layout's ports around the centre tile.</summary>
-        protected VehicleDepotBase(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto)
+        protected VehicleDepotBase(EntityId id, VehicleDepotProto proto, Tile3i centerTile, Direction90 rotation = default) : base(id, proto)
         {
-            Ports = PlaceLayout(proto, centerTile, this);
+            Ports = PlaceLayout(proto, centerTile, this, rotation);
         }
 
         public ImmutableArray<IoPort> Ports { get; } = ImmutableArray<IoPort>.Empty;
@@ -115,6 +115,6 @@ namespace Mafi.Core.Buildings.VehicleDepots
     public partial class VehicleDepot : VehicleDepotBase
     {
         public VehicleDepot(EntityId id, VehicleDepotProto proto) : base(id, proto) { }
-        public VehicleDepot(EntityId id, VehicleDepotProto proto, Tile3i centerTile) : base(id, proto, centerTile) { }
+        public VehicleDepot(EntityId id, VehicleDepotProto proto, Tile3i centerTile, Direction90 rotation = default) : base(id, proto, centerTile, rotation) { }
     }
 }
