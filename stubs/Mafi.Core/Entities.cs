@@ -95,6 +95,8 @@ namespace Mafi.Core.Entities
         public void RemoveAndDestroyEntity(Entity entity)
         {
             if (!m_entities.Remove(entity.Id)) return;
+            // Its ports are unlinked from its neighbours' ports.
+            if (entity is Mafi.Core.Ports.IEntityWithPorts withPorts) foreach (Mafi.Core.Ports.Io.IoPort port in withPorts.Ports) port.Disconnect();
             entity.OnDestroy();
             entity.IsDestroyed = true;
             m_entityRemoved.Invoke(entity);

@@ -134,14 +134,14 @@ namespace StandIn
         private readonly Storage.StoragePortProductResolver m_storagePortProducts = new Storage.StoragePortProductResolver();
         private PortProductsResolver m_portProducts;
 
-        /// <summary>When a belt or pipe is attached to a building's port, it asks the building what the port passes: a storage through its own resolver, any other building through the ports' resolver.</summary>
+        /// <summary>When an end of a belt or pipe is attached to a building's port, it asks the building what the port passes: a storage through its own resolver, any other building through the ports' resolver.</summary>
         private void AskPortProducts(IoPort port, IoPort facing)
         {
-            IoPort buildingPort = port.OwnerEntity is Transport ? facing : port;
-            if (!((buildingPort == port ? facing : port).OwnerEntity is Transport transport) || buildingPort.OwnerEntity is Transport) return;
-            transport.PortProducts = buildingPort.OwnerEntity is StorageBase
+            IoPort buildingPort = port.OwnerEntity is Transport ? facing : port, end = buildingPort == port ? facing : port;
+            if (!(end.OwnerEntity is Transport transport) || buildingPort.OwnerEntity is Transport) return;
+            transport.SetPortProducts(end, buildingPort.OwnerEntity is StorageBase
                 ? m_storagePortProducts.GetPortProduct(buildingPort.OwnerEntity, buildingPort)
-                : (m_portProducts ??= new PortProductsResolver(ProtosDb)).GetPortProducts(buildingPort);
+                : (m_portProducts ??= new PortProductsResolver(ProtosDb)).GetPortProducts(buildingPort));
         }
 
         /// <summary>

@@ -118,7 +118,7 @@ namespace StandIn
 
         /// <summary>
         /// The game's loading sequence, each phase for every mod in order: prototypes twice (the
-        /// game validates), dependencies, early init, init. A game made with a save rebuilds its world
+        /// game validates; then the game maps port shapes to transports), dependencies, early init, init. A game made with a save rebuilds its world
         /// before init, then makes the loaded entities' views and runs the game's after-load steps.
         /// </summary>
         public void Load(params IMod[] mods)
@@ -131,6 +131,7 @@ namespace StandIn
             validation.RegisterData<BaseData>();
             foreach (IMod mod in mods) mod.RegisterPrototypes(validation);
             foreach (IMod mod in mods) mod.RegisterPrototypes(Registrator);
+            MapTransportsByShape();
             foreach (IMod mod in mods) mod.RegisterDependencies(m_builder, ProtosDb, m_save != null);
             Resolver = m_builder.Build();
             foreach (IMod mod in mods) mod.EarlyInit(Resolver);

@@ -155,15 +155,11 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void The_mixed_pipe_shares_the_pipes_shape_and_the_shape_map_keeps_the_first_transport()
+        public void A_pipe_laid_out_of_a_tank_without_picking_one_is_the_plain_pipe_whose_shape_the_mixed_pipe_shares()
         {
             StandInGame game = LoadedGame();
-            TransportProto pipe = game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4);
-            TransportProto mixed = game.ProtosDb.GetOrThrow<TransportProto>(MixedFluidPipeData.MixedFluidPipeId);
-            var map = new Dict<IoPortShapeProto, TransportProto>();
-            map.Add(pipe.PortsShape, pipe);
-            map.Add(mixed.PortsShape, mixed);
-            Assert.Same(pipe, map[mixed.PortsShape]);
+            Tile3i at = Build<Storage>(game, Ids.Buildings.StorageFluidT2, 0, 0).Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord;
+            Assert.Equal(Ids.Transports.PipeT4, game.Build(at.Xy, new Tile2i(at.X + 5, at.Y)).Prototype.Id);
         }
     }
 }

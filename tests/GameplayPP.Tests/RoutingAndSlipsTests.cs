@@ -127,9 +127,10 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             try
             {
-                (Storage x, Storage y) = SortFromMixedPipe(game, GasLiquidSorterData.GasLiquidSorterId, Ids.Products.Water, Ids.Products.SteamDepleted);
+                var syntheticDiesel = new ProductProto.ID("SyntheticDiesel");
+                (Storage x, Storage y) = SortFromMixedPipe(game, GasLiquidSorterData.GasLiquidSorterId, syntheticDiesel, Ids.Products.SteamDepleted);
                 Assert.Equal((Ids.Products.SteamDepleted, 30), (x.StoredProduct.Value.Id, x.CurrentQuantity.Value));
-                Assert.Equal((Ids.Products.Water, 30), (y.StoredProduct.Value.Id, y.CurrentQuantity.Value));
+                Assert.Equal((syntheticDiesel, 30), (y.StoredProduct.Value.Id, y.CurrentQuantity.Value));
             }
             finally { game.Terminate(); }
         }

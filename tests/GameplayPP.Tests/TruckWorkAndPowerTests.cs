@@ -194,24 +194,16 @@ namespace GameplayPP.Tests
             Assert.Equal((180, 0), (to.CurrentQuantity.Value, from.CurrentQuantity.Value));
         }
 
-        /// <summary>The player lays a pipe from six tiles out up to the building's port.</summary>
-        private Transport PipeTo(IoPort port)
-        {
-            Tile3i at = port.ExpectedConnectedPortCoord;
-            RelTile3i outward = port.Direction.ToTileDirection();
-            Transport pipe = m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(at.X + 6 * outward.X, at.Y + 6 * outward.Y), at.Xy);
-            Assert.True(port.IsConnected);
-            return pipe;
-        }
-
         [Fact]
-        public void A_pipe_attached_to_an_hq_fuel_port_learns_the_fuel_that_port_takes()
+        public void A_pipe_between_two_hq_fuel_ports_learns_the_fuel_each_port_takes()
         {
             Storage truckHq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
             VehicleDepot heliportHq = Build<VehicleDepot>(HeliportHQData.HeliportHQId, 200, 200);
-            // A storage's port is answered by the storage resolver, any other building's by the ports resolver.
-            Assert.Equal(new[] { Product(Ids.Products.Hydrogen) }, PipeTo(truckHq.Ports.Single(p => p.Name == 'C')).PortProducts.ToArray());
-            Assert.Equal(new[] { Product(Ids.Products.Diesel) }, PipeTo(heliportHq.Ports.Single(p => p.Name == 'A')).PortProducts.ToArray());
+            // The player lays a pipe from the Heliport HQ's port A to the Truck HQ's port C. A storage's port is answered by the
+            // storage resolver, any other building's by the ports resolver.
+            Tile3i from = heliportHq.Ports.Single(p => p.Name == 'A').ExpectedConnectedPortCoord, to = truckHq.Ports.Single(p => p.Name == 'C').ExpectedConnectedPortCoord;
+            Transport pipe = m_game.Build(m_game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), from.Xy, to.Xy);
+            Assert.Equal(new[] { Product(Ids.Products.Diesel), Product(Ids.Products.Hydrogen) }, pipe.PortProducts.ToArray());
         }
     }
 }

@@ -54,6 +54,15 @@ namespace Mafi.Core.Ports.Io
             other.ConnectedPort = this;
             Data.ConnectTo(other.Data);
         }
+
+        /// <summary>Unlinks the port and the one it is linked to.</summary>
+        public void Disconnect()
+        {
+            if (!IsConnected) return;
+            ConnectedPort.Value.ConnectedPort = Option<IoPort>.None;
+            ConnectedPort = Option<IoPort>.None;
+            Data.Disconnect();
+        }
     }
 
     public partial class IoPortData

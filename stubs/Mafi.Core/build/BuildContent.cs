@@ -1,9 +1,11 @@
-// Stand-in for the base game's content that the mod's fluid, molten and building jobs name: synthetic diesel, a molten product and its channel, a cargo ship with its fuel options, a mine tower and a shipyard.
+// Stand-in for the base game's content that the mod's fluid, molten and building jobs name: synthetic diesel, a molten product and its channel, a cargo ship with its fuel options, a mine tower, a shipyard and an ore sorting plant.
 using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Buildings.Cargo.Ships;
 using Mafi.Core.Buildings.Mine;
+using Mafi.Core.Buildings.OreSorting;
 using Mafi.Core.Buildings.Shipyard;
 using Mafi.Core.Economy;
+using Mafi.Core.Entities.Animations;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Factory.Transports;
@@ -21,7 +23,7 @@ namespace Mafi.Base
         {
             ProtosDb db = registrator.PrototypesDb;
             var syntheticDiesel = new ProductProto.ID("SyntheticDiesel");
-            db.Add(new FluidProductProto(syntheticDiesel, Proto.CreateStr(syntheticDiesel, "Synthetic diesel")));
+            db.Add(new LiquidProductProto(syntheticDiesel, Proto.CreateStr(syntheticDiesel, "Synthetic diesel")));
             var ironMolten = new ProductProto.ID("IronMolten");
             db.Add(new MoltenProductProto(ironMolten, Proto.CreateStr(ironMolten, "Molten iron")));
 
@@ -47,6 +49,13 @@ namespace Mafi.Base
             db.Add(new ShipyardProto(shipyard, Proto.CreateStr(shipyard, "Shipyard"),
                 registrator.LayoutParser.ParseLayoutOrThrow(EntityLayoutParams.Default, "[2][2][2][2]", "[2][2][2][2]", "[2][2][2][2]"),
                 Costs.Build.CP(100).MapToEntityCosts(registrator), new LayoutEntityProto.Gfx("Assets/Base/Buildings/Shipyard.prefab")));
+            var oreSorting = new StaticEntityProto.ID("OreSortingPlantT1");
+            db.Add(new OreSortingPlantProto(oreSorting, Proto.CreateStr(oreSorting, "Ore sorting plant"),
+                registrator.LayoutParser.ParseLayoutOrThrow(EntityLayoutParams.Default, "[3][3][3][3]", "A~>[3][3]>~X", "[3][3][3][3]"),
+                Costs.Build.CP2(60).MapToEntityCosts(registrator), new Quantity(20), new Quantity(40), new Quantity(10), Duration.FromSec(10),
+                new Quantity(10), Percent.Zero, Electricity.Zero, ImmutableArray<AnimationParams>.Empty,
+                new OreSortingPlantProto.Gfx("Assets/Base/Buildings/OreSortingPlant.prefab", "", default, default, Option<string>.None, default,
+                    false, null, null, false)));
         }
     }
 }

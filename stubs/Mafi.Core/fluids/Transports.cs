@@ -60,6 +60,12 @@ namespace Mafi.Core.Ports.Io
             other.ConnectedPort = this;
         }
 
+        public void Disconnect()
+        {
+            ConnectedPort.ConnectedPort = null;
+            ConnectedPort = null;
+        }
+
         /// <summary>Offers <paramref name="pq"/> to the linked entity; returns the quantity it did not take.</summary>
         public Quantity SendAsMuchAs(ProductQuantity pq) =>
             IsConnected ? ConnectedPort.Owner.ReceiveAsMuchAsFromPort(pq, ConnectedPort) : pq.Quantity;
