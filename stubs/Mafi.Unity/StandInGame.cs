@@ -86,7 +86,7 @@ namespace StandIn
             InspectorsManager = new InspectorsManager(UiRoot);
             m_entityContext = new EntityContext(ProtosDb, EntitiesManager) { ElectricityConsumerFactory = m_electricity };
             m_assetsDb = new AssetsDb(modFolder);
-            var modelFactory = new LayoutEntityModelFactory();
+            var modelFactory = new LayoutEntityModelFactory(m_assetsDb);
             m_storageMbFactory = new StorageMbFactory(m_assetsDb);
             m_machineMbFactory = new MachineMbFactory(modelFactory);
             m_zipperMbFactory = new ZipperMbFactory(modelFactory);

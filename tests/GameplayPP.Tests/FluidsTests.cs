@@ -18,6 +18,7 @@ using Mafi.Core.Prototypes;
 using Mafi.Core.Research;
 using Mafi.Unity.Terrain;
 using Mafi.Unity.Ui.Toolbar;
+using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using UnityEngine;
@@ -41,22 +42,17 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void PipeSorterTinter_turns_mid_grey_texels_rust_once_and_leaves_dark_coloured_and_clear_ones()
+        public void The_pipe_sorter_view_turns_its_grey_model_rust_once_and_the_gas_liquid_sorter_view_stays_grey()
         {
-            var grey = new Color(0.5f, 0.5f, 0.5f, 1f);
-            Color[] others = { new Color(0.01f, 0.01f, 0.01f, 1f), new Color(0.9f, 0.1f, 0.1f, 1f), new Color(0.5f, 0.5f, 0.5f, 0f) };
-            var tex = new Texture2D(2, 2);
-            tex.SetPixels(others.Prepend(grey).ToArray());
-            tex.Apply();
-            var go = new GameObject("PipeSorter");
-            var mr = go.AddComponent<MeshRenderer>();
-            mr.sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = tex };
+            StandInGame game = LoadedGame();
+            var sorter = Build<Zipper>(game, PipeSorterData.PipeSorterId, 0, 0);
+            var gasLiquid = Build<Zipper>(game, GasLiquidSorterData.GasLiquidSorterId, 20, 0);
+            game.Frame(100);
 
-            Assert.True(PipeSorterTinter.TintAllRenderers(go));
-            Color[] tinted = ((Texture2D)mr.sharedMaterial.mainTexture).GetPixels();
-            Assert.True(tinted[0].r > 0.6f && tinted[0].g < 0.3f && tinted[0].b < 0.1f);
-            Assert.Equal(others, tinted.Skip(1));
-            Assert.False(PipeSorterTinter.TintAllRenderers(go));
+            Material Model(Zipper zipper) => game.ViewOf(zipper).GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.Equal("ZipperPipe_pstinted", Model(sorter).name);
+            Assert.All(((Texture2D)Model(sorter).mainTexture).GetPixels(), c => Assert.True(c.r > 0.6f && c.g < 0.3f && c.b < 0.1f));
+            Assert.All(((Texture2D)Model(gasLiquid).mainTexture).GetPixels(), c => Assert.True(c.r == c.g && c.g == c.b && Math.Abs(c.r - 0.5f) < 0.01f));
         }
 
         [Fact]
@@ -129,19 +125,18 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void The_pipe_sorter_view_gets_its_tinter_and_the_8_way_balancer_view_is_kept_for_its_inspector()
+        public void The_8_way_balancer_inspector_fits_its_ring_of_ports_to_its_view()
         {
             StandInGame game = LoadedGame();
-            var sorter = Build<Zipper>(game, PipeSorterData.PipeSorterId, 0, 0);
-            var gasLiquid = Build<Zipper>(game, GasLiquidSorterData.GasLiquidSorterId, 20, 0);
             var big = Build<Zipper>(game, PipeBalancerData.PipeBalancer8WayId, 40, 0);
-            var small = Build<Zipper>(game, PipeBalancerData.PipeBalancer4WayId, 60, 0);
-
-            Assert.NotNull(game.ViewOf(sorter).GetComponent<PipeSorterTinter>());
-            Assert.Null(game.ViewOf(gasLiquid).GetComponent<PipeSorterTinter>());
-            Assert.Equal(8, big.Ports.Length);
-            Assert.Same(game.ViewOf(big).gameObject, PipeBalancerData.LargeBalancerGos[big.Id.Value]);
-            Assert.False(PipeBalancerData.LargeBalancerGos.ContainsKey(small.Id.Value));
+            // The player clicks the balancer: each port's number stands over its port in the inspector's 420 x 420 view.
+            UiComponent numbers = Control<Mafi.Unity.UiToolkit.Library.Label>(game, big, "Ports").Parent;
+            game.Frame(2);
+            float[] left = numbers.Children.Select(n => n.RootElement.style.left.value).ToArray();
+            Assert.Equal(8, left.Length);
+            Assert.All(left.Concat(numbers.Children.Select(n => n.RootElement.style.bottom.value)), v => Assert.InRange(v, 1f, 419f));
+            // Fitted, the ring spans more than a third of the view; unfitted, or fitted to a view left at the world's origin, it is a small cluster in the middle.
+            Assert.True(left.Max() - left.Min() > 140f);
         }
 
         [Fact]

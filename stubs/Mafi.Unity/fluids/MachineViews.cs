@@ -14,15 +14,20 @@ namespace Mafi.Unity.Entities.Static
         public Machine Machine { get; internal set; }
     }
 
-    /// <summary>Builds the model of a layout entity: a GameObject named after the proto, with one mesh renderer.</summary>
+    /// <summary>Builds the model of a layout entity: a GameObject named after the proto, with one mesh renderer drawn with the model's material (named after its prefab, textured from the assets).</summary>
     public partial class LayoutEntityModelFactory
     {
+        private readonly AssetsDb m_assetsDb;
+        public LayoutEntityModelFactory(AssetsDb assetsDb) { m_assetsDb = assetsDb; }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public GameObject Create(StaticEntityProto proto)
         {
             var go = new GameObject(proto.Id.Value);
             go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
+            string prefabPath = (proto as Mafi.Core.Entities.Static.Layout.LayoutEntityProto)?.Graphics?.PrefabPath ?? "";
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"))
+                { name = System.IO.Path.GetFileNameWithoutExtension(prefabPath), mainTexture = m_assetsDb.GetModelTexture(prefabPath) };
             AddPrefabParts(go, proto);
             return go;
         }

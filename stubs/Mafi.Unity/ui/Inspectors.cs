@@ -215,8 +215,9 @@ namespace Mafi.Unity.Ui.Inspectors
         }
     }
 
-    /// <summary>Inspector of zippers: a view of the zipper from its own camera with each port's number
-    /// placed over the port on screen, kept in place by RenderUpdate on every panel update.</summary>
+    /// <summary>Inspector of zippers: a view of the zipper from its own camera, which draws what stands in the world
+    /// into the view's texture (MAX_POS in size), with each port's number placed over the port in that view, kept in
+    /// place by RenderUpdate on every panel update.</summary>
     internal partial class ZipperInspector : BaseInspector<Zipper>
     {
         private static readonly Vector2 MAX_POS = new Vector2(420f, 420f);
@@ -228,6 +229,7 @@ namespace Mafi.Unity.Ui.Inspectors
         public ZipperInspector(UiContext context) : base(context)
         {
             m_zipperViewCamera = new GameObject("Zipper view camera").AddComponent<UnityEngine.Camera>();
+            m_zipperViewCamera.targetTexture = new RenderTexture((int)MAX_POS.x, (int)MAX_POS.y, 16);
             m_zipperViewCamera.transform.rotation = Quaternion.Euler(60f, 0f, 0f);
             AddPanelWithHeader(new LocStrFormatted("Ports"), m_portsView);
             Schedule.Execute(RenderUpdate).Every(1);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Camera: a perspective camera that projects world points to screen pixels; nothing is rendered.
+// Stand-in for UnityEngine.Camera: a perspective camera that projects world points to the pixels of its target (the screen, or the texture it draws into); nothing is rendered.
 using System;
 
 namespace UnityEngine
@@ -7,8 +7,10 @@ namespace UnityEngine
     {
         /// <summary>Vertical field of view in degrees.</summary>
         public float fieldOfView { get; set; } = 60f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
+        /// <summary>The texture the camera draws into instead of the screen.</summary>
+        public RenderTexture targetTexture { get; set; }
+        public int pixelWidth => targetTexture?.width ?? Screen.width;
+        public int pixelHeight => targetTexture?.height ?? Screen.height;
 
         /// <summary>Pixels from the bottom left; z is the depth in front of the camera.</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
