@@ -53,8 +53,11 @@ namespace StandIn
                     Vehicle v = e as Vehicle;
                     Tile2i tile = e is StaticEntity se ? se.CenterTile.Xy : default;
                     save.Entities.Add(new SavedEntity(e.Prototype.Id, e.Id.Value, tile, products, v?.IsSpawned ?? false, v?.Position2f ?? default,
-                        v?.Direction ?? default, v != null && v.FuelTank.HasValue ? v.FuelTank.Value.Quantity : Quantity.Zero, (e as Transport)?.Trajectory));
+                        v?.Direction ?? default, v != null && v.FuelTank.HasValue ? v.FuelTank.Value.Quantity : Quantity.Zero, v?.ZoneMask ?? 0UL,
+                        (e as Transport)?.Trajectory, (e as Transport)?.TransportedProducts.Select(p => ((Proto.ID)p.Product.Id, p.Quantity, p.Waypoint)).ToList()));
                 }
+                save.Zones.AddRange(m_zones);
+                save.WorkersWithheld = m_workers.NumberOfWorkersWithheld;
                 foreach (IMod mod in m_mods)
                     if (mod.JsonConfig != null) save.ModConfigs[mod.Name] = mod.JsonConfig.Serialize();
             });
@@ -63,7 +66,7 @@ namespace StandIn
 
         /// <summary>
         /// The world once the mods' protos are in: the vehicle connectivity, one dirty-chunk bit per chunk and
-        /// vehicle pathability (a loaded game keeps the saved map), and the saved entities with their ids.
+        /// vehicle pathability (a loaded game keeps the saved map), the saved zones and entities with their ids.
         /// </summary>
         private List<Entity> MakeWorld()
         {
@@ -71,6 +74,7 @@ namespace StandIn
             m_connectivity = new VehiclesConnectivityManager(Roads.Pathability, capabilities,
                 m_save?.ConnectivityDirtyBits ?? MAP_CHUNKS * capabilities);
             var loaded = new List<Entity>();
+            m_zones.AddRange(m_save?.Zones ?? new List<(ulong, Tile2i, Tile2i)>());
             foreach (SavedEntity saved in m_save?.Entities ?? new List<SavedEntity>())
             {
                 Entity entity = saved.Trajectory != null
@@ -87,7 +91,10 @@ namespace StandIn
                     v.Spawn(saved.Position, saved.Direction);
                     if (!saved.IsSpawned) v.Despawn();
                     if (v.FuelTank.HasValue) v.AddFuelAsMuchAs(new ProductQuantity(v.FuelTank.Value.Proto.Product, saved.Fuel));
+                    v.ZoneMask = saved.ZoneMask;
                 }
+                foreach ((Proto.ID id, Quantity quantity, int waypoint) in saved.Transported ?? new List<(Proto.ID, Quantity, int)>())
+                    ((Transport)entity).LoadTransportedProduct(ProtosDb.GetOrThrow<ProductProto>(id), quantity, waypoint);
                 AddToWorld(entity);
                 loaded.Add(entity);
             }

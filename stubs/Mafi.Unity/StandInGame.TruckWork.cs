@@ -1,4 +1,4 @@
-// Stand-in for the host game's truck logistics, power grid, starting settlement, port product questions and logistics zones: idle trucks get deliveries between the registered buffers, storages offer theirs, consumers draw each step, an attached belt or pipe asks its port's products, drawn zones tag the buildings inside.
+// Stand-in for the host game's truck logistics, power grid, starting settlement, port product questions and logistics zones: idle trucks get deliveries between the registered buffers, storages offer theirs, consumers draw each step, an attached belt or pipe asks its port's products, drawn zones tag the buildings and vehicles inside.
 using System.Collections.Generic;
 using System.Linq;
 using Mafi;
@@ -146,24 +146,28 @@ namespace StandIn
 
         /// <summary>
         /// The player draws a logistics zone over the tiles from min to max (both included): the
-        /// zone gets the next bit of the zone mask, and the buildings inside it, now and when built
-        /// later, belong to it. A building in no drawn zone is in the default zone.
+        /// zone gets the next bit of the zone mask, and the buildings and vehicles inside it, now and
+        /// when built later, belong to it. One in no drawn zone is in the default zone.
         /// </summary>
         public ulong DrawLogisticsZone(Tile2i min, Tile2i max)
         {
             ulong mask = LogisticsZone.DEFAULT_ZONE_MASK << (m_zones.Count + 1);
             m_zones.Add((mask, min, max));
-            foreach (StaticEntity entity in EntitiesManager.GetAllEntitiesOfType<StaticEntity>()) PlaceInZones(entity);
+            foreach (Entity entity in EntitiesManager.GetAllEntitiesOfType<Entity>()) PlaceInZones(entity);
             return mask;
         }
 
-        private void PlaceInZones(StaticEntity entity)
+        private void PlaceInZones(Entity entity)
         {
-            Tile2i at = entity.CenterTile.Xy;
+            var vehicle = entity as Vehicle;
+            if (vehicle == null && !(entity is StaticEntity)) return;
+            Tile2i at = vehicle?.Position2f.ToTile2i() ?? ((StaticEntity)entity).CenterTile.Xy;
             ulong mask = 0UL;
             foreach (var (zone, min, max) in m_zones)
                 if (at.X >= min.X && at.X <= max.X && at.Y >= min.Y && at.Y <= max.Y) mask |= zone;
-            entity.ZoneMask = mask == 0UL ? LogisticsZone.DEFAULT_ZONE_MASK : mask;
+            mask = mask == 0UL ? LogisticsZone.DEFAULT_ZONE_MASK : mask;
+            if (vehicle != null) vehicle.ZoneMask = mask;
+            else ((StaticEntity)entity).ZoneMask = mask;
         }
     }
 }

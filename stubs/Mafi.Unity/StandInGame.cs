@@ -67,6 +67,7 @@ namespace StandIn
         private readonly VehicleBuffersRegistry m_vehicleBuffers = new VehicleBuffersRegistry();
         private readonly CargoDeliveryJob.Factory m_cargoDeliveryJobs = new CargoDeliveryJob.Factory();
         private readonly ElectricityConsumerFactory m_electricity = new ElectricityConsumerFactory();
+        private readonly WorkersManager m_workers;
         private bool m_loaded;
 
         /// <param name="modFolder">The folder of the mod being run; the stand-in game's own art is only blank icons (GameArt), so asset paths are looked up there first.</param>
@@ -94,7 +95,7 @@ namespace StandIn
             foreach (object service in new object[] {
                 ProtosDb, Registrator, m_entityContext, EntitiesManager, VehiclesManager, Roads, Roads.Pathability, m_vehicleBuffers, SimLoopEvents, GameLoopEvents,
                 SaveManager, m_electricity, new VehicleGoalsFactory(), new NavigateToJob.Factory(), new VehicleQueueJobFactory(), m_cargoDeliveryJobs,
-                settlements, new WorkersManager(settlements), m_assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
+                settlements, m_workers = new WorkersManager(settlements), m_assetsDb, modelFactory, m_storageMbFactory, m_machineMbFactory,
                 m_truckMbFactory, m_excavatorMbFactory, new LooseProductMaterialManager(), new EntitiesRenderingManager(),
                 UiRoot, m_uiContext, InspectorsManager, new CameraController(), m_gameSpeed })
                 m_builder.RegisterInstance(service);
@@ -142,7 +143,9 @@ namespace StandIn
             InspectorsManager.RegisterInspector(typeof(MineTower), new MineTowerInspector(m_uiContext));
             InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
             foreach (Entity entity in loaded) MakeView(entity);
-            if (m_save != null) m_connectivity.OnGameLoaded();
+            if (m_save == null) return;
+            m_workers.WithholdWorkers(m_save.WorkersWithheld);
+            m_connectivity.OnGameLoaded();
         }
 
         /// <summary>Runs n simulation steps: Update, then the entities' own work, then UpdateEnd.</summary>
@@ -235,9 +238,9 @@ namespace StandIn
             {
                 se.CenterTile = tile;
                 se.IsConstructed = true;
-                PlaceInZones(se);
             }
             if (entity is Vehicle vehicle) vehicle.Spawn(at.CenterTile2f, default);
+            PlaceInZones(entity);
             return entity;
         }
 

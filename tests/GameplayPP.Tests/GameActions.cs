@@ -49,5 +49,13 @@ namespace GameplayPP.Tests
             PanelWithHeader panel = Descendants(inspector).OfType<PanelWithHeader>().Single(p => p.TitleText.Value == panelTitle);
             return Descendants(panel).OfType<T>().First();
         }
+
+        /// <summary>The player clicks the HQ and turns its Zone Priority toggle on.</summary>
+        internal static void TurnOnZonePriority(StandInGame game, IEntity hq)
+        {
+            Assert.True(game.Inspect(hq));
+            Descendants((UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<Row>()
+                .Single(r => r.Children.OfType<Label>().Any(l => l.Text == "Zone Priority")).Children.OfType<Toggle>().Last().Value(true);
+        }
     }
 }

@@ -12,6 +12,7 @@ using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.Ports;
 using Mafi.Core.Ports.Io;
+using Mafi.Core.Population;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles.Trucks;
@@ -63,7 +64,6 @@ namespace GameplayPP.Tests
             // A tank of water piped into the host's fluid port C.
             IoPort c = host.Ports.Single(p => p.Name == 'C');
             Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20);
-            tank.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water).WithQuantity(40));
             Transport pipe = game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), tank.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, c.ExpectedConnectedPortCoord.Xy);
             game.Step(600);
 
@@ -81,14 +81,23 @@ namespace GameplayPP.Tests
             foreach ((char port, ProductProto product, int quantity) in new[] { ('A', steel, 150), ('C', iron, 100) })
                 Build<Storage>(game, Ids.Buildings.StorageUnit, warehouse.Ports.Single(p => p.Name == port).Position.X - 2, warehouse.Ports.Single(p => p.Name == port).Position.Y)
                     .StoreAsMuchAs(product.WithQuantity(quantity));
+            game.DrawLogisticsZone(new Tile2i(10, 10), new Tile2i(30, 30));
             game.Step(100);
-            int parked = ParkingHQManager.GetParkedCount(truckHq.Id.Value);
+            // The game is saved while water that has left the tank is still on the pipe.
+            tank.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water).WithQuantity(40));
+            game.Step(10);
+            Assert.True(tank.CurrentQuantity.Value < 40 && BridgePortHostData.GetExtraBuffer(host.Id.Value, 0) == null);
+            int parked = ParkingHQManager.GetParkedCount(truckHq.Id.Value), withheld = game.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld;
             GameSave save = game.Save();
             game.Terminate();
 
             StandInGame loaded = Start(save);
-            loaded.Step(10);
-            Assert.True(parked > 0);
+            loaded.Step(200);
+            Assert.True(parked > 0 && withheld > 0);
+            Assert.Equal(withheld, loaded.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld);
+            // The zone drawn over the Truck HQ is kept: its zone priority can be turned on.
+            TurnOnZonePriority(loaded, truckHq);
+            Assert.True(ParkingHQManager.GetZonePriority(truckHq.Id.Value));
             Assert.Equal((4, parked), (ParkingHQManager.GetMaxAllowed(truckHq.Id.Value), ParkingHQManager.GetParkedCount(truckHq.Id.Value)));
             Assert.Equal(20, ExcavatorParkingManager.GetServicePct(excavatorHq.Id.Value));
             Assert.False(HeliportHQManager.GetRefuelEnabled(heliHq.Id.Value));

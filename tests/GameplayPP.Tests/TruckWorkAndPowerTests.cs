@@ -136,14 +136,21 @@ namespace GameplayPP.Tests
             Storage inside = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
             Storage outside = Build<Storage>(ParkingHouseData.ParkingHQId, 80, 80);
             m_game.DrawLogisticsZone(new Tile2i(0, 0), new Tile2i(40, 40));
-            foreach (Storage hq in new[] { inside, outside })
-            {
-                UiComponent inspector = Inspector(hq);
-                Row row = Tree(inspector).OfType<Row>().Single(r => r.Children.OfType<Label>().Any(l => l.Text == "Zone Priority"));
-                row.Children.OfType<Toggle>().Last().Value(true);
-            }
+            foreach (Storage hq in new[] { inside, outside }) TurnOnZonePriority(m_game, hq);
             Assert.True(ParkingHQManager.GetZonePriority(inside.Id.Value));
             Assert.False(ParkingHQManager.GetZonePriority(outside.Id.Value));
+        }
+
+        [Fact]
+        public void A_truck_hq_with_zone_priority_pulls_the_idle_trucks_in_its_zone_only()
+        {
+            Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20);
+            Truck outside = Build<Truck>(HeavyHaulerData.HeavyHaulerId, 60, 20);
+            Build<Truck>(HeavyHaulerData.HeavyHaulerId, 30, 30);
+            m_game.DrawLogisticsZone(new Tile2i(0, 0), new Tile2i(40, 40));
+            TurnOnZonePriority(m_game, hq);
+            m_game.Step(600);
+            Assert.Equal((1, true), (ParkingHQManager.GetParkedCount(hq.Id.Value), outside.IsSpawned));
         }
 
         [Fact]

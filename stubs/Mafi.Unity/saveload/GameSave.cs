@@ -19,11 +19,16 @@ namespace StandIn
         /// <summary>The size of the vehicle connectivity's dirty-chunk map when saved.</summary>
         internal int ConnectivityDirtyBits { get; }
         internal List<SavedEntity> Entities { get; } = new List<SavedEntity>();
+        /// <summary>The logistics zones the player drew: each one's mask bit and tiles.</summary>
+        internal List<(ulong Mask, Tile2i Min, Tile2i Max)> Zones { get; } = new List<(ulong, Tile2i, Tile2i)>();
+        /// <summary>The workers the workers manager held back.</summary>
+        internal int WorkersWithheld { get; set; }
         /// <summary>Each mod's JsonConfig as it serialized itself, by mod name.</summary>
         public Dictionary<string, string> ModConfigs { get; } = new Dictionary<string, string>();
     }
 
-    /// <summary>One entity as the game stores it: proto, id, tile, what it holds (a storage's contents, a truck's cargo), a vehicle's pose and fuel, a transport's path.</summary>
+    /// <summary>One entity as the game stores it: proto, id, tile, what it holds (a storage's contents, a truck's cargo), a vehicle's pose, fuel and zones, a transport's path and the goods on it.</summary>
     internal sealed record SavedEntity(Proto.ID Proto, int Id, Tile2i Tile, List<(Proto.ID Product, Quantity Quantity)> Products,
-        bool IsSpawned, Tile2f Position, AngleDegrees1f Direction, Quantity Fuel, TransportTrajectory Trajectory);
+        bool IsSpawned, Tile2f Position, AngleDegrees1f Direction, Quantity Fuel, ulong ZoneMask, TransportTrajectory Trajectory,
+        List<(Proto.ID Product, Quantity Quantity, int Waypoint)> Transported);
 }
