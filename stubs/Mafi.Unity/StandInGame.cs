@@ -144,6 +144,7 @@ namespace StandIn
             InspectorsManager.RegisterInspector(typeof(BridgeRoadEntity), new BridgeInspector(m_uiContext));
             foreach (Entity entity in loaded) MakeView(entity);
             if (m_save == null) return;
+            // The workers manager's saved state comes back after the mods' Initialize, which the mod reads as "before save/load".
             m_workers.WithholdWorkers(m_save.WorkersWithheld);
             m_connectivity.OnGameLoaded();
         }
