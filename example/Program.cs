@@ -1,6 +1,7 @@
 // The host's part of running Gameplay++: lays out a mod folder from the build output, loads the cargo
 // helicopter mod and then Gameplay++ into the stand-in game, builds a Truck HQ and three trucks, runs it,
-// saves once, ends it, and prints what the HQ did, the prototypes the mod registered and the side files it wrote.
+// saves once, opens the build menu, ends it, and prints what the HQ did, the prototypes the mod registered,
+// the category icon the build menu shows and the side files it wrote.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,7 +19,9 @@ string buildOutput = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Locati
 string root = Directory.CreateTempSubdirectory("gameplaypp-example-").FullName;
 string modFolder = Path.Combine(root, "Mods", "GameplayPP");
 string heliFolder = Directory.CreateDirectory(Path.Combine(root, "Mods", "CargoHelicopter")).FullName;
-foreach (string file in Directory.GetFiles(Path.Combine(buildOutput, "Assets"), "*", SearchOption.AllDirectories).Append(Path.Combine(buildOutput, "GameplayPP.dll")))
+// The mod's files as the game finds them: its art (Assets/), its icons (GameplayPP/Icons/) and the DLL.
+foreach (string file in new[] { "Assets", "GameplayPP" }.SelectMany(d => Directory.GetFiles(Path.Combine(buildOutput, d), "*", SearchOption.AllDirectories))
+    .Append(Path.Combine(buildOutput, "GameplayPP.dll")))
 {
     string target = Path.Combine(modFolder, Path.GetRelativePath(buildOutput, file));
     Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -43,6 +46,9 @@ for (int second = 0; second < 60; second++)
     game.Frame(1);
 }
 game.Save();
+// The player opens the build menu: the Bradelin++ category shows the icon from the mod folder.
+var category = game.OpenBuildMenu().Items.Single(i => i.Proto.Id == BuildingCategoryHelper.BradelinCategoryId);
+string categoryIcon = ((Mafi.Core.Entities.Static.Layout.ToolbarCategoryProto)category.Proto).IconPath;
 game.Terminate();
 
 foreach (ParkingHQManager.ParkingHudRow row in ParkingHQManager.s_hudSnapshot)
@@ -50,6 +56,8 @@ foreach (ParkingHQManager.ParkingHudRow row in ParkingHQManager.s_hudSnapshot)
 List<Proto> registered = game.ProtosDb.All().Where(p => !before.Contains(p.Id.Value)).ToList();
 Console.WriteLine($"Prototypes registered by Gameplay++ ({registered.Count}):");
 foreach (Proto proto in registered) Console.WriteLine($"  {proto.GetType().Name,-24} {proto.Id.Value}");
+Console.WriteLine($"Build menu category {category.Proto.Id}: icon {categoryIcon} "
+    + (category.Icon != null ? $"found ({category.Icon.texture.width}x{category.Icon.texture.height})" : "not found"));
 Console.WriteLine($"Side files written (under {root}):");
 foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories).Where(f => !laidOut.Contains(f)).OrderBy(f => f))
     Console.WriteLine($"  {Path.GetRelativePath(root, file)} ({new FileInfo(file).Length} bytes)");

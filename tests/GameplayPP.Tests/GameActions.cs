@@ -34,6 +34,19 @@ namespace GameplayPP.Tests
             return new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, gameName).LoadMods();
         }
 
+        /// <summary>The mod folder under root as the game finds the mod, laid out from the build output: its art (Assets/) and icons (GameplayPP/Icons/).</summary>
+        internal static string LayOutModFolder(string root)
+        {
+            string output = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location), modFolder = Path.Combine(root, "GameplayPP");
+            foreach (string file in new[] { "Assets", "GameplayPP" }.SelectMany(d => Directory.GetFiles(Path.Combine(output, d), "*", SearchOption.AllDirectories)))
+            {
+                string target = Path.Combine(modFolder, Path.GetRelativePath(output, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            return modFolder;
+        }
+
         internal static T Build<T>(StandInGame game, Proto.ID id, int x, int y) where T : Entity =>
             game.Build<T>(game.ProtosDb.GetOrThrow<EntityProto>(id), new Tile2i(x, y));
 

@@ -46,15 +46,7 @@ namespace GameplayPP.Tests
         {
             string root = Directory.CreateTempSubdirectory("gpp-gameui-").FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            string output = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location);
-            string modFolder = Path.Combine(root, "GameplayPP");
-            foreach (string file in Directory.GetFiles(Path.Combine(output, "Assets"), "*", SearchOption.AllDirectories)
-                .Concat(Directory.GetFiles(Path.Combine(output, "GameplayPP"), "*", SearchOption.AllDirectories)))
-            {
-                string target = Path.Combine(modFolder, Path.GetRelativePath(output, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
+            string modFolder = GameActions.LayOutModFolder(root);
             var game = new StandInGame(modFolder);
             game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", Directory.CreateDirectory(Path.Combine(root, "heli")).FullName)),
                 new GameplayPPMod(new ModManifest("GameplayPP", modFolder)));

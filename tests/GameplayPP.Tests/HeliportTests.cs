@@ -29,13 +29,7 @@ namespace GameplayPP.Tests
         private static StandInGame LoadedGame(bool withHelicopterMod = true)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("gpp-heli-").FullName);
-            string mod = Directory.CreateTempSubdirectory("gpp-heli-mod-").FullName, built = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location);
-            foreach (string file in Directory.GetFiles(Path.Combine(built, "Assets"), "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(mod, Path.GetRelativePath(built, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
+            string mod = GameActions.LayOutModFolder(Directory.CreateTempSubdirectory("gpp-heli-mod-").FullName);
             var game = new StandInGame(mod);
             var gameplayPP = new GameplayPPMod(new ModManifest("GameplayPP", mod));
             if (withHelicopterMod) game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", mod)), gameplayPP);

@@ -9,12 +9,10 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Dynamic;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
-using Mafi.Core.PathFinding.Goals;
 using Mafi.Core.Ports;
 using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Roads;
-using Mafi.Core.Vehicles.Jobs;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Entities;
 using Mafi.Unity.Entities.Dynamic;
@@ -35,14 +33,7 @@ namespace GameplayPP.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings ?? Directory.CreateTempSubdirectory("gpp-roads-").FullName);
             // The mod folder as installed: the mod's art beside it (the hosts' views load their texture from it).
-            string mod = Directory.CreateTempSubdirectory("gpp-roads-mod-").FullName, built = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location);
-            foreach (string file in Directory.GetFiles(Path.Combine(built, "Assets"), "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(mod, Path.GetRelativePath(built, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            var game = new StandInGame(mod);
+            var game = new StandInGame(GameActions.LayOutModFolder(Directory.CreateTempSubdirectory("gpp-roads-mod-").FullName));
             game.LoadMods();
             return game;
         }
@@ -52,11 +43,16 @@ namespace GameplayPP.Tests
             Enumerable.Range(0, decks + 2).Select(i => game.Build<BridgeRoadEntity>(
                 game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID(i == 0 || i == decks + 1 ? kind + "Entrance" : kind)), new Tile2i(x + i, y))).ToArray();
 
-        private static Truck Drive(StandInGame game, string protoId, int fromX, int toX, int y)
+        /// <summary>The trucks stand at a storage offering 100 steel for each of them at fromX; the game gives them its delivery to a storage asking for steel at toX.</summary>
+        private static Truck[] Deliver(StandInGame game, int fromX, int toX, int y, params string[] protoIds)
         {
-            Truck truck = game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID(protoId)), new Tile2i(fromX, y));
-            truck.GoTo(new Tile2i(toX, y), game.Resolver.Resolve<VehicleGoalsFactory>(), game.Resolver.Resolve<NavigateToJob.Factory>());
-            return truck;
+            foreach ((int x, int quantity, bool offers) in new[] { (fromX, 100 * protoIds.Length, true), (toX, 10, false) })
+            {
+                Storage storage = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Mafi.Base.Ids.Buildings.StorageUnit), new Tile2i(x, y));
+                storage.StoreAsMuchAs(new ProductQuantity(game.ProtosDb.GetOrThrow<ProductProto>(Mafi.Base.Ids.Products.Steel), new Quantity(quantity)));
+                TruckWorkAndPowerTests.DragTruckSlider(game, storage, offers, offers ? 0 : 10);
+            }
+            return protoIds.Select(id => game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID(id)), new Tile2i(fromX, y))).ToArray();
         }
 
         /// <summary>Runs a drive east over the deck (x 10 to 14); returns the rows the truck kept to on the deck's lanes.</summary>
@@ -78,7 +74,8 @@ namespace GameplayPP.Tests
             string settings = Directory.CreateTempSubdirectory("gpp-roads-").FullName;
             StandInGame game = NewGame(settings);
             BuildBridge(game, "BridgeTruss", 10, 5, 2);
-            Truck hauler = Drive(game, "TruckHeavyHauler", 4, 18, 5), terex = Drive(game, "TruckTerex", 4, 18, 5);
+            Truck[] trucks = Deliver(game, 4, 18, 5, "TruckHeavyHauler", "TruckTerex");
+            Truck hauler = trucks[0], terex = trucks[1];
             Assert.False(((DrivingEntityProto)hauler.Prototype).PathFindingParams.CanUseLanes(RoadLaneType.Lane3));
 
             // The eastbound lane runs a quarter tile right (south) of the bridge's centre line.
@@ -96,7 +93,7 @@ namespace GameplayPP.Tests
 
             game = NewGame(settings);
             BuildBridge(game, "BridgeCableStayed", 10, 15, 2);
-            hauler = Drive(game, "TruckHeavyHauler", 4, 18, 15);
+            hauler = Deliver(game, 4, 18, 15, "TruckHeavyHauler")[0];
             Assert.Equal(new[] { 15.5 }, RowsOnDeck(game, hauler));
             Assert.Equal(new Tile2i(18, 15).CenterTile2f, hauler.Position2f);
             game.Terminate();
@@ -108,7 +105,7 @@ namespace GameplayPP.Tests
             StandInGame game = NewGame();
             foreach (int x in Enumerable.Range(2, 3)) game.Build<RoadEntity>(game.ProtosDb.GetOrThrow<RoadEntityProtoBase>(new Proto.ID("Road")), new Tile2i(x, 25));
             BuildBridge(game, "BridgeTruss", 8, 25, 2);
-            Truck terex = Drive(game, "TruckTerex", 0, 20, 25);
+            Truck terex = Deliver(game, 0, 20, 25, "TruckTerex")[0];
             var view = (DynamicGroundEntityMb)game.ViewOf(terex);
 
             bool turnedOnRoad = false, shrunk = false;
