@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using CargoHelicopter;
+using KeybindFramework;
 using Mafi;
 using Mafi.Core.Entities;
 using Mafi.Core.Mods;
@@ -11,6 +13,7 @@ using Mafi.Core.Prototypes;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
+using TweaksPP;
 using Xunit;
 
 namespace GameplayPP.Tests
@@ -18,11 +21,22 @@ namespace GameplayPP.Tests
     /// <summary>What the tests do as the player does: start a game with both mods, build, and find an open inspector's controls.</summary>
     internal static class GameActions
     {
-        /// <summary>Loads the helicopter mod and Gameplay++ from the game's mod folder, as the host starts them.</summary>
-        internal static StandInGame LoadMods(this StandInGame game)
+        /// <summary>
+        /// The tests' process is a game with the two optional mods installed: the game has their assemblies loaded
+        /// before any game starts (Gameplay++ looks them up once per process); each game loads their mods or not.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void InstallOptionalMods()
         {
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            _ = typeof(KeybindFrameworkApi).Assembly;
+            _ = typeof(TweaksPPManager).Assembly;
+        }
+
+        /// <summary>Loads the mods given (optional mods loaded first), then the helicopter mod and Gameplay++ from the game's mod folder, as the host starts them.</summary>
+        internal static StandInGame LoadMods(this StandInGame game, params IMod[] loadedFirst)
+        {
+            game.Load(loadedFirst.Append(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)))
+                .Append(new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder))).ToArray());
             return game;
         }
 

@@ -28,11 +28,11 @@ namespace GameplayPP.Tests
             return game;
         }
 
-        private static Storage Hq(StandInGame game, int x) =>
+        internal static Storage Hq(StandInGame game, int x) =>
             game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(ParkingHouseData.ParkingHQId), new Tile2i(x, 40));
 
         /// <summary>The HUD once the HQs' rows have reached it (the rows are taken once a second).</summary>
-        private static VisualElement Hud(StandInGame game)
+        internal static VisualElement Hud(StandInGame game)
         {
             game.Step(10);
             game.Frame(1);
@@ -41,7 +41,7 @@ namespace GameplayPP.Tests
 
         private static IEnumerable<VisualElement> Tree(VisualElement e) => new[] { e }.Concat(e.Children().SelectMany(Tree));
 
-        private static void Drag(VisualElement e, float toX, float toY)
+        internal static void Drag(VisualElement e, float toX, float toY)
         {
             e.SendEvent(new PointerDownEvent { pointerId = 1, position = new Vector3(20, 150) });
             e.SendEvent(new PointerMoveEvent { pointerId = 1, position = new Vector3(toX, toY) });
