@@ -34,9 +34,7 @@ namespace GameplayPP.Tests
         {
             string root = Directory.CreateTempSubdirectory("gpp-save-").FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            m_modFolder = Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName;
-            // The mod folder carries the mod's art, as the build output lays it out.
-            Directory.CreateSymbolicLink(Path.Combine(m_modFolder, "Assets"), Path.Combine(Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location), "Assets"));
+            m_modFolder = LayOutModFolder(root);
         }
 
         /// <summary>A new game (or the save loaded) with the helicopter mod and, unless left out, Gameplay++.</summary>

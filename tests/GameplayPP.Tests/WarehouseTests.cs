@@ -35,9 +35,7 @@ namespace GameplayPP.Tests
         {
             string root = Directory.CreateTempSubdirectory(prefix).FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
-            string modFolder = Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName;
-            Directory.CreateSymbolicLink(Path.Combine(modFolder, "Assets"), Path.Combine(Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location), "Assets"));
-            var game = new StandInGame(modFolder);
+            var game = new StandInGame(GameActions.LayOutModFolder(root));
             game.LoadMods();
             return game;
         }
