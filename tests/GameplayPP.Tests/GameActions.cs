@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using CargoHelicopter;
+using KeybindFramework;
 using Mafi;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
@@ -14,6 +16,7 @@ using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
+using TweaksPP;
 using Xunit;
 
 namespace GameplayPP.Tests
@@ -21,11 +24,22 @@ namespace GameplayPP.Tests
     /// <summary>What the tests do as the player does: start a game with both mods, build, and find an open inspector's controls.</summary>
     internal static class GameActions
     {
-        /// <summary>Loads the helicopter mod and Gameplay++ from the game's mod folder, as the host starts them.</summary>
-        internal static StandInGame LoadMods(this StandInGame game)
+        /// <summary>
+        /// The tests' process is a game with the two optional mods installed: the game has their assemblies loaded
+        /// before any game starts (Gameplay++ looks them up once per process); each game loads their mods or not.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void InstallOptionalMods()
         {
-            game.Load(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)),
-                new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder)));
+            _ = typeof(KeybindFrameworkApi).Assembly;
+            _ = typeof(TweaksPPManager).Assembly;
+        }
+
+        /// <summary>Loads the mods given (optional mods loaded first), then the helicopter mod and Gameplay++ from the game's mod folder, as the host starts them.</summary>
+        internal static StandInGame LoadMods(this StandInGame game, params IMod[] loadedFirst)
+        {
+            game.Load(loadedFirst.Append(new CargoHelicopterMod(new ModManifest("CargoHelicopter", game.ModFolder)))
+                .Append(new GameplayPPMod(new ModManifest("GameplayPP", game.ModFolder))).ToArray());
             return game;
         }
 
@@ -35,6 +49,19 @@ namespace GameplayPP.Tests
             string root = Directory.CreateTempSubdirectory(prefix).FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
             return new StandInGame(Directory.CreateDirectory(Path.Combine(root, "GameplayPP")).FullName, gameName).LoadMods();
+        }
+
+        /// <summary>The mod folder under root as the game finds the mod, laid out from the build output: its art (Assets/) and icons (GameplayPP/Icons/).</summary>
+        internal static string LayOutModFolder(string root)
+        {
+            string output = Path.GetDirectoryName(typeof(GameplayPPMod).Assembly.Location), modFolder = Path.Combine(root, "GameplayPP");
+            foreach (string file in new[] { "Assets", "GameplayPP" }.SelectMany(d => Directory.GetFiles(Path.Combine(output, d), "*", SearchOption.AllDirectories)))
+            {
+                string target = Path.Combine(modFolder, Path.GetRelativePath(output, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            return modFolder;
         }
 
         internal static T Build<T>(StandInGame game, Proto.ID id, int x, int y, Direction90 rotation = default) where T : Entity =>
@@ -80,5 +107,13 @@ namespace GameplayPP.Tests
         /// <summary>The player drags the truck import slider (or the export slider) in the storage's storage panel.</summary>
         internal static void DragTruckSlider(StandInGame game, Storage storage, bool export, int step) =>
             Control<BufferWithSlider>(game, storage, "Storage").Children.OfType<BufferSlider>().ElementAt(export ? 1 : 0).Drag(step);
+
+        /// <summary>The player clicks the HQ and turns its Zone Priority toggle on.</summary>
+        internal static void TurnOnZonePriority(StandInGame game, IEntity hq)
+        {
+            Assert.True(game.Inspect(hq));
+            Descendants((UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<Row>()
+                .Single(r => r.Children.OfType<Label>().Any(l => l.Text == "Zone Priority")).Children.OfType<Toggle>().Last().Value(true);
+        }
     }
 }
