@@ -50,7 +50,7 @@ namespace GameplayPP.Tests
             {
                 Storage storage = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Mafi.Base.Ids.Buildings.StorageUnit), new Tile2i(x, y));
                 storage.StoreAsMuchAs(new ProductQuantity(game.ProtosDb.GetOrThrow<ProductProto>(Mafi.Base.Ids.Products.Steel), new Quantity(quantity)));
-                TruckWorkAndPowerTests.DragTruckSlider(game, storage, offers, offers ? 0 : 10);
+                GameActions.DragTruckSlider(game, storage, offers, offers ? 0 : 10);
             }
             return protoIds.Select(id => game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(new Proto.ID(id)), new Tile2i(fromX, y))).ToArray();
         }
