@@ -46,13 +46,6 @@ namespace GameplayPP.Tests
             return m_game = NewGame("gpp-build-");
         }
 
-        private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product, int quantity)
-        {
-            Storage tank = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(Ids.Buildings.StorageFluidT2), new Tile2i(x, y));
-            if (quantity > 0) tank.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(product).WithQuantity(quantity));
-            return tank;
-        }
-
         private static IoPort Port(IEntityWithPorts entity, char name) => entity.Ports.Single(p => p.Name == name);
 
         /// <summary>The player lays a pipe (or another transport) from the tile in front of one port to the tile in front of the other.</summary>
@@ -69,7 +62,7 @@ namespace GameplayPP.Tests
             EntityProto hqProto = game.ProtosDb.GetOrThrow<EntityProto>(new Proto.ID(hqId));
             var hq = (IEntityWithPorts)game.Build<StaticEntity>(hqProto, new Tile2i(100, 100));
             IoPort fuelPort = Port(hq, 'A');
-            Storage tank = Tank(game, fuelPort.ExpectedConnectedPortCoord.X - 20, fuelPort.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Diesel, 300);
+            Storage tank = Tank(game, fuelPort.ExpectedConnectedPortCoord.X - 20, fuelPort.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Diesel);
             Pipe(game, Port(tank, 'B'), fuelPort);
             Vehicle vehicle = game.Build<Vehicle>(game.ProtosDb.GetOrThrow<EntityProto>(new Proto.ID(vehicleId)), new Tile2i(110, 100));
 
@@ -87,14 +80,16 @@ namespace GameplayPP.Tests
         public void A_mixed_fluid_pipe_carries_water_and_diesel_at_once_and_the_diesel_passes_the_water_into_a_diesel_tank()
         {
             StandInGame game = LoadedGame();
-            Tank(game, 0, 0, Ids.Products.Water, 30);
-            Tank(game, 0, 10, Ids.Products.Diesel, 30);
+            Tank(game, 0, 0, Ids.Products.Water);
+            Tank(game, 0, 10, Ids.Products.Diesel);
             // Both tanks feed a 4-way balancer (A and B) whose C leads into the Mixed Fluid Pipe.
             game.Build<Zipper>(game.ProtosDb.GetOrThrow<ZipperProto>(PipeBalancerData.PipeBalancer4WayId), new Tile2i(10, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(2, 0), new Tile2i(8, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(2, 10), new Tile2i(10, 2));
             Transport mixed = game.Build(game.ProtosDb.GetOrThrow<TransportProto>(MixedFluidPipeData.MixedFluidPipeId), new Tile2i(12, 0), new Tile2i(18, 0));
-            Storage target = Tank(game, 20, 0, Ids.Products.Diesel, 1);
+            // A diesel tank with room: only a drop of diesel keeps its product (an empty tank takes any).
+            Storage target = Tank(game, 20, 0);
+            target.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Diesel).WithQuantity(1));
             Assert.True(mixed.Ports[0].IsConnected && mixed.Ports[1].IsConnected);
 
             game.Step(120);
@@ -109,17 +104,17 @@ namespace GameplayPP.Tests
         public void A_pipe_balancer_splits_one_flow_over_its_two_connected_outputs()
         {
             StandInGame game = LoadedGame();
-            Tank(game, 0, 0, Ids.Products.Water, 40);
+            Tank(game, 0, 0, Ids.Products.Water);
             game.Build<Zipper>(game.ProtosDb.GetOrThrow<ZipperProto>(PipeBalancerData.PipeBalancer4WayId), new Tile2i(10, 0));
-            Storage east = Tank(game, 20, 0, Ids.Products.Water, 0);
-            Storage south = Tank(game, 20, -10, Ids.Products.Water, 0);
+            Storage east = Tank(game, 20, 0);
+            Storage south = Tank(game, 20, -10);
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(2, 0), new Tile2i(8, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(12, 0), new Tile2i(18, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(10, -2), new Tile2i(18, -10));
 
-            game.Step(300);
+            game.Step(800);
 
-            Assert.Equal(40, east.CurrentQuantity.Value + south.CurrentQuantity.Value);
+            Assert.Equal(300, east.CurrentQuantity.Value + south.CurrentQuantity.Value);
             Assert.InRange(east.CurrentQuantity.Value - south.CurrentQuantity.Value, -1, 1);
             game.Terminate();
         }
@@ -130,10 +125,10 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             var heater = game.Build<Machine>(game.ProtosDb.GetOrThrow<MachineProto>(SteamHeaterData.SteamHeaterId), new Tile2i(50, 50));
             var district = game.Build<Machine>(game.ProtosDb.GetOrThrow<MachineProto>(DistrictHeatingData.DistrictHeaterId), new Tile2i(80, 30));
-            Storage water = Tank(game, 40, 60, Ids.Products.Water, 200);
+            Storage water = Tank(game, 40, 60, Ids.Products.Water);
             Storage coal = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseLooseData.WarehouseLooseId), new Tile2i(20, 20));
             Stock(game, coal, Ids.Products.Coal);
-            Storage returned = Tank(game, 100, 29, Ids.Products.Water, 0);
+            Storage returned = Tank(game, 100, 29);
             Pipe(game, Port(water, 'B'), Port(heater, 'W'));
             Pipe(game, Port(coal, 'B'), Port(heater, 'C'), "LooseMaterialConveyorT3");
             Pipe(game, Port(heater, 'S'), Port(district, 'S'));
@@ -141,7 +136,7 @@ namespace GameplayPP.Tests
 
             game.Step(1600);
 
-            Assert.True(coal.CurrentQuantity.Value < 4000 && water.CurrentQuantity.Value < 200);
+            Assert.True(coal.CurrentQuantity.Value < 4000 && water.CurrentQuantity.Value < 300);
             Assert.Equal(Ids.Products.Water, returned.StoredProduct.Value.Id);
             Assert.Equal(40, returned.CurrentQuantity.Value);
             // The coal in the heater shows as its pile.
@@ -204,14 +199,13 @@ namespace GameplayPP.Tests
             game.Build<BridgeRoadEntity>(game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID("BridgeTrussEntrance")), new Tile2i(53, 50));
             Storage host = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId), new Tile2i(50, 50));
             IoPort c = Port(host, 'C');
-            Storage tank = Tank(game, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Water, 60);
+            Storage tank = Tank(game, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Ids.Products.Water);
             Pipe(game, Port(tank, 'B'), c);
 
-            game.Step(300);
+            game.Step(600);
 
-            Assert.Equal(0, tank.CurrentQuantity.Value);
             BridgePortHostData.SecondaryBuffer slot = BridgePortHostData.GetExtraBuffer(host.Id.Value, 0);
-            Assert.Equal((Ids.Products.Water, 60), (slot.Product.Id, slot.Quantity.Value));
+            Assert.Equal((Ids.Products.Water, BridgePortHostData.CAPACITY), (slot.Product.Id, slot.Quantity.Value));
         }
     
 

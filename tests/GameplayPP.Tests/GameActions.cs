@@ -104,6 +104,14 @@ namespace GameplayPP.Tests
             cheat.SetValue(Storage.StorageCheatMode.None);
         }
 
+        /// <summary>A plain fluid tank built at x, y, stocked full (300) of the product if one is given.</summary>
+        internal static Storage Tank(StandInGame game, int x, int y, ProductProto.ID? stocked = null)
+        {
+            Storage tank = Build<Storage>(game, Mafi.Base.Ids.Buildings.StorageFluidT2, x, y);
+            if (stocked.HasValue) Stock(game, tank, stocked.Value);
+            return tank;
+        }
+
         /// <summary>The player drags the truck import slider (or the export slider) in the storage's storage panel.</summary>
         internal static void DragTruckSlider(StandInGame game, Storage storage, bool export, int step) =>
             Control<BufferWithSlider>(game, storage, "Storage").Children.OfType<BufferSlider>().ElementAt(export ? 1 : 0).Drag(step);

@@ -52,13 +52,6 @@ namespace GameplayPP.Tests
             return game;
         }
 
-        private static Storage Tank(StandInGame game, int x, int y, ProductProto.ID product = default, int quantity = 0)
-        {
-            Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, x, y);
-            if (quantity > 0) tank.StoreAsMuchAs(Product(game, product).WithQuantity(quantity));
-            return tank;
-        }
-
         private static void Pipe(StandInGame game, Proto.ID id, int fromX, int fromY, int toX, int toY) =>
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(id), new Tile2i(fromX, fromY), new Tile2i(toX, toY));
 
@@ -68,8 +61,8 @@ namespace GameplayPP.Tests
         /// </summary>
         private static (Storage X, Storage Y) SortFromMixedPipe(StandInGame game, Proto.ID sorter, ProductProto.ID first, ProductProto.ID second)
         {
-            Tank(game, 0, 0, first, 30);
-            Tank(game, 0, 10, second, 30);
+            Tank(game, 0, 0, first);
+            Tank(game, 0, 10, second);
             Build<Zipper>(game, PipeBalancerData.PipeBalancer4WayId, 10, 0);
             Pipe(game, Ids.Transports.PipeT4, 2, 0, 8, 0);
             Pipe(game, Ids.Transports.PipeT4, 2, 10, 10, 2);
@@ -78,7 +71,7 @@ namespace GameplayPP.Tests
             (Storage X, Storage Y) outputs = (Tank(game, 30, 0), Tank(game, 30, -10));
             Pipe(game, Ids.Transports.PipeT4, 22, 0, 28, 0);
             Pipe(game, Ids.Transports.PipeT4, 22, -1, 28, -10);
-            game.Step(120);
+            game.Step(1000);
             return outputs;
         }
 
@@ -90,7 +83,7 @@ namespace GameplayPP.Tests
             {
                 (Storage x, Storage y) = SortFromMixedPipe(game, PipeSorterData.PipeSorterId, Ids.Products.Water, Ids.Products.HeavyOil);
                 Assert.Equal(new[] { Ids.Products.HeavyOil, Ids.Products.Water }, new[] { x.StoredProduct.Value.Id, y.StoredProduct.Value.Id }.OrderBy(id => id.Value));
-                Assert.Equal((30, 30), (x.CurrentQuantity.Value, y.CurrentQuantity.Value));
+                Assert.Equal((300, 300), (x.CurrentQuantity.Value, y.CurrentQuantity.Value));
             }
             finally { game.Terminate(); }
         }
@@ -101,22 +94,25 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             try
             {
-                // A tank with a drop of water and one of heavy oil, turned to face it, are built against a 4-way balancer's A and D;
-                // the pipe from its C leads into a tank of heavy oil, which refuses the water.
+                // A tank with a drop of water and a full one of heavy oil, turned to face it, are built against a 4-way balancer's A and D;
+                // the pipe from its C leads into a tank with some heavy oil, which refuses the water. Those two small stocks are by hand:
+                // a full tank of water would fill the mixed pipe too, and an empty tank takes any fluid.
                 (Storage Oil, Storage Into) Feed(Proto.ID pipe, int y)
                 {
-                    Tank(game, 7, y, Ids.Products.Water, 1);
+                    Tank(game, 7, y).StoreAsMuchAs(Product(game, Ids.Products.Water).WithQuantity(1));
                     Storage oil = Build<Storage>(game, Ids.Buildings.StorageFluidT2, 10, y - 3, Direction90.PlusY);
-                    oil.StoreAsMuchAs(Product(game, Ids.Products.HeavyOil).WithQuantity(30));
+                    Stock(game, oil, Ids.Products.HeavyOil);
                     Build<Zipper>(game, PipeBalancerData.PipeBalancer4WayId, 10, y);
                     Pipe(game, pipe, 12, y, 18, y);
-                    return (oil, Tank(game, 20, y, Ids.Products.HeavyOil, 10));
+                    Storage into = Tank(game, 20, y);
+                    into.StoreAsMuchAs(Product(game, Ids.Products.HeavyOil).WithQuantity(10));
+                    return (oil, into);
                 }
                 var plain = Feed(Ids.Transports.PipeT4, 0);
                 var mixed = Feed(MixedFluidPipeData.MixedFluidPipeId, 40);
-                game.Step(120);
-                Assert.Equal((30, 10), (plain.Oil.CurrentQuantity.Value, plain.Into.CurrentQuantity.Value));
-                Assert.Equal((0, 40), (mixed.Oil.CurrentQuantity.Value, mixed.Into.CurrentQuantity.Value));
+                game.Step(400);
+                Assert.Equal((300, 10), (plain.Oil.CurrentQuantity.Value, plain.Into.CurrentQuantity.Value));
+                Assert.Equal((0, 300), (mixed.Oil.CurrentQuantity.Value, mixed.Into.CurrentQuantity.Value));
             }
             finally { game.Terminate(); }
         }
@@ -129,8 +125,8 @@ namespace GameplayPP.Tests
             {
                 var syntheticDiesel = new ProductProto.ID("SyntheticDiesel");
                 (Storage x, Storage y) = SortFromMixedPipe(game, GasLiquidSorterData.GasLiquidSorterId, syntheticDiesel, Ids.Products.SteamDepleted);
-                Assert.Equal((Ids.Products.SteamDepleted, 30), (x.StoredProduct.Value.Id, x.CurrentQuantity.Value));
-                Assert.Equal((syntheticDiesel, 30), (y.StoredProduct.Value.Id, y.CurrentQuantity.Value));
+                Assert.Equal((Ids.Products.SteamDepleted, 300), (x.StoredProduct.Value.Id, x.CurrentQuantity.Value));
+                Assert.Equal((syntheticDiesel, 300), (y.StoredProduct.Value.Id, y.CurrentQuantity.Value));
             }
             finally { game.Terminate(); }
         }
@@ -193,12 +189,12 @@ namespace GameplayPP.Tests
                 // A tank turned so that its output B faces +Y is built with B against the host's fluid input C (-Y): the tank asks
                 // the host first whether it could take any (a pipe does not ask).
                 Tile3i c = host.Ports.Single(p => p.Name == 'C').Position;
-                Build<Storage>(game, Ids.Buildings.StorageFluidT2, c.X, c.Y - 2, Direction90.PlusY).StoreAsMuchAs(water.WithQuantity(120));
+                Stock(game, Build<Storage>(game, Ids.Buildings.StorageFluidT2, c.X, c.Y - 2, Direction90.PlusY), water.Id);
                 game.Step(1);
-                Assert.Equal((water, 120), (BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Product, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Quantity.Value ?? 0));
+                Assert.Equal((water, BridgePortHostData.CAPACITY), (BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Product, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0)?.Quantity.Value ?? 0));
 
                 Assert.True(Control<SingleProductPickerUi>(game, host, "Fluid input (C)").Select(water));
-                Assert.Equal(120, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
+                Assert.Equal(BridgePortHostData.CAPACITY, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
             }
             finally { game.Terminate(); }
         }
