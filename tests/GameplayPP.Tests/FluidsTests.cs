@@ -62,17 +62,24 @@ namespace GameplayPP.Tests
             var heater = Build<Machine>(game, SteamHeaterData.SteamHeaterId, 50, 50);
             Storage coal = Build<Storage>(game, WarehouseLooseData.WarehouseLooseId, 20, 20);
             ProductProto coalProto = game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Coal);
-            coal.StoreAsMuchAs(coalProto.WithQuantity(50));
-            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID("LooseMaterialConveyorT3")),
+            Stock(game, coal, coalProto.Id);
+            Transport belt = game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID("LooseMaterialConveyorT3")),
                 coal.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, heater.Ports.Single(p => p.Name == 'C').ExpectedConnectedPortCoord.Xy);
-
-            // No water comes in, so the coal stays in the heater: 50 of the 200 it holds.
-            game.Step(300);
+            game.Step(600);
             game.Frame(2);
-
             Transform pile = game.ViewOf(heater).transform.Find("Pile");
+            Assert.Equal(1f, pile.GetComponent<Animator>().CurrentNormalizedTime, 3);
+
+            // The belt is demolished, then a full tank's 300 water boils away in 7 cycles of 10 coal: 130 of the 200 the heater holds.
+            game.Remove(belt);
+            Storage water = Tank(game, 40, 60, Ids.Products.Water);
+            game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4),
+                water.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, heater.Ports.Single(p => p.Name == 'W').ExpectedConnectedPortCoord.Xy);
+            game.Step(4400);
+            game.Frame(1, 0.5f);
+
             Assert.True(pile.gameObject.activeSelf);
-            Assert.Equal(0.25f, pile.GetComponent<Animator>().CurrentNormalizedTime, 3);
+            Assert.Equal(0.65f, pile.GetComponent<Animator>().CurrentNormalizedTime, 3);
             Assert.Same(game.Resolver.Resolve<LooseProductMaterialManager>().GetSharedMaterial(((LooseProductProto)coalProto).LooseSlimId),
                 pile.GetComponent<Renderer>().sharedMaterial);
         }
@@ -92,7 +99,7 @@ namespace GameplayPP.Tests
             Assert.Equal(4, lights.Length);
             Assert.All(lights, l => Assert.False(l.enabled));
 
-            storage.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(new ProductProto.ID("IronMolten")).WithQuantity(100));
+            Stock(game, storage, new ProductProto.ID("IronMolten"));
             game.Frame(31, 0.5f);
             Assert.All(lights, l => Assert.True(l.enabled && l.intensity > 2f));
             Assert.Equal(new Color(1f, 0.392f, 0.118f), gauge.sharedMaterials[0].GetColor("_Color"));
