@@ -46,7 +46,7 @@ namespace StandIn
                 foreach (Entity e in EntitiesManager.GetAllEntitiesOfType<Entity>())
                 {
                     var products = new List<(Proto.ID, Quantity)>();
-                    if (e is StorageBase s && s.StoredProduct.HasValue) products.Add(((Proto.ID)s.StoredProduct.Value.Id, s.CurrentQuantity));
+                    if (e is StorageBase s && s.Buffer.HasValue) products.Add(((Proto.ID)s.Buffer.Value.Product.Id, s.CurrentQuantity));
                     var cargo = new Mafi.Collections.Lyst<ProductQuantity>();
                     if (e is Truck t) t.Cargo.GetCargoProducts(cargo);
                     products.AddRange(cargo.Select(pq => ((Proto.ID)pq.Product.Id, pq.Quantity)));
@@ -54,7 +54,9 @@ namespace StandIn
                     Tile2i tile = e is StaticEntity se ? se.CenterTile.Xy : default;
                     save.Entities.Add(new SavedEntity(e.Prototype.Id, e.Id.Value, tile, products, v?.IsSpawned ?? false, v?.Position2f ?? default,
                         v?.Direction ?? default, v != null && v.FuelTank.HasValue ? v.FuelTank.Value.Quantity : Quantity.Zero, v?.ZoneMask ?? 0UL,
-                        (e as Transport)?.Trajectory, (e as Transport)?.TransportedProducts.Select(p => ((Proto.ID)p.Product.Id, p.Quantity, p.Waypoint)).ToList()));
+                        (e as Transport)?.Trajectory, (e as Transport)?.TransportedProducts.Select(p => ((Proto.ID)p.Product.Id, p.Quantity, p.Waypoint)).ToList(),
+                        (e as StaticEntity)?.Rotation ?? default, e is Storage st && st.Buffer.HasValue ? (st.Buffer.Value.ImportUntilPercent, st.Buffer.Value.ExportFromPercent) : default,
+                        e is Storage io ? (io.LogisticsInputControl, io.LogisticsOutputControl) : default));
                 }
                 save.Zones.AddRange(m_zones);
                 save.WorkersWithheld = m_workers.NumberOfWorkersWithheld;
@@ -79,12 +81,21 @@ namespace StandIn
             {
                 Entity entity = saved.Trajectory != null
                     ? NewTransport(ProtosDb.GetOrThrow<TransportProto>(saved.Proto), saved.Trajectory, new EntityId(saved.Id))
-                    : Create(ProtosDb.GetOrThrow<EntityProto>(saved.Proto), saved.Tile, new EntityId(saved.Id));
+                    : Create(ProtosDb.GetOrThrow<EntityProto>(saved.Proto), saved.Tile, new EntityId(saved.Id), saved.Rotation);
                 foreach ((Proto.ID id, Quantity quantity) in saved.Products)
                 {
                     var pq = new ProductQuantity(ProtosDb.GetOrThrow<ProductProto>(id), quantity);
                     if (entity is StorageBase s) s.StoreAsMuchAs(pq);
                     if (entity is Truck t) t.Cargo.StoreAsMuchAs(pq);
+                }
+                if (entity is Storage storage)
+                {
+                    (storage.LogisticsInputControl, storage.LogisticsOutputControl) = saved.Logistics;
+                    if (storage.Buffer.HasValue)
+                    {
+                        storage.Buffer.Value.SetImportStep(saved.Levels.Import.DivAsFix32(LogisticsBuffer.SingleStep).ToIntRounded());
+                        storage.Buffer.Value.SetExportStep(saved.Levels.Export.DivAsFix32(LogisticsBuffer.SingleStep).ToIntRounded());
+                    }
                 }
                 if (entity is Vehicle v)
                 {

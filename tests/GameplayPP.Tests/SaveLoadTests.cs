@@ -17,6 +17,7 @@ using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Ui.Library;
+using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using Xunit;
@@ -59,9 +60,9 @@ namespace GameplayPP.Tests
             Build<Mafi.Core.Roads.BridgeRoadEntity>(game, new Proto.ID("BridgeTrussEntrance"), 83, 80); // a host stands beside a bridge's entrance
             Storage host = Build<Storage>(game, BridgePortHostData.BridgePortHostId, 80, 80);
             Truck truck = Build<Truck>(game, HeavyHaulerData.HeavyHaulerId, 20, 50);
-            // A tank of water piped into the host's fluid port C.
+            // A tank, turned, piped into the host's fluid port C.
             IoPort c = host.Ports.Single(p => p.Name == 'C');
-            Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20);
+            Storage tank = Build<Storage>(game, Ids.Buildings.StorageFluidT2, c.ExpectedConnectedPortCoord.X - 20, c.ExpectedConnectedPortCoord.Y - 20, Direction90.PlusY);
             Transport pipe = game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), tank.Ports.Single(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, c.ExpectedConnectedPortCoord.Xy);
             game.Step(600);
 
@@ -76,15 +77,20 @@ namespace GameplayPP.Tests
                 .Where(r => r.Children.OfType<Label>().Any(l => l.Text == "B")).SelectMany(r => r.Children.OfType<MultipleProductsPickerUi>())
                 .First(p => p.Options.Contains(iron)).Toggle(iron);
             // Storage units against the warehouse's input ports A and C.
-            foreach ((char port, ProductProto product, int quantity) in new[] { ('A', steel, 150), ('C', iron, 100) })
-                Build<Storage>(game, Ids.Buildings.StorageUnit, warehouse.Ports.Single(p => p.Name == port).Position.X - 2, warehouse.Ports.Single(p => p.Name == port).Position.Y)
-                    .StoreAsMuchAs(product.WithQuantity(quantity));
+            foreach ((char port, ProductProto product) in new[] { ('A', steel), ('C', iron) })
+                Stock(game, Build<Storage>(game, Ids.Buildings.StorageUnit, warehouse.Ports.Single(p => p.Name == port).Position.X - 2, warehouse.Ports.Single(p => p.Name == port).Position.Y), product.Id);
+            // A plain storage with its product picked while empty, its truck levels and its input switch set by the player.
+            Storage unit = Build<Storage>(game, Ids.Buildings.StorageUnit, 60, 80);
+            PickProduct(game, unit, iron.Id);
+            DragTruckSlider(game, unit, false, 2);
+            DragTruckSlider(game, unit, true, 7);
+            ((StorageInspector)game.InspectorsManager.ActiveInspector.Value).LogisticsInputToggle.Value(false);
             game.DrawLogisticsZone(new Tile2i(10, 10), new Tile2i(30, 30));
             game.Step(100);
             // The game is saved while water that has left the tank is still on the pipe.
-            tank.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Water).WithQuantity(40));
+            Stock(game, tank, Ids.Products.Water);
             game.Step(10);
-            Assert.True(tank.CurrentQuantity.Value < 40 && BridgePortHostData.GetExtraBuffer(host.Id.Value, 0) == null);
+            Assert.True(tank.CurrentQuantity.Value < 300 && BridgePortHostData.GetExtraBuffer(host.Id.Value, 0) == null);
             int parked = ParkingHQManager.GetParkedCount(truckHq.Id.Value), withheld = game.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld;
             GameSave save = game.Save();
             game.Terminate();
@@ -99,15 +105,20 @@ namespace GameplayPP.Tests
             Assert.Equal((4, parked), (ParkingHQManager.GetMaxAllowed(truckHq.Id.Value), ParkingHQManager.GetParkedCount(truckHq.Id.Value)));
             Assert.Equal(20, ExcavatorParkingManager.GetServicePct(excavatorHq.Id.Value));
             Assert.False(HeliportHQManager.GetRefuelEnabled(heliHq.Id.Value));
-            Assert.Equal((150, 100), (WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity.Value, WarehouseData.GetExtraBuffer(warehouse.Id.Value, 1).Quantity.Value));
+            Assert.Equal((180, 180), (WarehouseData.GetExtraBuffer(warehouse.Id.Value, 0).Quantity.Value, WarehouseData.GetExtraBuffer(warehouse.Id.Value, 1).Quantity.Value));
             Assert.Equal(new[] { iron.Id }, WarehouseData.GetProductsForPort(warehouse.Id.Value, 'B').Select(p => p.Id));
-            Assert.Equal(40, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value);
+            // The turned tank is still joined to the pipe, and the water that was on the pipe is kept: the tank's 300 are in the host, the tank or on the pipe.
             Assert.True(loaded.EntitiesManager.TryGetEntity(pipe.Id, out Transport pipeBack) && pipeBack.Ports.All(p => p.IsConnected));
+            Assert.True(loaded.EntitiesManager.TryGetEntity(tank.Id, out Storage tankBack));
+            Assert.Equal(300, BridgePortHostData.GetExtraBuffer(host.Id.Value, 0).Quantity.Value + tankBack.CurrentQuantity.Value + pipeBack.TransportedProducts.Sum(p => p.Quantity.Value));
+            Assert.True(loaded.EntitiesManager.TryGetEntity(unit.Id, out Storage unitBack));
+            Assert.Equal((iron.Id, Percent.FromPercentVal(20), Percent.FromPercentVal(70), LogisticsControl.Disabled),
+                (unitBack.Buffer.Value.Product.Id, unitBack.Buffer.Value.ImportUntilPercent, unitBack.Buffer.Value.ExportFromPercent, unitBack.LogisticsInputControl));
             Assert.True(loaded.EntitiesManager.TryGetEntity(truck.Id, out Truck back));
             Assert.Equal(truck.Position2f, back.Position2f);
             // Ten seconds after the load the warehouse slots count in the game's stored totals.
             loaded.Frame(11, 1f);
-            Assert.Equal(150, loaded.Resolver.Resolve<IProductsManager>().GetStatsFor(loaded.ProtosDb.GetOrThrow<ProductProto>(steel.Id)).StoredAvailableQuantity.Value);
+            Assert.Equal(180, loaded.Resolver.Resolve<IProductsManager>().GetStatsFor(loaded.ProtosDb.GetOrThrow<ProductProto>(steel.Id)).StoredAvailableQuantity.Value);
             loaded.Terminate();
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the host game's save: the world as the game stores it and each mod's serialized settings.
 using System.Collections.Generic;
 using Mafi;
+using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Prototypes;
 
@@ -27,8 +28,12 @@ namespace StandIn
         public Dictionary<string, string> ModConfigs { get; } = new Dictionary<string, string>();
     }
 
-    /// <summary>One entity as the game stores it: proto, id, tile, what it holds (a storage's contents, a truck's cargo), a vehicle's pose, fuel and zones, a transport's path and the goods on it.</summary>
+    /// <summary>
+    /// One entity as the game stores it: proto, id, tile, what it holds (a storage's contents, a truck's cargo), a vehicle's pose,
+    /// fuel and zones, a transport's path and the goods on it, a building's rotation, a storage's truck levels and logistics switches.
+    /// </summary>
     internal sealed record SavedEntity(Proto.ID Proto, int Id, Tile2i Tile, List<(Proto.ID Product, Quantity Quantity)> Products,
         bool IsSpawned, Tile2f Position, AngleDegrees1f Direction, Quantity Fuel, ulong ZoneMask, TransportTrajectory Trajectory,
-        List<(Proto.ID Product, Quantity Quantity, int Waypoint)> Transported);
+        List<(Proto.ID Product, Quantity Quantity, int Waypoint)> Transported, Direction90 Rotation, (Percent Import, Percent Export) Levels,
+        (LogisticsControl Input, LogisticsControl Output) Logistics);
 }
