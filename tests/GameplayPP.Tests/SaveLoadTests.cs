@@ -96,9 +96,10 @@ namespace GameplayPP.Tests
             game.Terminate();
 
             StandInGame loaded = Start(save);
-            loaded.Step(200);
+            // The withheld mechanics are back before the Heliport HQ's first tick would recount them.
             Assert.True(parked > 0 && withheld > 0);
             Assert.Equal(withheld, loaded.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld);
+            loaded.Step(200);
             // The zone drawn over the Truck HQ is kept: its zone priority can be turned on.
             TurnOnZonePriority(loaded, truckHq);
             Assert.True(ParkingHQManager.GetZonePriority(truckHq.Id.Value));

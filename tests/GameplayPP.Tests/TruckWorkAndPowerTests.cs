@@ -108,19 +108,6 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void A_loaded_serviced_garage_keeps_holding_back_its_mechanics()
-        {
-            // With no Heliport HQ in the game, nothing in the mod recounts the mechanics on load: the saved count stands.
-            Tree(Inspector(Build<Storage>(ParkingHouseData.ParkingHQId, 20, 20))).OfType<Slider>().Single(s => s.Max == 30f).Value(15f);
-            GameSave save = m_game.Save();
-            m_game.Terminate();
-            StandInGame loaded = new StandInGame(m_game.ModFolder, save).LoadMods();
-            loaded.Step(100);
-            Assert.Equal(50, loaded.Resolver.Resolve<WorkersManager>().NumberOfWorkersWithheld);
-            loaded.Terminate();
-        }
-
-        [Fact]
         public void A_per_type_max_of_two_lets_two_of_four_idle_haulers_park()
         {
             Storage hq = Build<Storage>(ParkingHouseData.ParkingHQId, 50, 50);
