@@ -6,18 +6,27 @@ namespace Mafi.Core.Buildings.Storages
 {
     public abstract partial class StorageBase
     {
+        /// <summary>Set while the storage keeps the product the player picked: it then takes no other, even while empty.</summary>
+        public bool IsProductPicked { get; private set; }
+
+        /// <summary>The product the storage takes alone: the picked one, else the one it holds.</summary>
+        private Option<ProductProto> KeptProduct => IsProductPicked ? Buffer.Value.Product : StoredProduct;
+
         /// <summary>The player picks the product the storage keeps; taken while it holds no other product. Its buffer starts empty.</summary>
         public bool SetProduct(ProductProto product)
         {
             if (!IsProductSupported(product) || (StoredProduct.HasValue && StoredProduct.Value != product)) return false;
             if (!Buffer.HasValue || Buffer.Value.Product != product) Buffer = new LogisticsBuffer(Capacity, product);
+            IsProductPicked = true;
             return true;
         }
 
         /// <summary>The player clears the storage's product; taken once it holds none.</summary>
         public void ClearProduct()
         {
-            if (!StoredProduct.HasValue) Buffer = Option<LogisticsBuffer>.None;
+            if (StoredProduct.HasValue) return;
+            Buffer = Option<LogisticsBuffer>.None;
+            IsProductPicked = false;
         }
     }
 }

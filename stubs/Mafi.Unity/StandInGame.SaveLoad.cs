@@ -56,7 +56,7 @@ namespace StandIn
                         v?.Direction ?? default, v != null && v.FuelTank.HasValue ? v.FuelTank.Value.Quantity : Quantity.Zero, v?.ZoneMask ?? 0UL,
                         (e as Transport)?.Trajectory, (e as Transport)?.TransportedProducts.Select(p => ((Proto.ID)p.Product.Id, p.Quantity, p.Waypoint)).ToList(),
                         (e as StaticEntity)?.Rotation ?? default, e is Storage st && st.Buffer.HasValue ? (st.Buffer.Value.ImportUntilPercent, st.Buffer.Value.ExportFromPercent) : default,
-                        e is Storage io ? (io.LogisticsInputControl, io.LogisticsOutputControl) : default));
+                        e is Storage io ? (io.LogisticsInputControl, io.LogisticsOutputControl) : default, e is StorageBase picked && picked.IsProductPicked));
                 }
                 save.Zones.AddRange(m_zones);
                 save.WorkersWithheld = m_workers.NumberOfWorkersWithheld;
@@ -88,6 +88,7 @@ namespace StandIn
                     if (entity is StorageBase s) s.StoreAsMuchAs(pq);
                     if (entity is Truck t) t.Cargo.StoreAsMuchAs(pq);
                 }
+                if (saved.ProductPicked) ((StorageBase)entity).SetProduct(ProtosDb.GetOrThrow<ProductProto>(saved.Products[0].Product));
                 if (entity is Storage storage)
                 {
                     (storage.LogisticsInputControl, storage.LogisticsOutputControl) = saved.Logistics;

@@ -87,9 +87,9 @@ namespace GameplayPP.Tests
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(2, 0), new Tile2i(8, 0));
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4), new Tile2i(2, 10), new Tile2i(10, 2));
             Transport mixed = game.Build(game.ProtosDb.GetOrThrow<TransportProto>(MixedFluidPipeData.MixedFluidPipeId), new Tile2i(12, 0), new Tile2i(18, 0));
-            // A diesel tank with room: only a drop of diesel keeps its product (an empty tank takes any).
+            // An empty tank for which the player picks diesel.
             Storage target = Tank(game, 20, 0);
-            target.StoreAsMuchAs(game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Diesel).WithQuantity(1));
+            PickProduct(game, target, Ids.Products.Diesel);
             Assert.True(mixed.Ports[0].IsConnected && mixed.Ports[1].IsConnected);
 
             game.Step(120);
@@ -218,16 +218,14 @@ namespace GameplayPP.Tests
             Storage wh = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseData.WarehouseId), new Tile2i(50, 50));
             // Storage units built right against the warehouse's ports A and C (in) and B (out).
             Storage Unit(char port, int dx) => game.Build<Storage>(unitProto, Port(wh, port).Position.Xy + new RelTile2i(dx, 0));
-            Stock(game, Unit('A', -2), steel.Id);
-            Stock(game, Unit('C', -2), iron.Id);
-            Storage output = Unit('B', 2);
+            Storage steelUnit = Unit('A', -2), ironUnit = Unit('C', -2), output = Unit('B', 2);
 
             // The player opens the warehouse, picks steel for its second product, then maps steel to port B.
-            Assert.True(game.Inspect(wh));
-            UiComponent inspector = (UiComponent)game.InspectorsManager.ActiveInspector.Value;
-            Assert.True(Descendants(inspector).OfType<SingleProductPickerUi>().First().Select(steel));
+            Assert.True(Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(steel));
             game.Step(1);
-            Descendants(inspector).OfType<MultipleProductsPickerUi>().First().Toggle(steel);
+            Descendants((UiComponent)game.InspectorsManager.ActiveInspector.Value).OfType<MultipleProductsPickerUi>().First().Toggle(steel);
+            Stock(game, steelUnit, steel.Id);
+            Stock(game, ironUnit, iron.Id);
             game.Step(100);
 
             Assert.Equal((iron, 180), (wh.StoredProduct.Value, wh.CurrentQuantity.Value));

@@ -136,13 +136,18 @@ namespace GameplayPP.Tests
             var hostProto = game.ProtosDb.GetOrThrow<StorageProto>(BridgePortHostData.BridgePortHostId);
             Storage hostA = game.Build<Storage>(hostProto, new Tile2i(7, 35)), hostB = game.Build<Storage>(hostProto, new Tile2i(16, 35));
             ProductProto coal = game.ProtosDb.GetOrThrow<ProductProto>(Mafi.Base.Ids.Products.Coal);
-            // A belt from a loose warehouse holding coal hands the host its goods at port A.
+            // A belt from a loose warehouse stocked with coal hands the host its goods at port A, until the player
+            // empties the warehouse by cheat mode: what left it before is what crosses.
             Storage store = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(WarehouseLooseData.WarehouseLooseId), new Tile2i(-20, 15));
-            store.StoreAsMuchAs(new ProductQuantity(coal, new Quantity(40)));
+            GameActions.Stock(game, store, coal.Id);
+            int full = store.CurrentQuantity.Value;
             game.Build(game.ProtosDb.GetOrThrow<TransportProto>(new Proto.ID("LooseMaterialConveyorT3")),
                 store.Ports.First(p => p.Name == 'B').ExpectedConnectedPortCoord.Xy, hostA.Ports.First(p => p.Name == 'A').ExpectedConnectedPortCoord.Xy);
+            game.Step(20);
+            int sent = full - store.CurrentQuantity.Value;
+            Assert.True(game.Inspect(store));
+            ((StorageInspector)game.InspectorsManager.ActiveInspector.Value).CheatMode.SetValue(Storage.StorageCheatMode.KeepEmpty);
             game.Step(300);
-            Assert.Equal(Quantity.Zero, store.CurrentQuantity);
 
             game.Frame(125);
             Assert.True(game.Inspect(bridge[1]));
@@ -156,7 +161,7 @@ namespace GameplayPP.Tests
             Assert.Equal(Quantity.Zero, hostA.CurrentQuantity);
             BridgePortHostData.SecondaryBuffer delivered = BridgePortHostData.GetExtraBuffer(hostB.Id.Value, 1);
             Assert.Same(coal, delivered.Product);
-            Assert.Equal(new Quantity(40), delivered.Quantity);
+            Assert.Equal(new Quantity(sent), delivered.Quantity);
             Assert.Empty(shown.Products);
             game.Terminate();
         }

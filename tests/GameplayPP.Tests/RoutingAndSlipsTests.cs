@@ -95,8 +95,8 @@ namespace GameplayPP.Tests
             try
             {
                 // A tank with a drop of water and a full one of heavy oil, turned to face it, are built against a 4-way balancer's A and D;
-                // the pipe from its C leads into a tank with some heavy oil, which refuses the water. Those two small stocks are by hand:
-                // a full tank of water would fill the mixed pipe too, and an empty tank takes any fluid.
+                // the pipe from its C leads into a tank picked for heavy oil, which refuses the water. The drop of water is by hand:
+                // a full tank of water would fill the mixed pipe too.
                 (Storage Oil, Storage Into) Feed(Proto.ID pipe, int y)
                 {
                     Tank(game, 7, y).StoreAsMuchAs(Product(game, Ids.Products.Water).WithQuantity(1));
@@ -105,13 +105,13 @@ namespace GameplayPP.Tests
                     Build<Zipper>(game, PipeBalancerData.PipeBalancer4WayId, 10, y);
                     Pipe(game, pipe, 12, y, 18, y);
                     Storage into = Tank(game, 20, y);
-                    into.StoreAsMuchAs(Product(game, Ids.Products.HeavyOil).WithQuantity(10));
+                    PickProduct(game, into, Ids.Products.HeavyOil);
                     return (oil, into);
                 }
                 var plain = Feed(Ids.Transports.PipeT4, 0);
                 var mixed = Feed(MixedFluidPipeData.MixedFluidPipeId, 40);
                 game.Step(400);
-                Assert.Equal((300, 10), (plain.Oil.CurrentQuantity.Value, plain.Into.CurrentQuantity.Value));
+                Assert.Equal((300, 0), (plain.Oil.CurrentQuantity.Value, plain.Into.CurrentQuantity.Value));
                 Assert.Equal((0, 300), (mixed.Oil.CurrentQuantity.Value, mixed.Into.CurrentQuantity.Value));
             }
             finally { game.Terminate(); }

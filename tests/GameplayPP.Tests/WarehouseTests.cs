@@ -103,9 +103,7 @@ namespace GameplayPP.Tests
         public void A_new_game_starts_without_the_warehouse_slots_of_another_saved_game()
         {
             Storage warehouse = Build(WarehouseData.WarehouseId, 0);
-            Assert.True(m_game.Inspect(warehouse));
-            UiComponent inspector = (UiComponent)m_game.InspectorsManager.ActiveInspector.Value;
-            Assert.True(Descendants(inspector).OfType<SingleProductPickerUi>().First().Select(m_game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel)));
+            Assert.True(Control<SingleProductPickerUi>(m_game, warehouse, "Stored product 2").Select(m_game.ProtosDb.GetOrThrow<ProductProto>(Ids.Products.Steel)));
             m_game.Save();
             m_game.Terminate();
 

@@ -53,7 +53,7 @@ namespace Mafi.Core.Buildings.Storages
         public Quantity StoreAsMuchAs(ProductQuantity pq)
         {
             if (!IsProductSupported(pq.Product)) return pq.Quantity;
-            if (StoredProduct.HasValue && StoredProduct.Value != pq.Product) return pq.Quantity;
+            if (KeptProduct.HasValue && KeptProduct.Value != pq.Product) return pq.Quantity;
             if (!Buffer.HasValue || Buffer.Value.Product != pq.Product) Buffer = new LogisticsBuffer(Capacity, pq.Product);
             return Buffer.Value.StoreAsMuchAs(pq.Quantity);
         }
@@ -65,7 +65,7 @@ namespace Mafi.Core.Buildings.Storages
         bool IEntityWithPortsEarlyExit.CouldReceive(ProductProto product)
         {
             return Prototype.IsProductSupported(product)
-                && (!StoredProduct.HasValue || StoredProduct.Value == product)
+                && (!KeptProduct.HasValue || KeptProduct.Value == product)
                 && CurrentQuantity < Capacity;
         }
 

@@ -30,10 +30,10 @@ namespace StandIn
 
     /// <summary>
     /// One entity as the game stores it: proto, id, tile, what it holds (a storage's contents, a truck's cargo), a vehicle's pose,
-    /// fuel and zones, a transport's path and the goods on it, a building's rotation, a storage's truck levels and logistics switches.
+    /// fuel and zones, a transport's path and the goods on it, a building's rotation, a storage's truck levels, logistics switches and whether the player picked its product.
     /// </summary>
     internal sealed record SavedEntity(Proto.ID Proto, int Id, Tile2i Tile, List<(Proto.ID Product, Quantity Quantity)> Products,
         bool IsSpawned, Tile2f Position, AngleDegrees1f Direction, Quantity Fuel, ulong ZoneMask, TransportTrajectory Trajectory,
         List<(Proto.ID Product, Quantity Quantity, int Waypoint)> Transported, Direction90 Rotation, (Percent Import, Percent Export) Levels,
-        (LogisticsControl Input, LogisticsControl Output) Logistics);
+        (LogisticsControl Input, LogisticsControl Output) Logistics, bool ProductPicked);
 }
