@@ -26,7 +26,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
         }
 
         /// <summary>The toggle shows the newly inspected building's own state.</summary>
-        private void ShowPaused() => PauseToggle.Visible(Entity is StaticEntity).Value(Entity is StaticEntity building && building.IsPaused);
+        private void ShowPaused() => PauseToggle.Visible(Entity is StaticEntity).SetValueWithoutNotify(Entity is StaticEntity building && building.IsPaused);
     }
 
     /// <summary>
@@ -70,11 +70,7 @@ namespace Mafi.Unity.Ui.Library.Inspectors
                 FreeVehicles.Add(Row(vehicle, () => { vehicle.AssignTo(m_owner); FreeVehicles.Clear(); }));
         }
 
-        private UiComponent Row(Vehicle vehicle, Action onClick)
-        {
-            var row = new Label(new LocStrFormatted(vehicle.GetTitle() + " #" + vehicle.Id.Value));
-            row.RootElement.RegisterCallback<ClickEvent>(_ => { onClick(); ListAssigned(); });
-            return row;
-        }
+        private UiComponent Row(Vehicle vehicle, Action onClick) =>
+            Mafi.Unity.Ui.Inspectors.VehicleDepotInspector.button(vehicle.GetTitle() + " #" + vehicle.Id.Value, () => { onClick(); ListAssigned(); });
     }
 }
