@@ -55,8 +55,6 @@ namespace GameplayPP.Tests
             Descendants(panel).OfType<Slider>().First().Value(value);
         }
 
-        private static void Click(UiComponent c) => c.RootElement.SendEvent(new UnityEngine.UIElements.ClickEvent());
-
         /// <summary>The player clicks the tower: its vehicle assigner.</summary>
         private VehicleAssignerUi Assigner(MineTower tower) => Control<VehicleAssignerUi>(m_game, tower, "Assigned vehicles");
 

@@ -60,8 +60,6 @@ namespace GameplayPP.Tests
         private static Storage BuildStorage(StandInGame game, Proto.ID id, int x) =>
             game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(id), new Tile2i(x, 40));
 
-        private static void Click(UiComponent c) => c.RootElement.SendEvent(new ClickEvent());
-
         [Fact]
         public void An_open_truck_hq_inspector_counts_the_trucks_as_they_park_and_leave()
         {
@@ -96,8 +94,8 @@ namespace GameplayPP.Tests
 
         private static void Pick(SingleProductPickerUi picker, ProductProto product)
         {
-            Click(picker.OpenButton);
-            Click(picker.OptionsColumn.Children.OfType<Icon>().Single(i => i.Proto == product));
+            GameActions.Click(picker.OpenButton);
+            GameActions.Click(picker.OptionsColumn.Children.OfType<Icon>().Single(i => i.Proto == product));
         }
 
         [Fact]
@@ -117,7 +115,7 @@ namespace GameplayPP.Tests
                 sliders[2].Drag(6);
                 Assert.Equal((steel, 6), (WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Product, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).ImportStep));
 
-                Click(picker.ClearButton);
+                GameActions.Click(picker.ClearButton);
                 Assert.Null(WarehouseData.GetExtraBuffer(wh.Id.Value, 0));
                 game.Frame(1);
                 Assert.False(sliders[2].Enabled);
@@ -155,7 +153,7 @@ namespace GameplayPP.Tests
             try
             {
                 var (picker, sliders) = FirstSlot(game, BuildStorage(game, WarehouseData.WarehouseId, 40));
-                Click(picker.OpenButton);
+                GameActions.Click(picker.OpenButton);
                 sliders[0].RootElement.SendEvent(new MouseEnterEvent());
                 Assert.False(sliders[0].IsHoverInfoShown);
 
