@@ -1,4 +1,4 @@
-// Stand-in for the optional Tweaks++ mod: only what Gameplay++ looks up (other mods' HUD elements registered with it, which the player hides or places from it).
+// Stand-in for the optional Tweaks++ mod: only what Gameplay++ looks up (other mods' HUD elements registered with it, which the player hides or places from it, and the settings it reads).
 using System;
 using System.Collections.Generic;
 using Mafi;
@@ -28,9 +28,17 @@ namespace TweaksPP
         public void MigrateJsonConfig(VersionSlim savedVersion, Dict<string, object> savedValues) { }
     }
 
-    /// <summary>The HUD elements other mods registered, by key, and which of them the player hid.</summary>
+    /// <summary>The HUD elements other mods registered, by key, and which of them the player hid; the settings the player sets in Tweaks++.</summary>
     public static class TweaksPPManager
     {
+        /// <summary>A Truck HQ hands a stranded truck's cargo to the shipyard.</summary>
+        public static bool ParkingHqOffloadToShipyardEnabled = true;
+        /// <summary>Vehicles on a bridge: 0 keeps their size, 1 scales them at once, 2 gradually.</summary>
+        public static int BridgeScaleMode = 1;
+        /// <summary>Gameplay++'s lane handling on truss and cable-stayed bridges; Tweaks++'s toggles file holds them too, and its values win.</summary>
+        public static bool BridgeTrussEnabled = true;
+        public static bool BridgeCableEnabled = true;
+
         private static readonly Dictionary<string, (VisualElement Root, Action DisableOwnDrag)> s_hudElements =
             new Dictionary<string, (VisualElement, Action)>();
         private static readonly HashSet<string> s_hidden = new HashSet<string>();

@@ -42,7 +42,8 @@ namespace Mafi.Core.Vehicles.Trucks
         public ImmutableArray<AttachmentProto> Attachments { get; } = ImmutableArray<AttachmentProto>.Empty;
         public Set<ProductProto> AllowedProducts { get; } = new Set<ProductProto>();
 
-        /// <summary>A truck made with a products filter carries its allowed products; one made without carries any.</summary>
-        public bool CanCarry(ProductProto product) => m_productsFilter == null || AllowedProducts.Contains(product);
+        /// <summary>A truck made with a products filter carries its allowed products; one made without carries loose and unit products.</summary>
+        public bool CanCarry(ProductProto product) =>
+            m_productsFilter == null ? product is LooseProductProto || product is CountableProductProto : AllowedProducts.Contains(product);
     }
 }
