@@ -20,12 +20,18 @@ using Mafi.Unity.Ui.Library.Inspectors;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using StandIn;
+using TweaksPP;
 using UnityEngine;
 using Xunit;
 
 namespace GameplayPP.Tests
 {
+    /// <summary>Tests that change Tweaks++'s bridge settings, which every game in the process reads, run alone.</summary>
+    [CollectionDefinition("Tweaks++ bridge settings", DisableParallelization = true)]
+    public class TweaksBridgeSettings { }
+
     /// <summary>Roads and bridges built in the game with the mod loaded: vehicles on their lanes, bridge-port hosts at their ends.</summary>
+    [Collection("Tweaks++ bridge settings")]
     public class RoadsAndBridgesTests
     {
         // Each test builds on its own row: views stay in the scene until their game ends.
@@ -126,6 +132,49 @@ namespace GameplayPP.Tests
             Assert.True(shrunk);
             Assert.Equal(0.952f, view.transform.localScale.x, 3);
             game.Terminate();
+        }
+
+        [Fact]
+        public void With_bridge_handling_off_in_tweaks_a_terex_keeps_its_size_on_a_bridge_and_in_gradual_mode_it_shrinks_over_several_frames()
+        {
+            // Each mode's game: a road joined to a truss bridge, which the Terex drives onto by its road lanes;
+            // returns the scale its view shows on the road before the bridge, then those on the deck.
+            float[] Scales(int mode, int y)
+            {
+                TweaksPPManager.BridgeScaleMode = mode;
+                StandInGame game = NewGame();
+                foreach (int x in Enumerable.Range(4, 4)) game.Build<RoadEntity>(game.ProtosDb.GetOrThrow<RoadEntityProtoBase>(new Proto.ID("Road")), new Tile2i(x, y));
+                BuildBridge(game, "BridgeTruss", 8, y, 2);
+                Truck terex = Deliver(game, 0, 20, y, "TruckTerex")[0];
+                // The lane masks as the game built them (mode 0), or as the mod widened them.
+                bool built = mode == 0;
+                Assert.Equal(built ? 2 : 3, ((DrivingEntityProto)terex.Prototype).PathFindingParams.RoadLaneTypeMask);
+                Assert.Equal(built ? RoadLaneType.Lane3 : RoadLaneType.Lane3 | RoadLaneType.Lane0 | RoadLaneType.Lane1, game.Roads.Pathability.GetRoadLanesAt(new Tile2i(12, y)));
+                var view = (DynamicGroundEntityMb)game.ViewOf(terex);
+                var scales = new System.Collections.Generic.List<float>();
+                for (int i = 0; i < 40; i++)
+                {
+                    game.Step();
+                    game.Frame(1, 0.1f);
+                    double x = terex.Position2f.X.ToDouble();
+                    if ((x > 5 && x < 7 && scales.Count == 0) || (x > 8.5 && x < 11.5)) scales.Add(view.transform.localScale.x);
+                }
+                Assert.Equal(new Tile2i(20, y).CenterTile2f, terex.Position2f);
+                game.Terminate();
+                return scales.ToArray();
+            }
+            try
+            {
+                float[] off = Scales(0, 45);
+                Assert.True(off.Length > 2);
+                Assert.All(off, s => Assert.Equal(off[0], s));
+                float[] gradual = Scales(2, 55);
+                Assert.True(gradual.Length > 2);
+                Assert.Equal(0.952f, gradual[0], 3);
+                Assert.InRange(gradual[1], 0.952f * 0.7f + 0.01f, 0.952f - 0.01f);
+                Assert.True(gradual[2] < gradual[1]);
+            }
+            finally { TweaksPPManager.BridgeScaleMode = 1; }
         }
 
         [Fact]

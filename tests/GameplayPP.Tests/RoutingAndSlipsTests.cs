@@ -8,6 +8,7 @@ using Mafi;
 using Mafi.Base;
 using Mafi.Collections;
 using Mafi.Core;
+using Mafi.Core.Buildings.Shipyard;
 using Mafi.Core.Buildings.Storages;
 using Mafi.Core.Entities;
 using Mafi.Core.Factory.Transports;
@@ -137,18 +138,42 @@ namespace GameplayPP.Tests
             StandInGame game = LoadedGame();
             try
             {
-                // A warehouse full of steel, with a second warehouse built with its port A against the first one's port B.
-                ProductProto steel = Product(game, Ids.Products.Steel);
-                Storage source = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
-                Stock(game, source, steel.Id);
-                Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 12, 0);
-                // The player picks steel for its second product and drags that slot's "transport until" slider to half.
-                var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
-                Assert.True(picker.Select(steel));
-                game.Frame(1);
-                Descendants(picker.Parent).OfType<BufferSlider>().ElementAt(1).Drag(5);
-                game.Step(10);
+                (Storage source, Storage wh) = SteelIntoSecondProduct(game);
                 Assert.Equal((2000, 2000, 0), (WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value, wh.CurrentQuantity.Value, source.CurrentQuantity.Value));
+            }
+            finally { game.Terminate(); }
+        }
+
+        /// <summary>A warehouse full of steel, with a second warehouse built with its port A against the first one's port B. The player
+        /// picks steel for the second one's second product and drags that slot's "transport until" slider to half; the steel is sent.</summary>
+        private static (Storage Source, Storage Warehouse) SteelIntoSecondProduct(StandInGame game)
+        {
+            ProductProto steel = Product(game, Ids.Products.Steel);
+            Storage source = Build<Storage>(game, WarehouseData.WarehouseId, 0, 0);
+            Stock(game, source, steel.Id);
+            Storage wh = Build<Storage>(game, WarehouseData.WarehouseId, 12, 0);
+            var picker = Control<SingleProductPickerUi>(game, wh, "Stored product 2");
+            Assert.True(picker.Select(steel));
+            game.Frame(1);
+            Descendants(picker.Parent).OfType<BufferSlider>().ElementAt(1).Drag(5);
+            game.Step(10);
+            return (source, wh);
+        }
+
+        [Fact]
+        public void Demolishing_a_warehouse_sends_its_slots_stock_to_the_shipyard_and_the_other_warehouses_keep_their_slots()
+        {
+            StandInGame game = LoadedGame();
+            try
+            {
+                Shipyard shipyard = Build<Shipyard>(game, new Proto.ID("Shipyard"), 40, 40);
+                (Storage source, Storage wh) = SteelIntoSecondProduct(game);
+                ProductProto iron = Product(game, Ids.Products.Iron);
+                Assert.True(Control<SingleProductPickerUi>(game, source, "Stored product 2").Select(iron));
+                game.Remove(wh);
+                Assert.Equal(2000, shipyard.StoredQuantityOf(Product(game, Ids.Products.Steel)).Value);
+                Assert.Null(WarehouseData.GetExtraBuffer(wh.Id.Value, 0));
+                Assert.Equal(iron, WarehouseData.GetExtraBuffer(source.Id.Value, 0).Product);
             }
             finally { game.Terminate(); }
         }

@@ -33,7 +33,7 @@ namespace Mafi.Core.Buildings.Shipyard
 
         public Shipyard(EntityId id, ShipyardProto proto) : base(id, proto) { }
 
-        private Quantity StoredQuantityOf(ProductProto product) => m_cargo.TryGetValue(product, out Quantity q) ? q : Quantity.Zero;
+        public Quantity StoredQuantityOf(ProductProto product) => m_cargo.TryGetValue(product, out Quantity q) ? q : Quantity.Zero;
 
         public void StoreProduct(ProductQuantity pq) => m_cargo[pq.Product] = StoredQuantityOf(pq.Product) + pq.Quantity;
     }

@@ -48,13 +48,12 @@ namespace Mafi.Unity.Ui.Toolbar
             Add(item);
         }
 
-        /// <summary>The popup lists the trucks that can carry a product the proto stores (a truck
-        /// made without a product filter carries any).</summary>
+        /// <summary>The popup lists the trucks that can carry a product the proto stores.</summary>
         private void showPopup(Proto proto)
         {
             var stored = (proto as StorageProto)?.StorableProducts;
             Popup.SetSupportedTrucks(m_protosDb.All<TruckProto>()
-                .Where(t => stored != null && stored.Count > 0 && (t.AllowedProducts.Count == 0 || t.AllowedProducts.Any(stored.Contains)))
+                .Where(t => stored != null && stored.Any(t.CanCarry))
                 .Cast<Proto>().ToList());
             if (Popup.Parent == null) m_uiRoot.AddComponent(Popup, UiLayer.FLOATERS);
         }
