@@ -41,7 +41,7 @@ namespace GameplayPP
 
         // Per-host-building budget accounting, keyed by the host storage entity id.
         //
-        // budget += rate * dt; if budget >= 1 and items are available:
+        // budget = min(budget + rate * dt, rate * dt + 1); if budget >= 1 and items are available:
         //   remove up to floor(budget) units, append one transit, budget -= removed
         private readonly Dictionary<int, double> _beltBudgetByHost = new Dictionary<int, double>();
         private readonly Dictionary<int, double> _pipeBudgetByHost = new Dictionary<int, double>();
@@ -436,8 +436,9 @@ namespace GameplayPP
             if (rate > 0)
             {
                 // Time.deltaTime is Unity's frame delta, so accrual follows real frame time rather
-                // than the tick count.
-                budget += rate * Time.deltaTime;
+                // than the tick count. The budget holds at most one frame's accrual plus the
+                // carried fraction, so budget unused while the host held little is not banked.
+                budget = Math.Min(budget + rate * Time.deltaTime, rate * Time.deltaTime + 1);
             }
             else
             {

@@ -116,15 +116,23 @@ namespace GameplayPP.Tests
             Assert.All(toggles, t => Assert.False(t.IsOn));
         }
 
-        [Fact]
-        public void Goods_belted_into_the_host_at_one_end_of_a_bridge_leave_the_host_at_the_other_through_b()
+        /// <summary>A truss bridge from x 10 to 13 on row 35 with a host at each end; a stocked loose warehouse belts coal into the A-end host's A.</summary>
+        private (Storage A, Storage B) BeltIntoBridge()
         {
             foreach (int x in Enumerable.Range(10, 4))
                 m_game.Build<BridgeRoadEntity>(m_game.ProtosDb.GetOrThrow<BridgeRoadProto>(new Proto.ID(x == 10 || x == 13 ? "BridgeTrussEntrance" : "BridgeTruss")), new Tile2i(x, 35));
             Storage hostA = Build(BridgePortHostData.BridgePortHostId, 7, 35), hostB = Build(BridgePortHostData.BridgePortHostId, 16, 35);
-            Storage from = Build(WarehouseLooseData.WarehouseLooseId, -40, 10), to = Build(WarehouseLooseData.WarehouseLooseId, 40, 10);
+            Storage from = Build(WarehouseLooseData.WarehouseLooseId, -40, 10);
             Stock(m_game, from, Ids.Products.Coal);
             Lay(Port(from, 'B'), Port(hostA, 'A'), new Proto.ID("LooseMaterialConveyorT3"));
+            return (hostA, hostB);
+        }
+
+        [Fact]
+        public void Goods_belted_into_the_host_at_one_end_of_a_bridge_leave_the_host_at_the_other_through_b()
+        {
+            (_, Storage hostB) = BeltIntoBridge();
+            Storage to = Build(WarehouseLooseData.WarehouseLooseId, 40, 10);
             Lay(Port(hostB, 'B'), Port(to, 'A'), new Proto.ID("LooseMaterialConveyorT3"));
 
             for (int i = 0; i < 50; i++)
@@ -134,6 +142,25 @@ namespace GameplayPP.Tests
             }
 
             Assert.Equal(Ids.Products.Coal, to.StoredProduct.Value.Id);
+        }
+
+        [Fact]
+        public void A_host_that_had_less_to_send_than_the_bridge_takes_for_a_long_time_sends_a_sudden_pile_at_the_bridges_rate()
+        {
+            Storage hostA = BeltIntoBridge().A;
+            // A frame for each simulation step: the belt brings about half a unit a step, the bridge takes 133 a second (over 2 a frame).
+            for (int i = 0; i < 600; i++)
+            {
+                m_game.Step();
+                m_game.Frame();
+            }
+            Assert.InRange(hostA.CurrentQuantity.Value, 0, 1);
+
+            // The simulation runs ahead of the frames and coal piles up in the host; the next frame sends no more than a frame's share.
+            m_game.Step(600);
+            int piled = hostA.CurrentQuantity.Value;
+            m_game.Frame();
+            Assert.InRange(piled - hostA.CurrentQuantity.Value, 1, 3);
         }
 
         [Fact]
