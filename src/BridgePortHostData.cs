@@ -270,7 +270,8 @@ namespace GameplayPP
                 s_extraBuffers[entityId] = slots;
             }
             // Replaces any earlier buffer in this slot with an empty one. The quantity it held is
-            // not carried over.
+            // not carried over; ClearExtraProduct reports it as removed.
+            ClearExtraProduct(entityId, slotIndex);
             slots[slotIndex] = new SecondaryBuffer(product, capacity);
         }
 
@@ -1229,7 +1230,6 @@ namespace GameplayPP
                     if (storage == null) return;
                     // Picking the product the slot already holds keeps its stock.
                     if (GetExtraBuffer(storage.Id.Value, cap)?.Product == product) return;
-                    ClearExtraProduct(storage.Id.Value, cap);
                     AssignExtraProduct(storage.Id.Value, cap, product, new Quantity(CAPACITY));
                 };
                 Func<Option<ProductProto>> getCurrentProduct = () =>
