@@ -965,7 +965,18 @@ namespace GameplayPP
             }
         }
 
-        /// <summary>Find transports with pivot(s) inside the bridge span from x1,z1 to x2,z2 (±margin, height from groundH-4 to groundH+1)</summary>
+        /// <summary>True for a transport this manager lays: its hidden bridge belt, or one whose legs
+        /// run at the tunnel floor, 3 below ground. A player's own belts and pipes are neither, so
+        /// the two searches below never adopt or destroy them.</summary>
+        private static bool IsBridgeTransport(Transport transport, int groundH)
+        {
+            if (transport.Prototype?.Id.Value == BridgeBeltData.BridgeBeltId.Value) return true;
+            foreach (var p in transport.Trajectory.Pivots)
+                if (p.Z == groundH - 3) return true;
+            return false;
+        }
+
+        /// <summary>Find this manager's transports with pivot(s) inside the bridge span from x1,z1 to x2,z2 (±margin, height from groundH-4 to groundH+1)</summary>
         private List<Transport> FindTransportsWithPivotInBridgeSpan(int x1, int z1, int x2, int z2, int groundH, int margin)
         {
             int minX = Math.Min(x1, x2) - margin, maxX = Math.Max(x1, x2) + margin;
@@ -978,7 +989,7 @@ namespace GameplayPP
                 try
                 {
                     var traj = transport.Trajectory;
-                    if (traj == null) continue;
+                    if (traj == null || !IsBridgeTransport(transport, groundH)) continue;
                     var pivots = traj.Pivots;
                     foreach (var p in pivots)
                     {
@@ -1007,6 +1018,7 @@ namespace GameplayPP
                 {
                     // Positions come from CenterTile. A transport whose lookup fails reads as the
                     // origin and is matched only when the box contains it.
+                    if (!IsBridgeTransport(transport, groundH)) continue;
                     var pos = GetEntityPosition(transport);
                     if (pos.x >= minX && pos.x <= maxX && pos.z >= minZ && pos.z <= maxZ && pos.y >= minGH && pos.y <= maxGH)
                         result.Add(transport);
@@ -1089,8 +1101,9 @@ namespace GameplayPP
                 int uB0DZ = perpDz2 * 7;
                 TrySpawnBridgeConveyor(aX, aZ, bX, bZ, gh,
                     uA0DX, uA0DZ, uB0DX, uB0DZ, dx1, dz1, dx2, dz2, groupId, true, 0);
-                SpawnSimpleBelt(aX + uA0DX, aZ + uA0DZ, aX + uA0DX, aZ + uA0DZ, pair.groundHeight, true);
-                SpawnSimpleBelt(bX + uB0DX, bZ + uB0DZ, bX + uB0DX, bZ + uB0DZ, pair.groundHeight, true);
+                // Its entrance stubs run as lane 0's belt stubs do, shifted onto the pipe lane.
+                SpawnSimpleBelt(aX - dx1 * 7 + uA0DX, aZ - dz1 * 7 + uA0DZ, aX + dx1 * 2 + uA0DX, aZ + dz1 * 2 + uA0DZ, pair.groundHeight, true);
+                SpawnSimpleBelt(bX + dx2 * 2 + uB0DX, bZ + dz2 * 2 + uB0DZ, bX - dx2 * 7 + uB0DX, bZ - dz2 * 7 + uB0DZ, pair.groundHeight, true);
 
                 // Pipe lane 1: 6 tiles to the opposite side
                 int uA1DX = perpDx * -6;
@@ -1099,8 +1112,8 @@ namespace GameplayPP
                 int uB1DZ = perpDz2 * -6;
                 TrySpawnBridgeConveyor(aX, aZ, bX, bZ, gh,
                     uA1DX, uA1DZ, uB1DX, uB1DZ, dx1, dz1, dx2, dz2, groupId, true, 0);
-                SpawnSimpleBelt(aX + uA1DX, aZ + uA1DZ, aX + uA1DX, aZ + uA1DZ, pair.groundHeight, true);
-                SpawnSimpleBelt(bX + uB1DX, bZ + uB1DZ, bX + uB1DX, bZ + uB1DZ, pair.groundHeight, true);
+                SpawnSimpleBelt(aX - dx1 * 7 + uA1DX, aZ - dz1 * 7 + uA1DZ, aX + dx1 * 2 + uA1DX, aZ + dz1 * 2 + uA1DZ, pair.groundHeight, true);
+                SpawnSimpleBelt(bX + dx2 * 2 + uB1DX, bZ + dz2 * 2 + uB1DZ, bX - dx2 * 7 + uB1DX, bZ - dz2 * 7 + uB1DZ, pair.groundHeight, true);
 
                 // Collect ALL transport entity IDs that were newly created
                 // Save the IDs of bridge transports for future cleanup
