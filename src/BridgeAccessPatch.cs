@@ -38,8 +38,8 @@ public static class BridgeAccessPatch
 
     public static void Apply(Harmony harmony)
     {
-        // Patches are applied in order. An exception stops the later ones silently, while those
-        // already applied stay in place.
+        // Patches are applied in order. An exception stops the later ones and is logged, while
+        // those already applied stay in place.
         try
         {
             Type clearancePathabilityProviderType = GameplayReflection.GetTypeOrWarn("Mafi.Core.PathFinding.ClearancePathabilityProvider, Mafi.Core", "Gameplay++ bridge access (vehicle lane masks)");
@@ -124,8 +124,9 @@ public static class BridgeAccessPatch
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Warning("[GP++] bridge access patches failed: " + ex.Message);
         }
     }
 
@@ -696,8 +697,9 @@ public static class BridgeAccessPatch
                 pathParamsField.SetValue(d, pathParams);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Warning("[GP++] bridge vehicle lane masks not fully applied: " + ex.Message);
         }
     }
 }

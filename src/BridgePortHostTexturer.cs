@@ -13,6 +13,8 @@ namespace GameplayPP
     {
         private bool _done;
         private int _skipFrames;
+        // The materials made for this host's renderers, destroyed with it.
+        private readonly System.Collections.Generic.List<Material> _materials = new System.Collections.Generic.List<Material>();
         private static Shader s_standardShader;
         private static bool s_shaderTried;
 
@@ -55,6 +57,7 @@ namespace GameplayPP
                 var mat = new Material(standard);
                 mat.mainTexture = hostTex;
                 DontDestroyOnLoad(mat);
+                _materials.Add(mat);
                 r.material = mat;
                 anyReplaced = true;
             }
@@ -62,6 +65,11 @@ namespace GameplayPP
             // If no renderer used the vertex-color shader, possibly because the meshes are not
             // there yet, it keeps retrying with no limit.
             if (anyReplaced) _done = true;
+        }
+
+        private void OnDestroy()
+        {
+            foreach (var mat in _materials) Destroy(mat);
         }
     }
 }

@@ -55,12 +55,11 @@ namespace GameplayPP
                 // The factory is found by name through reflection. If it is absent the patch is
                 // skipped silently.
                 var factType = typeof(EntityMb).Assembly.GetType("Mafi.Unity.Entities.Static.StorageMbFactory");
-                if (factType == null) return;
-                var createMethod = factType.GetMethod("Create", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                if (createMethod == null) return;
-                harmony.Patch(
-                    createMethod,
-                    postfix: new HarmonyMethod(typeof(BridgePortHostVisualPatch), nameof(CreatePostfix)));
+                var createMethod = factType?.GetMethod("Create", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                if (createMethod != null)
+                    harmony.Patch(
+                        createMethod,
+                        postfix: new HarmonyMethod(typeof(BridgePortHostVisualPatch), nameof(CreatePostfix)));
             }
             catch (Exception) { }
 

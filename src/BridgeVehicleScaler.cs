@@ -172,6 +172,9 @@ namespace GameplayPP
             float now = Time.unscaledTime;
             // Unscaled time keeps the 0.1 s check interval independent of Time.timeScale.
             if (now < _nextCheckTime) return;
+            // Gradual scaling advances by the time since the last check: the interval plus how
+            // late this check runs, a gap (the first check, or after mode 0) counting as one more.
+            float elapsed = 0.1f + Mathf.Min(now - _nextCheckTime, 0.1f);
             _nextCheckTime = now + 0.1f;
 
             Vector3 pos = transform.position;
@@ -219,7 +222,7 @@ namespace GameplayPP
             if (bridgeMode == 2)
             {
                 // Gradual: move toward target
-                _currentScale = Mathf.MoveTowards(_currentScale, targetScale, GRADUAL_SPEED * Time.deltaTime * 0.01f);
+                _currentScale = Mathf.MoveTowards(_currentScale, targetScale, GRADUAL_SPEED * elapsed * 0.01f);
             }
             else
             {
