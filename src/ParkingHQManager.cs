@@ -1071,9 +1071,10 @@ public class ParkingHQManager {
                         ClearPhantomParkedReservation(data, vid, state, "missingEntity");
                         continue;
                     }
-                    // A parked truck that has been moved away from the inside tile loses its slot
-                    // and all tracking, but is not given a new route.
+                    // A parked truck that has been moved away from the inside tile loses its slot,
+                    // all tracking and the service reduction, but is not given a new route.
                     if (!IsTruckPhysicallyAtInside(truck, data)) {
+                        RemoveServiceReduction(truck);
                         ClearPhantomParkedReservation(data, vid, state, "notAtInside");
                     }
                 }

@@ -11,6 +11,7 @@ using Mafi.Core.Products;
 using Mafi.Core.Prototypes;
 using Mafi.Core.Vehicles.Trucks;
 using Mafi.Unity.Ui.Library.Inspectors;
+using Mafi.Unity.UiToolkit.Library;
 using StandIn;
 using TweaksPP;
 using Xunit;
@@ -23,12 +24,13 @@ namespace GameplayPP.Tests
     public class TruckhqHqTests
     {
         [Fact]
-        public void A_truck_on_its_way_into_the_hq_takes_no_delivery_until_it_has_parked()
+        public void A_truck_on_its_way_into_the_hq_takes_no_delivery_until_it_has_parked_and_leaves_the_garage_discount_behind()
         {
             var game = NewGame("gpp-truckhq-", "truckhq-" + Guid.NewGuid().ToString("N"));
             try
             {
-                game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(ParkingHouseData.ParkingHQId), new Tile2i(50, 50));
+                Storage hq = game.Build<Storage>(game.ProtosDb.GetOrThrow<StorageProto>(ParkingHouseData.ParkingHQId), new Tile2i(50, 50));
+                Control<Slider>(game, hq, "Serviced Garage").Value(15f);
                 Truck truck = game.Build<Truck>(game.ProtosDb.GetOrThrow<TruckProto>(HeavyHaulerData.HeavyHaulerId), new Tile2i(10, 10));
                 for (int i = 0; i < 400 && !ParkingHQManager.IsTruckCommittedToHq(truck); i++) game.Step();
                 Assert.True(ParkingHQManager.IsTruckCommittedToHq(truck));
@@ -48,9 +50,12 @@ namespace GameplayPP.Tests
                     game.Step();
                 }
                 Assert.True(stepsIn > 10);
-                // Inside, it is free again and takes the delivery.
+                // Inside, it is free again and takes the delivery; out at work, it has no garage discount.
+                Assert.Equal(Percent.FromPercentVal(85), truck.Maintenance.DynamicExtraMultiplier);
                 game.Step(20);
                 Assert.True(truck.HasTrueJob);
+                for (int i = 0; i < 400 && truck.HasTrueJob; i++) game.Step();
+                Assert.Equal((0, Percent.Hundred), (ParkingHQManager.GetParkedCount(hq.Id.Value), truck.Maintenance.DynamicExtraMultiplier));
             }
             finally { game.Terminate(); }
         }
