@@ -3327,12 +3327,13 @@ public class ParkingHQManager {
                         HQEntityId = entityId,
                         SlotIndex = i,
                         IsParked = false,
-                        TicksSinceEnter = 999,
+                        TicksSinceEnter = 0,
                         ParkedTick = s_tickCount
                     };
                     s_parked[vid] = state;
                     // Restoring is tried at once. Only when the truck cannot be found or respawned
-                    // is it queued for retries in ProcessPendingInsideRestore.
+                    // is it queued for retries in ProcessPendingInsideRestore; the approach window
+                    // starts now, so those retries and a late teleport check end before it does.
                     if (!TryRestoreParkedTruckOnLoad(data, vid, state)) {
                         EnqueuePendingInsideRestore(entityId, vid, i);
                     }
