@@ -432,6 +432,9 @@ public class ParkingHQManager {
             s_pendingLoadedCp.Clear();
             ServiceGaragePatch.ClearAll();
             s_hqFuel.Clear();
+            s_fuelBufferOwner.Clear();
+            s_hqCargoSink.Clear();
+            s_registeredSinkBuffers.Clear();
             s_pendingLoadedFuel.Clear();
             s_idleSinceTick.Clear();
             s_busySinceTick.Clear();
@@ -2857,6 +2860,10 @@ public class ParkingHQManager {
             } catch { }
             if (truck == null) {
                 data.Slots[state.SlotIndex] = 0;
+                if (!state.IsParked) {
+                    data.InboundCount = Math.Max(0, data.InboundCount - 1);
+                }
+                ParkingHQFreezePatch.LockedTrucks.Remove(vehicleId);
                 CancelPendingTeleportForVehicle(vehicleId);
                 s_parked.Remove(vehicleId);
                 return;
@@ -3703,7 +3710,7 @@ public class ParkingHQManager {
                         break;
                     }
                 }
-                if (free < 0) {
+                if (free < 0 || !HasRoomForRecall(data, truck)) {
                     continue;
                 }
                 if (GetZonePriority(data.EntityId)) {
@@ -3883,6 +3890,13 @@ public class ParkingHQManager {
         }
     }
 
+    /// <summary>True while the HQ's reservations stay under its max and the truck's per-type max.</summary>
+    private static bool HasRoomForRecall(HQSlotData data, Truck truck) {
+        string g = GroupOf(truck.Prototype.Id.Value);
+        return CountTotalParked(data) < GetEffectiveParkingCap(data)
+            && CountParkedOfGroup(data, g, withInbound: true) < ScaledPerTypeMax(data, GetTypeMax(data.EntityId, g));
+    }
+
     private static void OnAnyEntityRemoved(IEntity entity) {
         try {
             if (entity == null || entity.Prototype == null) {
@@ -3898,9 +3912,12 @@ public class ParkingHQManager {
             CancelPendingTeleportForVehicle(vid);
             if (s_parked.TryGetValue(vid, out var state)) {
                 if (s_hqs.TryGetValue(state.HQEntityId, out var data)) {
-                    // A removed vehicle frees its slot without any door hold or inbound count
-                    // change.
+                    // A removed vehicle frees its slot without any door hold. One still inbound
+                    // gives back its inbound count.
                     data.Slots[state.SlotIndex] = 0;
+                    if (!state.IsParked) {
+                        data.InboundCount = Math.Max(0, data.InboundCount - 1);
+                    }
                 }
                 ParkingHQFreezePatch.LockedTrucks.Remove(vid);
                 s_parked.Remove(vid);
@@ -3948,7 +3965,7 @@ public class ParkingHQManager {
                         break;
                     }
                 }
-                if (free < 0) {
+                if (free < 0 || !HasRoomForRecall(data, truck)) {
                     continue;
                 }
                 float dx = data.AnchorPosition.X.ToFloat() - tx;
