@@ -1791,6 +1791,9 @@ namespace GameplayPP
                         // when ObserveExcavator next sees it is abandoned.
                         ParkedState ps = new ParkedState { HQEntityId = entityId, SlotIndex = i, IsParked = false, TicksSinceEnter = 999, ApproachedEntry = false, ParkedTick = s_tickCount };
                         s_parked[vid] = ps;
+                        // A restored entry counts as inbound until it parks or is dropped, as every
+                        // removal of an unparked entry lowers InboundCount.
+                        data.InboundCount++;
 
                         // Reserve the slot now; if the excavator cannot be placed inside
                         // yet, ProcessPendingInsideRestore retries later.
@@ -2107,7 +2110,7 @@ namespace GameplayPP
                     recalled++;
                 }
 
-                // Entries whose vehicle is now tracked, no longer exists or is not an Excavator
+                // Entries whose vehicle is now tracked, no longer exists or is not a vehicle
                 // are pruned.
                 if (s_idleSince.Count > 0)
                 {
@@ -2121,7 +2124,7 @@ namespace GameplayPP
                         {
                             Mafi.Option<Mafi.Core.Entities.IEntity> gOpt = s_entitiesManager.GetEntity(
                                 new Mafi.Core.EntityId(vid));
-                            gone = !gOpt.HasValue || !(gOpt.Value is Excavator);
+                            gone = !gOpt.HasValue || !(gOpt.Value is Vehicle);
                         }
                         catch { }
                         if (gone) stale.Add(vid);
