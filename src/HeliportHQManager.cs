@@ -833,8 +833,8 @@ namespace GameplayPP
         private static string s_configDir;
 
         // ---- Diesel piping receiver ----
-        // Diesel arriving at an HQ port is stored in the HQ's diesel buffer. If only part
-        // of it fits, the stored amount is reported back as the received quantity.
+        // Diesel arriving at an HQ port is stored in the HQ's diesel buffer. StoreAsMuchAs
+        // returns what did not fit, and that is reported back as the quantity not received.
         public static bool HandleDepotPortReceive(Mafi.Core.Buildings.VehicleDepots.VehicleDepotBase depot, Mafi.Core.ProductQuantity pq, ref Mafi.Quantity result)
         {
             try
@@ -848,8 +848,8 @@ namespace GameplayPP
 
                 Quantity stored = state.Diesel.StoreAsMuchAs(pq.Quantity);
                 // Returning false skips the patched Harmony method and hands back result as the
-                // received amount; every return of true lets the game's own path run instead.
-                if (stored == pq.Quantity) return true; // caller's default path
+                // amount not received; every return of true lets the game's own path run instead.
+                if (stored == pq.Quantity) return true; // nothing fit: caller's default path
 
                 if (s_flowLogged.Add(depot.Id.Value))   // once per HQ: confirm diesel flows via the pipe
                     Mafi.Log.Info("[GP++] HeliportHQ: diesel flowing via pipe at HQ " + depot.Id.Value);
