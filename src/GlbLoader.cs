@@ -25,8 +25,8 @@ namespace GameplayPP
         }
 
         /// <summary>
-        /// Expects a 12-byte header, then a JSON chunk at offset 12 and a binary chunk directly
-        /// after it. Returns null only for short input or a wrong magic word. Otherwise a
+        /// Expects a 12-byte header, then a JSON chunk at offset 12 and, if present, a binary chunk
+        /// directly after it. Returns null only for short input or a wrong magic word. Otherwise a
         /// GameObject is always returned, because each texture, material and mesh is built in its
         /// own try block and skipped if it throws.
         /// </summary>
@@ -49,8 +49,10 @@ namespace GameplayPP
             // 1000 puts the binary header at 1020 and binStart at 1028.
             chunkOffset += 8 + (int)jsonLength;
 
-            uint binLength = BitConverter.ToUInt32(data, chunkOffset);
-            uint binType = BitConverter.ToUInt32(data, chunkOffset + 4);
+            // A GLB may end after its JSON chunk, with no binary chunk header to read.
+            bool hasBin = data.Length >= chunkOffset + 8;
+            uint binLength = hasBin ? BitConverter.ToUInt32(data, chunkOffset) : 0;
+            uint binType = hasBin ? BitConverter.ToUInt32(data, chunkOffset + 4) : 0;
             int binStart = chunkOffset + 8;
 
             var root = new SimpleJson(jsonStr);
@@ -82,7 +84,7 @@ namespace GameplayPP
                     // bufferView offsets are relative to the start of the binary chunk payload,
                     // not the file.
                     Buffer.BlockCopy(data, binStart + offset, pngBytes, 0, length);
-                    ImageConversion.LoadImage(tex, pngBytes);
+                    if (!ImageConversion.LoadImage(tex, pngBytes)) continue;
                     tex.name = $"GLB_Texture_{i}";
                     loadedTextures[i] = tex;
                 }
@@ -104,8 +106,9 @@ namespace GameplayPP
                     if (pbr != null)
                     {
                         var baseColor = pbr.GetFloatArray("baseColorFactor");
-                        var met = pbr.GetFloat("metallicFactor", 0f);
-                        var rough = pbr.GetFloat("roughnessFactor", 0.5f);
+                        // An absent factor takes the glTF default of 1.
+                        var met = pbr.GetFloat("metallicFactor", 1f);
+                        var rough = pbr.GetFloat("roughnessFactor", 1f);
                         var bct = pbr.GetObject("baseColorTexture");
                         // Factors are linear, but Material.color is set here in gamma space, so
                         // each RGB channel is raised to 1/2.2. For example, 0.5 becomes about
