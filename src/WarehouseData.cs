@@ -1672,7 +1672,9 @@ namespace GameplayPP
                     Storage st = s_inspEntityProp?.GetValue(inspector) as Storage;
                     if (st == null) return;
                     // The slot capacity is taken from the proto, so it matches the primary's
-                    // capacity. The old product's stock is handled as ClearExtraProduct handles it.
+                    // capacity. The old product's stock is handled as ClearExtraProduct handles it;
+                    // picking the product the slot already holds keeps its stock.
+                    if (GetExtraBuffer(st.Id.Value, slot)?.Product == product) return;
                     ClearExtraProduct(st.Id.Value, slot, st.Context.EntitiesManager);
                     AssignExtraProduct(st, slot, product, st.Prototype.Capacity);
                 };

@@ -179,7 +179,7 @@ namespace GameplayPP.Tests
         }
 
         [Fact]
-        public void Picking_another_product_for_a_warehouse_slot_takes_its_stock_out_of_the_stats()
+        public void Picking_another_product_for_a_warehouse_slot_takes_its_stock_out_of_the_stats_and_picking_the_same_keeps_it()
         {
             StandInGame game = LoadedGame();
             try
@@ -194,6 +194,8 @@ namespace GameplayPP.Tests
                 IProductsManager stats = game.Resolver.Resolve<IProductsManager>();
                 Assert.Equal(180, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
 
+                Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(steel);
+                Assert.Equal((180, 180), (stats.GetStatsFor(steel).StoredAvailableQuantity.Value, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value));
                 Control<SingleProductPickerUi>(game, wh, "Stored product 2").Select(Product(game, Ids.Products.Electronics));
                 Assert.Equal(0, stats.GetStatsFor(steel).StoredAvailableQuantity.Value);
                 Assert.Equal(0, WarehouseData.GetExtraBuffer(wh.Id.Value, 0).Quantity.Value);
