@@ -67,6 +67,7 @@ namespace GameplayPP
             }
             catch (Exception ex)
             {
+                Mafi.Log.Warning("[GP++] " + FEATURE + " not installed: " + ex.Message);
             }
         }
 

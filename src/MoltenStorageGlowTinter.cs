@@ -132,8 +132,9 @@ public class MoltenStorageGlowTinter : MonoBehaviour
         if (this._glassMats == null) { this._glassMats = this.m_glassRenderer.materials; }
         foreach (Material m in this._glassMats)
         {
-            // The emission keyword is dropped once the fade reaches black.
-            if (emissionColor != Color.black) { m.EnableKeyword("_EMISSION"); }
+            // The emission keyword is dropped once the fade reaches black. The fade scales alpha
+            // too, so only the colour channels are compared.
+            if (emissionColor.r > 0f || emissionColor.g > 0f || emissionColor.b > 0f) { m.EnableKeyword("_EMISSION"); }
             else { m.DisableKeyword("_EMISSION"); }
             m.SetColor("_EmissionColor", emissionColor);
             m.globalIlluminationFlags = MaterialGlobalIlluminationFlags.RealtimeEmissive;

@@ -72,9 +72,10 @@ public class WarehouseFluidData : IModData
                     .SetProductsFilter(p => p.IsStorable && p.Radioactivity == 0)
                 .BuildAsFluidAndAdd();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Swallow — never crash the game.
+            // Never crash the game; the warning tells why the building is missing.
+            Log.Warning("[GP++] WarehouseFluidV1 registration failed: " + ex.Message);
         }
     }
 }

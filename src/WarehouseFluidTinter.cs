@@ -48,6 +48,22 @@ public class WarehouseFluidTinter : MonoBehaviour
         }
     }
 
+    private void OnDestroy()
+    {
+        // rend.materials gave each renderer its own copies, the ones marked tinted; they go with
+        // the building.
+        foreach (Renderer rend in gameObject.GetComponentsInChildren<Renderer>())
+        {
+            foreach (Material m in rend.sharedMaterials)
+            {
+                if (m != null && m.name.Contains("_whftinted"))
+                {
+                    Destroy(m);
+                }
+            }
+        }
+    }
+
     /// <returns>true if at least one new material was tinted in this pass.</returns>
     private static bool TintRenderers(GameObject go)
     {
