@@ -432,6 +432,9 @@ public class ParkingHQManager {
             s_pendingLoadedCp.Clear();
             ServiceGaragePatch.ClearAll();
             s_hqFuel.Clear();
+            s_fuelBufferOwner.Clear();
+            s_hqCargoSink.Clear();
+            s_registeredSinkBuffers.Clear();
             s_pendingLoadedFuel.Clear();
             s_idleSinceTick.Clear();
             s_busySinceTick.Clear();
@@ -1071,9 +1074,10 @@ public class ParkingHQManager {
                         ClearPhantomParkedReservation(data, vid, state, "missingEntity");
                         continue;
                     }
-                    // A parked truck that has been moved away from the inside tile loses its slot
-                    // and all tracking, but is not given a new route.
+                    // A parked truck that has been moved away from the inside tile loses its slot,
+                    // all tracking and the service reduction, but is not given a new route.
                     if (!IsTruckPhysicallyAtInside(truck, data)) {
+                        RemoveServiceReduction(truck);
                         ClearPhantomParkedReservation(data, vid, state, "notAtInside");
                     }
                 }
@@ -2856,6 +2860,10 @@ public class ParkingHQManager {
             } catch { }
             if (truck == null) {
                 data.Slots[state.SlotIndex] = 0;
+                if (!state.IsParked) {
+                    data.InboundCount = Math.Max(0, data.InboundCount - 1);
+                }
+                ParkingHQFreezePatch.LockedTrucks.Remove(vehicleId);
                 CancelPendingTeleportForVehicle(vehicleId);
                 s_parked.Remove(vehicleId);
                 return;
@@ -3326,12 +3334,13 @@ public class ParkingHQManager {
                         HQEntityId = entityId,
                         SlotIndex = i,
                         IsParked = false,
-                        TicksSinceEnter = 999,
+                        TicksSinceEnter = 0,
                         ParkedTick = s_tickCount
                     };
                     s_parked[vid] = state;
                     // Restoring is tried at once. Only when the truck cannot be found or respawned
-                    // is it queued for retries in ProcessPendingInsideRestore.
+                    // is it queued for retries in ProcessPendingInsideRestore; the approach window
+                    // starts now, so those retries and a late teleport check end before it does.
                     if (!TryRestoreParkedTruckOnLoad(data, vid, state)) {
                         EnqueuePendingInsideRestore(entityId, vid, i);
                     }
@@ -3701,7 +3710,7 @@ public class ParkingHQManager {
                         break;
                     }
                 }
-                if (free < 0) {
+                if (free < 0 || !HasRoomForRecall(data, truck)) {
                     continue;
                 }
                 if (GetZonePriority(data.EntityId)) {
@@ -3881,6 +3890,13 @@ public class ParkingHQManager {
         }
     }
 
+    /// <summary>True while the HQ's reservations stay under its max and the truck's per-type max.</summary>
+    private static bool HasRoomForRecall(HQSlotData data, Truck truck) {
+        string g = GroupOf(truck.Prototype.Id.Value);
+        return CountTotalParked(data) < GetEffectiveParkingCap(data)
+            && CountParkedOfGroup(data, g, withInbound: true) < ScaledPerTypeMax(data, GetTypeMax(data.EntityId, g));
+    }
+
     private static void OnAnyEntityRemoved(IEntity entity) {
         try {
             if (entity == null || entity.Prototype == null) {
@@ -3896,9 +3912,12 @@ public class ParkingHQManager {
             CancelPendingTeleportForVehicle(vid);
             if (s_parked.TryGetValue(vid, out var state)) {
                 if (s_hqs.TryGetValue(state.HQEntityId, out var data)) {
-                    // A removed vehicle frees its slot without any door hold or inbound count
-                    // change.
+                    // A removed vehicle frees its slot without any door hold. One still inbound
+                    // gives back its inbound count.
                     data.Slots[state.SlotIndex] = 0;
+                    if (!state.IsParked) {
+                        data.InboundCount = Math.Max(0, data.InboundCount - 1);
+                    }
                 }
                 ParkingHQFreezePatch.LockedTrucks.Remove(vid);
                 s_parked.Remove(vid);
@@ -3946,7 +3965,7 @@ public class ParkingHQManager {
                         break;
                     }
                 }
-                if (free < 0) {
+                if (free < 0 || !HasRoomForRecall(data, truck)) {
                     continue;
                 }
                 float dx = data.AnchorPosition.X.ToFloat() - tx;
