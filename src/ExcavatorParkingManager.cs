@@ -1786,10 +1786,9 @@ namespace GameplayPP
                         int vid = loadedSlots[i];
                         if (vid == 0) continue;
                         data.Slots[i] = vid;
-                        // TicksSinceEnter starts at 999, above both approach timeouts in
-                        // ObserveExcavator. A restored entry that is still unparked and not queued
-                        // when ObserveExcavator next sees it is abandoned.
-                        ParkedState ps = new ParkedState { HQEntityId = entityId, SlotIndex = i, IsParked = false, TicksSinceEnter = 999, ApproachedEntry = false, ParkedTick = s_tickCount };
+                        // TicksSinceEnter starts at 0, so the approach timeouts in ObserveExcavator
+                        // count from the load and the queued restore retries end before them.
+                        ParkedState ps = new ParkedState { HQEntityId = entityId, SlotIndex = i, IsParked = false, TicksSinceEnter = 0, ApproachedEntry = false, ParkedTick = s_tickCount };
                         s_parked[vid] = ps;
                         // A restored entry counts as inbound until it parks or is dropped, as every
                         // removal of an unparked entry lowers InboundCount.

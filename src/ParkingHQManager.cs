@@ -3144,8 +3144,6 @@ public class ParkingHQManager {
         state.IsParked = true;
         state.ParkedTick = s_tickCount;
         state.InboundNoJobAccumSec = 0f;
-        // The floor at 0 matters because restored parks finalize without ever having raised
-        // InboundCount.
         data.InboundCount = Math.Max(0, data.InboundCount - 1);
         ParkingHQFreezePatch.LockedTrucks.Remove(vehicleId);
         CancelPendingInsideRestore(vehicleId);
@@ -3338,6 +3336,9 @@ public class ParkingHQManager {
                         ParkedTick = s_tickCount
                     };
                     s_parked[vid] = state;
+                    // A restored park counts as inbound until it is finalized or dropped, as
+                    // every removal of an unparked entry lowers InboundCount.
+                    data.InboundCount++;
                     // Restoring is tried at once. Only when the truck cannot be found or respawned
                     // is it queued for retries in ProcessPendingInsideRestore; the approach window
                     // starts now, so those retries and a late teleport check end before it does.
