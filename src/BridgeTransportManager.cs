@@ -319,8 +319,7 @@ namespace GameplayPP
                 // With no entrance segments tracked there is nothing to bind.
                 if (entrances.Count == 0) return null;
                 var hGeom = BridgeHubGeometry.BuildFor(host);
-                IStaticEntity best = BridgeHubGeometry.FindNearestEntrance(entrances, hGeom, _footprints, out _);
-                return best;
+                return BridgeHubGeometry.FindNearestEntrance(entrances, hGeom, _footprints, out _);
             }
             catch (Exception)
             {
@@ -404,9 +403,8 @@ namespace GameplayPP
             if (bufs == null || bufs.Length < 1 || bufs[0] == null) return;
             var buf = bufs[0];
             if (buf.Product == null || buf.Quantity.IsNotPositive) return;
-            var capturedBuf = buf;
             TryDrainProduct(storage.Id.Value, buf.Product, buf.Quantity, ent, isAEnd,
-                request => capturedBuf.RemoveAsMuchAs(request));
+                request => buf.RemoveAsMuchAs(request));
         }
 
         /// <summary>
@@ -517,21 +515,21 @@ namespace GameplayPP
         {
             // Route delivery to the extra buffer matching product kind (belt=1, pipe=2);
             // lazy-init the buffer if the building doesn't have one yet.
-            var tier = IsFluid(product) ? 2 : 1;
-            var buf = BridgePortHostData.GetExtraBuffer(storage.Id.Value, tier);
+            var slot = IsFluid(product) ? 2 : 1;
+            var buf = BridgePortHostData.GetExtraBuffer(storage.Id.Value, slot);
             if (buf == null)
             {
-                // The lazy init uses tier 1 for belt goods and tier 2 for fluids, with a capacity
+                // The lazy init uses slot 1 for belt goods and slot 2 for fluids, with a capacity
                 // of 200.
-                BridgePortHostData.AssignExtraProduct(storage.Id.Value, tier, product, new Quantity(200));
-                buf = BridgePortHostData.GetExtraBuffer(storage.Id.Value, tier);
+                BridgePortHostData.AssignExtraProduct(storage.Id.Value, slot, product, new Quantity(BridgePortHostData.CAPACITY));
+                buf = BridgePortHostData.GetExtraBuffer(storage.Id.Value, slot);
                 if (buf == null) return Quantity.Zero;
             }
             // A buffer already holding another product accepts nothing, and the item stays in
             // transit.
             if (buf.Product != product) return Quantity.Zero;
-            Quantity stored = buf.StoreAsMuchAs(qty);
-            return qty - stored;
+            Quantity notStored = buf.StoreAsMuchAs(qty);
+            return qty - notStored;
         }
 
         private IEntity FindEntityById(int id)
@@ -589,10 +587,9 @@ namespace GameplayPP
                             // hold every loaded item for thousands of ticks until the
                             // counter catches up. Items restored from save are immediately
                             // releasable; the per-segment cap (50/channel) caps the burst.
-                            var localItem = item;
                             // Each line holds segment id, channel number, product id and integer
                             // quantity, separated by ':'.
-                            lines.Add($"{segId}:{(int)ch}:{localItem.Product.Id.Value}:{localItem.Quantity.Value}");
+                            lines.Add($"{segId}:{(int)ch}:{item.Product.Id.Value}:{item.Quantity.Value}");
                         }
                     }
                 }
