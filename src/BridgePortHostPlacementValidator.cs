@@ -75,14 +75,14 @@ namespace GameplayPP
                 {
                     IStaticEntity hub = m_hubs[i];
                     if (hub == null || hub.IsDestroyed) continue;
-                    int b = BridgePortHostData.GetHostBinding(hub.Id.Value);
+                    int binding = BridgePortHostData.GetHostBinding(hub.Id.Value);
                     // A hub with a binding equal to this entrance counts as being on this end. A
                     // hub with binding 0 falls back to geometry: within distance 3 of the entrance
                     // footprint counts as this end.
-                    if (b == entranceId
-                        || (b == 0 && BridgeHubGeometry.Distance(
+                    if (binding == entranceId
+                        || (binding == 0 && BridgeHubGeometry.Distance(
                                 BridgeHubGeometry.BuildFor(hub), entranceFp)
-                            <= 3))
+                            <= BridgeHubGeometry.MAX_GAP_TO_ENTRANCE))
                     {
                         return EntityValidationResult.CreateError(
                             ModTranslation.Get("Another Bridge Port Host is already on this end of the bridge. Place hubs on opposite ends — only one per side.").AsLoc());
