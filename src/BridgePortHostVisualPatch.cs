@@ -92,8 +92,8 @@ namespace GameplayPP
             if (__0 == null || __result == null) return;
             try
             {
-                var entityProto = __0 as Mafi.Core.Entities.Static.IStaticEntity;
-                if (entityProto == null || entityProto.Prototype.Id != BridgePortHostData.BridgePortHostId) return;
+                var entity = __0 as Mafi.Core.Entities.Static.IStaticEntity;
+                if (entity == null || entity.Prototype.Id != BridgePortHostData.BridgePortHostId) return;
                 var go = __result.gameObject;
                 if (go == null) return;
                 // The GetComponent checks keep a single instance of each component even if both
@@ -101,8 +101,8 @@ namespace GameplayPP
                 if (go.GetComponent<BridgePortHostTexturer>() == null) go.AddComponent<BridgePortHostTexturer>();
                 if (go.GetComponent<BridgeHubPortMarkers>() == null)
                 {
-                    var listener = go.AddComponent<BridgeHubPortMarkers>();
-                    listener.Entity = entityProto;
+                    var markers = go.AddComponent<BridgeHubPortMarkers>();
+                    markers.Entity = entity;
                 }
             }
             catch (Exception) { }
