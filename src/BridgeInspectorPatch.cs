@@ -197,11 +197,10 @@ namespace GameplayPP
             var dict = new Dictionary<ProductProto, int>();
             foreach (var item in items)
             {
-                var i = item;
-                if (i.Product == null) continue;
+                if (item.Product == null) continue;
                 int prev;
-                if (!dict.TryGetValue(i.Product, out prev)) prev = 0;
-                dict[i.Product] = prev + i.Quantity.Value;
+                if (!dict.TryGetValue(item.Product, out prev)) prev = 0;
+                dict[item.Product] = prev + item.Quantity.Value;
             }
             var result = new Lyst<ProductQuantity>();
             foreach (var kvp in dict)
