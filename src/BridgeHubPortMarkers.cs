@@ -347,13 +347,13 @@ namespace GameplayPP
             // object would not remove them. They are destroyed here explicitly.
             for (int i = 0; i < _objects.Count; i++)
             {
-                GameObject gameObject = _objects[i];
+                GameObject marker = _objects[i];
 
-                if (gameObject == null)
+                if (marker == null)
                     continue;
 
                 MeshRenderer renderer =
-                    gameObject.GetComponent<MeshRenderer>();
+                    marker.GetComponent<MeshRenderer>();
 
                 if (renderer != null && renderer.material != null)
                 {
@@ -363,7 +363,7 @@ namespace GameplayPP
                 }
 
                 MeshFilter filter =
-                    gameObject.GetComponent<MeshFilter>();
+                    marker.GetComponent<MeshFilter>();
 
                 if (filter != null && filter.sharedMesh != null)
                 {
@@ -372,7 +372,7 @@ namespace GameplayPP
                     Destroy(filter.sharedMesh);
                 }
 
-                Destroy(gameObject);
+                Destroy(marker);
             }
 
             _objects.Clear();
