@@ -962,9 +962,8 @@ namespace GameplayPP
                 {
                     if (!port.IsConnectedAsOutput)
                         continue;
-                    char pn = port.Name;
                     int slot;
-                    switch (pn)
+                    switch (port.Name)
                     {
                         // Only the output ports drain extra buffers.
                         case 'B': slot = 1; break;   // loose OUTPUT
@@ -1209,7 +1208,7 @@ namespace GameplayPP
                 // A `for` loop has one variable shared by all iterations. This per-iteration copy
                 // is what the closures below capture. Without it, every picker would see slot 3
                 // after the loop ends, and GetExtraBuffer would return null for it.
-                int cap = slot;
+                int slotIndex = slot;
                 // Slots 0 and 2 offer fluids. Slot 1 offers loose products that the host proto's
                 // filter supports.
                 bool slotWantsFluid = slot != 1;
@@ -1229,21 +1228,21 @@ namespace GameplayPP
                     var storage = s_inspEntityProp?.GetValue(inspector) as Storage;
                     if (storage == null) return;
                     // Picking the product the slot already holds keeps its stock.
-                    if (GetExtraBuffer(storage.Id.Value, cap)?.Product == product) return;
-                    AssignExtraProduct(storage.Id.Value, cap, product, new Quantity(CAPACITY));
+                    if (GetExtraBuffer(storage.Id.Value, slotIndex)?.Product == product) return;
+                    AssignExtraProduct(storage.Id.Value, slotIndex, product, new Quantity(CAPACITY));
                 };
                 Func<Option<ProductProto>> getCurrentProduct = () =>
                 {
                     var storage = s_inspEntityProp?.GetValue(inspector) as Storage;
                     if (storage == null) return Option<ProductProto>.None;
-                    var buf = GetExtraBuffer(storage.Id.Value, cap);
+                    var buf = GetExtraBuffer(storage.Id.Value, slotIndex);
                     if (buf == null) return Option<ProductProto>.None;
                     return Option.Some(buf.Product);
                 };
                 Action clearProduct = delegate {
                     var storage = s_inspEntityProp?.GetValue(inspector) as Storage;
                     if (storage == null) return;
-                    ClearExtraProduct(storage.Id.Value, cap);
+                    ClearExtraProduct(storage.Id.Value, slotIndex);
                 };
                 var picker = new SingleProductPickerUi(
                     getOptions, setProduct, getCurrentProduct, clearProduct, null, false, false);
@@ -1385,10 +1384,10 @@ namespace GameplayPP
 
                     var baseElems = new List<VisualElement>();
                     // The first child stays visible while a host is shown.
-                    bool skippedFirst = true;   // skip the first child
+                    bool skipFirst = true;   // skip the first child
                     foreach (var child in parent.Children())
                     {
-                        if (skippedFirst) { skippedFirst = false; continue; }
+                        if (skipFirst) { skipFirst = false; continue; }
                         if (extraElems.Contains(child)) continue;
                         baseElems.Add(child);
                     }
