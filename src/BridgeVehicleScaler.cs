@@ -85,7 +85,7 @@ namespace GameplayPP
         public static bool IsTrussEnabled()
         {
             GetBridgeMode(); // ensure reflected fields are looked up
-            bool fromFile = GetBridgeTypeFromFile(24, true);
+            bool fromFile = GetToggleFromFile(24, true);
             if (s_trussField != null)
             {
                 try
@@ -103,7 +103,7 @@ namespace GameplayPP
         public static bool IsCableEnabled()
         {
             GetBridgeMode(); // ensure reflected fields are looked up
-            bool fromFile = GetBridgeTypeFromFile(25, true);
+            bool fromFile = GetToggleFromFile(25, true);
             if (s_cableField != null)
             {
                 try
@@ -118,10 +118,10 @@ namespace GameplayPP
 
         public static bool IsCenterDrivingEnabled()
         {
-            return GetBridgeTypeFromFile(28, false);
+            return GetToggleFromFile(28, false);
         }
 
-        private static bool GetBridgeTypeFromFile(int lineIndex, bool defaultValue)
+        private static bool GetToggleFromFile(int lineIndex, bool defaultValue)
         {
             try
             {
