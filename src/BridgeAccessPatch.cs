@@ -145,18 +145,18 @@ public static class BridgeAccessPatch
 
         // Defaults to widening. Entities whose text names neither bridge kind, or whose ToString
         // throws, get bits 1 and 2 added.
-        bool isTruss = true;
+        bool widen = true;
         try
         {
             string connDbg = conn.Entity?.ToString() ?? "";
             if (connDbg.Contains("Truss"))
-                isTruss = BridgeVehicleScaler.IsTrussEnabled();
+                widen = BridgeVehicleScaler.IsTrussEnabled();
             else if (connDbg.Contains("CableStayed"))
-                isTruss = BridgeVehicleScaler.IsCableEnabled();
+                widen = BridgeVehicleScaler.IsCableEnabled();
         }
         catch (Exception) { }
 
-        if (isTruss)
+        if (widen)
         {
             // Adds bits 1 and 2. For example, mask 8 becomes 11.
             byte newMask = (byte)(laneMask | 3);
