@@ -145,26 +145,25 @@ namespace GameplayPP
                 var entranceGroups = new List<List<(IStaticEntity entity, Vector3 pos, string name, int entityId, int laneIndex)>>();
                 foreach (var ent in entrances)
                 {
-                    var placedIn = ent;
                     bool found = false;
                     foreach (var grp in entranceGroups)
                     {
-                        var last = grp[0];
-                        float dx = placedIn.pos.x - last.pos.x;
-                        float dz = placedIn.pos.z - last.pos.z;
+                        var first = grp[0];
+                        float dx = ent.pos.x - first.pos.x;
+                        float dz = ent.pos.z - first.pos.z;
                         // The distance is compared against the group's first member, not the
                         // running average, and only horizontally. The test is squared distance
                         // under 25, so points exactly 5 units apart start a separate group.
                         if (dx * dx + dz * dz < 25f) // within 5 units
                         {
-                            grp.Add(placedIn);
+                            grp.Add(ent);
                             found = true;
                             break;
                         }
                     }
                     if (!found)
                     {
-                        var grp = new List<(IStaticEntity entity, Vector3 pos, string name, int entityId, int laneIndex)> { placedIn };
+                        var grp = new List<(IStaticEntity entity, Vector3 pos, string name, int entityId, int laneIndex)> { ent };
                         entranceGroups.Add(grp);
                     }
                 }
