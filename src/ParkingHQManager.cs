@@ -951,7 +951,7 @@ public class ParkingHQManager {
     private const int STUCK_LOADED_DWELL_TICKS = 1;
     private const int MAX_STUCK_RECALLS_PER_SCAN = 8;
 
-    private static void ComputeSlots(HQSlotData data) {
+    private static void ClearSlots(HQSlotData data) {
         for (int i = 0; i < data.Slots.Length; i++) {
             data.Slots[i] = 0;
         }
@@ -1178,9 +1178,9 @@ public class ParkingHQManager {
                 int id = st.Id.Value;
                 string title = null;
                 try {
-                    var owt = st as IEntity;
-                    if (owt != null) {
-                        string t = owt.GetTitle();
+                    var entity = st as IEntity;
+                    if (entity != null) {
+                        string t = entity.GetTitle();
                         if (!string.IsNullOrWhiteSpace(t)) {
                             title = t;
                         }
@@ -3312,7 +3312,7 @@ public class ParkingHQManager {
                 EvictDriveTile = evictDriveTile,
                 GameObject = go
             };
-            ComputeSlots(data);
+            ClearSlots(data);
             if (s_savedMaxAllowed.TryGetValue(entityId, out int sv)) {
                 data.MaxAllowed = Mathf.Clamp(sv, 0, 50);
             }
@@ -3351,9 +3351,9 @@ public class ParkingHQManager {
             MigrateLegacyCp(entityId);
             // Evict any parked trucks outside the HQ's zone when zone priority is on.
             if (GetZonePriority(entityId)) {
-                ulong m0 = GetHqZoneMask(entityId);
-                if (m0 != LogisticsZone.DEFAULT_ZONE_MASK) {
-                    EvictTrucksFailingZoneMask(data, m0);
+                ulong zoneMask = GetHqZoneMask(entityId);
+                if (zoneMask != LogisticsZone.DEFAULT_ZONE_MASK) {
+                    EvictTrucksFailingZoneMask(data, zoneMask);
                 }
             }
         } catch (Exception) {
