@@ -2390,11 +2390,10 @@ public class ParkingHQManager {
                 return;
             }
             int vid = truck.Id.Value;
-            float exitHold = EXIT_DOOR_HOLD_SEC;
             // Only trucks confirmed parked start an exit hold here. Inbound trucks are ignored.
             if (s_parked.TryGetValue(vid, out var state) && state != null && state.IsParked) {
                 if (s_hqs.TryGetValue(state.HQEntityId, out var data)) {
-                    data.ExitDoorHoldTicks = Math.Max(data.ExitDoorHoldTicks, exitHold);
+                    data.ExitDoorHoldTicks = Math.Max(data.ExitDoorHoldTicks, EXIT_DOOR_HOLD_SEC);
                     s_exitingTrucks[vid] = data.EntityId;
                 }
             }
@@ -2999,10 +2998,9 @@ public class ParkingHQManager {
 
     private static Tile2f GetInsideSpawnPos(HQSlotData data) {
         // The inside position is the centre of InsideTile (+0.5 on both axes), not its corner.
-        var insideCenter = new Tile2f(
+        return new Tile2f(
             Fix32.FromInt(data.InsideTile.X) + Fix32.FromFloat(0.5f),
             Fix32.FromInt(data.InsideTile.Y) + Fix32.FromFloat(0.5f));
-        return insideCenter;
     }
 
     private static bool TryVerifyTeleportPosition(Truck truck, Tile2f insidePos) {
