@@ -45,18 +45,18 @@ public sealed class HeliportHqFuelPriorityProvider : IInputBufferPriorityProvide
     {
         if (writer.TryStartClassSerialization<HeliportHqFuelPriorityProvider>(value))
         {
-            writer.EnqueueDataSerialization((object)value, s_serializeDataDelayedAction);
+            writer.EnqueueDataSerialization(value, s_serializeDataDelayedAction);
         }
     }
 
     public static HeliportHqFuelPriorityProvider Deserialize(BlobReader reader)
     {
-        HeliportHqFuelPriorityProvider sd;
-        if (reader.TryStartClassDeserialization<HeliportHqFuelPriorityProvider>(out sd, (Func<BlobReader, Type, HeliportHqFuelPriorityProvider>)null, (Func<BlobReader, string, HeliportHqFuelPriorityProvider>)null, false))
+        HeliportHqFuelPriorityProvider provider;
+        if (reader.TryStartClassDeserialization<HeliportHqFuelPriorityProvider>(out provider, null, null, false))
         {
-            reader.EnqueueDataDeserialization((object)sd, s_deserializeDataDelayedAction, (object)null);
+            reader.EnqueueDataDeserialization(provider, s_deserializeDataDelayedAction, null);
         }
-        return sd;
+        return provider;
     }
 
     /// <summary>
