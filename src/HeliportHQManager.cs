@@ -560,69 +560,69 @@ namespace GameplayPP
             //    under capacity claim helis whose current home ranks their type lower.
             int rehomeLeft = REHOME_PER_TICK;
 
-            foreach (var hqKvA in hqIds)
+            foreach (var targetHq in hqIds)
             {
                 // Once the rehome budget is spent, the rest of this tick's work is skipped.
                 if (rehomeLeft <= 0) return;
-                Dictionary<string, int> hqTierA;
-                if (!tierCount.TryGetValue(hqKvA, out hqTierA)) { hqTierA = new Dictionary<string, int>(); tierCount[hqKvA] = hqTierA; }
+                Dictionary<string, int> targetTiers;
+                if (!tierCount.TryGetValue(targetHq, out targetTiers)) { targetTiers = new Dictionary<string, int>(); tierCount[targetHq] = targetTiers; }
 
-                int freeSpace;
-                // Despite the name, this holds the number of helis homed here, not free stands.
-                // The HQ counts as full once it reaches STAND_CAPACITY (40).
-                count.TryGetValue(hqKvA, out freeSpace);
-                if (freeSpace >= STAND_CAPACITY) continue;
+                int homedCount;
+                // The number of helis homed here, not free stands. The HQ counts as full once it
+                // reaches STAND_CAPACITY (40).
+                count.TryGetValue(targetHq, out homedCount);
+                if (homedCount >= STAND_CAPACITY) continue;
 
                 // Highest priority value first = first claim on free stands.
-                var orderedA = new System.Collections.Generic.List<KeyValuePair<int, int>>(snapshot);
+                var ordered = new System.Collections.Generic.List<KeyValuePair<int, int>>(snapshot);
                 // The sort runs in descending type priority at this HQ, and tiers that cannot be
                 // resolved rank as 0. List.Sort is unstable, so order among equal ranks is
                 // arbitrary.
-                orderedA.Sort((x, y) =>
+                ordered.Sort((x, y) =>
                 {
                     string xt, yt;
                     tierById.TryGetValue(x.Key, out xt);
                     tierById.TryGetValue(y.Key, out yt);
-                    int xp = xt != null ? GetTypePriority(hqKvA, xt) : 0;
-                    int yp = yt != null ? GetTypePriority(hqKvA, yt) : 0;
+                    int xp = xt != null ? GetTypePriority(targetHq, xt) : 0;
+                    int yp = yt != null ? GetTypePriority(targetHq, yt) : 0;
                     return yp.CompareTo(xp);
                 });
 
-                foreach (var kv in orderedA)
+                foreach (var kv in ordered)
                 {
                     if (rehomeLeft <= 0) break;
-                    if (freeSpace >= STAND_CAPACITY) break;  // stand-based: full at STAND_CAPACITY
+                    if (homedCount >= STAND_CAPACITY) break;  // stand-based: full at STAND_CAPACITY
                     int heliId = kv.Key;
                     int homeHq = kv.Value;
-                    if (homeHq == hqKvA) continue;
+                    if (homeHq == targetHq) continue;
 
                     string tier;
                     if (!tierById.TryGetValue(heliId, out tier)) continue;
 
                     // Take this heli only if this HQ ranks its type strictly higher than its
                     // current home (or the home is gone), and this HQ's per-type limit isn't met.
-                    if (s_hqs.ContainsKey(homeHq) && GetTypePriority(homeHq, tier) >= GetTypePriority(hqKvA, tier))
+                    if (s_hqs.ContainsKey(homeHq) && GetTypePriority(homeHq, tier) >= GetTypePriority(targetHq, tier))
                         continue;
                     if (HeliApiBridge.IsEmergingOrPending(heliId)) continue;
 
-                    int tCount; hqTierA.TryGetValue(tier, out tCount);
-                    if (tCount >= GetTypeMax(hqKvA, tier)) continue;
+                    int tCount; targetTiers.TryGetValue(tier, out tCount);
+                    if (tCount >= GetTypeMax(targetHq, tier)) continue;
 
                     try
                     {
                         // The home changes even if the release fails. The heli then switches on
                         // its next job cycle, as the log line states.
-                        home[heliId] = hqKvA;
+                        home[heliId] = targetHq;
                         bool released = DispatchBridge.TryReleaseParkedHeli(heliId);
                         rehomeLeft--;
-                        hqTierA[tier] = tCount + 1;
-                        freeSpace++;
-                        count[hqKvA] = freeSpace;
+                        targetTiers[tier] = tCount + 1;
+                        homedCount++;
+                        count[targetHq] = homedCount;
                         // The old home's counts drop here so that HQ sees the freed stand if it is
                         // visited later in this loop.
                         DecrementTier(tierCount, homeHq, tier);
                         DecrementTotal(count, homeHq);
-                        Log.Info("[GP++] HeliportHQ: heli " + heliId + " home reassigned to HQ " + hqKvA + (released ? "" : " (takes effect on next job cycle)"));
+                        Log.Info("[GP++] HeliportHQ: heli " + heliId + " home reassigned to HQ " + targetHq + (released ? "" : " (takes effect on next job cycle)"));
                     }
                     catch (Exception) { return; }
                 }
