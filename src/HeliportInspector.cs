@@ -213,7 +213,7 @@ namespace GameplayPP
                 row.Add(icon);
 
                 // Total stand max, 0..40, slider located after the icon.
-                var maxSlider = new Slider().Range(0f, (float)STAND_CAPACITY)
+                var maxSlider = new Slider().Range(0f, STAND_CAPACITY)
                     .ValueFormatter(Option<Func<Percent, LocStrFormatted>>.Create(
                         pct => Loc(((int)Mathf.Round(pct.ToFloat() * STAND_CAPACITY)).ToString())));
                 // The slider starts at full capacity until the first Refresh writes the stored
@@ -303,7 +303,7 @@ namespace GameplayPP
 
             // The range comes from the manager's maximum. The formatter scales the fraction by the
             // same maximum, so half the track with a maximum of 50 shows 25.
-            _serviceSlider = new Slider().Range(0f, (float)HeliportHQManager.GetServiceMaxPct())
+            _serviceSlider = new Slider().Range(0f, HeliportHQManager.GetServiceMaxPct())
                 .ValueFormatter(Option<Func<Percent, LocStrFormatted>>.Create(
                     pct => Loc(Mathf.RoundToInt(pct.ToFloat() * HeliportHQManager.GetServiceMaxPct()).ToString())));
             _serviceSlider.Value(0f, false);
@@ -377,7 +377,7 @@ namespace GameplayPP
             fuelRow.Add(_fuelBar);
 
             _fuelQtyLabel = new Label(LocalizationManager.CreateAlreadyLocalizedStr(
-                "GPP_HELI_FUEL", string.Format("0 / {0}", 800)).AsFormatted);
+                "GPP_HELI_FUEL", string.Format("0 / {0}", HeliportHQManager.FUEL_CAPACITY)).AsFormatted);
             _fuelQtyLabel.MinWidth(new Px(80f));
             _fuelQtyLabel.RootElement.style.unityTextAlign = new StyleEnum<TextAnchor>(TextAnchor.MiddleRight);
             fuelRow.Add(_fuelQtyLabel);
@@ -443,7 +443,7 @@ namespace GameplayPP
             {
                 _lastFuelQty = storedQty;
                 // Must match the 800 in the initial label so the "x / 800" text stays consistent.
-                int capacity = 800;
+                int capacity = HeliportHQManager.FUEL_CAPACITY;
                 // Integer percentage, truncated and clamped. For example, 399 stored gives 399 *
                 // 100 / 800 = 49; amounts above 800 still show 100.
                 int pct = capacity > 0 ? Mathf.Clamp(storedQty * 100 / capacity, 0, 100) : 0;
