@@ -33,9 +33,8 @@ namespace GameplayPP
     {
         private static FieldInfo s_storageQueueField;
         /// <summary>
-        /// This value also sets the slot count of HQSlotData, the upper clamp for overall and
-        /// per-type caps, and the default per-type cap (30). In PumpQueue it is the longest wait,
-        /// in ticks, behind a released vehicle that has not parked yet.
+        /// In PumpQueue, the longest wait, in ticks, behind a released vehicle that has not parked
+        /// yet.
         /// </summary>
         private const int QUEUE_RELEASE_DEADLOCK_TICKS = 30;
         /// <summary>
@@ -839,7 +838,7 @@ namespace GameplayPP
             if (s_hqs.TryGetValue(hqEntityId, out data)) return data.MaxAllowed;
             int saved;
             if (s_savedMaxAllowed.TryGetValue(hqEntityId, out saved)) return saved;
-            return 30;
+            return ExcavatorParkingData.MAX_CAPACITY;
         }
 
         /// <summary>
@@ -867,7 +866,7 @@ namespace GameplayPP
         public static void SetMaxAllowed(int hqEntityId, int value)
         {
             // Clamped to [0, 30], the slot count.
-            int clamped = Mathf.Clamp(value, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+            int clamped = Mathf.Clamp(value, 0, ExcavatorParkingData.MAX_CAPACITY);
             // The value is recorded even for an HQ that is not registered yet, so RegisterHQ can
             // apply it later.
             s_savedMaxAllowed[hqEntityId] = clamped;
@@ -1056,7 +1055,7 @@ namespace GameplayPP
             int v;
             if (s_perTypeMax.TryGetValue(hqId, out m) && m.TryGetValue(groupKey, out v)) return v;
             // With no explicit cap, a group may fill all 30 slots.
-            return QUEUE_RELEASE_DEADLOCK_TICKS;
+            return ExcavatorParkingData.MAX_CAPACITY;
         }
 
         public static int GetTypePriority(int hqId, string groupKey)
@@ -1071,7 +1070,7 @@ namespace GameplayPP
         {
             // Clamped to [0, 30]. Lowering the cap evicts at once; raising it only allows more
             // pulls.
-            int clamped = Mathf.Clamp(value, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+            int clamped = Mathf.Clamp(value, 0, ExcavatorParkingData.MAX_CAPACITY);
             Dictionary<string, int> m;
             if (!s_perTypeMax.TryGetValue(hqId, out m)) { m = new Dictionary<string, int>(); s_perTypeMax[hqId] = m; }
             m[groupKey] = clamped;
@@ -1645,7 +1644,7 @@ namespace GameplayPP
                         // Saved caps are clamped to [0, 30] again, so an edited file cannot exceed
                         // the slot count.
                         if (parts.Length == 2 && int.TryParse(parts[0], out hqId) && int.TryParse(parts[1], out max))
-                            s_savedMaxAllowed[hqId] = Mathf.Clamp(max, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+                            s_savedMaxAllowed[hqId] = Mathf.Clamp(max, 0, ExcavatorParkingData.MAX_CAPACITY);
                     }
                 }
 
@@ -1732,7 +1731,7 @@ namespace GameplayPP
                                 {
                                     Dictionary<string, int> m;
                                     if (!s_perTypeMax.TryGetValue(hq, out m)) { m = new Dictionary<string, int>(); s_perTypeMax[hq] = m; }
-                                    m[key] = Mathf.Clamp(val, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+                                    m[key] = Mathf.Clamp(val, 0, ExcavatorParkingData.MAX_CAPACITY);
                                 }
                                 else if (p[0] == "P")
                                 {
@@ -1762,7 +1761,7 @@ namespace GameplayPP
                 int savedMax;
                 // Without a saved value the HQ keeps its default MaxAllowed of 30.
                 if (s_savedMaxAllowed.TryGetValue(entityId, out savedMax))
-                    data.MaxAllowed = Mathf.Clamp(savedMax, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+                    data.MaxAllowed = Mathf.Clamp(savedMax, 0, ExcavatorParkingData.MAX_CAPACITY);
 
                 // The storage's own vehicle queue, reached by reflection. It is null when the
                 // entity is not a StorageBase or the field is missing.
@@ -2278,9 +2277,9 @@ namespace GameplayPP
             public Tile2i EvictDriveTile;
             public UnityEngine.GameObject GameObject;
             // Exactly 30 slots, initialized to 0 (empty)
-            public int[] Slots = new int[QUEUE_RELEASE_DEADLOCK_TICKS];
+            public int[] Slots = new int[ExcavatorParkingData.MAX_CAPACITY];
             // Default MaxAllowed = 30
-            public int MaxAllowed = 30;
+            public int MaxAllowed = ExcavatorParkingData.MAX_CAPACITY;
             /// <summary>
             /// Inbound and queued vehicles holding a slot. Every decrement is floored at 0.
             /// </summary>
