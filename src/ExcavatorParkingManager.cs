@@ -2473,18 +2473,18 @@ namespace GameplayPP
                         // example, a buffer holding 3 transfers 3.
                         Quantity transfer = new Quantity(FUEL_REFUEL_RATE_PER_TICK).Min(buf.Quantity);
                         if (transfer.Value <= 0) continue;
-                        Quantity added = ex.AddFuelAsMuchAs(buf.Product.WithQuantity(transfer));
-                        Quantity excess = transfer - added;
+                        Quantity notAdded = ex.AddFuelAsMuchAs(buf.Product.WithQuantity(transfer));
+                        Quantity added = transfer - notAdded;
                         // The buffer is reduced by the transfer minus the quantity the fuel call
                         // returned.
-                        if (excess.IsPositive) buf.RemoveExactly(excess);
+                        if (added.IsPositive) buf.RemoveExactly(added);
 
-                        if (isBattery && excess.IsPositive && state.Empties != null)
+                        if (isBattery && added.IsPositive && state.Empties != null)
                         {
                             // That same difference is credited as empties at 0.7 each. For
                             // example, 5 gives 3.5, so 3 empties are stored and 0.5 carries over
                             // in EmptyAccum.
-                            state.EmptyAccum += excess.Value * EMPTY_RETURN_RATE;
+                            state.EmptyAccum += added.Value * EMPTY_RETURN_RATE;
                             int emptyAmt = (int)state.EmptyAccum;
                             if (emptyAmt > 0)
                             {
@@ -2603,10 +2603,10 @@ namespace GameplayPP
                         float prevDist;
                         // The first sample, and any change above the epsilon, count as movement
                         // and refresh LastTransitTick. A stalled vehicle lets the door close.
-                        bool staticParkInFrame = !s_exitLastDistSq.TryGetValue(vid, out prevDist)
+                        bool moved = !s_exitLastDistSq.TryGetValue(vid, out prevDist)
                             || Mathf.Abs(distSq - prevDist) > SETTLE_MOVE_EPSILON_SQ;
                         s_exitLastDistSq[vid] = distSq;
-                        if (staticParkInFrame)
+                        if (moved)
                             data.LastTransitTick = s_tickCount;
                         HoldDoorOpen(data);
                     }
@@ -2641,9 +2641,9 @@ namespace GameplayPP
                     float dx = pos.X.ToFloat() - data.DriveTile.X;
                     float dy = pos.Y.ToFloat() - data.DriveTile.Y;
                     float distSq = dx * dx + dy * dy;
-                    float inDist = pos.X.ToFloat() - data.InsideTile.X;
+                    float inDx = pos.X.ToFloat() - data.InsideTile.X;
                     float inDy = pos.Y.ToFloat() - data.InsideTile.Y;
-                    float inDistSq = inDist * inDist + inDy * inDy;
+                    float inDistSq = inDx * inDx + inDy * inDy;
 
                     // Queued vehicles only wait at the drive tile. If one drifts more than 4 tiles
                     // away (16 squared) while idle, it is sent back.
@@ -2694,8 +2694,8 @@ namespace GameplayPP
                         // Abandonment applies only to a jobless vehicle that is more than 30 tiles
                         // from the door and more than 10 from the inside tile. Coming within
                         // either range resets the timer.
-                        bool synthLaneHold = distSq > DOOR_EXIT_TRACK_DIST_SQ && inDistSq > INSIDE_RESTORE_DIST_SQ;
-                        if (synthLaneHold)
+                        bool farFromDoorAndInside = distSq > DOOR_EXIT_TRACK_DIST_SQ && inDistSq > INSIDE_RESTORE_DIST_SQ;
+                        if (farFromDoorAndInside)
                         {
                             state.InboundNoJobAccumSec += 0.1f;
                             if (state.InboundNoJobAccumSec >= INBOUND_ABANDON_NO_JOB_SEC)
@@ -2990,17 +2990,17 @@ namespace GameplayPP
                 var all = GetAllEligibleVehicleEntities();
                 float hqX = data.AnchorPosition.X.ToFloat();
                 float hqY = data.AnchorPosition.Y.ToFloat();
-                foreach (Vehicle vv in all)
+                foreach (Vehicle candidate in all)
                 {
-                    if (vv.Prototype.Id.Value != proto.Id.Value) continue;
-                    if (!IsEligibleForParking(vv)) continue;
-                    if (zonePriority && (vv.ZoneMask & hqMask) == 0UL)
+                    if (candidate.Prototype.Id.Value != proto.Id.Value) continue;
+                    if (!IsEligibleForParking(candidate)) continue;
+                    if (zonePriority && (candidate.ZoneMask & hqMask) == 0UL)
                         continue;
-                    Tile2f p = vv.Position2f;
+                    Tile2f p = candidate.Position2f;
                     float dx = p.X.ToFloat() - hqX;
                     float dy = p.Y.ToFloat() - hqY;
                     float dsq = dx * dx + dy * dy;
-                    if (dsq < bestDistSq) { bestDistSq = dsq; best = vv; }
+                    if (dsq < bestDistSq) { bestDistSq = dsq; best = candidate; }
                 }
                 if (best == null) return false;
 
@@ -3368,10 +3368,10 @@ namespace GameplayPP
             data.NextPullEligibleTick = s_tickCount + 1;
             s_recentlyExited[vid] = s_tickCount;
             s_exitingExcavators[vid] = data.EntityId;
-            ParkedState drainSt;
+            ParkedState evictedState;
             // Must be read before s_parked.Remove below; only vehicles that had not parked count
             // as inbound.
-            if (s_parked.TryGetValue(vid, out drainSt) && drainSt != null && !drainSt.IsParked)
+            if (s_parked.TryGetValue(vid, out evictedState) && evictedState != null && !evictedState.IsParked)
             {
                 data.InboundCount = Math.Max(0, data.InboundCount - 1);
             }
