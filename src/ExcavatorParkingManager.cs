@@ -86,7 +86,7 @@ namespace GameplayPP
             new Mafi.Core.Vehicles.StaticPriorityProvider(
                 new Mafi.Core.Vehicles.BufferStrategy(
                     8,
-                    new Mafi.Quantity?(new Mafi.Quantity(FUEL_CAPACITY / 2))));
+                    new Mafi.Quantity(FUEL_CAPACITY / 2)));
 
         /// <summary>
         /// Maps each registered fuel buffer to its HQ entity id, so the priority callback can find
@@ -3365,7 +3365,7 @@ namespace GameplayPP
             data.DoorOpenTicks = Math.Max(data.DoorOpenTicks, 1.5f);
             data.LastTransitTick = s_tickCount;
             data.OutboundCount++;
-            data.NextPullEligibleTick = s_tickCount + 1;
+            data.NextPullEligibleTick = s_tickCount + PULL_COOLDOWN_AFTER_RELEASE;
             s_recentlyExited[vid] = s_tickCount;
             s_exitingExcavators[vid] = data.EntityId;
             ParkedState evictedState;
