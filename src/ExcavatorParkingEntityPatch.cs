@@ -240,8 +240,7 @@ namespace GameplayPP
                     var val = prop.GetValue(entity);
                     if (val is Tile2f)
                     {
-                        var tile = (Tile2f)val;
-                        return tile;
+                        return (Tile2f)val;
                     }
                 }
             }
