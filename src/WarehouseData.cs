@@ -1159,12 +1159,12 @@ namespace GameplayPP
                 }
                 if (early != null)
                 {
-                    InterfaceMapping map2 = stype.GetInterfaceMap(early);
-                    for (int i = 0; i < map2.InterfaceMethods.Length; i++)
+                    InterfaceMapping map = stype.GetInterfaceMap(early);
+                    for (int i = 0; i < map.InterfaceMethods.Length; i++)
                     {
-                        if (map2.InterfaceMethods[i].Name.Contains("CouldReceive"))
+                        if (map.InterfaceMethods[i].Name.Contains("CouldReceive"))
                         {
-                            couldM = map2.TargetMethods[i];
+                            couldM = map.TargetMethods[i];
                             break;
                         }
                     }
@@ -1380,15 +1380,15 @@ namespace GameplayPP
                         // The primary is held while its fill is at or below a positive
                         // TransportFrom. For example, at 30 percent with 1000 of 4000 stored (25
                         // percent), nothing is sent.
-                        bool transportation = st.TransportFromPercent.IsPositive && percent <= st.TransportFromPercent;
+                        bool held = st.TransportFromPercent.IsPositive && percent <= st.TransportFromPercent;
                         Quantity qty = st.CurrentQuantity;
-                        if (!transportation && qty.IsPositive)
+                        if (!held && qty.IsPositive)
                         {
                             ProductQuantity pq = new ProductQuantity(st.StoredProduct.Value, qty);
-                            Quantity sent = finalPortData.SendAsMuchAs(pq);
+                            Quantity unsent = finalPortData.SendAsMuchAs(pq);
                             // rem is qty minus what SendAsMuchAs returned. That amount is removed
                             // from the primary buffer and added to __result.
-                            Quantity rem = qty - sent;
+                            Quantity rem = qty - unsent;
                             if (rem.IsPositive)
                             {
                                 // The property lookup is cached after the first storage that needs
@@ -1429,10 +1429,10 @@ namespace GameplayPP
                                 continue;
 
                             ProductQuantity pq = new ProductQuantity(buf.Product, buf.Quantity);
-                            Quantity sent = finalPortData.SendAsMuchAs(pq);
+                            Quantity unsent = finalPortData.SendAsMuchAs(pq);
                             // Treated the same way as the primary. This amount is removed from the
                             // slot and counted in the result.
-                            Quantity rem = buf.Quantity - sent;
+                            Quantity rem = buf.Quantity - unsent;
                             if (rem.IsPositive)
                                 buf.RemoveAsMuchAs(rem);
                             __result = __result + rem;
@@ -1732,12 +1732,10 @@ namespace GameplayPP
                     if (st != null) SetExtraExportStep(st, slot, step);
                 });
 
-                BufferSlider imp = importSlider;
-                BufferSlider exp = exportSlider;
                 // All four sliders stay disabled until the slot has a product. The refresh loop
                 // turns them on.
                 transportFromSlider.Enabled = transportUntilSlider.Enabled =
-                    imp.Enabled = exp.Enabled = false;
+                    importSlider.Enabled = exportSlider.Enabled = false;
                 BufferWithSlider.UpdateImportExportSlidersHelper(
                     importSlider, exportSlider,
                     Option.Some(transportFromSlider), Option.Some(transportUntilSlider),
@@ -1775,9 +1773,8 @@ namespace GameplayPP
             portRow.RootElement.style.flexWrap = Wrap.Wrap;
             portRow.RootElement.style.alignItems = Align.Center;
             
-            foreach (char id in s_outputPorts)
+            foreach (char pn in s_outputPorts)
             {
-                char pn = id;
                 Action<ProductProto> assignCb = delegate(ProductProto product)
                 {
                     Storage st = s_inspEntityProp?.GetValue(inspector) as Storage;
@@ -1870,18 +1867,17 @@ namespace GameplayPP
                 VisualElement parent = slotPanels[0].RootElement.parent;
                 if (parent != null && parent.childCount > 1)
                 {
-                    // The loop bounds and the +3 assume exactly three slot panels, so they must
-                    // change with EXTRA_SLOTS. Inserting at index 1 in reverse order leaves slot 0
-                    // first, straight after the vanilla storage panel.
+                    // Inserting at index 1 in reverse order leaves slot 0 first, straight after
+                    // the vanilla storage panel.
                     int newIdx = 1;
                     // Move slots in reverse so they end in order slot0..2, then the ports panel after them.
-                    for (int i = 2; i >= 0; i--)
+                    for (int i = EXTRA_SLOTS - 1; i >= 0; i--)
                     {
                         parent.Remove(slotPanels[i].RootElement);
                         parent.Insert(newIdx, slotPanels[i].RootElement);
                     }
                     parent.Remove(portsPanel.RootElement);
-                    parent.Insert(newIdx + 3, portsPanel.RootElement);
+                    parent.Insert(newIdx + EXTRA_SLOTS, portsPanel.RootElement);
                 }
             }
             catch (Exception)
@@ -1928,8 +1924,7 @@ namespace GameplayPP
                                 || state.LastTU[i] != buf.TransportUntilStep;
                             if (changed)
                             {
-                                bool en = true;
-                                tfS.Enabled = tuS.Enabled = imS.Enabled = exS.Enabled = en;
+                                tfS.Enabled = tuS.Enabled = imS.Enabled = exS.Enabled = true;
                                 BufferWithSlider.UpdateImportExportSlidersHelper(
                                     imS, exS,
                                     Option.Some(tfS), Option.Some(tuS),
@@ -1952,8 +1947,7 @@ namespace GameplayPP
                             state.BufferBars[i].Values(Quantity.Zero, st.Prototype.Capacity);
                             if (state.LastProduct[i] != null)
                             {
-                                bool en = false;
-                                tfS.Enabled = tuS.Enabled = imS.Enabled = exS.Enabled = en;
+                                tfS.Enabled = tuS.Enabled = imS.Enabled = exS.Enabled = false;
                                 BufferWithSlider.UpdateImportExportSlidersHelper(
                                     imS, exS,
                                     Option.Some(tfS), Option.Some(tuS),

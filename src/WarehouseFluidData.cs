@@ -34,7 +34,7 @@ public class WarehouseFluidData : IModData
 
             // The port char comes from the registered pipe shape rather than a literal, so the
             // layout ports below use the char the game expects.
-            char pipeId = db.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.Pipe).LayoutChar;
+            char pipeChar = db.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.Pipe).LayoutChar;
 
             // Costs nest inside out: CP 100, CP2 100, CP3 100, Electronics 150, Electronics2 150,
             // then priority 4. Ports A, C, E, G sit on the left edge and B, D, F, H on the right.
@@ -57,14 +57,14 @@ public class WarehouseFluidData : IModData
                     .SetPowerConsumedForProductsExchange(ElectricityExtensions.Kw(360))
                     .SetLayout(
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"A{pipeId}>[8][8][8][8][8][8][8][8][8][8]>{pipeId}B",
+                        $"A{pipeChar}>[8][8][8][8][8][8][8][8][8][8]>{pipeChar}B",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"C{pipeId}>[8][8][8][8][8][8][8][8][8][8]>{pipeId}D",
+                        $"C{pipeChar}>[8][8][8][8][8][8][8][8][8][8]>{pipeChar}D",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"E{pipeId}>[8][8][8][8][8][8][8][8][8][8]>{pipeId}F",
+                        $"E{pipeChar}>[8][8][8][8][8][8][8][8][8][8]>{pipeChar}F",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"G{pipeId}>[8][8][8][8][8][8][8][8][8][8]>{pipeId}H",
+                        $"G{pipeChar}>[8][8][8][8][8][8][8][8][8][8]>{pipeChar}H",
                         "   [8][8][8][8][8][8][8][8][8][8]   ")
                     .SetPrefabPath("Assets/Base/Buildings/Storages/UnitT4.prefab")
                     .SetFluidIndicatorGfxParams("lvl3_8ppm_LOD0/icon_8ppm_LOD0", "lvl3_8ppm_LOD0/liquid_8ppm_LOD0", new FluidIndicatorGfxParams(1.0f, 2.6f, 2.0f))

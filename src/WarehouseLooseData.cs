@@ -34,7 +34,7 @@ public class WarehouseLooseData : IModData
 
             // The loose conveyor port char is looked up rather than hardcoded, so the ports in the
             // layout match the game's shape.
-            char looseId = db.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.LooseMaterialConveyor).LayoutChar;
+            char looseChar = db.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.LooseMaterialConveyor).LayoutChar;
 
             // Costs nest inside out: CP 100, CP2 100, CP3 100, Electronics 150, Electronics2 150,
             // then priority 4. Only storable products with zero radioactivity are accepted. The
@@ -57,14 +57,14 @@ public class WarehouseLooseData : IModData
                     .SetPowerConsumedForProductsExchange(ElectricityExtensions.Kw(360))
                     .SetLayout(
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"A{looseId}>[8][8][8][8][8][8][8][8][8][8]>{looseId}B",
+                        $"A{looseChar}>[8][8][8][8][8][8][8][8][8][8]>{looseChar}B",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"C{looseId}>[8][8][8][8][8][8][8][8][8][8]>{looseId}D",
+                        $"C{looseChar}>[8][8][8][8][8][8][8][8][8][8]>{looseChar}D",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"E{looseId}>[8][8][8][8][8][8][8][8][8][8]>{looseId}F",
+                        $"E{looseChar}>[8][8][8][8][8][8][8][8][8][8]>{looseChar}F",
                         "   [8][8][8][8][8][8][8][8][8][8]   ",
-                        $"G{looseId}>[8][8][8][8][8][8][8][8][8][8]>{looseId}H",
+                        $"G{looseChar}>[8][8][8][8][8][8][8][8][8][8]>{looseChar}H",
                         "   [8][8][8][8][8][8][8][8][8][8]   ")
                     .SetPrefabPath("Assets/Base/Buildings/Storages/UnitT4.prefab")
                     .SetPileGfxParams("EMPTY", "EMPTY", default(LoosePileTextureParams))
