@@ -53,10 +53,10 @@ namespace GameplayPP
             if (__0 == null || __result == null) return;
             try
             {
-                var entityPrototype = __0 as Mafi.Core.Entities.Static.IStaticEntity;
+                var entity = __0 as Mafi.Core.Entities.Static.IStaticEntity;
                 // Only the Warehouse prototype gets a tinter. Every other storage keeps its normal
                 // look.
-                if (entityPrototype == null || entityPrototype.Prototype.Id != WarehouseData.WarehouseId) return;
+                if (entity == null || entity.Prototype.Id != WarehouseData.WarehouseId) return;
                 var go = __result.gameObject;
                 if (go == null) return;
                 // One tinter per GameObject, even if the postfix runs again for the same object.
@@ -94,11 +94,11 @@ namespace GameplayPP
                 {
                     var storageProto = s_protosDb.GetOrThrow<LayoutEntityProto>(
                         Mafi.Base.Ids.Buildings.StorageUnit);
-                    var graphicsProp = typeof(LayoutEntityProto)
+                    var graphicsField = typeof(LayoutEntityProto)
                         .GetField("Graphics", BindingFlags.Public | BindingFlags.Instance);
-                    if (graphicsProp != null)
+                    if (graphicsField != null)
                     {
-                        var g = graphicsProp.GetValue(storageProto);
+                        var g = graphicsField.GetValue(storageProto);
                         if (g != null)
                         {
                             var pathProp = g.GetType().GetProperty("IconPath",
