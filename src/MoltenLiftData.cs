@@ -34,7 +34,7 @@ public class MoltenLiftData : IModData
 
         // Derive max throughput from the game's transports.
         var transportProtos = protosDb.Filter<TransportProto>(
-            tp => tp.PortsShape == (Proto) portShape).ToList();
+            tp => tp.PortsShape == portShape).ToList();
         // Only products whose type matches the port shape's allowed type count toward the
         // throughput scan below.
         var productProtos = protosDb.Filter<ProductProto>(
@@ -129,7 +129,6 @@ public class MoltenLiftData : IModData
                 costs.Workers,
                 costs.Maintenance);
 
-            var lt = portShape.LayoutChar;
             // Downward lifts and height zero use '<' ports, upward lifts use '>'. For i = 3 the
             // pattern is "A?>|5||5|>?X".
             var fPattern = i <= 0
@@ -137,7 +136,7 @@ public class MoltenLiftData : IModData
                 : $"A?>|{abs + 2}||{abs + 2}|>?X";
 
             // Swaps the '?' placeholder for the molten port's layout character.
-            var layoutStr = SetPortChar(lt, new[] { fPattern });
+            var layoutStr = SetPortChar(portShape.LayoutChar, new[] { fPattern });
 
             var charHeights = new Lyst<KeyValuePair<char, int>>();
             // Port X sits one tile above the lift's height. A height-4 lift puts X at 5.

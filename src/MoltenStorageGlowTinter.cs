@@ -188,7 +188,7 @@ public class MoltenStorageGlowTinter : MonoBehaviour
             Transform parentXfm = this.m_glassRenderer != null ? this.m_glassRenderer.transform : this.transform;
 
             // Fallback ring radius 1.5 and height 0.3, used when the gauge mesh is unavailable.
-            float   cyclR = FADE_DURATION;
+            float   cyclR = 1.5f;
             float   cyclY = 0.3f;
 
             MeshFilter hullMf = this.m_glassRenderer != null ? this.m_glassRenderer.GetComponent<MeshFilter>() : null;

@@ -54,8 +54,8 @@ public static class MoltenStorageVisualPatch
         if (__0 == null || __result == null) { return; }
         try
         {
-            var proto = __0 as IStaticEntity;
-            if (proto == null || proto.Prototype.Id != MoltenStorageT2Data.MoltenStorageT2Id)
+            var entity = __0 as IStaticEntity;
+            if (entity == null || entity.Prototype.Id != MoltenStorageT2Data.MoltenStorageT2Id)
             {
                 return;
             }
