@@ -194,20 +194,20 @@ namespace GameplayPP
                     ProductProto proto = slim.ResolveOrPhantom(item.SlimId);
                     if (proto.IsPhantom) { i++; continue; }
 
-                    // SendAsMuchAs returns what the port did not take, so "accepted" is the part that
-                    // stays in the pipe and "remaining" the part that was sent.
-                    Quantity accepted = outPort.SendAsMuchAs(proto.WithQuantity(item.Quantity));
-                    int remaining = item.Quantity.Value - accepted.Value;
+                    // SendAsMuchAs returns what the port did not take, so "unsent" is the part that
+                    // stays in the pipe and "sent" the part that was sent.
+                    Quantity unsent = outPort.SendAsMuchAs(proto.WithQuantity(item.Quantity));
+                    int sent = item.Quantity.Value - unsent.Value;
                     forfeited.Add(item.SlimId.Value);
-                    if (remaining <= 0) { i++; continue; }
-                    if (accepted.Value == 0)
+                    if (sent <= 0) { i++; continue; }
+                    if (unsent.Value == 0)
                     {
                         SpliceOut(products, i);
                         // i stays put because the next item has shifted into slot i.
                         continue;
                     }
                     TransportedProductMutable updated = item;
-                    updated.Quantity = accepted;
+                    updated.Quantity = unsent;
                     products[i] = updated;
                     i++;
                 }
@@ -329,8 +329,8 @@ namespace GameplayPP
                 // Shifts later items left over the removed slot. The last slot keeps a stale copy,
                 // which is hidden once the count and tail move back.
                 for (int i = index; i < count - 1; i++) queue[i] = queue[i + 1];
-                int newCount = (int)s_queueCountField.GetValue(queue);
-                s_queueCountField.SetValue(queue, newCount - 1);
+                int storedCount = (int)s_queueCountField.GetValue(queue);
+                s_queueCountField.SetValue(queue, storedCount - 1);
                 int tail = (int)s_queueTailField.GetValue(queue);
                 Array arr = (Array)s_queueArrayField.GetValue(queue);
                 // Adding the array length keeps the value non-negative before %, because C# %
