@@ -123,9 +123,9 @@ namespace GameplayPP
                 Vector3 ringCenter = Vector3.zero;
                 for (int i = 0; i < portCount; i++)
                 {
-                    ringCenter += (Vector3)Mafi.Unity.UnityExtensions.ToCenterVector3(ports[i].ExpectedConnectedPortCoord);
+                    ringCenter += Mafi.Unity.UnityExtensions.ToCenterVector3(ports[i].ExpectedConnectedPortCoord);
                 }
-                ringCenter /= (float)portCount;
+                ringCenter /= portCount;
                 // The camera backs off CameraDistance along its own forward axis, so its current
                 // rotation is kept and the ring centre stays on the view axis.
                 cam.transform.localPosition = ringCenter - cam.transform.forward * CameraDistance;
@@ -136,7 +136,7 @@ namespace GameplayPP
                 // the camera's current local space.
                 for (int i = 0; i < portCount; i++)
                 {
-                    Vector3 pw = (Vector3)Mafi.Unity.UnityExtensions.ToCenterVector3(ports[i].ExpectedConnectedPortCoord);
+                    Vector3 pw = Mafi.Unity.UnityExtensions.ToCenterVector3(ports[i].ExpectedConnectedPortCoord);
                     Accumulate(cam, pw, ref maxHalfAngle);
                 }
 
@@ -165,10 +165,10 @@ namespace GameplayPP
                     }
                 }
 
-                // Angles are in radians; 57.29578 converts to degrees, and doubling turns the
+                // Angles are in radians; Rad2Deg (57.29578) converts to degrees, and doubling turns the
                 // half-angle into a full FOV. For example, a half-angle of 0.2 rad gives 2 × 0.2 ×
                 // 57.29578 × 1.08 ≈ 24.75°, which is then clamped to 10–45.
-                float fov = 2f * maxHalfAngle * 57.29578f * FitMargin;
+                float fov = 2f * maxHalfAngle * Mathf.Rad2Deg * FitMargin;
                 if (fov < BaseFov) fov = BaseFov;
                 if (fov > MaxFov) fov = MaxFov;
                 cam.fieldOfView = fov;
@@ -225,15 +225,15 @@ namespace GameplayPP
         private static bool TryGetWorldBounds(GameObject go, out Bounds bounds)
         {
             bounds = default;
-            bool first = false;
+            bool found = false;
             // Renderers on inactive children are included too.
             foreach (var mr in go.GetComponentsInChildren<MeshRenderer>(true))
             {
                 if (mr == null) continue;
-                if (!first)
+                if (!found)
                 {
                     bounds = mr.bounds;
-                    first = true;
+                    found = true;
                 }
                 else
                 {
@@ -242,7 +242,7 @@ namespace GameplayPP
             }
             // This returns false when there are no MeshRenderers, and the default bounds are then
             // not used.
-            return first;
+            return found;
         }
     }
 }
