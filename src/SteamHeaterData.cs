@@ -70,7 +70,7 @@ namespace GameplayPP {
             // 6. The layout port letters W, E, C and S are the port names used by the recipes
             // below, so renaming one means renaming it in all three recipes. All three fuels share
             // the single C port.
-            MachineProto protoRes = registrator.MachineProtoBuilder
+            MachineProto heater = registrator.MachineProtoBuilder
                 .Start(ModTranslation.Get("Steam Heater"), SteamHeaterId, "name of a machine")
                 .Description(description, "short description of a machine")
                 .SetCost(
@@ -103,13 +103,13 @@ namespace GameplayPP {
             // emit only 10 exhaust.
             RecipeProtoBuilder.State boilRecipe =
                 RecipeCompat.Start(registrator, SteamHeaterRecipeId,
-                    ModTranslation.Get("Coal-fired steam"), protoRes);
+                    ModTranslation.Get("Coal-fired steam"), heater);
             RecipeCompat.Finish(boilRecipe
                 .AddInput(40, Ids.Products.Water, "W")
                 .AddInput(10, Ids.Products.Coal, "C")
                 .AddOutput(40, Ids.Products.SteamDepleted, "S")
                 .AddOutput(35, Ids.Products.Exhaust, "E"),
-                protoRes, 60.Seconds());
+                heater, 60.Seconds());
 
             // Woodchip-boil variant: 30 Woodchips produces 40 Steam depleted.
             RecipeCompat.Finish(
@@ -118,12 +118,12 @@ namespace GameplayPP {
                     RecipeProtoBuilderExtensions.AddInput(
                         RecipeProtoBuilderExtensions.AddInput(
                             RecipeCompat.Start(registrator, SteamHeaterWoodRecipeId,
-                                ModTranslation.Get("Woodchip-fired steam"), protoRes),
+                                ModTranslation.Get("Woodchip-fired steam"), heater),
                         40, Ids.Products.Water, "W"),
                     30, Ids.Products.Woodchips, "C"),
                 40, Ids.Products.SteamDepleted, "S"),
                 10, Ids.Products.Exhaust, "E"),
-                protoRes, 60.Seconds());
+                heater, 60.Seconds());
 
             // Slow biomass boil variant: 20 Biomass produces 40 Steam depleted.
             RecipeCompat.Finish(
@@ -132,12 +132,12 @@ namespace GameplayPP {
                     RecipeProtoBuilderExtensions.AddInput(
                         RecipeProtoBuilderExtensions.AddInput(
                             RecipeCompat.Start(registrator, SteamHeaterBiomassRecipeId,
-                                ModTranslation.Get("Biomass-fired steam"), protoRes),
+                                ModTranslation.Get("Biomass-fired steam"), heater),
                         40, Ids.Products.Water, "W"),
                     20, Ids.Products.Biomass, "C"),
                 40, Ids.Products.SteamDepleted, "S"),
                 10, Ids.Products.Exhaust, "E"),
-                protoRes, 60.Seconds());
+                heater, 60.Seconds());
 
             // The District Heating node must already be registered when this runs, or GetOrThrow
             // aborts registration. The heater node hangs under it as a child.
