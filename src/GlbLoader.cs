@@ -109,7 +109,6 @@ namespace GameplayPP
                         // An absent factor takes the glTF default of 1.
                         var met = pbr.GetFloat("metallicFactor", 1f);
                         var rough = pbr.GetFloat("roughnessFactor", 1f);
-                        var bct = pbr.GetObject("baseColorTexture");
                         // Factors are linear, but Material.color is set here in gamma space, so
                         // each RGB channel is raised to 1/2.2. For example, 0.5 becomes about
                         // 0.73. Alpha is kept linear.
