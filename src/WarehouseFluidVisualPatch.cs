@@ -150,11 +150,11 @@ public static class WarehouseFluidVisualPatch
             {
                 // The source image is the vanilla storage unit's icon, read by reflection. A
                 // missing field or property leaves the path empty.
-                LayoutEntityProto builtProto = s_protosDb.GetOrThrow<LayoutEntityProto>(Ids.Buildings.StorageUnit);
+                LayoutEntityProto storageProto = s_protosDb.GetOrThrow<LayoutEntityProto>(Ids.Buildings.StorageUnit);
                 FieldInfo? gfxField = typeof(LayoutEntityProto).GetField("Graphics", BindingFlags.Public | BindingFlags.Instance);
                 if (gfxField != null)
                 {
-                    object? gfx = gfxField.GetValue(builtProto);
+                    object? gfx = gfxField.GetValue(storageProto);
                     if (gfx != null)
                     {
                         PropertyInfo? iconProp = gfx.GetType().GetProperty("IconPath", BindingFlags.Public | BindingFlags.Instance);

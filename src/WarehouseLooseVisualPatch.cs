@@ -134,11 +134,11 @@ public static class WarehouseLooseVisualPatch
             string iconPath = null!;
             if (s_protosDb != null)
             {
-                LayoutEntityProto builtProto = s_protosDb.GetOrThrow<LayoutEntityProto>(Ids.Buildings.StorageUnit);
+                LayoutEntityProto storageProto = s_protosDb.GetOrThrow<LayoutEntityProto>(Ids.Buildings.StorageUnit);
                 FieldInfo? gfxField = typeof(LayoutEntityProto).GetField("Graphics", BindingFlags.Public | BindingFlags.Instance);
                 if (gfxField != null)
                 {
-                    object? gfx = gfxField.GetValue(builtProto);
+                    object? gfx = gfxField.GetValue(storageProto);
                     if (gfx != null)
                     {
                         PropertyInfo? iconProp = gfx.GetType().GetProperty("IconPath", BindingFlags.Public | BindingFlags.Instance);
