@@ -123,60 +123,60 @@ namespace GameplayPP
                 // or the patches are not removed.
                 m_harmony = new Harmony("com.gameplay-plus-plus.mod");
 
-                // 1. Must run FIRST.
+                // Must run FIRST.
                 VehiclesConnectivityCompatPatch.Apply(m_harmony);
 
-                // 2. Custom entity icons.
+                // Custom entity icons.
                 BuildingIconPatch.SetModPath(Manifest.RootDirectoryPath);
                 // SetModPath must come before Apply because the patch reads the path.
                 BuildingIconPatch.Apply(m_harmony);
 
-                // 3. Heavy Hauler 3D model override.
+                // Heavy Hauler 3D model override.
                 HeavyHaulerVisualPatch.SetModPath(Manifest.RootDirectoryPath);
                 HeavyHaulerVisualPatch.Apply(m_harmony);
 
-                // 4. Huge Excavator 3D model override.
+                // Huge Excavator 3D model override.
                 HugeExcavatorVisualPatch.Apply(m_harmony);
 
-                // 4c. Terex transport truck 3D model override.
+                // Terex transport truck 3D model override.
                 TerexTruckVisualPatch.Apply(m_harmony);
-                // 4d. Heavy Tanker 3D model override.
+                // Heavy Tanker 3D model override.
                 HeavyTankerVisualPatch.Apply(m_harmony);
 
-                // 5. Bridge-belt access + flip support.
+                // Bridge-belt access + flip support.
                 BridgeAccessPatch.Apply(m_harmony);
 
-                // 5a. Steam Heater.
+                // Steam Heater.
                 SteamHeaterData.ApplyPatches(m_harmony);
-                // 5b. Warehouse — storage for mining trucks with a programmable dump filter.
+                // Warehouse — storage for mining trucks with a programmable dump filter.
                 WarehouseVisualPatch.Apply(m_harmony);
                 WarehouseFluidVisualPatch.Apply(m_harmony);
                 WarehouseLooseVisualPatch.Apply(m_harmony);
                 WarehouseData.ApplyPatches(m_harmony);
 
-                // 5c. Pipe Sorter / Fluid Routing — smart pipe-based product routing.
+                // Pipe Sorter / Fluid Routing — smart pipe-based product routing.
                 PipeSorterData.ApplyPatches(m_harmony);
 
-                // 5c-2. Pipe Balancer — dispatches fluids per a configurable ratio (e.g. 3:1).
+                // Pipe Balancer — dispatches fluids per a configurable ratio (e.g. 3:1).
                 PipeBalancerData.ApplyPatches(m_harmony);
                 PipeBalancerInspectorPatch.ApplyPatches(m_harmony);
  
-                // 5c-3. Gas/Liquid Sorter.
+                // Gas/Liquid Sorter.
                 GasLiquidSorterData.ApplyPatches(m_harmony);
  
-                // 5d. Mixed Fluid Pipe — carries two fluid types through one pipe.
+                // Mixed Fluid Pipe — carries two fluid types through one pipe.
                 MixedFluidPipeBlueprintPatch.Apply(m_harmony);
                 MixedPipePushPatch.Apply(m_harmony);
 
-                // 5e. Molten Storage T2.
+                // Molten Storage T2.
                 MoltenStorageT2Data.Apply(m_harmony);
                 MoltenStorageVisualPatch.Apply(m_harmony);
 
-                // 6a. Serviced Garage — electric maintenance reduction slider for trucks AND heavy excavators.
+                // Serviced Garage — electric maintenance reduction slider for trucks AND heavy excavators.
                 ServiceGaragePatch.SetMaxPct(m_serviceMaxPct);
                 ServiceGaragePatch.Apply(m_harmony);
 
-                // 6b. Truck HQ — heavy hauler parking garage (entity + toggle patch).
+                // Truck HQ — heavy hauler parking garage (entity + toggle patch).
                 ParkingHQEntityPatch.SetModPath(Manifest.RootDirectoryPath);
                 ParkingHQEntityPatch.Apply(m_harmony);
                 ParkingHQFreezePatch.Apply(m_harmony);
@@ -184,29 +184,29 @@ namespace GameplayPP
                 ParkingInspectorRedirect.Apply(m_harmony);
                 ExcavatorParkingEntityPatch.Apply(m_harmony);
 
-                // 6c. Bridge Inspector — shows belt direction and lets player reverse it.
+                // Bridge Inspector — shows belt direction and lets player reverse it.
                 BridgeInspectorPatch.Apply(m_harmony);
 
-                // 6c-2. Mine Tower speed panel — collapsed by default for all towers/drills.
+                // Mine Tower speed panel — collapsed by default for all towers/drills.
                 MineTowerPanelCollapsePatch.Apply(m_harmony);
 
-                // 6d. Bridge Port Hosting — listed hosts can carry a second bridge port.
+                // Bridge Port Hosting — listed hosts can carry a second bridge port.
                 BridgePortHostData.ApplyPatches(m_harmony);
                 BridgePortHostVisualPatch.SetModPath(Manifest.RootDirectoryPath);
                 BridgePortHostVisualPatch.Apply(m_harmony);
                 BridgeHubHighlighter.ApplyPatches(m_harmony);
                 BridgeHubVehicleAccess.ApplyPatches(m_harmony);
 
-                // 6e. Heliport HQ — drone depot (entity + toggle-modifier).
+                // Heliport HQ — drone depot (entity + toggle-modifier).
                 HeliportHQPatches.Apply(m_harmony);
 
-                // 7. Config persistence.
+                // Config persistence.
                 ModJsonConfigSavePatch.Apply(m_harmony);
 
-                // 8. Block mod internal proto IDs from orders UI.
+                // Block mod internal proto IDs from orders UI.
                 SupportedTrucksWrapPatch.Apply();
 
-                // 9. Buffer storage slider compat (for Improvedbufferstoragewithslider mod).
+                // Buffer storage slider compat (for Improvedbufferstoragewithslider mod).
                 BufferSliderCompatPatch.Apply(m_harmony);
             }
 
