@@ -396,11 +396,11 @@ namespace GameplayPP
                 smgr.OnSaveStart += ParkingHQManager.UnregisterAllFromVehicleRegistry;
                 smgr.OnSaveStart += ExcavatorParkingManager.UnregisterAllFromVehicleRegistry;
                 smgr.OnSaveStart += HeliportHQManager.UnregisterAllFromVehicleRegistry;
-                if (smgr is SaveManager sm2)
+                if (smgr is SaveManager saveManager)
                 {
-                    sm2.OnSaveDone += _ => ParkingHQManager.ReregisterAllWithVehicleRegistry();
-                    sm2.OnSaveDone += _ => ExcavatorParkingManager.ReregisterAllWithVehicleRegistry();
-                    sm2.OnSaveDone += _ => HeliportHQManager.ReregisterAllWithVehicleRegistry();
+                    saveManager.OnSaveDone += _ => ParkingHQManager.ReregisterAllWithVehicleRegistry();
+                    saveManager.OnSaveDone += _ => ExcavatorParkingManager.ReregisterAllWithVehicleRegistry();
+                    saveManager.OnSaveDone += _ => HeliportHQManager.ReregisterAllWithVehicleRegistry();
                 }
             }
             catch { }
@@ -558,9 +558,9 @@ namespace GameplayPP
                 btm.InitRateLimits(resolver.Resolve<ProtosDb>());
 
                 // Wire save name + auto-save on save.
-                ISaveManager smgr2 = resolver.Resolve<ISaveManager>();
-                btm.SetSaveName(smgr2.GameName, resolver.Resolve<ProtosDb>());
-                smgr2.OnSaveStart += btm.SaveNow;
+                ISaveManager smgr = resolver.Resolve<ISaveManager>();
+                btm.SetSaveName(smgr.GameName, resolver.Resolve<ProtosDb>());
+                smgr.OnSaveStart += btm.SaveNow;
                 btm.StartEntityTracking();
                 GameObject btmOld;
                 // Also DestroyImmediate, for the same reason as the parking guard: a deferred
