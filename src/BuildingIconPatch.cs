@@ -4,7 +4,6 @@ using System.Reflection;
 using HarmonyLib;
 using Mafi.Unity;
 using UnityEngine;
-using HarmonyX = HarmonyLib.Harmony;
 
 namespace GameplayPP
 {
@@ -50,7 +49,7 @@ namespace GameplayPP
 
     public static void SetModPath(string rootPath) => s_modRootPath = rootPath;
 
-    public static void Apply(HarmonyX harmony)
+    public static void Apply(Harmony harmony)
     {
       var getSharedMethod = typeof(AssetsDb).GetMethod(
         nameof(AssetsDb.GetSharedSprite),
