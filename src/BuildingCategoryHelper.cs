@@ -48,24 +48,24 @@ namespace GameplayPP
 
             // This variable only fills the out parameter. An existing subcategory is never read or
             // changed.
-            ToolbarCategoryProto parentProto;
-            if (!db.TryGetProto<ToolbarCategoryProto>(PowerSubId, out parentProto))
+            ToolbarCategoryProto existingSubProto;
+            if (!db.TryGetProto<ToolbarCategoryProto>(PowerSubId, out existingSubProto))
             {
                 db.Add<ToolbarCategoryProto>(new ToolbarCategoryProto(PowerSubId, Proto.CreateStr(PowerSubId, ModTranslation.Get("Power"), null, ""), 0f, iconPath, false, "", null, null, categoryProto), false);
             }
-            if (!db.TryGetProto<ToolbarCategoryProto>(StorageSubId, out parentProto))
+            if (!db.TryGetProto<ToolbarCategoryProto>(StorageSubId, out existingSubProto))
             {
                 db.Add<ToolbarCategoryProto>(new ToolbarCategoryProto(StorageSubId, Proto.CreateStr(StorageSubId, ModTranslation.Get("Storage"), null, ""), 1f, iconPath, false, "", null, null, categoryProto), false);
             }
-            if (!db.TryGetProto<ToolbarCategoryProto>(MachinesSubId, out parentProto))
+            if (!db.TryGetProto<ToolbarCategoryProto>(MachinesSubId, out existingSubProto))
             {
                 db.Add<ToolbarCategoryProto>(new ToolbarCategoryProto(MachinesSubId, Proto.CreateStr(MachinesSubId, ModTranslation.Get("Machines"), null, ""), 2f, iconPath, false, "", null, null, categoryProto), false);
             }
-            if (!db.TryGetProto<ToolbarCategoryProto>(TransportSubId, out parentProto))
+            if (!db.TryGetProto<ToolbarCategoryProto>(TransportSubId, out existingSubProto))
             {
                 db.Add<ToolbarCategoryProto>(new ToolbarCategoryProto(TransportSubId, Proto.CreateStr(TransportSubId, ModTranslation.Get("Transport"), null, ""), 3f, iconPath, false, "", null, null, categoryProto), false);
             }
-            if (!db.TryGetProto<ToolbarCategoryProto>(OtherSubId, out parentProto))
+            if (!db.TryGetProto<ToolbarCategoryProto>(OtherSubId, out existingSubProto))
             {
                 db.Add<ToolbarCategoryProto>(new ToolbarCategoryProto(OtherSubId, Proto.CreateStr(OtherSubId, ModTranslation.Get("Other"), null, ""), 4f, iconPath, false, "", null, null, categoryProto), false);
             }
