@@ -50,7 +50,7 @@ namespace GameplayPP
                     // blocked when it sits outside any such floater.
                     if (!fc.IsOpen || !fc.BlocksNewFloatersShownOnHover) continue;
                     if (!__instance.TryGetClosestParent(
-                        (UiComponent cc) => cc == (UiComponent)fc,
+                        (UiComponent cc) => cc == fc,
                         out UiComponent _))
                     {
                         return false; // outside → block
