@@ -189,9 +189,9 @@ namespace GameplayPP
         {
             if (string.IsNullOrWhiteSpace(combo) || combo.Trim() == "None")
                 return false;
-            // (KeyCode)0 is KeyCode.None. If only modifiers or unparseable names appear, main
-            // stays 0 and nothing fires. When several non-modifiers are listed, the last one wins.
-            KeyCode main = (KeyCode)0;
+            // If only modifiers or unparseable names appear, main stays None and nothing fires.
+            // When several non-modifiers are listed, the last one wins.
+            KeyCode main = KeyCode.None;
             List<KeyCode> mods = new List<KeyCode>();
             foreach (var raw in combo.Split('+'))
             {
@@ -208,7 +208,7 @@ namespace GameplayPP
                 else
                     main = k;
             }
-            if (main == (KeyCode)0)
+            if (main == KeyCode.None)
                 return false;
             if (!ModifiersExact(mods))
                 return false;
