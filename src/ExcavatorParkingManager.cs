@@ -33,9 +33,8 @@ namespace GameplayPP
     {
         private static FieldInfo s_storageQueueField;
         /// <summary>
-        /// This value also sets the slot count of HQSlotData, the upper clamp for overall and
-        /// per-type caps, and the default per-type cap (30). In PumpQueue it is the longest wait,
-        /// in ticks, behind a released vehicle that has not parked yet.
+        /// In PumpQueue, the longest wait, in ticks, behind a released vehicle that has not parked
+        /// yet.
         /// </summary>
         private const int QUEUE_RELEASE_DEADLOCK_TICKS = 30;
         /// <summary>
@@ -87,7 +86,7 @@ namespace GameplayPP
             new Mafi.Core.Vehicles.StaticPriorityProvider(
                 new Mafi.Core.Vehicles.BufferStrategy(
                     8,
-                    new Mafi.Quantity?(new Mafi.Quantity(FUEL_CAPACITY / 2))));
+                    new Mafi.Quantity(FUEL_CAPACITY / 2)));
 
         /// <summary>
         /// Maps each registered fuel buffer to its HQ entity id, so the priority callback can find
@@ -839,7 +838,7 @@ namespace GameplayPP
             if (s_hqs.TryGetValue(hqEntityId, out data)) return data.MaxAllowed;
             int saved;
             if (s_savedMaxAllowed.TryGetValue(hqEntityId, out saved)) return saved;
-            return 30;
+            return ExcavatorParkingData.MAX_CAPACITY;
         }
 
         /// <summary>
@@ -867,7 +866,7 @@ namespace GameplayPP
         public static void SetMaxAllowed(int hqEntityId, int value)
         {
             // Clamped to [0, 30], the slot count.
-            int clamped = Mathf.Clamp(value, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+            int clamped = Mathf.Clamp(value, 0, ExcavatorParkingData.MAX_CAPACITY);
             // The value is recorded even for an HQ that is not registered yet, so RegisterHQ can
             // apply it later.
             s_savedMaxAllowed[hqEntityId] = clamped;
@@ -1056,7 +1055,7 @@ namespace GameplayPP
             int v;
             if (s_perTypeMax.TryGetValue(hqId, out m) && m.TryGetValue(groupKey, out v)) return v;
             // With no explicit cap, a group may fill all 30 slots.
-            return QUEUE_RELEASE_DEADLOCK_TICKS;
+            return ExcavatorParkingData.MAX_CAPACITY;
         }
 
         public static int GetTypePriority(int hqId, string groupKey)
@@ -1071,7 +1070,7 @@ namespace GameplayPP
         {
             // Clamped to [0, 30]. Lowering the cap evicts at once; raising it only allows more
             // pulls.
-            int clamped = Mathf.Clamp(value, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+            int clamped = Mathf.Clamp(value, 0, ExcavatorParkingData.MAX_CAPACITY);
             Dictionary<string, int> m;
             if (!s_perTypeMax.TryGetValue(hqId, out m)) { m = new Dictionary<string, int>(); s_perTypeMax[hqId] = m; }
             m[groupKey] = clamped;
@@ -1645,7 +1644,7 @@ namespace GameplayPP
                         // Saved caps are clamped to [0, 30] again, so an edited file cannot exceed
                         // the slot count.
                         if (parts.Length == 2 && int.TryParse(parts[0], out hqId) && int.TryParse(parts[1], out max))
-                            s_savedMaxAllowed[hqId] = Mathf.Clamp(max, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+                            s_savedMaxAllowed[hqId] = Mathf.Clamp(max, 0, ExcavatorParkingData.MAX_CAPACITY);
                     }
                 }
 
@@ -1732,7 +1731,7 @@ namespace GameplayPP
                                 {
                                     Dictionary<string, int> m;
                                     if (!s_perTypeMax.TryGetValue(hq, out m)) { m = new Dictionary<string, int>(); s_perTypeMax[hq] = m; }
-                                    m[key] = Mathf.Clamp(val, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+                                    m[key] = Mathf.Clamp(val, 0, ExcavatorParkingData.MAX_CAPACITY);
                                 }
                                 else if (p[0] == "P")
                                 {
@@ -1762,7 +1761,7 @@ namespace GameplayPP
                 int savedMax;
                 // Without a saved value the HQ keeps its default MaxAllowed of 30.
                 if (s_savedMaxAllowed.TryGetValue(entityId, out savedMax))
-                    data.MaxAllowed = Mathf.Clamp(savedMax, 0, QUEUE_RELEASE_DEADLOCK_TICKS);
+                    data.MaxAllowed = Mathf.Clamp(savedMax, 0, ExcavatorParkingData.MAX_CAPACITY);
 
                 // The storage's own vehicle queue, reached by reflection. It is null when the
                 // entity is not a StorageBase or the field is missing.
@@ -2278,9 +2277,9 @@ namespace GameplayPP
             public Tile2i EvictDriveTile;
             public UnityEngine.GameObject GameObject;
             // Exactly 30 slots, initialized to 0 (empty)
-            public int[] Slots = new int[QUEUE_RELEASE_DEADLOCK_TICKS];
+            public int[] Slots = new int[ExcavatorParkingData.MAX_CAPACITY];
             // Default MaxAllowed = 30
-            public int MaxAllowed = 30;
+            public int MaxAllowed = ExcavatorParkingData.MAX_CAPACITY;
             /// <summary>
             /// Inbound and queued vehicles holding a slot. Every decrement is floored at 0.
             /// </summary>
@@ -2474,18 +2473,18 @@ namespace GameplayPP
                         // example, a buffer holding 3 transfers 3.
                         Quantity transfer = new Quantity(FUEL_REFUEL_RATE_PER_TICK).Min(buf.Quantity);
                         if (transfer.Value <= 0) continue;
-                        Quantity added = ex.AddFuelAsMuchAs(buf.Product.WithQuantity(transfer));
-                        Quantity excess = transfer - added;
+                        Quantity notAdded = ex.AddFuelAsMuchAs(buf.Product.WithQuantity(transfer));
+                        Quantity added = transfer - notAdded;
                         // The buffer is reduced by the transfer minus the quantity the fuel call
                         // returned.
-                        if (excess.IsPositive) buf.RemoveExactly(excess);
+                        if (added.IsPositive) buf.RemoveExactly(added);
 
-                        if (isBattery && excess.IsPositive && state.Empties != null)
+                        if (isBattery && added.IsPositive && state.Empties != null)
                         {
                             // That same difference is credited as empties at 0.7 each. For
                             // example, 5 gives 3.5, so 3 empties are stored and 0.5 carries over
                             // in EmptyAccum.
-                            state.EmptyAccum += excess.Value * EMPTY_RETURN_RATE;
+                            state.EmptyAccum += added.Value * EMPTY_RETURN_RATE;
                             int emptyAmt = (int)state.EmptyAccum;
                             if (emptyAmt > 0)
                             {
@@ -2604,10 +2603,10 @@ namespace GameplayPP
                         float prevDist;
                         // The first sample, and any change above the epsilon, count as movement
                         // and refresh LastTransitTick. A stalled vehicle lets the door close.
-                        bool staticParkInFrame = !s_exitLastDistSq.TryGetValue(vid, out prevDist)
+                        bool moved = !s_exitLastDistSq.TryGetValue(vid, out prevDist)
                             || Mathf.Abs(distSq - prevDist) > SETTLE_MOVE_EPSILON_SQ;
                         s_exitLastDistSq[vid] = distSq;
-                        if (staticParkInFrame)
+                        if (moved)
                             data.LastTransitTick = s_tickCount;
                         HoldDoorOpen(data);
                     }
@@ -2642,9 +2641,9 @@ namespace GameplayPP
                     float dx = pos.X.ToFloat() - data.DriveTile.X;
                     float dy = pos.Y.ToFloat() - data.DriveTile.Y;
                     float distSq = dx * dx + dy * dy;
-                    float inDist = pos.X.ToFloat() - data.InsideTile.X;
+                    float inDx = pos.X.ToFloat() - data.InsideTile.X;
                     float inDy = pos.Y.ToFloat() - data.InsideTile.Y;
-                    float inDistSq = inDist * inDist + inDy * inDy;
+                    float inDistSq = inDx * inDx + inDy * inDy;
 
                     // Queued vehicles only wait at the drive tile. If one drifts more than 4 tiles
                     // away (16 squared) while idle, it is sent back.
@@ -2695,8 +2694,8 @@ namespace GameplayPP
                         // Abandonment applies only to a jobless vehicle that is more than 30 tiles
                         // from the door and more than 10 from the inside tile. Coming within
                         // either range resets the timer.
-                        bool synthLaneHold = distSq > DOOR_EXIT_TRACK_DIST_SQ && inDistSq > INSIDE_RESTORE_DIST_SQ;
-                        if (synthLaneHold)
+                        bool farFromDoorAndInside = distSq > DOOR_EXIT_TRACK_DIST_SQ && inDistSq > INSIDE_RESTORE_DIST_SQ;
+                        if (farFromDoorAndInside)
                         {
                             state.InboundNoJobAccumSec += 0.1f;
                             if (state.InboundNoJobAccumSec >= INBOUND_ABANDON_NO_JOB_SEC)
@@ -2991,17 +2990,17 @@ namespace GameplayPP
                 var all = GetAllEligibleVehicleEntities();
                 float hqX = data.AnchorPosition.X.ToFloat();
                 float hqY = data.AnchorPosition.Y.ToFloat();
-                foreach (Vehicle vv in all)
+                foreach (Vehicle candidate in all)
                 {
-                    if (vv.Prototype.Id.Value != proto.Id.Value) continue;
-                    if (!IsEligibleForParking(vv)) continue;
-                    if (zonePriority && (vv.ZoneMask & hqMask) == 0UL)
+                    if (candidate.Prototype.Id.Value != proto.Id.Value) continue;
+                    if (!IsEligibleForParking(candidate)) continue;
+                    if (zonePriority && (candidate.ZoneMask & hqMask) == 0UL)
                         continue;
-                    Tile2f p = vv.Position2f;
+                    Tile2f p = candidate.Position2f;
                     float dx = p.X.ToFloat() - hqX;
                     float dy = p.Y.ToFloat() - hqY;
                     float dsq = dx * dx + dy * dy;
-                    if (dsq < bestDistSq) { bestDistSq = dsq; best = vv; }
+                    if (dsq < bestDistSq) { bestDistSq = dsq; best = candidate; }
                 }
                 if (best == null) return false;
 
@@ -3366,13 +3365,13 @@ namespace GameplayPP
             data.DoorOpenTicks = Math.Max(data.DoorOpenTicks, 1.5f);
             data.LastTransitTick = s_tickCount;
             data.OutboundCount++;
-            data.NextPullEligibleTick = s_tickCount + 1;
+            data.NextPullEligibleTick = s_tickCount + PULL_COOLDOWN_AFTER_RELEASE;
             s_recentlyExited[vid] = s_tickCount;
             s_exitingExcavators[vid] = data.EntityId;
-            ParkedState drainSt;
+            ParkedState evictedState;
             // Must be read before s_parked.Remove below; only vehicles that had not parked count
             // as inbound.
-            if (s_parked.TryGetValue(vid, out drainSt) && drainSt != null && !drainSt.IsParked)
+            if (s_parked.TryGetValue(vid, out evictedState) && evictedState != null && !evictedState.IsParked)
             {
                 data.InboundCount = Math.Max(0, data.InboundCount - 1);
             }
