@@ -442,7 +442,7 @@ namespace GameplayPP
             if (storedQty != _lastFuelQty)
             {
                 _lastFuelQty = storedQty;
-                // Must match the 800 in the initial label so the "x / 800" text stays consistent.
+                // The same capacity as the initial label, so the "x / 800" text stays consistent.
                 int capacity = HeliportHQManager.FUEL_CAPACITY;
                 // Integer percentage, truncated and clamped. For example, 399 stored gives 399 *
                 // 100 / 800 = 49; amounts above 800 still show 100.
